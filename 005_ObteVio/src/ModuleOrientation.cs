@@ -1,0 +1,11 @@
+namespace ObteVio
+{
+    /// <summary>
+    /// Module long-edge orientation.
+    /// </summary>
+    public enum ModuleOrientation
+    {
+        Portrait = 0,
+        Landscape = 1,
+    }
+}

@@ -1,0 +1,10 @@
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.EditorInput;
+using Autodesk.AutoCAD.Geometry;
+
+namespace ObteVio
+{
+    public partial class TrunkRouter
+    {
+    }
+}

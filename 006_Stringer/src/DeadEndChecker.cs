@@ -1,0 +1,113 @@
+namespace Stringer
+{
+    using System.Collections.Generic;
+
+    public class DeadEndChecker
+    {
+        /// <summary>
+        /// Stops early as soon as the current cell at ypos/xpos has an occupied orthogonal
+        /// neighbour. The final increment of sumAryCopy only happens when wheretonextskip is
+        /// neither 1 nor 2. sumAryCopy and extremeCounter are value parameters, so changes to them
+        /// are not seen by the caller; only cv.xpos and cv.ypos carry results out.
+        /// </summary>
+        public static void deadendChecker(int[] sizeAry, int totalPanels, List<int[]> extremeHolder, int sizeEH, int numPanels, int[,] copyAry, 
+        int extremeCounter, int[] copysizeAry, int sumAryCopy, int randomV, int a, int wheretonextskip, CommonValues cv) {
+            int bandipcounter = 0;
+            if (wheretonextskip == 1 || wheretonextskip == 2)
+            {
+                // Here the names run against the axes: lypos and rypos are columns, while tippos
+                // and bipos are rows.
+                int lypos = cv.xpos - 1;
+                int rypos = cv.xpos + 1;
+                int tippos = cv.ypos - 1;
+                int bipos = cv.ypos + 1;
+                // maxCode is zero only when a is a multiple of numPanels, for example a = 28 with
+                // numPanels = 14.
+                int maxCode = a % numPanels;
+                extremeCounter = 1;
+                if (copyAry[cv.ypos, rypos] == 1) {
+                    return;
+                }
+                if (copyAry[cv.ypos, lypos] == 1) {
+                    return;
+                }
+                if (copyAry[tippos, cv.xpos] == 1) {
+                    return;
+                }
+                if (copyAry[bipos, cv.xpos] == 1) {
+                    return;
+                }
+
+
+                if (maxCode == 0) {
+                    if (a == totalPanels) {
+                        return;
+                    }
+
+                    // The neighbour reads at k-1 and kk-1 need copyAry to have an unoccupied
+                    // border row and column; an occupied cell on index 0 would throw.
+                    for (int k = 0; k < sizeAry[0]; k++) {
+                        for (int kk = 0; kk < sizeAry[1]; kk++) {
+                            if (copyAry[k, kk] == 1) {
+
+                                int a41;
+                                int a42;
+                                int a43;
+                                int a44;
+                                a41 = copyAry[k - 1, kk];
+                                a42 = copyAry[k + 1, kk];
+                                a43 = copyAry[k, kk - 1];
+                                a44 = copyAry[k, kk + 1];
+                                if (a41 != 1) {
+                                    // bandipcounter is never reset between cells, so it keeps
+                                    // counting across the whole scan.
+                                    bandipcounter++;
+                                }
+
+                                if (a42 != 1) {
+                                    bandipcounter++;
+                                }
+
+                                if (a43 != 1) {
+                                    bandipcounter++;
+                                }
+
+                                if (a44 != 1) {
+                                    bandipcounter++;
+                                }
+
+                                // Moves to the first occupied cell found with two or three
+                                // neighbours that are not 1.
+                                if ((bandipcounter == 3) || ((bandipcounter == 2))) {
+                                    cv.xpos = kk;
+                                    cv.ypos = k;
+                                    sumAryCopy += 1;
+                                    return;
+                                }
+                                for (int y = 0; y < sizeEH; y++) {
+                                    cv.xpos = extremeHolder[y][1];
+                                    cv.ypos = extremeHolder[y][0];
+                                    if (copyAry[cv.ypos, cv.xpos] == 1) {
+                                        sumAryCopy += 1;
+                                        return;
+                                    }
+
+                                }
+                            }
+
+                        }
+                    }
+
+                }
+                else {
+                    return;
+                }
+
+
+            }
+
+            sumAryCopy += 1;
+        }
+
+    }
+}

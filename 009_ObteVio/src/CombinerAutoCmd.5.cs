@@ -1,0 +1,6 @@
+namespace ObteVio
+{
+    public partial class CombinerAutoCmd : AcadCommandBase
+    {
+    }
+}

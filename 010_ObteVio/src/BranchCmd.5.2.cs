@@ -1,0 +1,8 @@
+namespace ObteVio
+{
+    using Test1.Telemetry;
+
+    public partial class BranchCmd
+    {
+    }
+}
