@@ -1,0 +1,71 @@
+// Part of the AutoCAD stand-in (AutoCAD is not rebuilt): AutoCAD's modal and modeless dialogs. A
+// modal dialog is shown for real, and the script lines after the command drive it like a user:
+//   click <control>  |  set <control> <text>  |  check <control> on|off  |  select <control> <item>
+//   dump  |  ok  |  cancel        (the end of the script closes it with Cancel)
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows.Forms;
+
+namespace AcadStandIn
+{
+    public static partial class Dialogs
+    {
+        public static event Action<Form> Shown;
+
+        public static DialogResult ShowModal(Form form)
+        {
+            form.StartPosition = FormStartPosition.CenterScreen;
+            var timer = new Timer { Interval = 50 };
+            timer.Tick += (s, e) =>
+            {
+                timer.Stop();
+                if (!form.Visible || form.IsDisposed) return;
+                Shown?.Invoke(form);
+                if (Drive(form)) timer.Start();
+            };
+            form.Shown += (s, e) => timer.Start();
+            try { return form.ShowDialog(); }
+            finally { timer.Dispose(); }
+        }
+
+        public static void ShowModeless(Form form) { form.Show(); Application.DoEvents(); Shown?.Invoke(form); }
+
+        /// <summary>Takes one script line and acts on the form; false once the form is closed.</summary>
+        private static bool Drive(Form form)
+        {
+            var line = Session.ReadAnswer("[" + form.Text + "] ");
+            if (line == null || line.Equals("cancel", StringComparison.OrdinalIgnoreCase)) { form.DialogResult = DialogResult.Cancel; form.Close(); return false; }
+            if (line.Equals("ok", StringComparison.OrdinalIgnoreCase)) { form.DialogResult = DialogResult.OK; form.Close(); return false; }
+            var parts = line.Split(new[] { ' ' }, 3);
+            var verb = parts[0].ToLowerInvariant();
+            if (verb == "dump") { foreach (var c in All(form)) Session.Write(c.GetType().Name + " " + c.Name + " \"" + c.Text + "\"\n"); return true; }
+            var control = parts.Length > 1 ? Find(form, parts[1]) : null;
+            if (control == null) { Session.Write("No control " + (parts.Length > 1 ? parts[1] : "") + "\n"); return true; }
+            var arg = parts.Length > 2 ? parts[2] : "";
+            switch (verb)
+            {
+                case "click":
+                    if (control is Button b) b.PerformClick(); else if (control is CheckBox cb) cb.Checked = !cb.Checked; else if (control is RadioButton rb) rb.Checked = true;
+                    break;
+                case "set": control.Text = arg; if (control is NumericUpDown nud && decimal.TryParse(arg, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var d)) nud.Value = d; break;
+                case "check": if (control is CheckBox c2) c2.Checked = arg.Equals("on", StringComparison.OrdinalIgnoreCase); else if (control is RadioButton r2) r2.Checked = true; break;
+                case "select":
+                    if (control is ComboBox combo) { var i = combo.FindStringExact(arg); combo.SelectedIndex = i >= 0 ? i : int.TryParse(arg, out var n) ? n : -1; }
+                    else if (control is ListBox list) { var i = list.FindStringExact(arg); list.SelectedIndex = i >= 0 ? i : int.TryParse(arg, out var n) ? n : -1; }
+                    break;
+                default: Session.Write("Unknown dialog action " + verb + "\n"); break;
+            }
+            return form.Visible && !form.IsDisposed;
+        }
+
+        private static IEnumerable<Control> All(Control root)
+        {
+            foreach (Control c in root.Controls) { yield return c; foreach (var d in All(c)) yield return d; }
+        }
+
+        private static Control Find(Form form, string name) =>
+            All(form).FirstOrDefault(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase))
+            ?? All(form).FirstOrDefault(c => string.Equals(c.Text?.Replace("&", ""), name, StringComparison.OrdinalIgnoreCase));
+    }
+}
