@@ -4,12 +4,6 @@ using System.Threading;
 
 namespace ObteVio
 {
-    internal interface IProgressSessionRenderer : IDisposable
-    {
-        void Show(ProgressSession session);
-        void Update(ProgressSession session);
-    }
-
     /// <summary>
     /// Command-global progress state for slow Branch work, shown through an
     /// optional renderer chosen by the render target.

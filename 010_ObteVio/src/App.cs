@@ -32,7 +32,7 @@ using System.Threading.Tasks;
 
 namespace ObteVio
 {
-    public class App : IExtensionApplication
+    public partial class App : IExtensionApplication
     {
         // a random big double
         public static double gBigDistance = 1.0e12;

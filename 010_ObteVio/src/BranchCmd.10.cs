@@ -15,20 +15,8 @@ using static Test1.SqlControllerTables;
 
 namespace ObteVio
 {
-    public class BranchCmd : AcadCommandBase
+    public partial class BranchCmd : AcadCommandBase
     {
-        public MatrixJson mMatrixJsonInput;
-        private Panel[,] mPanelArray;
-        private int mRowCount;
-        private int mColumnCount;
-        private bool mDeterminateProgressActive;
-        private int mDeterminateProgressCount;
-        private int mDeterminateProgressTotal;
-
-        private int mModifyPlus;
-        private int mModifyMinus;
-        private int mPanelsInSequence;
-
         /// <summary>
         /// Turns the selection into a list of panel polyline IDs. Selected polylines pass through
         /// as they are, and block references are exploded down to panel level. Entities of any

@@ -22,16 +22,8 @@ namespace ObteVio
     /// <summary>
     /// Command that solves selected panel groups into electrical strings and draws them.
     /// </summary>
-    public class BranchCmd : AcadCommandBase
+    public partial class BranchCmd : AcadCommandBase
     {
-        public MatrixJson mMatrixJsonInput;
-        public MatrixJson mMatrixJsonSolved;
-
-        private int mStringNumber;
-        private int mModifyPlus;
-        private int mModifyMinus;
-        private int mPanelsInSequence;
-
         /// <summary>
         /// Selects panel groups, prepares and solves each one locally, then draws the resulting
         /// strings in committed batches while reporting progress and timing.

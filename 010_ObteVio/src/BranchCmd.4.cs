@@ -13,13 +13,8 @@ using DWGGeom = Autodesk.AutoCAD.Geometry;
 
 namespace ObteVio
 {
-    public class BranchCmd : AcadCommandBase
+    public partial class BranchCmd : AcadCommandBase
     {
-        public double mRowAngle;
-        private int mTotalPanels;
-        private int mModifyPlus;
-        private int mModifyMinus;
-        private int mPanelsInSequence;
         /// <summary>
         /// Lets the user grow a module group cell by cell and then rebuilds the group block, handle
         /// list, matrix and string adjustment. All work runs inside the caller's transaction.

@@ -28,17 +28,13 @@ using System.Windows.Forms;
 using Microsoft.Office;
 
 namespace ObteVio {
-    public class BranchCmd : AcadCommandBase {
+    public partial class BranchCmd : AcadCommandBase {
         #region Member Variables
         /// <summary>
         /// Row direction in radians, used as the x axis when the matrix is built.
         /// </summary>
         public double mRowAngle;
 
-        private int mTotalPanels;
-        private int mModifyPlus;
-        private int mModifyMinus;
-        private int mPanelsInSequence;
         #endregion
 
         private void SaveXRecordInline(Transaction tr, PanelGroupData pgdata) {

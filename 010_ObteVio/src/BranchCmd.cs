@@ -40,7 +40,6 @@ namespace ObteVio
         private Branching.DrawingPropertiesJson panelZoneIndexSource = null;
         private Dictionary<string, string> panelZoneIndex = null;
 
-        public double mRowAngle;
         private Dictionary<double, List<Panel>> mXPanelDictionary;
         private Dictionary<double, List<Panel>> mYPanelDictionary;
 

@@ -21,7 +21,7 @@ namespace ObteVio
     // Does not create blocks or draw equipment boxes. It attaches the same L2 metadata
     // used by generated L2 inverters so LEAFCOMBINERAUTO can build
     // combiner -> inverter branch circuits.
-    public class FixedL2InverterAdoptionCmd : AcadCommandBase
+    public partial class FixedL2InverterAdoptionCmd : AcadCommandBase
     {
         public CommandOutcome Run()
         {

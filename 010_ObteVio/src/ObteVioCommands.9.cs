@@ -571,7 +571,7 @@ namespace ObteVio
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Resources.Tools.StronglyTypedResourceBuilder", "16.0.0.0")]
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
     [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
-    internal class Commands
+    internal class CommandsResources
     {
 
         private static global::System.Resources.ResourceManager resourceMan;
@@ -579,7 +579,7 @@ namespace ObteVio
         private static global::System.Globalization.CultureInfo resourceCulture;
 
         [global::System.Diagnostics.CodeAnalysis.SuppressMessageAttribute("Microsoft.Performance", "CA1811:AvoidUncalledPrivateCode")]
-        internal Commands()
+        internal CommandsResources()
         {
         }
 
@@ -591,7 +591,7 @@ namespace ObteVio
                 // The resource manager is created on first use and then reused.
                 if ((resourceMan == null))
                 {
-                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("ObteVio.Commands", typeof(Commands).Assembly);
+                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("ObteVio.Commands", typeof(CommandsResources).Assembly);
                     resourceMan = temp;
                 }
                 return resourceMan;

@@ -15,14 +15,6 @@ namespace ObteVio
     /// </summary>
     public partial class OptiHomerunCmd : AcadCommandBase
     {
-        private const double UtilityPreviewGuideMaxDistanceDu = 20000.0;
-        private const double UtilityPreviewGuideMinLengthDu = 100.0;
-        private const double UtilityPreviewMergeEndpointToleranceDu = 12.0;
-        private List<Cable> mSelectedStrings;
-        private Dictionary<int, List<Inverter>> mInverterDictionary;
-        private Dictionary<Polyline, PanelGroupData> mGroupPolylinePanelGroupDataDictionary;
-        private List<Polyline> mPanelGroupOutlines;
-
         // Instead of aborting the whole run when a string's tagged L1 combiner
         // couldn't be resolved (common when the PVcase circuit tags disagree
         // with the registered combiner numbers), we fall back to the nearest
@@ -30,14 +22,6 @@ namespace ObteVio
         // know the layout is approximate.
         private int mNearestInverterFallbackCount = 0;
 
-        // Optional: when set, only inverter(s) whose number matches this value are
-        // considered when assigning strings to combiners.
-        private int? mSingleInverterNumber = null;
-
-        // Memoizes inverter position reads; cleared at the end of DrawUtilityScaleDirectHomeruns.
-        private Dictionary<ObjectId, Point2d> mInverterPositionMemo;
-
-        private string mTrunkLayerName = AppConstants.HomeRunsTrunkLayer;
         /// <summary>
         /// Two modes. With a single inverter number set, the dictionary is rebuilt from model
         /// space. Otherwise it is built from App.gInverterList, and if that list is null the method

@@ -69,7 +69,6 @@ namespace ObteVio
         // civil-aware OptiHomerun router on its dedicated DC collector layer.
         private HomerunRoutingConfig mRoutingConfig;
         private bool mUseFullCivilRouting = false;
-        private int mNearestInverterFallbackCount = 0;
 
         public IReadOnlyList<ObteVio.CombinerPlacement.CombinerDrawnVdrop> LastCombinerDrawnVdrop { get; private set; } = new List<ObteVio.CombinerPlacement.CombinerDrawnVdrop>();
 

@@ -14,7 +14,7 @@ namespace ObteVio
     /// <para>The vertices must resolve to DISTINCT ids: two vertices resolving to the
     /// same polygon fail the match.</para>
     /// </summary>
-    public static class StringRebuildMatch
+    public static partial class StringRebuildMatch
     {
         /// <summary>Resolves each vertex (in order) to the nearest declared panel's
         /// canonical (upper-case) polygon id. A vertex whose nearest centre is not closer

@@ -10,7 +10,7 @@ namespace ObteVio.Demo
     /// Main demo mode controller. Manages track execution, step transitions,
     /// error states, and troubleshooting returns.
     /// </summary>
-    public class DemoController
+    public partial class DemoController
     {
         /// <summary>
         /// Lazily created with double-checked locking, so concurrent first calls create only one

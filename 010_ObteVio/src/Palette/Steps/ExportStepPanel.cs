@@ -7,7 +7,7 @@ using AcadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace ObteVio.Palette.Steps
 {
-    public class ExportStepPanel : UserControl, IStepPanel
+    public partial class ExportStepPanel : UserControl, IStepPanel
     {
         internal const string CableExportHelpText = "Export the NEC-sized cable schedule for this project.";
 
