@@ -539,12 +539,12 @@ namespace Stringer
                                 if ((skipFlag == 0) && (nSE == 2))
                                 {
                                     performanceMetrics.stickyStringCount = performanceMetrics.stickyStringCount + 1;
-                                    StickyString.stickyString(initAry2, suppressZigZag, cv);
+                                    StickyString.stickyString(initAry2, suppressZigZag ? 1 : 0, cv);
                                 }
                                 else if ((skipFlag == 0) && (FoursPlus1 == 2))
                                 {
                                     performanceMetrics.stickyStringDiagCount = performanceMetrics.stickyStringDiagCount + 1;
-                                    StickyStringDiag.stickyStringDiag(initAry2, suppressZigZag, cv);
+                                    StickyStringDiag.stickyStringDiag(initAry2, suppressZigZag ? 1 : 0, cv);
                                 }
                                 else if ((skipFlag == 0) && (FoursPlus1 == 3))
                                 {
@@ -591,7 +591,7 @@ namespace Stringer
                                 if (roomBelow)
                                 {
                                     performanceMetrics.stickyStringDiagCount = performanceMetrics.stickyStringDiagCount + 1;
-                                    StickyStringDiag.stickyStringDiag(initAry2, suppressZigZag, cv);
+                                    StickyStringDiag.stickyStringDiag(initAry2, suppressZigZag ? 1 : 0, cv);
                                 }
                                 // No free neighbour at all: this walk has hit a dead end and the
                                 // attempt stops.

@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Text;
 using System.Globalization;
 using Autodesk.AutoCAD.Runtime;
+using Exception = System.Exception;
 
 [assembly: ExtensionApplication(typeof(ObteVio.Loader.PluginLoaderExtension))]
 
