@@ -25,7 +25,7 @@ namespace AcadStandIn.Host
             Session.NewDrawing();
             foreach (var plugin in plugins)
             {
-                try { Session.NetLoad(plugin); Session.Write("Loaded " + Path.GetFileName(plugin) + "\n"); }
+                try { Session.NetLoad(plugin); }
                 catch (Exception ex) { Session.Write("NETLOAD failed for " + plugin + ": " + ex + "\n"); }
             }
             using (var reader = script != null ? (TextReader)new StreamReader(script) : Console.In)
