@@ -38,10 +38,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             if (IsErased && !openErased) throw new Runtime.Exception(ErrorStatus.WasErased);
             IsWriteEnabled = mode == OpenMode.ForWrite;
+            if (IsWriteEnabled) Database?.RaiseObjectOpenedForModify(this);
             return this;
         }
 
-        public void UpgradeOpen() { IsWriteEnabled = true; Database?.TransactionManager.TopTransaction?.Remember(this); }
+        public void UpgradeOpen() { IsWriteEnabled = true; Database?.RaiseObjectOpenedForModify(this); Database?.TransactionManager.TopTransaction?.Remember(this); }
         public void DowngradeOpen() { IsWriteEnabled = false; }
         public void UpgradeFromNotify() { }
         public void DowngradeToNotify(bool wasWritable) { }
@@ -56,6 +57,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (IsErased == erasing) { if (erasing) throw new Runtime.Exception(ErrorStatus.WasErased); return; }
             IsErased = erasing;
             Erased?.Invoke(this, new ObjectErasedEventArgs(this, erasing));
+            Database?.RaiseObjectErased(this, erasing);
         }
 
         public void RecordGraphicsModified(bool setModified) { IsModified = true; Modified?.Invoke(this, EventArgs.Empty); }

@@ -139,6 +139,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (obj.Database == this && !obj.ObjectId.IsNull) return obj.ObjectId;
             obj.Attach(this, new Handle(nextHandle++));
             Objects[obj.Handle.Value] = obj;
+            RaiseObjectAppended(obj);
             return obj.ObjectId;
         }
 
