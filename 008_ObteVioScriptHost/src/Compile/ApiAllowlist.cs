@@ -19,7 +19,7 @@ public static class ApiAllowlist
     public const string DllImport = "System.Runtime.InteropServices.DllImportAttribute";
     public const string Files = "ObteVio.ScriptHost.IToolFiles";
     public const string Http = "ObteVio.ScriptHost.IToolHttp";
-    internal const string Digest = "03830bbe9eb579e291a0e588556b2597497892de92a0485d15d269013b8c11dd";
+    internal const string Digest = "dac79c4a780d51b2d6f4f189caf5c14d35ab782de8598c567d51b26c9f3f8c30";
     internal const string ResourceName = "ObteVio.ScriptHost.api-allowlist.v2.json";
     internal static ApiPolicy Policy => policy.Value;
 

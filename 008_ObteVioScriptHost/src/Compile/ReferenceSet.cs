@@ -27,7 +27,7 @@ namespace ObteVio.ScriptHost.Compile
             var result=new List<string>();
             // Allow-list of framework assemblies scripts may compile against; anything else in the
             // runtime is left unreferenced.
-            var names=new HashSet<string>(new[]{"System.Runtime","System.Private.CoreLib","netstandard","mscorlib","System.Linq","System.Collections","System.Collections.Concurrent","System.Text.RegularExpressions","System.Runtime.Extensions","System.ComponentModel.Primitives","System.Threading","System.Threading.Tasks","System.Memory","System.Private.Uri"},StringComparer.OrdinalIgnoreCase);
+            var names=new HashSet<string>(new[]{"System.Runtime","System.Private.CoreLib","netstandard","mscorlib","System.Linq","System.Collections","System.Collections.Concurrent","System.Text.RegularExpressions","System.Runtime.Extensions","System.ComponentModel.Primitives","System.Threading","System.Threading.Tasks","System.Memory","System.Private.Uri","System.Core","System"},StringComparer.OrdinalIgnoreCase);
             var platform=(string)AppContext.GetData("TRUSTED_PLATFORM_ASSEMBLIES")??"";
             result.AddRange(platform.Split(Path.PathSeparator).Where(p=>names.Contains(Path.GetFileNameWithoutExtension(p))));
             return Array.AsReadOnly(result.ToArray());
