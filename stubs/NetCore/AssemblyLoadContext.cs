@@ -14,6 +14,7 @@ namespace System.Runtime.Loader
         private static readonly object Sync = new object();
         private static readonly List<AssemblyLoadContext> Contexts = new List<AssemblyLoadContext>();
         private static AssemblyLoadContext defaultContext;
+        private static bool hooked;
         private readonly List<Assembly> assemblies = new List<Assembly>();
         private Func<AssemblyLoadContext, AssemblyName, Assembly> resolving;
         private bool unloaded;
@@ -24,7 +25,8 @@ namespace System.Runtime.Loader
             IsCollectible = isCollectible;
             lock (Sync)
             {
-                if (Contexts.Count == 0) AppDomain.CurrentDomain.AssemblyResolve += OnAssemblyResolve;
+                if (!hooked) AppDomain.CurrentDomain.AssemblyResolve += OnAssemblyResolve;
+                hooked = true;
                 Contexts.Add(this);
             }
         }

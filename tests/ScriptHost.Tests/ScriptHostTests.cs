@@ -114,6 +114,12 @@ namespace ObteVio.Tests
                 Assert.Contains("LEAF_TOOL_RESULT {\"ok\":false,\"tool\":\"draw\"", output.ToString());
                 Assert.Contains("tool not available", output.ToString());
                 Assert.Equal(0, Lines(doc.Database));
+                // The palette and bridge path (HostToolRunner) refuses the same way.
+                var core = new HostToolRunCore(new InstalledHostToolCatalog(catalog, new ScriptCompiler(), new FileQuarantineStore(Path.Combine(temp, "q")),
+                    (d, gate) => new AcadDrawingSession((Autodesk.AutoCAD.ApplicationServices.Document)d, gate), (d, args, cancel, gate, services) => null, d => null), new NoPrompt());
+                var row = core.Rows().Single();
+                Assert.Equal("not run: unentitled", row.StatusText);
+                Assert.Equal("tool_not_available", (string)core.RunTool(doc, row.RunPayload())["reason"]);
 
                 // The product's pinned keyring does not know the test key.
                 Assert.Equal(ToolDecision.UnknownKey, Decision(ProductionKeyring.Load()));
@@ -122,12 +128,29 @@ namespace ObteVio.Tests
                 var signedBytes = File.ReadAllBytes(installed);
                 File.WriteAllBytes(installed, Package(DrawLine.Replace("0, 0));", "0, 1));")));
                 Assert.Equal(ToolDecision.DigestMismatch, Decision(keyring));
-                // A package the registry revoked.
                 File.WriteAllBytes(installed, signedBytes);
+                // An envelope changed after signing (a tier added).
+                var envelope = Path.Combine(paths.DownloadRoot, "draw", "1.0.0", "envelope.json");
+                var signedEnvelope = File.ReadAllText(envelope);
+                File.WriteAllText(envelope, signedEnvelope.Replace("[\"self_hosted\"]", "[\"self_hosted\",\"studio_free\"]"));
+                Assert.Equal(ToolDecision.SignatureInvalid, Decision(keyring));
+                File.WriteAllText(envelope, signedEnvelope);
+                // A package the registry revoked.
                 File.WriteAllText(Path.Combine(temp, "registry", "revoked.json"), "[{\"name\":\"draw\",\"reason\":\"recalled\"}]");
                 Assert.Empty((await client.RefreshRevocationsAsync(CancellationToken.None)).Errors);
                 Assert.Equal(ToolDecision.Revoked, Decision(keyring));
             }
+        }
+
+        [Theory]
+        [InlineData(false, "self_hosted", "approved", 2024, ToolDecision.Unentitled)]
+        [InlineData(true, "studio_free", "approved", 2024, ToolDecision.Unentitled)]
+        [InlineData(true, "self_hosted", "pending", 2024, ToolDecision.Unreviewed)]
+        [InlineData(true, "self_hosted", "approved", 0, ToolDecision.HostApiTooLow)]
+        public void Entitlement_gate_refuses_what_the_seat_or_host_does_not_allow(bool active, string tier, string review, int release, ToolDecision expected)
+        {
+            Assert.Equal(expected, ObteVio.ScriptHost.Entitlement.EntitlementGate.Decide(new ObteVio.ScriptHost.Entitlement.EntitlementInput(ToolDecision.Accept,
+                ObteVio.ScriptHost.Entitlement.ToolSource.Downloaded, review, 1, 2024, release, HostApi.Version, new[] { "self_hosted" }, active, tier, false)));
         }
 
         private static byte[] Package(string main)
@@ -149,6 +172,7 @@ namespace ObteVio.Tests
         }
 
         private sealed class NoLog : IToolLog { public void Info(string m) { } public void Warn(string m) { } public void Error(string m) { } }
+        private sealed class NoPrompt : IConfirmationPrompt { public bool Confirm(object d, string n, string v, IReadOnlyList<string> c) => false; }
         private sealed class NoToken : IAccessTokenProvider { public Task<string> GetAccessTokenAsync(CancellationToken ct) => Task.FromResult<string>(null); }
         /// <summary>The licence-server stand-in: it never grants a seat.</summary>
         private sealed class RefusingSeat : ISeatProvider { public SeatState Current() => new SeatState { Active = false }; }
