@@ -59,7 +59,6 @@ namespace ToolRegistry
         public string KeyId { get; }
         /// <summary>The test key's public point, 04 || X || Y in hex, for a test's own keyring.</summary>
         public string PublicKeyHex { get; }
-        public int Requests;
 
         public static RegistryServer Start(string folder, string keyId = "registry-test") => new RegistryServer(folder, keyId);
 
@@ -76,7 +75,6 @@ namespace ToolRegistry
                 HttpListenerContext context;
                 try { context = await listener.GetContextAsync().ConfigureAwait(false); }
                 catch (Exception e) when (e is HttpListenerException || e is ObjectDisposedException || e is InvalidOperationException) { return; }
-                Interlocked.Increment(ref Requests);
                 try { Answer(context); }
                 catch (Exception e) { Send(context, 500, Encoding.UTF8.GetBytes(e.Message)); }
             }

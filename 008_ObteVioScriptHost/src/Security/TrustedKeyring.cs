@@ -18,8 +18,6 @@ namespace ObteVio.ScriptHost.Security {
         private readonly System.Collections.Generic.Dictionary<string, TrustedKey> keys =
             new System.Collections.Generic.Dictionary<string, TrustedKey>(System.StringComparer.Ordinal);
 
-        public int Count => keys.Count;
-
         /// <summary>Adds a key given as the hex of its uncompressed point (04 || X || Y, 65 bytes).
         /// A tenant-authored key names its tenant; a first-party key names none.</summary>
         public TrustedKeyring Add(string keyId, string publicKeyHex, KeyScope scope, string tenantId = null) {
