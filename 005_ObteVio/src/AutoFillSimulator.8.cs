@@ -3,7 +3,7 @@ using Autodesk.AutoCAD.Runtime;
 
 namespace ObteVio;
 
-public class AutoFillSimulator
+public partial class AutoFillSimulator
 {
     /// <summary>
     /// The strategies for automatically filling a layout; the enum carries no behaviour of its own.

@@ -4,32 +4,6 @@ using System.Collections.Generic;
 namespace ObteVio
 {
     /// <summary>
-    /// Mutable per-session design state.
-    /// </summary>
-    public interface IDesignState
-    {
-        int CurrentColorIndex { get; set; }
-    }
-
-    /// <summary>
-    /// Per-drawing properties. Changes persist only after Save is called.
-    /// </summary>
-    public interface IDrawingProperties
-    {
-        bool ExtractPanelsFromRackBlocks { get; set; }
-        void Save();
-        string InstallationDesign { get; }
-        double AlignmentTolerance { get; }
-        int PanelGroupColour { get; set; }
-        double BranchMaxOffset { get; }
-        int PanelsInSequence { get; }
-        double PanelGroupLabelHeight { get; }
-        double PanelGroupOutlineWidth { get; }
-        double VisualScale { get; }
-        int PanelGroupNumber { get; set; }
-    }
-
-    /// <summary>
     /// User settings. Setters do not persist anything until Save is called.
     /// </summary>
     public interface ISettings
@@ -101,22 +75,5 @@ namespace ObteVio
     {
         string Description { get; }
         List<string> Select(IReadOnlyList<ElectricalZone> allZones, IReadOnlyList<string> allPanelHandles);
-    }
-
-    /// <summary>
-    /// Selection prompt that reports objects added and removed while the user is picking.
-    /// </summary>
-    public interface IInteractiveSelector
-    {
-        SelectionResult GetSelectionWithCallbacks(SelectionPromptOptions options, TypedValue[] filter, System.Action<ObjectId[]> onAdded, System.Action<ObjectId[]> onRemoved);
-    }
-
-    /// <summary>
-    /// Command-line output sink.
-    /// </summary>
-    public interface IMessageWriter
-    {
-        void WriteMessage(string message);
-        void WriteMessage(string format, params object[] args);
     }
 }

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using AutoFillSimulator;
+using static ObteVio.AutoFillSimulator;
 
 namespace ObteVio
 {

@@ -9,7 +9,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Net.Http;
-using static ObteVio.Tunables;
 
 namespace ObteVio
 {

@@ -1,5 +1,4 @@
 using Autodesk.AutoCAD.Geometry;
-using LeafTelemetry;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -1,16 +1,12 @@
-using ALGLIBWrapper;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
-using RENBENEX_Solar_Common_Tools;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using Leaf_Common_Tools;
 using ILGPU;
 using ILGPU.Runtime;
-using LeafTelemetry;
 using ObteVio;
 
 namespace ObteVio

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using BranchCmdCore;
+using static ObteVio.BranchCmdCore;
 using ObteVio.Engineering;
 using ObteVio.Guardrails.Core;
 

@@ -1,5 +1,4 @@
 using Autodesk.AutoCAD.DatabaseServices;
-using ObteVio.Phalanx;
 
 namespace ObteVio.PaletteHarness
 {

@@ -3,7 +3,6 @@ using Autodesk.AutoCAD.Geometry;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ObteVio.Extensions;
 
 namespace ObteVio.Panels
 {

@@ -22,8 +22,8 @@ namespace ObteVio.Guardrails.Core
         /// </summary>
         protected GuardrailResult Pass(
             string description,
-            string currentValue = null,
-            string limitValue = null)
+            string actual = null,
+            string limit = null)
         {
             return new GuardrailResult
             {
@@ -33,8 +33,8 @@ namespace ObteVio.Guardrails.Core
                 Severity = GuardrailSeverity.Pass,
                 NecCitation = NecCitation,
                 Description = description,
-                CurrentValue = currentValue,
-                LimitValue = limitValue,
+                CurrentValue = actual,
+                LimitValue = limit,
                 SourceRef = GetType().Name
             };
         }
@@ -42,10 +42,10 @@ namespace ObteVio.Guardrails.Core
         protected GuardrailResult Result(
             GuardrailSeverity severity,
             string description,
-            string currentValue = null,
-            string limitValue = null,
-            string quickFix = null,
-            List<string> affectedObjects = null)
+            string actual = null,
+            string limit = null,
+            string fix = null,
+            List<string> affectedInverterTypes = null)
         {
             return new GuardrailResult
             {
@@ -55,11 +55,11 @@ namespace ObteVio.Guardrails.Core
                 Severity = severity,
                 NecCitation = NecCitation,
                 Description = description,
-                CurrentValue = currentValue,
-                LimitValue = limitValue,
-                QuickFix = quickFix,
+                CurrentValue = actual,
+                LimitValue = limit,
+                QuickFix = fix,
                 SourceRef = GetType().Name,
-                AffectedObjects = affectedObjects ?? new List<string>()
+                AffectedObjects = affectedInverterTypes ?? new List<string>()
             };
         }
     }
