@@ -202,7 +202,7 @@ namespace ObteVio
                             // A bare Enter returns PromptStatus.None under AllowNone rather than
                             // OK with the default keyword, so only an explicit "Yes" turns the
                             // setting on.
-                            if (kpr.Status == PromptStatus.OK && kpr.StringResult == "Yes")
+                            if (kpr.Status == PromptResultStatus.OK && kpr.StringResult == "Yes")
                             {
                                 mSettings.ExtractPanelsFromRackBlocks = true;
                                 mSettings.Save();
@@ -483,7 +483,7 @@ namespace ObteVio
         /// Handles are built as parent:child down the nesting, so every rectangle gets a path key
         /// that ResolveCompositePanelRectangle can match later. The size argument is not read.
         /// </summary>
-        protected List<Rectangle> ExtractRectanglesFromBlock(Transaction tr, BlockReference blockRef, String handle, String size)
+        protected List<Rectangle> ExtractRectanglesFromBlock(Transaction tr, BlockReference blockRef, String handle, String size = null)
         {
             BlockTableRecord blockDef = tr.GetObject(blockRef.BlockTableRecord, OpenMode.ForRead) as BlockTableRecord;
             List<Rectangle> rectangles = new List<Rectangle>();

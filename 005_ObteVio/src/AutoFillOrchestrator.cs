@@ -120,17 +120,17 @@ namespace ObteVio
                     {
                         // Returned transactions are applied even when the plan is marked infeasible.
                         result.Log.Add("Cloud geometry solver returned transactions but marked the plan infeasible.");
-                        var corrections = CloudAutofillClient.ApplyTransactions(
+                        var appliedCorrections = CloudAutofillClient.ApplyTransactions(
                             groups, resp.Transactions, result.Log.Add);
                         return new AutoFillSimulator.SimPlan
                         {
                             Phase = "CloudSolver",
                             Groups = groups,
                             Trades = new List<AutoFillSimulator.SimTrade>(),
-                            Corrections = corrections,
+                            Corrections = appliedCorrections,
                             Valid = false,
                             Violations = new List<string>(resp.Diagnostics ?? new List<string>()),
-                            TotalMoved = corrections.Sum(c => c.PanelHandles.Count)
+                            TotalMoved = appliedCorrections.Sum(c => c.PanelHandles.Count)
                         };
                     }
 

@@ -20,6 +20,8 @@ public partial class AutoFillSimulator
 
         BalanceSweep,
 
-        BalanceSweepBidirectional
+        BalanceSweepBidirectional,
+
+        AdjacentWave
     }
 }

@@ -180,10 +180,10 @@ namespace ObteVio
         {
             // Only vertices 0 and 2 span the grid, so this assumes they are opposite corners of
             // the footprint; the other vertices are ignored.
-            double x0 = frame.Vertices[0].X;
-            double y0 = frame.Vertices[0].Y;
-            double x1 = frame.Vertices[2].X;
-            double y1 = frame.Vertices[2].Y;
+            double x0 = frame.Vertices[0].x;
+            double y0 = frame.Vertices[0].y;
+            double x1 = frame.Vertices[2].x;
+            double y1 = frame.Vertices[2].y;
 
             // Only the W axis honours SelectedMiddlePole; the H axis never gets an extra middle
             // pole.
@@ -358,10 +358,10 @@ namespace ObteVio
                     PileV = 0,
                     IsJointPile = st.Kind == PileStationKind.Joint,
                     JointKind = st.Kind == PileStationKind.Drive
-                        ? PackSegmentKind.DriveTube
+                        ? PackSegmentKind.Motor
                         : st.Kind == PileStationKind.Joint
-                            ? PackSegmentKind.RotationTube
-                            : PackSegmentKind.Framework,
+                            ? PackSegmentKind.JointGap
+                            : PackSegmentKind.Modules,
                     JointOffsetM = st.OffsetM,
                     PlacementMode = PilePlacementMode.AxisStations,
                     StationKind = st.Kind,
@@ -386,14 +386,14 @@ namespace ObteVio
             out double maxX,
             out double maxY)
         {
-            minX = maxX = frame.Vertices[0].X;
-            minY = maxY = frame.Vertices[0].Y;
+            minX = maxX = frame.Vertices[0].x;
+            minY = maxY = frame.Vertices[0].y;
             foreach (var v in frame.Vertices)
             {
-                if (v.X < minX) minX = v.X;
-                if (v.X > maxX) maxX = v.X;
-                if (v.Y < minY) minY = v.Y;
-                if (v.Y > maxY) maxY = v.Y;
+                if (v.x < minX) minX = v.x;
+                if (v.x > maxX) maxX = v.x;
+                if (v.y < minY) minY = v.y;
+                if (v.y > maxY) maxY = v.y;
             }
         }
 

@@ -322,7 +322,7 @@ namespace ObteVio
             var sim = new AutoFillSimulator(panelsPerString);
             // The simulation runs on clones of this component alone, so its trades stay inside the
             // section.
-            var subPlan = sim.SimulateSingle(freshGroups, AutoFillSimulator.Strategy.Scored, ground: false);
+            var subPlan = sim.SimulateSingle(freshGroups, AutoFillSimulator.Strategy.Scored);
             return BuildResolution("MaxNStrings", subPlan, comp, panelsPerString, panelW, panelH);
         }
 

@@ -713,7 +713,7 @@ namespace ObteVio
                 workingPoints,
                 mstEdges,
                 edgePathCache,
-                inverterIndex: 0,
+                hubIndex: 0,
                 entryToIndex);
 
             // STEP 2.4.1: Post-process - transform paths back to WORLD space.

@@ -142,7 +142,7 @@ namespace ObteVio
                 {
                     // The shortest-length profile tolerates a 10% detour, balanced 20% and
                     // tray-sharing 40%. Any profile not listed falls to 20%.
-                    case RoutingCostProfile.ShortestLength:
+                    case RoutingCostProfile.MinimizeWire:
                         return 10.0;
                     case RoutingCostProfile.MaximizeTraySharing:
                         return 40.0;

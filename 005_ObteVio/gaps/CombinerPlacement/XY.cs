@@ -15,6 +15,8 @@ namespace ObteVio.CombinerPlacement
 
         public XY(double x, double y) { X = x; Y = y; }
 
+        public double Dot(XY o) => X * o.X + Y * o.Y;
+
         public double DistanceTo(XY o) { double dx = X - o.X, dy = Y - o.Y; return Math.Sqrt(dx * dx + dy * dy); }
 
         /// <summary>"(x, y)" with two decimals, culture-invariant.</summary>

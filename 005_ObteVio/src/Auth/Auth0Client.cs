@@ -139,7 +139,7 @@ namespace ObteVio.Auth
                         var error = context.Request.QueryString["error"];
                         Auth0CallbackDecision decision =
                             Auth0CallbackEvaluator.Evaluate(state, receivedState, code, error);
-                        if (decision == Auth0CallbackDecision.InvalidRequestIgnored)
+                        if (decision == Auth0CallbackDecision.Ignore)
                         {
                             SendBrowserResponse(context, "Invalid sign-in callback.", 400);
                             ignoredRequests++;

@@ -9,7 +9,7 @@ namespace ObteVio.Auth
     /// </summary>
     public interface IAuthProgress
     {
-        void SetPhase(string description, int totalSteps);
+        void SetPhase(string description, int totalSteps = 0);
         void SetDetail(string detail);
         void SetActionLink(string text, Action handler);
         void ClearActionLink();

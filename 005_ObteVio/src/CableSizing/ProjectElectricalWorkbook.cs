@@ -170,8 +170,8 @@ namespace ObteVio.CableSizing
             // as aluminum.
             var material = string.Equals(opt.Material, "Copper",
                     StringComparison.OrdinalIgnoreCase)
-                ? NecConductorMaterial.Cu
-                : NecConductorMaterial.Al;
+                ? NecConductorMaterial.Copper
+                : NecConductorMaterial.Aluminum;
 
             var settings = new ProjectCableSizingDefaults
             {
@@ -535,7 +535,7 @@ namespace ObteVio.CableSizing
         {
             var input = new NecCableSizingInput
             {
-                Phase = phase == 1 ? NecPhase.SinglePhase : NecPhase.ThreePhase,
+                Phase = phase == 1 ? NecPhase.SinglePhaseAC : NecPhase.ThreePhaseAC,
                 LoadType = NecLoadType.Feeder,
                 VoltageV = voltageV,
                 CurrentOverrideAmps = currentA,

@@ -28,5 +28,6 @@ namespace ObteVio.CombinerPlacement
         AlleyMidpoint,
         TrenchPoint,
         RoadSideRowEnd,
+        RowEndBeforeString,
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using ObteVio.Guardrails.Core;
+using StringInfo = ObteVio.Guardrails.Core.StringInfo;
 
 namespace ObteVio.PaletteHarness
 {

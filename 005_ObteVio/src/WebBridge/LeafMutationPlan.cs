@@ -355,7 +355,7 @@ namespace ObteVio.WebBridge
                         (tag == "SETLINEWEIGHT" && !IsWeight(f[2], out weight)) ||
                         (tag == "SETLINETYPE" && !IsName(f[2]))) return false;
                     op = new LeafPlanOp(tag == "SETCOLOR" ? LeafPlanOpKind.SetColor :
-                        tag == "SETLINETYPE" ? LeafPlanOpKind.SetLineType : LeafPlanOpKind.SetLineWeight,
+                        tag == "SETLINETYPE" ? LeafPlanOpKind.SetLinetype : LeafPlanOpKind.SetLineweight,
                         null, null, 0, null, null, null, f[1], null, null, null, false, null, 0, 0, 0, 0, null, null,
                         color, tag == "SETLINETYPE" ? f[2] : null, weight);
                     break;

@@ -92,7 +92,7 @@ namespace ObteVio.WebBridge
                 return false;
             }
             BridgeVerification verification = _verifier.Verify(envelope, now);
-            if (verification.Status != BridgeVerificationStatus.Valid)
+            if (verification.Status != BridgeVerificationStatus.Accepted)
             {
                 reason = verification.Reason;
                 return false;

@@ -1,0 +1,9 @@
+// Stand-in for AutoCAD's 3D solid entity (AutoCAD is not rebuilt): solid modelling is not
+// modelled; a Solid3d carries only the common entity properties and has no extents.
+namespace Autodesk.AutoCAD.DatabaseServices
+{
+    public partial class Solid3d : Entity
+    {
+        public Solid3d() { }
+    }
+}
