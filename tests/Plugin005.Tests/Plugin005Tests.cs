@@ -7,7 +7,6 @@ using Newtonsoft.Json.Linq;
 using ObteVio.CableSizing;
 using ObteVio.CombinerPlacement;
 using ObteVio.Guardrails.Core;
-using ObteVio.Guardrails.Rules.Design;
 using ObteVio.Guardrails.Rules.Electrical;
 using ObteVio.Shading;
 using ObteVio.WebBridge;
@@ -158,26 +157,24 @@ namespace ObteVio.Tests
         }
 
         [Theory]
-        [InlineData(16.0, GuardrailSeverity.Pass, "25A OCPD")]   // 16 x 1.5625 = 25.0 A exactly
-        [InlineData(36.0, GuardrailSeverity.Pass, "60A OCPD")]
-        [InlineData(40.0, GuardrailSeverity.Warning, "60A max standard OCPD")]
-        public void OcpdRule_PicksStandardRating(double isc, GuardrailSeverity severity, string limit)
+        [InlineData(27, GuardrailSeverity.Critical)]  // 27 x 55.25 V = 1491.75 V, 0.55 % under 1500 V
+        [InlineData(26, GuardrailSeverity.Warning)]   // 1436.5 V, 4.2 % margin
+        [InlineData(24, GuardrailSeverity.Pass)]      // 1326 V, 11.6 % margin
+        public void ColdVocRule_GradesMargin(int modules, GuardrailSeverity severity)
         {
-            var r = new OvercurrentProtectionRule().Evaluate(new DesignSnapshot { ModuleIsc = isc }).Single();
-            Assert.Equal(severity, r.Severity);
-            Assert.Equal(limit, r.LimitValue);
+            var snap = new DesignSnapshot { ModuleVoc = 50, ModuleBVocPct = -0.3, DesignMinTempC = -10, PanelsInSequence = modules };
+            snap.InverterTypes['A'] = new InverterTypeConfig { TypeKey = 'A', MaxDcVoltage = 1500 };
+            Assert.Equal(severity, new ColdVocRule().Evaluate(snap).Single().Severity);
         }
 
         [Theory]
-        [InlineData(25, 10.0, GuardrailSeverity.Pass)]     // 10 kW / 10 kW = 1.00
-        [InlineData(25, 20.0, GuardrailSeverity.Warning)]  // 0.50
-        [InlineData(50, 10.0, GuardrailSeverity.Warning)]  // 2.00
-        [InlineData(25, 0.0, GuardrailSeverity.Warning)]   // no AC rating
-        public void DcAcRatioRule_Band(int panels, double acKw, GuardrailSeverity severity)
+        [InlineData(11.0, 15.0, GuardrailSeverity.Pass)]    // 13.75 A <= 15 A
+        [InlineData(13.0, 15.0, GuardrailSeverity.Error)]   // 16.25 A > 15 A
+        [InlineData(11.0, 0.0, GuardrailSeverity.Warning)]  // optimizer rating unknown
+        public void CurrentSafetyFactorRule_IscTimes125(double isc, double maxInput, GuardrailSeverity severity)
         {
-            var snap = new DesignSnapshot { ModulePmax = 400, PanelsInSequence = panels, InverterCount = 1, Strings = { new StringInfo { PanelCount = panels } } };
-            snap.InverterTypes['A'] = new InverterTypeConfig { TypeKey = 'A', MaxAcPowerKw = acKw };
-            Assert.Equal(severity, new DcAcRatioRule().Evaluate(snap).Single().Severity);
+            var snap = new DesignSnapshot { ModuleIsc = isc, Optimizer = new OptimizerData { Model = "P1", MaxInputIsc = maxInput } };
+            Assert.Equal(severity, new CurrentSafetyFactorRule().Evaluate(snap).Single().Severity);
         }
 
         // ---- Web platform bridge (ZALLETOR): signed envelopes ----

@@ -6,7 +6,7 @@ namespace ObteVio.CombinerPlacement
     /// <summary>
     /// Plan coordinates used by the combiner placement engines, independent of the AutoCAD
     /// geometry types. (Written for the build: used throughout CombinerPlacement and
-    /// LightweightCabling and defined nowhere.)
+    /// LightweightCabling and defined nowhere.) Settable, so JSON round-trips it.
     /// </summary>
     public struct XY
     {
