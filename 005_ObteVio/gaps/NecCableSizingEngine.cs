@@ -112,13 +112,17 @@ namespace ObteVio
         }
 
         /// <summary>
-        /// Circular mils of a size: kcmil labels times 1000; AWG by the gauge law
+        /// Circular mils of a size: the table's area for a listed size (so a size's own area finds
+        /// that size again); otherwise kcmil labels times 1000 and AWG by the gauge law
         /// d = 5 mil · 92^((36 − n)/39), with "k/0" read as n = 1 − k. Unreadable labels give 0.
         /// </summary>
         public static double AwgToCmil(string label, string unit)
         {
             if (string.IsNullOrWhiteSpace(label)) return 0.0;
             label = label.Trim();
+            for (int i = 0; i < WireLabels.Length; i++)
+                if (WireLabels[i] == label && string.Equals(WireUnits[i], unit, StringComparison.OrdinalIgnoreCase))
+                    return Electrical[i, ColAreaCmil];
             if (string.Equals(unit, "kcmil", StringComparison.OrdinalIgnoreCase))
                 return double.TryParse(label, NumberStyles.Float, CultureInfo.InvariantCulture, out double k) ? k * 1000.0 : 0.0;
             double n;
@@ -227,8 +231,8 @@ namespace ObteVio
                     r.VdStartPercent = vdStart;
                     r.Rac = rOhm;
                     r.X = xOhm;
-                    double perFoot = DropPercent(input, current, z, runs) / Math.Max(input.LengthFeet, 1e-9);
-                    r.MaxLengthFeet = input.LengthFeet > 0 && perFoot > 0 ? input.VdRunMaxPercent / perFoot : double.PositiveInfinity;
+                    double perFoot = DropPercent(input, current, z, runs, 1.0);
+                    r.MaxLengthFeet = perFoot > 0 ? input.VdRunMaxPercent / perFoot : 0.0;
                     r.Notes.Add(string.Format(CultureInfo.InvariantCulture,
                         "{0} x {1} {2} {3}: {4:F0} A rated at {5:F0} °C x {6:F2} derating = {7:F0} A >= {8:F1} A (NEC 310.16)",
                         runs, WireLabels[i], WireUnits[i], al ? "Al" : "Cu", rated, new[] { 60, 75, 90 }[tempCol],
@@ -267,10 +271,10 @@ namespace ObteVio
         }
 
         /// <summary>Drop in percent of the system voltage: 2·L·I·Z for DC and single phase, √3·L·I·Z three phase.</summary>
-        private static double DropPercent(NecCableSizingInput input, double amps, double ohmsPerKft, int runs)
+        private static double DropPercent(NecCableSizingInput input, double amps, double ohmsPerKft, int runs, double? lengthFeet = null)
         {
             double k = input.Phase == NecPhase.ThreePhaseAC ? Math.Sqrt(3.0) : 2.0;
-            double volts = k * input.LengthFeet * amps * ohmsPerKft / 1000.0 / runs;
+            double volts = k * (lengthFeet ?? input.LengthFeet) * amps * ohmsPerKft / 1000.0 / runs;
             return volts / input.VoltageV * 100.0;
         }
     }
