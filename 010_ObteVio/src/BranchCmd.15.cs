@@ -15,7 +15,7 @@ using ObteVio.Core.Design;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using QRCoder;
-using static AcadCommandBaseCore;
+using static ObteVio.AcadCommandBaseCore;
 using static AcadUtils;
 using Point2d = Autodesk.AutoCAD.Geometry.Point2d;
 using Vector3d = Autodesk.AutoCAD.Geometry.Vector3d;
