@@ -57,6 +57,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public static bool IsQuiescent => CoreApp.IsQuiescent;
         public static void Quit() => CoreApp.Quit();
         public static object AcadApplication => null;
+        public static Autodesk.AutoCAD.Windows.StatusBar StatusBar { get; } = new Autodesk.AutoCAD.Windows.StatusBar();
 
         public static System.Windows.Forms.DialogResult ShowModalDialog(System.Windows.Forms.Form formToShow) => AcadStandIn.Dialogs.ShowModal(formToShow);
         public static System.Windows.Forms.DialogResult ShowModalDialog(System.Windows.Forms.IWin32Window owner, System.Windows.Forms.Form formToShow) => AcadStandIn.Dialogs.ShowModal(formToShow);
@@ -119,10 +120,8 @@ namespace Autodesk.AutoCAD.ApplicationServices
         internal void RaiseBeginClose() { BeginDocumentClose?.Invoke(this, EventArgs.Empty); CloseWillStart?.Invoke(this, EventArgs.Empty); }
         internal void RaiseImpliedSelectionChanged() => ImpliedSelectionChanged?.Invoke(this, EventArgs.Empty);
         public AcadStandIn.DocumentWindow Window { get; } = new AcadStandIn.DocumentWindow();
-        public StatusBar StatusBar { get; } = new StatusBar();
+        public Autodesk.AutoCAD.Windows.StatusBar StatusBar { get; } = new Autodesk.AutoCAD.Windows.StatusBar();
     }
-
-    public sealed partial class StatusBar { public void Update() { } }
 
     public delegate void CommandEventHandler(object sender, CommandEventArgs e);
     public partial class CommandEventArgs : EventArgs { public CommandEventArgs(string name) { GlobalCommandName = name; } public string GlobalCommandName { get; } }
