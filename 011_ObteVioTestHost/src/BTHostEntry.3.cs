@@ -18,6 +18,7 @@ using Autodesk.AutoCAD.Geometry;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Path = System.IO.Path;
+using Exception = System.Exception;
 
 namespace ObteVio.TestHost
 {

@@ -466,7 +466,8 @@ namespace ObteVio.TestHost
         /// </summary>
         private static Assembly FindPluginAssembly()
             => AppDomain.CurrentDomain.GetAssemblies()
-                   .FirstOrDefault(a => a.GetName().Name == "ObteVio2025" ||
+                   .FirstOrDefault(a => a.GetName().Name == "ObteVio2024" ||
+                                        a.GetName().Name == "ObteVio2025" ||
                                         a.GetName().Name == "ObteVio2026" ||
                                         a.GetName().Name == "ObteVio");
 
@@ -529,9 +530,9 @@ namespace ObteVio.TestHost
                 foreach (var a in AppDomain.CurrentDomain.GetAssemblies())
                 {
                     var an = a.GetName().Name;
-                    // Uses the same three names as FindPluginAssembly, but scans all of them
+                    // Uses the same names as FindPluginAssembly, but scans all of them
                     // instead of only the first.
-                    if (an != "ObteVio2025" && an != "ObteVio2026" && an != "ObteVio") continue;
+                    if (an != "ObteVio2024" && an != "ObteVio2025" && an != "ObteVio2026" && an != "ObteVio") continue;
                     Type[] types;
                     try { types = a.GetTypes(); }
                     catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }

@@ -342,7 +342,7 @@ namespace ObteVio.TestHost
                             // DryRunPreview returns its preview without touching the drawing.
                             var preview = DryRunPreview("run", args);
                             result = preview ?? await OnUiThreadAsync(()
-                                => (object)RunCommand(args.Value<string>("cmd")));
+                                => (object)RunCommand(args.Value<string>("command")));
                         }
                         break;
                     case "string_data_all":
@@ -354,7 +354,7 @@ namespace ObteVio.TestHost
                         break;
                     case "screenshot":
                         result = await OnUiThreadAsync(()
-                            => (object)DumpScreenshot(args.Value<string>("path")));
+                            => (object)DumpScreenshot(args.Value<string>("target"), args.Value<string>("path")));
                         break;
                     case "dump_dwg":
                         result = await OnUiThreadAsync(()
@@ -382,8 +382,7 @@ namespace ObteVio.TestHost
                         break;
                     case "ui_click":
                         result = await OnUiThreadAsync(()
-                            => (object)UiClick(args.Value<string>("form"),
-                                               args.Value<string>("control")));
+                            => UiIndexCollector.Click(args.Value<string>("id")));
                         break;
                     case "click":
                         result = await OnUiThreadAsync(()
@@ -418,32 +417,32 @@ namespace ObteVio.TestHost
                         break;
                     case "select":
                         result = await OnUiThreadAsync(()
-                            => (object)SelectCombo(args.Value<string>("form"),
+                            => (object)SelectItem(args.Value<string>("form"),
                                                     args.Value<string>("control"),
-                                                    args.Value<int?>("index") ?? 0));
+                                                    args.Value<string>("item")));
                         break;
                     case "inspect_combo":
                         result = await OnUiThreadAsync(()
                             => (object)InspectCombo(args.Value<string>("form"),
-                                                     args.Value<string>("control")));
+                                                     args.Value<string>("control"), args.Value<int?>("max_items") ?? 50));
                         break;
                     case "inspect_form_field":
                         result = await OnUiThreadAsync(()
                             => (object)InspectFormField(args.Value<string>("form"),
-                                                         args.Value<string>("field")));
+                                                         args.Value<string>("path"), args.Value<int?>("max_depth") ?? 4));
                         break;
                     case "palette_inspect_field":
                         result = await OnUiThreadAsync(()
                             => (object)PaletteInspectField(
-                                args.Value<string>("palette"),
-                                args.Value<string>("field")));
+                                args.Value<string>("control"),
+                                args.Value<int?>("max_depth") ?? 4));
                         break;
                     case "wait_for":
                         result = await WaitForAsync(args.Value<string>("form"),
                                                      args.Value<int?>("timeout_ms") ?? 10000);
                         break;
                     case "dismiss_dialogs":
-                        result = await OnUiThreadAsync(() => (object)DismissModals());
+                        result = await OnUiThreadAsync(() => (object)DismissDialogs(args.Value<JArray>("keep")?.ToObject<List<string>>() ?? new List<string>()));
                         break;
                     case "accept_dialog":
                         result = await OnUiThreadAsync(() => (object)AcceptDialog(args));
@@ -462,40 +461,37 @@ namespace ObteVio.TestHost
                     case "open_dwg":
                         result = await OnUiThreadAsync(() =>
                             (object)OpenDwg(args.Value<string>("path"),
-                                            args.Value<int?>("timeout_ms") ?? 30000));
+                                            args.Value<bool?>("read_only") ?? false, args.Value<bool?>("close_others") ?? false));
                         break;
                     case "tail_cmdline":
-                        result = await OnUiThreadAsync(() => (object)TailCmdline());
+                        result = await OnUiThreadAsync(() => (object)TailCmdline(args.Value<int?>("lines") ?? 20));
                         break;
                     case "palette_state":
                         result = await OnUiThreadAsync(() => (object)PaletteState());
                         break;
                     case "list_assemblies":
-                        result = await OnUiThreadAsync(() => (object)ListAssemblies());
+                        result = await OnUiThreadAsync(() => (object)ListAssemblies(args.Value<string>("filter")));
                         break;
                     case "list_acad_commands":
-                        result = await OnUiThreadAsync(() => (object)ListAcadCommands());
+                        result = await OnUiThreadAsync(() => (object)ListAcadCommands(args.Value<string>("filter")));
                         break;
                     case "palette_list":
-                        result = await OnUiThreadAsync(() => (object)PaletteList());
+                        result = await OnUiThreadAsync(() => (object)PaletteList(args.Value<bool?>("include_labels") ?? false));
                         break;
                     case "palette_click":
                         result = await OnUiThreadAsync(() => (object)PaletteClick(
-                            args.Value<string>("name"),
-                            args.Value<string>("kind"),
-                            args.Value<int?>("index"),
-                            args["texts"] as JArray));
+                            args.Value<string>("control")));
                         break;
                     case "palette_set_text":
                         result = await OnUiThreadAsync(() => (object)PaletteSetText(
-                            args.Value<string>("name"),
+                            args.Value<string>("control"),
                             args.Value<string>("value")));
                         break;
                     case "set_drawing_properties":
                     {
                         var preview = DryRunPreview("set_drawing_properties", args);
                         result = preview ?? await OnUiThreadAsync(()
-                            => (object)SetDrawingProperties(args.Value<JObject>("props") ?? new JObject()));
+                            => (object)SetDrawingPropertiesWrite(args));
                         break;
                     }
                     case "get_drawing_properties":
@@ -505,7 +501,7 @@ namespace ObteVio.TestHost
                         result = await OnUiThreadAsync(() => (object)GetSettings());
                         break;
                     case "list_panel_handles":
-                        result = await OnUiThreadAsync(() => (object)ListPanelHandles());
+                        result = await OnUiThreadAsync(() => (object)ListPanelHandles(args.Value<string>("layer")));
                         break;
                     case "list_layers":
                         result = await OnUiThreadAsync(() => (object)ListLayers());
@@ -514,16 +510,16 @@ namespace ObteVio.TestHost
                         // An absent index becomes -1 and is passed on unchanged. The same default
                         // applies to the other index-based entity ops.
                         result = await OnUiThreadAsync(() => (object)GetEntityProperty(
-                            args.Value<int?>("index") ?? -1,
+                            args.Value<string>("entity_handle"),
                             args.Value<string>("property")));
                         break;
                     case "entity_bounds":
                         result = await OnUiThreadAsync(() => (object)GetEntityBounds(
-                            args.Value<int?>("index") ?? -1));
+                            args.Value<string>("entity_handle")));
                         break;
                     case "entity_xdata":
                         result = await OnUiThreadAsync(() => (object)ReadEntityXData(
-                            args.Value<int?>("index") ?? -1));
+                            args.Value<string>("entity_handle"), args.Value<string>("app_name")));
                         break;
                     case "read_panel_groups":
                         result = await OnUiThreadAsync(() => (object)ReadPanelGroups());
@@ -538,8 +534,8 @@ namespace ObteVio.TestHost
                         result = await OnUiThreadAsync(() => (object)ReadResolveJournal());
                         break;
                     case "read_block_xrecord":
-                        result = await OnUiThreadAsync(() => (object)ReadBlockXRecord(
-                            args.Value<string>("block_name"),
+                        result = await OnUiThreadAsync(() => (object)ReadBlockXrecord(
+                            args.Value<string>("handle"),
                             args.Value<string>("key")));
                         break;
                     case "get_active_document":
@@ -549,7 +545,7 @@ namespace ObteVio.TestHost
                     {
                         var preview = DryRunPreview("add_electrical_zone", args);
                         result = preview ?? await OnUiThreadAsync(()
-                            => (object)AddElectricalZone(args));
+                            => (object)AddElectricalZone(args.Value<string>("name"), args.Value<int?>("color_index") ?? 1, args.Value<JArray>("panel_handles")));
                         break;
                     }
                     case "clear_electrical_zones":
@@ -584,7 +580,7 @@ namespace ObteVio.TestHost
                     {
                         var preview = DryRunPreview("remove_electrical_zone", args);
                         result = preview ?? await OnUiThreadAsync(()
-                            => (object)RemoveElectricalZoneAt(args));
+                            => (object)RemoveElectricalZone(args));
                         break;
                     }
                     case "upsert_annotation":
@@ -623,7 +619,7 @@ namespace ObteVio.TestHost
                     {
                         var preview = DryRunPreview("palette_assign_strings_to_inverter", args);
                         result = preview ?? await OnUiThreadAsync(
-                            () => (object)PaletteAssignStringsToInverter(args));
+                            () => (object)PaletteAssignStringsToInverter(args.Value<string>("inverter_handle"), args.Value<JArray>("string_handles"), args.Value<string>("distribution_mode")));
                         break;
                     }
                     case "palette_advance":
@@ -645,7 +641,7 @@ namespace ObteVio.TestHost
                         result = await OnUiThreadAsync(() => (object)PaletteRefresh());
                         break;
                     case "palette_set_flow":
-                        result = await OnUiThreadAsync(() => (object)PaletteSetFlow(args));
+                        result = await OnUiThreadAsync(() => (object)PaletteSetFlow(args.Value<int?>("flow_type") ?? 0, args.Value<string>("confirm_wipe")));
                         break;
                     // The native dialog and UIA ops also run off the UI thread. This lets them
                     // reach dialogs that may be blocking it.
@@ -676,11 +672,11 @@ namespace ObteVio.TestHost
                     case "palette_click_async":
                     {
                         var asyncCtl = args.Value<string>("control");
-                        var (control, btn) = await OnUiThreadAsync(() => FindPaletteClickable(asyncCtl));
+                        var (control, btn) = await OnUiThreadAsync(() => ResolvePaletteButton(asyncCtl));
                         _ = Task.Run(async () =>
                         {
                             await Task.Delay(50);
-                            await OnUiThreadAsync(() => RaisePaletteButtonClick(control, btn));
+                            await OnUiThreadAsync(() => RaiseButtonClick(control, btn));
                         });
                         result = new { clicking = asyncCtl };
                         break;
@@ -689,18 +685,17 @@ namespace ObteVio.TestHost
                         result = await OnUiThreadAsync(() => (object)SnapshotForm(args.Value<string>("form")));
                         break;
                     case "dump_entities":
-                        result = await OnUiThreadAsync(() => (object)DumpEntities(args.Value<string>("path")));
+                        result = await OnUiThreadAsync(() => (object)DumpEntities(args.Value<JArray>("layers"), args.Value<JArray>("types"), args.Value<JArray>("xdata_apps"), args.Value<bool?>("include_bbox") ?? true));
                         break;
                     case "dump_geometry":
-                        result = await OnUiThreadAsync(() => (object)DumpGeometry(args.Value<string>("path")));
+                        result = await OnUiThreadAsync(() => (object)DumpGeometry(args.Value<JArray>("layers"), args.Value<int?>("max_entities"), args.Value<int?>("max_points")));
                         break;
                     case "entity_detail":
                         result = await OnUiThreadAsync(() => (object)EntityDetail(args.Value<string>("handle")));
                         break;
                     case "entity_details":
                         result = await OnUiThreadAsync(() => (object)EntityDetails(
-                            (args["handles"] as JArray)?.ToObject<string[]>()
-                            ?? (args["string_ids"] as JArray)?.ToObject<string[]>()));
+                            args["handles"] as JArray));
                         break;
                     case "lisp_eval":
                         result = await LispEvalAsync(
@@ -712,15 +707,14 @@ namespace ObteVio.TestHost
                         break;
                     case "point_at":
                         result = await OnUiThreadAsync(() => (object)PointAt(
-                            args.Value<double?>("world_x") ?? 0,
-                            args.Value<double?>("world_y") ?? 0,
-                            args.Value<double?>("screen_x") ?? 0,
-                            args.Value<double?>("screen_y") ?? 0));
+                            args.Value<int?>("screen_x") ?? 0,
+                            args.Value<int?>("screen_y") ?? 0));
                         break;
                     case "world_to_screen":
                         result = await OnUiThreadAsync(() => (object)WorldToScreen(
                             args.Value<double?>("world_x") ?? 0,
-                            args.Value<double?>("world_y") ?? 0));
+                            args.Value<double?>("world_y") ?? 0,
+                            args.Value<double?>("world_z") ?? 0));
                         break;
                     case "screen_to_world":
                         result = await OnUiThreadAsync(() => (object)ScreenToWorldView(
@@ -729,20 +723,21 @@ namespace ObteVio.TestHost
                         break;
                     case "move_entity":
                         result = await OnUiThreadAsync(() => (object)MoveEntity(
-                            args.Value<int?>("index") ?? -1,
+                            args.Value<string>("handle"),
                             args.Value<double?>("dx") ?? 0,
-                            args.Value<double?>("dy") ?? 0));
+                            args.Value<double?>("dy") ?? 0,
+                            args.Value<double?>("dz") ?? 0));
                         break;
                     case "stretch_vertex":
                         result = await OnUiThreadAsync(() => (object)StretchVertex(
-                            args.Value<int?>("index") ?? -1,
-                            args.Value<int?>("vertex_idx") ?? -1,
-                            args.Value<double?>("world_x") ?? 0,
-                            args.Value<double?>("world_y") ?? 0));
+                            args.Value<string>("handle"),
+                            args.Value<int?>("vertex_index") ?? -1,
+                            args.Value<double?>("new_x") ?? 0,
+                            args.Value<double?>("new_y") ?? 0));
                         break;
                     case "select_entity":
-                        result = await OnUiThreadAsync(() => (object)SelectEntity(
-                            args.Value<int?>("index") ?? -1));
+                        result = await OnUiThreadAsync(() => (object)SelectEntities(
+                            args["handles"] as JArray));
                         break;
                     case "palette_close_all":
                         result = await OnUiThreadAsync(() => (object)PaletteCloseAll());
@@ -763,19 +758,19 @@ namespace ObteVio.TestHost
                     case "zoom_to_layer":
                         result = await OnUiThreadAsync(() => (object)ZoomToLayer(
                             args.Value<string>("layer") ?? "",
-                            args.Value<double?>("padding") ?? 120));
+                            args.Value<double?>("margin") ?? 0.15));
                         break;
                     case "zoom_to_entity":
                         result = await OnUiThreadAsync(() => (object)ZoomToEntity(
-                            args.Value<int?>("index")));
+                            args.Value<string>("handle"), args.Value<double?>("margin") ?? 0.15));
                         break;
                     case "flash_layer":
                         result = await OnUiThreadAsync(() => (object)FlashLayer(
                             args.Value<string>("layer") ?? "",
-                            args.Value<int?>("duration_ms") ?? 800));
+                            args.Value<int?>("count") ?? 3));
                         break;
                     case "validate_step":
-                        result = await OnUiThreadAsync(() => (object)ValidateStep(null));
+                        result = await OnUiThreadAsync(() => (object)ValidateStep(args.Value<int?>("step") ?? 0));
                         break;
                     default:
                         // Unknown ops return directly with ok false and never reach the success

@@ -195,7 +195,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
             DocumentDestroyed?.Invoke(this, new DocumentDestroyedEventArgs(doc.Name));
             if (active == doc) { active = null; if (docs.Count > 0) MdiActiveDocument = docs[docs.Count - 1]; else HostApplicationServices.WorkingDatabase = null; }
         }
-        public void ExecuteInApplicationContext(ExecuteInApplicationContextCallback callback, object data) => callback(data);
+        public void ExecuteInApplicationContext(ExecuteInApplicationContextCallback callback, object data) => AcadStandIn.Session.RunOnMainThread(() => callback(data));
         public System.Threading.Tasks.Task ExecuteInCommandContextAsync(Func<object, System.Threading.Tasks.Task> callback, object data) => callback(data);
         public void SendStringToExecute(string command, bool activate, bool wrapUpInactiveDoc, bool echoCommand) => active?.SendStringToExecute(command, activate, wrapUpInactiveDoc, echoCommand);
         public void CloseAll() { foreach (var d in docs.ToList()) Remove(d); }
