@@ -507,8 +507,8 @@ namespace ObteVio.TestHost
                         result = await OnUiThreadAsync(() => (object)ListLayers());
                         break;
                     case "entity_property":
-                        // An absent index becomes -1 and is passed on unchanged. The same default
-                        // applies to the other index-based entity ops.
+                        // An absent entity_handle is passed on as null and comes back as
+                        // entity_not_found. The same applies to the other handle-based entity ops.
                         result = await OnUiThreadAsync(() => (object)GetEntityProperty(
                             args.Value<string>("entity_handle"),
                             args.Value<string>("property")));

@@ -1,0 +1,110 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Pipes;
+using System.Linq;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace ObteVio.Tests
+{
+    /// <summary>The stand-in host with ObteVio.TestHost loaded, and one client connection to its pipe.</summary>
+    internal sealed class PipeHost : IDisposable
+    {
+        private readonly Process process;
+        private readonly string home = Path.Combine(Path.GetTempPath(), "bthost-" + Guid.NewGuid().ToString("N"));
+        private readonly NamedPipeClientStream pipe;
+        private readonly StreamReader reader;
+        private readonly StreamWriter writer;
+        public readonly string Token;
+
+        public PipeHost(bool automation)
+        {
+            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(Repo.Out, "acad-standin.exe") + "\" \"" + Path.Combine(Repo.Out, "ObteVio.TestHost.dll") + "\"")
+            { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
+            info.EnvironmentVariables["HOME"] = home;
+            info.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(home, "data");
+            info.EnvironmentVariables["BTHOST_AUTOMATION"] = automation ? "1" : "0";
+            process = Process.Start(info);
+            process.OutputDataReceived += (s, e) => { };
+            process.BeginOutputReadLine();
+            // The host publishes its pipe in a pipe-ready sentinel: version, pipe, pid, time, token.
+            var dir = Path.Combine(home, "data", "BranchTestHost");
+            string[] fields = null;
+            for (var clock = Stopwatch.StartNew(); fields == null && clock.ElapsedMilliseconds < 60000; Thread.Sleep(100))
+                fields = Directory.Exists(dir) ? Directory.GetFiles(dir, "pipe-ready-*.txt").Select(f => File.ReadAllText(f).Split('\t')).FirstOrDefault() : null;
+            Assert.NotNull(fields);
+            Assert.Equal(process.Id.ToString(), fields[2]);
+            Token = fields[4];
+            pipe = new NamedPipeClientStream(".", fields[1], PipeDirection.InOut);
+            pipe.Connect(10000);
+            reader = new StreamReader(pipe);
+            writer = new StreamWriter(pipe) { AutoFlush = true, NewLine = "\n" };
+        }
+
+        public JObject Call(object request)
+        {
+            writer.WriteLine(JObject.FromObject(request).ToString(Newtonsoft.Json.Formatting.None));
+            var line = reader.ReadLineAsync();
+            Assert.True(line.Wait(60000), "no reply");
+            return JObject.Parse(line.Result);
+        }
+
+        public void Dispose()
+        {
+            pipe.Dispose();
+            process.StandardInput.Close();
+            if (!process.WaitForExit(30000)) process.Kill();
+            try { Directory.Delete(home, true); } catch (IOException) { }
+        }
+    }
+
+    public class TestHostTests
+    {
+        [Fact]
+        public void AfterAuthAnswersDrawingStateAndRunsCommands()
+        {
+            using (var host = new PipeHost(automation: true))
+            {
+                Assert.True((bool)host.Call(new { id = 1, op = "auth", args = new { token = host.Token } })["ok"]);
+                Assert.Equal("0", (string)host.Call(new { id = 2, op = "list_layers" })["result"]["layers"][0]["name"]);
+                var run = host.Call(new { id = 3, op = "run_and_wait", args = new { command = "_.LINE 0,0 10,0 10,5 " } });
+                Assert.Equal("ended", (string)run["result"]["outcome"]);
+                Assert.Equal(0, (int)run["result"]["cmdactive"]);
+                var lines = (JArray)host.Call(new { id = 4, op = "dump_entities", args = new { types = new[] { "Line" } } })["result"]["entities"];
+                Assert.Equal(2, lines.Count);
+                Assert.Equal(new[] { 10.0, 5.0, 0.0 }, lines[1]["bbox"]["max"].ToObject<double[]>());
+            }
+        }
+
+        [Fact]
+        public void RefusesRequestsWithoutTheSessionTokenAndUnknownArguments()
+        {
+            using (var host = new PipeHost(automation: true))
+            {
+                Assert.StartsWith("auth required", (string)host.Call(new { id = 1, op = "ping" })["err"]);
+                Assert.StartsWith("auth failed", (string)host.Call(new { id = 2, op = "auth", args = new { token = host.Token + "0" } })["err"]);
+                Assert.StartsWith("auth failed", (string)host.Call(new { id = 3, op = "auth" })["err"]);
+                Assert.True((bool)host.Call(new { id = 4, op = "auth", args = new { token = host.Token } })["ok"]);
+                Assert.Equal("unknown arg: index. expected: handle, dx, dy, dz", (string)host.Call(new { id = 5, op = "move_entity", args = new { index = 1 } })["err"]);
+                Assert.Equal("unknown op: nope", (string)host.Call(new { id = 6, op = "nope" })["err"]);
+            }
+        }
+
+        [Fact]
+        public void ShippedModeWantsTheTokenOnEveryRequestAndRefusesArbitraryCode()
+        {
+            using (var host = new PipeHost(automation: false))
+            {
+                Assert.True((bool)host.Call(new { id = 1, op = "auth", args = new { token = host.Token } })["ok"]);
+                Assert.Equal("unauthorized", (string)host.Call(new { id = 2, op = "list_layers" })["err"]);
+                Assert.True((bool)host.Call(new { id = 3, op = "list_layers", token = host.Token })["ok"]);
+                Assert.StartsWith("run refused", (string)host.Call(new { id = 4, op = "run", args = new { command = "LINE" }, token = host.Token })["err"]);
+                foreach (var op in new[] { "run_and_wait", "lisp_eval" })
+                    Assert.Equal("op '" + op + "' is disabled in shipped mode", (string)host.Call(new { id = 5, op, token = host.Token })["err"]);
+                Assert.EndsWith("rooftop operations require automation mode", (string)host.Call(new { id = 6, op = "read_committed_state", token = host.Token })["err"]);
+            }
+        }
+    }
+}
