@@ -23,7 +23,7 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         public static void ShowAlertDialog(string message) => AcadStandIn.Session.Alert(message);
         public static AcadStandIn.MainWindow MainWindow { get; } = new AcadStandIn.MainWindow();
         public static bool IsQuiescent => !AcadStandIn.Session.CommandActive;
-        public static void BeginQuit() => AcadStandIn.Session.RequestQuit();
+        public static event EventHandler BeginQuit { add => AcadStandIn.Session.BeginQuit += value; remove => AcadStandIn.Session.BeginQuit -= value; }
         public static void Quit() => AcadStandIn.Session.RequestQuit();
         public static object AcadApplication => null;
         public static IntPtr MainWindowHandle => IntPtr.Zero;
@@ -49,6 +49,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public static Version Version => CoreApp.Version;
         public static event EventHandler Idle { add => CoreApp.Idle += value; remove => CoreApp.Idle -= value; }
         public static event EventHandler QuitWillStart { add => CoreApp.QuitWillStart += value; remove => CoreApp.QuitWillStart -= value; }
+        public static event EventHandler BeginQuit { add => CoreApp.BeginQuit += value; remove => CoreApp.BeginQuit -= value; }
         public static event Core.SystemVariableChangedEventHandler SystemVariableChanged { add => CoreApp.SystemVariableChanged += value; remove => CoreApp.SystemVariableChanged -= value; }
         public static object GetSystemVariable(string name) => CoreApp.GetSystemVariable(name);
         public static void SetSystemVariable(string name, object value) => CoreApp.SetSystemVariable(name, value);
@@ -58,6 +59,9 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public static void Quit() => CoreApp.Quit();
         public static object AcadApplication => null;
         public static Autodesk.AutoCAD.Windows.StatusBar StatusBar { get; } = new Autodesk.AutoCAD.Windows.StatusBar();
+        private static readonly HashSet<string> partialMenus = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>Unloads a partial menu (by file name); false when it was not loaded.</summary>
+        public static bool UnloadPartialMenu(string partialMenuFileName) => partialMenus.Remove(System.IO.Path.GetFileName(partialMenuFileName ?? ""));
 
         public static System.Windows.Forms.DialogResult ShowModalDialog(System.Windows.Forms.Form formToShow) => AcadStandIn.Dialogs.ShowModal(formToShow);
         public static System.Windows.Forms.DialogResult ShowModalDialog(System.Windows.Forms.IWin32Window owner, System.Windows.Forms.Form formToShow) => AcadStandIn.Dialogs.ShowModal(formToShow);

@@ -1,11 +1,7 @@
 // Stand-in for AutoCAD (AutoCAD is not rebuilt): namespaces of AutoCAD's API and COM interop that
-// the plug-in's files import but whose types they do not use. Each namespace holds one empty type
-// so that it exists; a type the plug-in starts to use gets its members from its callers.
-namespace Autodesk.AutoCAD.Internal
-{
-    public static partial class Utils { }
-}
-
+// the plug-in's files import but whose types they do not use, and types they only name in a using
+// alias. Each is an empty type (so that the namespace exists); a type the plug-in starts to use
+// gets its members from its callers.
 namespace Autodesk.AutoCAD.Interop
 {
     public partial interface AcadApplication { }
@@ -25,6 +21,11 @@ namespace AutoCAD
 namespace Autodesk.AutoCAD.PlottingServices
 {
     public partial class View { }
+}
+
+namespace Autodesk.AutoCAD.DatabaseServices
+{
+    public sealed partial class LayoutManager { }
 }
 
 namespace Autodesk.AutoCAD.DatabaseServices.Filters

@@ -80,7 +80,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         protected override IEnumerable<Point3d> ExtentPoints() => Samples();
         public override void TransformBy(Matrix3d transform) => throw new NotSupportedException(GetType().Name + ".TransformBy");
         public virtual void ReverseCurve() => throw new NotSupportedException(GetType().Name + ".ReverseCurve");
-        public Curve3d GetGeCurve() => throw new NotSupportedException("Curve.GetGeCurve");
+        public virtual Curve3d GetGeCurve() => throw new NotSupportedException(GetType().Name + ".GetGeCurve");
     }
 
     public partial class Line : Curve
@@ -106,6 +106,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override List<Point3d> Samples() => new List<Point3d> { start, end };
         public override void TransformBy(Matrix3d m) { start = start.TransformBy(m); end = end.TransformBy(m); }
         public override void ReverseCurve() { var t = start; start = end; end = t; }
+        public override Curve3d GetGeCurve() => new LineSegment3d(start, end);
         public override DBObjectCollection GetOffsetCurves(double offsetDist)
         {
             var dir = (end - start).GetNormal(); var n = new Vector3d(dir.Y, -dir.X, 0) * offsetDist;
@@ -132,6 +133,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override Extents3d GeometricExtents => new Extents3d(Center - new Vector3d(Radius, Radius, 0), Center + new Vector3d(Radius, Radius, 0));
         public override void TransformBy(Matrix3d m) { var r = (Center + Vector3d.XAxis * Radius).TransformBy(m); Center = Center.TransformBy(m); Radius = r.DistanceTo(Center); }
         public override DBObjectCollection GetOffsetCurves(double offsetDist) { var c = new DBObjectCollection(); var o = new Circle(Center, Normal, Radius + offsetDist); o.SetPropertiesFrom(this); c.Add(o); return c; }
+        public override Curve3d GetGeCurve() => new CircularArc3d(Center, Normal, Radius);
     }
 
     public partial class Arc : Curve
@@ -156,6 +158,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var s = StartPoint.TransformBy(m); var e = EndPoint.TransformBy(m); var c = Center.TransformBy(m);
             Radius = s.DistanceTo(c); Center = c; StartAngle = Math.Atan2(s.Y - c.Y, s.X - c.X); EndAngle = Math.Atan2(e.Y - c.Y, e.X - c.X);
         }
+        public override Curve3d GetGeCurve() => new CircularArc3d(Center, Normal, Radius, StartAngle, StartAngle + TotalAngle);
     }
 
     public partial class DBPoint : Entity

@@ -144,7 +144,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void AddPersistentReactor(ObjectId id) { }
         public void RemovePersistentReactor(ObjectId id) { }
         public bool MergeStyle => false;
-        public virtual bool Bounds => false;
+        /// <summary>The object's extents, or null when it has none.</summary>
+        public virtual Extents3d? Bounds => null;
         public AcadStandIn.ObjectState Snapshot() => AcadStandIn.ObjectState.Take(this);
     }
 
@@ -214,9 +215,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public virtual void Commit()
         {
             if (done) throw new Runtime.Exception(ErrorStatus.InvalidContext, "Transaction already ended.");
-            done = true; opened.Clear(); created.Clear();
+            done = true;
+            var modified = opened.Keys.Where(o => !created.Contains(o)).ToList();
+            opened.Clear(); created.Clear();
             Manager.End(this);
             Manager.Database.Tdupdate = DateTime.Now;
+            foreach (var o in modified) o.Database?.RaiseObjectModified(o);
         }
 
         public virtual void Abort()

@@ -224,7 +224,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public IEnumerable<DBObject> AllObjects => Objects.Values;
 
-        public void SaveAs(string fileName, DwgVersion version) { AcadStandIn.DrawingFile.Save(this, fileName); Filename = fileName; }
+        public void SaveAs(string fileName, DwgVersion version) { RaiseBeginSave(fileName); AcadStandIn.DrawingFile.Save(this, fileName); Filename = fileName; }
         public void SaveAs(string fileName, bool bBakAndRename, DwgVersion version, object security) => SaveAs(fileName, version);
         public void ReadDwgFile(string fileName, System.IO.FileShare mode, bool allowCPConversion, string password) { AcadStandIn.DrawingFile.Load(this, fileName); Filename = fileName; }
         public void ReadDwgFile(string fileName, FileOpenMode mode, bool allowCPConversion, string password) => ReadDwgFile(fileName, System.IO.FileShare.Read, allowCPConversion, password);

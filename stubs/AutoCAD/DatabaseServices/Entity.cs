@@ -61,7 +61,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 return e;
             }
         }
-        public Extents3d? Bounds2 => null;
+        public override Extents3d? Bounds { get { try { return GeometricExtents; } catch (Runtime.Exception) { return null; } } }
         protected virtual IEnumerable<Point3d> ExtentPoints() => Enumerable.Empty<Point3d>();
 
         public virtual void TransformBy(Matrix3d transform) => throw new NotSupportedException(GetType().Name + ".TransformBy");
@@ -200,6 +200,19 @@ namespace Autodesk.AutoCAD.DatabaseServices
             foreach (var a in attributes) a.TransformBy(m);
         }
         internal void AddAttribute(AttributeReference a) => attributes.Add(a);
+        /// <summary>Copies of the definition's entities (attribute definitions included), placed as this reference places them.</summary>
+        public override void Explode(DBObjectCollection entitySet)
+        {
+            if (!(BlockTableRecord.Target is BlockTableRecord def)) throw new Runtime.Exception(ErrorStatus.InvalidInput, "The block reference has no definition.");
+            var place = BlockTransform * Matrix3d.Displacement(-def.Origin.GetAsVector());
+            foreach (var id in def.Ids)
+            {
+                if (!(id.Target is Entity e)) continue;
+                var copy = (Entity)e.Clone();
+                copy.TransformBy(place);
+                entitySet.Add(copy);
+            }
+        }
         public void RecordGraphicsModified3() { }
     }
 

@@ -56,7 +56,26 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public LineSegment2d GetLineSegment2dAt(int index) { var a = vertices[index].P; var b = vertices[(index + 1) % vertices.Count].P; return new LineSegment2d(a, b); }
         public LineSegment3d GetLineSegmentAt(int index) { return new LineSegment3d(GetPoint3dAt(index), GetPoint3dAt((index + 1) % vertices.Count)); }
         public CircularArc2d GetArcSegment2dAt(int index) { var a = vertices[index].P; var b = vertices[(index + 1) % vertices.Count].P; return CircularArc2d.FromBulge(a, b, vertices[index].Bulge); }
-        public CircularArc3d GetArcSegmentAt(int index) { var a2 = GetArcSegment2dAt(index); return new CircularArc3d(new Point3d(a2.Center.X, a2.Center.Y, Elevation), Vector3d.ZAxis, a2.Radius); }
+        /// <summary>The arc segment, counter-clockwise from its start angle to its end angle (a clockwise bulge runs it backwards).</summary>
+        public CircularArc3d GetArcSegmentAt(int index)
+        {
+            var a2 = GetArcSegment2dAt(index); var center = new Point3d(a2.Center.X, a2.Center.Y, Elevation);
+            var start = a2.IsClockWise ? a2.StartAngleFrom - a2.Sweep : a2.StartAngleFrom;
+            return new CircularArc3d(center, Vector3d.ZAxis, a2.Radius, start, start + a2.Sweep);
+        }
+        /// <summary>The segments joined: lines and arcs in vertex order.</summary>
+        public override Curve3d GetGeCurve()
+        {
+            var parts = new List<Curve3d>();
+            for (int i = 0; i < NumberOfSegments; i++)
+            {
+                var t = GetSegmentType(i);
+                if (t == SegmentType.Line) parts.Add(GetLineSegmentAt(i));
+                else if (t == SegmentType.Arc) parts.Add(GetArcSegmentAt(i));
+            }
+            if (parts.Count == 0 && vertices.Count > 0) parts.Add(new LineSegment3d(GetPoint3dAt(0), GetPoint3dAt(0)));
+            return new CompositeCurve3d(parts.ToArray());
+        }
 
         private double SegmentLength(int i)
         {
@@ -186,6 +205,4 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void MinimizeMemory() { }
         public void MaximizeMemory() { }
     }
-
-    public abstract partial class Polyline2d : Curve { }
 }
