@@ -110,8 +110,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public event CommandEventHandler CommandCancelled;
         public event CommandEventHandler CommandFailed;
         public event UnknownCommandEventHandler UnknownCommand;
-        public event EventHandler BeginDocumentClose;
-        public event DocumentBeginCloseEventHandler BeginDocumentClose2;
+        public event DocumentBeginCloseEventHandler BeginDocumentClose;
         public event EventHandler CloseWillStart;
         public event EventHandler LispWillStart;
         public event EventHandler LispEnded;
@@ -121,7 +120,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         internal void RaiseCommandCancelled(string name) => CommandCancelled?.Invoke(this, new CommandEventArgs(name));
         internal void RaiseCommandFailed(string name) => CommandFailed?.Invoke(this, new CommandEventArgs(name));
         internal void RaiseUnknownCommand(string name) => UnknownCommand?.Invoke(this, new UnknownCommandEventArgs(name));
-        internal void RaiseBeginClose() { BeginDocumentClose?.Invoke(this, EventArgs.Empty); CloseWillStart?.Invoke(this, EventArgs.Empty); }
+        internal void RaiseBeginClose() { BeginDocumentClose?.Invoke(this, new DocumentBeginCloseEventArgs()); CloseWillStart?.Invoke(this, EventArgs.Empty); }
         internal void RaiseImpliedSelectionChanged() => ImpliedSelectionChanged?.Invoke(this, EventArgs.Empty);
         public AcadStandIn.DocumentWindow Window { get; } = new AcadStandIn.DocumentWindow();
         public Autodesk.AutoCAD.Windows.StatusBar StatusBar { get; } = new Autodesk.AutoCAD.Windows.StatusBar();

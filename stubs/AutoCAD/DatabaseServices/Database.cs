@@ -195,7 +195,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Guid FingerprintGuid { get; set; } = Guid.NewGuid();
         public Guid VersionGuid { get; set; } = Guid.NewGuid();
         public bool NeedsRecovery => false;
-        public long ApproxNumObjects => Objects.Count;
+        public int ApproxNumObjects => Objects.Count;
         public DatabaseSummaryInfo SummaryInfo { get; set; } = new DatabaseSummaryInfo();
 
         /// <summary>Finds the object that carries the handle, or throws as AutoCAD does.</summary>
