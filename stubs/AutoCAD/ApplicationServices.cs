@@ -23,7 +23,7 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         public static void ShowAlertDialog(string message) => AcadStandIn.Session.Alert(message);
         public static AcadStandIn.MainWindow MainWindow { get; } = new AcadStandIn.MainWindow();
         public static bool IsQuiescent => !AcadStandIn.Session.CommandActive;
-        public static void BeginQuit() => AcadStandIn.Session.RequestQuit();
+        public static event EventHandler BeginQuit { add => AcadStandIn.Session.BeginQuit += value; remove => AcadStandIn.Session.BeginQuit -= value; }
         public static void Quit() => AcadStandIn.Session.RequestQuit();
         public static object AcadApplication => null;
         public static IntPtr MainWindowHandle => IntPtr.Zero;
@@ -49,6 +49,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public static Version Version => CoreApp.Version;
         public static event EventHandler Idle { add => CoreApp.Idle += value; remove => CoreApp.Idle -= value; }
         public static event EventHandler QuitWillStart { add => CoreApp.QuitWillStart += value; remove => CoreApp.QuitWillStart -= value; }
+        public static event EventHandler BeginQuit { add => CoreApp.BeginQuit += value; remove => CoreApp.BeginQuit -= value; }
         public static event Core.SystemVariableChangedEventHandler SystemVariableChanged { add => CoreApp.SystemVariableChanged += value; remove => CoreApp.SystemVariableChanged -= value; }
         public static object GetSystemVariable(string name) => CoreApp.GetSystemVariable(name);
         public static void SetSystemVariable(string name, object value) => CoreApp.SetSystemVariable(name, value);
@@ -57,6 +58,10 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public static bool IsQuiescent => CoreApp.IsQuiescent;
         public static void Quit() => CoreApp.Quit();
         public static object AcadApplication => null;
+        public static Autodesk.AutoCAD.Windows.StatusBar StatusBar { get; } = new Autodesk.AutoCAD.Windows.StatusBar();
+        private static readonly HashSet<string> partialMenus = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>Unloads a partial menu (by file name); false when it was not loaded.</summary>
+        public static bool UnloadPartialMenu(string partialMenuFileName) => partialMenus.Remove(System.IO.Path.GetFileName(partialMenuFileName ?? ""));
 
         public static System.Windows.Forms.DialogResult ShowModalDialog(System.Windows.Forms.Form formToShow) => AcadStandIn.Dialogs.ShowModal(formToShow);
         public static System.Windows.Forms.DialogResult ShowModalDialog(System.Windows.Forms.IWin32Window owner, System.Windows.Forms.Form formToShow) => AcadStandIn.Dialogs.ShowModal(formToShow);
@@ -105,8 +110,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public event CommandEventHandler CommandCancelled;
         public event CommandEventHandler CommandFailed;
         public event UnknownCommandEventHandler UnknownCommand;
-        public event EventHandler BeginDocumentClose;
-        public event DocumentBeginCloseEventHandler BeginDocumentClose2;
+        public event DocumentBeginCloseEventHandler BeginDocumentClose;
         public event EventHandler CloseWillStart;
         public event EventHandler LispWillStart;
         public event EventHandler LispEnded;
@@ -116,13 +120,11 @@ namespace Autodesk.AutoCAD.ApplicationServices
         internal void RaiseCommandCancelled(string name) => CommandCancelled?.Invoke(this, new CommandEventArgs(name));
         internal void RaiseCommandFailed(string name) => CommandFailed?.Invoke(this, new CommandEventArgs(name));
         internal void RaiseUnknownCommand(string name) => UnknownCommand?.Invoke(this, new UnknownCommandEventArgs(name));
-        internal void RaiseBeginClose() { BeginDocumentClose?.Invoke(this, EventArgs.Empty); CloseWillStart?.Invoke(this, EventArgs.Empty); }
+        internal void RaiseBeginClose() { BeginDocumentClose?.Invoke(this, new DocumentBeginCloseEventArgs()); CloseWillStart?.Invoke(this, EventArgs.Empty); }
         internal void RaiseImpliedSelectionChanged() => ImpliedSelectionChanged?.Invoke(this, EventArgs.Empty);
         public AcadStandIn.DocumentWindow Window { get; } = new AcadStandIn.DocumentWindow();
-        public StatusBar StatusBar { get; } = new StatusBar();
+        public Autodesk.AutoCAD.Windows.StatusBar StatusBar { get; } = new Autodesk.AutoCAD.Windows.StatusBar();
     }
-
-    public sealed partial class StatusBar { public void Update() { } }
 
     public delegate void CommandEventHandler(object sender, CommandEventArgs e);
     public partial class CommandEventArgs : EventArgs { public CommandEventArgs(string name) { GlobalCommandName = name; } public string GlobalCommandName { get; } }
@@ -195,7 +197,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
             DocumentDestroyed?.Invoke(this, new DocumentDestroyedEventArgs(doc.Name));
             if (active == doc) { active = null; if (docs.Count > 0) MdiActiveDocument = docs[docs.Count - 1]; else HostApplicationServices.WorkingDatabase = null; }
         }
-        public void ExecuteInApplicationContext(ExecuteInApplicationContextCallback callback, object data) => callback(data);
+        public void ExecuteInApplicationContext(ExecuteInApplicationContextCallback callback, object data) => AcadStandIn.Session.RunOnMainThread(() => callback(data));
         public System.Threading.Tasks.Task ExecuteInCommandContextAsync(Func<object, System.Threading.Tasks.Task> callback, object data) => callback(data);
         public void SendStringToExecute(string command, bool activate, bool wrapUpInactiveDoc, bool echoCommand) => active?.SendStringToExecute(command, activate, wrapUpInactiveDoc, echoCommand);
         public void CloseAll() { foreach (var d in docs.ToList()) Remove(d); }

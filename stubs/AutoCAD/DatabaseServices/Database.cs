@@ -195,7 +195,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Guid FingerprintGuid { get; set; } = Guid.NewGuid();
         public Guid VersionGuid { get; set; } = Guid.NewGuid();
         public bool NeedsRecovery => false;
-        public long ApproxNumObjects => Objects.Count;
+        public int ApproxNumObjects => Objects.Count;
         public DatabaseSummaryInfo SummaryInfo { get; set; } = new DatabaseSummaryInfo();
 
         /// <summary>Finds the object that carries the handle, or throws as AutoCAD does.</summary>
@@ -224,7 +224,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public IEnumerable<DBObject> AllObjects => Objects.Values;
 
-        public void SaveAs(string fileName, DwgVersion version) { AcadStandIn.DrawingFile.Save(this, fileName); Filename = fileName; }
+        public void SaveAs(string fileName, DwgVersion version) { RaiseBeginSave(fileName); AcadStandIn.DrawingFile.Save(this, fileName); Filename = fileName; }
         public void SaveAs(string fileName, bool bBakAndRename, DwgVersion version, object security) => SaveAs(fileName, version);
         public void ReadDwgFile(string fileName, System.IO.FileShare mode, bool allowCPConversion, string password) { AcadStandIn.DrawingFile.Load(this, fileName); Filename = fileName; }
         public void ReadDwgFile(string fileName, FileOpenMode mode, bool allowCPConversion, string password) => ReadDwgFile(fileName, System.IO.FileShare.Read, allowCPConversion, password);
