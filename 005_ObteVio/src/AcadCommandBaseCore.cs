@@ -11,6 +11,7 @@ using Autodesk.AutoCAD.Geometry;
 
 using Test1.Telemetry;
 using Autodesk.AutoCAD.Colors;
+using Panel = ObteVio.Panels.Panel;
 
 namespace ObteVio
 {

@@ -12,6 +12,7 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using Test1.Telemetry;
+using Panel = ObteVio.Panels.Panel;
 
 namespace ObteVio
 {

@@ -3,7 +3,8 @@ using Autodesk.AutoCAD.Geometry;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-namespace ObteVio
+using Panel = ObteVio.Panels.Panel;
+namespace ObteVio.Panels
 {
     // Represents a single panel placement.
     // Relationship: list of panels ↔ list of polylines/block-refs on screen (matched by handle).
@@ -164,6 +165,9 @@ namespace ObteVio
         public PanelDef mPanelDef;
         public int mStringInputNumber;
     }
+}
+namespace ObteVio
+{
     // Panel definition: dimensions, base angle and the block name that connects it to placements.
     public class PanelDef
     {

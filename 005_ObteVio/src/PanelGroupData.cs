@@ -1,6 +1,7 @@
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using System.Collections.Generic;
+using Panel = ObteVio.Panels.Panel;
 
 namespace ObteVio
 {

@@ -4,6 +4,7 @@ using System.IO;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Runtime;
 using Newtonsoft.Json;
+using Panel = ObteVio.Panels.Panel;
 
 namespace ObteVio
 {

@@ -9,6 +9,7 @@ using Autodesk.AutoCAD.Runtime;
 using Application = Autodesk.AutoCAD.ApplicationServices.Application;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Panel = ObteVio.Panels.Panel;
 
 namespace ObteVio
 {

@@ -11,6 +11,7 @@ using System.IO;
 using System.Windows.Forms;
 using Test1.DrawingCommands.DataContext;
 using ObteVio.Properties;
+using Panel = ObteVio.Panels.Panel;
 
 namespace ObteVio
 {

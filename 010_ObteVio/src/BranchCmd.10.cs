@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using System.Linq;
 using static Test1.Commands.CommandsCore;
 using static Test1.SqlControllerTables;
+using Panel = ObteVio.Panels.Panel;
 
 namespace ObteVio
 {

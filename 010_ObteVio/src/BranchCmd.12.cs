@@ -23,6 +23,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Test1.Telemetry;
+using Panel = ObteVio.Panels.Panel;
 
 namespace ObteVio
 {

@@ -6,6 +6,7 @@ using ACLine = Autodesk.AutoCAD.DatabaseServices.Line;
 using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
+using Panel = ObteVio.Panels.Panel;
 
 namespace ObteVio
 {

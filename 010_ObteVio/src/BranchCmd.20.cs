@@ -26,6 +26,7 @@ using Test1.Telemetry;
 using ObteVio.Tools;
 using System.Threading.Tasks;
 using Leaf.Branch.Utilities;
+using Panel = ObteVio.Panels.Panel;
 
 namespace ObteVio
 {

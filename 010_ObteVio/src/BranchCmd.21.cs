@@ -14,6 +14,7 @@ using System.Linq;
 using Test1.Modules.API;
 using Test1.Telemetry;
 using ApplicationDbl = Autodesk.AutoCAD.ApplicationServices.Application;
+using Panel = ObteVio.Panels.Panel;
 
 namespace ObteVio
 {

@@ -24,6 +24,7 @@ using Newtonsoft.Json;
 using ObteVio.Panels;
 using ObteVio.Optimization;
 using Autodesk.AutoCAD.GraphicsInterface;
+using Panel = ObteVio.Panels.Panel;
 
 namespace ObteVio
 {

@@ -10,6 +10,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using System.Xml.Serialization;
+using Panel = ObteVio.Panels.Panel;
 
 
 namespace ObteVio

@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Linq;
 using DWGCOLOR = Autodesk.AutoCAD.Colors.Color;
 using DWGGeom = Autodesk.AutoCAD.Geometry;
+using Panel = ObteVio.Panels.Panel;
 
 
 

@@ -4,6 +4,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using Test1.Telemetry;
+using Panel = ObteVio.Panels.Panel;
 namespace ObteVio;
 
 public partial class BranchCmd : AcadCommandBase

@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Color = Autodesk.AutoCAD.Colors.Color;
+using Panel = ObteVio.Panels.Panel;
 
 namespace ObteVio
 {

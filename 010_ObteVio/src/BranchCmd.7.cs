@@ -26,6 +26,7 @@ using IWshRuntimeLibrary;
 using System.Windows.Forms;
 
 using Microsoft.Office;
+using Panel = ObteVio.Panels.Panel;
 
 namespace ObteVio {
     public partial class BranchCmd : AcadCommandBase {

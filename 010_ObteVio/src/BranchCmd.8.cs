@@ -8,6 +8,7 @@ using Autodesk.AutoCAD.Runtime;
 using AcadGeom = Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.BoundaryRepresentation;
 using Autodesk.AutoCAD.Colors;
+using Panel = ObteVio.Panels.Panel;
 
 namespace ObteVio
 {

@@ -9,6 +9,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Stringer;
 using System.Text.Json;
+using Panel = ObteVio.Panels.Panel;
 
 namespace ObteVio
 {

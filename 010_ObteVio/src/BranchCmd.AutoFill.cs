@@ -6,6 +6,7 @@ using Newtonsoft.Json;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
+using Panel = ObteVio.Panels.Panel;
 
 namespace ObteVio
 {

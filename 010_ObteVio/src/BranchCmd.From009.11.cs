@@ -16,6 +16,7 @@ using Test1;
 using AcApplication = Autodesk.AutoCAD.ApplicationServices.Application;
 using System.Globalization;
 using Newtonsoft.Json.Linq;
+using Panel = ObteVio.Panels.Panel;
 
 namespace ObteVio
 {

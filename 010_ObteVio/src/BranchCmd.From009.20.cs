@@ -24,6 +24,7 @@ using Leaf.Hardware.Services;
 using Leaf.Branch.BridgeConnections;
 using System.IO;
 using Leaf.Commands.Core;
+using Panel = ObteVio.Panels.Panel;
 
 namespace ObteVio
 {

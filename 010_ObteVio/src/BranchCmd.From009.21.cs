@@ -15,6 +15,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using static ObteVio.MyWizard;
+using Panel = ObteVio.Panels.Panel;
 
 namespace ObteVio
 {

@@ -30,6 +30,7 @@ using ObteVio.Services;
 using ObteVio.Auth;
 using ObteVio.Branding;
 using ObteVio.Services;
+using Panel = ObteVio.Panels.Panel;
 
 namespace ObteVio
 {

@@ -1665,13 +1665,13 @@ namespace ObteVio
                         // Each part is measured with NoPadding and laid out left to right from a
                         // 2-pixel inset, so the three pieces join without gaps. Part B takes
                         // whatever width is left in the cell.
-                        var rectA = new Rectangle(e.Bounds.X + 2, e.Bounds.Y, sizeA.Width, e.Bounds.Height);
+                        var rectA = new System.Drawing.Rectangle(e.Bounds.X + 2, e.Bounds.Y, sizeA.Width, e.Bounds.Height);
                         TextRenderer.DrawText(e.Graphics, partA, font, rectA, colorA, flags);
 
-                        var rectSeparator = new Rectangle(rectA.Right, e.Bounds.Y, sizeSeparator.Width, e.Bounds.Height);
+                        var rectSeparator = new System.Drawing.Rectangle(rectA.Right, e.Bounds.Y, sizeSeparator.Width, e.Bounds.Height);
                         TextRenderer.DrawText(e.Graphics, separator, font, rectSeparator, e.Item.ForeColor, flags);
 
-                        var rectB = new Rectangle(rectSeparator.Right, e.Bounds.Y, e.Bounds.Right - rectSeparator.Right, e.Bounds.Height);
+                        var rectB = new System.Drawing.Rectangle(rectSeparator.Right, e.Bounds.Y, e.Bounds.Right - rectSeparator.Right, e.Bounds.Height);
                         TextRenderer.DrawText(e.Graphics, partB, font, rectB, colorB, flags);
                         return;
                     }

@@ -157,11 +157,11 @@ namespace ObteVio
 
         private static void PositionNearAutoCAD(Form form)
         {
-            Rectangle parentRect = Rectangle.Empty;
+            System.Drawing.Rectangle parentRect = System.Drawing.Rectangle.Empty;
             var hwnd = GetAutoCADHandle();
             if (hwnd != IntPtr.Zero && GetWindowRect(hwnd, out RECT rect))
             {
-                parentRect = Rectangle.FromLTRB(rect.Left, rect.Top, rect.Right, rect.Bottom);
+                parentRect = System.Drawing.Rectangle.FromLTRB(rect.Left, rect.Top, rect.Right, rect.Bottom);
             }
 
             // If the window rectangle is unavailable or empty, the monitor's working area is used
@@ -171,7 +171,7 @@ namespace ObteVio
                 parentRect = Screen.FromHandle(hwnd).WorkingArea;
             }
 
-            Rectangle screen = Screen.FromRectangle(parentRect).WorkingArea;
+            System.Drawing.Rectangle screen = Screen.FromRectangle(parentRect).WorkingArea;
             // The toast sits bottom-right with a 24 px margin. For example, with a right edge of
             // 1920 and a width of 390, x is 1506.
             int x = Math.Min(parentRect.Right, screen.Right) - form.Width - 24;

@@ -11,6 +11,7 @@ using acadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace ObteVio.Palette
 {
+    using Rectangle = System.Drawing.Rectangle;
 	/// <summary>
 	/// LEAFCABLINGVIEW (cabling studio) — an interactive simulator around the
 	/// LIGHTWEIGHT engine. The knobs are its NATIVE options (FreeDcAc / FillCap /

@@ -6,6 +6,7 @@ using Autodesk.AutoCAD.ApplicationServices;
 
 namespace ObteVio.Demo
 {
+    using Rectangle = System.Drawing.Rectangle;
     /// <summary>
     /// Floating toolbox window with buttons for homerun adjustment operations.
     /// Positioned in top right corner and stays open until closed.

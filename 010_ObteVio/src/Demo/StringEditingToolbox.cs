@@ -7,6 +7,7 @@ using Autodesk.AutoCAD.ApplicationServices;
 
 namespace ObteVio.Demo
 {
+    using Rectangle = System.Drawing.Rectangle;
     /// <summary>
     /// Floating toolbox window with buttons for string editing operations.
     /// Positioned in top right corner and stays open until closed.

@@ -8,6 +8,7 @@ using AcAp = Autodesk.AutoCAD.ApplicationServices.Application;
 
 namespace ObteVio.Palette
 {
+    using Rectangle = System.Drawing.Rectangle;
     public class LeafPaletteControl : UserControl
     {
         public static readonly System.Drawing.Color BrandBlue = PaletteTheme.Primary;

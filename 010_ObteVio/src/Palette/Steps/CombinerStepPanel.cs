@@ -12,6 +12,7 @@ using ObteVio.CombinerPlacement;
 
 namespace ObteVio.Palette.Steps
 {
+    using Rectangle = System.Drawing.Rectangle;
     /// <summary>
     /// Step 5 panel: Place and configure L1/L2 combiner boxes.
     /// When UseL2Collectors is OFF (standard inverters), this step is a pass-through.

@@ -11,6 +11,7 @@ using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace ObteVio.Palette.Steps
 {
+    using Rectangle = System.Drawing.Rectangle;
     public class InverterStepPanel : UserControl, IStepPanel
     {
         private static readonly HashSet<string> ReportedRefreshFailures = new HashSet<string>();
