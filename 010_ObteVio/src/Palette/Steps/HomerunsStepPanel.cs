@@ -8,6 +8,7 @@ using acApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace ObteVio.Palette.Steps
 {
+    using UI = ObteVio.Palette;
     /// <summary>
     /// Step 6 — Homeruns.
     ///
