@@ -1,10 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Leaf.Branch.Utilities;
 using Newtonsoft.Json.Linq;
 
-namespace ObteVio
+namespace Leaf.Branch.Utilities
 {
     /// <summary>
     /// Splits panel grids that are too large for the cloud stringer into pieces (GridSplitter cuts
@@ -57,7 +56,11 @@ namespace ObteVio
             bool ok = GridSplitter.SplitJson(json, out a, out b, maxJogs);
             if (!ok && cols > MaxDimensionThreshold) ok = GridSplitter.ForceVerticalSplit(json, out a, out b, MaxDimensionThreshold);
             if (!ok && rows > MaxDimensionThreshold) ok = GridSplitter.ForceHorizontalSplit(json, out a, out b, MaxDimensionThreshold);
-            if (!ok || a == null || b == null) return new[] { json };
+            if (!ok || a == null || b == null)
+            {
+                LogMessage?.Invoke($"\nGrid of {rows} x {cols} panels could not be split further; it is sent as it is.");
+                return new[] { json };
+            }
             return Split(a, depthLeft - 1, maxJogs).Concat(Split(b, depthLeft - 1, maxJogs));
         }
 
@@ -89,6 +92,8 @@ namespace ObteVio
         {
             if (parts.Count == 1) return parts[0];
             var merged = (JObject)parts[0].DeepClone();
+            // Marks the answer as stitched from several pieces (IsStitchedResponse).
+            if (merged["data"] is JObject mergedData) mergedData[StitchedPiecesKey] = parts.Count;
             var info = merged.SelectToken("data.best_result.info") as JObject;
             var path = info?["visited_path"] as JArray;
             var lengths = info?["sequence_length"] as JArray;

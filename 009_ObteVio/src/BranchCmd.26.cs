@@ -214,7 +214,7 @@ namespace ObteVio
             {
                 // Only exception outcomes carry an error. Non-success responses are tracked by
                 // message.
-                if (outcome.Kind == SnakeWalkOutcomeKind.Exception)
+                if (outcome.Kind == SnakeWalkOutcomeKind.Failed)
                     Test1.Telemetry.Telemetry.TrackException(error, "SnakeWalk", properties);
                 else
                     Test1.Telemetry.Telemetry.TrackError(outcome.Message, "SnakeWalk", properties);

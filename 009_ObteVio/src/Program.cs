@@ -304,20 +304,20 @@ namespace ObteVio
 
                 // With an override given the result must equal that override (42 A, 17 A) whatever
                 // the phase, voltage or power.
-                AddProbe(probes, "override_dc", NecPhase.Dc, 100.0, 5.0, 1.0, 1.0, 42.0);
-                AddProbe(probes, "override_wins_over_math", NecPhase.ThreePhase, 480.0, 10.0, 0.9, 0.95, 17.0);
-                AddProbe(probes, "dc_simple", NecPhase.Dc, 100.0, 1.0, 1.0, 1.0, null);
-                AddProbe(probes, "dc_large", NecPhase.Dc, 400.0, 10.0, 1.0, 1.0, null);
-                AddProbe(probes, "dc_zero_power", NecPhase.Dc, 100.0, 0.0, 1.0, 1.0, null);
-                AddProbe(probes, "single_phase_unity", NecPhase.SinglePhase, 240.0, 1.0, 1.0, 1.0, null);
-                AddProbe(probes, "single_phase_pf_derate", NecPhase.SinglePhase, 240.0, 5.0, 0.9, 0.95, null);
-                AddProbe(probes, "three_phase_unity", NecPhase.ThreePhase, 480.0, 10.0, 1.0, 1.0, null);
+                AddProbe(probes, "override_dc", NecPhase.DC, 100.0, 5.0, 1.0, 1.0, 42.0);
+                AddProbe(probes, "override_wins_over_math", NecPhase.ThreePhaseAC, 480.0, 10.0, 0.9, 0.95, 17.0);
+                AddProbe(probes, "dc_simple", NecPhase.DC, 100.0, 1.0, 1.0, 1.0, null);
+                AddProbe(probes, "dc_large", NecPhase.DC, 400.0, 10.0, 1.0, 1.0, null);
+                AddProbe(probes, "dc_zero_power", NecPhase.DC, 100.0, 0.0, 1.0, 1.0, null);
+                AddProbe(probes, "single_phase_unity", NecPhase.SinglePhaseAC, 240.0, 1.0, 1.0, 1.0, null);
+                AddProbe(probes, "single_phase_pf_derate", NecPhase.SinglePhaseAC, 240.0, 5.0, 0.9, 0.95, null);
+                AddProbe(probes, "three_phase_unity", NecPhase.ThreePhaseAC, 480.0, 10.0, 1.0, 1.0, null);
                 // The probes mix phases, unity and derated power factor and efficiency, and zero
                 // power, so the DC, single-phase and three-phase branches of the formula can each
                 // be checked against an outside reimplementation.
-                AddProbe(probes, "three_phase_derated", NecPhase.ThreePhase, 480.0, 50.0, 0.95, 0.96, null);
-                AddProbe(probes, "three_phase_high_voltage", NecPhase.ThreePhase, 600.0, 100.0, 0.9, 0.95, null);
-                AddProbe(probes, "three_phase_zero_power", NecPhase.ThreePhase, 480.0, 0.0, 0.9, 0.95, null);
+                AddProbe(probes, "three_phase_derated", NecPhase.ThreePhaseAC, 480.0, 50.0, 0.95, 0.96, null);
+                AddProbe(probes, "three_phase_high_voltage", NecPhase.ThreePhaseAC, 600.0, 100.0, 0.9, 0.95, null);
+                AddProbe(probes, "three_phase_zero_power", NecPhase.ThreePhaseAC, 480.0, 0.0, 0.9, 0.95, null);
 
                 string json = JsonConvert.SerializeObject(probes, Formatting.Indented);
                 string path = Path.Combine(System.Environment.GetEnvironmentVariable("TEMP")!, "leafcalccurrent_probes.json");

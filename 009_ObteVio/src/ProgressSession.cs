@@ -8,7 +8,7 @@ namespace ObteVio
     /// Command-global progress state for slow Branch work, shown through an
     /// optional renderer chosen by the render target.
     /// </summary>
-    public sealed class ProgressSession : IDisposable
+    public sealed partial class ProgressSession : IDisposable
     {
         private readonly object _sync = new object();
         private readonly Stopwatch _stopwatch = Stopwatch.StartNew();

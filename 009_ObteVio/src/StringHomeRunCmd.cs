@@ -8,11 +8,12 @@ using System.Linq;
 using System.Windows.Forms;
 using System.Data;
 
+using String = ObteVio.PvStrings.String;
 using acApp = Autodesk.AutoCAD.ApplicationServices.Application;
 
 namespace ObteVio
 {
-    public class StringHomeRunCmd : AcadCommandBase
+    public partial class StringHomeRunCmd : AcadCommandBase
     {
         private List<String> mStrings;
         private List<StringTag> mStringTags;

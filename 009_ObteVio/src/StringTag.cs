@@ -3,6 +3,7 @@ using Autodesk.AutoCAD.Geometry;
 using System;
 using ObteVio;
 using ObteVio.Properties;
+using String = ObteVio.PvStrings.String;
 
 namespace ObteVio
 {

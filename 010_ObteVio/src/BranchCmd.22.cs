@@ -22,6 +22,7 @@ using ObteVio;
 using Newtonsoft.Json;
 using Exception_Handler;
 using ObteVio.Messages;
+using Test1.DrawingCommands.DataContext;
 
 namespace ObteVio
 {

@@ -15,6 +15,7 @@ using Autodesk.AutoCAD.Runtime;
 
 using Newtonsoft.Json;
 using Test1.Telemetry;
+using Test1.DrawingCommands.DataContext;
 
 namespace ObteVio
 {

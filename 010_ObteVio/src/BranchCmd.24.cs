@@ -24,6 +24,7 @@ using Newtonsoft.Json;
 using ObteVio.Panels;
 using ObteVio.Optimization;
 using Autodesk.AutoCAD.GraphicsInterface;
+using Test1.DrawingCommands.DataContext;
 
 namespace ObteVio
 {
@@ -472,7 +473,7 @@ namespace ObteVio
         /// The session starts with the shared start and end block ids from a, so every string drawn
         /// in it uses those blocks.
         /// </summary>
-        private BatchStringingSession BeginBatchStringingSession(ref ll a)
+        private BatchStringingSession BeginBatchStringingSession(ref PerRegionCtx a)
         {
             BatchStringingSession session = BatchStringingSession.Begin(mDb);
             session.StartBlockId = a.sharedStartBlockId;
@@ -484,7 +485,7 @@ namespace ObteVio
         /// Does nothing when no session is open, so it can be called more than once. The timer
         /// covers only Commit, not Dispose.
         /// </summary>
-        private static void CommitBatchDrawSession(ref ll a)
+        private static void CommitBatchDrawSession(ref PerRegionCtx a)
         {
             if (a.drawSession != null)
             {
@@ -508,7 +509,7 @@ namespace ObteVio
         /// Same commit, timing and reset sequence as CommitBatchDrawSession, applied to the fields
         /// of a.
         /// </summary>
-        private static void CommitZoneDrawSession(ref ne a)
+        private static void CommitZoneDrawSession(ref AutoFillCtx a)
         {
             if (a.drawSession != null)
             {

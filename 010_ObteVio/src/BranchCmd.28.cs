@@ -701,7 +701,7 @@ namespace ObteVio
                 sharedPlacement.ApplyModuleScale(mModuleScaleDU);
                 sharedPlacement.EnsureSharedResources();
 
-                DrawSessionState drawState = new DrawSessionState();
+                PerRegionCtx drawState = new PerRegionCtx();
                 drawState.sharedStartBlockId = sharedPlacement.mStringStartBlockDefId;
                 drawState.sharedEndBlockId = sharedPlacement.mStringEndBlockDefId;
                 ObjectId preInitLayerId = sharedPlacement.mPreInitLayerId;
@@ -854,7 +854,7 @@ namespace ObteVio
                             {
                                 if (drawState.drawSession == null)
                                 {
-                                    drawState.drawSession = OpenDrawSession(ref drawState);
+                                    drawState.drawSession = BeginBatchStringingSession(ref drawState);
                                 }
                                 WarnIfStringVoltageWindowViolated(placement.mInverterNumber);
                                 EraseGroupStrings(drawState.drawSession.Trans, pgd, existingStrings);
@@ -865,13 +865,13 @@ namespace ObteVio
                                 // commit follows the loop.
                                 if (drawState.drawSessionGroupCount >= batchSize)
                                 {
-                                    CommitDrawSession(ref drawState);
+                                    CommitBatchDrawSession(ref drawState);
                                 }
                             }
                             else
                             {
                                 WarnIfStringVoltageWindowViolated(placement.mInverterNumber);
-                                using (BatchStringingSession session = OpenDrawSession(ref drawState))
+                                using (BatchStringingSession session = BeginBatchStringingSession(ref drawState))
                                 {
                                     EraseGroupStrings(session.Trans, pgd, existingStrings);
                                     placement.AddStringsToSession(session);
@@ -927,7 +927,7 @@ namespace ObteVio
                     ProgressHelper.UpdateProgress("Committing drawn string geometry...", solvedList.Count + 1, progressTotal);
                     // The final commit flushes groups left over from the last partial batch. The
                     // session is disposed in finally even on an error.
-                    CommitDrawSession(ref drawState);
+                    CommitBatchDrawSession(ref drawState);
                     if (drawState.drawSessionCommitCount > 0)
                     {
                         WriteStringingPerf($"\n[StringingPerf] BatchStringingSessionCommit: {drawState.drawSessionCommitMs}ms ({drawState.drawSessionCommittedGroups} groups across {drawState.drawSessionCommitCount} transaction(s))");

@@ -6,6 +6,7 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using AcadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using Test1.DrawingCommands.DataContext;
 
 namespace ObteVio
 {
@@ -736,7 +737,7 @@ namespace ObteVio
             mWriter.WriteMessage(msg);
         }
 
-        private BatchStringingSession BeginBatchSession(ref StringingContext context)
+        private BatchStringingSession BeginBatchSession(ref StringingBlockWizard context)
         {
             BatchStringingSession session = BatchStringingSession.Begin(mDb);
             session.StartBlockId = context.sharedStartBlockId;

@@ -365,7 +365,7 @@ namespace ObteVio
     /// The serialized shape stored in the drawing. Property names are the JSON keys, so renaming
     /// one orphans values already saved in existing drawings.
     /// </summary>
-    public class DrawingPropertiesJson
+    public partial class DrawingPropertiesJson
     {
         public double BranchMaxOffset { get; set; }
         public double AlignmentTolerance { get; set; }

@@ -383,8 +383,8 @@ namespace ObteVio
                     mRoutingConfig.TrenchCostMultiplier);
                 // Map optimization priority to cost profile.
                 mRouter.CostProfile = mRoutingConfig.TrayCostMultiplier < 0.75
-                    ? RoutingCostProfile.CableLadder
-                    : RoutingCostProfile.Default;
+                    ? RoutingCostProfile.MaximizeTraySharing
+                    : RoutingCostProfile.BalancedRooftop;
             }
             mRouter.UserHubPoint = mUserHubPoint;
             mRouter.DispersedMode = mDispersedMode;

@@ -1550,9 +1550,9 @@ namespace ObteVio.Palette.Steps
 
                         // Wait keeps the subscription alive. Any other action completes the
                         // refresh, and the message tells the user which fallback fired.
-                        if (action == FallbackAction.Wait) return;
+                        if (action == FallbackAction.None) return;
 
-                        CompleteRefresh(action == FallbackAction.ConfirmedByIdle
+                        CompleteRefresh(action == FallbackAction.RefreshAfterMissedEnd
                             ? $"[Equipment] refreshed after {expectedCommand} without CommandEnded"
                             : $"[Equipment] refreshed after {expectedCommand}: start not observed");
                     }
