@@ -1,6 +1,0 @@
-namespace ObteVio
-{
-    public class SolarEdgePanel { }
-    public class SolarEdgeOptimizer { }
-    public class SolarEdgePdfConverter { }
-}
