@@ -3,6 +3,9 @@ namespace ObteVio
     public static class AppConstants
     {
         public const string MsgBoxTitle = "Layout Assistant";
+        public const string ProgramName = MsgBoxTitle;
+        /// <summary>The registered application name of the plug-in's XData.</summary>
+        public const string ProgramCode = "LEAF";
         /// <summary>
         /// Shown in place of a circuit number when no circuit is assigned.
         /// </summary>
