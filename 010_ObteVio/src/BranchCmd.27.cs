@@ -753,7 +753,7 @@ namespace ObteVio
                                         string.Concat(collectorLabel.Substring(0, 1).ToUpper(), collectorLabel.Substring(1), " size too small"),
                                         MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes
                                         ? CombinerResizeChoice.KeepCurrent
-                                        : CombinerResizeChoice.Cancel;
+                                        : CombinerResizeChoice.Cancelled;
                                 }
                                 else
                                 {
@@ -764,11 +764,11 @@ namespace ObteVio
                                         "Low utilization on last " + collectorLabel,
                                         MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes
                                         ? CombinerResizeChoice.KeepCurrent
-                                        : CombinerResizeChoice.Cancel;
+                                        : CombinerResizeChoice.Cancelled;
                                 }
                                 recommendedSize = stringsPerInverter;
                             }
-                            if (choice == CombinerResizeChoice.Cancel)
+                            if (choice == CombinerResizeChoice.Cancelled)
                             {
                                 transaction.Commit();
                                 lockDoc.Dispose();

@@ -299,7 +299,7 @@ namespace ObteVio
                         inverterLabel,
                         moduleLabel);
 
-                if (decision.Choice == CombinerInputPlanningChoice.Cancel)
+                if (decision.Choice == CombinerResizeChoice.Cancelled)
                 {
                     return 0;
                 }

@@ -1021,7 +1021,7 @@ namespace ObteVio.Palette.Steps
 
                 (CombinerResizeChoice Choice, int NewSkuValue) siz = CombinerResizeDialog.PromptFixedCount(
                     "combiner box", total, n, skuTarget, perBoxCandidate);
-                if (siz.Choice == CombinerResizeChoice.Cancel) return;
+                if (siz.Choice == CombinerResizeChoice.Cancelled) return;
 
                 if (siz.Choice == CombinerResizeChoice.ApplyPerBox)
                 {
