@@ -23,6 +23,7 @@ using Newtonsoft.Json;
 using Exception_Handler;
 using ObteVio.Messages;
 using Panel = ObteVio.Panels.Panel;
+using Test1.DrawingCommands.DataContext;
 
 namespace ObteVio
 {
