@@ -6,7 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using static BranchCmdCore.StringComboCalculator;
+using static ObteVio.BranchCmdCore.StringComboCalculator;
 
 namespace ObteVio
 {

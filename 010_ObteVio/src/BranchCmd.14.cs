@@ -8,14 +8,13 @@ using System.Xml.XPath;
 using ObteVio;
 using ObteVio_ScriptHost_Externals;
 using ExternalSource;
-using Acad;
 using ObteVio.UI.Dialogs;
 using Microsoft.ApplicationInsights;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using OfficeOpenXml;
-using Telemetry;
+using Test1.Telemetry;
 
 using ArrayProcessing;
 using CanvasDraw;

@@ -5,8 +5,6 @@ using System.Threading.Tasks;
 
 using Test1;
 using ObteVio.Panels;
-using ObteVio.Layout;
-using ObteVio.Layout.PSCAD;
 using ObteVio.QuoteGeneration;
 using ObteVio.Electrical;
 

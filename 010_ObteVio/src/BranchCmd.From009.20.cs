@@ -9,7 +9,7 @@ using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.Geometry;
 using System.Windows.Forms;
 using Autodesk.AutoCAD.EditorInput;
-using BranchCmdCore = ObteVio.BranchCmd.Core;
+using BranchCmdCore = ObteVio.BranchCmdCore;
 using Leaf.Branch.Drawing;
 using Leaf.Branch.Placement;
 using Leaf.Branch.Commands;

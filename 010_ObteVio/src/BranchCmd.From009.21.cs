@@ -4,7 +4,6 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Leaf;
 using Leaf.xServices.Design;
-using ObteVio.Acad;
 using ObteVio.Extensions;
 using ObteVio.PanelGroups;
 using Microsoft.ApplicationInsights.DataContracts;

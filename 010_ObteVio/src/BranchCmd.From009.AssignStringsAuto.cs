@@ -18,7 +18,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Test1.Themes;
 using Test1.Telemetry;
-using PanelAssignmentTuple = System.Tuple<ObteVio.PanelGroupData, ObteVio.Panels.PanelJson>;
+using PanelAssignmentTuple = System.Tuple<ObteVio.PanelGroupData, ObteVio.PanelJson>;
 
 namespace ObteVio
 {

@@ -6,7 +6,7 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
-using Branching;
+using ObteVio;
 using ObteVio.Panel_layout_Class;
 using LeafBom;
 using LeafPdf;

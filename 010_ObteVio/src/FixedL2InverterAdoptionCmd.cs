@@ -8,7 +8,6 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using ObteVio.Forms;
-using ObteVio.Telemetry;
 using Test1.Telemetry;
 
 namespace ObteVio

@@ -15,7 +15,6 @@ using ObteVio;
 using ObteVio.BranchCode.Algorithm;
 using ObteVio.BranchCode.CommandInfrastructure;
 using ObteVio.BranchCode.Services;
-using ObteVio.Branch.Utilities;
 using ObteVio.Diagnostics;
 using ObteVio.Palette;
 using ObteVio.Performance;
@@ -67,7 +66,6 @@ using Leaf.Mpp.Survey;
 using Leaf.Mpp.Solar;
 using ObteVio.Core.DataModel;
 using ObjectId = Autodesk.AutoCAD.DatabaseServices.ObjectId;
-using ObteVio.Leaf.Support;
 using ObteVio.GeometricRoof;
 namespace ObteVio
 {

@@ -9,7 +9,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using Color = System.Drawing.Color;
-using static AcadCommandBaseCore;
+using static ObteVio.AcadCommandBaseCore;
 using Autodesk.AutoCAD.ApplicationServices;
 using System.Globalization;
 using static ObteVio.UtilityCableRouteStore;

@@ -4,7 +4,7 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
-using ObteVio.Test1.Telemetry;
+using Test1.Telemetry;
 
 /* The Zone Options command reads or saves a documented string-length limit on
  * a named electrical zone. */

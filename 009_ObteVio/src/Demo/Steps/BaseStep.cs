@@ -1,6 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using Autodesk.AutoCAD.ApplicationServices;
+using Branch = ObteVio;
 
 namespace ObteVio.Demo.Steps
 {

@@ -2,7 +2,7 @@ using System;
 using System.Threading.Tasks;
 using Autodesk.AutoCAD.ApplicationServices;
 using ObteVio.Demo.Steps;
-using ObteVioNamespace;
+using ObteVio;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 

@@ -1,6 +1,6 @@
 using System.Threading.Tasks;
 using ObteVio.Demo.Steps;
-using ObteVioNamespace;
+using ObteVio;
 
 namespace ObteVio.Demo.Tracks
 {

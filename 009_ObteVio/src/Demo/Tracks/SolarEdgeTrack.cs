@@ -6,7 +6,7 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using ObteVio.Demo.Steps;
-using ObteVioNamespace;
+using ObteVio;
 
 namespace ObteVio.Demo.Tracks
 {

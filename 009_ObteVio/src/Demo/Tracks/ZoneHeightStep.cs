@@ -1,7 +1,7 @@
 using System.Threading.Tasks;
 using Autodesk.AutoCAD.ApplicationServices;
 using ObteVio.Demo.Steps;
-using ObteVioNamespace;
+using ObteVio;
 
 namespace ObteVio.Demo.Tracks
 {
