@@ -15,6 +15,7 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Windows.Forms;
 using ApplicationServices = Autodesk.AutoCAD.ApplicationServices.Application;
 using System.IO;
 using Leaf;

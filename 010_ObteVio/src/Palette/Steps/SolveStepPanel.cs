@@ -7,10 +7,10 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using ObteVio.Core;
 using Application = Autodesk.AutoCAD.ApplicationServices.Application;
-using Core = Autodesk.AutoCAD.ApplicationServices.Core;
 
 namespace ObteVio.Palette.Steps
 {
+    using Core = Autodesk.AutoCAD.ApplicationServices.Core; // declared here so it is found before the ObteVio.Core namespace
     /// <summary>
     /// Step 3: Run the string solver and access manual stringing tools.
     ///
