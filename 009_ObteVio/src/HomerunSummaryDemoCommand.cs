@@ -12,6 +12,7 @@
 //     "actual": "<SolutionMetrics.GetSummary() text>" }
 
 using System;
+using Exception = System.Exception;
 using System.Collections.Generic;
 using System.IO;
 using Autodesk.AutoCAD.ApplicationServices;

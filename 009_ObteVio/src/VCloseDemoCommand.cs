@@ -5,6 +5,7 @@ using Autodesk.AutoCAD.Runtime;
 using ObteVio;
 using Newtonsoft.Json;
 using System;
+using Exception = System.Exception;
 using System.Collections.Generic;
 using System.IO;
 

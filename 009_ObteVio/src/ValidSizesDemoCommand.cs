@@ -6,6 +6,7 @@ using Leaf.Branch.Utilities;
 using ObteVio;
 using Newtonsoft.Json;
 using System;
+using Exception = System.Exception;
 using System.Collections.Generic;
 using System.IO;
 

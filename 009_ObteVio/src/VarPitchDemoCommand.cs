@@ -2,6 +2,7 @@ using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
 using System;
+using Exception = System.Exception;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;

@@ -4,6 +4,7 @@ using Autodesk.AutoCAD.Runtime;
 using ObteVio.CombinerPlacement;
 using Newtonsoft.Json;
 using System;
+using Exception = System.Exception;
 using System.Collections.Generic;
 using System.IO;
 

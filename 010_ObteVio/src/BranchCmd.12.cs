@@ -13,6 +13,7 @@ using Leaf.Branch.Services;
 using Leaf.Branch.Utilities;
 using Newtonsoft.Json;
 using System;
+using Exception = System.Exception;
 using System.Collections.Generic;
 using System.Linq;
 

@@ -13,6 +13,7 @@ using ObteVio.Wire;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
+using Exception = System.Exception;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;

@@ -1,4 +1,5 @@
 using System;
+using Exception = System.Exception;
 using System.Collections.Generic;
 using PlacementPanelGroupInputXY = ObteVio.CombinerPlacement.PanelGroupInputXY;
 using PlacementPanelInputXY = ObteVio.CombinerPlacement.PanelInputXY;

@@ -8,6 +8,7 @@ using ObteVio.Palette.Steps;
 using ObteVio.Utilities;
 using Test1.Telemetry;
 using System;
+using Exception = System.Exception;
 using System.Collections.Generic;
 using System.Linq;
 using TelemetryClient = Test1.Telemetry.Telemetry;

@@ -10,6 +10,7 @@ using ObteVio;
 using ObteVio.Core.Diagnostics;
 using Autodesk.AutoCAD.ApplicationServices;
 using Microsoft.VisualBasic;
+using OpenMode = Autodesk.AutoCAD.DatabaseServices.OpenMode;
 using static ObteVio.StringSizeForm;
 using ObteVio.Demo;
 using Stringer.Utilities;

@@ -1,4 +1,5 @@
 using System;
+using Exception = System.Exception;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;

@@ -1,4 +1,5 @@
 using System;
+using Exception = System.Exception;
 using System.Drawing;
 using System.Linq;
 using System.Reflection;

@@ -4,6 +4,7 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using System;
+using Exception = System.Exception;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;

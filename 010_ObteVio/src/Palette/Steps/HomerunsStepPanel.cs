@@ -1,4 +1,5 @@
 using System;
+using Exception = System.Exception;
 using System.Drawing;
 using System.Windows.Forms;
 using Autodesk.AutoCAD.ApplicationServices;
