@@ -1,4 +1,5 @@
 using System;
+using Exception = System.Exception;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
@@ -11,8 +12,8 @@ using Autodesk.AutoCAD.Internal;
 using Autodesk.AutoCAD.Runtime;
 using System.Windows.Forms;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
-using BranchCmdCore;
-using ObteVio.Panels.PanelEnumerator;
+using static ObteVio.BranchCmdCore;
+using static ObteVio.Panels.PanelEnumerator;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Stringer;

@@ -6,15 +6,14 @@ using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using CabSize;
 using ObteVio;
-using ObteVio.Debug;
 using ObteVio.Properties;
 using Leaf.Branch.Core.Models;
 using Leaf.Branch.Core.Utilities;
 using Leaf.Branch.Services;
 using Leaf.Branch.Utilities;
-using Leaf.Math;
 using Newtonsoft.Json;
 using System;
+using Exception = System.Exception;
 using System.Collections.Generic;
 using System.Linq;
 

@@ -24,7 +24,6 @@ using static ACadUtilsCore;
 using Newtonsoft.Json.Serialization;
 using LeafTelemetry;
 using ThreadTask = System.Threading.Tasks.Task;
-using ObteVio.Telemetry;
 using System;
 using System.Collections.Generic;
 using System.Linq;
