@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 
-namespace ObteVio.Aldalin
+namespace ObteVio.Pvcase
 {
     internal static class CivilDrawingTraversal
     {

@@ -9,6 +9,7 @@ using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using ObteVio.Aldalin;
+using ObteVio.Pvcase;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 /// <summary>
