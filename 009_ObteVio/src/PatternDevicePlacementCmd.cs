@@ -6,6 +6,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using Test1.Telemetry;
+using ObteVio.Pvcase;
 
 namespace ObteVio
 {

@@ -12,6 +12,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Runtime;
 using ObteVio;
 using ObteVio.Palette;
+using ObteVio.Pvcase;
 using Test1.Telemetry;
 using System;
 using Autodesk.AutoCAD.ApplicationServices.Core;

@@ -3,7 +3,7 @@ using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.AutoCAD.Runtime;
 using ObteVio.Commands;
 using ObteVio.Piles;
-using ObteVio.Tracker;
+using ObteVio.Pvcase;
 
 namespace ObteVio.Palette.Steps.PvcaseParity
 {
