@@ -305,14 +305,14 @@ namespace ObteVio.Pvcase
                 stations.Add(new PileStation
                 {
                     OffsetM = offset,
-                    Kind = i == 0 || i == pileCount - 1 ? PileStationKind.Edge : PileStationKind.Mid,
+                    Kind = i == 0 || i == pileCount - 1 ? PileStationKind.End : PileStationKind.Bearing,
                     Label = (i + 1).ToString(CultureInfo.InvariantCulture),
                 });
             }
             return new PileTemplate
             {
                 Name = string.IsNullOrWhiteSpace(name) ? "Mapped" : name,
-                PlacementMode = PilePlacementMode.EvenStations,
+                PlacementMode = PilePlacementMode.AxisStations,
                 StationAxis = axis,
                 ReverseStationStart = reverse,
                 HorizontalPoleCount = Math.Max(1, pileCount),

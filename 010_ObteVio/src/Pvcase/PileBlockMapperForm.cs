@@ -329,7 +329,7 @@ namespace ObteVio.Pvcase
             // A grid-mode template is shown as stations measured along the currently selected
             // axis. The axis combo is set just above, so that has to happen before this length is
             // read.
-            var stations = template.PlacementMode == PilePlacementMode.Stations
+            var stations = template.PlacementMode == PilePlacementMode.AxisStations
                 ? template.Stations
                 : ConvertGridTemplateToStations(template, SourceLength(_selectedSource));
             stations = stations ?? new List<PileStation>();
@@ -352,7 +352,7 @@ namespace ObteVio.Pvcase
             var template = new PileTemplate
             {
                 Name = SafeTemplateName(_selectedSource),
-                PlacementMode = PilePlacementMode.Stations,
+                PlacementMode = PilePlacementMode.AxisStations,
                 StationAxis = _cmbAxis.SelectedIndex == 1 ? PileStationAxis.LocalY : PileStationAxis.LocalX,
                 ReverseStationStart = _chkReverse.Checked,
                 PileDiameterM = ReadDouble(_txtDiameter.Text),
@@ -382,10 +382,10 @@ namespace ObteVio.Pvcase
                 if (row.IsNewRow)
                     continue;
                 double offset = ReadDouble(row.Cells["OffsetM"].Value?.ToString());
-                // An empty or unknown kind falls back to Normal, so a blank combo cell never
+                // An empty or unknown kind falls back to Bearing, so a blank combo cell never
                 // blocks a save.
                 if (!Enum.TryParse(row.Cells["Kind"].Value?.ToString(), true, out PileStationKind kind))
-                    kind = PileStationKind.Normal;
+                    kind = PileStationKind.Bearing;
                 stations.Add(new PileStation
                 {
                     OffsetM = Math.Max(0, offset),
@@ -526,9 +526,9 @@ namespace ObteVio.Pvcase
         {
             switch (kind)
             {
-                case PileStationKind.Purlin: return Color.Firebrick;
-                case PileStationKind.HeightBreak: return Color.DarkOrange;
-                case PileStationKind.Header: return Color.DarkGreen;
+                case PileStationKind.Drive: return Color.Firebrick;
+                case PileStationKind.End: return Color.DarkOrange;
+                case PileStationKind.Joint: return Color.DarkGreen;
                 default: return Color.RoyalBlue;
             }
         }
@@ -537,7 +537,7 @@ namespace ObteVio.Pvcase
         {
             var template = source?.Clone() ?? new PileTemplate();
             template.Name = string.IsNullOrWhiteSpace(template.Name) ? "PVcase inferred" : template.Name;
-            template.PlacementMode = PilePlacementMode.Stations;
+            template.PlacementMode = PilePlacementMode.AxisStations;
             // Inferred stations are always measured along local X from the unreversed start.
             // InferFromPvcase therefore measures the length on local X too, whatever axis is
             // selected.
@@ -572,7 +572,7 @@ namespace ObteVio.Pvcase
                     result.Add(new PileStation
                     {
                         OffsetM = sum > 0 ? lengthM * cursor / sum : 0,
-                        Kind = PileStationKind.Normal,
+                        Kind = PileStationKind.Bearing,
                         Label = (i + 1).ToString(CultureInfo.InvariantCulture)
                     });
                 }
@@ -585,7 +585,7 @@ namespace ObteVio.Pvcase
                 result.Add(new PileStation
                 {
                     OffsetM = lengthM * (i + 0.5) / count,
-                    Kind = PileStationKind.Normal,
+                    Kind = PileStationKind.Bearing,
                     Label = (i + 1).ToString(CultureInfo.InvariantCulture)
                 });
             }
