@@ -227,9 +227,9 @@ namespace ObteVio
 
                         return new ElevationPoint
                         {
-                            Latitude = coord.lat,
-                            Longitude = coord.lon,
-                            Elevation = elevation
+                            Lat = coord.lat,
+                            Lon = coord.lon,
+                            ElevationMeters = elevation
                         };
                     }
                     finally

@@ -290,9 +290,9 @@ namespace ObteVio
 
         private static TrackerGeometryMetric BuildPresetTrackerGeometry(FramePreset preset)
         {
-            // Only Tilt presets produce geometry. Any other framing type, or no preset at all,
+            // Only fixed-tilt presets produce geometry. Any other framing type, or no preset at all,
             // leaves TrackerGeometry null.
-            if (preset == null || preset.FramingType != FramingType.Tilt) return null;
+            if (preset == null || preset.FramingType != FramingType.FixedTilt) return null;
 
             return new TrackerGeometryMetric
             {
