@@ -141,7 +141,12 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public DocumentLockModeChangedEventArgs(Document doc, string command) { Document = doc; GlobalCommandName = command; }
         public Document Document { get; }
         public string GlobalCommandName { get; }
-        public void Veto() { }
+        public DocumentLockMode CurrentMode => DocumentLockMode.NotLocked;
+        public DocumentLockMode MyCurrentMode => DocumentLockMode.NotLocked;
+        public DocumentLockMode MyPreviousMode => DocumentLockMode.NotLocked;
+        /// <summary>A veto stops the lock, and with it the command that asked for it.</summary>
+        public void Veto() { Vetoed = true; }
+        internal bool Vetoed { get; private set; }
     }
 
     public sealed partial class DocumentCollection : IEnumerable
@@ -187,6 +192,13 @@ namespace Autodesk.AutoCAD.ApplicationServices
             docs.Add(doc);
             DocumentCreated?.Invoke(this, new DocumentCollectionEventArgs(doc));
             MdiActiveDocument = doc;
+        }
+        /// <summary>Raised as a command locks its document; false when a handler vetoed it.</summary>
+        internal bool RaiseLockModeChanged(Document doc, string command)
+        {
+            var e = new DocumentLockModeChangedEventArgs(doc, command);
+            DocumentLockModeChanged?.Invoke(this, e);
+            return !e.Vetoed;
         }
         internal void Remove(Document doc)
         {
