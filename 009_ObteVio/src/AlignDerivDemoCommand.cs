@@ -50,7 +50,7 @@ namespace ObteVio
 
                 var trenchAlley = new Alley
                 {
-                    Kind = AlleyKind.Trench,
+                    Kind = AlleyKind.InterGroup,
                     StartWorld = new XY(0.0, 0.0),
                     EndWorld = new XY(10.0, 0.0),
                     Width = 6.0,
@@ -61,7 +61,7 @@ namespace ObteVio
 
                 var trenchAlley2 = new Alley
                 {
-                    Kind = AlleyKind.Trench,
+                    Kind = AlleyKind.InterGroup,
                     StartWorld = new XY(0.0, 10.0),
                     EndWorld = new XY(10.0, 10.0),
                     Width = 6.0,
@@ -82,7 +82,7 @@ namespace ObteVio
 
                 var outerRow = new Alley
                 {
-                    Kind = AlleyKind.OuterRow,
+                    Kind = AlleyKind.TrackerRow,
                     StartWorld = new XY(0.0, 5.0),
                     EndWorld = new XY(10.0, 5.0),
                     Width = 2.0,
@@ -255,9 +255,9 @@ namespace ObteVio
                 for (int i = 0; i < alleys.Count; i++)
                 {
                     var a = alleys[i];
-                    // Only Trench alleys are candidates. InnerRow and OuterRow entries are skipped
+                    // Only InterGroup alleys are candidates. InnerRow and TrackerRow entries are skipped
                     // even when closer, as in probe 4.
-                    if (a == null || a.Kind != AlleyKind.Trench)
+                    if (a == null || a.Kind != AlleyKind.InterGroup)
                         continue;
                     double d = ReimplDistPtSeg(inverter, a.StartWorld, a.EndWorld);
                     // Strict < keeps the first of equally distant trenches, so list order breaks

@@ -52,7 +52,7 @@ namespace ObteVio
                 var bomResult = TrackerBomCalculator.Compute(rows, module, pileSpacingM: 5.0);
 
                 var piles = TrackerBomXlsxExporter.GeneratePileCoordinates(
-                    rows, pileSpacingM: 5.0, customPiles: null, edgeOffsetM: 1.2);
+                    rows, pileSpacingM: 5.0, null, 1.2);
 
                 string outPath = Path.Combine(Path.GetTempPath(), "leafbomxlsx_demo.xlsx");
                 // Any earlier workbook is deleted first. File.Create would truncate it anyway.
@@ -60,7 +60,7 @@ namespace ObteVio
                 // Write is given the open stream. The using block flushes and closes it before
                 // FileInfo reads the length.
                 using (var fs = File.Create(outPath))
-                    TrackerBomXlsxExporter.Write(fs, bomResult, rows, piles, customPiles: null);
+                    TrackerBomXlsxExporter.Write(fs, bomResult, rows, piles, null);
 
                 var fi = new FileInfo(outPath);
                 ed.WriteMessage($"\nLEAFBOMXLSXDEMO - wrote {fi.Length} bytes to {outPath}.");

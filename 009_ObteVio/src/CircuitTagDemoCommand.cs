@@ -92,15 +92,15 @@ namespace ObteVio
             // unset.
             bool threw = false;
             int index = 0;
-            // Starts as 'A' because the ref overload may leave it untouched; the recorded TypeChar
-            // then shows whether the parser replaced the default.
+            // Starts as 'A' so the recorded TypeChar has a value even when the parser throws; the
+            // out overload otherwise sets it.
             char type = 'A';
             int singleIndex = 0;
             string exName = null;
 
             try
             {
-                index = CircuitTagParser.Parse(input, ref type);
+                index = CircuitTagParser.Parse(input, out type);
                 // If the first overload throws, this one never runs, so a throwing case records
                 // nothing about the single-argument overload.
                 singleIndex = CircuitTagParser.Parse(input);

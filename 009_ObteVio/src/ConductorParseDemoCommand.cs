@@ -45,25 +45,25 @@ namespace ObteVio
 
                 // name and tag are passed the same value in every probe. Both are written to the
                 // output.
-                AddProbe(probes, "null_input",            "null_input",            null,           NecInsulationType.THWN2_75);
-                AddProbe(probes, "empty_string",          "empty_string",          "",             NecInsulationType.THWN2_75);
+                AddProbe(probes, "null_input",            "null_input",            null,           NecInsulationType.THWN2);
+                AddProbe(probes, "empty_string",          "empty_string",          "",             NecInsulationType.THWN2);
                 // Whitespace-only input is probed separately from the empty string. A parser that
                 // trims first could treat the two the same or differently.
-                AddProbe(probes, "whitespace_only",       "whitespace_only",       "   ",           NecInsulationType.THWN2_75);
-                AddProbe(probes, "single_token_default_awg", "single_token_default_awg", "10",      NecInsulationType.THWN2_75);
-                AddProbe(probes, "two_token_awg",         "two_token_awg",         "10 AWG",       NecInsulationType.THWN2_75);
-                AddProbe(probes, "two_token_kcmil",       "two_token_kcmil",       "250 kcmil",    NecInsulationType.THWN2_75);
-                AddProbe(probes, "case_preserved",        "case_preserved",        "250 KCMIL",    NecInsulationType.THWN2_75);
+                AddProbe(probes, "whitespace_only",       "whitespace_only",       "   ",           NecInsulationType.THWN2);
+                AddProbe(probes, "single_token_default_awg", "single_token_default_awg", "10",      NecInsulationType.THWN2);
+                AddProbe(probes, "two_token_awg",         "two_token_awg",         "10 AWG",       NecInsulationType.THWN2);
+                AddProbe(probes, "two_token_kcmil",       "two_token_kcmil",       "250 kcmil",    NecInsulationType.THWN2);
+                AddProbe(probes, "case_preserved",        "case_preserved",        "250 KCMIL",    NecInsulationType.THWN2);
                 // Surrounding spaces are paired with the invariant that trimming happens before
                 // splitting.
-                AddProbe(probes, "leading_trailing_spaces","leading_trailing_spaces","  10 AWG  ",  NecInsulationType.THWN2_75);
-                AddProbe(probes, "extra_tokens_ignored",  "extra_tokens_ignored",  "250 kcmil XHHW", NecInsulationType.THWN2_75);
+                AddProbe(probes, "leading_trailing_spaces","leading_trailing_spaces","  10 AWG  ",  NecInsulationType.THWN2);
+                AddProbe(probes, "extra_tokens_ignored",  "extra_tokens_ignored",  "250 kcmil XHHW", NecInsulationType.THWN2);
                 // Two spaces between the tokens give an empty token if the split is on single
                 // spaces. That is why this probe's name ends in "empty_unit".
-                AddProbe(probes, "double_space_empty_unit","double_space_empty_unit","10  AWG",     NecInsulationType.THWN2_75);
-                // This is the only probe that passes an insulation type other than THWN2_75.
+                AddProbe(probes, "double_space_empty_unit","double_space_empty_unit","10  AWG",     NecInsulationType.THWN2);
+                // This is the only probe that passes an insulation type other than THWN2.
                 // Changing it removes the pass-through check.
-                AddProbe(probes, "custom_insulation",     "custom_insulation",     "10 AWG",       NecInsulationType.LowLength);
+                AddProbe(probes, "custom_insulation",     "custom_insulation",     "10 AWG",       NecInsulationType.XHHW2);
 
                 var json = JsonConvert.SerializeObject(probes, Formatting.Indented);
                 var path = Path.Combine(Environment.GetEnvironmentVariable("TEMP"), "leafconductorparse_probes.json");

@@ -50,7 +50,7 @@ namespace ObteVio
             {
                 // The metres-per-unit factor is asked for first because the interpolator is built
                 // with it and every drawn coordinate is divided by it.
-                if (!TerrainUnitsPrompt.TryPromptMetersPerDrawingUnit(ed, out double metersPerUnit, logIfIgnoredOrInvalid: false))
+                if (!TerrainUnitsPrompt.TryPromptMetersPerDrawingUnit(ed, out double metersPerUnit, false))
                     return;
 
                 TerrainGridInterpolator interp = TrackerCommand.TryReadTerrainInterpolator(db, metersPerUnit);

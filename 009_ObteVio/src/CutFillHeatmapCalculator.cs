@@ -59,9 +59,9 @@ namespace ObteVio
 
             foreach (var node in interpolator.AllNodes())
             {
-                double x = node.X;
-                double y = node.Y;
-                double grndElev = node.ElevationM;
+                double x = node.drawingX;
+                double y = node.drawingY;
+                double grndElev = node.elevMetres;
                 // Sign convention: positive means ground is above the target (cut), negative means
                 // below it (fill).
                 double delta = grndElev - proposedElevM;

@@ -46,7 +46,7 @@ namespace ObteVio
                 try
                 {
                     // 1. Persisted drawing elevation scale, so units agree command to command.
-                    if (!TerrainUnitsPrompt.TryPromptMetersPerDrawingUnit(ed, out double currentM, promptIfUnset: false))
+                    if (!TerrainUnitsPrompt.TryPromptMetersPerDrawingUnit(ed, out double currentM, false))
                         return; // nothing was computed
 
                     // Below 0.5 m per drawing unit the drawing is treated as feet, so 0.3048 gives
@@ -336,7 +336,7 @@ namespace ObteVio
                     Polyline togglePoly = new Polyline();
                     for (int i = 0; i < toes.CornersDu.Length; i++)
                     {
-                        togglePoly.AddVertexAt(i, new Point2d(toes.CornersDu[i].x, toes.CornersDu[i].y), 0, 0, 0);
+                        togglePoly.AddVertexAt(i, new Point2d(toes.CornersDu[i].dX, toes.CornersDu[i].dY), 0, 0, 0);
                     }
                     togglePoly.Closed = true;
                     togglePoly.Layer = PadToeLayer;

@@ -79,8 +79,8 @@ namespace ObteVio
 
                 // Uniform reference = 4-edge midpoint average.
                 double referenceTerrainM = 0.25 * (zAtPad0.GetValueOrDefault() + zAtPad1.GetValueOrDefault() + zAtPad2.GetValueOrDefault() + zAtPad3.GetValueOrDefault());
-                GradingPadCalculator.EmbankmentToes toesUniform = GradingPadCalculator.ComputeEmbankmentToes(pad, padElevM, referenceTerrainM, slopeRatioH: 2.0, metersPerDrawingUnit: 1.0);
-                GradingPadCalculator.EmbankmentToes toesPerEdge = GradingPadCalculator.ComputeEmbankmentToesPerEdge(pad, padElevM, grid, slopeRatioH: 2.0, metersPerDrawingUnit: 1.0);
+                GradingPadCalculator.EmbankmentToes toesUniform = GradingPadCalculator.ComputeEmbankmentToes(pad, padElevM, referenceTerrainM, slopeRatioH: 2.0, metersPerUnit: 1.0);
+                GradingPadCalculator.EmbankmentToes toesPerEdge = GradingPadCalculator.ComputeEmbankmentToesPerEdge(pad, padElevM, grid, slopeRatioH: 2.0, metersPerUnit: 1.0);
 
                 // ---- Step 3: %TEMP% CSV.
                 CultureInfo inv = CultureInfo.InvariantCulture;

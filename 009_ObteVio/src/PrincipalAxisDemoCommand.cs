@@ -23,7 +23,7 @@ namespace ObteVio
         {
             // The command runs with no open drawing; every editor message below is guarded so the
             // fixture file is still written when there is no active document.
-            Document doc = Application.DocumentManager.MdiActiveDocument;
+            var doc = Application.DocumentManager.MdiActiveDocument;
             Editor ed = doc != null ? doc.Editor : null;
 
             try

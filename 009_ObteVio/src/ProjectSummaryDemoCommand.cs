@@ -22,7 +22,7 @@ namespace ObteVio
         [CommandMethod("LEAFPROJECTSUMMARYDEMO")]
         public void LeafProjectSummaryDemoCommand()
         {
-            Document doc = Application.DocumentManager.MdiActiveDocument;
+            var doc = Application.DocumentManager.MdiActiveDocument;
             Editor ed = doc != null ? doc.Editor : null;
 
             try

@@ -32,7 +32,7 @@ namespace ObteVio
         {
             // As in the other demo commands, the output file is still written when there is no
             // active document.
-            Document doc = Application.DocumentManager.MdiActiveDocument;
+            var doc = Application.DocumentManager.MdiActiveDocument;
             Editor ed = doc != null ? doc.Editor : null;
 
             try

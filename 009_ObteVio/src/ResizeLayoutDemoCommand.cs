@@ -21,7 +21,7 @@ namespace ObteVio
         [CommandMethod("LEAFRESIZELAYOUTDEMO")]
         public void LeafResizeLayoutDemoCommand()
         {
-            Document doc = Application.DocumentManager.MdiActiveDocument;
+            var doc = Application.DocumentManager.MdiActiveDocument;
             Editor ed = doc != null ? doc.Editor : null;
 
             try

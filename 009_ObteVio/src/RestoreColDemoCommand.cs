@@ -28,7 +28,7 @@ namespace ObteVio
         [CommandMethod("LEAFRESTORECOLDEMO")]
         public void LeafRestoreColDemoCommand()
         {
-            Document doc = Application.DocumentManager.MdiActiveDocument;
+            var doc = Application.DocumentManager.MdiActiveDocument;
             Editor ed = doc != null ? doc.Editor : null;
 
             try

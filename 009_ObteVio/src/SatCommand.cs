@@ -136,7 +136,7 @@ namespace ObteVio
                 if (!GcrPrompt.TryResolve(
                     () => TerrainPrompt.Read(ed, gcrOpts),
                     msg => ed.WriteMessage("\n" + msg),
-                    ref gcr)) return;
+                    out gcr)) return;
 
                 double latDefault = 35.0;
                 double siteLon = 0.0;

@@ -34,37 +34,37 @@ namespace ObteVio
                 // The first five probes keep the circuit the same (3 x 10 AWG plus a 10 AWG EGC in
                 // THWN-2) and change only the conduit type.
                 AddProbe(probes, "pv_std_10awg_3cc_pvcsch40_thwn2",
-                    "10 AWG", 3, "10 AWG", NecConduitType.Pvc_Sch40_Or_Type_EB, NecInsulationType.THWN_2);
+                    "10 AWG", 3, "10 AWG", NecConduitType.PvcSch40, NecInsulationType.THWN2);
                 AddProbe(probes, "pv_10awg_3cc_emt_thwn2",
-                    "10 AWG", 3, "10 AWG", NecConduitType.Emt_Thinwall, NecInsulationType.THWN_2);
+                    "10 AWG", 3, "10 AWG", NecConduitType.EMT, NecInsulationType.THWN2);
                 AddProbe(probes, "pv_10awg_3cc_pvcsch80_thwn2",
-                    "10 AWG", 3, "10 AWG", NecConduitType.Pvc_Sch80, NecInsulationType.THWN_2);
+                    "10 AWG", 3, "10 AWG", NecConduitType.PvcSch80, NecInsulationType.THWN2);
                 AddProbe(probes, "pv_10awg_3cc_rmc_thwn2",
-                    "10 AWG", 3, "10 AWG", NecConduitType.Rmc_Thick, NecInsulationType.THWN_2);
+                    "10 AWG", 3, "10 AWG", NecConduitType.RMC, NecInsulationType.THWN2);
                 AddProbe(probes, "pv_10awg_3cc_lfncb_thwn2",
-                    "10 AWG", 3, "10 AWG", NecConduitType.LiquidTight_FlexibleNonmetal, NecInsulationType.THWN_2);
+                    "10 AWG", 3, "10 AWG", NecConduitType.LFNC_B, NecInsulationType.THWN2);
 
                 // These probes vary conductor size and insulation, and use a smaller EGC than the
                 // current-carrying conductors.
                 AddProbe(probes, "feeder_1awg_3cc_pvcsch40_thwn2",
-                    "1 AWG", 3, "4 AWG", NecConduitType.Pvc_Sch40_Or_Type_EB, NecInsulationType.THWN_2);
+                    "1 AWG", 3, "4 AWG", NecConduitType.PvcSch40, NecInsulationType.THWN2);
                 AddProbe(probes, "large_4_0awg_3cc_pvcsch40_xhhw2",
-                    "4/0 AWG", 3, "4 AWG", NecConduitType.Pvc_Sch40_Or_Type_EB, NecInsulationType.XHHW_2);
+                    "4/0 AWG", 3, "4 AWG", NecConduitType.PvcSch40, NecInsulationType.XHHW2);
 
                 // An empty EGC label is passed for the no-ground cases and for invalid_gauge_fail
                 // below.
                 AddProbe(probes, "solo_10awg_1cc_no_egc_pvcsch40",
-                    "10 AWG", 1, "", NecConduitType.Pvc_Sch40_Or_Type_EB, NecInsulationType.THWN_2);
+                    "10 AWG", 1, "", NecConduitType.PvcSch40, NecInsulationType.THWN2);
                 AddProbe(probes, "pair_10awg_2cc_no_egc_pvcsch40",
-                    "10 AWG", 2, "", NecConduitType.Pvc_Sch40_Or_Type_EB, NecInsulationType.THWN_2);
+                    "10 AWG", 2, "", NecConduitType.PvcSch40, NecInsulationType.THWN2);
 
                 // Failure paths: invalid conductor gauge label and no-fit conduit type.
                 AddProbe(probes, "invalid_gauge_fail",
-                    "999 kcmil", 3, "", NecConduitType.Pvc_Sch40_Or_Type_EB, NecInsulationType.THWN_2);
+                    "999 kcmil", 3, "", NecConduitType.PvcSch40, NecInsulationType.THWN2);
                 // A large conductor in a flexible nonmetal conduit is meant to exhaust the trade
                 // sizes that can be chosen.
                 AddProbe(probes, "no_fit_lfncb_big",
-                    "1000 kcmil", 3, "4 AWG", NecConduitType.LiquidTight_FlexibleNonmetal, NecInsulationType.THWN_2);
+                    "1000 kcmil", 3, "4 AWG", NecConduitType.LFNC_B, NecInsulationType.THWN2);
 
                 string json = JsonConvert.SerializeObject(probes, Formatting.Indented);
                 string savePath = Path.Combine(Environment.GetEnvironmentVariable("TEMP"), "leafsizecircuit_probes.json");

@@ -104,7 +104,7 @@ namespace ObteVio
                 string pitchHint = defPitchM != 6.0 ? " [from LEAFSPACING]" : "";
                 PromptDoubleOptions pdo = TerrainPrompt.Double(
                     $"\nRow-to-row pitch (centre to centre, {xLabel})" + pitchHint + ": ",
-                    defaultPitchDU, allowNone: false);
+                    defaultPitchDU);
                 double? pitchRead = TerrainPrompt.Read(ed, pdo);
                 if (!pitchRead.HasValue) return;
                 // All downstream geometry and BOM maths run in metres; only prompts are in drawing
@@ -118,7 +118,7 @@ namespace ObteVio
                 // Axis azimuth: 0=N-S, 90=E-W
                 PromptDoubleOptions azOpts = TerrainPrompt.Double(
                     $"\nTracker axis azimuth (0=N-S, 90=E-W): ",
-                    0.0, allowNone: true, allowNegative: true);
+                    0.0, allowNegative: true);
                 // Negative azimuths are accepted; an empty reply takes the 0.0 (N-S) default.
                 double? azRead = TerrainPrompt.Read(ed, azOpts);
                 if (!azRead.HasValue) return;
@@ -328,7 +328,7 @@ namespace ObteVio
             double defAlongDU = Math.Round(1.0 / metersPerUnit, 2);
             PromptDoubleOptions alongOpts = TerrainPrompt.Double(
                 $"\nModule dim along tracker axis ({unitLabel}) [portrait: short edge, ~{Math.Round(1.0/metersPerUnit, 1)}]: ",
-                defAlongDU, allowNone: false);
+                defAlongDU);
             double? alongD = TerrainPrompt.Read(ed, alongOpts);
             if (!alongD.HasValue) return null;
             double along = alongD.Value;
@@ -337,7 +337,7 @@ namespace ObteVio
             double defCrossDU = Math.Round(2.1 / metersPerUnit, 2);
             PromptDoubleOptions crossOpts = TerrainPrompt.Double(
                 $"\nModule dim across tracker axis ({unitLabel}) [portrait: long edge, ~{Math.Round(2.1/metersPerUnit, 1)}]: ",
-                defCrossDU, allowNone: false);
+                defCrossDU);
             double? crossD = TerrainPrompt.Read(ed, crossOpts);
             if (!crossD.HasValue) return null;
             double cross = crossD.Value;

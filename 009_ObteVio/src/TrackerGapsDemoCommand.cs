@@ -125,9 +125,9 @@ namespace ObteVio
                         // Generated in metres at one unit per metre so CSV coordinates read
                         // directly as metres.
                         var rows = TrackerRowGenerator.Generate(
-                            boundary, pitchMeters: 5.0,
+                            boundary, pitchM: 5.0,
                             module: module, metersPerUnit: 1.0,
-                            axisAzimuthDeg: 0.0, terrain: null);
+                            azimuthDeg: 0.0, terrain: null);
                         foreach (var r in rows)
                         {
                             // Invariant culture and "R" formatting keep decimal points and
@@ -142,10 +142,10 @@ namespace ObteVio
                                 module.StructuralGapEveryNModules.ToString(CultureInfo.InvariantCulture),
                                 module.StructuralGapM.ToString("R", CultureInfo.InvariantCulture),
                                 r.LengthMeters.ToString("R", CultureInfo.InvariantCulture),
-                                r.AxisStart.x.ToString("R", CultureInfo.InvariantCulture),
-                                r.AxisStart.y.ToString("R", CultureInfo.InvariantCulture),
-                                r.AxisEnd.x.ToString("R", CultureInfo.InvariantCulture),
-                                r.AxisEnd.y.ToString("R", CultureInfo.InvariantCulture)));
+                                r.AxisStart.X.ToString("R", CultureInfo.InvariantCulture),
+                                r.AxisStart.Y.ToString("R", CultureInfo.InvariantCulture),
+                                r.AxisEnd.X.ToString("R", CultureInfo.InvariantCulture),
+                                r.AxisEnd.Y.ToString("R", CultureInfo.InvariantCulture)));
                             totalRows++;
                         }
                     }

@@ -67,14 +67,14 @@ namespace ObteVio
                     };
 
                     var rows = TrackerRowGenerator.Generate(
-                        boundary, pitchMeters: 5.0,
+                        boundary, pitchM: 5.0,
                         module: module, metersPerUnit: 1.0,
-                        axisAzimuthDeg: 0.0, terrain: null);
+                        azimuthDeg: 0.0, terrain: null);
 
                     foreach (var r in rows)
                     {
-                        double dx = r.AxisEnd.x - r.AxisStart.x;
-                        double dy = r.AxisEnd.y - r.AxisStart.y;
+                        double dx = r.AxisEnd.X - r.AxisStart.X;
+                        double dy = r.AxisEnd.Y - r.AxisStart.Y;
                         // Straight-line distance between axis endpoints, recorded to compare
                         // against LengthMeters and PhysicalLengthMeters.
                         double euclid = Math.Sqrt(dx * dx + dy * dy);
@@ -87,10 +87,10 @@ namespace ObteVio
                             r.LengthMeters.ToString("R", CultureInfo.InvariantCulture),
                             r.RailOverhangM.ToString("R", CultureInfo.InvariantCulture),
                             r.PhysicalLengthMeters.ToString("R", CultureInfo.InvariantCulture),
-                            r.AxisStart.x.ToString("R", CultureInfo.InvariantCulture),
-                            r.AxisStart.y.ToString("R", CultureInfo.InvariantCulture),
-                            r.AxisEnd.x.ToString("R", CultureInfo.InvariantCulture),
-                            r.AxisEnd.y.ToString("R", CultureInfo.InvariantCulture),
+                            r.AxisStart.X.ToString("R", CultureInfo.InvariantCulture),
+                            r.AxisStart.Y.ToString("R", CultureInfo.InvariantCulture),
+                            r.AxisEnd.X.ToString("R", CultureInfo.InvariantCulture),
+                            r.AxisEnd.Y.ToString("R", CultureInfo.InvariantCulture),
                             euclid.ToString("R", CultureInfo.InvariantCulture));
                         sb.AppendLine(line);
                         totalRows++;

@@ -9,10 +9,10 @@ namespace ObteVio
     public class TrackerRow
     {
         /// <summary>Start of the logical row extent (before overhang), drawing units.</summary>
-        public (double x, double y) AxisStart { get; set; }
+        public (double X, double Y) AxisStart { get; set; }
 
         /// <summary>End of the logical row extent (before overhang), drawing units.</summary>
-        public (double x, double y) AxisEnd { get; set; }
+        public (double X, double Y) AxisEnd { get; set; }
 
         /// <summary>Number of module slots along this row.</summary>
         public int ModuleSlots { get; set; }

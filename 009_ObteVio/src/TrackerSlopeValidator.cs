@@ -175,8 +175,8 @@ namespace ObteVio
             var d = frame.Vertices[3];
             // Axis endpoints are the midpoints of the short edges formed by vertices 0-1 and 2-3;
             // any vertices past the fourth are ignored.
-            var axisStart = ((a.X + b.X) * 0.5, (a.Y + b.Y) * 0.5);
-            var axisEnd = ((c.X + d.X) * 0.5, (c.Y + d.Y) * 0.5);
+            var axisStart = ((a.x + b.x) * 0.5, (a.y + b.y) * 0.5);
+            var axisEnd = ((c.x + d.x) * 0.5, (c.y + d.y) * 0.5);
             double lengthM = Distance(axisStart, axisEnd) * metersPerUnit;
 
             return new TrackerRow

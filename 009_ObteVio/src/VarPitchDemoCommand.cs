@@ -62,12 +62,12 @@ namespace ObteVio
                 double mpu = 1.0;                // metres already
 
                 // Two-by-two grid whose columns hold the left and right elevations, so terrain
-                // slopes only along X. The origin Y of 100 is the top edge of the rectangle.
+                // slopes only along X. The X range 0..100 spans the rectangle.
                 TerrainSlopeQuery Grid(double elevLeft, double elevRight) =>
                     new TerrainSlopeQuery(
                         new[] { elevLeft, elevRight, elevLeft, elevRight },
                         rows: 2, cols: 2,
-                        originX: 0.0, originY: 100.0,
+                        drawingXMin: 0.0, drawingXMax: 100.0,
                         metersPerUnit: mpu);
 
                 double detectE = 0.0;

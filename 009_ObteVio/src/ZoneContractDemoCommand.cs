@@ -207,13 +207,13 @@ namespace ObteVio
 
                 // ---- Compute() end-to-end (I9) ---------------------
                 var computed = ZoneDesignContract.Compute(
-                    name: "Z-compute-end2end",
+                    zoneName: "Z-compute-end2end",
                     totalModules: 47,
                     isSolarEdge: false,
-                    strA: 12, strB: 6,
-                    numInverters: 1,
-                    remainder: 47,
-                    inv1Q: 0, inv1R: 0, inv2Q: 0, inv2R: 0);
+                    12, 6,
+                    1,
+                    47,
+                    0, 0, 0, 0);
                 // Unlike the hand-built contracts, this one is produced by Compute from raw
                 // counts, so the probe also covers how the plans themselves are derived.
                 probes.Add(Capture("P9_compute_end2end", computed));

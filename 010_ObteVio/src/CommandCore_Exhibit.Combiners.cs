@@ -81,7 +81,7 @@ namespace ObteVio
                 }
             }
 
-            PanelsMatrixFullJson matrix = pg.matrixJson;
+            MatrixJson matrix = pg.matrixJson;
             if (matrix?.Rows == null) return result;
 
             // Build seq -> inverter from array-level fields, used as fallback when

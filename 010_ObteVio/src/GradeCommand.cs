@@ -39,7 +39,7 @@ namespace ObteVio
 
             try
             {
-                if (!TerrainUnitsPrompt.TryPromptMetersPerDrawingUnit(ed, out double metersPerUnit, requireExplicitUnits: false))
+                if (!TerrainUnitsPrompt.TryPromptMetersPerDrawingUnit(ed, out double metersPerUnit, false))
                     return;
                 // Scale below 0.5 m per unit is shown as feet, so 0.3048 gives "ft" and 1.0 gives
                 // "m". Every elevation the user sees or types is in drawing units, and every
@@ -193,7 +193,7 @@ namespace ObteVio
                     else
                     {
                         // Manual elevation entry — default to terrain minimum elevation
-                        double termElevMin = hasTerrain ? interpolator!.GetElevationRange().minElev / metersPerUnit : 0.0;
+                        double termElevMin = hasTerrain ? interpolator!.GetElevationRange().Min / metersPerUnit : 0.0;
                         var manOpts = new PromptDoubleOptions($"\nTarget elevation ({unitLabel}) <{termElevMin:F2}>: ")
                         {
                             DefaultValue = termElevMin,
@@ -328,7 +328,7 @@ namespace ObteVio
 
             try
             {
-                if (!TerrainUnitsPrompt.TryPromptMetersPerDrawingUnit(ed, out double metersPerUnit, requireExplicitUnits: false))
+                if (!TerrainUnitsPrompt.TryPromptMetersPerDrawingUnit(ed, out double metersPerUnit, false))
                     return;
                 string unitLabel = metersPerUnit < 0.5 ? "ft" : "m";
 
@@ -370,7 +370,7 @@ namespace ObteVio
 
                     if (manualMode)
                     {
-                        double termElevMin = interpolator!.GetElevationRange().minElev / metersPerUnit;
+                        double termElevMin = interpolator!.GetElevationRange().Min / metersPerUnit;
                         var manOpts = new PromptDoubleOptions($"\nTarget elevation ({unitLabel}) <{termElevMin:F2}>: ")
                         {
                             DefaultValue = termElevMin,

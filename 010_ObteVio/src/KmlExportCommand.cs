@@ -18,7 +18,7 @@ namespace ObteVio
         [CommandMethod("LEAFKMLEXPORT")]
         public void LeafKmlExportCommand()
         {
-            Document doc = Application.DocumentManager.MdiActiveDocument;
+            var doc = Application.DocumentManager.MdiActiveDocument;
             Database db = doc.Database;
             Editor ed = doc.Editor;
 

@@ -238,7 +238,7 @@ namespace ObteVio
                     // this case.
                     KmlBoundaryExporter.WriteKmlFromProjected(
                         new[] { ("F13Poly", (IReadOnlyList<KmlProjectedPoint>)polarVerts) },
-                       centerLat: 90.0, centerLon: 0.0, docName: "F13Doc");
+                       centerLatDeg: 90.0, centerLonDeg: 0.0, documentName: "F13Doc");
                     sb.AppendLine("F13_POLE_GUARD,,,,NO_EXCEPTION_THROWN");
                 }
                 catch (ArgumentException ex)

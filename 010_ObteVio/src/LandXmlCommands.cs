@@ -413,11 +413,11 @@ namespace ObteVio
                 // The same grid is written with both triangulation modes so the two outputs can be
                 // compared side by side.
                 string xmlFixed = TerrainExporter.ToLandXml(interp, "LEAFLANDXMLDEMO",
-                    metersPerDrawingUnit: 1.0, TerrainExporter.TriangulationMode.Fixed);
+                    metersPerUnit: 1.0, TerrainExporter.TriangulationMode.Fixed);
                 File.WriteAllText(fixedPath, xmlFixed, Encoding.UTF8);
 
                 string xmlDelaunay = TerrainExporter.ToLandXml(interp, "LEAFLANDXMLDEMO",
-                    metersPerDrawingUnit: 1.0, TerrainExporter.TriangulationMode.Delaunay);
+                    metersPerUnit: 1.0, TerrainExporter.TriangulationMode.Delaunay);
                 File.WriteAllText(delaunayPath, xmlDelaunay, Encoding.UTF8);
 
                 // The expected counts are fixed to the 21×21 demo grid and must be changed if the

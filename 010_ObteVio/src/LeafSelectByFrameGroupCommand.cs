@@ -88,7 +88,7 @@ namespace ObteVio
             // The name is trimmed; per the message below, matching in the selector is
             // case-insensitive.
             var selector = new ByFrameGroupNameSelector(pr.StringResult.Trim());
-            List<string> panelHandles = selector.Select(groups);
+            List<string> panelHandles = selector.Select(groups, null);
 
             // A missing group is checked before the count, because an unknown name also yields no
             // handles.

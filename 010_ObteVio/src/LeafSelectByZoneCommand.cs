@@ -87,7 +87,7 @@ namespace ObteVio
             }
 
             var selector = new ByZoneNameSelector(pr.StringResult.Trim());
-            List<string> panelHandles = selector.Select(zones);
+            List<string> panelHandles = selector.Select(zones, null);
 
             // A missing zone is checked before the count, because an unknown name also yields no
             // handles.

@@ -164,7 +164,7 @@ namespace ObteVio
             }).ToList();
 
             int cap = opt.CapPerInverter;
-            double bias = opt.FeederTailBias;
+            bool bias = opt.FeederTailBias;
 
             // The total comes back through an out parameter and is not used here.
             double _unusedAssigned;

@@ -21,7 +21,7 @@ namespace ObteVio
                 var props = new DrawingProperties();
                 // When the decision is made without prompting, such as in headless runs, the
                 // result is Proceed or Refuse; only the interactive path reaches the dialog.
-                NecEditionGateAction action = NecEditionGateDecision.Decide(props.Default?.NecEdition, interactive: !App.IsHeadless);
+                NecEditionGateAction action = NecEditionGateDecision.Decide(props.Default?.NecEdition, canShowUi: !App.IsHeadless);
 
                 if (action == NecEditionGateAction.Proceed)
                     return true;

@@ -45,11 +45,11 @@ namespace ObteVio.Commands
             // status counts as cancelled.
             var d = KeepOutClearanceSetting.Decide(current,
                 pr.Status == PromptStatus.OK ? pr.Value : (double?)null,
-                wasCancelled: pr.Status != PromptStatus.OK && pr.Status != PromptStatus.None);
+                cancelled: pr.Status != PromptStatus.OK && pr.Status != PromptStatus.None);
 
             // The setting is written and saved only when Decide says so; the message is shown
             // either way.
-            if (d.ShouldPersist)
+            if (d.Changed)
             {
                 ObteVio.Properties.Settings.Default.InverterKeepOutClearanceL = d.Value;
                 ObteVio.Properties.Settings.Default.Save();

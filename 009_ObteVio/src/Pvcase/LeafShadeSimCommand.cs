@@ -514,7 +514,7 @@ namespace ObteVio.Pvcase
             // below always uses the primary name.
             string commandName = ResolveInvokedCommandName(doc, "LEAFSHADEEXPLAIN", "LEAFSHADOWEXPLAIN");
             using (Telemetry.BeginCommandScope(commandName))
-            using (PerformanceCommandRunner.Begin("LEAFSHADEEXPLAIN", doc, isMutating: false, progress: true))
+            using (PerformanceCommandRunner.Begin("LEAFSHADEEXPLAIN", doc, false, true))
             try
             {
                 if (!PromptShadeExplainTarget(
@@ -575,7 +575,7 @@ namespace ObteVio.Pvcase
                 TerrainGridInterpolator dtm = TrackerCommand.TryReadTerrainInterpolator(
                     db,
                     metersPerUnit,
-                    preferredPoint: null);
+                    null);
                 // Terrain is required here: vegetation heights, fence bases and panel Z all depend
                 // on it.
                 if (dtm == null)
@@ -700,7 +700,7 @@ namespace ObteVio.Pvcase
             if (string.Equals(doc.CommandInProgress, "LEAFSHADECURTAIN", StringComparison.OrdinalIgnoreCase))
                 Telemetry.TrackEvent("LEAFSHADECURTAIN");
             CommandOutcome outcome = CommandOutcome.Start(ShadowCurtainXDataApp);
-            using (PerformanceCommandRunner.Begin(ShadowCurtainXDataApp, doc, isMutating: true, progress: true))
+            using (PerformanceCommandRunner.Begin(ShadowCurtainXDataApp, doc, true, true))
             try
             {
                 // If another command already shows progress, that window is left alone and not
@@ -864,7 +864,7 @@ namespace ObteVio.Pvcase
             DateTime startedUtc = DateTime.UtcNow;
 
             using (Telemetry.BeginCommandScope(ShadeSimXDataApp))
-            using (PerformanceCommandRunner.Begin(ShadeSimXDataApp, doc, isMutating: true, progress: true))
+            using (PerformanceCommandRunner.Begin(ShadeSimXDataApp, doc, true, true))
             try
             {
             // 1. Load terrain (LEAFTOPO), optional LEAFDSM and vegetation masses.
@@ -872,7 +872,7 @@ namespace ObteVio.Pvcase
             TerrainGridInterpolator dtm = TrackerCommand.TryReadTerrainInterpolator(
                 db,
                 metersPerUnit,
-                preferredPoint: null);
+                null);
             TerrainGridInterpolator dsm = TerrainCommand.TryReadDsmInterpolator(db, metersPerUnit);
             List<VegetationSurfaceRegion> vegetation = ReadVegetationSurfaceRegions(db);
             var fences = new List<FenceSurface.FenceSurfaceSegment>();
@@ -1000,7 +1000,7 @@ namespace ObteVio.Pvcase
                 // appended to the name and passed as the available-GPU detail.
                 backendName = "GPU " + gpuFailure;
                 ed.WriteMessage($"\nLEAFSHADESIM: using {backendName}; trace+transfer {traceSeconds:F1}s.");
-                ed.WriteMessage("\n" + ShadeSimBackendLine.Format(gpuAvailable: true, gpuFailure, null));
+                ed.WriteMessage("\n" + ShadeSimBackendLine.Format(true, gpuFailure, null));
             }
             else
             {
@@ -1009,7 +1009,7 @@ namespace ObteVio.Pvcase
                 string reason = gpuSurface == null ? gpuSurfaceFailure : gpuBackendFailure;
                 ed.WriteMessage($"\nLEAFSHADESIM: GPU unavailable ({reason}); " +
                                 $"falling back to CPU workers={workerCount}.");
-                ed.WriteMessage("\n" + ShadeSimBackendLine.Format(gpuAvailable: false, null, reason));
+                ed.WriteMessage("\n" + ShadeSimBackendLine.Format(false, null, reason));
                 UpdateShadeProgress(
                     $"GPU unavailable; running CPU shade trace with {workerCount} worker(s)...",
                     2,
@@ -1019,9 +1019,9 @@ namespace ObteVio.Pvcase
                     panels,
                     sunGrid,
                     composite,
-                    rayStep: rayStepDrawingUnits,
-                    maxRay: maxRayDrawingUnits,
-                    maxWorkers: workerCount);
+                    rayStepDrawingUnits,
+                    maxRayDrawingUnits,
+                    workerCount);
                 traceSeconds = (DateTime.UtcNow - cpuStarted).TotalSeconds;
                 ed.WriteMessage($"\nLEAFSHADESIM: CPU trace completed in {traceSeconds:F1}s.");
             }
@@ -1031,8 +1031,8 @@ namespace ObteVio.Pvcase
 
             // 4. Optional — site-specific TMY (GHI/DNI/DHI) irradiance weighting.
             var siteLoc = TerrainCommand.TryReadSiteLocation(db);
-            string cloudToken = ObteVio.Auth0.Auth0Service.IsAuthenticated
-                ? ObteVio.Auth0.Auth0Service.AccessToken : null;
+            string cloudToken = ObteVio.Auth0Service.IsAuthenticated
+                ? ObteVio.Auth0Service.AccessToken : null;
             UpdateShadeProgress(
                 "Aggregating irradiance-weighted shade results...",
                 3,
@@ -1051,19 +1051,19 @@ namespace ObteVio.Pvcase
                     var tmy = ObteVio.Shading.TmyHourly.Parse(tmyJson);
                     // With no active frame preset, tilt defaults to 0 here but to 15 in the
                     // PVWatts step below.
-                    double tilt = new ObteVio.Panels.FramePresetStore().GetActive()?.TiltDegrees ?? 0.0;
+                    double tilt = new ObteVio.FramePresetStore().GetActive()?.TiltDegrees ?? 0.0;
                     ShadingEngine.AggregateWithTmy<ObteVio.Shading.TmyHourlyRecord>(
                         result,
                         tmy.Hours,
                         h => (h.Utc, h.DniWPerM2, h.DhiWPerM2, h.GhiWPerM2),
                         utc =>
                         {
-                            var sp = ObteVio.SiteFromMap.SunPositionCalculator.Calculate(
+                            var sp = ObteVio.SunPositionCalculator.Calculate(
                                 siteLoc.Value.lat, siteLoc.Value.lon, utc);
                             return (sp.AzimuthDeg, sp.ElevationDeg);
                         },
-                        planeTiltDeg: tilt,
-                        planeAzimuthDeg: 180.0,
+                        tilt,
+                        180.0,
                         albedo: 0.20);
                     ed.WriteMessage($"\nLEAFSHADESIM: POA model = tilted plane (tilt={tilt:F1}° south-facing, albedo=0.20).");
                 }
@@ -1085,15 +1085,15 @@ namespace ObteVio.Pvcase
             {
                 try
                 {
-                    var fp = new ObteVio.Panels.FramePresetStore().GetActive();
+                    var fp = new ObteVio.FramePresetStore().GetActive();
                     // The PVWatts system size is the preset frame kWp times the panel count. If
                     // there is no preset, 40 kWp per panel is assumed.
                     double systemKW = (fp?.FramePowerKWp ?? 40.0) * panelCount;
                     double tilt = fp?.TiltDegrees ?? 15.0;
                     var pv = new ObteVio.SiteFromMap.SiteFromMapClient(null)
                         .FetchPvWattsAsync(siteLoc.Value.lat, siteLoc.Value.lon,
-                            systemKW, tilt, azimuth: 180.0, losses: 14.0,
-                            token: cloudToken)
+                            systemKW, tilt, 180.0, 14.0,
+                            cloudToken)
                         .GetAwaiter().GetResult();
                     if (pv?.outputs != null)
                     {
@@ -2696,7 +2696,7 @@ namespace ObteVio.Pvcase
         {
             if (panelCount <= 300)
             {
-                List<SunAngle> grid = ShadingEngine.MakeSunAngleGrid(10.0, 10.0, 5.0, 85.0, applyBandTaper: true);
+                List<SunAngle> grid = ShadingEngine.MakeSunAngleGrid(10.0, 10.0, 5.0, 85.0, true);
                 return CreateProfile("full", grid, 1.0, 400.0, panelCount);
             }
 
@@ -2704,20 +2704,20 @@ namespace ObteVio.Pvcase
             {
                 // For ≤1500 panels, azimuth coarsens to 15° and the step to 3 m, about 134 probes
                 // per angle.
-                List<SunAngle> grid = ShadingEngine.MakeSunAngleGrid(15.0, 10.0, 5.0, 85.0, applyBandTaper: false);
+                List<SunAngle> grid = ShadingEngine.MakeSunAngleGrid(15.0, 10.0, 5.0, 85.0, false);
                 return CreateProfile("balanced", grid, 3.0, 400.0, panelCount);
             }
 
             if (panelCount <= 5000)
             {
-                List<SunAngle> grid = ShadingEngine.MakeSunAngleGrid(20.0, 15.0, 5.0, 80.0, applyBandTaper: false);
+                List<SunAngle> grid = ShadingEngine.MakeSunAngleGrid(20.0, 15.0, 5.0, 80.0, false);
                 return CreateProfile("large-site", grid, 5.0, 400.0, panelCount);
             }
 
             {
                 // Above 5000 panels, the grid is 30°×20° over a 10–70° band with 10 m steps, 40
                 // probes per angle.
-                List<SunAngle> grid = ShadingEngine.MakeSunAngleGrid(30.0, 20.0, 10.0, 70.0, applyBandTaper: false);
+                List<SunAngle> grid = ShadingEngine.MakeSunAngleGrid(30.0, 20.0, 10.0, 70.0, false);
                 return CreateProfile("very-large-site", grid, 10.0, 400.0, panelCount);
             }
         }

@@ -36,7 +36,7 @@ public class LeafShadingCommand
 /// tails on layer <c>LEAF-PVCASE-SHADOWS</c> behind each tree / station / fence,
 /// using <see cref="ObteVio.Pvcase.ShadeProjection"/>.
 ///
-/// Sun position is computed via <see cref="ObteVio.Core.Energy.SunPositionCalculator"/>.
+/// Sun position is computed via <see cref="ObteVio.SunPositionCalculator"/>.
 /// </summary>
 public sealed class LeafShadingForm : Form
 {
@@ -208,7 +208,7 @@ public sealed class LeafShadingForm : Form
         // come from the time picker, which a preset can set even though the display shows only
         // hours and minutes.
         var dt = new DateTime(d.Year, d.Month, d.Day, t.Hour, t.Minute, t.Second, DateTimeKind.Utc);
-        var sun = ObteVio.Core.Energy.SunPositionCalculator.Calculate(lat, lon, dt);
+        var sun = ObteVio.SunPositionCalculator.Calculate(lat, lon, dt);
         _txtElevation.Text = sun.ElevationDeg.ToString("0.##", CultureInfo.InvariantCulture);
         _txtAzimuth.Text = sun.AzimuthDeg.ToString("0.##", CultureInfo.InvariantCulture);
         _txtDayNight.Text = sun.IsNighttime ? "Night" : "Day";
@@ -330,7 +330,7 @@ public sealed class LeafShadingForm : Form
     /// <summary>
     /// Solar preset selector for the three quick-jump buttons. Each maps to a UTC date
     /// + time read off the table returned by
-    /// <see cref="ObteVio.Core.Energy.SunPositionCalculator.GetSolarTimesUtc"/>.
+    /// <see cref="ObteVio.SunPositionCalculator.GetSolarTimesUtc"/>.
     /// </summary>
     private enum SolarPreset { Sunrise, Noon, Sunset }
 
@@ -340,7 +340,7 @@ public sealed class LeafShadingForm : Form
         double lon = ParseD(_txtLon.Text, -105.0);
         DateTime day = _dpDate.Value.Date;
         var (sunrise, noon, sunset) =
-            ObteVio.Core.Energy.SunPositionCalculator.GetSolarTimesUtc(lat, lon, day);
+            ObteVio.SunPositionCalculator.GetSolarTimesUtc(lat, lon, day);
         DateTime? result = preset switch
         {
             SolarPreset.Sunrise => sunrise,

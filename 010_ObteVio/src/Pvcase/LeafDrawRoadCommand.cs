@@ -39,7 +39,7 @@ namespace ObteVio.Pvcase
             Editor ed = doc.Editor;
 
             using (Test1.Telemetry.Telemetry.BeginCommandScope("LEAFDRAWROAD")) {
-                using (PerformanceCommandRunner.Begin("LEAFDRAWROAD", doc, allowRefresh: true, allowRegister: true)) {
+                using (PerformanceCommandRunner.Begin("LEAFDRAWROAD", doc)) {
             try
             {
                 // ── 1. Gather parameters ─────────────────────────────────────

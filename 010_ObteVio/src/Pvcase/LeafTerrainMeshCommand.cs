@@ -23,7 +23,7 @@ namespace ObteVio.Pvcase
             Editor ed = doc.Editor;
 
             using (Telemetry.BeginCommandScope("LEAFTERRAINMESH"))
-            using (PerformanceCommandRunner.Begin("LEAFTERRAINMESH", doc, prefixReport: true, appendReport: true))
+            using (PerformanceCommandRunner.Begin("LEAFTERRAINMESH", doc))
             {
                 try
                 {

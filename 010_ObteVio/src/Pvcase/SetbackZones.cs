@@ -471,7 +471,7 @@ namespace ObteVio.Pvcase
             if (frame?.Vertices == null) return verts;
 
             foreach (var v in frame.Vertices)
-                verts.Add(new Point2d(v.X, v.Y));
+                verts.Add(new Point2d(v.x, v.y));
             return verts;
         }
 
