@@ -8,7 +8,7 @@ namespace ObteVio.Panels
 {
     // Represents a single panel placement.
     // Relationship: list of panels ↔ list of polylines/block-refs on screen (matched by handle).
-    public class Panel
+    public partial class Panel
     {
         public Panel()
         {

@@ -110,7 +110,7 @@ namespace ObteVio
                         "CloudPieceAcceptToAnswer",
                         new Dictionary<string, string>
                         {
-                            ["group"]   = GridGroupOf(pieceIdx),
+                            ["group"]   = GetPanelGroupNameForPiece(pieceIdx),
                             ["piece"]   = (pieceIdx + 1).ToString(System.Globalization.CultureInfo.InvariantCulture),
                             ["pieces"]  = jsonStrings.Count.ToString(System.Globalization.CultureInfo.InvariantCulture),
                             ["seconds"] = answered.TotalSeconds.ToString("F3", System.Globalization.CultureInfo.InvariantCulture),
@@ -135,7 +135,7 @@ namespace ObteVio
         {
             List<int> outstandingPieces = status.Outstanding.Select(i => batch[i]).ToList();
             string pieceList = string.Join(", ", outstandingPieces.Select(p => p + 1));
-            string groupList = string.Join(", ", outstandingPieces.Select(GridGroupOf).Distinct());
+            string groupList = string.Join(", ", outstandingPieces.Select(GetPanelGroupNameForPiece).Distinct());
             string message = $"\n[Solve] Waiting on cloud piece {pieceList} of {jsonStrings.Count} for {groupList}";
             mWriter.WriteMessage(message);
             ProgressHelper.Update(message.TrimStart('\n'));

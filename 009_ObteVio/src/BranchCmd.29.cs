@@ -89,7 +89,7 @@ namespace ObteVio
                 // Checked before and after the await so a cancel during the request stops before
                 // any parsing or drawing.
                 cancellationToken.ThrowIfCancellationRequested();
-                List<string> result = await SolveBatchWithRetryAsync(inputJsons, cancellationToken);
+                List<string> result = await SolveAsync(null, inputJsons, cancellationToken);
                 cancellationToken.ThrowIfCancellationRequested();
                 TimeSpan cloudDuration = DateTime.UtcNow - cloudSolveStart;
                 // Assumes the combo list has a second entry with at least two values. A shorter

@@ -228,7 +228,7 @@ namespace ObteVio
                 {
                     // Only inter-group aisles go into the JSON; inner-row gaps and tracker margins
                     // are counted and drawn but not exported.
-                    if (al.Kind != AlleyKind.InterGroupAisle) continue;
+                    if (al.Kind != AlleyKind.InterGroup) continue;
                     if (!first) asb.Append(",");
                     first = false;
                     asb.Append(
@@ -246,9 +246,9 @@ namespace ObteVio
             }
             catch { /* best-effort */ }
 
-            int innerRow = alleys.Count(a => a.Kind == AlleyKind.DiscreteInnerRowGap);
-            int interGroup = alleys.Count(a => a.Kind == AlleyKind.InterGroupAisle);
-            int trackerW = alleys.Count(a => a.Kind == AlleyKind.TrackerWestMargin);
+            int innerRow = alleys.Count(a => a.Kind == AlleyKind.InnerRow);
+            int interGroup = alleys.Count(a => a.Kind == AlleyKind.InterGroup);
+            int trackerW = alleys.Count(a => a.Kind == AlleyKind.TrackerRow);
             mWriter.WriteMessage(
                 $"\n\nAlleys detected: {alleys.Count} total  " +
                 $"({innerRow} inner-row, {interGroup} inter-group aisles, {trackerW} tracker)");
@@ -378,10 +378,10 @@ namespace ObteVio
                 else
                 {
                     // Find nearest alley centerlines, by kind.
-                    var (nearestRowGap, distGap) = FindNearestAlleyCenter(p2, alleys, AlleyKind.DiscreteInnerRowGap);
+                    var (nearestRowGap, distGap) = FindNearestAlleyCenter(p2, alleys, AlleyKind.InnerRow);
                     // When no alley of the kind exists, the result is (null, double.MaxValue), so
                     // the distance comparisons below fail rather than match.
-                    var (nearestAisle, distAisle) = FindNearestAlleyCenter(p2, alleys, AlleyKind.InterGroupAisle);
+                    var (nearestAisle, distAisle) = FindNearestAlleyCenter(p2, alleys, AlleyKind.InterGroup);
 
                     // An alley counts as "containing" the point if the
                     // point is within the given distance of its centerline.
@@ -466,7 +466,7 @@ namespace ObteVio
                     pl.AddVertexAt(0, new Point2d(a.StartWorld.X, a.StartWorld.Y), 0, 0, 0);
                     pl.AddVertexAt(1, new Point2d(a.EndWorld.X, a.EndWorld.Y), 0, 0, 0);
                     pl.Layer = DEBUG_LAYER;
-                    if (a.Kind == AlleyKind.InterGroupAisle)
+                    if (a.Kind == AlleyKind.InterGroup)
                     {
                         pl.ColorIndex = COLOR_MAGENTA;
                         // Aisles get a 2-unit width so they stand out over the zero-width

@@ -48,7 +48,7 @@ namespace ObteVio
             // Null-conditional reads let a null module reach Resolve; the module path depends on
             // Resolve reporting "unknown" in that case rather than throwing.
             var moduleElectricals = CableSizingModuleElectricals.Resolve(
-                module?.VpMax, module?.IscA, null, module?.IpMax);
+                module?.VpMax, module?.IscA, null, module?.IpMax, null);
             iscSource = moduleElectricals.IscSource;
             // An "unknown" Isc source means no current can be derived, so both outputs are zeroed
             // and the caller is told the sizing failed.
@@ -60,14 +60,14 @@ namespace ObteVio
             }
 
             var basis = CableSizingModuleElectricals.SizingBasis(
-                moduleElectricals.IscA, moduleElectricals.IscSource);
-            // The panel count passed on is adjusted by the number of parallel strings from the
-            // sizing basis, so the current is not simply moduleCount times a per-module value.
+                moduleElectricals.VmpV, moduleElectricals.IscSource, moduleCount);
+            // The panel count is moduleCount, or the basis count when moduleCount is not
+            // positive; the voltage uses the basis Vmp and the current the resolved Isc.
             var dcTotals = CableSizingModuleElectricals.StringCircuit(
-                CableSizingModuleElectricals.EffectivePanelCount(moduleCount, basis.StringsInParallel),
-                basis.Current135A, moduleElectricals.StringVoltageVmpStcV);
-            continuousCurrentA = dcTotals.ContinuousCurrentA;
-            systemVoltageV = dcTotals.VoltageV;
+                CableSizingModuleElectricals.EffectivePanelCount(moduleCount, basis.PanelsPerString),
+                basis.VmpV, moduleElectricals.IscA);
+            continuousCurrentA = dcTotals.CircuitIsc;
+            systemVoltageV = dcTotals.CircuitVoc;
             return true;
         }
 

@@ -325,7 +325,7 @@ namespace ObteVio
                                         // Colour index 256 gives the new homerun polylines ByLayer
                                         // colour.
                                         Polyline homerunStartPolyline = AddPolyline(tr1, PolylinePts(polyline0), layId, 256, false);
-                                        homerunStartPolyline.ConstantWidth = VisualSize(ModuleVisualElement.HomeRun);
+                                        homerunStartPolyline.ConstantWidth = VisualSize(ModuleVisualElement.HomerunCableWidth);
                                         CableXData homerunStartXData = new CableXData(AppConstants.HomeRunStart, circuitString, stringCable.mHandle, inverterBlockReference.Handle.ToString(), stringTag.mHandle);
                                         if (homerunStartXData.mValid)
                                         {
@@ -336,7 +336,7 @@ namespace ObteVio
                                     if (polyline1 != null)
                                     {
                                         Polyline homerunEndPolyline = AddPolyline(tr1, PolylinePts(polyline1), layId, 256, false);
-                                        homerunEndPolyline.ConstantWidth = VisualSize(ModuleVisualElement.HomeRun);
+                                        homerunEndPolyline.ConstantWidth = VisualSize(ModuleVisualElement.HomerunCableWidth);
                                         CableXData homerunEndXData = new CableXData(AppConstants.HomeRunEnd, circuitString, stringCable.mHandle, inverterBlockReference.Handle.ToString(), stringTag.mHandle);
                                         if (homerunEndXData.mValid)
                                         {
@@ -423,7 +423,7 @@ namespace ObteVio
                     inverterBlockReference = tr.GetObject(blockId, OpenMode.ForRead) as BlockReference;
                     if (inverterBlockReference != null)
                     {
-                        short colorIndex = inverterBlockReference.ColorIndex;
+                        int colorIndex = inverterBlockReference.ColorIndex;
                         inverter = Inverter.CreateFromBlockReference(tr, inverterBlockReference);
                         if (inverter != null)
                         {
@@ -1345,7 +1345,7 @@ namespace ObteVio
                 // The corner point is where the perpendicular meets the axis. The route is
                 // therefore p1 to foot to inverter, not a straight line.
                 Polyline tmpPolyline = AddPolyline(tr, new List<Point2d> { p1, int1.First(), inverterLocation }, layId, color, false);
-                tmpPolyline.ConstantWidth = VisualSize(ModuleVisualElement.HomeRun); 
+                tmpPolyline.ConstantWidth = VisualSize(ModuleVisualElement.HomerunCableWidth); 
                 CableXData cableXData = new CableXData(which, circuit, stringHandle, inverterHandle, stringTagHandle);
                 if (cableXData.mValid)
                 {

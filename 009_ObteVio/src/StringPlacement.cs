@@ -160,10 +160,10 @@ namespace ObteVio
         public void ApplyModuleScale(double moduleScaleDU)
         {
             moduleScaleDU = ModuleScaleResolver.NormalizeScale(moduleScaleDU);
-            mStringWidth = ModuleVisualScale.Size(moduleScaleDU, ModuleVisualElement.StringWidth);
-            mEndBlockHeight = ModuleVisualScale.Size(moduleScaleDU, ModuleVisualElement.StringEndBlockHeight);
+            mStringWidth = ModuleVisualScale.Size(moduleScaleDU, ModuleVisualElement.StringPolylineWidth);
+            mEndBlockHeight = ModuleVisualScale.Size(moduleScaleDU, ModuleVisualElement.StringTagText);
             mEndBlockWidth = mEndBlockHeight * 3.125;
-            mOptimizerBlockScaleDU = ModuleVisualScale.Size(moduleScaleDU, ModuleVisualElement.OptimizerBlockDiameter);
+            mOptimizerBlockScaleDU = ModuleVisualScale.Size(moduleScaleDU, ModuleVisualElement.OptimizerBlock);
         }
 
         static bool LooksLikeAcadHandle(string handle)
@@ -659,7 +659,7 @@ namespace ObteVio
             }
             int panelCount = mSequenceDictionary.Count;
             var mSequencesBefore = mSequences;
-            if (Test1.Electrical.DataContext.StringSequenceLengths.IsAmbiguous(mSequencesBefore, panelCount))
+            if (StringSequenceLengths.IsAmbiguous(mSequencesBefore, panelCount))
             {
                 // Reads indices 0 to 3 of the sequence record directly, so this message assumes
                 // the ambiguity check only reports true for a record with at least four entries.
@@ -668,7 +668,7 @@ namespace ObteVio
             // The record is normalized against the count of sequenced panels. Later code consumes
             // mSequences from the front, one entry per finished string, so this must run before
             // the first length is read.
-            mSequences = Test1.Electrical.DataContext.StringSequenceLengths.Normalize(mSequences, panelCount, out bool wasFlattened);
+            mSequences = StringSequenceLengths.Normalize(mSequences, panelCount, out bool wasFlattened);
             if (wasFlattened)
             {
                 mEd.WriteMessage($"\n[StringPlacement] Read sequence record [{mSequencesBefore[0]}, {mSequencesBefore[1]}, {mSequencesBefore[2]}, {mSequencesBefore[3]}] as {mSequences.Count} string(s) for {panelCount} panels.");

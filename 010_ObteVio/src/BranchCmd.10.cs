@@ -341,7 +341,7 @@ namespace ObteVio
                 mSettings.Save();
 
             }
-            else if (intRes.Status == PromptResultStatus.Default)
+            else if (intRes.Status == PromptResultStatus.None)
             {
                 mPanelsInSequence = mDrawingProperties.Default.PanelsInSequence;
             }
@@ -368,11 +368,11 @@ namespace ObteVio
             var fallback = mSettings.NumPanelsInSequence;
             if (fallback <= 0) fallback = mPanelsInSequence;
             return PanelGroupStringLengthResolver.ResolveWithSource(
-                pgdata?.panelGroupJson?.ModuleSlots,
+                pgdata?.panelGroupJson?.ModuleSlots ?? 0,
                 zoneName,
                 z => mDrawingProperties?.Default?.GetPanelsInSequenceForZone(z) ?? 0,
                 fallback,
-                allowGroupModuleSlotFallback: mInstallationDesign != "Roof");
+                allowTrackerInference: mInstallationDesign != "Roof");
         }
 
         /// <summary>

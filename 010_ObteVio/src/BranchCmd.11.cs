@@ -90,7 +90,7 @@ namespace ObteVio
                             PlaceIslandAndAddedPanels(pgData);
 
                             mStringLength = ResolveGroupStringLength(pgData);
-                            int pv = pgData.matrixJson.Rows.Sum(r => r.Panels.Count(p => p.Code == (int)PanelCharacter.PV));
+                            int pv = pgData.matrixJson.Rows.Sum(r => r.Panels.Count(p => p.Code == (int)MatrixValues.Panel));
                             // If the rule says the stored sequences must be rebuilt, they become
                             // [length, length - 1, string count, 0]. For example, 25 PV panels at
                             // length 12 give ceil(25 / 12) = 3 and [12, 11, 3, 0]. Zero PV panels
@@ -413,7 +413,7 @@ namespace ObteVio
 
                     int pvcells = matrixJson.Rows
                         .SelectMany(r => r.Panels)
-                        .Count(p => p.Code == (int)PanelCharacter.PV);
+                        .Count(p => p.Code == (int)MatrixValues.Panel);
 
                     var stringCombinations = StringComboCalculator.StringComboFunc(stringLength, pvcells);
                     var combo1 = stringCombinations[0];

@@ -39,6 +39,7 @@ namespace ObteVio
         {
             _lastStragglerPieces.Clear();
             _lastAcceptedNoAnswerPieces.Clear();
+            this.jsonStrings = jsonStrings; this.pieceLabels = pieceLabels;
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
             System.Net.ServicePointManager.DefaultConnectionLimit = 75;
             List<int> stringCounts = jsonStrings.Select(new Func<string, int>(GetStringCountFromJson)).ToList();
@@ -71,7 +72,7 @@ namespace ObteVio
             if (cancellationToken.CanBeCanceled)
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                ProgressHelper.RestartDeterminate($"Processing {jsonStrings.Count} pieces ({totalStrings} strings) in {list.Count} batch(es)", totalStrings, (Func<string>)null);
+                ProgressHelper.RestartDeterminate($"Processing {jsonStrings.Count} pieces ({totalStrings} strings) in {list.Count} batch(es)", totalStrings, null);
             }
             else
             {
@@ -80,8 +81,8 @@ namespace ObteVio
             // Slots are written by piece index, not by completion order, so the results line up
             // with the input pieces.
             string[] results = new string[jsonStrings.Count];
-            CloudSolveAcceptedNoAnswerException[] acceptedNoAnswerPieces = new CloudSolveAcceptedNoAnswerException[jsonStrings.Count];
-            Tuple<List<int>, int, List<int>, int>[] truncationInfo = new Tuple<List<int>, int, List<int>, int>[jsonStrings.Count];
+            acceptedNoAnswerPieces = new CloudSolveAcceptedNoAnswerException[jsonStrings.Count];
+            truncationInfo = new Tuple<List<int>, int, List<int>, int>[jsonStrings.Count];
             int stringsProcessed = 0;
             var httpClient = Auth0Service.CreateAuthenticatedClient(new TimeSpan?(TimeSpan.FromMinutes(5.0)));
             try
@@ -95,13 +96,13 @@ namespace ObteVio
                     // All pieces of one batch are posted together and gathered before the next
                     // batch starts. Batches therefore run one after another, and pieces inside a
                     // batch run in parallel.
-                    List<PieceOutcome<HttpResponseMessage>> outcomes = await CloudPieceGather.GatherAsync<HttpResponseMessage>(batch.Count, (piece, ct) => httpClient.PostAsync("https://api.solver.example/api/ml/", new StringContent(jsonStrings[batch[piece]], Encoding.UTF8, "application/json"), ct), cancellationToken, (status) => ReportGatherStatus(status, batch.Count), null);
+                    List<PieceOutcome<HttpResponseMessage>> outcomes = await CloudPieceGather.GatherAsync<HttpResponseMessage>(batch.Count, (piece, ct) => SolveOneAsync(httpClient, piece, batch, ct), cancellationToken, (status) => ReportPieceWait(batch, status), null);
                     foreach (PieceOutcome<HttpResponseMessage> outcome in outcomes)
                     {
                         int pieceIdx = batch[outcome.Piece];
                         // A straggler is reported and skipped. Its result slot stays null and
                         // nothing is read from outcome.Value.
-                        if (outcome.Kind == PieceOutcomeKind.StoppedStraggler)
+                        if (outcome.Kind == PieceOutcomeKind.Straggled)
                         {
                             _lastStragglerPieces.Add(pieceIdx);
                             string strGroup = GetPanelGroupNameForPiece(pieceIdx);
@@ -263,7 +264,7 @@ namespace ObteVio
             // (or empty), so the group is left untouched.
             if (pgdata.panelGroupJson.AddedPanelHandlesList.Count == 0)
             {
-                if (BranchCmd.DetectIslands(pgdata.matrixJson).Count <= 1)
+                if (DetectIslands(pgdata.matrixJson).Count <= 1)
                     return;
             }
 
@@ -467,7 +468,7 @@ namespace ObteVio
                             }
                             else
                             {
-                                Polyline p = ExtractLargestPolylineFromBlock(tr, bRef);
+                                var p = ExtractLargestPolylineFromBlock(tr, bRef);
                                 if (p != null)
                                 {
                                     Panel panel = new Panel(bRef, pgdata.panelDef);
@@ -598,7 +599,7 @@ namespace ObteVio
                 
                 MatrixJson newMatrix = MergeGrids(matrixJson, rows, originalJumperPos, newJumperPos, jumpers.Item3, pgdata.panelGroupJson.InstallationDesign);
 
-                List<List<(int row, int col)>> islandsAfterMerge = BranchCmd.DetectIslands(newMatrix);
+                List<List<(int row, int col)>> islandsAfterMerge = DetectIslands(newMatrix);
                 // If the merge leaves separate islands, the panels outside the largest one go back
                 // into the added list without duplicates, ignoring case. The unmerged matrix is
                 // returned so a later solve places them.

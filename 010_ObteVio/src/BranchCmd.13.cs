@@ -268,7 +268,7 @@ namespace ObteVio
         ///   4. Destination = the new panel of that pair.
         ///   5. Relationship computed from geometric offset between origin and destination centers.
         /// </summary>
-        private (Panel origin, Panel destination, string relationship) GetAutoPanelSelection(
+        private (Panel originalJumper, Panel newJumper, string relationship) GetAutoPanelSelection(
             Transaction tr, PanelGroupData pgdata,
             HashSet<string> existingHandles, List<Panel> newPanels, HashSet<string> newGridIds)
         {
@@ -418,8 +418,8 @@ namespace ObteVio
                 {
                     EntityPickOptions originPickOpts = new EntityPickOptions { Message = "\nSelect jumper ORIGIN from HIGHLIGHTED panels in " + pgdata.name + ": " };
                     originPickOpts.RejectMessage = "\nMust select a panel (BlockReference or Polyline)";
-                    originPickOpts.AllowedClasses.Add(new AllowedEntityClass(typeof(BlockReference), allowDerivedTypes: false));
-                    originPickOpts.AllowedClasses.Add(new AllowedEntityClass(typeof(Polyline), allowDerivedTypes: false));
+                    originPickOpts.AllowedClasses.Add(new AllowedEntityClass(typeof(BlockReference), exactMatch: false));
+                    originPickOpts.AllowedClasses.Add(new AllowedEntityClass(typeof(Polyline), exactMatch: false));
                     // AllowNone lets Enter end the pick. The None result then goes through the
                     // same cancel confirmation as Escape.
                     originPickOpts.AllowNone = true;
@@ -512,8 +512,8 @@ namespace ObteVio
                 {
                     EntityPickOptions destPickOpts = new EntityPickOptions { Message = "\nSelect jumper DESTINATION from HIGHLIGHTED new panels: " };
                     destPickOpts.RejectMessage = "\nMust select a panel (BlockReference or Polyline)";
-                    destPickOpts.AllowedClasses.Add(new AllowedEntityClass(typeof(BlockReference), allowDerivedTypes: false));
-                    destPickOpts.AllowedClasses.Add(new AllowedEntityClass(typeof(Polyline), allowDerivedTypes: false));
+                    destPickOpts.AllowedClasses.Add(new AllowedEntityClass(typeof(BlockReference), exactMatch: false));
+                    destPickOpts.AllowedClasses.Add(new AllowedEntityClass(typeof(Polyline), exactMatch: false));
                     destPickOpts.AllowNone = true;
 
                     EntityPickResult result = mPrompt.GetEntity(destPickOpts);

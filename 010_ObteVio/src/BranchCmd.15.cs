@@ -430,7 +430,7 @@ namespace ObteVio
             // shown and tracked.
             PatternDevicePlacementCmd patternCommand = new PatternDevicePlacementCmd();
             CommandOutcomeReporter.ShowAndTrack(
-                patternCommand.Run("AddAllInverters", message, messageBoxFallback: true));
+                patternCommand.Run("AddAllInverters", message, true));
         }
 
         /// <summary>

@@ -658,7 +658,7 @@ namespace ObteVio
             if (!TryPrepareAssignStringsAuto(blockType, out unassignedStrings, out placedInverters))
                 return;
 
-            ProgressHelper.Show($"Optimizing string assignment for {placedInverters.Count} {blockType}(s)...", showStopButton: true);
+            ProgressHelper.Show($"Optimizing string assignment for {placedInverters.Count} {blockType}(s)...", canCancel: true);
             System.Threading.CancellationToken cancellationToken = ProgressHelper.CancellationToken;
 
             var content = new System.Net.Http.StringContent(

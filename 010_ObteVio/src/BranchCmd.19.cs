@@ -506,7 +506,7 @@ namespace ObteVio
                     // Runs only when there are at least two selected cables; a single cable keeps
                     // its place. numMppt is used as a divisor and array size here, so it must be
                     // positive once the plan has succeeded.
-                    if (modeEnum == StringInverterAssignment.DistributionMode.MpptRoundRobin
+                    if (modeEnum == StringInverterAssignment.DistributionMode.RoundRobin
                         && selectedCables.Count > 1)
                     {
                         List<Cable>[] blocks = new List<Cable>[numMppt];

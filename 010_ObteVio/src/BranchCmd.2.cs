@@ -461,7 +461,7 @@ namespace ObteVio
                                 // ByBlock colour lets the outline take the group colour set on the
                                 // block reference.
                                 entityBounds.Color = Color.FromColorIndex(ColorMethod.ByBlock, 0);
-                                entityBounds.ConstantWidth = VisualSize(ModuleVisualElement.BoundaryStroke);
+                                entityBounds.ConstantWidth = VisualSize(ModuleVisualElement.TrackerOutlineWidth);
                                 // collect forattributes bounds
                                 for (int vtx = 0; vtx < entityBounds.NumberOfVertices; vtx++)
                                 {
@@ -476,7 +476,7 @@ namespace ObteVio
                     }
 
                     // Create attributes sized to the group's extent
-                    double textHeight = VisualSize(ModuleVisualElement.HeaderText);
+                    double textHeight = VisualSize(ModuleVisualElement.PanelGroupLabelText);
                     Point3d nameAlign = insPt;
                     double attRotation = rowAngle;
                     string groupName = $"<Group Name> [{panels.Count}]";

@@ -54,7 +54,7 @@ namespace ObteVio
                 bool syncColors, removeVirtualPanels;
                 // Panels already belonging to a string are blocked from selection, so a panel
                 // cannot end up in two strings.
-                List<Panel> panels = SelectPanels(tr, "\nSelect panels for single string: ", out syncColors, out removeVirtualPanels, panelToStringMap, enablePanelBlocking: true);
+                List<Panel> panels = SelectPanels(tr, "\nSelect panels for single string: ", out syncColors, out removeVirtualPanels, panelToStringMap, useLayerFilter: true);
                 if (panels.Count == 0)
                 {
                     mWriter.WriteMessage("\nNo panels selected. Command cancelled.");
@@ -193,7 +193,7 @@ namespace ObteVio
                 // Select panels while blocking string panels - Multi String 
                 bool syncColors, removeVirtualPanels;
                 // Multi-string selection also requires the selected panels to be contiguous.
-                List<Panel> panels = SelectPanels(tr, $"\nSelect panels for {targetStringLen}-panel strings: ", out syncColors, out removeVirtualPanels, panelToStringMap, enablePanelBlocking: true, requireContiguousSelection: true);
+                List<Panel> panels = SelectPanels(tr, $"\nSelect panels for {targetStringLen}-panel strings: ", out syncColors, out removeVirtualPanels, panelToStringMap, useLayerFilter: true, showStringComboFeedback: true);
 
                 if (panels.Count == 0)
                 {
@@ -407,7 +407,7 @@ namespace ObteVio
                 {
                     mWriter.WriteMessage($"\n*** JSON serialization failed: {serEx.Message}");
                     mWriter.WriteMessage("\nFalling back to cloud API...");
-                    await SolveWithCloudAPI(count, targetStringLen, useSingleString);
+                    await SolveWithCloudAPI(useSingleString, targetStringLen, count);
                     return;
                 }
 
@@ -587,7 +587,7 @@ namespace ObteVio
                     // Close progress dialog only when actually falling back to cloud
                     ProgressHelper.Close();
 
-                    await SolveWithCloudAPI(count, targetStringLen, useSingleString);
+                    await SolveWithCloudAPI(useSingleString, targetStringLen, count);
                     return;
                 }
 
@@ -612,7 +612,7 @@ namespace ObteVio
                     mWriter.WriteMessage($"\nAttempting to solve using cloud API instead...");
 
                     ProgressHelper.Close();
-                    await SolveWithCloudAPI(count, targetStringLen, useSingleString);
+                    await SolveWithCloudAPI(useSingleString, targetStringLen, count);
                     return;
                 }
 
@@ -624,7 +624,7 @@ namespace ObteVio
                     mWriter.WriteMessage($"\nAttempting to solve using cloud API instead...");
 
                     ProgressHelper.Close();
-                    await SolveWithCloudAPI(count, targetStringLen, useSingleString);
+                    await SolveWithCloudAPI(useSingleString, targetStringLen, count);
                     return;
                 }
 
@@ -694,7 +694,7 @@ namespace ObteVio
                 Color tagColor = GetColorFromDescription(mDrawingProperties.Default.TagColor);
 
                 // Create StringPlacement with required parameters
-                StringPlacement sp = new StringPlacement(this, tagColor, placeTags: true, placeStringRects: true);
+                StringPlacement sp = new StringPlacement(this, tagColor, true, true);
 
                //  Get the strings solved and drop them into the drawing.
                sp.ReadSolvedMatrix(mInstallationDesign);

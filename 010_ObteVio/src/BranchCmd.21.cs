@@ -408,7 +408,7 @@ namespace ObteVio
 					}
 
 					// Match the vertices against the panel search index; skip strings that cannot be matched
-					if (!StringRebuildMatch.TryMatch(vertices, (x, y) => SearchPanelConfiguredArray(grid, x, y), out List<string> refs))
+					if (!StringRebuildMatch.TryMatch(vertices, (x, y) => FindPanelNearPoint(new Point2d(x, y), 1.0, grid)?.mHandle, out List<string> refs))
 					{
 						skipped++;
 						continue;

@@ -391,8 +391,8 @@ namespace ObteVio
             {
                 PanelMatrixOrientation.Identity,
                 PanelMatrixOrientation.Rotate180,
-                PanelMatrixOrientation.MirrorTopBottom,
-                PanelMatrixOrientation.MirrorLeftRight
+                PanelMatrixOrientation.FlipRows,
+                PanelMatrixOrientation.FlipCols
             };
 
             var matchOrientation = PanelMatrixOrientation.Identity;
@@ -431,7 +431,7 @@ namespace ObteVio
                 string orientationDescription = matchOrientation switch
                 {
                     PanelMatrixOrientation.Rotate180 => "rotated 180 degrees",
-                    PanelMatrixOrientation.MirrorTopBottom => "mirrored top to bottom",
+                    PanelMatrixOrientation.FlipRows => "mirrored top to bottom",
                     _ => "mirrored left to right"
                 };
                 mWriter.WriteMessage($"\nSolarEdge import: PDF grids are {orientationDescription} relative to the drawing; matching with that orientation.");
@@ -520,9 +520,9 @@ namespace ObteVio
 
                 StringPlacement sp = new StringPlacement(
                     this,
-                    mColor: GetColorFromDescription(mDrawingProperties.Default.TagColor),
-                    mT: true,
-                    mF: true);
+                    GetColorFromDescription(mDrawingProperties.Default.TagColor),
+                    true,
+                    true);
                 sp.ReportFailuresToCaller = true;
                 sp.ReadSolvedMatrix(mInstallationDesign);
 
@@ -803,9 +803,9 @@ namespace ObteVio
 
                         StringPlacement spBridge = new StringPlacement(
                             this,
-                            mColor: GetColorFromDescription(mDrawingProperties.Default.TagColor),
-                            mT: true,
-                            mF: true);
+                            GetColorFromDescription(mDrawingProperties.Default.TagColor),
+                            true,
+                            true);
                         spBridge.ReportFailuresToCaller = true;
                         spBridge.ReadSolvedMatrix(mInstallationDesign);
 

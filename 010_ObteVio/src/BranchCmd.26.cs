@@ -64,12 +64,12 @@ namespace ObteVio
                     {
                         try
                         {
-                            ObteVio.UI.Dialogs.AssignModeChoice assignModeChoice = ObteVio.UI.Dialogs.AssignModeDialog.Prompt(text);
-                            if (assignModeChoice == ObteVio.UI.Dialogs.AssignModeChoice.Cancel)
+                            ObteVio.AssignModeChoice assignModeChoice = ObteVio.AssignModeDialog.Prompt(text);
+                            if (assignModeChoice == ObteVio.AssignModeChoice.Cancelled)
                             {
                                 return;
                             }
-                            useAuto = assignModeChoice == ObteVio.UI.Dialogs.AssignModeChoice.Auto;
+                            useAuto = assignModeChoice == ObteVio.AssignModeChoice.Auto;
                         }
                         catch (System.Exception ex)
                         {

@@ -41,7 +41,7 @@ namespace ObteVio
             // addAllOutcome for null first, since it only exists when addAll is set.
             void TrackAddAllOutcome()
             {
-                addAllOutcome.Track();
+                CommandOutcomeReporter.Track(addAllOutcome);
                 addAllOutcomeShown = true;
             }
 
@@ -83,8 +83,8 @@ namespace ObteVio
                 && !string.Equals(Properties.Settings.Default.InstallationDesign, AppConstants.Roof, StringComparison.OrdinalIgnoreCase))
             {
                 var patternCmd = new PatternDevicePlacementCmd();
-                var patternOutcome = patternCmd.Run("AddAllInverters", track: true);
-                if (patternOutcome.Status == CommandStatus.Success || patternOutcome.Status == CommandStatus.Partial)
+                var patternOutcome = patternCmd.Run("AddAllInverters", null, true);
+                if (patternOutcome.Status == CommandStatus.Succeeded || patternOutcome.Status == CommandStatus.Partial)
                 {
                     // The pattern command's outcome replaces this command's own, so the tracked
                     // result describes what was actually placed.
@@ -108,7 +108,7 @@ namespace ObteVio
             int stringsPerInverter = GetDefaultStringsPerInverter();
             int desiredInverterCount = 1;
             bool states = ObteVio.SiteFromMap.SiteFromMapAutomation.IsEnabled();
-            ZoneAllocation zoneAllocation = null;
+            ZoneAllocationResult zoneAllocation = null;
             string zoneSignature = null;
             SharedAllocation sharedAllocation = null;
             double minRefinedSize = 1.0;
@@ -195,9 +195,9 @@ namespace ObteVio
                             lockDoc = null;
                             return;
                         }
-                        equipmentChoice = equipmentResult.StringResult == "Central" ? EquipmentTypeChoice.L2Central : EquipmentTypeChoice.Combiner;
+                        equipmentChoice = equipmentResult.StringResult == "Central" ? EquipmentTypeChoice.L2Central : EquipmentTypeChoice.L1Local;
                     }
-                    if (equipmentChoice == EquipmentTypeChoice.Cancel)
+                    if (equipmentChoice == EquipmentTypeChoice.Cancelled)
                     {
                         lockDoc.Dispose();
                         lockDoc = null;
@@ -578,7 +578,7 @@ namespace ObteVio
                             // combiner count is forced. It is told whether zone allocation ran.
                             desiredInverterCount = ZoneInverterAllocation.ResolveBlockCount(
                                 desiredInverterCount, zoneAllocation != null,
-                                collectorTargetCount, ref useFixedCount);
+                                collectorTargetCount, out useFixedCount);
                             if (useFixedCount)
                             {
                                 fixedInverterCount = collectorTargetCount;
@@ -888,7 +888,7 @@ namespace ObteVio
                                 var alleys = ObteVio.CombinerPlacement.AlleyDetector.Detect(panelGroupInputs);
                                 int aisleCount = 0;
                                 foreach (var a in alleys)
-                                    if (a.Kind == ObteVio.CombinerPlacement.AlleyKind.Aisle) aisleCount++;
+                                    if (a.Kind == ObteVio.CombinerPlacement.AlleyKind.InterGroup) aisleCount++;
                                 mWriter.WriteMessage($"\nLocal engine: {panelGroupInputs.Count} panel groups, {aisleCount} aisles detected.");
 
                                 // Initial even split of the strings over the fixed box count.
@@ -1008,7 +1008,7 @@ namespace ObteVio
                                 var aisleYs = new List<double>();
                                 foreach (var alley in alleys)
                                 {
-                                    if (alley.Kind != ObteVio.CombinerPlacement.AlleyKind.Aisle) continue;
+                                    if (alley.Kind != ObteVio.CombinerPlacement.AlleyKind.InterGroup) continue;
                                     // An aisle whose mid Y lies within half an aisle width of one
                                     // already seen is counted once. This only affects the logged
                                     // count.
@@ -2112,7 +2112,7 @@ namespace ObteVio
                                     Point3d? matchedInterior = null;
                                     Vector2d insideDirection = Vector2d.YAxis;
                                     double insideRowAngle = 0.0;
-                                    double cloudInteriorBandDepth = VisualSize(ModuleVisualElement.GroupLabelGap);
+                                    double cloudInteriorBandDepth = VisualSize(ModuleVisualElement.PanelGroupLabelText);
                                     double triedBestOutDistance = double.MaxValue;
                                     Point3d cloudInteriorLabeledAnchor = placement3d;
                                     // Slots listed in cloudFailedSlots skip the outline pass and
@@ -2200,7 +2200,7 @@ namespace ObteVio
                                                                 rowAngle = attribute.Rotation;
                                                         }
                                                         double groupHeight = GroupHeaderSize.Fit(
-                                                            VisualSize(ModuleVisualElement.GroupLabelGap),
+                                                            VisualSize(ModuleVisualElement.PanelGroupLabelText),
                                                             BranchCmdCore.GroupHeaderExtent(groupVertices, rowAngle),
                                                             shift);
                                                         Vector2d outward;
@@ -2425,7 +2425,7 @@ namespace ObteVio
                                                     // MPPTs only and then offset into its MPPT range.
                                                     // slotMixed is reused across zones, and mixedLengths
                                                     // keeps any mix found.
-                                                    int[] slotPlan = MpptSlotPlanner.Plan(stringLengths.Skip(offset).Take(zoneSlot.Strings).ToArray(), zoneSlot.MpptCount, stringsPerMppt, ref slotMixed);
+                                                    int[] slotPlan = MpptSlotPlanner.Plan(stringLengths.Skip(offset).Take(zoneSlot.Strings).ToArray(), zoneSlot.MpptCount, stringsPerMppt, out slotMixed);
                                                     mixedLengths |= slotMixed;
                                                     for (int planIndex = 0; planIndex < slotPlan.Length; planIndex++)
                                                     {
@@ -2436,7 +2436,7 @@ namespace ObteVio
                                             }
                                             else
                                             {
-                                                mpptPlan = MpptSlotPlanner.Plan(stringLengths, numMppt, stringsPerMppt, ref mixedLengths);
+                                                mpptPlan = MpptSlotPlanner.Plan(stringLengths, numMppt, stringsPerMppt, out mixedLengths);
                                             }
                                             if (mixedLengths)
                                             {

@@ -473,7 +473,7 @@ namespace ObteVio
                 string cacheKey = pgd.handle ?? pgd.blockObjectId.Handle.ToString();
                 string zoneName = pgd.panelGroupJson?.ElectricalZoneName;
                 (int stringLen, PanelGroupStringLengthSource lengthSource) = ResolveGroupStringLengthWithSource(pgd, zoneName);
-                if (lengthSource != PanelGroupStringLengthSource.Default)
+                if (lengthSource != PanelGroupStringLengthSource.Global)
                 {
                     string sourceText = lengthSource == PanelGroupStringLengthSource.Zone
                         ? "zone \"" + zoneName + "\""
@@ -650,7 +650,7 @@ namespace ObteVio
                 string reusedResponse = null;
                 // Reuse fails when the source response is null or does not fit the target matrix.
                 // The target then stays null and is reported as failed when drawing.
-                if (StringSolvePatternReuse.TryBuildResponseForTarget(solvedJsons[sourceIndex], pgDataList[targetIndex].matrixJson, ref reusedResponse))
+                if (StringSolvePatternReuse.TryBuildResponseForTarget(solvedJsons[sourceIndex], pgDataList[targetIndex].matrixJson, out reusedResponse))
                 {
                     solvedJsons[targetIndex] = reusedResponse;
                     reusedCount++;

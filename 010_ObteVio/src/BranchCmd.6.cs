@@ -291,7 +291,7 @@ namespace ObteVio
                                 mWriter.WriteMessage(
                                     $"\n[SnakeWalk] Local wirer failed: {localEx.Message}. " +
                                     $"Falling back to cloud...");
-                                response = await SnakeWalkerClient.SnakeWalkAsync(token, request);
+                                response = await SnakeWalkerClient.SubmitAsync(request, token);
                             }
                             catch (System.Exception cloudEx)
                             {

@@ -225,7 +225,7 @@ namespace ObteVio
 									// nearFit1 is shared by reference across every polyline in
 									// this loop. Only the first failure reason is kept, for the
 									// summary message.
-									if (pline.IsRectangular() || pline.IsNearRectangular(ref nearFit1, ref fitFailureReason))
+									if (pline.IsRectangular() || pline.IsNearRectangular(out nearFit1, out fitFailureReason))
 									{
 										selectedPanelIds.Add(panString);
 									}
@@ -298,7 +298,7 @@ namespace ObteVio
 										if (pline != null)
 										{
 											// Accept polylines that are rectangular OR near-rectangular
-											if (pline.IsRectangular() || pline.IsNearRectangular(ref nearFit2, ref reason))
+											if (pline.IsRectangular() || pline.IsNearRectangular(out nearFit2, out reason))
 											{
 												PanelDef panelDef = AcadCommandBaseCore.PanelPolylineDefinition(tr, pline, mInstallationDesign);
 

@@ -428,7 +428,7 @@ namespace ObteVio
             // section steps can turn an invalid plan into one that gets applied.
             var applyDecision = AutoFillApplyPolicy.Decide(
                 plan.Valid, plan.Violations, plan.Notes, plan.Trades.Count, plan.Corrections.Count);
-            if (applyDecision == AutoFillApplyDecision.AbortInvalidPlan)
+            if (applyDecision == AutoFillApplyDecision.Abort)
             {
                 // Always dump on abort.
                 try
@@ -462,7 +462,7 @@ namespace ObteVio
                 return result;
             }
 
-            if (applyDecision == AutoFillApplyDecision.AlreadyBalanced)
+            if (applyDecision == AutoFillApplyDecision.NothingToDo)
             {
                 // Nothing is moved: the groups are left as they are.
                 if (plan.Valid)
@@ -481,7 +481,7 @@ namespace ObteVio
                 return result;
             }
 
-            if (applyDecision == AutoFillApplyDecision.ApplyNotesOnly)
+            if (applyDecision == AutoFillApplyDecision.ApplyWithLeftGroups)
             {
                 foreach (var note in plan.Notes) mWriter.WriteMessage("\n" + note);
                 // Say how many groups still need Solve.

@@ -13,7 +13,6 @@ using Stringer;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static ObteVio.MyWizard;
 using Panel = ObteVio.Panels.Panel;
 
 namespace ObteVio

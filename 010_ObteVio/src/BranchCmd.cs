@@ -89,7 +89,7 @@ namespace ObteVio
         // prompt is skipped once. Lets retries get a fresh cloud placement attempt without
         // re-asking the user "place strings smartly" on every retry.
         internal static bool ForceCloudDevicePlacementOnce { get; set; } = false;
-        public BranchCmd(bool debug)
+        public BranchCmd(bool debug = false)
         {
             mDebug = debug;
             // The verbose flag is read from settings each time a BranchCmd is constructed. A
@@ -300,8 +300,8 @@ namespace ObteVio
             double modPlusReduction = PanelGapRule.Effective(base.BranchMaxOffsetOverride, mDrawingProperties.Default.BranchMaxOffset) / 2d * 1.05;
             // Serial block write — AutoCAD objects (BlockReferences, Regions, Lines, etc.) must be
             // added on the main thread. Heavy per-group work already done in parallel above.
-            double pgHeaderHeight = VisualSize(ModuleVisualElement.PanelGroupHeaderSize);
-            double numbersCircleWidth = VisualSize(ModuleVisualElement.NumbersCircleWidth);
+            double pgHeaderHeight = VisualSize(ModuleVisualElement.PanelGroupLabelText);
+            double numbersCircleWidth = VisualSize(ModuleVisualElement.TrackerOutlineWidth);
 
             // Groups are written 20 per transaction. On cancel, the current batch is still
             // committed, so groups already drawn stay in the drawing and their data is saved

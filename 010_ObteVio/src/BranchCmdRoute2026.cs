@@ -204,7 +204,7 @@ namespace ObteVio
             tr.AddNewlyCreatedDBObject(numberAttribute, true);
         }
 
-        private List<List<(int, int, int)>> GroupBridgePanelsByString(List<int> sequences, HashSet<int> bridgeSeqs, List<(int, int, int)> bridgePanels)
+        private List<List<(int seq, int row, int panel)>> GroupBridgePanelsByString(List<int> sequences, HashSet<int> bridgeSeqs, List<(int, int, int)> bridgePanels)
         {
             var groups = new List<List<(int, int, int)>>();
             // Keyed by Item1, the sequence number. A duplicate sequence in bridgePanels makes

@@ -515,7 +515,7 @@ namespace ObteVio
                     List<Point2d> snappedPath = SnapRouteEndpoints(initialPath, finalStart, finalEnd);
 
                     Polyline pl = AddPolyline(tr, snappedPath, feederLayerId, feederColor, false);
-                    pl.ConstantWidth = VisualSize(ModuleVisualElement.TrunkRoute);
+                    pl.ConstantWidth = VisualSize(ModuleVisualElement.HomerunCableWidth);
 
                     CableXData cdFeeder = new CableXData(
                         AppConstants.Feeder,
@@ -730,7 +730,7 @@ namespace ObteVio
                         }
 
                         Polyline pl = AddPolyline(tr, path, feederLayerId, CLR.Magenta, false);
-                        pl.ConstantWidth = VisualSize(ModuleVisualElement.TrunkRoute);
+                        pl.ConstantWidth = VisualSize(ModuleVisualElement.HomerunCableWidth);
 
                         CableXData cd = new CableXData(
                             AppConstants.Feeder,

@@ -219,7 +219,7 @@ namespace ObteVio
                         }
 
                         Polyline pl = AddPolyline(tr, routePoints, feederLayerId, feederColor);
-                        pl.ConstantWidth = VisualSize(ModuleVisualElement.Line);
+                        pl.ConstantWidth = VisualSize(ModuleVisualElement.HomerunCableWidth);
 
                         // The circuit label joins the L1 and L2 numbers, e.g. "F3/1".
                         string circuit = "F"
@@ -341,7 +341,7 @@ namespace ObteVio
             short homerunColor)
         {
             Polyline pl = AddPolyline(tr, RemoveDuplicateRoutePoints(routePoints?.ToList() ?? new List<Point2d>()), homerunLayerId, homerunColor);
-            pl.ConstantWidth = VisualSize(ModuleVisualElement.Line);
+            pl.ConstantWidth = VisualSize(ModuleVisualElement.HomerunCableWidth);
 
             CableXData xdc = new CableXData(
                 which,

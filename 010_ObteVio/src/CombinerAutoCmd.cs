@@ -41,7 +41,7 @@ namespace ObteVio
             using (var progress = new ProgressSession(
                 "LEAFCOMBINERAUTO",
                 "LEAFCOMBINERAUTO - optimizing combiners",
-                allowCancel: true,
+                canCancel: true,
                 renderTarget: ProgressRenderTarget.BranchDialog))
             {
             progress.SetPhase("Step 1 of 5: Checking L1/L2 prerequisites", 1);
@@ -110,9 +110,9 @@ namespace ObteVio
             progress.SetPhase("Step 2 of 5: Reading panel groups", 0);
             progress.SetDetail("Reading solved panel-group data from the drawing.");
             List<PanelGroupData> pgList;
-            // emitDiagnostics writes the reader's own messages to the command line. A read failure
+            // healPositions heals each group's matrix positions as it is read. A read failure
             // ends the command before anything is drawn.
-            try { pgList = ReadAllPanelGroupData(emitDiagnostics: true); }
+            try { pgList = ReadAllPanelGroupData(healPositions: true); }
             catch (System.Exception ex)
             {
                 mWriter.WriteMessage("\nLEAFCOMBINERAUTO: failed to read panel groups: " + ex.Message);

@@ -107,7 +107,7 @@ namespace ObteVio
 
                 try
                 {
-                    Inverter dbInv = DBUtils.GetInverterFromDB(candidate);
+                    var dbInv = DBUtils.GetInverterFromDB(candidate);
                     if (TryParseNominalAcVoltage(dbInv?.nominalACVoltage, out double resolved) && resolved > 0)
                         return resolved;
                 }

@@ -207,9 +207,9 @@ namespace ObteVio
                 {
                     points.Add(pl.GetPoint2dAt(i));
                 }
-                // Every corridor is registered with the same 0.25 tolerance and tagged with its
-                // source layer.
-                router.AddPreferredRoutingCorridor(points, tolerance: 0.25, sourceLayer: pl.Layer);
+                // Every corridor is registered with the same 0.25 cost multiplier and tagged with
+                // its source layer.
+                router.AddPreferredRoutingCorridor(points, 0.25, pl.Layer);
                 count++;
             }
             return count;
@@ -397,7 +397,7 @@ namespace ObteVio
                     pl.AddVertexAt(1, l2.mInsertPt, 0, 0, 0);
                     pl.LayerId = layer;
                     pl.ColorIndex = 6;
-                    pl.ConstantWidth = VisualSize(ModuleVisualElement.Feeder);
+                    pl.ConstantWidth = VisualSize(ModuleVisualElement.HomerunCableWidth);
                     ms.AppendEntity(pl);
                     trans.AddNewlyCreatedDBObject(pl, true);
 
@@ -498,7 +498,7 @@ namespace ObteVio
                     }
                     pl.LayerId = layer;
                     pl.ColorIndex = 6;
-                    pl.ConstantWidth = VisualSize(ModuleVisualElement.Feeder);
+                    pl.ConstantWidth = VisualSize(ModuleVisualElement.HomerunCableWidth);
                     ms.AppendEntity(pl);
                     trans.AddNewlyCreatedDBObject(pl, true);
 

@@ -286,7 +286,7 @@ namespace ObteVio
                     // DeriveRows is used here only for the row count in the message below.
                     int finalRows = LightweightCablingEngine
                         .DeriveRows(finalMeInput, rowFt, arrayLaneFt,
-                            ref laneRowIndices).Count;
+                            out laneRowIndices).Count;
                     var paths2 = paths.Select(path =>
                         path.Select(p => new UtilityCableRouteStore.RoutePoint
                         { X = p.X, Y = p.Y }).ToList()).ToList();

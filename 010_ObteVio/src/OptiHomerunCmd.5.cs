@@ -424,7 +424,7 @@ namespace ObteVio
             double widthScale = 1.0 + Math.Min(3.0, Math.Log10(Math.Max(2, stackCount)));
             // Origin legs are drawn at half the width factor of shared corridors.
             double originWidthScale = originSegment ? 0.75 : 1.5;
-            pl.ConstantWidth = VisualSize(ModuleVisualElement.HomeRunPath) * originWidthScale * widthScale;
+            pl.ConstantWidth = VisualSize(ModuleVisualElement.HomerunCableWidth) * originWidthScale * widthScale;
             mModelSpace.AppendEntity(pl);
             tr.AddNewlyCreatedDBObject(pl, true);
         }

@@ -284,7 +284,7 @@ namespace ObteVio {
                                 dbText.SetDatabaseDefaults();
                                 dbText.LayerId = debugLayId;
                                 dbText.Position = new Point3d(pt.X, pt.Y, 0);
-                                dbText.Height = VisualSize(ModuleVisualElement.Text);
+                                dbText.Height = VisualSize(ModuleVisualElement.StringTagText);
                                 dbText.TextString = text;
                                 dbText.HorizontalMode = TextHorizontalMode.TextCenter;
                                 dbText.VerticalMode = TextVerticalMode.TextVerticalMid;
@@ -416,7 +416,7 @@ namespace ObteVio {
                 pl.AddVertexAt(i, pts[i], 0, 0, 0);
             }
             pl.Closed = closed;
-            pl.ConstantWidth = VisualSize(ModuleVisualElement.HomeRunStroke);
+            pl.ConstantWidth = VisualSize(ModuleVisualElement.HomerunCableWidth);
             mModelSpace.AppendEntity(pl);
             tr.AddNewlyCreatedDBObject(pl, true);
             return pl;
