@@ -319,7 +319,7 @@ namespace ObteVio
             DocumentLock loc = Autodesk.AutoCAD.ApplicationServices.
                 Core.Application.DocumentManager.MdiActiveDocument.LockDocument();
             ObteVioCommands mycommands = new ObteVioCommands();
-            BranchCmd b = new BranchCmd(usernameCheck: false);
+            BranchCmd b = new BranchCmd(debug: false);
             string[] res = b.PanelGroupAddAdditionalPanels(DemoCmd.demoActive);
             loc.Dispose();
             return res;

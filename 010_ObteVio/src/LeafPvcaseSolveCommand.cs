@@ -121,7 +121,7 @@ namespace ObteVio
                         int updatedPanels = ApplyAssignmentsToMatrix(pgDataList, byHandle);
 
                         // Persist back to the drawing.
-                        var writer = new BranchCmd(verbose: false);
+                        var writer = new BranchCmd(debug: false);
                         // Writes every group, including any whose panels were not updated, so
                         // groups without a match are saved with their values unchanged.
                         writer.SaveBlockGroupDataBatch(pgDataList);
