@@ -89,7 +89,7 @@ namespace ObteVio
         // prompt is skipped once. Lets retries get a fresh cloud placement attempt without
         // re-asking the user "place strings smartly" on every retry.
         internal static bool ForceCloudDevicePlacementOnce { get; set; } = false;
-        public BranchCmd(bool debug = false)
+        public BranchCmd(bool debug)
         {
             mDebug = debug;
             // The verbose flag is read from settings each time a BranchCmd is constructed. A
