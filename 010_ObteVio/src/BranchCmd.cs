@@ -300,8 +300,8 @@ namespace ObteVio
             double modPlusReduction = PanelGapRule.Effective(base.BranchMaxOffsetOverride, mDrawingProperties.Default.BranchMaxOffset) / 2d * 1.05;
             // Serial block write — AutoCAD objects (BlockReferences, Regions, Lines, etc.) must be
             // added on the main thread. Heavy per-group work already done in parallel above.
-            double pgHeaderHeight = VisualSize(ModuleVisualElement.PanelGroupHeaderSize);
-            double numbersCircleWidth = VisualSize(ModuleVisualElement.NumbersCircleWidth);
+            double pgHeaderHeight = VisualSize(ModuleVisualElement.PanelGroupLabelText);
+            double numbersCircleWidth = VisualSize(ModuleVisualElement.TrackerOutlineWidth);
 
             // Groups are written 20 per transaction. On cancel, the current batch is still
             // committed, so groups already drawn stay in the drawing and their data is saved
