@@ -19,6 +19,11 @@ namespace Test1.Telemetry
         public static string CurrentCommand { get; set; }
 
         /// <summary>
+        /// Kind of the last placement error of the current command; commands clear it when they start.
+        /// </summary>
+        public static string CurrentPlacementErrorKind { get; set; }
+
+        /// <summary>
         /// Begins a command scope that automatically clears the current command on dispose.
         /// This ensures that exceptions and errors after command completion are not incorrectly
         /// tagged with the previous command name.

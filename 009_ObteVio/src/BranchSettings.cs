@@ -2044,7 +2044,7 @@ namespace ObteVio
                 var data = DBUtils.GetInverterFromDB(cboL2Inverter.Text);
                 if (data != null && !String.IsNullOrEmpty(data.companyName))
                 {
-                    using (var form = new InverterDataForm(data))
+                    using (var form = new InverterDataForm(data, false))
                     {
                         form.ShowDialog();
                     }
@@ -2326,7 +2326,7 @@ namespace ObteVio
                 var data = DBUtils.GetInverterFromDB(cboInverter.Text);
                 if (data != null && !String.IsNullOrEmpty(data.companyName))
                 {
-                    using (var form = new InverterDataForm(data))
+                    using (var form = new InverterDataForm(data, false))
                     {
                         form.ShowDialog();
                     }
@@ -2374,7 +2374,7 @@ namespace ObteVio
                 var data = DBUtils.GetModuleFromDB(cboModule.Text);
                 if (data != null)
                 {
-                    using (var form = new ModuleDataForm(data))
+                    using (var form = new ModuleDataForm(data, false))
                     {
                         form.ShowDialog();
                     }

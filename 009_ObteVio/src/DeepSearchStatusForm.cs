@@ -314,7 +314,7 @@ namespace ObteVio
 
                         // Closing the comparison form any other way leaves the drawing and the job
                         // untouched.
-                        if (comparisonForm.UserChoice == DeepSearchComparisonForm.ComparisonChoice.Accept)
+                        if (comparisonForm.UserChoice == DeepSearchComparisonForm.Choice.Accept)
                         {
                             // Apply improved solution in-place to the existing panel group
                             var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
@@ -355,9 +355,9 @@ namespace ObteVio
                             // panel group; any other value is treated as failure.
                             int updatedCount = CableTransferEngine.ApplyImprovedSolution(
                                 capturedJob.ImprovedResult,
-                                ed != null ? (global::Test1.IMessageWriter)new EditorMessageWriter(ed) : null,
-                                groupHandleAsString: null,
-                                onGroupResolved: (h) => resolvedGroupHandle = h);
+                                ed != null ? (global::ObteVio.IMessageWriter)new EditorMessageWriter(ed) : null,
+                                knownPanelGroupHandle: null,
+                                capturedHandleOut: (h) => resolvedGroupHandle = h);
 
                             if (updatedCount > 0)
                             {

@@ -152,8 +152,8 @@ namespace ObteVio
                 // router can scale them to the drawing units.
                 RoutingOptions opts = TrenchRouting.OptionsForDrawingUnits(
                     (int)db.Insunits,
-                    clearance: 1.0,
-                    gridStep: 5.0);
+                    gridPaddingM: 1.0,
+                    gridStepM: 5.0);
 
                 var result = TrenchRouting.RoutePath(start2d, end2d, obstacles, existingTrenches, opts);
                 // A reported success with no segments is treated as failure because the polyline
@@ -207,7 +207,7 @@ namespace ObteVio
                             new TrenchXData.TrenchXDataFields(1, 1.0, 0.6, "MIXED"));
                         var typedValues = new TypedValue[xdata.Count];
                         for (int i = 0; i < xdata.Count; i++)
-                            typedValues[i] = new TypedValue(xdata[i].Code, xdata[i].Value);
+                            typedValues[i] = new TypedValue(xdata[i].typeCode, xdata[i].value);
                         using (var rb = new ResultBuffer(typedValues))
                         {
                             // XData is set after the polyline is appended to the database.
@@ -381,8 +381,8 @@ namespace ObteVio
                     if (ang > worstAngleDeg) worstAngleDeg = ang;
                 }
                 bool bendOk = BendRadiusValidator.IsValid(
-                    worstAngleDeg, outerDiameterMm: 12.0,
-                    standard: BendRadiusStandard.NEC_LowVoltageMultiCoreGt2AWG);
+                    worstAngleDeg, conductorDiameterMm: 12.0,
+                    standard: BendRadiusStandard.Nec300_34_PowerLowVoltage);
 
                 using (var t = db.TransactionManager.StartTransaction())
                 {

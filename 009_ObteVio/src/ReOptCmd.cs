@@ -65,18 +65,18 @@ namespace ObteVio
 
             var pmax = ReoptProjectFacts.ResolvePmax(catalogPmax, settings.Pmp, settings.Imp, settings.Vmp);
             // Example: 240 panels x 400 W gives 96.0 kW DC.
-            totalPower = ReoptProjectFacts.DcKw(totalPanels, pmax.watts);
+            totalPower = ReoptProjectFacts.DcKw(totalPanels, pmax.Pmax);
             string scheme = string.Format(
                 CultureInfo.InvariantCulture,
                 "\nReOpt size: {0} string(s), {1} panel(s) x {2:F1} W ({3}) = {4:F1} kW DC.",
                 parsed,
                 totalPanels,
-                pmax.watts,
-                pmax.source,
+                pmax.Pmax,
+                pmax.Source,
                 totalPower);
             // The catalog warning is appended whenever the rated power came from any source other
             // than the module catalog.
-            if (pmax.source != "module-catalog")
+            if (pmax.Source != "module-catalog")
                 scheme += " The module catalog has no rated power for this module.";
             mDoc.Editor.WriteMessage(scheme);
             if (unknownCount > 0)

@@ -165,7 +165,8 @@ namespace ObteVio
         InstallerLaunched,
         BrowserOpened,
         Cancelled,
-        Failed
+        Failed,
+        RequiresUserRemoval
     }
 
     internal enum UpdateLoadState

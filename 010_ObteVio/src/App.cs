@@ -201,7 +201,7 @@ namespace ObteVio
                 // the interactive gate below.
                 BranchSurfaceGate.Initialize(
                     headless: true,
-                    automationContext: IsAutomationContext,
+                    automation: IsAutomationContext,
                     () => Auth0Service.HasActiveSubscription);
                 try
                 {
@@ -338,7 +338,7 @@ namespace ObteVio
                 }
                 BranchSurfaceGate.Initialize(
                     headless: IsHeadless,
-                    automationContext: IsAutomationContext,
+                    automation: IsAutomationContext,
                     () =>
                     {
                         // Picks up a Branch entitlement stored by the Studio/Auth0 login after the

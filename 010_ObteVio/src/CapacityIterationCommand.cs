@@ -247,12 +247,12 @@ namespace ObteVio
                 // CapacityRange construction is inside the try block, so range validation that
                 // throws ArgumentException becomes a Failure message instead of an exception.
                 CapacityRange gcr = new CapacityRange(
-                    min: settings.GcrMinValue,
-                    max: settings.GcrMaxValue,
+                    minValue: settings.GcrMinValue,
+                    maxValue: settings.GcrMaxValue,
                     count: settings.GcrCount);
                 CapacityRange tilt = new CapacityRange(
-                    min: settings.TiltMinDeg,
-                    max: settings.TiltMaxDeg,
+                    minValue: settings.TiltMinDeg,
+                    maxValue: settings.TiltMaxDeg,
                     count: settings.TiltCount);
 
                 List<ScenarioResult> results = CapacityIterationCalculator.Enumerate(
@@ -336,7 +336,7 @@ namespace ObteVio
 
             // There are exactly 12 fields: the header plus 11 values. Adding a setting means
             // changing the count here, the parse indices, and the header version together.
-            string[] parts = encoded.Split(',', StringSplitOptions.None);
+            string[] parts = encoded.Split(new[] { ',' }, StringSplitOptions.None);
             if (parts.Length != 12 || parts[0] != EncodeHeader)
             {
                 throw new FormatException(

@@ -57,11 +57,11 @@ namespace ObteVio
                 };
 
                 // GCR sweep [0.30, 0.50] x 5, tilt sweep [20, 50] x 2.
-                CapacityRange gcrRange = new CapacityRange(min: 0.30, max: 0.50, count: 5);
+                CapacityRange gcrRange = new CapacityRange(minValue: 0.30, maxValue: 0.50, count: 5);
                 // With count 2, the sweep takes only the endpoints 20 and 50 if count includes
                 // both ends. Together with 5 GCR steps, that gives a grid of 10 combinations, well
                 // under the cap of 100.
-                CapacityRange tiltRange = new CapacityRange(min: 20.0, max: 50.0, count: 2);
+                CapacityRange tiltRange = new CapacityRange(minValue: 20.0, maxValue: 50.0, count: 2);
 
                 List<ScenarioResult> results = CapacityIterationCalculator.Enumerate(
                     boundary, module, gcrRange, tiltRange, 100);

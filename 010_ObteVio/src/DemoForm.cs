@@ -319,7 +319,7 @@ namespace ObteVio
             DocumentLock loc = Autodesk.AutoCAD.ApplicationServices.
                 Core.Application.DocumentManager.MdiActiveDocument.LockDocument();
             ObteVioCommands mycommands = new ObteVioCommands();
-            BranchCmd b = new BranchCmd(usernameCheck: false);
+            BranchCmd b = new BranchCmd(debug: false);
             string[] res = b.PanelGroupAddAdditionalPanels(DemoCmd.demoActive);
             loc.Dispose();
             return res;
@@ -513,7 +513,7 @@ namespace ObteVio
             var cmdBase = new AcadCommandBase();
             for (int elapsed = 0; elapsed < timeout; elapsed += interval)
             {
-                DemoCmd.stringsAdded = cmdBase.GetStrings(includeAllStrings: true, numLabelDisplayDecimals: null, secondStringStandard: false).Count;
+                DemoCmd.stringsAdded = cmdBase.GetStrings(includeAllStrings: true, inverterNumber: null, demo: false).Count;
                 if (DemoCmd.stringsAdded > 0)
                 {
                     return;

@@ -235,7 +235,7 @@ namespace ObteVio
                             br,
                             isL2: true,
                             typeKey: candidate.TypeKey,
-                            blockName: candidate.BlockName,
+                            sourceBlockName: candidate.BlockName,
                             hardware: candidate.Hardware);
                         // The block is registered with the live document handler inside the same
                         // transaction, while it is open for write.
@@ -660,8 +660,8 @@ namespace ObteVio
             {
                 // A zero handle means there is no usable main window. In that case the dialog
                 // opens without an owner.
-                nint handle = Autodesk.AutoCAD.ApplicationServices.Core.Application.MainWindow?.Handle ?? nint.Zero;
-                return handle == nint.Zero ? null : new WindowHandle(handle);
+                nint handle = Autodesk.AutoCAD.ApplicationServices.Core.Application.MainWindow?.Handle ?? IntPtr.Zero;
+                return handle == IntPtr.Zero ? null : new WindowHandle(handle);
             }
             catch
             {

@@ -396,9 +396,9 @@ namespace ObteVio
                 }
                 try
                 {
-                    // setActive is true, so the combo is rebuilt around whichever preset the store
+                    // The combo is rebuilt around whichever preset the store
                     // now marks active.
-                    int n = _store.ImportFromFile(dlg.FileName, append: append, setActive: true);
+                    int n = _store.ImportFromFile(dlg.FileName, append: append);
                     // Edits in the current working copy that were not saved are discarded by this
                     // reload.
                     ReloadPresetCombo(_store.GetActive().Name);

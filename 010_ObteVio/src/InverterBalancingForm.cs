@@ -726,7 +726,7 @@ namespace ObteVio
 
             using (mDoc.LockDocument())
             {
-                var swapper = new BranchCmd(isHypothetical: false);
+                var swapper = new BranchCmd(debug: false);
 
                 using (Transaction tr = mDb.TransactionManager.StartTransaction())
                 {
@@ -961,7 +961,7 @@ namespace ObteVio
             {
                 using (Transaction tr = mDb.TransactionManager.StartTransaction())
                 {
-                    var swapper = new BranchCmd(isHypothetical: false);
+                    var swapper = new BranchCmd(debug: false);
 
                     // Revert in reverse order (LIFO)
                     for (int i = 0; i < count; i++)
@@ -1257,7 +1257,7 @@ namespace ObteVio
             {
                 using (Transaction tr = mDb.TransactionManager.StartTransaction())
                 {
-                    var swapper = new BranchCmd(isHypothetical: false);
+                    var swapper = new BranchCmd(debug: false);
                     // All batch swaps go into one transaction. The suggestions were computed
                     // against the state before the batch, so the analyzer is expected to return
                     // non-conflicting pairs. Each swap is recorded as it is applied, so history

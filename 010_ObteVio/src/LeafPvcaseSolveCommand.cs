@@ -52,7 +52,7 @@ namespace ObteVio
                         var runner = new CombinerAutoCmd();
                         // Reads silently; an empty or null result is reported once below rather
                         // than by the reader.
-                        List<PanelGroupData> pgDataList = runner.ReadAllPanelGroupData(silent: true);
+                        List<PanelGroupData> pgDataList = runner.ReadAllPanelGroupData();
                         if (pgDataList == null || pgDataList.Count == 0)
                         {
                             ed.WriteMessage("\nLEAFPVCASESOLVE: no panel groups found in the drawing. " +
@@ -95,7 +95,7 @@ namespace ObteVio
                             {
                                 l2List.Add(new L2Snapshot(
                                     number: inv.mNumber,
-                                    position: new ObteVio.CombinerPlacement.XY(inv.mInsertPt.X, inv.mInsertPt.Y),
+                                    insertPt: new ObteVio.CombinerPlacement.XY(inv.mInsertPt.X, inv.mInsertPt.Y),
                                     handle: inv.mHandle));
                             }
                         }
@@ -121,7 +121,7 @@ namespace ObteVio
                         int updatedPanels = ApplyAssignmentsToMatrix(pgDataList, byHandle);
 
                         // Persist back to the drawing.
-                        var writer = new BranchCmd(verbose: false);
+                        var writer = new BranchCmd(debug: false);
                         // Writes every group, including any whose panels were not updated, so
                         // groups without a match are saved with their values unchanged.
                         writer.SaveBlockGroupDataBatch(pgDataList);

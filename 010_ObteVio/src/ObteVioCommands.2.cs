@@ -368,7 +368,7 @@ namespace ObteVio
             {
                 // The performance scope is disposed on every exit, including early returns for
                 // login or missing hardware.
-                using var command = BeginPerformanceCommand("Homeruns", recompute: true, cache: true);
+                using var command = BeginPerformanceCommand("Homeruns", bulkDrawingMode: true, regenOnDispose: true);
                 Test1.Telemetry.Telemetry.TrackEvent("Homeruns");
                 if (!checkAuthentication())
                 {
@@ -443,7 +443,7 @@ namespace ObteVio
             var outcome = CommandOutcome.Start("HomerunsAuto");
             try
             {
-                using var command = BeginPerformanceCommand("HomerunsAuto", recompute: true, cache: true);
+                using var command = BeginPerformanceCommand("HomerunsAuto", bulkDrawingMode: true, regenOnDispose: true);
                 Test1.Telemetry.Telemetry.TrackEvent("HomerunsAuto");
                 if (!checkAuthentication())
                 {
@@ -525,7 +525,7 @@ namespace ObteVio
             var outcome = CommandOutcome.Start("HomerunAdjust");
             try
             {
-                using var command = BeginPerformanceCommand("HomerunAdjust", recompute: true, cache: true);
+                using var command = BeginPerformanceCommand("HomerunAdjust", bulkDrawingMode: true, regenOnDispose: true);
                 Test1.Telemetry.Telemetry.TrackEvent("HomerunAdjust");
                 if (!checkAuthentication())
                 {

@@ -376,7 +376,7 @@ namespace ObteVio
                 // the command, not from anything BranchCmd returns. For example, 12 strings before
                 // and 14 after reports 2 new strings.
                 var before = PvcaseParityElectricalStatus.ReadCurrentDrawing();
-                var cmd = new BranchCmd(write: false);
+                var cmd = new BranchCmd(debug: false);
                 cmd.AddSingleString();
                 var after = PvcaseParityElectricalStatus.ReadCurrentDrawing();
                 var evidence = new Dictionary<string, int>
@@ -464,7 +464,7 @@ namespace ObteVio
                 // Counts follow the same before/after rule as SingleString. A count increase is
                 // the only success signal.
                 var before = PvcaseParityElectricalStatus.ReadCurrentDrawing();
-                var cmd = new BranchCmd(write: false);
+                var cmd = new BranchCmd(debug: false);
                 cmd.AddMultiString();
                 var after = PvcaseParityElectricalStatus.ReadCurrentDrawing();
                 var evidence = new Dictionary<string, int>
@@ -547,7 +547,7 @@ namespace ObteVio
                 // AddString runs the same AddMultiString path as MultiString. It differs only in
                 // its messages and its suggested follow-up command.
                 var before = PvcaseParityElectricalStatus.ReadCurrentDrawing();
-                var cmd = new BranchCmd(write: false);
+                var cmd = new BranchCmd(debug: false);
                 cmd.AddMultiString();
                 var after = PvcaseParityElectricalStatus.ReadCurrentDrawing();
                 var evidence = new Dictionary<string, int>
@@ -608,7 +608,7 @@ namespace ObteVio
                 // doc is not null-checked here, unlike in the other string commands.
                 if (!IsHardwareConfigured(doc.Editor)) { return; }
 
-                var cmd = new BranchCmd(write: false);
+                var cmd = new BranchCmd(debug: false);
                 cmd.FlipString();
             }
             finally

@@ -15,7 +15,6 @@ using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
 using System.Text;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
-using View = Autodesk.AutoCAD.DatabaseServices.View;
 using Path = System.IO.Path;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
@@ -181,7 +180,7 @@ namespace ObteVio
 
                     // --- 4. Run the slice-1 placer (pure C#) ---
                     double distMaxMM = minAssumedDiag; // generous adjacency radius
-                    Dictionary<string, List<string>> adj =
+                    IReadOnlyDictionary<string, PanelNode> adj =
                         StringMidpointPlacer.BuildAdjacencyByProximity(candidates, distMaxMM);
                     MidpointPlacementResult pr =
                         StringMidpointPlacer.FindMidpointString(adj, handleP1, handleP2);
@@ -191,16 +190,16 @@ namespace ObteVio
                         string why;
                         switch (pr.Status)
                         {
-                            case MidpointPlacementStatus.LayerMismatch:
+                            case MidpointPlacementStatus.DifferentGroups:
                                 why = $"endpoints in different groups (layer mismatch)";
                                 break;
                             case MidpointPlacementStatus.NoPath:
                                 why = $"no adjacency path between endpoints (panels not contiguous)";
                                 break;
-                            case MidpointPlacementStatus.PathTooShort:
+                            case MidpointPlacementStatus.TraversalTooShort:
                                 why = $"path too short - use SingleString for 2-panel selections";
                                 break;
-                            case MidpointPlacementStatus.EndpointNotFound:
+                            case MidpointPlacementStatus.EndpointMissing:
                                 why = $"endpoint not in candidate map (try widening selection)";
                                 break;
                             default:

@@ -94,7 +94,7 @@ namespace ObteVio
                     doc.Editor.WriteMessage("\n🔐 Opening browser for login...\n");
 
                     progress = new ProgressSession("LEAFLOGIN", "LEAFLOGIN - waiting for OAuth consent",
-                        autoCloseOnComplete: true, renderTarget: ProgressRenderTarget.None);
+                        canCancel: true, renderTarget: ProgressRenderTarget.None);
                     AuthResult result = await Auth0Service.LoginAsync(progress);
 
                     if (result.Success)
@@ -200,7 +200,7 @@ namespace ObteVio
 
                 if (!checkAuthentication())
                 {
-                    outcome.Fail("LEAFCOMBINERAUTO did not run: login required.", instruction: "Authenticate first, then rerun LEAFCOMBINERAUTO.", failedCommand: "LEAFLOGIN");
+                    outcome.Fail("LEAFCOMBINERAUTO did not run: login required.", detail: "Authenticate first, then rerun LEAFCOMBINERAUTO.", suggestedNextCommand: "LEAFLOGIN");
                     return;
                 }
                 // NEC edition gate

@@ -458,8 +458,8 @@ namespace ObteVio
                         layers = PaletteController.ReadLayerNames(doc.Database);
                     }
                 }
-                PlanFlow flow = RooftopOnlyCommandGuard.EffectiveFlow(
-                    canonical, p != null ? p.CurrentFlowType : FlowType.None, dJson, layers);
+                FlowType? flow = RooftopOnlyCommandGuard.EffectiveFlow(
+                    canonical, p != null ? p.CurrentFlowType : default(FlowType), dJson, layers);
                 if (!RooftopOnlyCommandGuard.Refuses(flow))
                     return false;
                 doc.Editor.WriteMessage(RooftopOnlyCommandGuard.RefusalMessage(command));
@@ -680,7 +680,8 @@ namespace ObteVio
         }
 
         #region Leaf Combiner Tool
-        [CommandMethod("ObteVio", "LEAFCOMBINERAUTO", "LEAFCOMBINERAUTO", CommandFlags.Modal)]
+        // Left out of the build: LEAFCOMBINERAUTO is ObteVioCommands.9.cs's CombinerAutoCmd; this copy calls a combiner orchestrator subsystem that no part holds.
+#if LEAFCOMBINERAUTO_ORCHESTRATOR
         public async void LeafCombinerAutoCmd()
         {
             using IDisposable commandScope =
@@ -858,6 +859,7 @@ namespace ObteVio
                 Test1.Telemetry.Telemetry.TrackException(ex, "Commands.LEAFCOMBINERAUTO");
             }
         }
+#endif
         #endregion
 
         #region Leaf Adopt L2 Inverters (fixed-count inverter migration)

@@ -885,8 +885,8 @@ namespace ObteVio
          // AC-DISC
          if (inverterData != null)
          {
-            double maxV = ObteVio.CableSizing.CableSizingRefusalText.ParseCatalogDouble(inverterData.nominalACVoltage);
-            double maxA = ObteVio.CableSizing.CableSizingRefusalText.ParseCatalogDouble(inverterData.maxACCurrent);
+            double maxV = SafeParseDouble(inverterData.nominalACVoltage);
+            double maxA = SafeParseDouble(inverterData.maxACCurrent);
             // Breaker sized at 125% of max AC current and rounded up to the next standard size. 32
             // A gives 40 A, which picks 40. Above 200 A the raw value is rounded up instead.
             double ocpdA = maxA * 1.25;

@@ -119,7 +119,7 @@ namespace ObteVio
                     // could not be removed — which is the blocked state, not a warning.
                     ProgramFilesCopy = retirement.Blocked
                         ? ProgramFilesCopyOutcome.MigrationBlocked
-                        : ProgramFilesCopyOutcome.Retired,
+                        : ProgramFilesCopyOutcome.Succeeded,
                     MissingYears = new List<int>(retirement.MissingYears).ToArray(),
                     AtUtc = DateTime.UtcNow
                 };

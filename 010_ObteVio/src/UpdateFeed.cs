@@ -154,13 +154,13 @@ namespace ObteVio
                     tag: tag,
                     version: version,
                     name: StringValue(root["name"]) ?? tag,
-                    body: StringValue(root["body"]) ?? "",
-                    htmlUrl: AllowedUrl(StringValue(root["html_url"]), source),
+                    notes: StringValue(root["body"]) ?? "",
+                    releasePageUrl: AllowedUrl(StringValue(root["html_url"]), source),
                     msiUrl: msiUrl,
-                    workspaceUrl: workspaceUrl,
+                    updateZipUrl: workspaceUrl,
                     source: source,
                     msiDigest: msiDigest,
-                    workspaceDigest: workspaceDigest);
+                    updateZipDigest: workspaceDigest);
             }
             catch (Exception)
             {

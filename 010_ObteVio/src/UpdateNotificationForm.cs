@@ -534,7 +534,7 @@ namespace ObteVio
             {
                 // A null _afterStaging means the per-user bundle path was taken, and that path
                 // always offers a restart.
-                case UpdateAttemptState.DirectZipUpdate:
+                case UpdateAttemptState.VerifiedZipStaged:
                     UserChoice = Choice.Download;
                     if (_afterStaging == null || _afterStaging.ShowRestart)
                     {
@@ -546,8 +546,8 @@ namespace ObteVio
                     }
                     break;
 
-                case UpdateAttemptState.LaunchInstaller:
-                case UpdateAttemptState.OpenBrowser:
+                case UpdateAttemptState.InstallerLaunched:
+                case UpdateAttemptState.BrowserOpened:
                     UserChoice = Choice.Download;
                     ShowCloseState();
                     break;
@@ -563,7 +563,7 @@ namespace ObteVio
             // For a direct ZIP update, the staging decision's text wins. Without one, the message
             // depends on whether Program Files holds a loader for this plugin year. All other
             // states show the attempt's own message.
-            SetStatusMessage(AttemptResult.State == UpdateAttemptState.DirectZipUpdate
+            SetStatusMessage(AttemptResult.State == UpdateAttemptState.VerifiedZipStaged
                 ? _afterStaging != null
                     ? _afterStaging.StatusText
                     : (UpdatePayloadPlan.ProgramFilesHasLoader(

@@ -11,7 +11,6 @@ using System.Data;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
-using static ObteVio.NewProject;
 using Application = Autodesk.AutoCAD.ApplicationServices.Application;
 using Exception = System.Exception;
 using Line = Autodesk.AutoCAD.DatabaseServices.Line;

@@ -124,7 +124,7 @@ namespace ObteVio.ScriptHostPlugin
                     paths,
                     now,
                     new PluginTenantProvider());
-                ToolSyncScheduler.Start(client, catalog, current);
+                ToolSyncScheduler.Start(client, catalog, current, null);
             }
             catch (Exception ex)
             {

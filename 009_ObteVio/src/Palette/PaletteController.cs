@@ -8,7 +8,7 @@ using Autodesk.AutoCAD.Runtime;
 
 namespace ObteVio.Palette
 {
-    public class PaletteController
+    public partial class PaletteController
     {
         static readonly string[] RooftopLayerSignatures = { "C-ELECTRIC-ROOFTOP", "LEAF-ROOFTOP-", "LEAF-PVCASE-ROOFTOP-" };
         static readonly string[] GroundLayerSignatures = { "LEAF-TRACKERS", "LEAF-PVCASE-GROUNDMOUNT-", "LEAF-PVCASE-ROAD", "LEAF-PVCASE-SHADING-", "LEAF-PVCASE-SHADOWS" };

@@ -125,7 +125,7 @@ namespace ObteVio.AutoCadWebBridge
                         if (tackHandle != null) writtenHandles.Add(tackHandle);
                         continue;
                     }
-                    if (op.Kind == LeafPlanOpKind.RemoveEntity)
+                    if (op.Kind == LeafPlanOpKind.Remove)
                     {
                         // Handles arrive as hex text; a malformed one throws a FormatException,
                         // which also aborts the whole plan.
@@ -156,14 +156,14 @@ namespace ObteVio.AutoCadWebBridge
                         removed.Erase();
                         continue;
                     }
-                    if (op.Kind != LeafPlanOpKind.AddPolyline &&
-                        op.Kind != LeafPlanOpKind.AddClosedPolyline &&
+                    if (op.Kind != LeafPlanOpKind.AddOpen &&
+                        op.Kind != LeafPlanOpKind.Add &&
                         op.Kind != LeafPlanOpKind.AddLine)
                         throw new InvalidOperationException("plan_op_not_supported");
                     var layerId = EnsureLayer(database, transaction, op.Layer);
                     Entity entity;
-                    if (op.Kind == LeafPlanOpKind.AddPolyline ||
-                        op.Kind == LeafPlanOpKind.AddClosedPolyline)
+                    if (op.Kind == LeafPlanOpKind.AddOpen ||
+                        op.Kind == LeafPlanOpKind.Add)
                     {
                         // Normal and Points are assumed present for polyline ops; a null here
                         // throws and aborts the plan.
@@ -180,7 +180,7 @@ namespace ObteVio.AutoCadWebBridge
                             for (var index = 0; index < points.Count; index++)
                                 polyline.AddVertexAt(index,
                                     new Autodesk.AutoCAD.Geometry.Point2d(points[index][0], points[index][1]), 0, 0, 0);
-                            polyline.Closed = op.Kind == LeafPlanOpKind.AddClosedPolyline;
+                            polyline.Closed = op.Kind == LeafPlanOpKind.Add;
                         }
                         catch
                         {

@@ -41,19 +41,19 @@ namespace ObteVio.AutoCadWebBridge
                         createdHandle = entity.Handle.ToString().ToUpperInvariant();
                     }
                     return true;
-                case LeafPlanOpKind.SetPolyline:
-                case LeafPlanOpKind.Draw:
-                case LeafPlanOpKind.SetLayer:
-                case LeafPlanOpKind.MoveCircle:
-                case LeafPlanOpKind.MoveArc:
+                case LeafPlanOpKind.SetPoints:
+                case LeafPlanOpKind.Transform:
+                case LeafPlanOpKind.Relayer:
+                case LeafPlanOpKind.SetCircle:
+                case LeafPlanOpKind.SetArc:
                     var target = Resolve(op, database, transaction, model);
-                        if (op.Kind == LeafPlanOpKind.SetLayer)
+                        if (op.Kind == LeafPlanOpKind.Relayer)
                         {
                             var layer = AutoCadHostCommandTarget.EnsureLayer(database, transaction, op.Layer);
                             target.UpgradeOpen();
                             target.LayerId = layer;
                     }
-                    else if (op.Kind == LeafPlanOpKind.SetPolyline || op.Kind == LeafPlanOpKind.Draw)
+                    else if (op.Kind == LeafPlanOpKind.SetPoints || op.Kind == LeafPlanOpKind.Transform)
                     {
                         var polyline = target as Polyline;
                         if (polyline == null) throw InvalidTarget();
@@ -84,11 +84,11 @@ namespace ObteVio.AutoCadWebBridge
                                 polyline.SetEndWidthAt(i, 0.0);
                             }
                         }
-                        // Draw always closes the polyline; SetPolyline follows the operation's
+                        // Transform always closes the polyline; SetPoints follows the operation's
                         // Closed flag.
-                        polyline.Closed = op.Kind == LeafPlanOpKind.Draw || op.Closed;
+                        polyline.Closed = op.Kind == LeafPlanOpKind.Transform || op.Closed;
                     }
-                    else if (op.Kind == LeafPlanOpKind.MoveCircle)
+                    else if (op.Kind == LeafPlanOpKind.SetCircle)
                     {
                         var circle = target as Circle;
                         if (circle == null) throw InvalidTarget();
@@ -99,7 +99,7 @@ namespace ObteVio.AutoCadWebBridge
                         circle.Center = Point(op.Center);
                         circle.Radius = op.Radius;
                     }
-                    else if (op.Kind == LeafPlanOpKind.MoveArc)
+                    else if (op.Kind == LeafPlanOpKind.SetArc)
                     {
                         var arc = target as Arc;
                         if (arc == null) throw InvalidTarget();

@@ -60,7 +60,7 @@ namespace ObteVio.AutoCadWebBridge
                 throw new InvalidOperationException("LEAF_PLATFORM_ORIGIN is invalid");
             // A new random 32-byte secret per control instance; every bridge session is created
             // from it.
-            RandomNumberGenerator.Fill(_hostSecret);
+            RandomNumberGenerator.Create().GetBytes(_hostSecret);
             Dock = DockStyle.Fill;
             BackColor = Color.FromArgb(11, 11, 13);
             _webView.Dock = DockStyle.Fill;
@@ -338,7 +338,7 @@ namespace ObteVio.AutoCadWebBridge
             // With no command transport there is nothing to authenticate against, so the message
             // is rejected with "unbound_session".
             if (_transport == null ||
-                !_transport.TryRead(message, source, DateTimeOffset.UtcNow, ref command, ref rejection))
+                !_transport.TryRead(message, source, DateTimeOffset.UtcNow, out command, out rejection))
             {
                 _status.Text = "Rejected browser host message: " + (rejection ?? "unbound_session");
                 return;
@@ -492,8 +492,8 @@ namespace ObteVio.AutoCadWebBridge
                 BindAndSendReady();
                 return;
             }
-            if (!bindingTransport.TryRead(json, source, DateTimeOffset.UtcNow, ref identity,
-                    ref grant, ref readyAt, ref rejection))
+            if (!bindingTransport.TryRead(json, source, DateTimeOffset.UtcNow, out identity,
+                    out grant, out readyAt, out rejection))
             {
                 SendBindingResult(bindingTransport, accepted: false,
                     reason: rejection ?? "invalid_binding");
@@ -508,7 +508,7 @@ namespace ObteVio.AutoCadWebBridge
             // The reservation is taken before any prompt is shown, so a second binding message
             // arriving during the dialog is refused rather than stacking another confirmation.
             if (!admission.TryReserve(admittedSession, nonce, readyAt, DateTimeOffset.UtcNow,
-                    ref reservation, ref rejection))
+                    out reservation, out rejection))
             {
                 SendBindingResult(bindingTransport, accepted: false, reason: rejection);
                 _status.Text = BindingFailureMessage(rejection);
@@ -521,7 +521,7 @@ namespace ObteVio.AutoCadWebBridge
                 DialogResult result;
                 if (grant != null)
                 {
-                    BindingGrantPrompt prompt = BindingGrantPrompt.Build(
+                    BindingGrantPromptModel prompt = BindingGrantPrompt.Build(
                         Path.GetFileName(readySourceDocument.Name), grant.WorkspaceName,
                         grant.ProjectName, grant.DrawingName, grant.VersionName,
                         grant.PlatformTenantId, grant.ProjectId, grant.DrawingId,
@@ -789,7 +789,7 @@ namespace ObteVio.AutoCadWebBridge
         private static byte[] RandomBytes(int count)
         {
             byte[] bytes = new byte[count];
-            RandomNumberGenerator.Fill(bytes);
+            RandomNumberGenerator.Create().GetBytes(bytes);
             return bytes;
         }
     }

@@ -136,8 +136,8 @@ namespace ObteVio.Palette
             string currentCity,
             string currentState)
         {
-            using (ObteVio.ProjectLocationDialog dialog =
-                   new ObteVio.ProjectLocationDialog(currentName, currentZip, currentCity, currentState, _controller.CurrentFlowType))
+            using (ProjectLocationDialog dialog =
+                   new ProjectLocationDialog(currentName, currentZip, currentCity, currentState, _controller.CurrentFlowType))
             {
                 // The palette is disabled while the modal dialog is up and restored in finally, so
                 // a throwing dialog cannot leave the palette disabled.
@@ -860,7 +860,7 @@ namespace ObteVio.Palette
 
         private static bool StepHasWarnings(IStepPanel step)
         {
-            return step.HasWarnings;
+            return step?.GetType().GetProperty("HasWarnings")?.GetValue(step, null) is bool hasWarnings && hasWarnings;
         }
 
         /// <summary>

@@ -1,6 +1,6 @@
 using System.Threading.Tasks;
 using Autodesk.AutoCAD.ApplicationServices;
-using static ObteVio.Branch;
+using static ObteVio.BranchCmd;
 
 namespace ObteVio.Demo.Steps
 {

@@ -75,7 +75,7 @@ namespace ObteVio.Demo.Tracks
                     ? BranchOptionsPresets.GroundMount
                     : BranchOptionsPresets.Rooftop;
                 Autodesk.AutoCAD.ApplicationServices.Application.ShowModalDialog(
-                    new BranchSettings(isOpenFromCommand: true, preset: preset));
+                    new BranchSettings(guidedMode: true, presets: preset));
             }
             // Returns true once the dialog closes, whatever the user did inside the form.
             return Task.FromResult(true);
@@ -210,7 +210,7 @@ namespace ObteVio.Demo.Tracks
         {
             await ExecuteAsyncCommandAndWaitForProgress(
                 cmd => cmd.PanelGroupsSolveCmd(),
-                timeoutSeconds: 300).ConfigureAwait(false);
+                maxWaitSeconds: 300).ConfigureAwait(false);
 
             return true;
         }
@@ -350,7 +350,7 @@ namespace ObteVio.Demo.Tracks
         {
             await ExecuteAsyncCommandAndWaitForProgress(
                 cmd => cmd.InverterAddAll(),
-                timeoutSeconds: 300).ConfigureAwait(false);
+                maxWaitSeconds: 300).ConfigureAwait(false);
 
             return true;
         }

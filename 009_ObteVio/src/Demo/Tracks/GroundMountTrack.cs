@@ -163,7 +163,7 @@ namespace ObteVio.Demo.Tracks
             using (doc.LockDocument())
             {
                 Autodesk.AutoCAD.ApplicationServices.Application.ShowModalDialog(
-                    new BranchSettings(separateBranchOptions: true, BranchOptionsPresets.GroundMount));
+                    new BranchSettings(guidedMode: true, BranchOptionsPresets.GroundMount));
             }
             return Task.FromResult(true);
         }

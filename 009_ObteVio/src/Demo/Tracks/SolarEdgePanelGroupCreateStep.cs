@@ -1,7 +1,7 @@
 using System.Threading.Tasks;
 using Autodesk.AutoCAD.ApplicationServices;
 using ObteVio.Demo.Steps;
-using static ObteVio.Branch;
+using static ObteVio.BranchCmd;
 
 namespace ObteVio.Demo.Tracks
 {

@@ -280,7 +280,7 @@ namespace ObteVio.Demo.Tracks
             using (DocumentLock doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.LockDocument())
             {
                 Autodesk.AutoCAD.ApplicationServices.Application.ShowModalDialog(
-                    new BranchSettings(isOpenFromCommand: true, preset: BranchOptionsPresets.Rooftop));
+                    new BranchSettings(guidedMode: true, presets: BranchOptionsPresets.Rooftop));
             }
 
             return Task.FromResult(true);

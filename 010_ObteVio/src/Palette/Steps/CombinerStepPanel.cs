@@ -541,7 +541,7 @@ namespace ObteVio.Palette.Steps
                     }
 
                     // Total = every string polyline on the string layer in model space.
-                    string stringLayer = DrawingProperties.Default?.StringLayer;
+                    string stringLayer = new DrawingProperties().Default?.StringLayer;
                     if (!string.IsNullOrEmpty(stringLayer))
                     {
                         try

@@ -24,7 +24,7 @@ namespace ObteVio.Palette.Steps
     ///   [Route Homeruns]
     ///   [Adjust Homeruns] [Homerun Options] [Routing Config]
     /// </summary>
-    public class HomerunsStepPanel : UserControl, ObteVio.Palette.Steps.IStepPanel
+    public class HomerunsStepPanel : UserControl, ObteVio.Palette.IStepPanel
     {
         public string StepName => "Homeruns";
         public string StepNumber => "6";
@@ -398,7 +398,7 @@ namespace ObteVio.Palette.Steps
                 {
                     if (_hasHomeruns)
                     {
-                        var r = ObteVio.Palette.Steps.DemoModeController.Instance.GetCannedHomerunResult();
+                        var r = ObteVio.Palette.DemoModeController.Instance.GetCannedHomerunResult();
                         _statusLabel.Text =
                             $"✓  {r.HomerunCount} homeruns routed " +
                             $"({r.ConductorSize}). Click Next to continue.";
@@ -527,7 +527,7 @@ namespace ObteVio.Palette.Steps
 
         private void ShowDemoHomerunTable()
         {
-            var canned = ObteVio.Palette.Steps.DemoModeController.Instance.GetCannedHomerunResult();
+            var canned = ObteVio.Palette.DemoModeController.Instance.GetCannedHomerunResult();
             // With no canned result there is nothing to show, so the click does nothing and the
             // step state is unchanged.
             if (canned == null) return;
@@ -655,9 +655,9 @@ namespace ObteVio.Palette.Steps
                 int requiredY = okBtn.Bottom + 14;
                 if (requiredY > dlg.ClientSize.Height)
                     dlg.ClientSize = new Size(dlg.ClientSize.Width, requiredY);
-            }, onOpened: () =>
+            }, onClosed: () =>
             {
-                // Opening the sample counts as routing in demo mode. Activate then rebuilds the
+                // Closing the sample counts as routing in demo mode. Activate then rebuilds the
                 // status text from the canned result.
                 _hasHomeruns = true;
                 try { Activate(); } catch { }

@@ -208,9 +208,9 @@ public class SolarEdgeReviewStepPanel : UserControl, IStepPanel
 
             using (doc.LockDocument())
             {
-                // forceLayerRefresh makes the snapshot re-read layers instead of using earlier
-                // cached counts, so strings added or removed since the last check are counted.
-                var counts = PaletteDrawingCounts.ReadSnapshot(doc.Database, forceLayerRefresh: true);
+                // includeDuplicateStrings also measures duplicate string paths, so the gate below
+                // sees duplicates as well as the current string count.
+                var counts = PaletteDrawingCounts.ReadSnapshot(doc.Database, includeDuplicateStrings: true);
                 _panelGroupCount = counts.PanelGroupCount;
                 _panelCount = counts.PanelGroupPanelCount;
                 _stringCount = counts.StringPolylineCount;
@@ -303,7 +303,7 @@ public class SolarEdgeReviewStepPanel : UserControl, IStepPanel
             using (doc.LockDocument())
             {
                 var props = new DrawingProperties();
-                var counts = PaletteDrawingCounts.ReadSnapshot(doc.Database, forceLayerRefresh: true);
+                var counts = PaletteDrawingCounts.ReadSnapshot(doc.Database, includeDuplicateStrings: true);
                 return SolarEdgePanelPreviewReadiness.IsReady(
                     PaletteController.Instance?.GetStepStatuses(),
                     props.Default,

@@ -1218,13 +1218,13 @@ namespace ObteVio.Palette.Steps
                             MatrixJson groupParsed = default;
                             List<string> memberHandles = default;
                             var state = StrungCoverage.ReadGroupRecord(
-                                panelsStr, posStr, ref groupParsed, ref memberHandles);
+                                panelsStr, posStr, out groupParsed, out memberHandles);
                             // A corrupt group record fails the whole read. Skipping it would
                             // understate the total and could hide a shortfall.
-                            if (state == GroupRecordState.Corrupt) return null;
-                            // Groups whose record reads as Supported are left out of the coverage
+                            if (state == GroupRecordState.Unreadable) return null;
+                            // Groups whose record reads as Excluded are left out of the coverage
                             // list entirely.
-                            if (state == GroupRecordState.Supported) continue;
+                            if (state == GroupRecordState.Excluded) continue;
 
                             // Recover the group name from the "Name" attribute.
                             string name = null;
@@ -1235,7 +1235,7 @@ namespace ObteVio.Palette.Steps
                                 // Only the text before the first '[' is kept, trimmed, as the
                                 // group name. For example, "Roof A [12]" becomes "Roof A". A
                                 // missing attribute leaves the name null.
-                                name = att.TextString?.Split('[', StringSplitOptions.None)[0].Trim();
+                                name = att.TextString?.Split(new[] { '[' }, StringSplitOptions.None)[0].Trim();
                                 break;
                             }
 

@@ -90,8 +90,8 @@ namespace ObteVio.Palette.Steps.PvcaseParity
 
         protected override void RefreshStatus()
         {
-            Dictionary<string, int> shadingCounts = CreateLayerCountMap(
-                TreeLayer, StationLayer, VegetationLayer, ShadowLayer, HeatmapLayer, ShadowCurtainLayer);
+            Dictionary<string, int> shadingCounts = CreateLayerCountMap(new[] {
+                TreeLayer, StationLayer, VegetationLayer, ShadowLayer, HeatmapLayer, ShadowCurtainLayer });
             Dictionary<string, int> fenceCounts = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             // Single model-space pass: named shading layers are counted by exact name, while fence
             // linework is counted per actual layer name that CivilLayers recognises as a fence.
