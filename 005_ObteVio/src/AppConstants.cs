@@ -1,6 +1,6 @@
 namespace ObteVio
 {
-    public static class AppConstants
+    public static partial class AppConstants
     {
         public const string MsgBoxTitle = "Layout Assistant";
         public const string ProgramName = MsgBoxTitle;

@@ -190,7 +190,7 @@ namespace ObteVio
 
             try
             {
-                await cmd.PanelGroupsSolveAsync(false, PanelGroupSolveActionCoordinator.ActionForCommand(commandName)).ConfigureAwait(true);
+                await cmd.PanelGroupsSolveAsync(false).ConfigureAwait(true);
                 Test1.Telemetry.Telemetry.TrackEvent(
                     "Solve.CommandComplete",
                     new Dictionary<string, string> { { "Path", commandName } });

@@ -1,6 +1,6 @@
 // Stand-in for AutoCAD (AutoCAD is not rebuilt): Autodesk.AutoCAD.Runtime.Converter's distance text
 // conversions and the DistanceUnitFormat enum, which the settings forms use to show and read
-// distances in the drawing's units (LUNITS / LUPREC).
+// distances in the drawing's units (LUNITS / LUPREC); and the ribbon's RibbonRowBreak.
 using System;
 using System.Globalization;
 using System.Text.RegularExpressions;
@@ -77,4 +77,10 @@ namespace Autodesk.AutoCAD.Runtime
             return (whole != 0 ? whole + " " : "") + numerator + "/" + denominator;
         }
     }
+}
+
+namespace Autodesk.Windows
+{
+    /// <summary>Stand-in for AutoCAD's ribbon row break: ends a row of standard-size items in a panel.</summary>
+    public partial class RibbonRowBreak : RibbonItem { }
 }
