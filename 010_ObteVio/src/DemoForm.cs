@@ -513,7 +513,7 @@ namespace ObteVio
             var cmdBase = new AcadCommandBase();
             for (int elapsed = 0; elapsed < timeout; elapsed += interval)
             {
-                DemoCmd.stringsAdded = cmdBase.GetStrings(includeAllStrings: true, numLabelDisplayDecimals: null, secondStringStandard: false).Count;
+                DemoCmd.stringsAdded = cmdBase.GetStrings(includeAllStrings: true, inverterNumber: null, demo: false).Count;
                 if (DemoCmd.stringsAdded > 0)
                 {
                     return;
