@@ -948,7 +948,7 @@ namespace ObteVio
 
         public static MatrixJson MatrixToPersist(MatrixJson stored, MatrixJson improved)
         {
-            return GroupPanelSet.KeepInputLayout(stored, improved, keepLayoutFlags: true);
+            return GroupPanelSet.KeepInputLayout(stored, improved, stitched: true);
         }
 
         /// <summary>
@@ -1499,7 +1499,7 @@ groupMatrix = JsonConvert.DeserializeObject<MatrixJson>(json);
                 stringNumber: existingValid ? existing.mStringNumber : 0,
                 inverterNumber: inverterNumber,
                 mpptLetter: mpptLetter,
-                stringsOnIn: existingValid ? existing.mStringsOnInverter : 0,
+                stringsOnInverter: existingValid ? existing.mStringsOnInverter : 0,
                 terminalNumber: existingValid ? existing.mTerminalNumber : 0,
                 colorCtr: colorIndex);
         }

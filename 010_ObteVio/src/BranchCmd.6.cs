@@ -614,10 +614,10 @@ namespace ObteVio
                     foreach (var batch in batchesByStringLength)
                     {
                         var capturedBatch = batch;
-                        // The task is discarded on purpose. PreSolveGroupsInBackground catches its
+                        // The task is discarded on purpose. CallCloudStringerBatchFastAsync catches its
                         // own failures, and the batches run concurrently.
                         _ = Task.Run(() =>
-                            PreSolveGroupsInBackground(capturedBatch.Value, capturedBatch.Key, token));
+                            CallCloudStringerBatchFastAsync(capturedBatch.Key, capturedBatch.Value, token));
                     }
                 }
             }
@@ -663,6 +663,7 @@ namespace ObteVio
                 mWriter.WriteMessage($"\n[Pre-solve] {populated} group(s) pre-solved from cloud autofill strings (no per-group API calls needed).");
         }
 
+#if HITIT_CLIENT // Left out: the HIT-IT client it calls is in no part; the pre-solve runs through CallCloudStringerBatchFastAsync.
         /// <summary>
         /// Background task that calls HIT-IT for multiple groups and caches the results.
         /// Uses HitItClient directly — no AutoCAD objects touched.
@@ -753,6 +754,7 @@ namespace ObteVio
                 }
             }
         }
+#endif
 
 
         public string[] DeleteAllPanelGroups()

@@ -510,7 +510,7 @@ namespace ObteVio
         {
             try
             {
-                await cmd.PanelGroupsSolveAsync(false);
+                await cmd.PanelGroupsSolveAsync();
             }
             catch (System.Exception ex)
             {

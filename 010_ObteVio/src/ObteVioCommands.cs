@@ -190,7 +190,7 @@ namespace ObteVio
 
             try
             {
-                await cmd.PanelGroupsSolveAsync(false).ConfigureAwait(true);
+                await cmd.PanelGroupsSolveAsync().ConfigureAwait(true);
                 Test1.Telemetry.Telemetry.TrackEvent(
                     "Solve.CommandComplete",
                     new Dictionary<string, string> { { "Path", commandName } });
@@ -534,7 +534,7 @@ namespace ObteVio
             }
 
             BranchCmd cmd = new BranchCmd(false);
-            cmd.PanelGroupsSolveAsync(false);
+            cmd.PanelGroupsSolveAsync();
             return true;
         }
 
