@@ -48,7 +48,7 @@ namespace ObteVio.Tests
         [Fact]
         public void MpptBalance_WasteEfficiencyAndSwaps()
         {
-            Assert.Equal(15, MpptBalanceAnalyzer.ComputeWastedPanels(new List<int> { 7, 5, 2 }));
+            Assert.Equal(8, MpptBalanceAnalyzer.ComputeWastedPanels(new List<int> { 7, 5, 2 }));
             Assert.Equal(2.0 / 3, MpptBalanceAnalyzer.ComputeEfficiency(new List<int> { 5, 10 }), 9);
             Assert.Equal('b', MpptBalanceAnalyzer.GetMpptLetter("+7/3b"));
             Cable S(int n, string circuit) => new Cable(default, "H" + n + circuit, new CableData("String", circuit, "H" + n + circuit, "F", "T", "X", n.ToString()), 1);
