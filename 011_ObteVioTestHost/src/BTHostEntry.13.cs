@@ -299,7 +299,7 @@ namespace ObteVio.TestHost
             Type type = RooftopPluginType("StringHomeRunCmd");
             object plugin = Activator.CreateInstance(type, new object[] { false });
             MethodInfo get = type.GetMethod("GetStringData");
-            MethodInfo create = type.GetMethod("CreateCableFromPolyline");
+            MethodInfo create = type.GetMethod("CreateCableFromPolyline", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.FlattenHierarchy);
             if (get == null || create == null) throw new MissingMethodException("string data factories unavailable");
             // The list is created from GetStringData's parameter type so it matches what the
             // plugin expects.

@@ -19,10 +19,11 @@ namespace ObteVio.Tests
         private readonly StreamWriter writer;
         public readonly string Token;
 
-        public PipeHost(bool automation)
+        /// <param name="plugins">Loaded before the test host (with the plug-in, automation must stay off).</param>
+        public PipeHost(bool automation, params string[] plugins)
         {
-            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(Repo.Out, "acad-standin.exe") + "\" \"" + Path.Combine(Repo.Out, "ObteVio.TestHost.dll") + "\"")
-            { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
+            var args = string.Concat(new[] { "acad-standin.exe" }.Concat(plugins).Concat(new[] { "ObteVio.TestHost.dll" }).Select(f => "\"" + Path.Combine(Repo.Out, f) + "\" "));
+            var info = new ProcessStartInfo("mono", args) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
             info.EnvironmentVariables["HOME"] = home;
             info.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(home, "data");
             info.EnvironmentVariables["BRANCH_AUTOMATION"] = automation ? "1" : "0";
@@ -93,17 +94,22 @@ namespace ObteVio.Tests
         }
 
         [Fact]
-        public void ShippedModeWantsTheTokenOnEveryRequestAndRefusesArbitraryCode()
+        public void BesideThePlugInWantsTheTokenOnEveryRequestReadsItsDrawingStateAndRefusesArbitraryCode()
         {
-            using (var host = new PipeHost(automation: false))
+            using (var host = new PipeHost(false, "ObteVio.Loader2024.dll"))
             {
-                Assert.True((bool)host.Call(new { id = 1, op = "auth", args = new { token = host.Token } })["ok"]);
-                Assert.Equal("unauthorized", (string)host.Call(new { id = 2, op = "list_layers" })["err"]);
-                Assert.True((bool)host.Call(new { id = 3, op = "list_layers", token = host.Token })["ok"]);
-                Assert.StartsWith("run refused", (string)host.Call(new { id = 4, op = "run", args = new { command = "LINE" }, token = host.Token })["err"]);
+                Assert.StartsWith("auth failed", (string)host.Call(new { id = 1, op = "auth", args = new { token = "0" } })["err"]);
+                Assert.True((bool)host.Call(new { id = 2, op = "auth", args = new { token = host.Token } })["ok"]);
+                Assert.Equal("unauthorized", (string)host.Call(new { id = 3, op = "plugin_info" })["err"]);
+                Assert.Equal("ObteVio2024", (string)host.Call(new { id = 4, op = "plugin_info", token = host.Token })["result"]["assemblyName"]);
+                // The plug-in's DrawingProperties saves the zone; the host reads it back as the plug-in's DrawingPropertiesJson.
+                host.Call(new { id = 5, op = "add_electrical_zone", args = new { name = "Z1", panel_handles = new[] { "1A" } }, token = host.Token });
+                var zone = host.Call(new { id = 6, op = "get_drawing_properties", token = host.Token })["result"]["values"]["ElectricalZones"][0];
+                Assert.Equal("Z1 1A", zone["Name"] + " " + zone["PanelHandles"][0]);
+                Assert.StartsWith("run refused", (string)host.Call(new { id = 7, op = "run", args = new { command = "LINE" }, token = host.Token })["err"]);
                 foreach (var op in new[] { "run_and_wait", "lisp_eval" })
-                    Assert.Equal("op '" + op + "' is disabled in shipped mode", (string)host.Call(new { id = 5, op, token = host.Token })["err"]);
-                Assert.EndsWith("rooftop operations require automation mode", (string)host.Call(new { id = 6, op = "read_committed_state", token = host.Token })["err"]);
+                    Assert.Equal("op '" + op + "' is disabled in shipped mode", (string)host.Call(new { id = 8, op, token = host.Token })["err"]);
+                Assert.EndsWith("rooftop operations require automation mode", (string)host.Call(new { id = 9, op = "read_committed_state", token = host.Token })["err"]);
             }
         }
     }
