@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -140,6 +141,49 @@ namespace ObteVio.Tests
                 Assert.Empty((await client.RefreshRevocationsAsync(CancellationToken.None)).Errors);
                 Assert.Equal(ToolDecision.Revoked, Decision(keyring));
             }
+        }
+
+        [Fact]
+        public async Task Studio_tool_commands_in_the_host_report_the_pinned_registry_unreachable_and_refuse_an_untrusted_package()
+        {
+            // The registry replacement's package, synced by the product's client into the per-user root the plug-in scans.
+            var home = Path.Combine(temp, "home");
+            File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(Path.Combine(temp, "registry", "draw", "1.0.0")).FullName, "package.zip"), Package(DrawLine));
+            using (var server = RegistryServer.Start(Path.Combine(temp, "registry")))
+            using (var client = new RegistryClient(server.BaseUri, new NoToken(), new CatalogPaths(temp, Path.Combine(home, ".local", "share", "ObteVio", "Tools")), () => DateTimeOffset.UtcNow, null))
+                Assert.Equal(1, (await client.SyncAsync(CancellationToken.None, false)).Downloaded);
+            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(Repo.Out, "acad-standin.exe") + "\" \"" + Path.Combine(Repo.Out, "ObteVio.Loader2024.dll") + "\"")
+            { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
+            info.EnvironmentVariables["HOME"] = home;
+            info.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(home, ".local", "share");
+            var output = new StringBuilder();
+            string Text() { lock (output) return output.ToString(); }
+            using (var host = Process.Start(info))
+            {
+                host.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+                host.BeginOutputReadLine();
+                // The sync runs in the background; its summary is written on an idle turn while the host waits for input.
+                host.StandardInput.WriteLine("LEAFTOOLSYNC");
+                for (var clock = Stopwatch.StartNew(); !Text().Contains(" removed, ") && clock.Elapsed.TotalSeconds < 90;) Thread.Sleep(100);
+                host.StandardInput.Write("LEAFTOOLS\nLEAFTOOLRUN\ndraw\n{\"n\":2}\n");
+                host.StandardInput.Close();
+                Assert.True(host.WaitForExit(60000));
+            }
+            // The code pins its registry origin (no setting reaches 127.0.0.1): the catalog and revocation fetches fail.
+            Assert.Contains("Leaf tools: syncing", Text());
+            Assert.Contains("Leaf tools: 0 downloaded, 0 unchanged, 0 removed, 2 errors", Text());
+            // The product keyring pins no key, so verification refuses the package before the entitlement gate.
+            Assert.Contains("LEAF_TOOL_ENTRY {\"name\":\"draw\",\"version\":\"1.0.0\",\"source\":\"downloaded\",\"decision\":\"unknown_key\"", Text());
+            Assert.Contains("LEAF_TOOL_ENTRIES_END 1", Text());
+            Assert.Contains("LEAF_TOOL_RESULT {\"ok\":false,\"tool\":\"draw\",\"version\":null,\"generation\":1,\"result\":null,\"error\":{\"code\":\"malformed\",\"message\":\"tool not available\"}", Text());
+        }
+
+        [Theory]
+        [InlineData("https://platform-staging.example", "https://platform-staging.example/")]
+        [InlineData("http://127.0.0.1:8080", "https://platform.example/")]
+        public void Registry_origin_is_production_unless_staging_is_named_exactly(string setting, string expected)
+        {
+            Assert.Equal(expected, SyncSchedule.ResolveBaseUri(name => name == "LEAF_PLATFORM_ORIGIN" ? setting : null).ToString());
         }
 
         [Theory]
