@@ -157,9 +157,9 @@ namespace ObteVio
                         return;
                     }
 
-                    // An Error status from an AllowNone prompt is treated as an empty Enter, so it
-                    // falls back to the default cap of 100.
-                    settings.MaxScenarios = (pir.Status == PromptStatus.Error)
+                    // An empty Enter (None) on this AllowNone prompt falls back to the default cap
+                    // of 100.
+                    settings.MaxScenarios = (pir.Status == PromptStatus.None)
                         ? DefaultMaxScenarios
                         : pir.Value;
 
@@ -528,9 +528,9 @@ namespace ObteVio
                 return false;
             }
 
-            // An Error status from an AllowNone prompt is taken as the default, the same
+            // An empty Enter (None) on an AllowNone prompt is taken as the default, the same
             // convention as the integer prompt.
-            value = pdr.Status == PromptStatus.Error ? defaultValue : pdr.Value;
+            value = pdr.Status == PromptStatus.None ? defaultValue : pdr.Value;
             return true;
         }
 
@@ -552,7 +552,7 @@ namespace ObteVio
                 return false;
             }
 
-            value = pir.Status == PromptStatus.Error ? defaultValue : pir.Value;
+            value = pir.Status == PromptStatus.None ? defaultValue : pir.Value;
             return true;
         }
 

@@ -116,6 +116,7 @@ namespace AcadStandIn
             switch (obj)
             {
                 case Polyline _: return "LWPOLYLINE";
+                case Face _: return "3DFACE";
                 case BlockReference _: return "INSERT";
                 case DBText _ when obj is AttributeDefinition: return "ATTDEF";
                 case DBText _ when obj is AttributeReference: return "ATTRIB";
