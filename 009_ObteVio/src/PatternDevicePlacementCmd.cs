@@ -66,7 +66,7 @@ namespace ObteVio
                     return outcome.Fail(
                         "0 devices placed. No tracker rows found.",
                         "Pattern placement needs PVCase tracker blocks or LEAF-TRACKERS polylines.",
-                        "LEAFTRACKERSTOPANELGROUPS")
+                        "LEAFTRACK")
                         .AddCount("trackers", 0)
                         .AddCount("inverters", 0)
                         .AddCount("combiners", 0);
@@ -89,7 +89,7 @@ namespace ObteVio
                     return outcome.Fail(
                         "0 devices placed. Tracker geometry could not be grouped into rows.",
                         "The tracker entities were present, but their axis geometry was degenerate.",
-                        "LEAFTRACKERSTOPANELGROUPS")
+                        "LEAFTRACK")
                         .AddCount("trackers", trackerRows.Count)
                         .AddCount("inverters", 0)
                         .AddCount("combiners", 0);

@@ -401,7 +401,7 @@ namespace ObteVio
             if (sizingCtx.Refusal != null)
             {
                 mWriter.WriteMessage("\n" + sizingCtx.Refusal);
-                return result.Fail(sizingCtx.Refusal, sizingCtx.Refusal, "CableSizing")
+                return result.Fail(sizingCtx.Refusal, sizingCtx.Refusal, "BranchOptions")
                     .AddCount("combiners", 0);
             }
             var wireGaugeProvider = new ObteVio.CableSizing.ProjectCableSizingService(sizingCtx.Defaults);

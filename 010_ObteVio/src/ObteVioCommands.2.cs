@@ -134,6 +134,7 @@ namespace ObteVio
         /// Opens the branch settings dialog.
         /// </summary>
         [CommandMethod("ObteVio", "BranchOptions", "BranchOptions", CommandFlags.Modal)]
+        [CommandMethod("ObteVio", "STRINGOPTIONS", "STRINGOPTIONS", CommandFlags.Modal)]
         public void BranchOptions()
         {
             Test1.Telemetry.Telemetry.CurrentCommand = "BranchOptions";

@@ -125,7 +125,7 @@ namespace ObteVio.Pvcase
             RibbonPanelSource src = NewPanelSource("Workspace");
             AddLargeButton(src, "Frame & park\nsettings", "LEAFFRAME");
             AddLargeButton(src, "Layout generation\nsettings", "LEAFLAYOUTSETTINGS");
-            AddLargeButton(src, "Import\nterrain", "LEAFKMLIMPORT");
+            AddLargeButton(src, "Import\nterrain", "LEAFIMPORTLANDXML");
             return new RibbonPanel { Source = src };
         }
 

@@ -151,6 +151,7 @@ using Autodesk.AutoCAD.Runtime;
 [assembly: CommandClass(typeof(ObteVio.Pvcase.LeafTerrainMeshCommand))]
 [assembly: CommandClass(typeof(ObteVio.Pvcase.PileBlockMappingCommand))]
 [assembly: CommandClass(typeof(ObteVio.Pvcase.PvcaseTbdCommand))]
+[assembly: CommandClass(typeof(ObteVio.Pvcase.RibbonPaletteCommands))]
 [assembly: CommandClass(typeof(ObteVio.ReassignStrDemoCommand))]
 [assembly: CommandClass(typeof(ObteVio.ResizeLayoutDemoCommand))]
 [assembly: CommandClass(typeof(ObteVio.RestoreColDemoCommand))]

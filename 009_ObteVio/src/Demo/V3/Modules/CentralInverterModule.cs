@@ -202,7 +202,7 @@ namespace ObteVio.Demo.V3.Modules
             public override int StepNumber => 2;
             public override string StepName => "AutoAssignL1ToL2";
             public override string Title => "Auto-Assign L1 to L2";
-            public override string CommandToExecute => "ASSIGNL2";
+            public override string CommandToExecute => "RouteL2Feeders";
             public override string PrimaryButtonLabel => "Assign L2";
             /// <summary>
             /// May be skipped, because assignment also happens automatically when feeders are

@@ -174,7 +174,7 @@ MaxPanelGap controls how far apart panels can be and still be grouped together. 
             public override int StepNumber => 3;
             public override string StepName => "AdjustPanels";
             public override string Title => "Adjust Panels (Optional)";
-            public override string CommandToExecute => "ADDPANELS";
+            public override string CommandToExecute => "ADDPANEL";
             public override string PrimaryButtonLabel => "Add/Remove Panels";
             public override string SecondaryButtonLabel => "Skip";
             public override bool ShowSecondaryButton => true;

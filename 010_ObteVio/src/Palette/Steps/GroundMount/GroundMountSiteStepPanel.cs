@@ -83,7 +83,7 @@ namespace ObteVio.Palette.Steps.GroundMount
             root.Controls.Add(BuildCommandButton(
                 "Fetch terrain - USGS / PVGIS (LEAFTOPO)",
                 "Pick a site boundary polyline or press Enter to use site raster bounds, then fetch a 10×10 elevation grid.",
-                "LEAFTOPO"));
+                "LEAFSITEFROMMAP"));
 
             root.Controls.Add(BuildCommandButton(
                 "Import terrain - LandXML (LEAFIMPORTLANDXML)",

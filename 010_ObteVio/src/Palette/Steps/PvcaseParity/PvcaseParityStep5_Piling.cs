@@ -68,7 +68,7 @@ namespace ObteVio.Palette.Steps.PvcaseParity
                     new CommandEntry(
                         "Manage pile templates (LEAFPILETEMPLATES)",
                         "Edit named PVCase-style pile placement templates.",
-                        "LEAFPILETEMPLATES")
+                        "LEAFPILEBLOCKMAP")
                 };
             }
         }
