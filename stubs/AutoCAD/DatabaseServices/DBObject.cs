@@ -191,7 +191,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public virtual DBObject GetObject(ObjectId id, OpenMode mode, bool openErased, bool forceOpenOnLockedLayer)
         {
             if (id.IsNull) throw new Runtime.Exception(ErrorStatus.NullObjectId);
+            bool heldForWrite = id.Target.IsWriteEnabled && Manager.HoldsForWrite(id.Target);
             var obj = id.Target.OpenFor(mode, openErased);
+            if (heldForWrite) obj.IsWriteEnabled = true;
             if (mode == OpenMode.ForWrite)
             {
                 if (!forceOpenOnLockedLayer && obj is Entity e && e.IsOnLockedLayer()) throw new Runtime.Exception(ErrorStatus.OnLockedLayer);

@@ -1,6 +1,6 @@
 // Stand-in for AutoCAD (AutoCAD is not rebuilt): accessors the plug-in reads under their other
-// names (DBObject.Id, Database.LayerZero), and curve helpers that only the region-outline path
-// uses (not modelled: they throw NotSupportedException).
+// names (DBObject.Id, Database.LayerZero). The curve helpers of the region-outline path
+// (Curve.CreateFromGeCurve, Polyline.JoinEntity) are in Extra.q3.cs.
 using System;
 using Autodesk.AutoCAD.Geometry;
 
@@ -16,15 +16,5 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         /// <summary>The id of layer "0".</summary>
         public ObjectId LayerZero => ((LayerTable)LayerTableId.Target)["0"];
-    }
-
-    public abstract partial class Curve
-    {
-        public static Curve CreateFromGeCurve(Curve3d geCurve) => throw new NotSupportedException("Curve.CreateFromGeCurve");
-    }
-
-    public partial class Polyline
-    {
-        public void JoinEntity(Entity entity) => throw new NotSupportedException("Polyline.JoinEntity");
     }
 }

@@ -1,5 +1,5 @@
-// Stand-in for AutoCAD's Region entity (AutoCAD is not rebuilt). Region booleans and B-rep
-// traversal are not modelled: the members the plug-in calls throw NotSupportedException.
+// Stand-in for AutoCAD's Region entity (AutoCAD is not rebuilt). The members the plug-in calls
+// (CreateFromCurves, the union, Area, IsNull) are in Extra.q3.cs.
 using System;
 using Autodesk.AutoCAD.Geometry;
 
@@ -10,9 +10,5 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public partial class Region : Entity
     {
         public Region() { }
-        public static DBObjectCollection CreateFromCurves(DBObjectCollection curveSegments) => throw new NotSupportedException("Region.CreateFromCurves");
-        public void BooleanOperation(BooleanOperationType operation, Region otherRegion) => throw new NotSupportedException("Region.BooleanOperation");
-        public double Area => throw new NotSupportedException("Region.Area");
-        public bool IsNull => throw new NotSupportedException("Region.IsNull");
     }
 }
