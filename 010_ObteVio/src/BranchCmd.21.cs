@@ -368,13 +368,13 @@ namespace ObteVio
 			else if (res.Status == PromptResultStatus.Keyword)
 			{
 				// User typed/pressed ALL keyword - process all strings
-				var allStrings = GetStrings();
+				var allStrings = GetStrings(true);
 				targetIds.AddRange(allStrings.Select(c => c.mPolylineObjectId).ToList());
 			}
 			else
 			{
 				// Enter with no selection - treat as ALL
-				var allStrings = GetStrings();
+				var allStrings = GetStrings(true);
 				targetIds.AddRange(allStrings.Select(c => c.mPolylineObjectId).ToList());
 			}
 
