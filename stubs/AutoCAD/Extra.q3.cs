@@ -5,7 +5,8 @@
 // loop first (counter-clockwise), then its holes, each loop as line edges. Curve.CreateFromGeCurve
 // turns a line segment into a Line, and Polyline.JoinEntity joins a line at either end. Also: an
 // object a running transaction holds open for write stays so when it is opened again for read, and
-// a block added under an anonymous name ("*U") gets the next free number.
+// a block added under an anonymous name ("*U") gets the next free number. Selection-filter
+// wildcards take AutoCAD's backquote escape, #, @ and [...] classes.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -262,6 +263,37 @@ namespace Autodesk.AutoCAD.DatabaseServices
             int n = 1;
             while (Has(value.Name + n)) n++;
             value.Name += n;
+        }
+    }
+}
+
+namespace AcadStandIn
+{
+    // Selection-filter wildcards as AutoCAD reads them: * any text, ? one character, # a digit,
+    // @ a letter, [...] a class ([~...] not in it), and a backquote takes the next character literally.
+    public static partial class Picking
+    {
+        private static string WildcardPart(string p)
+        {
+            var sb = new System.Text.StringBuilder();
+            for (int i = 0; i < p.Length; i++)
+            {
+                char c = p[i];
+                if (c == '`' && i + 1 < p.Length) sb.Append(System.Text.RegularExpressions.Regex.Escape(p[++i].ToString()));
+                else if (c == '*') sb.Append(".*");
+                else if (c == '?') sb.Append('.');
+                else if (c == '#') sb.Append("[0-9]");
+                else if (c == '@') sb.Append("[A-Za-z]");
+                else if (c == '[' && p.IndexOf(']', i + 1) > i)
+                {
+                    int end = p.IndexOf(']', i + 1);
+                    string body = p.Substring(i + 1, end - i - 1);
+                    sb.Append(body.StartsWith("~") ? "[^" + body.Substring(1).Replace("\\", "\\\\") + "]" : "[" + body.Replace("\\", "\\\\") + "]");
+                    i = end;
+                }
+                else sb.Append(System.Text.RegularExpressions.Regex.Escape(c.ToString()));
+            }
+            return sb.ToString();
         }
     }
 }

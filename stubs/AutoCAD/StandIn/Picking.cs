@@ -109,7 +109,7 @@ namespace AcadStandIn
         }
 
         private static Regex Wildcard(string pattern) =>
-            new Regex("^(" + string.Join("|", pattern.Split(',').Select(p => Regex.Escape(p.Trim()).Replace("\\*", ".*").Replace("\\?", "."))) + ")$", RegexOptions.IgnoreCase);
+            new Regex("^(" + string.Join("|", pattern.Split(',').Select(p => WildcardPart(p.Trim()))) + ")$", RegexOptions.IgnoreCase);
 
         public static string DxfName(DBObject obj)
         {
