@@ -15,6 +15,17 @@ namespace ObteVio.Properties
             get { return defaultInstance; }
         }
 
+        /// <summary>
+        /// Saves every setting, not only the changed ones: Mono's settings provider writes a
+        /// setting still at its default as an empty value, which the next session reads back as "".
+        /// </summary>
+        public override void Save()
+        {
+            foreach (global::System.Configuration.SettingsProperty property in Properties)
+                this[property.Name] = this[property.Name];
+            base.Save();
+        }
+
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("36")]
         public double AlignmentTolerance
@@ -64,7 +75,7 @@ namespace ObteVio.Properties
         }
 
         [global::System.Configuration.UserScopedSettingAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        [global::System.Configuration.DefaultSettingValueAttribute("Combiner")]
         public string CombinerBlock
         {
             get { return ((string)(this["CombinerBlock"])); }
