@@ -172,7 +172,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsDynamicBlock => false;
         public string Name => BlockTableRecord.Target is BlockTableRecord b ? b.Name : "";
         public AttributeCollection AttributeCollection => new AttributeCollection(this, attributes);
-        public Matrix3d BlockTransform => Matrix3d.Displacement(Position.GetAsVector()) * Matrix3d.Rotation(Rotation, Normal, Point3d.Origin) * ScaleFactors.ToMatrix();
+        /// <summary>Block definition space to world: the definition's base point lands on Position.</summary>
+        public Matrix3d BlockTransform => Matrix3d.Displacement(Position.GetAsVector()) * Matrix3d.Rotation(Rotation, Normal, Point3d.Origin) * ScaleFactors.ToMatrix()
+            * Matrix3d.Displacement(-((BlockTableRecord.Target as BlockTableRecord)?.Origin ?? Point3d.Origin).GetAsVector());
         public DynamicBlockReferencePropertyCollection DynamicBlockReferencePropertyCollection => new DynamicBlockReferencePropertyCollection();
         protected override IEnumerable<Point3d> ExtentPoints()
         {
@@ -183,7 +185,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 if (!(id.Target is Entity e) || e is AttributeDefinition) continue;
                 Extents3d x;
                 try { x = e.GeometricExtents; } catch { continue; }
-                x.TransformBy(Matrix3d.Displacement(-def.Origin.GetAsVector()));
                 x.TransformBy(BlockTransform);
                 any = true; yield return x.MinPoint; yield return x.MaxPoint;
             }
@@ -204,7 +205,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override void Explode(DBObjectCollection entitySet)
         {
             if (!(BlockTableRecord.Target is BlockTableRecord def)) throw new Runtime.Exception(ErrorStatus.InvalidInput, "The block reference has no definition.");
-            var place = BlockTransform * Matrix3d.Displacement(-def.Origin.GetAsVector());
+            var place = BlockTransform;
             foreach (var id in def.Ids)
             {
                 if (!(id.Target is Entity e)) continue;
