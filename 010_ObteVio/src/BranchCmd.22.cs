@@ -245,6 +245,7 @@ namespace ObteVio
         /// Scriptable SolarEdge PDF import: the PDF path is read from the
         /// command line instead of a file dialog.
         /// </summary>
+        [CommandMethod("SOLAREDGEPDF", CommandFlags.Session)]
         public void ImportSolarEdgePdfScripted()
         {
             if (SolarEdgeImportBlockedByExistingStrings())

@@ -77,6 +77,15 @@ namespace Autodesk.AutoCAD.ApplicationServices
     {
         private readonly Document doc;
         internal DocumentLock(Document doc) { this.doc = doc; doc.LockDepth++; }
+        /// <summary>A lock a running command takes itself (a session command's) changes the lock mode, so
+        /// DocumentLockModeChanged is raised first; a veto refuses the lock as AutoCAD does.</summary>
+        internal static DocumentLock Take(Document doc)
+        {
+            var command = AcadStandIn.Session.CurrentCommandName(doc);
+            if (doc.LockDepth == 0 && command != null && !AcadStandIn.Session.Documents.RaiseLockModeChanged(doc, command))
+                throw new Runtime.Exception(ErrorStatus.LockViolation, "The document lock was vetoed.");
+            return new DocumentLock(doc);
+        }
         public void Dispose() { if (doc.LockDepth > 0) doc.LockDepth--; }
     }
 
@@ -98,8 +107,8 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public DocumentLockMode LockMode(bool bIncludeMyLocks = true) => LockDepth > 0 ? DocumentLockMode.Write : DocumentLockMode.NotLocked;
         internal int LockDepth { get; set; }
         public TransactionManager TransactionManager => Database.TransactionManager;
-        public DocumentLock LockDocument() => new DocumentLock(this);
-        public DocumentLock LockDocument(DocumentLockMode lockMode, string globalCommandName, string localCommandName, bool promptIfFails) => new DocumentLock(this);
+        public DocumentLock LockDocument() => DocumentLock.Take(this);
+        public DocumentLock LockDocument(DocumentLockMode lockMode, string globalCommandName, string localCommandName, bool promptIfFails) => DocumentLock.Take(this);
         public void SendStringToExecute(string command, bool activate, bool wrapUpInactiveDoc, bool echoCommand) => AcadStandIn.Session.SendString(this, command);
         public void CloseAndDiscard() => AcadStandIn.Session.CloseDocument(this);
         public void CloseAndSave(string fileName) { Database.SaveAs(fileName, DwgVersion.Current); AcadStandIn.Session.CloseDocument(this); }
