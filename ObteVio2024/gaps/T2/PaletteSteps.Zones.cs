@@ -146,7 +146,7 @@ namespace ObteVio.Palette.Steps
         /// <summary>Height zone the next LEAFZONEASSIGNPANELHEIGHT / LEAFZONEASSIGNSTRINGS run assigns to.</summary>
         public static string PendingElevationZoneName { get; set; }
 
-        private readonly ListBox _electricalList;
+        private readonly ListView _elecZoneList;
         private readonly ListBox _heightList;
         private PaletteZoneAdvanceGateResult _gate;
 
@@ -159,11 +159,12 @@ namespace ObteVio.Palette.Steps
         {
             AddCommandButton("Run StringSizer", "StringSizer", "Size the strings for the drawing; the result becomes its confirmed string length.");
             AddHeader("Electrical zones");
-            _electricalList = new ListBox { Width = 260, Height = 80, Font = PaletteTheme.Body, Margin = new Padding(0, 0, 0, 6) };
-            Flow.Controls.Add(_electricalList);
+            _elecZoneList = new ListView { View = System.Windows.Forms.View.List, MultiSelect = false, HideSelection = false, Width = 260, Height = 80, Font = PaletteTheme.Body, Margin = new Padding(0, 0, 0, 6) };
+            _elecZoneList.SelectedIndexChanged += ElecZoneList_SelectedIndexChanged;
+            Flow.Controls.Add(_elecZoneList);
             AddCommandButton("Add electrical zone", "LEAFADDZONE", "Create a named electrical zone.");
             AddCommandButton("Assign panels to zone", "LEAFZONEASSIGNPANELS", "Assign the selected panels to the zone picked in the list.",
-                () => { PendingElectricalZoneName = SelectedName(_electricalList); return true; });
+                () => { PendingElectricalZoneName = SelectedElectricalName(); return true; });
             AddHeader("Height zones");
             _heightList = new ListBox { Width = 260, Height = 80, Font = PaletteTheme.Body, Margin = new Padding(0, 0, 0, 6) };
             Flow.Controls.Add(_heightList);
@@ -187,6 +188,11 @@ namespace ObteVio.Palette.Steps
 
         private static string SelectedName(ListBox list) => (list.SelectedItem as ZoneItem)?.Name;
 
+        private string SelectedElectricalName() => _elecZoneList.SelectedItems.Count == 0 ? null : (_elecZoneList.SelectedItems[0].Tag as ZoneItem)?.Name;
+
+        /// <summary>The zone picked in the list is the one the next panel assignment uses.</summary>
+        private void ElecZoneList_SelectedIndexChanged(object sender, EventArgs e) => PendingElectricalZoneName = SelectedElectricalName();
+
         public override void RefreshFromDrawingProperties()
         {
             Document doc = Application.DocumentManager.MdiActiveDocument;
@@ -196,7 +202,7 @@ namespace ObteVio.Palette.Steps
                 DrawingPropertiesJson d = new DrawingProperties(doc).Default;
                 List<ElectricalZone> electrical = d?.ElectricalZones ?? new List<ElectricalZone>();
                 List<ElevationZone> heights = d?.ElevationZones ?? new List<ElevationZone>();
-                Fill(_electricalList, electrical.Select(z => new ZoneItem(z?.Name,
+                Fill(_elecZoneList, electrical.Select(z => new ZoneItem(z?.Name,
                     $"{z?.Name} - {z?.PanelHandles?.Count ?? 0} panels, {(z?.PanelsInSequence > 0 ? z.PanelsInSequence + " per string" : "not sized")}")));
                 Fill(_heightList, heights.Select(z => new ZoneItem(z?.Name,
                     $"{z?.Name} - offset {z?.Offset.ToString("0.###", CultureInfo.InvariantCulture)}, {z?.PanelHandles?.Count ?? 0} panels")));
@@ -217,6 +223,16 @@ namespace ObteVio.Palette.Steps
             list.EndUpdate();
             foreach (ZoneItem item in list.Items)
                 if (string.Equals(item.Name, selected, StringComparison.OrdinalIgnoreCase)) { list.SelectedItem = item; break; }
+        }
+
+        private void Fill(ListView list, IEnumerable<ZoneItem> items)
+        {
+            string selected = SelectedElectricalName();
+            list.BeginUpdate();
+            list.Items.Clear();
+            foreach (ZoneItem item in items)
+                list.Items.Add(new ListViewItem(item.Text) { Tag = item, Selected = string.Equals(item.Name, selected, StringComparison.OrdinalIgnoreCase) });
+            list.EndUpdate();
         }
 
         private sealed class ZoneItem
