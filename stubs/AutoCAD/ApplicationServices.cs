@@ -98,8 +98,8 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public DocumentLockMode LockMode(bool bIncludeMyLocks = true) => LockDepth > 0 ? DocumentLockMode.Write : DocumentLockMode.NotLocked;
         internal int LockDepth { get; set; }
         public TransactionManager TransactionManager => Database.TransactionManager;
-        public DocumentLock LockDocument() => new DocumentLock(this);
-        public DocumentLock LockDocument(DocumentLockMode lockMode, string globalCommandName, string localCommandName, bool promptIfFails) => new DocumentLock(this);
+        public DocumentLock LockDocument() => AcadStandIn.Session.RequestLock(this);
+        public DocumentLock LockDocument(DocumentLockMode lockMode, string globalCommandName, string localCommandName, bool promptIfFails) => AcadStandIn.Session.RequestLock(this);
         public void SendStringToExecute(string command, bool activate, bool wrapUpInactiveDoc, bool echoCommand) => AcadStandIn.Session.SendString(this, command);
         public void CloseAndDiscard() => AcadStandIn.Session.CloseDocument(this);
         public void CloseAndSave(string fileName) { Database.SaveAs(fileName, DwgVersion.Current); AcadStandIn.Session.CloseDocument(this); }

@@ -47,6 +47,7 @@ namespace ObteVio.Palette
         private Label        _flowHelpLabel;
         private ObteVio.Palette.Steps.SettingsStepPanel _settingsPanel;
         private bool         _settingsVisible;
+        private bool         _refreshing;
         private Button       _backButton;
         private Label        _statusLabel;
         private Button       _nextButton;
@@ -781,6 +782,9 @@ namespace ObteVio.Palette
         {
             if (_controller == null || _controller.Steps.Count == 0)
                 return;
+            // step.Activate() below notifies the controller, which raises StepChanged and comes back here.
+            if (_refreshing) return;
+            _refreshing = true;
 
             try
             {
@@ -856,6 +860,7 @@ namespace ObteVio.Palette
             {
                 try { Test1.Telemetry.Telemetry.TrackException(ex, "LeafPaletteControl.RefreshUI"); } catch { }
             }
+            finally { _refreshing = false; }
         }
 
         private static bool StepHasWarnings(IStepPanel step)

@@ -16,6 +16,7 @@ namespace AcadStandIn
         public static DialogResult ShowModal(Form form)
         {
             form.StartPosition = FormStartPosition.CenterScreen;
+            MarkDriven(form);
             var timer = new Timer { Interval = 50 };
             timer.Tick += (s, e) =>
             {
