@@ -36,7 +36,7 @@ namespace ObteVio.Tests
             var gated = new[] { "Branch", "LEAFFLOWPVCASE", "LEAFTBD", "Demo", "LEAFHELP", "BugReport", "LEAFTELEMETRY", "LEAFASSISTANTPROMOOFF",
                 "LEAFOPENCUSTOMERDWG", "LEAFCUSTOMERDWGWARNINGS", "-BranchOptions", "LEAFIMPORTPAN", "LEAFKEEPOUTCLEARANCE", "LEAFUNITSYNC", "LEAFCECSYNC" };
             var output = Repo.RunHost("LEAFVERSION\nLEAFUPDATE\nLEAFSAMPLE\nok\n" + string.Join("\n", gated) + "\n", Directory.CreateDirectory(Path.Combine(Home, "host")).FullName, "ObteVio.Loader2024.dll");
-            Assert.Contains("\nLeaf Automation v1.0.0.0 build unknown\n", output);
+            Assert.Contains("\nLeaf Automation v" + typeof(App).Assembly.GetName().Version + " build unknown\n", output);
             Assert.Contains("Checking for updates...", output);
             // A session command: no lock at its start, so the gate does not see it before its own check of the sample drawing.
             Assert.Contains("** Sample drawing missing: Sample drawing not found:", output);
@@ -205,11 +205,14 @@ namespace ObteVio.Tests
             Assert.Equal((2, 1, 28, FlowType.PvcaseParity), (ctx.PvAreaCount, ctx.BranchTrackerCount, ctx.ModuleCount, ctx.InferredFlow));
             Assert.StartsWith("PVcase ground-mount project, 1 trackers", CustomerDwgStartupAnalyzer.FormatDetectedSummary(ctx));
 
-            CustomerDwgWelcomeService.MarkBranchOpenIntent(doc.Name);
             Assert.True(CustomerDwgWelcomeService.ShowForDocumentIfNeeded(doc));
             Assert.True(CustomerDwgWelcomeService.IsWelcomeActive);
-            Assert.False(CustomerDwgWelcomeService.ShowForDocumentIfNeeded(doc));
+            Assert.False(CustomerDwgWelcomeService.ShowForDocumentIfNeeded(doc));      // once per drawing and session
             foreach (var f in Application.OpenForms.Cast<Form>().ToList()) f.Close();
+            CustomerDwgWelcomeService.OpenWorkflow(ctx);                                // the welcome's "open workflow"
+            var props = new DrawingProperties().Default;
+            Assert.Equal(("Drawing", "Ground", true), (props.ProjectName, props.InstallationDesign, props.CustomerWelcomeDismissed));
+            Assert.Equal(FlowType.PvcaseParity, PaletteController.Instance.CurrentFlowType);
 
             CustomerDwgStartupDialogPolicy.SetSuppressionEnabled(true);
             Assert.Equal((short)0, Autodesk.AutoCAD.ApplicationServices.Application.GetSystemVariable("PROXYNOTICE"));
