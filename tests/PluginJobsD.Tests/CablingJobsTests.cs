@@ -1,0 +1,134 @@
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+using ObteVio.Core;
+using ObteVio.LightweightCabling;
+using ObteVio.Palette.Steps.PvcaseParity;
+using ObteVio.Routing;
+using Xunit;
+using RPoint = ObteVio.Routing.Point2d;
+
+namespace ObteVio.Tests
+{
+    /// <summary>Jobs J25-J27 (homerun/feeder/trench routing, cabling studio, load-break disconnects) below the gate.</summary>
+    public class CablingJobsTests
+    {
+        private static Inverter Device(int n, double x, double y, bool l2 = false) =>
+            new Inverter { mNumber = n, mHandle = (l2 ? "B" : "A") + n, mInsertPt = new Autodesk.AutoCAD.Geometry.Point2d(x, y), IsL2 = l2 };
+
+        // J25 RouteL2Feeders: each combiner goes to its nearest inverter with room (at most ceil(3/2) = 2 each);
+        // the pairs are saved in the drawing and one LEAF feeder cable is drawn per pair.
+        [Fact]
+        public void RouteL2Feeders_AssignsNearestWithRoomAndDrawsFeeders()
+        {
+            var d = new Drawing();
+            App.gInverterList.AddRange(new[] { Device(1, 0, 0), Device(2, 0, 100), Device(3, 500, 0) });
+            App.gL2CollectorList.AddRange(new[] { Device(1, 50, 50, true), Device(2, 550, 50, true) });
+            new OptiHomerunCmd().RouteL2Feeders();
+            Assert.Equal(new Dictionary<int, int> { [1] = 1, [2] = 1, [3] = 2 }, new DrawingProperties().Default.L1ToL2Assignments);
+            var status = PvcaseParityElectricalStatus.Read(d.Db);
+            Assert.Equal((3, 0), (status.FeederCables, status.DcHomeruns));
+            Assert.Contains("3 feeder cable(s) routed", d.Log.ToString());
+        }
+
+        // J25 Homeruns / HomerunsAuto: every string gets a start and an end homerun from its end points to its inverter;
+        // a second run replaces them.
+        [Fact]
+        public void Homeruns_RouteEachStringEndToItsInverter()
+        {
+            Properties.Settings.Default.TaggingInformation = null;
+            var d = new Drawing();
+            for (int i = 0; i < 4; i++) d.Cable(AppConstants.String, "+" + (i + 1) + "/1" + (i < 2 ? "a" : "b"), "10", i * 20, 0, i * 20, 100);
+            App.gInverterList.Add(Device(1, 30, -100));
+            new OptiHomerunCmd().Run(true, true);
+            new OptiHomerunCmd().Run(true, true);
+            var status = PvcaseParityElectricalStatus.Read(d.Db);
+            Assert.Equal((4, 8), (status.Strings, status.DcHomeruns));
+            var homeruns = d.All<Polyline>().Where(p => p.Layer == "LEAF-DC-HOMERUN").ToList();
+            Assert.Equal(8, homeruns.Count);
+            Assert.All(homeruns, p => Assert.Equal(new Autodesk.AutoCAD.Geometry.Point2d(30, -100), p.GetPoint2dAt(p.NumberOfVertices - 1)));
+            Assert.Equal(new[] { "+1/1a", "+1/1a", "+2/1a", "+2/1a", "+3/1b", "+3/1b", "+4/1b", "+4/1b" },
+                homeruns.Select(p => new CableXData(p.GetXDataForApplication("LEAF")).mCircuit).OrderBy(c => c));
+        }
+
+        // J25 LEAFTRENCH / LEAFCABLETOTRAY: the grid router walks round a panel-group outline, scales its grid to the
+        // drawing units and refuses a grid too fine; the tray's bend check refuses a cable of no diameter.
+        [Fact]
+        public void TrenchRouter_DetoursAroundObstacles()
+        {
+            var block = new RoutingObstacle(new[] { new RPoint(8, -5), new RPoint(12, -5), new RPoint(12, 5), new RPoint(8, 5) });
+            var opts = new RoutingOptions { GridStepM = 1, GridPaddingM = 2 };
+            var open = TrenchRouting.RoutePath(new RPoint(0, 0), new RPoint(20, 0), null, null, opts);
+            Assert.Equal((true, 20.0), (open.Success, open.TotalLengthM));
+            var round = TrenchRouting.RoutePath(new RPoint(0, 0), new RPoint(20, 0), new[] { block }, null, opts);
+            Assert.True(round.Success);
+            Assert.True(round.TotalLengthM > 20.5);
+            Assert.DoesNotContain(round.Segments, s => s.End.X > 8 && s.End.X < 12 && s.End.Y > -5 && s.End.Y < 5);
+            Assert.Equal(round.Segments[0].Start, new RPoint(0, 0));
+
+            // A millimetre drawing (INSUNITS 4) routes on a 1000-unit grid; too fine a grid is refused.
+            Assert.Equal(1000.0, TrenchRouting.OptionsForDrawingUnits(4).GridStepM);
+            Assert.Contains("MaxGridCellsPerAxis", TrenchRouting.RoutePath(new RPoint(0, 0), new RPoint(500, 0), null, null, opts).ErrorMessage);
+            Assert.False(BendRadiusValidator.IsValid(90, 0, BendRadiusStandard.Nec300_34_PowerLowVoltage));
+        }
+
+        // J26 LEAFLITEPLACE / LEAFLITEFEEDERS: the studio's engine groups two columns of strings into combiners, row by
+        // row, for the one inverter; committing its feeders and rerouting them replaces the run instead of stacking it.
+        [Fact]
+        public void CablingStudio_PlacesCombinersAndReplacesFeeders()
+        {
+            var d = new Drawing();
+            var strings = new List<StringInput>();
+            for (int col = 0; col < 2; col++)
+                for (int i = 0; i < 20; i++)
+                    strings.Add(new StringInput { Id = strings.Count, A = new CombinerPlacement.XY(col * 200, i * 10), B = new CombinerPlacement.XY(col * 200, i * 10 + 8) });
+            var opt = LightweightCablingOptions.CreateDefault();
+            var res = LightweightCablingEngine.Place(new LightweightCablingRequest
+            {
+                Strings = strings, Options = opt,
+                ExistingInverters = new[] { new InverterInput { Number = 1, Pos = new CombinerPlacement.XY(100, -50) } },
+                RackExtents = new RackExtent[0],
+            });
+            Assert.True(res.Success, string.Join("; ", res.Warnings));
+            Assert.Equal(Enumerable.Range(0, 40), res.Combiners.SelectMany(c => c.StringIds).OrderBy(i => i));
+            // A row's short tail box joins a neighbour up to FillCap + 4; boxes never mix the two rows.
+            Assert.All(res.Combiners, c => Assert.InRange(c.StringIds.Count, 1, opt.FillCap + 4));
+            Assert.All(res.Combiners, c => Assert.Single(c.StringIds.Select(id => id / 20).Distinct()));
+            Assert.All(res.L1ToL2Assignments.Values, inv => Assert.Equal(1, inv));
+
+            string first = LightweightCablingCommands.CommitFeedersFromResult(d.Doc, res, opt);
+            Assert.StartsWith(res.Combiners.Count + " comb feeder(s) committed", first);
+            App.gInverterList.AddRange(res.Combiners.Select(c => Device(c.Number, c.Location.X, c.Location.Y)));
+            App.gL2CollectorList.Add(Device(1, 100, -50, true));
+            string again = LightweightCablingCommands.RerouteFeeders(d.Doc, new LightweightCablingOptions { DirectFeeders = true });
+            Assert.Equal($"{res.Combiners.Count} direct feeder(s) drawn (replaced {res.Combiners.Count}).", again);
+            Assert.Equal(res.Combiners.Count, PvcaseParityElectricalStatus.Read(d.Db).FeederCables);
+            Assert.Equal("environment: 0 strings, 1 inverters - Simulate to string.", Palette.CablingViewPaletteSet.ShowStudio(false));
+        }
+
+        // J27 AddLBD / LEAFPLACELBD / LEAFLBDDIAG: 1.5 m down the picked direction (east when none); the LBD block
+        // is defined once and tagged with its parent feeder.
+        [Fact]
+        public void LoadBreakDisconnect_OffsetAndBlock()
+        {
+            var p = LBDPlacement.OffsetFromUpstream(new LBDPoint(10, 10), 3, 4);
+            Assert.Equal((10.9, 11.2), (System.Math.Round(p.X, 9), System.Math.Round(p.Y, 9)));
+            Assert.Equal(11.5, LBDPlacement.OffsetFromUpstream(new LBDPoint(10, 0), 0, 0).X);
+            Assert.Equal(-1.5, LBDPlacement.PlaceBetween(new LBDPoint(0, 0), new[] { new LBDPoint(-4, 0), new LBDPoint(-2, 0) }).X);
+
+            var d = new Drawing();
+            using (var tr = d.Db.TransactionManager.StartTransaction())
+            {
+                LbdBlockFactory.EnsureLbdRegApp(tr, d.Db);
+                var id = LbdBlockFactory.EnsureLbdBlockExists(tr, d.Db);
+                Assert.Equal(id, LbdBlockFactory.EnsureLbdBlockExists(tr, d.Db));
+                Assert.Equal(3, ((BlockTableRecord)tr.GetObject(id, OpenMode.ForRead)).Cast<ObjectId>().Count());
+                tr.Commit();
+            }
+            var tags = LbdBlockFactory.BuildLbdXData("2F").AsArray();
+            var back = LbdBlockFactory.DecodeLbdXData(tags.Select(t => ((int)t.TypeCode, t.Value)).ToList());
+            Assert.Equal(("2F", 2), (back.ParentFeederHandleHex, back.DeviceTypeMarker));
+        }
+    }
+}

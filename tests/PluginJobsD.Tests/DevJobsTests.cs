@@ -1,0 +1,132 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Windows.Forms;
+using Autodesk.AutoCAD.Geometry;
+using Newtonsoft.Json.Linq;
+using ObteVio.Engineering;
+using Xunit;
+
+namespace ObteVio.Tests
+{
+    /// <summary>Jobs J38-J40 (diagnostics, automation sensors and smoke harnesses, parity probes) below the gate, and
+    /// what a user sees of J25-J40 in the host.</summary>
+    public class DevJobsTests
+    {
+        // Every command of J25-J35 and J38-J40 typed after the loader started: the subscription gate vetoes each one,
+        // the ~160 *DEMO probes included. ZALLETOR is a studio command: its palette opens and, with no WebView2 here,
+        // offers the system browser instead.
+        [Fact]
+        public void Host_VetoesBranchCommandsAndOpensZalletor()
+        {
+            var probes = typeof(App).Assembly.GetTypes().SelectMany(t => t.GetMethods())
+                .SelectMany(m => m.GetCustomAttributes(typeof(Autodesk.AutoCAD.Runtime.CommandMethodAttribute), false))
+                .Select(a => ((Autodesk.AutoCAD.Runtime.CommandMethodAttribute)a).GlobalName).Where(n => n.EndsWith("DEMO")).Distinct().ToList();
+            Assert.True(probes.Count > 150, probes.Count.ToString());
+            var commands = ("Homeruns HomerunsAuto HomerunAdjust HomerunOptions HomerunRoutingConfig RouteL2Feeders LEAFTRENCH LEAFCABLETOTRAY " +
+                "LEAFCABLEVIEW LEAFLITEPLACE LEAFLITEFREE LEAFLITEFEEDERS AddLBD LEAFPLACELBD LEAFLBDDIAG LEAFSHADING LEAFSHADINGOBJECT " +
+                "LEAFVEGETATIONFROMCIVIL LEAFSHADINGSHOWAT LEAFSHADE LEAFSHADESIM LEAFSHADEEXPLAIN LEAFSHADOWEXPLAIN LEAFSHADOWCURTAIN " +
+                "LEAFSHADECURTAIN LEAFSHADECOMPARE LEAFSHADELOSSMAP LEAFCLEARSHADEHEATMAP GUARDRAILS GUARDRAILSVALIDATE CableExport " +
+                "InsertSchedules LEAFPROJECTSUMMARY LEAFLAYOUTINFO LEAFBOM LEAFPILEBLOCKMAP ReOpt LeafProfile LEAFSAMPLEBAKE LEAFHEALTHCHECK " +
+                "LEAFPERF LEAFOPTIMIZESAFE LEAFOPTIMIZE LEAFPERFRESET LEAFPERFPROFILE LEAFPERFPROFILECLEAR LEAFSTORAGEAUDIT ZZDEV " +
+                "LEAFSOLVERDEBUG LEAFCOMBINERDEBUG LEAFCOMBINERDIAG LEAFCOMBINERDUMP LEAFDIAG PanelGroupsSolveDebug LEAFDUMPSTATE " +
+                "LEAFENTITYINSPECT LEAFCMDPROBE LEAFPICKMS LEAFRIBBONDUMP LEAFSMOKEZONEHEIGHT LEAFSMOKEHOMERUNOPTIONS " +
+                "LEAFSMOKESTRINGSIZERPOPUP LEAFSMOKEDEVTOOLS LEAFSMOKEDEEPSEARCHSTATUS LEAFGRADINGPADHARNESS LEAFSETBACKHARNESS").Split(' ').Concat(probes).ToList();
+            var home = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "pjd-host-" + Guid.NewGuid().ToString("N"))).FullName;
+            try
+            {
+                string output = Repo.RunHost(string.Join("\n", commands) + "\nZALLETOR\nclick No\n", home, "ObteVio.Loader2024.dll");
+                Assert.Equal(commands.Count, Regex.Matches(output, "This is a Branch design command. It needs a Branch subscription.").Count);
+                Assert.Contains("[Leaf Platform] The in-palette view needs the Microsoft Edge WebView2 Runtime. Open QuavaVik Studio in your default browser instead?", output);
+                Assert.DoesNotContain("; error:", output);
+            }
+            finally { Directory.Delete(home, true); }
+        }
+
+        // J38 LEAFSOLVERDEBUG + LEAFCOMBINERDUMP/DIAG: with the trace on, each solve writes numbered request/response files
+        // into a session folder; the combiner dump writes the problem (devices of the drawing) and the engine's answer; the
+        // diagnosis classes each combiner against the panel groups and alleys.
+        [Fact]
+        public void Diagnostics_SolverTraceAndCombinerDump()
+        {
+            SolverDebugHelper.Enabled = true;
+            try
+            {
+                SolverDebugHelper.StartSession();
+                SolverDebugHelper.DumpRequest("grid", "G/1", "{\"a\":1}");
+                SolverDebugHelper.DumpResponse("grid", "G/1", "not json");
+            }
+            finally { SolverDebugHelper.Enabled = false; }
+            var root = Path.Combine(Path.GetTempPath(), "LeafSolverDebug");
+            var session = new DirectoryInfo(root).GetDirectories().OrderByDescending(s => s.Name).First();
+            Assert.Equal(new[] { "000_grid_req_G_1.json", "001_grid_resp_G_1.json" }, session.GetFiles().Select(f => f.Name).OrderBy(n => n));
+            Assert.Equal("not json", File.ReadAllText(Path.Combine(session.FullName, "001_grid_resp_G_1.json")));
+            Assert.Equal(new[] { "2026-01-01_00-00-00" }, SolverDebugRetention.FoldersToDelete(new[] { "2026-01-01_00-00-00", "2026-01-02_00-00-00", "x" }, 1));
+            Assert.Equal("Solver debug is OFF.", SolverDebugStatusText.Line(false, root));
+
+            var d = new Drawing();
+            App.gL2CollectorList.Add(new Inverter { mNumber = 4, mHandle = "4A", IsL2 = true, mInsertPt = new Point2d(10, 20) });
+            string file = new CombinerPlacementDumpCmd().DumpProblemAndSolution();
+            Assert.True(File.Exists(file), file);
+            Assert.Contains("4A", File.ReadAllText(file));
+            App.gInverterList.Add(new Inverter { mNumber = 1, mHandle = "AA", mInsertPt = new Point2d(30, -100) });
+            new CombinerDebugCmd().RunDiag();
+            Assert.Contains("1 outside detected alleys", d.Log.ToString());
+        }
+
+        // J39 LEAFSMOKE*: each dialog the smoke commands open builds and closes through AutoCAD's modal dialog
+        // (StringHomeRunOptionsForm reads its icon from form resources this snapshot does not hold).
+        [Fact]
+        public void SmokeForms_OpenAndCancel()
+        {
+            var d = new Drawing();
+            foreach (Func<Form> make in new Func<Form>[] { () => new ZoneHeightForm(),
+                () => new StringSizerPopupForm(), () => new DevToolsForm(), () => new DeepSearchStatusForm() })
+                using (var form = make())
+                {
+                    AcadStandIn.Session.PushInput(new[] { "cancel" });
+                    Assert.Equal(DialogResult.Cancel, Autodesk.AutoCAD.ApplicationServices.Application.ShowModalDialog(form));
+                }
+        }
+
+        // J40 parity probes, one representative per group: the value each probe writes to its JSON file.
+        [Fact]
+        public void Probes_NecCable_VoltageDrop()
+        {
+            Assert.Equal(0.645, NecCitation.VoltageDrop(10, 100, 1.29, 400).Result, 9);    // LEAFVDROPDEMO "basic"
+            Assert.Equal(0.0, NecCitation.VoltageDrop(0, 100, 1.29, 400).Result);
+            Assert.Equal(-0.645, NecCitation.VoltageDrop(-10, 100, 1.29, 400).Result, 9);  // "neg_I" mirrors "basic"
+        }
+
+        [Theory]                                     // LEAFCIRCUITTAGDEMO
+        [InlineData("B5/10a", 10, 'B')]
+        [InlineData("b5/10a", 10, 'A')]              // a lower-case lead is no type letter
+        [InlineData("+33/12a", 12, 'A')]
+        [InlineData("A1/9999999999", -1, 'A')]       // past Int32
+        [InlineData("A1B2C3", -1, 'A')]
+        public void Probes_Stringing_CircuitTag(string tag, int number, char type)
+        {
+            Assert.Equal(number, CircuitTagParser.Parse(tag, out char key));
+            Assert.Equal(type, key);
+        }
+
+        [Fact]
+        public void Probes_TrackerMath_Backtracking()   // LEAFBACKTRACKDEMO
+        {
+            Assert.Equal(-45.0, BacktrackingCalculator.IdealTrackingAngle(-45, 0, 0), 9);   // F1: equator at equinox follows the hour angle
+            Assert.InRange(BacktrackingCalculator.SolarDeclination(172), 23.4, 23.5);       // F6: Spencer 1971 at the June solstice
+            Assert.Throws<ArgumentException>(() => BacktrackingCalculator.BacktrackingAngle(30, 0, 1.0));
+        }
+
+        [Fact]
+        public void Probes_Geometry_PolarAndAngles()    // LEAFPOLARDEMO, LEAFANGLERATDEMO, LEAFRTODDEMO
+        {
+            var p = new Point2d(2, 3).Polar(Math.PI / 4, Math.Sqrt(2));
+            Assert.Equal((3.0, 4.0), (Math.Round(p.X, 12), Math.Round(p.Y, 12)));
+            Assert.Equal(2 * Math.PI, (2 * Math.PI).AngleRationalise());                    // the 2 pi boundary stays
+            Assert.Equal(Math.PI, (-Math.PI).AngleRationalise(), 12);
+            Assert.Equal(90.0, (Math.PI / 2 - 1e-6).RtoD());                                // within 0.001 degrees snaps
+        }
+    }
+}
