@@ -1,7 +1,7 @@
 // Stand-in for AutoCAD's Database (AutoCAD is not rebuilt): its save and modify events, the table
 // style, Purge and linetype loading. Purge works out references from the objects in memory;
 // linetypes are read from a .lin file found on the support path. Writing DXF and cloning between
-// drawings are not modelled (the stand-in reads and writes no drawing files).
+// drawings are not modelled (drawing files are the stand-in's own, StandIn/DrawingFile.cs).
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -62,13 +62,6 @@ namespace AcadStandIn
             return true;
         }
     }
-
-    /// <summary>Saving and opening drawing files is not part of the stand-in yet.</summary>
-    public static partial class DrawingFile
-    {
-        public static void Save(Database db, string fileName) => throw new NotSupportedException("Database.SaveAs");
-        public static void Load(Database db, string fileName) => throw new NotSupportedException("Database.ReadDwgFile");
-    }
 }
 
 namespace AcadStandIn
