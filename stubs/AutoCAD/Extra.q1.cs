@@ -22,7 +22,7 @@ namespace AcadStandIn
         private static readonly HashSet<Form> drivenByShowModal = new HashSet<Form>();
         private static readonly HashSet<Form> announced = new HashSet<Form>();
         private static Timer modalWatch;
-        private static bool modalWatchUnavailable, answering;
+        private static bool modalWatchUnavailable;
 
         /// <summary>ShowModal drives its own form; the watch leaves it alone.</summary>
         internal static void MarkDriven(Form form)
@@ -44,24 +44,24 @@ namespace AcadStandIn
             catch (System.Exception) { modalWatchUnavailable = true; modalWatch = null; }   // no display: no windows either
         }
 
+        /// <summary>A modal window not yet answered gets a watch of its own, so that a window it opens in turn is answered too.</summary>
         private static void AnswerOpenModal()
         {
-            if (answering) return;
-            var form = System.Windows.Forms.Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible && !f.IsDisposed && !drivenByShowModal.Contains(f));
+            var form = System.Windows.Forms.Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible && !f.IsDisposed && !drivenByShowModal.Contains(f) && !announced.Contains(f));
             if (form == null) return;
-            answering = true;
-            try
+            announced.Add(form);
+            form.FormClosed += (s, e) => announced.Remove(form);
+            var text = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(form) as string;
+            if (text != null) Session.Write("\n** " + form.Text + ": " + text + " **\n");
+            Shown?.Invoke(form);
+            var timer = new Timer { Interval = 50 };
+            timer.Tick += (s, e) =>
             {
-                if (announced.Add(form))
-                {
-                    form.FormClosed += (s, e) => announced.Remove(form);
-                    var text = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(form) as string;
-                    if (text != null) Session.Write("\n** " + form.Text + ": " + text + " **\n");
-                    Shown?.Invoke(form);
-                }
-                Drive(form);
-            }
-            finally { answering = false; }
+                timer.Stop();
+                if (form.Visible && !form.IsDisposed && Drive(form)) { timer.Start(); return; }
+                timer.Dispose(); announced.Remove(form);
+            };
+            timer.Start();
         }
     }
 

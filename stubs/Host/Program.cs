@@ -22,6 +22,9 @@ namespace AcadStandIn.Host
             }
             // A .NET host sets this for the programs it starts; scripts compiled in the session read it.
             AppDomain.CurrentDomain.SetData("TRUSTED_PLATFORM_ASSEMBLIES", FrameworkAssemblies());
+            // Windows gives AutoCAD TEMP and TMP; where they are unset they name the system temp folder.
+            foreach (var name in new[] { "TEMP", "TMP" })
+                if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable(name))) Environment.SetEnvironmentVariable(name, Path.GetTempPath());
             Session.NewDrawing();
             foreach (var plugin in plugins)
             {

@@ -219,9 +219,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (done) throw new Runtime.Exception(ErrorStatus.InvalidContext, "Transaction already ended.");
             done = true;
             var modified = opened.Keys.Where(o => !created.Contains(o)).ToList();
+            var touched = opened.Keys.Concat(created).ToList();
             opened.Clear(); created.Clear();
             Manager.End(this);
             Manager.Database.Tdupdate = DateTime.Now;
+            Manager.Database.NoteCommitted(touched);
             foreach (var o in modified) o.Database?.RaiseObjectModified(o);
         }
 

@@ -1,7 +1,7 @@
 // Stand-in for AutoCAD's Database (AutoCAD is not rebuilt): its save and modify events, the table
 // style, Purge and linetype loading. Purge works out references from the objects in memory;
-// linetypes are read from a .lin file found on the support path. Writing DXF and cloning between
-// drawings are not modelled (the stand-in reads and writes no drawing files).
+// linetypes are read from a .lin file found on the support path. DxfOut writes a plain DXF
+// (DxfOut.cs); cloning between drawings is not modelled.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -114,7 +114,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (!found) throw new Runtime.Exception(ErrorStatus.InvalidInput, "Linetype " + ltName + " is not defined in " + filename + ".");
         }
 
-        public void DxfOut(string fileName, int precision, DwgVersion dwgVersion) => throw new NotSupportedException("Database.DxfOut");
+        public void DxfOut(string fileName, int precision, DwgVersion dwgVersion) => AcadStandIn.DxfFile.Write(this, fileName, precision);
 
         public void WblockCloneObjects(ObjectIdCollection identifiers, ObjectId id, IdMapping mapping, DuplicateRecordCloning cloning, bool deferTranslation) =>
             throw new NotSupportedException("Database.WblockCloneObjects");

@@ -195,7 +195,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override DBObjectCollection GetOffsetCurves(double offsetDist)
         {
             if (HasBulges) throw new NotSupportedException("Polyline.GetOffsetCurves with arc segments");
-            var pts = vertices.Select(v => v.P).ToList(); var result = AcadStandIn.PolylineOffset.Offset(pts, closed, offsetDist);
+            var pts = vertices.Select(v => v.P).ToList(); var result = closed ? AcadStandIn.PolylineOffset.OffsetClosed(pts, offsetDist) : AcadStandIn.PolylineOffset.Offset(pts, closed, offsetDist);
+            if (result == null) return new DBObjectCollection();
             var pl = new Polyline(); for (int i = 0; i < result.Count; i++) pl.AddVertexAt(i, result[i], 0, 0, 0);
             pl.closed = closed; pl.Elevation = Elevation; pl.SetPropertiesFrom(this);
             var c = new DBObjectCollection(); c.Add(pl); return c;

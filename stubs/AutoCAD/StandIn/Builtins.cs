@@ -25,6 +25,7 @@ namespace AcadStandIn
             Session.RegisterBuiltin("ZOOM", _ => Doc.Editor.GetString(new PromptStringOptions("Specify corner of window, enter a scale factor (nX or nXP), or [All/Center/Dynamic/Extents/Previous/Scale/Window/Object] <real time>: ")));
             Session.RegisterBuiltin("REGEN", _ => { });
             Session.RegisterBuiltin("QUIT", _ => Session.RequestQuitPublic());
+            RegisterBlockCommands();
         }
 
         private static void Append(Entity e)

@@ -2,6 +2,7 @@
 // modal dialog is shown for real, and the script lines after the command drive it like a user:
 //   click <control>  |  set <control> <text>  |  check <control> on|off  |  select <control> <item>
 //   dump  |  ok  |  cancel        (the end of the script closes it with Cancel)
+// DialogItems.cs tells how controls, ToolStrip items and ListView rows are named, and what ok presses.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -35,25 +36,29 @@ namespace AcadStandIn
         /// <summary>Takes one script line and acts on the form; false once the form is closed.</summary>
         private static bool Drive(Form form)
         {
+            if (Covered(form)) return true;
             var line = Session.ReadAnswer("[" + form.Text + "] ");
             if (line == null || line.Equals("cancel", StringComparison.OrdinalIgnoreCase)) { form.DialogResult = DialogResult.Cancel; form.Close(); return false; }
-            if (line.Equals("ok", StringComparison.OrdinalIgnoreCase)) { form.DialogResult = DialogResult.OK; form.Close(); return false; }
-            var parts = line.Split(new[] { ' ' }, 3);
+            if (line.Equals("ok", StringComparison.OrdinalIgnoreCase)) return PressOk(form);
+            var parts = SplitLine(line);
             var verb = parts[0].ToLowerInvariant();
-            if (verb == "dump") { foreach (var c in All(form)) Session.Write(c.GetType().Name + " " + c.Name + " \"" + c.Text + "\"\n"); return true; }
+            if (verb == "dump") { foreach (var c in All(form)) { Session.Write(c.GetType().Name + " " + c.Name + " \"" + c.Text + "\"\n"); DumpItems(c); } return true; }
             var control = parts.Length > 1 ? Find(form, parts[1]) : null;
-            if (control == null) { Session.Write("No control " + (parts.Length > 1 ? parts[1] : "") + "\n"); return true; }
+            var item = control == null && parts.Length > 1 ? FindToolItem(form, parts[1]) : null;
+            if (control == null && item == null) { Session.Write("No control " + (parts.Length > 1 ? parts[1] : "") + "\n"); return true; }
             var arg = parts.Length > 2 ? parts[2] : "";
             switch (verb)
             {
                 case "click":
-                    if (control is Button b) b.PerformClick(); else if (control is CheckBox cb) cb.Checked = !cb.Checked; else if (control is RadioButton rb) rb.Checked = true;
+                    if (item != null) item.PerformClick();
+                    else if (control is Button b) b.PerformClick(); else if (control is CheckBox cb) cb.Checked = !cb.Checked; else if (control is RadioButton rb) rb.Checked = true;
                     break;
                 case "set": control.Text = arg; if (control is NumericUpDown nud && decimal.TryParse(arg, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var d)) nud.Value = d; break;
                 case "check": if (control is CheckBox c2) c2.Checked = arg.Equals("on", StringComparison.OrdinalIgnoreCase); else if (control is RadioButton r2) r2.Checked = true; break;
                 case "select":
                     if (control is ComboBox combo) { var i = combo.FindStringExact(arg); combo.SelectedIndex = i >= 0 ? i : int.TryParse(arg, out var n) ? n : -1; }
                     else if (control is ListBox list) { var i = list.FindStringExact(arg); list.SelectedIndex = i >= 0 ? i : int.TryParse(arg, out var n) ? n : -1; }
+                    else if (control is ListView view) SelectRow(view, arg);
                     break;
                 default: Session.Write("Unknown dialog action " + verb + "\n"); break;
             }
