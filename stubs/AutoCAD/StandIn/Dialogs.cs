@@ -2,7 +2,8 @@
 // modal dialog is shown for real, and the script lines after the command drive it like a user:
 //   click <control>  |  set <control> <text>  |  check <control> on|off  |  select <control> <item>
 //   dump  |  ok  |  cancel        (the end of the script closes it with Cancel)
-// DialogItems.cs tells how controls, ToolStrip items and ListView rows are named, and what ok presses.
+// DialogItems.cs tells how controls, ToolStrip items and ListView rows are named, and what ok presses;
+// a field with neither name nor text is named by the text of the label on its left.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -72,6 +73,12 @@ namespace AcadStandIn
 
         private static Control Find(Form form, string name) =>
             All(form).FirstOrDefault(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase))
-            ?? All(form).FirstOrDefault(c => string.Equals(c.Text?.Replace("&", ""), name, StringComparison.OrdinalIgnoreCase));
+            ?? All(form).FirstOrDefault(c => string.Equals(c.Text?.Replace("&", ""), name, StringComparison.OrdinalIgnoreCase) && !(c is Label))
+            ?? BesideLabel(All(form).OfType<Label>().FirstOrDefault(c => string.Equals(c.Text?.Replace("&", ""), name, StringComparison.OrdinalIgnoreCase)));
+
+        /// <summary>A field with no name and no text (a file dialog's "File name:" box) is named by the label on its left.</summary>
+        private static Control BesideLabel(Label label) => label?.Parent.Controls.Cast<Control>()
+            .Where(c => !(c is Label) && c.Left > label.Left && Math.Abs(c.Top - label.Top) < c.Height)
+            .OrderBy(c => c.Left).FirstOrDefault();
     }
 }
