@@ -16,6 +16,7 @@ namespace ObteVio
         {
             "ZALLETOR",
             "LEAFLOGIN",
+            "LEAFCANCELLOGIN",
             "LEAFLOGOUT",
             "LEAFVERSION",
             "LEAFUPDATE",

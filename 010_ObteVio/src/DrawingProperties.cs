@@ -624,12 +624,9 @@ namespace ObteVio
         // the [Graph] button sets it.
         public GradingMode GradingMode { get; set; }
         public bool ShadeLossHeatmapApplied { get; set; }
-        // Per-module annual self-shade loss as a fraction (0..1). Populated by
-        // the [Graph] button, which loads per-row shade_loss_pct diagnostics
-        // from the manufacturer YAML, averages across rows, and stores the
-        // total here. SHADE-MODEL's PV_BOM_CABLESCHEDULE reads it and writes
-        // each module's share (perModule = total / N) as a panel XData entry.
-        // Empty until [Graph] is run at least once per FrameGroup.
+        // Yearly shade loss (%) of each tracker row, keyed by the row's block
+        // reference handle in hex. Written by LEAFSHADE; LEAFSHADELOSSMAP and
+        // LEAFCLEARSHADEHEATMAP read it. Empty until LEAFSHADE has run.
         public System.Collections.Generic.Dictionary<string, double> ShadeLossPerModule { get; set; }
             = new System.Collections.Generic.Dictionary<string, double>(System.StringComparer.OrdinalIgnoreCase);
         // v2.3.2 — LBD layer + trench geometry (T32b remaining)

@@ -391,7 +391,8 @@ namespace ObteVio
         {
             var db = doc.Database;
             int n = 0;
-            foreach (var inv in App.gInverterList ?? new List<Inverter>()) // combiners = gInverterList ONLY
+            // combiners = gInverterList ONLY; a copy, as each erase removes its entry from the list
+            foreach (var inv in (App.gInverterList ?? new List<Inverter>()).ToList())
             {
                 // A cached entry with no object id has no block to erase and is not counted.
                 if (inv.mId.IsNull) continue;

@@ -130,7 +130,7 @@ namespace ObteVio
 
         private bool ShouldUseUtilityScaleDirectHomerunRouting(bool autoSelectAll, bool skipPrompts)
         {
-            return true;
+            return mSelectedStrings.Count >= UtilityScaleDirectHomerunThreshold;
         }
 
         /// <summary>

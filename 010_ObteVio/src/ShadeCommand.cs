@@ -42,7 +42,8 @@ namespace ObteVio
                     }
 
                     // ---- Step 1: read tracker rows ----
-                    List<TrackerRow> rows = TrackerRowReader.ReadTrackerRows(db, metersPerUnit);
+                    List<TrackerRowReader.TrackerEntityGeometry> rowEntities = TrackerRowReader.ReadTrackerEntities(db, metersPerUnit);
+                    List<TrackerRow> rows = rowEntities.Select(g => g.Row).ToList();
                     // With no rows there is nothing to shade, so the command stops before any
                     // prompt or file write.
                     if (rows.Count == 0)
@@ -155,6 +156,13 @@ namespace ObteVio
                     string csv = BuildCsv(table, siteLat, siteLon);
                     // The file is written as UTF-8 and replaces any existing file at that path.
                     File.WriteAllText(outPath, csv, Encoding.UTF8);
+
+                    // Each row's yearly loss (%) goes under its block handle (hex) for LEAFSHADELOSSMAP
+                    // and LEAFCLEARSHADEHEATMAP; the table keeps the rows' order.
+                    DrawingProperties dp = new DrawingProperties(doc);
+                    for (int j = 0; j < table.Rows.Count; j++)
+                        dp.Default.ShadeLossPerModule[rowEntities[j].Handle] = table.Rows[j].AnnualEnergyWeightedShadeLoss;
+                    dp.Save();
 
                     ed.WriteMessage("\nLEAFSHADE: shade table written to " + outPath);
                     // The console reports AnnualShadeLoss, while the CSV header uses

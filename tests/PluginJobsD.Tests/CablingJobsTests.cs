@@ -45,9 +45,9 @@ namespace ObteVio.Tests
             new OptiHomerunCmd().Run(true, true);
             var status = PvcaseParityElectricalStatus.Read(d.Db);
             Assert.Equal((4, 8), (status.Strings, status.DcHomeruns));
-            var homeruns = d.All<Polyline>().Where(p => p.Layer == "LEAF-DC-HOMERUN").ToList();
+            var homeruns = d.All<Polyline>().Where(p => p.Layer == "HOMERUN-TRUNK").ToList();   // a small job: trunks
             Assert.Equal(8, homeruns.Count);
-            Assert.All(homeruns, p => Assert.Equal(new Autodesk.AutoCAD.Geometry.Point2d(30, -100), p.GetPoint2dAt(p.NumberOfVertices - 1)));
+            Assert.All(homeruns, p => Assert.Equal(new Autodesk.AutoCAD.Geometry.Point2d(30, -100), p.GetPoint2dAt(0)));
             Assert.Equal(new[] { "+1/1a", "+1/1a", "+2/1a", "+2/1a", "+3/1b", "+3/1b", "+4/1b", "+4/1b" },
                 homeruns.Select(p => new CableXData(p.GetXDataForApplication("LEAF")).mCircuit).OrderBy(c => c));
         }

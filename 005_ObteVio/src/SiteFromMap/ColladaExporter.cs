@@ -60,10 +60,11 @@ namespace ObteVio.SiteFromMap {
 
             // ---- Ground mesh: decimated regular grid, two triangles per cell ----
             int gStride = Math.Max(1, groundStride);
-            // This is the number of decimated samples per axis. With rows=101 and stride 4 it is
-            // 26, taking rows 0, 4, …, 100.
-            int gRows = (rows - 1) / gStride + 1;
-            int gCols = (cols - 1) / gStride + 1;
+            // This is the number of decimated samples per axis, rounded up so the last row and
+            // column are kept. With rows=101 and stride 4 it is 26, taking rows 0, 4, …, 100; with
+            // rows=10 it is 4, taking rows 0, 4, 8 and (clamped) 9.
+            int gRows = (rows + gStride - 2) / gStride + 1;
+            int gCols = (cols + gStride - 2) / gStride + 1;
             var groundVerts = new List<(double x, double y, double z)>(gRows * gCols);
             var groundTris = new List<(int a, int b, int c)>(2 * (gRows - 1) * (gCols - 1));
             for (int gy = 0; gy < gRows; gy++) {

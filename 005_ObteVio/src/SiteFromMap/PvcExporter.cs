@@ -86,17 +86,16 @@ namespace ObteVio.SiteFromMap
             double subtractZ = maxZ + 2.0;
 
             int gs = Math.Max(1, groundStride);
-            // The decimated count includes both ends. For example, 100 rows with stride 12 gives 9
-            // sample rows at 0, 12, ..., 96. The last row (99) is only reached when (rows - 1) is
-            // a multiple of the stride.
-            int decRows = (rows - 1) / gs + 1;
-            int decCols = (cols - 1) / gs + 1;
+            // The decimated count includes both ends, rounding up. For example, 100 rows with
+            // stride 12 gives 10 sample rows at 0, 12, ..., 96 and (clamped) 99.
+            int decRows = (rows + gs - 2) / gs + 1;
+            int decCols = (cols + gs - 2) / gs + 1;
 
             var groundVerts = new List<(double x, double y, double z)>(decRows * decCols);
             var groundTris = new List<(int, int, int)>(2 * (decRows - 1) * (decCols - 1));
             for (int dr = 0; dr < decRows; dr++)
             {
-                // The Min clamp is a guard; with the count above, dr * gs never exceeds rows - 1.
+                // The Min clamp takes the last row for the final, rounded-up sample.
                 int r = Math.Min(rows - 1, dr * gs);
                 double y = yMin + r * dy;
                 for (int dc = 0; dc < decCols; dc++)

@@ -134,7 +134,7 @@ namespace ObteVio.Palette
                 "Total",
                 "",
                 "",
-                (m.Frames * 48).ToString(),
+                m.Modules.ToString(),
                 m.KwpTotal.ToString("0.##"),
                 ""
             );

@@ -301,13 +301,11 @@ namespace ObteVio.Pvcase
 
                 // Collect all vertices first; the polyline is appended only
                 // once the full geometry is in hand.
-                Polyline pl = new Polyline
-                {
-                    Layer = LayerObjectPrefix + "FENCE"
-                };
-                // SetDatabaseDefaults runs before the layer would otherwise be reset, keeping the
-                // explicit fence layer set above.
+                Polyline pl = new Polyline();
+                // SetDatabaseDefaults resets the layer to the current one, so it runs first and the
+                // explicit fence layer is set after it.
                 pl.SetDatabaseDefaults();
+                pl.Layer = LayerObjectPrefix + "FENCE";
                 // Start and end width both equal FenceWidth, so the fence is drawn as a
                 // constant-width polyline.
                 pl.AddVertexAt(0, new Point2d(ppr.Value.X, ppr.Value.Y),
