@@ -178,7 +178,7 @@ namespace ObteVio
         //
         // Builds the wirer request on the calling thread, then runs the
         // local wirer (falling back to the cloud service) on a threadpool
-        // task and marshals the result back via Dispatcher.Invoke.
+        // task and marshals the result back via Dispatcher.BeginInvoke.
         //
         // Failure modes are silent-fail-with-WriteMessage — the snake-walk
         // path never interferes with what the user already got.
@@ -320,8 +320,8 @@ namespace ObteVio
                             $"{response.Stats?.ElapsedS}s). Drawing on LEAF-SNAKES...");
 
                         // ── Marshal back to UI thread for the draw step ────
-                        // DrawSnakeWalkResult owns its own transaction.
-                        uiDispatcher.Invoke(() => DrawSnakeWalkResult(response));
+                        // DrawSnakeWalkResult owns its own transaction and reports its own failures.
+                        uiDispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Send, new Action(() => DrawSnakeWalkResult(response)));
                     }
                     catch (System.Exception ex)
                     {
@@ -343,7 +343,7 @@ namespace ObteVio
         // SNAKE-WALK — draw string polylines on the LEAF-SNAKES layer
         // ═════════════════════════════════════════════════════════════════════
         //
-        // Runs on the UI thread (marshalled via Dispatcher.Invoke). For each
+        // Runs on the UI thread (marshalled via Dispatcher.BeginInvoke). For each
         // string in the response, looks up handle → 2D position of the block
         // references in model space and draws a polyline through every handle
         // that resolves, dropping the unresolved ones silently.

@@ -172,10 +172,10 @@ namespace ObteVio
             // Sizes are converted from logical to device units so the dots scale with DPI, in line
             // with AutoScaleMode.Dpi. The 66-pixel panel fits three dots at a 22-pixel pitch: 2 ×
             // 22 + 10 = 54.
-            int spacing = dotPanel.LogicalToDeviceUnits(22);
-            int baseSize = dotPanel.LogicalToDeviceUnits(10);
-            int smallSize = dotPanel.LogicalToDeviceUnits(8);
-            int offset = dotPanel.LogicalToDeviceUnits(1);
+            int spacing = dotPanel.LogicalToDevice(22);
+            int baseSize = dotPanel.LogicalToDevice(10);
+            int smallSize = dotPanel.LogicalToDevice(8);
+            int offset = dotPanel.LogicalToDevice(1);
             for (int i = 0; i < TOTAL_STEPS; i++)
             {
                 var brush = i == currentStep ? new SolidBrush(BranchBlue) : new SolidBrush(Color.FromArgb(200, 200, 200));
@@ -270,7 +270,7 @@ namespace ObteVio
                 // The corner radius is converted to device units because the panel's Width and
                 // Height are already scaled. The result is passed as the arc box size to
                 // CreateRoundedRect.
-                using (var path = CreateRoundedRect(0, 0, iconPanel.Width - 1, iconPanel.Height - 1, iconPanel.LogicalToDeviceUnits(16)))
+                using (var path = CreateRoundedRect(0, 0, iconPanel.Width - 1, iconPanel.Height - 1, iconPanel.LogicalToDevice(16)))
                 using (var brush = new SolidBrush(BranchBlue))
                     e.Graphics.FillPath(brush, path);
                 using (var font = new Font("Segoe UI", 30F, FontStyle.Bold))

@@ -310,7 +310,7 @@ namespace ObteVio.ScriptHostPlugin
         {
             // The floor keeps labels readable when the palette is very narrow; the 4 px leaves
             // room for the table's cell edges.
-            var w = Math.Max(LogicalToDeviceUnits(120), width - 4);
+            var w = Math.Max(this.LogicalToDevice(120), width - 4);
             LblTitle.MaximumSize = new System.Drawing.Size(w, 0);
             LblSummary.MaximumSize = new System.Drawing.Size(w, 0);
             // The result label is limited to four lines.
@@ -323,10 +323,10 @@ namespace ObteVio.ScriptHostPlugin
             if (ToolList.Columns.Count != 4) return;
             var inner = ToolList.ClientSize.Width
                       - System.Windows.Forms.SystemInformation.VerticalScrollBarWidth;
-            var status = LogicalToDeviceUnits(56);
+            var status = this.LogicalToDevice(56);
             // The widths sum to the inner width, so no horizontal scrollbar
             // appears; the minimum keeps a narrow palette usable.
-            var capabilities = Math.Max(LogicalToDeviceUnits(220), inner - status);
+            var capabilities = Math.Max(this.LogicalToDevice(220), inner - status);
             // With 400 px to fill and a 56 px status, capabilities is 344, giving columns of 110,
             // 56, 110 and the rest 124; the last column takes the remainder so rounding never
             // leaves a gap.

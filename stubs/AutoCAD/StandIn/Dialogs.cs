@@ -42,6 +42,8 @@ namespace AcadStandIn
             var verb = parts[0].ToLowerInvariant();
             if (verb == "dump") { foreach (var c in All(form)) Session.Write(c.GetType().Name + " " + c.Name + " \"" + c.Text + "\"\n"); return true; }
             var control = parts.Length > 1 ? Find(form, parts[1]) : null;
+            // A button's caption may be more than one word ("click Run Branch").
+            if (control == null && verb == "click" && parts.Length > 2) control = Find(form, parts[1] + " " + parts[2]);
             if (control == null) { Session.Write("No control " + (parts.Length > 1 ? parts[1] : "") + "\n"); return true; }
             var arg = parts.Length > 2 ? parts[2] : "";
             switch (verb)
@@ -67,6 +69,10 @@ namespace AcadStandIn
 
         private static Control Find(Form form, string name) =>
             All(form).FirstOrDefault(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase))
-            ?? All(form).FirstOrDefault(c => string.Equals(c.Text?.Replace("&", ""), name, StringComparison.OrdinalIgnoreCase));
+            ?? All(form).FirstOrDefault(c => string.Equals(Caption(c.Text), name, StringComparison.OrdinalIgnoreCase));
+
+        /// <summary>A control's text as a script names it: no '&amp;', arrows or runs of spaces ("Next  →" is "Next").</summary>
+        private static string Caption(string text) =>
+            string.Join(" ", (text ?? "").Replace("&", "").Split(new[] { ' ', '→', '←' }, StringSplitOptions.RemoveEmptyEntries));
     }
 }

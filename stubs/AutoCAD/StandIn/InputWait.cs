@@ -3,9 +3,10 @@
 // plug-in hands over from another thread runs on the main thread: through the Idle event, a string
 // sent to the command line, or a call into the application context. The session does the same:
 // script lines are read on a reader thread, and while no line is ready at the top-level prompt the
-// main thread runs the work posted from other threads, then raises Idle, every IdleIntervalMs
-// (pumping the messages of open forms too). A script whose lines are ready runs exactly as before;
-// inside a command the wait is plain, as before.
+// main thread runs the work posted from other threads (its own queue and the main thread's WPF
+// dispatcher), then raises Idle, every IdleIntervalMs (pumping the messages of open forms too); at
+// the script's end it runs the dispatcher's work once more. A script whose lines are ready runs
+// exactly as before; inside a command the wait is plain, as before.
 using System.Collections.Concurrent;
 using System.IO;
 using System.Threading;
@@ -48,11 +49,22 @@ namespace AcadStandIn
             while (true)
             {
                 if (readyLines.TryTake(out var line, CommandActive ? Timeout.Infinite : IdleIntervalMs)) return line;
-                if (readyLines.IsCompleted || quitRequested) return null;
+                if (readyLines.IsCompleted || quitRequested) { if (!CommandActive) RunDispatcherWork(); return null; }
                 while (posted.TryDequeue(out var work)) work();
+                RunDispatcherWork();
                 RaiseIdle();
                 PumpFormMessages();
             }
+        }
+
+        /// <summary>Runs the work other threads queued on the main thread's WPF dispatcher (Dispatcher.BeginInvoke), as AutoCAD's message loop does.</summary>
+        private static void RunDispatcherWork()
+        {
+            var dispatcher = System.Windows.Threading.Dispatcher.FromThread(Thread.CurrentThread);
+            if (dispatcher == null) return;
+            var frame = new System.Windows.Threading.DispatcherFrame();
+            dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new System.Action(() => frame.Continue = false));
+            System.Windows.Threading.Dispatcher.PushFrame(frame);
         }
 
         private static BlockingCollection<string> StartReader(TextReader reader)

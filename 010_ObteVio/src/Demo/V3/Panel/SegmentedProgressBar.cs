@@ -61,21 +61,21 @@ namespace ObteVio.Demo.V3.Panel
 
             // When there is a label, 120 logical units on the right are kept for its text. Without
             // one the bar takes the full width.
-            int padding = string.IsNullOrEmpty(_label) ? 0 : LogicalToDeviceUnits(120);
-            int barPadding = LogicalToDeviceUnits(8);
+            int padding = string.IsNullOrEmpty(_label) ? 0 : this.LogicalToDevice(120);
+            int barPadding = this.LogicalToDevice(8);
             int barWidth = Width - padding - barPadding;
             int barLeft = barPadding;
-            int barHeight = LogicalToDeviceUnits(8);
+            int barHeight = this.LogicalToDevice(8);
             int barTop = (Height - barHeight) / 2;
             // barLeft is taken off barWidth a second time, so the right margin equals the left
             // one. For example, at Width 400 with a label: 400 - 120 - 8 = 272, and the track is
             // 264 wide.
             int trackWidth = barWidth - barLeft;
-            int cornerRadius = LogicalToDeviceUnits(4);
+            int cornerRadius = this.LogicalToDevice(4);
 
             // Below 20 units, the rounded ends would take up most of the track, so nothing is
             // drawn.
-            if (trackWidth < LogicalToDeviceUnits(20))
+            if (trackWidth < this.LogicalToDevice(20))
                 return;
 
             // Background track
