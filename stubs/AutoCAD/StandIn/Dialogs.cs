@@ -73,8 +73,12 @@ namespace AcadStandIn
 
         private static Control Find(Form form, string name) =>
             All(form).FirstOrDefault(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase))
-            ?? All(form).FirstOrDefault(c => string.Equals(c.Text?.Replace("&", ""), name, StringComparison.OrdinalIgnoreCase) && !(c is Label))
-            ?? BesideLabel(All(form).OfType<Label>().FirstOrDefault(c => string.Equals(c.Text?.Replace("&", ""), name, StringComparison.OrdinalIgnoreCase)));
+            ?? All(form).FirstOrDefault(c => string.Equals(Caption(c.Text), name, StringComparison.OrdinalIgnoreCase) && !(c is Label))
+            ?? BesideLabel(All(form).OfType<Label>().FirstOrDefault(c => string.Equals(Caption(c.Text), name, StringComparison.OrdinalIgnoreCase)));
+
+        /// <summary>A control's text as a script names it: no '&amp;', arrows or runs of spaces ("Next  →" is "Next").</summary>
+        private static string Caption(string text) =>
+            string.Join(" ", (text ?? "").Replace("&", "").Split(new[] { ' ', '→', '←' }, StringSplitOptions.RemoveEmptyEntries));
 
         /// <summary>A field with no name and no text (a file dialog's "File name:" box) is named by the label on its left.</summary>
         private static Control BesideLabel(Label label) => label?.Parent.Controls.Cast<Control>()
