@@ -40,7 +40,7 @@ namespace ObteVio.Tests
                     Assert.Equal((HttpStatusCode.BadRequest, "Invalid sign-in callback."), (answer.StatusCode, await answer.Content.ReadAsStringAsync()));
                 }
                 Assert.False(login.IsCompleted);   // an ignored callback leaves the listener up
-                progress.RequestCancel();
+                Auth0Service.CancelLogin();   // LEAFCANCELLOGIN
                 var result = await login;
                 Assert.Equal((false, "Login cancelled"), (result.Success, result.Error));
             }

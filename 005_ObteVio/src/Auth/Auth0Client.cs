@@ -97,6 +97,7 @@ namespace ObteVio.Auth
                     ? CancellationTokenSource.CreateLinkedTokenSource(progress.CancellationToken)
                     : new CancellationTokenSource();
                 _loginCts.CancelAfter(TimeSpan.FromMinutes(2.5));
+                var timesOutAt = DateTime.UtcNow.AddMinutes(2.5);
 
                 try
                 {
@@ -114,7 +115,8 @@ namespace ObteVio.Auth
                         
                         if (completed == timeoutTask)
                         {
-                            bool wasCancelled = progress?.CancelRequested ?? false;
+                            // Before the timeout, the token was cancelled by the user (the loader's X or LEAFCANCELLOGIN).
+                            bool wasCancelled = (progress?.CancelRequested ?? false) || DateTime.UtcNow < timesOutAt;
                             if (wasCancelled)
                             {
                                 return new Auth0TokenResult
