@@ -12,6 +12,9 @@ using ObteVio.Shading;
 using ObteVio.WebBridge;
 using Xunit;
 
+// Mono 6.8 now and then aborts natively when test classes load assemblies side by side: one class at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ObteVio.Tests
 {
     public class Plugin005Tests

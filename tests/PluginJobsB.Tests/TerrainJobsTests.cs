@@ -10,6 +10,9 @@ using ObteVio.Pvcase;
 using ObteVio.SiteFromMap;
 using Xunit;
 
+// Mono 6.8 now and then aborts natively when test classes load assemblies side by side: one class at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ObteVio.Tests
 {
     /// <summary>Jobs J9-J12 (site and terrain import, terrain analysis, export, grading) below the gate.</summary>
