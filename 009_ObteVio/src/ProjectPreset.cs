@@ -40,7 +40,7 @@ namespace ObteVio
         public string TagSecond { get; set; } = "String #";
         public string TagThird { get; set; } = "MPPT #";
         public string TagDelim1 { get; set; } = ".";
-        public string TagDelim2 { get; set; } = "";
+        public string TagDelim2 { get; set; } = ".";
         public int NumPanelsInSequence { get; set; } = 15;
 
         // Electrical system
@@ -122,7 +122,7 @@ namespace ObteVio
             TagSecond = "String #",
             TagThird = "MPPT #",
             TagDelim1 = ".",
-            TagDelim2 = "",
+            TagDelim2 = ".",
             NumPanelsInSequence = 15,
             NumMppt = 0,
             StringsPerMppt = 0,
@@ -162,7 +162,7 @@ namespace ObteVio
             TagSecond = "String #",
             TagThird = "MPPT #",
             TagDelim1 = ".",
-            TagDelim2 = "",
+            TagDelim2 = ".",
             NumPanelsInSequence = 20,
             NumMppt = 0,
             StringsPerMppt = 0,
@@ -202,7 +202,7 @@ namespace ObteVio
             TagSecond = "String #",
             TagThird = "MPPT #",
             TagDelim1 = ".",
-            TagDelim2 = "",
+            TagDelim2 = ".",
             NumPanelsInSequence = 15,
             NumMppt = 0,
             StringsPerMppt = 0,
@@ -346,7 +346,7 @@ namespace ObteVio
                 TagSecond = s.TaggingInformation?.SecondTag ?? "String #",
                 TagThird = s.TaggingInformation?.ThirdTag ?? "MPPT #",
                 TagDelim1 = s.TaggingInformation?.Delim1 ?? ".",
-                TagDelim2 = s.TaggingInformation?.Delim2 ?? "",
+                TagDelim2 = s.TaggingInformation?.Delim2 ?? ".",
                 NumPanelsInSequence = s.NumPanelsInSequence,
                 NumMppt = s.NumMppt,
                 StringsPerMppt = s.StringsPerMppt,

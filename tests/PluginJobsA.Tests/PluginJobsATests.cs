@@ -36,7 +36,9 @@ namespace ObteVio.Tests
             var gated = new[] { "Branch", "LEAFFLOWPVCASE", "LEAFTBD", "Demo", "LEAFHELP", "BugReport", "LEAFTELEMETRY", "LEAFASSISTANTPROMOOFF",
                 "LEAFOPENCUSTOMERDWG", "LEAFCUSTOMERDWGWARNINGS", "-BranchOptions", "LEAFIMPORTPAN", "LEAFKEEPOUTCLEARANCE", "LEAFUNITSYNC", "LEAFCECSYNC" };
             var output = Repo.RunHost("LEAFVERSION\nLEAFUPDATE\nLEAFSAMPLE\nok\n" + string.Join("\n", gated) + "\n", Directory.CreateDirectory(Path.Combine(Home, "host")).FullName, "ObteVio.Loader2024.dll");
-            Assert.Contains("\nLeaf Automation v" + typeof(App).Assembly.GetName().Version + " build unknown\n", output);
+            string build = typeof(App).Assembly.GetCustomAttributes(typeof(System.Reflection.AssemblyMetadataAttribute), false)
+                .Cast<System.Reflection.AssemblyMetadataAttribute>().FirstOrDefault(a => a.Key == "LeafBuildSha")?.Value ?? "unknown";
+            Assert.Contains("\nLeaf Automation v" + typeof(App).Assembly.GetName().Version + " build " + build + "\n", output);
             Assert.Contains("Checking for updates...", output);
             // A session command: no lock at its start, so the gate does not see it before its own check of the sample drawing.
             Assert.Contains("** Sample drawing missing: Sample drawing not found:", output);
@@ -246,6 +248,22 @@ namespace ObteVio.Tests
 
             Pvcase.LayoutGenerationSettingsStore.Save(new Pvcase.LayoutGenerationSettings { Distance = Pvcase.DistanceUnit.Feet });
             Assert.Equal(2, Core.UnitSync.ToInsUnitsCode(LeafUnitSyncCommand.ToLengthUnit(Pvcase.LayoutGenerationSettingsStore.Load().Distance)));
+        }
+
+        // J8 BranchOptions on fresh settings: OK saves, and a built-in preset's string tags pass its delimiter check.
+        [Fact]
+        public void Branch_options_save_on_ok_from_fresh_settings_with_a_built_in_preset()
+        {
+            AcadStandIn.Session.NewDrawing();
+            Settings.Default.TaggingInformation = null;
+            AcadStandIn.Session.RegisterCommands(typeof(App).Assembly);
+            // Signed in with a subscription, as after LEAFLOGIN; a refusal's message box is answered by the script's end.
+            Auth0Service.ApplyRefreshResult(new Auth.Auth0TokenResult { Success = true, AccessToken = "test", ExpiryUtc = DateTime.UtcNow.AddHours(1), SubscriptionStatus = "active" });
+            try { AcadStandIn.Session.RunScript(new StringReader("BranchOptions\nselect presetComboBox Rooftop\nset stringLengthTextBox 21\nok\n")); }
+            finally { Auth0Service.LogoutAsync().Wait(); }
+            var tags = Settings.Default.TaggingInformation;
+            Settings.Default.TaggingInformation = null;
+            Assert.Equal((21, ".", "."), (Settings.Default.NumPanelsInSequence, tags?.Delim1, tags?.Delim2));
         }
 
         [Theory]

@@ -164,5 +164,16 @@ namespace ObteVio.Tests
             PerformanceCommandProfiler.Clear();
             Assert.Contains("No profiled commands", PerformanceCommandProfiler.BuildReport());
         }
+
+        // J35 LEAFPERF: the command center opens on its Performance tab (its designer reads the form's resource set).
+        [Fact]
+        public void Perf_OpensTheCommandCenter()
+        {
+            var d = new Drawing();
+            AcadStandIn.Session.PushInput(new[] { "cancel" });
+            new PerformanceCommands().LeafPerf();
+            Assert.DoesNotContain("LEAFPERF failed", d.Log.ToString());
+            Assert.Null(AcadStandIn.Session.ReadAnswer(""));
+        }
     }
 }

@@ -355,7 +355,7 @@ namespace ObteVio.Properties
         }
 
         [global::System.Configuration.UserScopedSettingAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("0")]
+        [global::System.Configuration.DefaultSettingValueAttribute("16")]
         public int MaxStringsPerCombiner
         {
             get { return ((int)(this["MaxStringsPerCombiner"])); }

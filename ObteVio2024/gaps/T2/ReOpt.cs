@@ -104,7 +104,9 @@ namespace ObteVio
             run.Click += (s, e) => RunReopt();
             var save = new Button { Text = "Save", AutoSize = true };
             save.Click += (s, e) => SaveToProfile();
-            flow.Controls.Add(Row("", run, save));
+            var compare = new Button { Text = "Compare Profiles", AutoSize = true };
+            compare.Click += (s, e) => { using (var form = new ReoptCompareForm()) form.ShowDialog(); };
+            flow.Controls.Add(Row("", run, save, compare));
             flow.Controls.Add(_results);
             Controls.Add(flow);
             LoadProfiles();

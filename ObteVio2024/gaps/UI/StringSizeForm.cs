@@ -145,20 +145,20 @@ namespace ObteVio
                 y += 40;
             }
 
-            zipTextBox = AddField("ZIP code", new TextBox(), ref y, 100);
-            moduleComboBox = AddField("Module", new ComboBox { AutoCompleteMode = AutoCompleteMode.SuggestAppend, AutoCompleteSource = AutoCompleteSource.ListItems }, ref y, 400);
-            inverterComboBox = AddField("Inverter", new ComboBox { AutoCompleteMode = AutoCompleteMode.SuggestAppend, AutoCompleteSource = AutoCompleteSource.ListItems }, ref y, 400);
-            arrayTypeComboBox = AddField("Array type", new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList }, ref y, 160);
+            zipTextBox = AddField("ZIP code", new TextBox { Name = "zipTextBox" }, ref y, 100);
+            moduleComboBox = AddField("Module", new ComboBox { Name = "moduleComboBox", AutoCompleteMode = AutoCompleteMode.SuggestAppend, AutoCompleteSource = AutoCompleteSource.ListItems }, ref y, 400);
+            inverterComboBox = AddField("Inverter", new ComboBox { Name = "inverterComboBox", AutoCompleteMode = AutoCompleteMode.SuggestAppend, AutoCompleteSource = AutoCompleteSource.ListItems }, ref y, 400);
+            arrayTypeComboBox = AddField("Array type", new ComboBox { Name = "arrayTypeComboBox", DropDownStyle = ComboBoxStyle.DropDownList }, ref y, 160);
             arrayTypeComboBox.Items.AddRange(new object[] { FixedTilt, Tracker });
-            thermalModelComboBox = AddField("Thermal model", new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList }, ref y, 220);
+            thermalModelComboBox = AddField("Thermal model", new ComboBox { Name = "thermalModelComboBox", DropDownStyle = ComboBoxStyle.DropDownList }, ref y, 220);
             thermalModelComboBox.Items.AddRange(ThermalModels);
 
-            tiltTextBox = AddPair("Tilt / azimuth (°)", new TextBox { Text = "20" }, azimuthTextBox = new TextBox { Text = "180" }, ref y);
-            gcrTextBox = AddPair("GCR / max angle (°)", new TextBox { Text = "0.4" }, maxAngleTextBox = new TextBox { Text = "60" }, ref y);
-            backtrackCheckBox = new CheckBox { Text = "Backtracking", Checked = true, AutoSize = true, Location = new Point(340, y - 30) };
+            tiltTextBox = AddPair("Tilt / azimuth (°)", new TextBox { Name = "tiltTextBox", Text = "20" }, azimuthTextBox = new TextBox { Name = "azimuthTextBox", Text = "180" }, ref y);
+            gcrTextBox = AddPair("GCR / max angle (°)", new TextBox { Name = "gcrTextBox", Text = "0.4" }, maxAngleTextBox = new TextBox { Name = "maxAngleTextBox", Text = "60" }, ref y);
+            backtrackCheckBox = new CheckBox { Name = "backtrackCheckBox", Text = "Backtracking", Checked = true, AutoSize = true, Location = new Point(340, y - 30) };
             Controls.Add(backtrackCheckBox);
-            bifacialCheckBox = new CheckBox { Text = "Bifacial, coefficient", AutoSize = true, Location = new Point(150, y) };
-            bifacialCoefficientTextBox = new TextBox { Text = "0.7", Location = new Point(300, y - 2), Width = 60 };
+            bifacialCheckBox = new CheckBox { Name = "bifacialCheckBox", Text = "Bifacial, coefficient", AutoSize = true, Location = new Point(150, y) };
+            bifacialCoefficientTextBox = new TextBox { Name = "bifacialCoefficientTextBox", Text = "0.7", Location = new Point(300, y - 2), Width = 60 };
             Controls.Add(bifacialCheckBox);
             Controls.Add(bifacialCoefficientTextBox);
             y += 34;
@@ -174,7 +174,7 @@ namespace ObteVio
             Controls.Add(calculateButton);
             y += 42;
 
-            standardComboBox = AddField("Design standard", new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Enabled = false }, ref y, 160);
+            standardComboBox = AddField("Design standard", new ComboBox { Name = "standardComboBox", DropDownStyle = ComboBoxStyle.DropDownList, Enabled = false }, ref y, 160);
             standardComboBox.Items.AddRange(DesignStandards);
             standardComboBox.SelectedIndexChanged += (s, e) => ShowSelectedResult();
             stringLengthLabel = new Label { Location = new Point(330, y - 34), AutoSize = true, Font = new Font("Segoe UI", 14f, FontStyle.Bold), ForeColor = BranchBlue };
