@@ -34,7 +34,7 @@ namespace ObteVio.Tests
         public void Host_runs_the_studio_commands_and_vetoes_the_branch_ones()
         {
             var gated = new[] { "Branch", "LEAFFLOWPVCASE", "LEAFTBD", "Demo", "LEAFHELP", "BugReport", "LEAFTELEMETRY", "LEAFASSISTANTPROMOOFF",
-                "LEAFOPENCUSTOMERDWG", "LEAFCUSTOMERDWGWARNINGS", "-BranchOptions", "LEAFIMPORTPAN", "LEAFKEEPOUTCLEARANCE", "LEAFUNITSYNC", "LEAFCECSYNC" };
+                "LEAFOPENCUSTOMERDWG", "LEAFCUSTOMERDWGWARNINGS", "-BranchOptions", "LEAFIMPORTPAN", "LEAFKEEPOUTCLEARANCE", "LEAFUNITSYNC", "LEAFCECSYNC", "-LEAFROOFFILL" };
             var output = Repo.RunHost("LEAFVERSION\nLEAFUPDATE\nLEAFSAMPLE\nok\n" + string.Join("\n", gated) + "\n", Directory.CreateDirectory(Path.Combine(Home, "host")).FullName, "ObteVio.Loader2024.dll");
             string build = typeof(App).Assembly.GetCustomAttributes(typeof(System.Reflection.AssemblyMetadataAttribute), false)
                 .Cast<System.Reflection.AssemblyMetadataAttribute>().FirstOrDefault(a => a.Key == "LeafBuildSha")?.Value ?? "unknown";
@@ -125,8 +125,7 @@ namespace ObteVio.Tests
             {
                 var listed = All(form).OfType<TableLayoutPanel>().Where(t => t.ColumnCount == 3).SelectMany(t => t.Controls.Cast<Control>().Where((l, i) => i % 3 == 1)).Select(l => l.Text).ToList();
                 Assert.Equal(32, listed.Count);
-                // -LEAFROOFFILL: defined in no part (its planner, RoofFillPlanner, has no command).
-                Assert.Equal(new[] { "-LEAFROOFFILL" }, listed.Where(n => !registered.Contains(n)));
+                Assert.Empty(listed.Where(n => !registered.Contains(n)));
             }
         }
 

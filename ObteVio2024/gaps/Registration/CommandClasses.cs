@@ -156,6 +156,7 @@ using Autodesk.AutoCAD.Runtime;
 [assembly: CommandClass(typeof(ObteVio.ResizeLayoutDemoCommand))]
 [assembly: CommandClass(typeof(ObteVio.RestoreColDemoCommand))]
 [assembly: CommandClass(typeof(ObteVio.RoadCommand))]
+[assembly: CommandClass(typeof(ObteVio.RoofFillCommand))]
 [assembly: CommandClass(typeof(ObteVio.RowDensityDemoCommand))]
 [assembly: CommandClass(typeof(ObteVio.RowRestoreDemoCommand))]
 [assembly: CommandClass(typeof(ObteVio.RowSpacingCommand))]
