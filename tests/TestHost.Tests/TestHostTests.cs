@@ -80,6 +80,20 @@ namespace ObteVio.Tests
         }
 
         [Fact]
+        public void ViewportTransformAfterZoomToLayerReportsTheLayersView()
+        {
+            using (var host = new PipeHost(automation: true))
+            {
+                host.Call(new { id = 1, op = "auth", args = new { token = host.Token } });
+                host.Call(new { id = 2, op = "run_and_wait", args = new { command = "_.LINE 1000,2000 1100,2040 " } });
+                Assert.True((bool)host.Call(new { id = 3, op = "zoom_to_layer", args = new { layer = "0", margin = 0.1 } })["result"]["ok"]);
+                var view = host.Call(new { id = 4, op = "viewport_transform" })["result"];
+                Assert.Equal(new[] { 1050.0, 2020.0, 0.0 }, view["center"].ToObject<double[]>());
+                Assert.Equal(120.0, (double)view["width"], 6);
+            }
+        }
+
+        [Fact]
         public void RefusesRequestsWithoutTheSessionTokenAndUnknownArguments()
         {
             using (var host = new PipeHost(automation: true))
