@@ -3,7 +3,7 @@
 //   click <control>  |  set <control> <text>  |  check <control> on|off  |  select <control> <item>
 //   dump  |  ok  |  cancel        (the end of the script closes it with Cancel)
 // DialogItems.cs tells how controls, ToolStrip items and ListView rows are named, and what ok presses;
-// a field with neither name nor text is named by the text of the label on its left.
+// a field with neither name nor text is named by its label (the input to its right, else below it).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -43,7 +43,7 @@ namespace AcadStandIn
             if (line.Equals("ok", StringComparison.OrdinalIgnoreCase)) return PressOk(form);
             var parts = SplitLine(line);
             var verb = parts[0].ToLowerInvariant();
-            if (verb == "dump") { foreach (var c in All(form)) { Session.Write(c.GetType().Name + " " + c.Name + " \"" + c.Text + "\"\n"); DumpItems(c); } return true; }
+            if (verb == "dump") { foreach (var c in All(form)) { Session.Write(c.GetType().Name + " " + c.Name + " \"" + c.Text + "\"\n"); DumpItems(c); DumpRows(c); } return true; }
             var control = parts.Length > 1 ? Find(form, parts[1]) : null;
             var item = control == null && parts.Length > 1 ? FindToolItem(form, parts[1]) : null;
             if (control == null && item == null) { Session.Write("No control " + (parts.Length > 1 ? parts[1] : "") + "\n"); return true; }
@@ -60,6 +60,7 @@ namespace AcadStandIn
                     if (control is ComboBox combo) { var i = combo.FindStringExact(arg); combo.SelectedIndex = i >= 0 ? i : int.TryParse(arg, out var n) ? n : -1; }
                     else if (control is ListBox list) { var i = list.FindStringExact(arg); list.SelectedIndex = i >= 0 ? i : int.TryParse(arg, out var n) ? n : -1; }
                     else if (control is ListView view) SelectRow(view, arg);
+                    else if (control is DataGridView grid) SelectRow(grid, arg);
                     break;
                 default: Session.Write("Unknown dialog action " + verb + "\n"); break;
             }
@@ -80,9 +81,30 @@ namespace AcadStandIn
         private static string Caption(string text) =>
             string.Join(" ", (text ?? "").Replace("&", "").Split(new[] { ' ', '→', '←' }, StringSplitOptions.RemoveEmptyEntries));
 
-        /// <summary>A field with no name and no text (a file dialog's "File name:" box) is named by the label on its left.</summary>
-        private static Control BesideLabel(Label label) => label?.Parent.Controls.Cast<Control>()
-            .Where(c => !(c is Label) && c.Left > label.Left && Math.Abs(c.Top - label.Top) < c.Height)
-            .OrderBy(c => c.Left).FirstOrDefault();
+        /// <summary>A field with no name and no text (a file dialog's "File name:" box) is named by its label: a label names
+        /// an input (text box, combo box, number or date picker), the one to its right, else the nearest below it.</summary>
+        private static Control BesideLabel(Label label)
+        {
+            var inputs = label?.Parent.Controls.Cast<Control>().Where(c => c is TextBoxBase || c is ComboBox || c is UpDownBase || c is DateTimePicker).ToList();
+            return inputs?.Where(c => c.Left > label.Left && Math.Abs(c.Top - label.Top) < c.Height).OrderBy(c => c.Left).FirstOrDefault()
+                ?? inputs?.Where(c => c.Top > label.Top).OrderBy(c => c.Top - label.Top + Math.Abs(c.Left - label.Left)).FirstOrDefault();
+        }
+
+        /// <summary>`select` makes a DataGridView row current by its first cell's text or its index; `dump` lists the rows.</summary>
+        private static void SelectRow(DataGridView grid, string row)
+        {
+            var found = grid.Rows.Cast<DataGridViewRow>().FirstOrDefault(r => string.Equals(Convert.ToString(r.Cells[0].Value), row, StringComparison.OrdinalIgnoreCase))
+                ?? (int.TryParse(row, out var n) && n >= 0 && n < grid.Rows.Count ? grid.Rows[n] : null);
+            if (found == null) { Session.Write("No row " + row + "\n"); return; }
+            grid.CurrentCell = found.Cells.Cast<DataGridViewCell>().First(c => c.Visible);
+            found.Selected = true;
+        }
+
+        private static void DumpRows(Control c)
+        {
+            if (c is DataGridView grid)
+                foreach (DataGridViewRow row in grid.Rows)
+                    Session.Write("  row " + row.Index + (row == grid.CurrentRow ? " (current)" : "") + " \"" + string.Join("\" \"", row.Cells.Cast<DataGridViewCell>().Select(s => Convert.ToString(s.Value))) + "\"\n");
+        }
     }
 }
