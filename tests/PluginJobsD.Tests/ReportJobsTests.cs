@@ -102,6 +102,22 @@ namespace ObteVio.Tests
             Assert.InRange(m.CoverageRatio.Value, 0.3, 0.4);    // 5 rows x 2.1 m x ~50 m over 1500 m2
         }
 
+        // LEAFAREAS + LEAFLAYOUTINFO: two areas added in the Project Areas dialog, each picked its own boundary, are saved
+        // on OK; the layout metrics give a row for each.
+        [Fact]
+        public void Areas_SavedOnOkGiveLayoutMetricRows()
+        {
+            var site = new Drawing();
+            site.Db.Insunits = UnitsValue.Meters;
+            ShadingJobsTests.Track(site.Db, 6.0);
+            var b = site.Add(Drawing.Pline("0", true, 0, 0, 10, 0, 10, 50, 0, 50), Drawing.Pline("0", true, 10, 0, 30, 0, 30, 50, 10, 50));
+            AcadStandIn.Session.PushInput(new[] { "click \"Add Area\"", "click \"Add Area\"", "click \"Pick Boundary on Canvas\"", b[0].Handle.ToString(),
+                "select gridPvAreas 1", "click \"Pick Boundary on Canvas\"", b[1].Handle.ToString(), "ok" });
+            new LeafAreasCommand().LeafAreas();
+            var m = LayoutMetricsAggregator.Compute(site.Db);
+            Assert.Equal(new[] { ("Area 1", 500.0), ("Area 2", 1000.0) }, m.AreaMetrics.Select(a => (a.Name, Math.Round(a.BoundaryAreaSqM, 6))));
+        }
+
         // J33 LEAFBOM + LEAFPILEBLOCKMAP: the BOM CSV of drawn rows; the tracker polylines form one pile source, and a
         // mapping saved in the drawing is found again.
         [Fact]
