@@ -2,7 +2,7 @@
 // script lines stand for.
 // - A control is named by its Name or its text; a text with spaces is quoted: click "Show shading".
 // - ToolStrip buttons (and menu items) are clicked by Name or text like buttons; `dump` lists them.
-// - `select <listview> <row>` selects a ListView row by its text or index; `dump` lists the rows.
+// - `select <listview or grid> <row>` selects a ListView or DataGridView row by its (first cell's) text or index; `dump` lists the rows.
 // - While a modal window is open over a dialog, the lines answer that window, not the dialog.
 // - `ok` presses the form's AcceptButton, or else its OK button, as Enter or a click would; a form
 //   with neither is closed with OK.
