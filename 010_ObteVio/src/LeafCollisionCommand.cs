@@ -145,7 +145,7 @@ namespace ObteVio
         }
 
         // Draw one closed polyline per Collision, bbox extent, colored by layer.
-        private static int DrawCollisions(Database db, IReadOnlyList<CollisionDetector.Collision> hits)
+        internal static int DrawCollisions(Database db, IReadOnlyList<CollisionDetector.Collision> hits)
         {
             int drawn = 0;
             using (Transaction tr = db.TransactionManager.StartTransaction())

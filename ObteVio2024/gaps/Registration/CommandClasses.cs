@@ -137,6 +137,7 @@ using Autodesk.AutoCAD.Runtime;
 [assembly: CommandClass(typeof(ObteVio.ProjectSummaryDemoCommand))]
 [assembly: CommandClass(typeof(ObteVio.Pvcase.CablingViewCommand))]
 [assembly: CommandClass(typeof(ObteVio.Pvcase.LayoutGenerationSettingsCommand))]
+[assembly: CommandClass(typeof(ObteVio.Pvcase.LeafCollisionRangeCommand))]
 [assembly: CommandClass(typeof(ObteVio.Pvcase.LeafDrawRoadCommand))]
 [assembly: CommandClass(typeof(ObteVio.Pvcase.LeafExportSceneCommand))]
 [assembly: CommandClass(typeof(ObteVio.Pvcase.LeafExportSupportCommands))]
