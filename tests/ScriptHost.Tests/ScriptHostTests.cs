@@ -178,6 +178,21 @@ namespace ObteVio.Tests
             Assert.Contains("LEAF_TOOL_RESULT {\"ok\":false,\"tool\":\"draw\",\"version\":null,\"generation\":1,\"result\":null,\"error\":{\"code\":\"malformed\",\"message\":\"tool not available\"}", Text());
         }
 
+        [Fact]
+        public async Task Zalletor_palette_has_the_tools_tab_listing_the_catalogue()
+        {
+            // The registry replacement's package, synced by the product's client into the per-user root the plug-in scans.
+            var home = Path.Combine(temp, "home");
+            File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(Path.Combine(temp, "registry", "draw", "1.0.0")).FullName, "package.zip"), Package(DrawLine));
+            using (var server = RegistryServer.Start(Path.Combine(temp, "registry")))
+            using (var client = new RegistryClient(server.BaseUri, new NoToken(), new CatalogPaths(temp, Path.Combine(home, ".local", "share", "ObteVio", "Tools")), () => DateTimeOffset.UtcNow, null))
+                Assert.Equal(1, (await client.SyncAsync(CancellationToken.None, false)).Downloaded);
+            // ZALLETOR's palette (no WebView2 here: the browser offer is declined), its Tools tab brought to the front.
+            var output = Repo.RunHost("ZALLETOR\nclick No\nclick Tools\ndump\n", home, "ObteVio.Loader2024.dll");
+            Assert.Contains("Studio tools tab: 1 tool(s) listed", output);
+            Assert.Contains("  row 0 \"draw\" \"1.0.0\" \"drawing.write\" \"not run: unknown key\"", output);
+        }
+
         [Theory]
         [InlineData("https://platform-staging.example", "https://platform-staging.example/")]
         [InlineData("http://127.0.0.1:8080", "https://platform.example/")]

@@ -22,6 +22,7 @@ namespace ObteVio.AutoCadWebBridge
             DockEnabled = DockSides.Left | DockSides.Right;
             MinimumSize = new System.Drawing.Size(420, 520);
             Add("Platform", new ZalleTorWebViewControl());
+            Add("Tools", new ObteVio.ScriptHostPlugin.StudioToolsPaletteControl());
         }
 
         /// <summary>

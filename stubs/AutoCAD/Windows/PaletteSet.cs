@@ -1,9 +1,12 @@
 // Stand-in for AutoCAD's Autodesk.AutoCAD.Windows.PaletteSet (AutoCAD is not rebuilt): a dockable
 // palette that hosts WinForms controls. The stand-in hosts them in a modeless tool window: one
 // control fills it, several get one tab each; "docking" places the window at that side of the screen.
+// At the command prompt a dialog line (dump, click, set, check, select) acts on the palette shown
+// last, as a user's click in it would; `click <tab>` brings that tab to the front.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 using System.Windows.Forms;
 
 namespace Autodesk.AutoCAD.Windows
@@ -43,7 +46,7 @@ namespace Autodesk.AutoCAD.Windows
         public PaletteSet(string name, string cmd, Guid toolId)
         {
             Name = name;
-            window = new Form { Text = name, FormBorderStyle = FormBorderStyle.SizableToolWindow, ShowInTaskbar = false, StartPosition = FormStartPosition.Manual };
+            window = new Form { Text = name, FormBorderStyle = FormBorderStyle.SizableToolWindow, ShowInTaskbar = false, StartPosition = FormStartPosition.Manual, Tag = this };
             // Closing the palette only hides it, as AutoCAD does; the set and its controls survive.
             window.FormClosing += (s, e) => { if (e.CloseReason == CloseReason.UserClosing) { e.Cancel = true; Visible = false; } };
         }
@@ -113,6 +116,24 @@ namespace Autodesk.AutoCAD.Windows
                 case DockSides.Top: window.Bounds = new Rectangle(area.Left, area.Top, area.Width, window.Height); break;
                 case DockSides.Bottom: window.Bounds = new Rectangle(area.Left, area.Bottom - window.Height, area.Width, window.Height); break;
             }
+        }
+    }
+}
+
+namespace AcadStandIn
+{
+    public static partial class Dialogs
+    {
+        /// <summary>A dialog line typed at the command prompt acts on the open palette shown last; false when there is none or the line is no dialog line.</summary>
+        internal static bool DrivePalette(string line)
+        {
+            var palette = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && f.Tag is Autodesk.AutoCAD.Windows.PaletteSet);
+            var parts = SplitLine(line);
+            if (palette == null || !new[] { "dump", "click", "set", "check", "select" }.Contains(parts[0].ToLowerInvariant())) return false;
+            Session.PushInput(new[] { line });
+            if (parts[0].Equals("click", StringComparison.OrdinalIgnoreCase) && parts.Length > 1 && Find(palette, parts[1]) is TabPage tab) { Session.ReadAnswer("[" + palette.Text + "] "); ((TabControl)tab.Parent).SelectedTab = tab; }
+            else Drive(palette);
+            return true;
         }
     }
 }
