@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -39,11 +40,44 @@ namespace ObteVio.Tests
                         catch (HttpRequestException) { await Task.Delay(200); }   // not listening yet
                     Assert.Equal((HttpStatusCode.BadRequest, "Invalid sign-in callback."), (answer.StatusCode, await answer.Content.ReadAsStringAsync()));
                 }
+                await Task.Delay(200);   // the answer reaches the client before the loop takes up its wait again
                 Assert.False(login.IsCompleted);   // an ignored callback leaves the listener up
                 Auth0Service.CancelLogin();   // LEAFCANCELLOGIN
                 var result = await login;
                 Assert.Equal((false, "Login cancelled"), (result.Success, result.Error));
             }
+        }
+
+        [Fact]
+        public async Task A_cancelled_login_leaves_no_unobserved_faulted_task_behind()
+        {
+            WaitForFreePort();
+            GC.Collect(); GC.WaitForPendingFinalizers();   // earlier tests' leftovers are not this login's
+            Exception unobserved = null;
+            EventHandler<UnobservedTaskExceptionEventArgs> record = (s, e) => unobserved = e.Exception;
+            TaskScheduler.UnobservedTaskException += record;
+            try
+            {
+                using (var progress = new ProgressSession("LEAFLOGIN", "LEAFLOGIN - waiting for OAuth consent", canCancel: true, renderTarget: ProgressRenderTarget.None))
+                using (var http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) })
+                {
+                    var login = Auth0Service.LoginAsync(progress);
+                    HttpResponseMessage answer = null;   // a stray callback: the listener is up and waits again
+                    for (int i = 0; answer == null && i < 50; i++)
+                        try { answer = await http.GetAsync("http://localhost:8080/callback/?code=abc&state=wrong"); }
+                        catch (HttpRequestException) { await Task.Delay(200); }
+                    progress.RequestCancel();   // the loader's Cancel: the wait ends as at the timeout
+                    Assert.Equal("Login cancelled", (await login).Error);
+                }
+                // Pool threads move on from the closed listener's callback, then its tasks are collected.
+                for (int i = 0; i < 10 && unobserved == null; i++)
+                {
+                    await Task.WhenAll(Enumerable.Range(0, 64).Select(_ => Task.Delay(20)));
+                    GC.Collect(); GC.WaitForPendingFinalizers(); GC.Collect();
+                }
+                Assert.Null(unobserved);
+            }
+            finally { TaskScheduler.UnobservedTaskException -= record; }
         }
     }
 }

@@ -115,6 +115,8 @@ namespace ObteVio.Auth
                         
                         if (completed == timeoutTask)
                         {
+                            // The listener is closed under the abandoned wait: observe its fault.
+                            contextTask.ContinueWith(t => { var ignored = t.Exception; }, TaskContinuationOptions.OnlyOnFaulted | TaskContinuationOptions.ExecuteSynchronously);
                             // Before the timeout, the token was cancelled by the user (the loader's X or LEAFCANCELLOGIN).
                             bool wasCancelled = (progress?.CancelRequested ?? false) || DateTime.UtcNow < timesOutAt;
                             if (wasCancelled)
