@@ -3,6 +3,7 @@
 // - A control is named by its Name or its text; a text with spaces is quoted: click "Show shading".
 // - ToolStrip buttons (and menu items) are clicked by Name or text like buttons; `dump` lists them.
 // - `select <listview or grid> <row>` selects a ListView or DataGridView row by its (first cell's) text or index; `dump` lists the rows.
+// - `click <tab page>` brings that tab to the front.
 // - While a modal window is open over a dialog, the lines answer that window, not the dialog.
 // - `ok` presses the form's AcceptButton, or else its OK button, as Enter or a click would; a form
 //   with neither is closed with OK.

@@ -53,6 +53,7 @@ namespace AcadStandIn
                 case "click":
                     if (item != null) item.PerformClick();
                     else if (control is Button b) b.PerformClick(); else if (control is CheckBox cb) cb.Checked = !cb.Checked; else if (control is RadioButton rb) rb.Checked = true;
+                    else if (control is TabPage tab) ((TabControl)tab.Parent).SelectedTab = tab;
                     break;
                 case "set": control.Text = arg; if (control is NumericUpDown nud && decimal.TryParse(arg, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var d)) nud.Value = d; break;
                 case "check": if (control is CheckBox c2) c2.Checked = arg.Equals("on", StringComparison.OrdinalIgnoreCase); else if (control is RadioButton r2) r2.Checked = true; break;

@@ -2,7 +2,7 @@
 // palette that hosts WinForms controls. The stand-in hosts them in a modeless tool window: one
 // control fills it, several get one tab each; "docking" places the window at that side of the screen.
 // At the command prompt a dialog line (dump, click, set, check, select) acts on the palette shown
-// last, as a user's click in it would; `click <tab>` brings that tab to the front.
+// last, as a user's click in it would.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -131,8 +131,7 @@ namespace AcadStandIn
             var parts = SplitLine(line);
             if (palette == null || !new[] { "dump", "click", "set", "check", "select" }.Contains(parts[0].ToLowerInvariant())) return false;
             Session.PushInput(new[] { line });
-            if (parts[0].Equals("click", StringComparison.OrdinalIgnoreCase) && parts.Length > 1 && Find(palette, parts[1]) is TabPage tab) { Session.ReadAnswer("[" + palette.Text + "] "); ((TabControl)tab.Parent).SelectedTab = tab; }
-            else Drive(palette);
+            Drive(palette);
             return true;
         }
     }
