@@ -143,15 +143,21 @@ namespace ObteVio.Tests
             }
         }
 
-        [Fact]
-        public async Task Studio_tool_commands_in_the_host_report_the_pinned_registry_unreachable_and_refuse_an_untrusted_package()
+        // The registry replacement's package, synced by the product's client into the per-user root the plug-in scans; returns that HOME.
+        async Task<string> SyncDrawPackageIntoHome()
         {
-            // The registry replacement's package, synced by the product's client into the per-user root the plug-in scans.
             var home = Path.Combine(temp, "home");
             File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(Path.Combine(temp, "registry", "draw", "1.0.0")).FullName, "package.zip"), Package(DrawLine));
             using (var server = RegistryServer.Start(Path.Combine(temp, "registry")))
             using (var client = new RegistryClient(server.BaseUri, new NoToken(), new CatalogPaths(temp, Path.Combine(home, ".local", "share", "ObteVio", "Tools")), () => DateTimeOffset.UtcNow, null))
                 Assert.Equal(1, (await client.SyncAsync(CancellationToken.None, false)).Downloaded);
+            return home;
+        }
+
+        [Fact]
+        public async Task Studio_tool_commands_in_the_host_report_the_pinned_registry_unreachable_and_refuse_an_untrusted_package()
+        {
+            var home = await SyncDrawPackageIntoHome();
             var info = new ProcessStartInfo("mono", "\"" + Path.Combine(Repo.Out, "acad-standin.exe") + "\" \"" + Path.Combine(Repo.Out, "ObteVio.Loader2024.dll") + "\"")
             { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
             info.EnvironmentVariables["HOME"] = home;
@@ -181,12 +187,7 @@ namespace ObteVio.Tests
         [Fact]
         public async Task Zalletor_palette_has_the_tools_tab_listing_the_catalogue()
         {
-            // The registry replacement's package, synced by the product's client into the per-user root the plug-in scans.
-            var home = Path.Combine(temp, "home");
-            File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(Path.Combine(temp, "registry", "draw", "1.0.0")).FullName, "package.zip"), Package(DrawLine));
-            using (var server = RegistryServer.Start(Path.Combine(temp, "registry")))
-            using (var client = new RegistryClient(server.BaseUri, new NoToken(), new CatalogPaths(temp, Path.Combine(home, ".local", "share", "ObteVio", "Tools")), () => DateTimeOffset.UtcNow, null))
-                Assert.Equal(1, (await client.SyncAsync(CancellationToken.None, false)).Downloaded);
+            var home = await SyncDrawPackageIntoHome();
             // ZALLETOR's palette (no WebView2 here: the browser offer is declined), its Tools tab brought to the front.
             var output = Repo.RunHost("ZALLETOR\nclick No\nclick Tools\ndump\n", home, "ObteVio.Loader2024.dll");
             Assert.Contains("Studio tools tab: 1 tool(s) listed", output);
