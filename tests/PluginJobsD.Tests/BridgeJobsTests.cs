@@ -117,5 +117,22 @@ namespace ObteVio.Tests
             Assert.Equal("binding_grant_replay", r);
             Assert.Equal("session_changed", admission.Check(first, now));
         }
+
+        // ZALLETOR without WebView2 (as under Mono): the view that cannot start is hidden, so no paint of it reaches
+        // user32's BeginPaint (missing here); the Platform tab's label gives the reason, and the browser offer is declined.
+        [Fact]
+        public void Zalletor_without_webview_hides_the_view_and_shows_why()
+        {
+            new Drawing();
+            AcadStandIn.Session.RegisterCommands(typeof(ZalleTorWebViewPalette).Assembly);
+            AcadStandIn.Session.RunScript(new System.IO.StringReader("ZALLETOR\nclick No\n"));
+            System.Collections.Generic.IEnumerable<System.Windows.Forms.Control> Descendants(System.Windows.Forms.Control c) =>
+                c.Controls.Cast<System.Windows.Forms.Control>().SelectMany(x => new[] { x }.Concat(Descendants(x)));
+            var control = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>()
+                .SelectMany(f => Descendants(f)).OfType<ZalleTorWebViewControl>().Single();
+            var status = control.Controls.OfType<System.Windows.Forms.Label>().Single();
+            Assert.StartsWith("Leaf Platform WebView2 is unavailable: ", status.Text);
+            Assert.False(control.Controls.Cast<System.Windows.Forms.Control>().Single(c => c != status).Visible);
+        }
     }
 }

@@ -106,6 +106,7 @@ namespace ObteVio.AutoCadWebBridge
             catch (Exception ex)
             {
                 TrackBridgePhase("webview_init_failed");
+                _webView.Visible = false;
                 _status.Text = "Leaf Platform WebView2 is unavailable: " + ex.Message;
                 // Without WebView2 the user may open the platform in the system browser, but no
                 // drawing bridge exists there.
