@@ -127,9 +127,11 @@ namespace ObteVio.Demo.V3.Panel
             m_commandLabel.Text = "✓ Done";
             m_commandLabel.ForeColor = DemoPanelControl.ActionBorder;
             m_happeningLabel.Text = "Result:";
-            // The happening label's visibility is not changed here. If the last ShowExecution hid
-            // it for empty text, the result summary stays hidden.
+            // The result heading and summary are shown whenever there is a summary, whatever the
+            // last ShowExecution hid.
             m_happeningText.Text = resultSummary;
+            m_happeningLabel.Visible = !string.IsNullOrEmpty(resultSummary);
+            m_happeningText.Visible = !string.IsNullOrEmpty(resultSummary);
             m_watchLabel.Visible = false;
             m_watchText.Visible = false;
         }
