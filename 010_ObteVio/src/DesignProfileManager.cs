@@ -179,6 +179,9 @@ namespace ObteVio
             // Save current active profile state before switching
             SaveActiveProfileState();
 
+            if (!string.IsNullOrEmpty(ActivePrefix))
+                SetProfileLayersFrozen(db, ActivePrefix, true);
+
             // The new profile is captured before SaveActiveProfileState runs, so it holds the same
             // settings and drawing state as the profile that was active.
             Profiles.Add(profile);
@@ -268,7 +271,7 @@ namespace ObteVio
                     if (ltr.Name.StartsWith(scopedPrefix, StringComparison.OrdinalIgnoreCase))
                     {
                         // Entities are erased before their layer, since a layer that still has
-                        // entities cannot be erased. Only model space is scanned.
+                        // entities cannot be erased. Every block table record is scanned.
                         EraseEntitiesOnLayer(db, tr, ltr.Name);
                         ltr.UpgradeOpen();
                         ltr.Erase();
@@ -454,21 +457,24 @@ namespace ObteVio
         }
 
         /// <summary>
-        /// Erases all entities on the specified layer across model space.
+        /// Erases all entities on the specified layer across all block table records.
         /// </summary>
         private static void EraseEntitiesOnLayer(Database db, Transaction tr, string layerName)
         {
             var bt = tr.GetObject(db.BlockTableId, OpenMode.ForRead) as BlockTable;
-            var ms = tr.GetObject(bt[BlockTableRecord.ModelSpace], OpenMode.ForRead) as BlockTableRecord;
 
-            // Paper space and block definitions are not scanned, so entities there stay.
-            foreach (ObjectId entId in ms)
+            // Model space, paper space layouts and block definitions are all scanned.
+            foreach (ObjectId btrId in bt)
             {
-                var ent = tr.GetObject(entId, OpenMode.ForRead) as Entity;
-                if (ent != null && string.Equals(ent.Layer, layerName, StringComparison.OrdinalIgnoreCase))
+                var ms = tr.GetObject(btrId, OpenMode.ForRead) as BlockTableRecord;
+                foreach (ObjectId entId in ms)
                 {
-                    ent.UpgradeOpen();
-                    ent.Erase();
+                    var ent = tr.GetObject(entId, OpenMode.ForRead) as Entity;
+                    if (ent != null && string.Equals(ent.Layer, layerName, StringComparison.OrdinalIgnoreCase))
+                    {
+                        ent.UpgradeOpen();
+                        ent.Erase();
+                    }
                 }
             }
         }
@@ -577,11 +583,11 @@ namespace ObteVio
                 }
                 catch
                 {
-                    // Ignore failures writing the profile store
+                    // Failures writing the profile store are passed to the caller
+                    throw;
                 }
 
-                // Commit runs even after a caught failure, keeping any writes done before the
-                // failure.
+                // Commit runs only when every write above succeeded.
                 tr.Commit();
             }
 

@@ -161,6 +161,34 @@ namespace ObteVio.Tests
             Assert.Equal(8.8, ReoptProjectFacts.DcKw(22, 400), 9);
         }
 
+        // J34: a new profile freezes the active profile's layers; deleting a profile erases its entities in paper space too.
+        [Fact]
+        public void Profiles_NewFreezesActiveAndDeleteErasesPaperSpace()
+        {
+            var d = new Drawing();
+            DesignProfileManager.InvalidateCache(d.Db);
+            try
+            {
+                d.Add(new Line(new Point3d(0, 0, 0), new Point3d(1, 0, 0)) { Layer = "A_String" });
+                var mgr = DesignProfileManager.For(d.Db);
+                mgr.CreateProfile(d.Db, "Base", false);
+                var paper = new Line(new Point3d(0, 0, 0), new Point3d(1, 0, 0)) { Layer = "A_String" };
+                using (var tr = d.Db.TransactionManager.StartTransaction())
+                {
+                    var ps = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockPaperSpaceId(d.Db), OpenMode.ForWrite);
+                    ps.AppendEntity(paper);
+                    tr.AddNewlyCreatedDBObject(paper, true);
+                    tr.Commit();
+                }
+                mgr.CreateProfile(d.Db, "Alt", false);
+                using (var tr = d.Db.TransactionManager.StartTransaction())
+                    Assert.True(((LayerTableRecord)tr.GetObject(((LayerTable)tr.GetObject(d.Db.LayerTableId, OpenMode.ForRead))["A_String"], OpenMode.ForRead)).IsFrozen);
+                mgr.DeleteProfile(d.Db, "A");
+                Assert.True(paper.IsErased);
+            }
+            finally { DesignProfileManager.InvalidateCache(d.Db); }
+        }
+
         // J35 LEAFHEALTHCHECK, LEAFSTORAGEAUDIT, LEAFPERFPROFILE(CLEAR): the scan counts what the drawing holds; the
         // profile lists measured commands until cleared.
         [Fact]
