@@ -28,7 +28,7 @@ namespace ObteVio
         private void BuildUI()
         {
             AutoScaleDimensions = new SizeF(96, 96);
-            AutoScaleMode = AutoScaleMode.Font;
+            AutoScaleMode = AutoScaleMode.Dpi;
             Text = "Branch Dev Tools (ZZDEV)";
             FormBorderStyle = FormBorderStyle.FixedDialog;
             StartPosition = FormStartPosition.CenterParent;
