@@ -699,7 +699,7 @@ namespace ObteVio
                 }
                 // The pack check runs after the tracker fields. Only the pack failure switches to
                 // the pack tab here; the field check switches tabs itself.
-                if (!ValidateTrackerPack())
+                if (_working.FramingType == FramingType.SingleAxisTracker && !ValidateTrackerPack())
                 {
                     DialogResult = DialogResult.None;
                     if (tabControlMain != null && _tabTrackerPack != null)
