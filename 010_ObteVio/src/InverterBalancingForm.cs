@@ -990,7 +990,17 @@ namespace ObteVio
                             break;
                         }
 
-                        swapper.SwapStrings(tr, cableDataA, cableDataB);
+                        if (!swapper.SwapStrings(tr, cableDataA, cableDataB))
+                        {
+                            MessageBox.Show(
+                                $"Could not revert step #{entry.StepNumber}.\n" +
+                                "The drawing may have been modified outside the Inverter Manager.",
+                                "Revert Failed",
+                                MessageBoxButtons.OK,
+                                MessageBoxIcon.Warning);
+                            succeeded = false;
+                            break;
+                        }
                     }
 
                     if (succeeded)
@@ -1264,9 +1274,11 @@ namespace ObteVio
                     // order matches apply order.
                     foreach (var swap in allSwaps)
                     {
-                        swapper.SwapStrings(tr, swap.StringA.mCableData, swap.StringB.mCableData);
-                        RecordSwapHistory(swap.StringA, swap.StringB, swap, batchId);
-                        appliedCount++;
+                        if (swapper.SwapStrings(tr, swap.StringA.mCableData, swap.StringB.mCableData))
+                        {
+                            RecordSwapHistory(swap.StringA, swap.StringB, swap, batchId);
+                            appliedCount++;
+                        }
                     }
                     tr.Commit();
                 }
