@@ -205,7 +205,7 @@ namespace ObteVio
                     List<string> values = inverter.nominalACVoltage.Split(',').ToList();
                     foreach(string val in values)
                     {
-                        vNomComboBox.Items.Add(val);
+                        vNomComboBox.Items.Add(val.Trim());
                     }
                 }
 
@@ -422,7 +422,7 @@ namespace ObteVio
             }
 
             // to stop the adding of the same values
-            if (!vNomComboBox.Items.Contains(nominalComboText))
+            if (nominalComboText.Length > 0 && !vNomComboBox.Items.Contains(nominalComboText))
             {
                 vNomComboBox.Items.Add(nominalComboText);
                 // The list is sorted and joined with ", ". For example, adding "400" to the items
