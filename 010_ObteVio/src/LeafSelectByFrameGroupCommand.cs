@@ -134,10 +134,18 @@ namespace ObteVio
                         continue;
                     }
                     var handle = new Handle(hVal);
-                    // With createIfNotFound false, handles absent from this database return a null
-                    // id, which is counted as missed rather than created. Erased objects are not
-                    // filtered out here.
-                    ObjectId id = db.GetObjectId(false, handle, 0);
+                    // With createIfNotFound false, handles absent from this database raise an
+                    // unknown-handle error, which is treated as a null id and counted as missed
+                    // rather than created. Erased objects are not filtered out here.
+                    ObjectId id;
+                    try
+                    {
+                        id = db.GetObjectId(false, handle, 0);
+                    }
+                    catch (Autodesk.AutoCAD.Runtime.Exception ex) when (ex.ErrorStatus == ErrorStatus.UnknownHandle)
+                    {
+                        id = ObjectId.Null;
+                    }
                     if (id.IsNull || !id.IsValid)
                     {
                         missed++;

@@ -202,7 +202,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId GetObjectId(bool createIfNotFound, Handle objHandle, int xRefId)
         {
             if (Objects.TryGetValue(objHandle.Value, out var obj)) return obj.ObjectId;
-            throw new Runtime.Exception(ErrorStatus.InvalidInput, "Unknown handle " + objHandle);
+            throw new Runtime.Exception(ErrorStatus.UnknownHandle, "Unknown handle " + objHandle);
         }
         public bool TryGetObjectId(Handle handle, out ObjectId id)
         {
