@@ -379,6 +379,9 @@ namespace ObteVio
                 // Details open above the toast, clamped so they stay at or below screen coordinate
                 // 0.
                 details.Location = new Point(Math.Max(0, Location.X), Math.Max(0, Location.Y - details.Height - 10));
+                // Auto-dismiss waits while the details are open and restarts once they close.
+                _dismissTimer?.Stop();
+                details.FormClosed += (s, e) => { if (!IsDisposed) _dismissTimer?.Start(); };
                 details.Show(this);
             }
             catch { }
