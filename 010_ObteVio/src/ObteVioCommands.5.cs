@@ -543,7 +543,7 @@ namespace ObteVio {
             // Block references plus lightweight polylines on the panel layer.
             SelectionFilter selFilter = new SelectionFilter(new TypedValue[] {
                 new TypedValue((int)DxfCode.Start, "INSERT,LWPOLYLINE"),
-                new TypedValue((int)DxfCode.LayerName, panelLayer == "*" ? "*" : "*" + panelLayer + "*")
+                new TypedValue((int)DxfCode.LayerName, panelLayer == "*" ? "*" : Regex.Replace(panelLayer, @"([#@.*?~\[\]\-`,])", "`$1"))
             });
 
             PromptSelectionResult psr = GetSelectionWithCommandLineMethods(ed, "\nSelect panels on layer \"" + panelLayer + "\" to assign to zone \"" + pendingZoneName + "\":", selFilter);

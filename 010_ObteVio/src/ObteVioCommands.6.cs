@@ -411,12 +411,10 @@ namespace ObteVio
                     return;
                 }
 
-                // The layer is matched as a wildcard substring. "PV" also matches any other layer
-                // whose name contains "PV".
                 var filter = new SelectionFilter(new[]
                 {
                     new TypedValue((int)DxfCode.Start, "INSERT,LWPOLYLINE"),
-                    new TypedValue((int)DxfCode.LayerName, moduleLayer == "*" ? "*" : $"*{moduleLayer}*")
+                    new TypedValue((int)DxfCode.LayerName, moduleLayer == "*" ? "*" : System.Text.RegularExpressions.Regex.Replace(moduleLayer, @"([#@.*?~\[\]\-`,])", "`$1"))
                 });
 
                 var selResult = GetSelectionWithCommandLineMethods(ed, $"\nSelect panels on layer \"{moduleLayer}\" to assign to height zone \"{zoneName}\":", filter);
