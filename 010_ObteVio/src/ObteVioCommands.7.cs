@@ -276,9 +276,9 @@ namespace ObteVio
         {
             try
             {
-                // This uses the same blocking thread-pool hop as Login, so the command does not
-                // return before logout completes.
-                Task.Run(async () => await LogoutAsyncCmd().ConfigureAwait(false)).GetAwaiter().GetResult();
+                // This blocks until logout completes, so the command does not return early; only
+                // the sign-out call itself runs on the thread pool.
+                LogoutAsyncCmd().GetAwaiter().GetResult();
             }
             catch (Exception ex)
             {
@@ -299,7 +299,7 @@ namespace ObteVio
 
             try
             {
-                await Auth0Service.LogoutAsync();
+                Task.Run(() => Auth0Service.LogoutAsync()).GetAwaiter().GetResult();
                 doc.Editor.WriteMessage("\n✓ Logged out successfully\n");
             }
             catch (Autodesk.AutoCAD.Runtime.Exception ex)
