@@ -243,8 +243,7 @@ namespace ObteVio
                     // Drawing units per foot from the drawing's declared units.
                     // Inches and unknown units use the preview's rough factor.
                     double unitsPerFt;
-                    // unitsPerFt scales only the row and lane spacings below. Route lengths are
-                    // still divided by 12 as in the straight-line pass.
+                    // unitsPerFt scales the row and lane spacings and the routed lengths below.
                     switch (mDb.Insunits)
                     {
                         case UnitsValue.Feet: unitsPerFt = 1.0; break;
@@ -290,10 +289,9 @@ namespace ObteVio
                     var paths2 = paths.Select(path =>
                         path.Select(p => new UtilityCableRouteStore.RoutePoint
                         { X = p.X, Y = p.Y }).ToList()).ToList();
-                    // Routed lengths use the same divide-by-12 conversion as the straight-line
-                    // pass, so both gauge selections see comparable numbers.
+                    // Routed lengths are converted to feet using the drawing's units per foot.
                     var finalLengthUnits = paths.Select(path =>
-                        LaneHomerunRouter.PathLength(path) / UtilityPreviewMergeEndpointToleranceDu).ToList();
+                        LaneHomerunRouter.PathLength(path) / unitsPerFt).ToList();
                     var gauges = finalLengthUnits.Select(length =>
                         SelectDcWireGauge(length)).ToList();
                     // A path of exactly two points is a straight leg the router could not take
