@@ -605,11 +605,10 @@ namespace ObteVio
                                         double angle = Math.Atan2(p2.Y - p1.Y, p2.X - p1.X);
                                         while (angle < 0) angle += Math.PI;
                                         while (angle >= Math.PI) angle -= Math.PI;
-                                        if (angle >= Math.PI / 2) angle -= Math.PI / 2;
                                         edges.Add((length, angle));
                                     }
                                     // Only the longest edge is used. On equal lengths the earlier
-                                    // edge wins. An axis-aligned longest edge gives 0 again.
+                                    // edge wins. A horizontal longest edge gives 0 again.
                                     var longestEdge = edges.OrderByDescending(e => e.Length).ToList();
                                     if (longestEdge.Count > 0)
                                     {
