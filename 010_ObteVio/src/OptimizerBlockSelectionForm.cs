@@ -63,9 +63,9 @@ namespace ObteVio
                         BlockReference blkRef = tr.GetObject(per.ObjectId, OpenMode.ForRead) as BlockReference;
                         if (blkRef != null)
                         {
-                            BlockTableRecord blkDef = tr.GetObject(blkRef.BlockTableRecord, OpenMode.ForRead) as BlockTableRecord;
-                            // Named from the definition, so for a dynamic block this is the record
-                            // the reference points at, which may be an anonymous one.
+                            BlockTableRecord blkDef = tr.GetObject(blkRef.IsDynamicBlock ? blkRef.DynamicBlockTableRecord : blkRef.BlockTableRecord, OpenMode.ForRead) as BlockTableRecord;
+                            // Named from the definition, so for a dynamic block this is the base
+                            // dynamic record rather than any anonymous one.
                             SelectedBlockName = blkDef.Name;
                         }
                     }
