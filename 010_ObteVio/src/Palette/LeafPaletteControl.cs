@@ -551,7 +551,11 @@ namespace ObteVio.Palette
         private void RebuildProgressBar()
         {
             _progressPanel.SuspendLayout();
+            var oldControls = new Control[_progressPanel.Controls.Count];
+            _progressPanel.Controls.CopyTo(oldControls, 0);
             _progressPanel.Controls.Clear();
+            foreach (Control oldControl in oldControls)
+                oldControl.Dispose();
             _stepIndicators.Clear();
             _stepTooltip.RemoveAll();
 
