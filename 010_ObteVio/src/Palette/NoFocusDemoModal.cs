@@ -14,6 +14,17 @@ namespace ObteVio.Palette
         // The window is shown without becoming the active window.
         protected override bool ShowWithoutActivation => true;
 
+        // The topmost style is set at window creation, so showing the window does not activate it.
+        protected override CreateParams CreateParams
+        {
+            get
+            {
+                var cp = base.CreateParams;
+                cp.ExStyle |= 0x00000008;                                // WS_EX_TOPMOST
+                return cp;
+            }
+        }
+
         public NoFocusDemoModal()
         {
             // Designed at 96 DPI, so sizes are scaled to the monitor's DPI.
@@ -24,8 +35,8 @@ namespace ObteVio.Palette
             MinimizeBox         = false;
             MaximizeBox         = false;
             ShowInTaskbar       = false;
-            // TopMost keeps the window above CAD, even though it never becomes the active window.
-            TopMost             = true;                          // sits above CAD
+            // WS_EX_TOPMOST from CreateParams keeps the window above CAD, even though it never becomes the active window.
+            TopMost             = false;                         // sits above CAD through CreateParams
             BackColor           = Color.White;
             Font                = new Font("Segoe UI", 9.5f);
             // KeyPreview sends keys to the form before its child controls, so Escape and Enter
