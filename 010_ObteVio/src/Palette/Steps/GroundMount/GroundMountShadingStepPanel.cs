@@ -22,10 +22,10 @@ namespace ObteVio.Palette.Steps.GroundMount
         private Label _statusValueLabel;
         private CommandEventHandler _commandEndedHandler;
         /// <summary>
-        /// Set by any end of LEAFSHADE, including cancel or failure, and never cleared, so the
-        /// status can read completed after an aborted run.
+        /// Set only when LEAFSHADE ends normally, and never cleared.
         /// </summary>
         private bool _ranThisSession;
+        private CommandEventHandler _commandAbortedHandler;
 
         public string StepName { get { return "Shading"; } }
 
@@ -227,10 +227,18 @@ namespace ObteVio.Palette.Steps.GroundMount
                 BeginInvoke(new Action(RefreshStatus));
             };
             doc.CommandEnded += _commandEndedHandler;
-            // Cancelled and failed runs use the same handler, so the status is refreshed however
-            // LEAFSHADE ends.
-            doc.CommandCancelled += _commandEndedHandler;
-            doc.CommandFailed += _commandEndedHandler;
+            _commandAbortedHandler = (s, e) =>
+            {
+                if (!string.Equals(e.GlobalCommandName, "LEAFSHADE", StringComparison.OrdinalIgnoreCase))
+                {
+                    return;
+                }
+                BeginInvoke(new Action(RefreshStatus));
+            };
+            // Cancelled and failed runs only refresh the status, so they never count as a
+            // completed run.
+            doc.CommandCancelled += _commandAbortedHandler;
+            doc.CommandFailed += _commandAbortedHandler;
         }
 
         /// <summary>
@@ -244,9 +252,10 @@ namespace ObteVio.Palette.Steps.GroundMount
                 return;
             }
             doc.CommandEnded -= _commandEndedHandler;
-            doc.CommandCancelled -= _commandEndedHandler;
-            doc.CommandFailed -= _commandEndedHandler;
+            doc.CommandCancelled -= _commandAbortedHandler;
+            doc.CommandFailed -= _commandAbortedHandler;
             _commandEndedHandler = null;
+            _commandAbortedHandler = null;
         }
 
         /// <summary>
