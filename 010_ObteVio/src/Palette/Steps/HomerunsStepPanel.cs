@@ -661,6 +661,7 @@ namespace ObteVio.Palette.Steps
                 // status text from the canned result.
                 _hasHomeruns = true;
                 try { Activate(); } catch { }
+                PaletteController.Instance?.NotifyStepStateChanged();
             });
         }
 
