@@ -941,14 +941,15 @@ namespace ObteVio.Palette.Steps
             // than an L2 unit.
             BranchCmd.PendingPlaceAsL2 = false;
             // Runs after the AddAllInverters refresh, so the two counts checked here are the ones
-            // Activate just re-read. Arming a second listener for HomerunsAuto re-locks nothing by
-            // itself, but that listener does unlock and refresh again when the command finishes.
+            // Activate just re-read. The buttons are locked again for HomerunsAuto, and its
+            // listener unlocks and refreshes again when the command finishes.
             SubscribeCommandRefresh("AddAllInverters", () =>
             {
                 // Chain HomerunsAuto after AddAllInverters so the home run
                 // polylines exist before the print step checks for them.
                 if (_combinerCount > 0 && _l2Count > 0)
                 {
+                    LockActionButtons();
                     SubscribeCommandRefresh("HomerunsAuto");
                     SendCommand("HomerunsAuto");
                 }

@@ -1397,7 +1397,8 @@ namespace ObteVio.Palette.Steps
 
         /// <summary>
         /// Places one inverter per AddInverter command. In L2 mode it re-arms itself after each
-        /// refresh until the L2 count reaches SuggestedInverterCount. A target of 0 or less stops
+        /// refresh of a command that was not cancelled, until the L2 count reaches
+        /// SuggestedInverterCount. A target of 0 or less stops
         /// after one placement.
         /// </summary>
         private void StartPlaceOneSequence()
@@ -1415,7 +1416,10 @@ namespace ObteVio.Palette.Steps
                     // The _l2Count checked here is the value Activate just refreshed, because
                     // onRefreshed runs after Activate.
                     if (target > 0 && _l2Count < target)
+                    {
+                        LockActionButtons();
                         StartPlaceOneSequence();
+                    }
                 }
             });
             SendCommand("AddInverter");
@@ -1453,6 +1457,7 @@ namespace ObteVio.Palette.Steps
                 bool started = false;
                 bool endedNormally = false;
                 bool completed = false;
+                bool cancelled = false;
                 int idleCount = 0;
                 IDisposable refreshDispatch = null;
                 IDisposable refreshPoll = null;
@@ -1504,6 +1509,9 @@ namespace ObteVio.Palette.Steps
                     Trace($"CommandCancelled: GlobalCommandName={ea.GlobalCommandName}, matched={string.Equals(ea.GlobalCommandName, expectedCommand, StringComparison.OrdinalIgnoreCase)}", automation);
                     // Cancel and failure are treated as an end so the palette always unlocks,
                     // whatever the outcome of the command.
+                    if (!completed && !endedNormally
+                        && string.Equals(ea.GlobalCommandName, expectedCommand, StringComparison.OrdinalIgnoreCase))
+                        cancelled = true;
                     OnEnded(s, ea);
                 }
 
@@ -1587,7 +1595,10 @@ namespace ObteVio.Palette.Steps
                     try { PaletteController.Instance?.NotifyStepStateChanged(); } catch (Exception ex) { ReportRefreshFailure(ex, "CommandRefresh"); }
                     // Runs last so a chained command, such as another place-one round, starts only
                     // after the counts have been refreshed.
-                    try { onRefreshed?.Invoke(); } catch (Exception ex) { ReportRefreshFailure(ex, "CommandRefresh"); }
+                    if (!cancelled)
+                    {
+                        try { onRefreshed?.Invoke(); } catch (Exception ex) { ReportRefreshFailure(ex, "CommandRefresh"); }
+                    }
                 }
 
                 void StopCommandRefresh()
