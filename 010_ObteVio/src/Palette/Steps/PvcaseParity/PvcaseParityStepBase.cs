@@ -398,8 +398,9 @@ namespace ObteVio.Palette.Steps.PvcaseParity
                 try {
                     ReportPaletteProgress(session, message);
                     result = work(msg => ReportPaletteProgress(session, msg)) ?? "";
-                } catch {
+                } catch (Exception ex) {
                     result = "";
+                    ReportStatusException("Palette processing", ex);
                 } finally {
                     session.Dispose();
                     EndPaletteProgress(ownsProgress);
@@ -946,6 +947,11 @@ namespace ObteVio.Palette.Steps.PvcaseParity
                         // constructed. In that case the dialog is disposed and never shown.
                         if (_disposed) return;
                         _dialog = dialog;
+                        // A Close that arrived before the window handle existed could not reach the
+                        // dialog, so it is honoured once the dialog is shown.
+                        dialog.Shown += (s, e) => {
+                            if (_disposed) dialog.Close();
+                        };
                         dialog.FormClosed += (s, e) => {
                             _disposed = true;
                             System.Windows.Forms.Application.ExitThread();
