@@ -379,6 +379,7 @@ namespace ObteVio.Palette.Steps
             catch
             {
                 // Silently ignore — active doc may be locked or unavailable
+                _loadedDocument = null;
             }
             finally
             {
