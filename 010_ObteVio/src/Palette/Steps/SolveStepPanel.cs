@@ -823,6 +823,7 @@ namespace ObteVio.Palette.Steps
                 doc.CommandEnded   -= OnCmdEnded;
                 doc.CommandCancelled -= OnCmdCancelled;
                 doc.CommandFailed    -= OnCmdCancelled;
+                try { UnlockActionButtons(); } catch { }
                 // The 750 ms RefreshFallbackMs bounds the wait when the UI never reports idle.
                 refreshDispatch = PaletteUiDispatch.RunOnceWhenIdleOrPumped(
                     () => RunDeferredRefresh(), RefreshFallbackMs, null);
