@@ -134,10 +134,10 @@ namespace ObteVio.Pvcase
 
             // ── Buttons ──────────────────────────────────────────────────────────
             var btnCopy  = new Button { Text = "Copy",  Left = 12,  Top = y, Width = 80 };
-            // DialogResult OK closes the dialog once the click handler returns; SaveAndClose
-            // resets it to None on failure so the dialog stays open.
+            // SaveAndClose sets DialogResult OK, which closes the dialog, only once the save
+            // succeeds; on failure the dialog stays open.
             var btnSave  = new Button { Text = "Save",  Left = 270, Top = y, Width = 70,
-                                        BackColor = Color.Gold, DialogResult = DialogResult.OK };
+                                        BackColor = Color.Gold };
             var btnClose = new Button { Text = "Close", Left = 345, Top = y, Width = 80, DialogResult = DialogResult.Cancel };
             btnCopy.Click  += (s, e) => CopySummaryToClipboard();
             btnSave.Click  += (s, e) => SaveAndClose();
@@ -210,9 +210,9 @@ namespace ObteVio.Pvcase
         {
             try
             {
-                // Text that does not parse silently falls back to the default beside each field
-                // (for example "abc" in Min pitch saves 4.5), so a typo is stored as the default
-                // without any warning.
+                // Blank text falls back to the default beside each field (for example an empty
+                // Min pitch saves 4.5); text that does not parse throws, so the catch below
+                // reports it and the dialog stays open.
                 var park = new ParkParams
                 {
                     ShadingLimitAngleDeg = ParseD(_txtShadingAngle.Text, 18),
@@ -226,14 +226,12 @@ namespace ObteVio.Pvcase
                 // Only park params are saved; preset fields are display-only here. Any exception
                 // from the store is shown by the catch below.
                 _parkStore.Save(park);
+                DialogResult = DialogResult.OK;
             }
             catch (Exception ex)
             {
                 MessageBox.Show("Couldn't save park params: " + ex.Message,
                     "Frame information", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                // Cancels the OK result set by the Save button so the form stays open for
-                // correction.
-                DialogResult = DialogResult.None;
             }
         }
 
@@ -284,9 +282,11 @@ namespace ObteVio.Pvcase
         private static TextBox ReadOnlyBox(int x, int y, int w) =>
             new TextBox { Left = x, Top = y, Width = w, ReadOnly = true, BackColor = SystemColors.Control };
 
-        /// <summary>Invariant-culture parse helper with a default fallback.</summary>
+        /// <summary>Invariant-culture parse helper with a default fallback for blank text.</summary>
         private static double ParseD(string s, double dflt) =>
-            double.TryParse(s, System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : dflt;
+            string.IsNullOrWhiteSpace(s) ? dflt
+            : double.TryParse(s, System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v
+            : throw new FormatException($"'{s}' is not a valid number.");
 
         /// <summary>
         /// Renders the drawing's frame-type breakdown one line per type as "count x body",
