@@ -339,7 +339,7 @@ namespace ObteVio.Pvcase
                     Format(station.OffsetM),
                     station.Kind.ToString(),
                     station.Label ?? "",
-                    FormatMaybe(station.CrossAxisOffsetM));
+                    station.CrossAxisOffsetM != 0 ? Format(station.CrossAxisOffsetM) : "");
                 _gridStations.Rows[row].Tag = station;
             }
             // Clamped into the NumericUpDown range of 1 to 200. Setting Value outside Minimum and
