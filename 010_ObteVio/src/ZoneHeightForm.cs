@@ -240,8 +240,8 @@ namespace  ObteVio
             var zone = GetSelectedZone();
             if (zone == null) return;
 
-            // Hide the dialog so user can interact with the drawing
-            Hide();
+            // Step the modal dialog aside so user can interact with the drawing
+            EditorUserInteraction interaction = mEd.StartUserInteraction(this);
             try
             {
                 using (mDoc.LockDocument())
@@ -306,7 +306,7 @@ namespace  ObteVio
             }
             finally
             {
-                Show();
+                interaction.Dispose();
                 RefreshZoneList();
                 // RefreshZoneList rebuilds every row and drops the selection, so the zone is found
                 // by reference and selected again.

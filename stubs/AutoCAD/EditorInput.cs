@@ -248,6 +248,14 @@ namespace Autodesk.AutoCAD.EditorInput
     }
 
 
+    /// <summary>A modal dialog stepped aside for prompts: hidden from the start until Dispose shows it again.</summary>
+    public sealed class EditorUserInteraction : IDisposable
+    {
+        private System.Windows.Forms.Control form;
+        internal EditorUserInteraction(System.Windows.Forms.Control modalForm) { form = modalForm; form?.Hide(); }
+        public void Dispose() { form?.Show(); form = null; }
+    }
+
     public sealed partial class Editor
     {
         private readonly Document document;
@@ -273,6 +281,7 @@ namespace Autodesk.AutoCAD.EditorInput
         public void SetCurrentView(ViewTableRecord value) => AcadStandIn.Session.SetView(document, value);
         public void TurnForcedPickOn() { }
         public void TurnForcedPickOff() { }
+        public EditorUserInteraction StartUserInteraction(System.Windows.Forms.Control modalForm) => new EditorUserInteraction(modalForm);
 
         private string Answer(string message, out PromptStatus status)
         {

@@ -118,6 +118,16 @@ namespace ObteVio.Tests
             Assert.Equal(new[] { ("Area 1", 500.0), ("Area 2", 1000.0) }, m.AreaMetrics.Select(a => (a.Name, Math.Round(a.BoundaryAreaSqM, 6))));
         }
 
+        // LEAFAREAS: Enter at "Edit Sub-Area Id" keeps the id shown as the default.
+        [Fact]
+        public void Areas_EnterAtSubAreaIdKeepsIt()
+        {
+            var site = new Drawing();
+            AcadStandIn.Session.PushInput(new[] { "click \"Add Area\"", "click \"Edit Sub-Area Id\"", "A1", "click \"Edit Sub-Area Id\"", "", "ok" });
+            new LeafAreasCommand().LeafAreas();
+            Assert.Equal("A1", Assert.Single(PvAreaStore.Load(site.Db)).SubAreaId);
+        }
+
         // J33 LEAFBOM + LEAFPILEBLOCKMAP: the BOM CSV of drawn rows; the tracker polylines form one pile source, and a
         // mapping saved in the drawing is found again.
         [Fact]

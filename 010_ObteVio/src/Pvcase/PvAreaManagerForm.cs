@@ -225,7 +225,7 @@ namespace ObteVio.Pvcase
 
             // The modal dialog is hidden so the user can reach the drawing; finally always shows
             // it again and refreshes, even when the prompt is cancelled or fails.
-            Hide();
+            EditorUserInteraction interaction = doc.Editor.StartUserInteraction(this);
             try
             {
                 var options = new PromptEntityOptions("\nSelect PV area boundary polyline: ");
@@ -246,7 +246,7 @@ namespace ObteVio.Pvcase
             }
             finally
             {
-                Show();
+                interaction.Dispose();
                 Activate();
                 RefreshGrid();
             }
@@ -258,7 +258,7 @@ namespace ObteVio.Pvcase
             if (area == null) return;
             Autodesk.AutoCAD.ApplicationServices.Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
             if (doc == null) return;
-            Hide();
+            EditorUserInteraction interaction = doc.Editor.StartUserInteraction(this);
             try
             {
                 // Zero is allowed on purpose and means "use the preset default"; pressing Enter
@@ -276,7 +276,7 @@ namespace ObteVio.Pvcase
             }
             finally
             {
-                Show();
+                interaction.Dispose();
                 Activate();
                 RefreshGrid();
             }
@@ -288,13 +288,14 @@ namespace ObteVio.Pvcase
             if (area == null) return;
             Autodesk.AutoCAD.ApplicationServices.Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
             if (doc == null) return;
-            Hide();
+            EditorUserInteraction interaction = doc.Editor.StartUserInteraction(this);
             try
             {
                 var options = new PromptStringOptions("\nSub-Area ID <" + area.SubAreaId + ">: ")
                 {
                     AllowSpaces = true,
-                    DefaultValue = area.SubAreaId ?? ""
+                    DefaultValue = area.SubAreaId ?? "",
+                    UseDefaultValue = true
                 };
                 PromptResult value = doc.Editor.GetString(options);
                 if (value.Status == PromptStatus.OK)
@@ -302,7 +303,7 @@ namespace ObteVio.Pvcase
             }
             finally
             {
-                Show();
+                interaction.Dispose();
                 Activate();
                 RefreshGrid();
             }
