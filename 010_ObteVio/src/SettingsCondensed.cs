@@ -165,7 +165,8 @@ namespace ObteVio
                 }
             }
             this.hideOutlinesCheckBox.Checked = hiding;
-            this.combinerBoxCheckBox.Checked = ObteVio.Properties.Settings.Default.UseCombinerBox;
+            this.combinerBoxCheckBox.Checked = ObteVio.Properties.Settings.Default.UseCombinerBox
+                || (_guidedMode && _guidedStep == 1 && _presets != null && !_presets.IsRooftop);
             optimizerRadioButton1.Visible = false;
             optimizerRadioButton2.Visible = false;
             optimizerRadioButton3.Visible = false;
@@ -867,8 +868,9 @@ namespace ObteVio
                                             .ToList();
                             var specialItems = new List<string> { "_All" };
                             manufacturers = specialItems.Concat(manufacturers).ToList();
-                            // The combo items aren't reloaded here, so this index refers to the
-                            // rebuilt list, not to the items shown.
+                            // The combo items are reloaded first, so this index matches the items
+                            // shown.
+                            LoadComboBox(cboManufacturer, manufacturers);
                             cboManufacturer.SelectedIndex = manufacturers.IndexOf(customManufacturerString);
                         }
                         else
