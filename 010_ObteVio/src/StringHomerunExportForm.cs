@@ -1887,6 +1887,8 @@ namespace ObteVio
          }
 
          string excelPath = mExportFilename;
+         if (string.IsNullOrEmpty(excelPath))
+            return;
          Process.Start(new ProcessStartInfo
          {
             UseShellExecute = true,
@@ -2428,8 +2430,8 @@ namespace ObteVio
             {
                // For the string cable, mNumPanels is parsed into totalFeet. That value is passed
                // on as numPanels.
-               if (hr.mCableData.mCableType == AppConstants.String)
-                  totalFeet = double.Parse(hr.mCableData.mNumPanels);
+               if (hr.mCableData != null && hr.mCableData.mCableType == AppConstants.String)
+                  double.TryParse(hr.mCableData.mNumPanels, out totalFeet);
                totalPerimeter += hr.mLength;
             }
 
@@ -2441,6 +2443,8 @@ namespace ObteVio
 
             foreach (Cable hr in circuit)
             {
+               if (hr.mCableData == null)
+                  continue;
                // Convert circuit string to expected format using AutoCAD-tagger tokens
                string circuitToMatch = hr.mCircuit;
                if (taggingInfo != null)
