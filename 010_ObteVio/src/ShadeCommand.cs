@@ -200,17 +200,17 @@ namespace ObteVio
         /// <summary>
         /// Layout: a title line, lat/lon with 4 decimals, two array-level losses with 2 decimals, a
         /// blank line, a column header, then one line per row in table order. Numbers use the
-        /// current culture's format.
+        /// invariant culture, so the decimal separator is always a period.
         /// </summary>
         internal static string BuildCsv(ShadeTable table, double latDeg, double lonDeg)
         {
             StringBuilder sb = new StringBuilder();
 
             sb.AppendLine("LEAFSHADE Shade Analysis");
-            sb.AppendLine("Site lat (deg)," + latDeg.ToString("F4"));
-            sb.AppendLine("Site lon (deg)," + lonDeg.ToString("F4"));
-            sb.AppendLine("Clear-sky energy-weighted annual shading loss (%)," + table.AnnualEnergyWeightedShadeLoss.ToString("F2"));
-            sb.AppendLine("Time-weighted annual shading loss (%)," + table.AnnualTimeWeightedShadeLoss.ToString("F2"));
+            sb.AppendLine("Site lat (deg)," + latDeg.ToString("F4", System.Globalization.CultureInfo.InvariantCulture));
+            sb.AppendLine("Site lon (deg)," + lonDeg.ToString("F4", System.Globalization.CultureInfo.InvariantCulture));
+            sb.AppendLine("Clear-sky energy-weighted annual shading loss (%)," + table.AnnualEnergyWeightedShadeLoss.ToString("F2", System.Globalization.CultureInfo.InvariantCulture));
+            sb.AppendLine("Time-weighted annual shading loss (%)," + table.AnnualTimeWeightedShadeLoss.ToString("F2", System.Globalization.CultureInfo.InvariantCulture));
             sb.AppendLine();
 
             sb.AppendLine("Row,Clear-Sky Energy-Weighted Shade Loss (%),Time-Weighted Shade Loss (%)");
@@ -220,8 +220,8 @@ namespace ObteVio
                 // Only the row id is escaped; the numeric columns are emitted as they format.
                 sb.AppendLine(
                     EscapeCsv(profile.RowId) + "," +
-                    profile.AnnualEnergyWeightedShadeLoss.ToString("F2") + "," +
-                    profile.AnnualTimeWeightedShadeLoss.ToString("F2"));
+                    profile.AnnualEnergyWeightedShadeLoss.ToString("F2", System.Globalization.CultureInfo.InvariantCulture) + "," +
+                    profile.AnnualTimeWeightedShadeLoss.ToString("F2", System.Globalization.CultureInfo.InvariantCulture));
             }
 
             return sb.ToString();

@@ -23,7 +23,7 @@ namespace ObteVio
 
         /// <summary>
         /// Unit "ea" quantities are rounded to whole numbers. Other units use two decimals in the
-        /// current culture, which may use a comma as the decimal separator and is not escaped.
+        /// invariant culture, so the decimal separator is always a period.
         /// </summary>
         public string ToCsv()
         {
@@ -33,7 +33,7 @@ namespace ObteVio
             {
                 string qty = line.Unit == "ea"
                     ? ((int)Math.Round(line.Quantity)).ToString()
-                    : line.Quantity.ToString("F2");
+                    : line.Quantity.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
                 sb.AppendLine($"{EscapeCsv(line.Category)},{EscapeCsv(line.Description)},{EscapeCsv(line.Unit)},{qty}");
             }
             return sb.ToString();

@@ -151,6 +151,22 @@ namespace ObteVio.Tests
             Assert.Equal("mapped", PileBlockMappingStore.DetectSources(d.Db).Single().StatusText);
         }
 
+        // LEAFBOM under a culture with a decimal comma: the tube length stays one Quantity field.
+        [Fact]
+        public void BomCsv_UnderADecimalCommaCultureKeepsTheQuantityOneField()
+        {
+            var d = new Drawing();
+            ShadingJobsTests.Track(d.Db, 6.0);
+            var bom = TrackerBomCalculator.Compute(TrackerRowReader.ReadTrackerRows(d.Db, 1.0), new TrackerModuleSpec(), 5.0);
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            string csv;
+            try { csv = bom.ToCsv(); }
+            finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
+            string tube = csv.Split('\n').Select(l => l.TrimEnd('\r')).First(l => l.StartsWith("Torque Tube,") && l.Contains(",m,"));
+            Assert.EndsWith(",m," + bom.TotalTubeLengthM.ToString("F2", System.Globalization.CultureInfo.InvariantCulture), tube);
+        }
+
         // J34 LeafProfile (+ LEAFSAMPLEBAKE, ReOpt): profiles made at the command line are saved in the drawing and read
         // back; ReOpt counts each string's panels once.
         [Fact]
