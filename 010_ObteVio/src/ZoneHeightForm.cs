@@ -413,7 +413,7 @@ namespace  ObteVio
                             // Stored handles are hex strings, so a string deleted since it was
                             // assigned resolves to Null and is skipped.
                             ObjectId id = GetObjectIdFromHandle(tr, handleStr);
-                            if (id.IsNull) continue;
+                            if (id.IsNull || id.IsErased) continue;
                             var ent = tr.GetObject(id, OpenMode.ForRead) as Entity;
                             if (ent == null) continue;
                             // GeometricExtents reads the extents in world coordinates. The outline

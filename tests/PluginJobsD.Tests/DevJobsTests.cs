@@ -90,6 +90,29 @@ namespace ObteVio.Tests
                 }
         }
 
+        // ZONEHEIGHT: a string erased after it was assigned to a zone is skipped when the form draws the zone outlines.
+        [Fact]
+        public void ZoneHeightForm_OpensWithAStringErasedSinceAssigned()
+        {
+            var d = new Drawing();
+            var strings = d.Add(Drawing.Pline("String", false, 0, 0, 10, 0), Drawing.Pline("String", false, 0, 5, 10, 5));
+            var zone = new ElevationZone("North", 1.0, 3);
+            zone.StringHandles.AddRange(strings.Select(s => s.Handle.ToString()));
+            var dp = new DrawingProperties();
+            dp.Default.ElevationZones = new System.Collections.Generic.List<ElevationZone> { zone };
+            dp.Save();
+            using (var tr = d.Db.TransactionManager.StartTransaction())
+            {
+                tr.GetObject(strings[0].ObjectId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForWrite).Erase();
+                tr.Commit();
+            }
+            using (var form = new ZoneHeightForm())
+            {
+                AcadStandIn.Session.PushInput(new[] { "cancel" });
+                Assert.Equal(DialogResult.Cancel, Autodesk.AutoCAD.ApplicationServices.Application.ShowModalDialog(form));
+            }
+        }
+
         // J40 parity probes, one representative per group: the value each probe writes to its JSON file.
         [Fact]
         public void Probes_NecCable_VoltageDrop()
