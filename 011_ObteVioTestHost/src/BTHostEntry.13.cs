@@ -279,8 +279,8 @@ namespace ObteVio.TestHost
                     // by the invariant-culture text of the string's L1 combiner number. For
                     // example, combinerL1 3 with {"3": 7} matches L2 device 7. A string with no
                     // combinerL1 never matches an L2 device.
-                    bool match = ((string)device["level"] == "L2" && l1.HasValue
-                        ? (int?)l1l2?[l1.Value.ToString(CultureInfo.InvariantCulture)]
+                    bool match = ((string)device["level"] == "L2"
+                        ? (l1.HasValue ? (int?)l1l2?[l1.Value.ToString(CultureInfo.InvariantCulture)] : null)
                         : l1 ?? stringToken.Value<int?>("inverterNumber")) == number;
                     if (!match) continue;
                     foreach (string panel in stringToken["panelHandles"].Values<string>())
