@@ -294,15 +294,16 @@ namespace ObteVio.TestHost
                 try { active?.Editor?.WriteMessage($"\n[open_dwg] close_others: scanning {dm.Count} doc(s); matched {toClose.Count} for path '{fullPath}'\n"); } catch { }
                 foreach (var d in toClose)
                 {
+                    // The name is read while the document is still open, so it stays usable
+                    // after the document has been discarded.
+                    string docName = d.Name;
                     try
                     {
                         // Closing the active doc shifts activation; pump
                         // pending messages so AutoCAD settles before reopening.
                         bool wasActive = d == active;
                         d.CloseAndDiscard();
-                        // The name is read after the close. This relies on the Document object
-                        // still answering Name once it has been discarded.
-                        closedDocs.Add(d.Name);
+                        closedDocs.Add(docName);
                         if (wasActive)
                         {
                             try { System.Windows.Forms.Application.DoEvents(); } catch { }
@@ -310,7 +311,7 @@ namespace ObteVio.TestHost
                     }
                     catch (Exception ex)
                     {
-                        closedDocs.Add($"{d.Name} (close failed: {ex.Message})");
+                        closedDocs.Add($"{docName} (close failed: {ex.Message})");
                     }
                 }
             }
