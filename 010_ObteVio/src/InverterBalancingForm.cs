@@ -978,22 +978,10 @@ namespace ObteVio
                         // If either string of any step cannot be found, the loop stops. The whole
                         // transaction is then aborted, so no partial revert reaches the drawing
                         // and the history is left unchanged.
-                        if (cableDataA == null || cableDataB == null)
+                        if (cableDataA == null || cableDataB == null || !swapper.SwapStrings(tr, cableDataA, cableDataB))
                         {
                             MessageBox.Show(
                                 $"Could not find string objects for step #{entry.StepNumber}.\n" +
-                                "The drawing may have been modified outside the Inverter Manager.",
-                                "Revert Failed",
-                                MessageBoxButtons.OK,
-                                MessageBoxIcon.Warning);
-                            succeeded = false;
-                            break;
-                        }
-
-                        if (!swapper.SwapStrings(tr, cableDataA, cableDataB))
-                        {
-                            MessageBox.Show(
-                                $"Could not revert step #{entry.StepNumber}.\n" +
                                 "The drawing may have been modified outside the Inverter Manager.",
                                 "Revert Failed",
                                 MessageBoxButtons.OK,
