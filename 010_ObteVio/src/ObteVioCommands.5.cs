@@ -405,6 +405,10 @@ namespace ObteVio {
             }
         }
 
+        /// <summary>The panel layer as a selection-filter pattern that matches that layer alone; "*" stays every layer.</summary>
+        private static string ExactLayerPattern(string layer) =>
+            layer == "*" ? "*" : Regex.Replace(layer, @"([#@.*?~\[\]\-`,])", "`$1");
+
         [Autodesk.AutoCAD.Runtime.CommandMethod("ObteVio", "LEAFZONEASSIGNPANELS", "LEAFZONEASSIGNPANELS", CommandFlags.Modal)]
         public void LeafZoneAssignPanels()
         {
@@ -543,7 +547,7 @@ namespace ObteVio {
             // Block references plus lightweight polylines on the panel layer.
             SelectionFilter selFilter = new SelectionFilter(new TypedValue[] {
                 new TypedValue((int)DxfCode.Start, "INSERT,LWPOLYLINE"),
-                new TypedValue((int)DxfCode.LayerName, panelLayer == "*" ? "*" : Regex.Replace(panelLayer, @"([#@.*?~\[\]\-`,])", "`$1"))
+                new TypedValue((int)DxfCode.LayerName, ExactLayerPattern(panelLayer))
             });
 
             PromptSelectionResult psr = GetSelectionWithCommandLineMethods(ed, "\nSelect panels on layer \"" + panelLayer + "\" to assign to zone \"" + pendingZoneName + "\":", selFilter);

@@ -414,7 +414,7 @@ namespace ObteVio
                 var filter = new SelectionFilter(new[]
                 {
                     new TypedValue((int)DxfCode.Start, "INSERT,LWPOLYLINE"),
-                    new TypedValue((int)DxfCode.LayerName, moduleLayer == "*" ? "*" : System.Text.RegularExpressions.Regex.Replace(moduleLayer, @"([#@.*?~\[\]\-`,])", "`$1"))
+                    new TypedValue((int)DxfCode.LayerName, ExactLayerPattern(moduleLayer))
                 });
 
                 var selResult = GetSelectionWithCommandLineMethods(ed, $"\nSelect panels on layer \"{moduleLayer}\" to assign to height zone \"{zoneName}\":", filter);
