@@ -1,8 +1,0 @@
-namespace ObteVio
-{
-    using Test1.Telemetry;
-
-    public partial class BranchCmd
-    {
-    }
-}
