@@ -42,7 +42,8 @@ namespace ObteVio.Tests
             Assert.Contains("Checking for updates...", output);
             // A session command: no lock at its start, so the gate does not see it before its own check of the sample drawing.
             Assert.Contains("** Sample drawing missing: Sample drawing not found:", output);
-            foreach (var c in gated) Assert.Contains("Command: " + c.ToUpperInvariant() + "\n\nThis is a Branch design command. It needs a Branch subscription.", output);
+            // Telemetry posts fail on pool threads here and may print a line between a command and its answer.
+            foreach (var c in gated) Assert.Matches("Command: " + System.Text.RegularExpressions.Regex.Escape(c.ToUpperInvariant()) + @"\s+(\[Telemetry[^\n]*\s+)*This is a Branch design command\. It needs a Branch subscription\.", output);
             Assert.DoesNotContain("; error:", output);
         }
 
