@@ -1,10 +1,6 @@
 // Namespaces that the plug-in's files import with a using directive but take nothing from
-// (BugReportForm: ModernDialogs; BranchCmd.18: Test1.Ui; BranchCmd AssignStringsAuto: Test1.Themes).
-// Declaring them lets those using directives resolve.
-namespace ModernDialogs
-{
-}
-
+// (BranchCmd.18: Test1.Ui; BranchCmd AssignStringsAuto: Test1.Themes). Declaring them lets those
+// using directives resolve. (BugReportForm's ModernDialogs is declared in Namespaces/Namespaces.cs.)
 namespace Test1.Themes
 {
 }
