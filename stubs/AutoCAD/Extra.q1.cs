@@ -1,5 +1,4 @@
-// Part of the AutoCAD stand-in (AutoCAD is not rebuilt): two things AutoCAD does that the session
-// lacked.
+// Part of the AutoCAD stand-in (AutoCAD is not rebuilt): two things AutoCAD does.
 // 1. A modal window the plug-in opens itself (a message box, or Form.ShowDialog instead of
 //    Application.ShowModalDialog) is a window on the screen that a user answers. While one is open,
 //    the script lines answer it as they answer the dialogs of Dialogs.ShowModal (click, set, check,
