@@ -156,13 +156,12 @@ namespace ObteVio
         {
             if (br == null) return;
             if (!br.IsWriteEnabled) br.UpgradeOpen();
-            var rb = new ResultBuffer(
+            br.XData = new ResultBuffer(
                 new TypedValue((int)DxfCode.ExtendedDataRegAppName, "LEAF"),
                 new TypedValue((int)DxfCode.ExtendedDataAsciiString, isL2 ? "L2" : ""),
                 new TypedValue((int)DxfCode.ExtendedDataAsciiString, (typeKey == '\0' ? 'A' : char.ToUpperInvariant(typeKey)).ToString()),
                 new TypedValue((int)DxfCode.ExtendedDataInteger16, (short)Math.Max(0, Math.Min(short.MaxValue, boxInputCount))),
                 new TypedValue((int)DxfCode.ExtendedDataAsciiString, placementMarker ?? ""));
-            br.XData = rb;
         }
 
         /// <summary>Rewrites only the box input count of the device XData, keeping the L2 flag,
