@@ -1,6 +1,6 @@
 // Stand-in for AutoCAD (AutoCAD is not rebuilt): accessors the plug-in reads under their other
 // names (DBObject.Id, Database.LayerZero). The curve helpers of the region-outline path
-// (Curve.CreateFromGeCurve, Polyline.JoinEntity) are in Extra.q3.cs.
+// (Curve.CreateFromGeCurve, Polyline.JoinEntity) are in RegionsAndBoundaries.cs.
 using System;
 using Autodesk.AutoCAD.Geometry;
 

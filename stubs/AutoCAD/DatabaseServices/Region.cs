@@ -1,5 +1,5 @@
 // Stand-in for AutoCAD's Region entity (AutoCAD is not rebuilt). The members the plug-in calls
-// (CreateFromCurves, the union, Area, IsNull) are in Extra.q3.cs.
+// (CreateFromCurves, the union, Area, IsNull) are in RegionsAndBoundaries.cs.
 using System;
 using Autodesk.AutoCAD.Geometry;
 
