@@ -1,6 +1,0 @@
-namespace ObteVio
-{
-    public partial class CombinerAutoCmd : AcadCommandBase
-    {
-    }
-}
