@@ -16,7 +16,7 @@ namespace ObteVio.CableSizing
 
     /// <summary>
     /// The PALETTE-SUMMARIES contract: per-step one-liners derived from the
-    /// SAME WorkbookResult the internal Excel export renders (REQ-010 keeps
+    /// SAME WorkbookResult the internal Excel export renders (this keeps
     /// the two views in parity - the picker shows state, the spreadsheet
     /// shows proof, and they can never disagree because this is the only
     /// source of the numbers). Values are passed in (catalog-driven), never
@@ -51,7 +51,7 @@ namespace ObteVio.CableSizing
             };
         }
 
-        /// <summary>Build one step by id (REQ-010 on-demand picker path).</summary>
+        /// <summary>Build one step by id (on-demand picker path).</summary>
         public static StepSummary BuildStep(string stepId, WorkbookResult wb, WorkbookOptions opt)
         {
             if (wb == null) throw new ArgumentNullException("wb");
@@ -73,7 +73,7 @@ namespace ObteVio.CableSizing
 
         /// <summary>PANEL-GROUP SCALE: the strings and cold-Voc summary.
         /// Kept addressable by name for the deterministic harness - the
-        /// picker step id is "panelgroups" (REQ-031 rename).</summary>
+        /// picker step id is "panelgroups".</summary>
         public static StepSummary BuildPanelGroupCheck(WorkbookResult wb, WorkbookOptions opt)
         {
             if (wb == null) throw new ArgumentNullException("wb");

@@ -75,8 +75,8 @@ namespace ObteVio.CableSizing
         /// <summary>NEC 352/358 PVC conduit at 40%% fill for the harness.</summary>
         public string ConduitSize { get; set; }
         public double ConduitFillPct { get; set; }
-        /// <summary>Every out-of-band condition, by name (QC round 2 defect
-        /// 5): the design STAYS visible in the report, gated statuses alone
+        /// <summary>Every out-of-band condition, by name: the design STAYS
+        /// visible in the report, gated statuses alone
         /// hid the over-ampacity/conduit/max-fuse problems.</summary>
         public List<string> Flags { get; set; } = new List<string>();
     }
@@ -273,7 +273,7 @@ namespace ObteVio.CableSizing
                     EgcGauge = egc
                 };
 
-                // Defect 5 (QC round 2): never silently shrink a design to
+                // Never silently shrink a design to
                 // hide it. The design STAYS in the report with per-row
                 // warning pills + these flags; statuses still gate.
                 if (!voc.Passes) AddFlag(row, "voc-fail");
@@ -390,7 +390,7 @@ namespace ObteVio.CableSizing
             r.Totals["dcKw"] = Math.Round(totalKw, 1);
             r.Totals["stringFuseA"] = Math.Round(stringOcpd.OcpdRatingA, 2);
             r.Totals["maxSeriesFuseA"] = 30.0;
-            // Defect 5: total out-of-band conditions so the banner can
+            // Total out-of-band conditions so the banner can
             // report them even when no status gate blocks submit.
             r.Totals["flaggedCbs"] = r.Cbs.Count(row =>
                 row.Flags != null && row.Flags.Count > 0);

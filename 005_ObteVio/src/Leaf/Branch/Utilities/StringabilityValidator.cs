@@ -11,7 +11,7 @@ namespace Leaf.Branch.Utilities
     public static class StringabilityValidator
     {
         /// <summary>
-        /// ID-273: Strict Hamiltonian path checker using DFS
+        /// Strict Hamiltonian path checker using DFS
         /// </summary>
         public static bool IsStringable(HashSet<Tuple<int, int>> region, int maxSearchDepth = 10000)
         {
@@ -69,7 +69,7 @@ namespace Leaf.Branch.Utilities
         }
 
         /// <summary>
-        /// ID-273: Quick stringability check using dead-end (degree-1) analysis.
+        /// Quick stringability check using dead-end (degree-1) analysis.
         /// </summary>
         public static bool QuickStringabilityCheck(HashSet<Tuple<int, int>> region)
         {
