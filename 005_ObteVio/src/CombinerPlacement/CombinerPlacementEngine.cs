@@ -115,7 +115,7 @@ namespace ObteVio.CombinerPlacement
 
             // 4) Build L2-location lookup and partition strings into combiner groups
             var l2Lookup = BuildL2Lookup(req.L2Inverters);
-            var groups2 = StringPartitioner.Partition(strings, opts, l2Lookup);
+            var combinerGroups = StringPartitioner.Partition(strings, opts, l2Lookup);
 
             // 5) Position each combiner group (reject any whose parent L2 is not in the
             //    provided L2 list — signals a bug upstream in partitioning or a caller
@@ -124,9 +124,9 @@ namespace ObteVio.CombinerPlacement
             List<PanelInputXY> allPanels = FlattenPanels(groups);
 
             List<WorkingCombinerPlacement> working = new List<WorkingCombinerPlacement>();
-            for (int i = 0; i < groups2.Count; i++)
+            for (int i = 0; i < combinerGroups.Count; i++)
             {
-                CombinerGroup g = groups2[i];
+                CombinerGroup g = combinerGroups[i];
                 XY parentL2Location;
                 if (!l2Lookup.TryGetValue(g.L2Number, out parentL2Location))
                 {

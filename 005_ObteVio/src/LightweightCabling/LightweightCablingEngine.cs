@@ -70,10 +70,10 @@ namespace ObteVio.LightweightCabling
                 var cbNodes = combiners.Select(c => new CbNode { Num = c.Number, Pos = c.Location, Weight = c.N }).ToList();
                 // Inverters the combiners show are not needed are removed before assignment; their
                 // count is reported as a warning.
-                var kept2 = CablingSolver.FilterPhantomInverters(cbNodes, exist, out var dropped);
+                var keptExisting = CablingSolver.FilterPhantomInverters(cbNodes, exist, out var dropped);
                 if (dropped.Count > 0) res.Warnings.Add($"Dropped {dropped.Count} phantom inverter(s).");
-                res.Inverters = kept2.Select(i => new PlacedInverterLite { Number = i.Num, Location = i.Pos, IsNew = false, FromNumber = i.Num }).ToList();
-                kept = kept2;
+                res.Inverters = keptExisting.Select(i => new PlacedInverterLite { Number = i.Num, Location = i.Pos, IsNew = false, FromNumber = i.Num }).ToList();
+                kept = keptExisting;
             }
 
             // Without any inverter no assignment is possible. Success stays false, and combiners
@@ -680,10 +680,10 @@ namespace ObteVio.LightweightCabling
 
         /// <summary>
         /// A Weiszfeld-style geometric median: each point is weighted by 1/distance, and the gear
-        /// carries wmv times that weight. The 1e-6 floor avoids division by zero when the estimate
+        /// carries mvWeight times that weight. The 1e-6 floor avoids division by zero when the estimate
         /// lands on a point.
         /// </summary>
-        private static XY WeightedMedian(List<XY> pts, XY gear, double wmv, int iters = 40)
+        private static XY WeightedMedian(List<XY> pts, XY gear, double mvWeight, int iters = 40)
         {
             double gx = pts.Average(p => p.X), gy = pts.Average(p => p.Y);
             for (int it = 0; it < iters; it++)
@@ -697,7 +697,7 @@ namespace ObteVio.LightweightCabling
                 }
                 {
                     double d = Math.Max(Math.Sqrt((gear.X - gx) * (gear.X - gx) + (gear.Y - gy) * (gear.Y - gy)), 1e-6);
-                    double w = wmv / d;
+                    double w = mvWeight / d;
                     wxs += w * gear.X; wys += w * gear.Y; wsum += w;
                 }
                 gx = wxs / wsum; gy = wys / wsum;

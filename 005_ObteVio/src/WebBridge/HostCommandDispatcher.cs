@@ -97,10 +97,10 @@ namespace ObteVio.WebBridge
                 if (command.Action == "apply_plan")
                 {
                     var planTarget = target as IHostPlanTarget;
-                    var syncTarget0 = target as IHostSyncTarget;
+                    var syncTarget = target as IHostSyncTarget;
                     // Applying a plan also needs the sync cursor to check the plan's base, so a
                     // plan-only target is refused.
-                    if (planTarget == null || syncTarget0 == null)
+                    if (planTarget == null || syncTarget == null)
                     {
                         reason = "sync_unavailable"; status = "rejected";
                     }
@@ -113,8 +113,8 @@ namespace ObteVio.WebBridge
                             !appliedPlan.DigestMatches() ||
                             !LeafMutationPlan.TryParse(appliedPlan.PlanText, out parsed, out parseError))
                             throw new InvalidOperationException("Invalid mutation plan at dispatch.");
-                        reason = HostSyncRules.CheckApply(syncTarget0.ReadCursor(), appliedPlan,
-                            parsed.BaseSha256, syncTarget0.ChangeToken());
+                        reason = HostSyncRules.CheckApply(syncTarget.ReadCursor(), appliedPlan,
+                            parsed.BaseSha256, syncTarget.ChangeToken());
                         // A sync-rule failure means the drawing moved on since the plan was made,
                         // so it is reported as stale rather than rejected.
                         if (reason != null) status = "stale";
