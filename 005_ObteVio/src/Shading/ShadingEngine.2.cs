@@ -127,19 +127,19 @@ namespace ObteVio.Shading
             if (panels == null) throw new ArgumentNullException(nameof(panels));
             if (sunAngles == null) throw new ArgumentNullException(nameof(sunAngles));
 
-            int nP = panels.Count;
-            int nA = sunAngles.Count;
+            int panelCount = panels.Count;
+            int angleCount = sunAngles.Count;
 
-            var shade = new double[nP, nA];
-            var avgByAngle = new double[nA];
-            var weightedPerPanel = new double[nP];
+            var shade = new double[panelCount, angleCount];
+            var avgByAngle = new double[angleCount];
+            var weightedPerPanel = new double[panelCount];
 
             // Pre-cache angle columns so each panel reuses the same values.
-            var azByAngle = new double[nA];
-            var altByAngle = new double[nA];
-            var weightByAngle = new double[nA];
+            var azByAngle = new double[angleCount];
+            var altByAngle = new double[angleCount];
+            var weightByAngle = new double[angleCount];
             double weightSum = 0.0;
-            for (int i = 0; i < nA; i++)
+            for (int i = 0; i < angleCount; i++)
             {
                 double altDeg = sunAngles[i].AltitudeDeg;
                 // sin(altitude) approximates beam intensity on a horizontal plane, so low-sun bins
@@ -165,13 +165,13 @@ namespace ObteVio.Shading
 
             // Each worker thread gets its own angle-sum array, so the loop body needs no lock;
             // only the final merge locks.
-            Parallel.For<double[]>(0, nP, opts,
-                () => new double[nA],
+            Parallel.For<double[]>(0, panelCount, opts,
+                () => new double[angleCount],
                 (p, state, localAngleSums) =>
                 {
                     double weightedSum = 0.0;
                     var panel = panels[p];
-                    for (int a = 0; a < nA; a++)
+                    for (int a = 0; a < angleCount; a++)
                     {
                         bool blocked = IsBeamBlocked(
                             panel.X, panel.Y, panel.Z,
@@ -194,14 +194,14 @@ namespace ObteVio.Shading
                 {
                     lock (avgLock)
                     {
-                        for (int i = 0; i < nA; i++) avgByAngle[i] += localAngleSums[i];
+                        for (int i = 0; i < angleCount; i++) avgByAngle[i] += localAngleSums[i];
                     }
                 });
 
-            if (nP > 0)
+            if (panelCount > 0)
             {
                 // With no panels the averages stay 0.
-                for (int i = 0; i < nA; i++) avgByAngle[i] /= nP;
+                for (int i = 0; i < angleCount; i++) avgByAngle[i] /= panelCount;
             }
 
             return new ShadeResult
@@ -362,11 +362,11 @@ namespace ObteVio.Shading
             double[] panelAvg = new double[sampled];
             for (int a = 0; a < sampled; a++)
             {
-                double @as = 0d;
-                for (int p = 0; p < panelsCount; p++) @as += result.ShadeByPanelAndAngle[p, a];
+                double shadeSum = 0d;
+                for (int p = 0; p < panelsCount; p++) shadeSum += result.ShadeByPanelAndAngle[p, a];
                 // Math.Max keeps an empty panel set from dividing by zero; every bin then reads as
                 // unshaded.
-                panelAvg[a] = @as / Math.Max(1, panelsCount);
+                panelAvg[a] = shadeSum / Math.Max(1, panelsCount);
             }
 
             var pvSh = ComputeSkyViewFactor(panelAvg, altsList, azsList, idxByAltAz);
@@ -527,8 +527,8 @@ namespace ObteVio.Shading
             double alt,
             double az)
         {
-            int naltas = alts.Count;
-            int nazas = azs.Count;
+            int altCount = alts.Count;
+            int azCount = azs.Count;
 
             // Find bracketing altitudes along the axis
             int iaLow, iaHigh;
@@ -538,15 +538,15 @@ namespace ObteVio.Shading
                 iaLow = iaHigh = 0;
                 ta = 0d;
             }
-            else if (alt >= alts[naltas - 1])
+            else if (alt >= alts[altCount - 1])
             {
-                iaLow = iaHigh = naltas - 1;
+                iaLow = iaHigh = altCount - 1;
                 ta = 0d;
             }
             else
             {
                 iaLow = 0;
-                while (iaLow + 1 < naltas && alts[iaLow + 1] <= alt) iaLow++;
+                while (iaLow + 1 < altCount && alts[iaLow + 1] <= alt) iaLow++;
                 iaHigh = iaLow + 1;
                 ta = (alt - alts[iaLow]) / (alts[iaHigh] - alts[iaLow]);
             }
@@ -554,14 +554,14 @@ namespace ObteVio.Shading
             // Find bracketing azimuths along the grid (wraparound)
             int iaazLow, iaazHigh;
             double tz;
-            double azMax = azs[nazas - 1];
+            double azMax = azs[azCount - 1];
             // Width of the wrap gap from the last azimuth back to the first. With a 10° grid,
             // azMax is 350 and span360 is 10, so az 355 gives tz 0.5 between the 350 and 0
             // columns.
             double span360 = 360.0 - azMax + azs[0];
             if (az >= azMax)
             {
-                iaazLow = nazas - 1;
+                iaazLow = azCount - 1;
                 iaazHigh = 0;
                 // Azimuths at or past the last grid column blend toward the first column across
                 // the 0/360 seam.
@@ -570,7 +570,7 @@ namespace ObteVio.Shading
             else
             {
                 iaazLow = 0;
-                while (iaazLow + 1 < nazas && azs[iaazLow + 1] <= az) iaazLow++;
+                while (iaazLow + 1 < azCount && azs[iaazLow + 1] <= az) iaazLow++;
                 iaazHigh = iaazLow + 1;
                 double spanLocal = azs[iaazHigh] - azs[iaazLow];
                 // A zero span only arises from a single-column grid; tz stays 0 so the lookup
@@ -686,17 +686,17 @@ namespace ObteVio.Shading
 
         /// <summary>
         /// Finer grain export: a header plus one row per (panel, angle),
-        /// nP × nA rows in total.
+        /// panelCount × angleCount rows in total.
         /// </summary>
         public static void WritePerPanelTable(string path, ShadeResult result)
         {
             var sb = new System.Text.StringBuilder();
             sb.AppendLine("PanelIndex,AzimuthDeg,AltitudeDeg,ShadeFraction");
-            int nP = result.ShadeByPanelAndAngle.GetLength(0);
-            int nA = result.ShadeByPanelAndAngle.GetLength(1);
-            for (int p = 0; p < nP; p++)
+            int panelCount = result.ShadeByPanelAndAngle.GetLength(0);
+            int angleCount = result.ShadeByPanelAndAngle.GetLength(1);
+            for (int p = 0; p < panelCount; p++)
             {
-                for (int a = 0; a < nA; a++)
+                for (int a = 0; a < angleCount; a++)
                 {
                     // Assumes SunAngles is in the same order as the columns of
                     // ShadeByPanelAndAngle, as Run builds it.
