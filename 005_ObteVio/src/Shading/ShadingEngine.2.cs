@@ -369,8 +369,7 @@ namespace ObteVio.Shading
                 panelAvg[a] = shadeSum / Math.Max(1, panelsCount);
             }
 
-            var pvSh = ComputeSkyViewFactor(panelAvg, altsList, azsList, idxByAltAz);
-            double skyViewFactor = pvSh.svf;
+            double skyViewFactor = ComputeSkyViewFactor(panelAvg, altsList, azsList, idxByAltAz).svf;
 
             foreach (var sample in hourly)
             {

@@ -330,8 +330,7 @@ namespace Leaf.Branch.Utilities
             if (densities.Count == 0)
                 return 0;
             
-            var avgDensity = densities.Average();
-            return avgDensity;
+            return densities.Average();
         }
         
         public static bool HasPoorRowDensity(HashSet<Tuple<int, int>> region)

@@ -138,8 +138,7 @@ namespace Leaf.Branch.Utilities
 
                 // For example, a 2x2 grid with the bottom-right cell empty has 3 filled cells and
                 // 2 filled-to-empty edges, which gives 2/3 ≈ 0.67.
-                var complexity = (double)suspendedArea / filledCells;
-                return complexity;
+                return (double)suspendedArea / filledCells;
             }
             catch
             {
