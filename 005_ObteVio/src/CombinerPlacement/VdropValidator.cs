@@ -179,7 +179,7 @@ namespace ObteVio.CombinerPlacement
             // option budget and 3% it is only a warning, so a budget above 3% never triggers the
             // softer message.
             double totalPct = stringPct + trunkPct;
-            if (totalPct > 3.0)
+            if (totalPct > HardLimitPct)
                 r.Warnings.Add(FormattableString.Invariant($"CRITICAL combiner #{l1Number}: total DC Vdrop {totalPct:F2}% exceeds 3% hard limit (string {stringPct:F2}% + trunk {trunkPct:F2}%). Upsize trunk wire or split combiner."));
             else if (totalPct > options.TotalMaxVdropPct)
                 r.Warnings.Add(FormattableString.Invariant($"Combiner #{l1Number}: total DC Vdrop {totalPct:F2}% exceeds budget {options.TotalMaxVdropPct:F2}% (within hard 3% limit)."));
@@ -220,7 +220,7 @@ namespace ObteVio.CombinerPlacement
             // The number list can be shorter than the input when entries are null, and the count
             // matches the list.
             return "LEAFCOMBINERAUTO: could not check " + numbers.Count.ToString(CultureInfo.InvariantCulture)
-                + " combiner(s) against the " + 3.0.ToString("0.##", CultureInfo.InvariantCulture)
+                + " combiner(s) against the " + HardLimitPct.ToString("0.##", CultureInfo.InvariantCulture)
                 + "% voltage-drop limit because a string homerun or trunk was not matched or sized: " + string.Join(", ", numbers) + ".";
         }
 
@@ -247,7 +247,7 @@ namespace ObteVio.CombinerPlacement
             // Null entries are skipped, so the count reflects named combiners only.
             if (over != null) foreach (var c in over) if (c != null) parts.Add("#" + c.L1Number.ToString(CultureInfo.InvariantCulture) + " " + FormatOverPct(c.TotalPct) + "%");
             return "LEAFCOMBINERAUTO: placed with " + parts.Count.ToString(CultureInfo.InvariantCulture) + " combiner(s) over the "
-                + 3.0.ToString("0.##", CultureInfo.InvariantCulture) + "% voltage-drop limit: " + string.Join(", ", parts) + ".";
+                + HardLimitPct.ToString("0.##", CultureInfo.InvariantCulture) + "% voltage-drop limit: " + string.Join(", ", parts) + ".";
         }
 
         /// <summary>
@@ -278,7 +278,7 @@ namespace ObteVio.CombinerPlacement
             // Unlike the drawn overload there is no null guard here, so a null entry throws.
             if (over != null) foreach (var c in over) parts.Add("#" + c.L1Number.ToString(CultureInfo.InvariantCulture) + " " + FormatOverPct(TotalPct(c)) + "%");
             return "LEAFCOMBINERAUTO: placed with " + parts.Count.ToString(CultureInfo.InvariantCulture) + " combiner(s) over the "
-                + 3.0.ToString("0.##", CultureInfo.InvariantCulture) + "% voltage-drop limit: " + string.Join(", ", parts) + ".";
+                + HardLimitPct.ToString("0.##", CultureInfo.InvariantCulture) + "% voltage-drop limit: " + string.Join(", ", parts) + ".";
         }
 
         /// <summary>
@@ -291,7 +291,7 @@ namespace ObteVio.CombinerPlacement
             // Ties keep the first combiner found. The count below is drawn.Count, which includes
             // null entries.
             if (drawn != null) foreach (var c in drawn) if (c != null && (worst == null || c.TotalPct > worst.TotalPct)) worst = c;
-            string limit = 3.0.ToString("0.##", CultureInfo.InvariantCulture);
+            string limit = HardLimitPct.ToString("0.##", CultureInfo.InvariantCulture);
             if (worst == null) return "LEAFCOMBINERAUTO: no drawn combiner trunks to check against the " + limit + "% voltage-drop limit.";
             return "LEAFCOMBINERAUTO: all " + drawn.Count.ToString(CultureInfo.InvariantCulture)
                 + " combiner(s) within the " + limit + "% voltage-drop limit; worst is #"
