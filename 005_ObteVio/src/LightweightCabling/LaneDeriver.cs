@@ -40,8 +40,8 @@ namespace ObteVio.LightweightCabling
 
             // The two spare buckets keep xmax's own bucket and float truncation in range. Example:
             // span 10 ft with 3 ft buckets gives 3 + 2 = 5 buckets, and xmax lands in bucket 3.
-            int B = (int)((xmax - xmin) / bucketFt) + 2;
-            var covered = new bool[B];
+            int bucketCount = (int)((xmax - xmin) / bucketFt) + 2;
+            var covered = new bool[bucketCount];
             foreach (var s in extents)
             {
                 // Truncation floors both ends, so any bucket the extent touches at all is marked
@@ -49,17 +49,17 @@ namespace ObteVio.LightweightCabling
                 int b0 = (int)((s.MinX - xmin) / bucketFt), b1 = (int)((s.MaxX - xmin) / bucketFt);
                 // Clamping guards against float rounding at the extremes; b0 is never negative in
                 // exact arithmetic.
-                if (b0 < 0) b0 = 0; if (b1 >= B) b1 = B - 1;
+                if (b0 < 0) b0 = 0; if (b1 >= bucketCount) b1 = bucketCount - 1;
                 for (int b = b0; b <= b1; b++) covered[b] = true;
             }
 
             // Maximal runs of covered buckets.
             var runs = new List<int[]>();
             int k = 0;
-            while (k < B)
+            while (k < bucketCount)
             {
                 if (!covered[k]) { k++; continue; }
-                int k0 = k; while (k < B && covered[k]) k++;
+                int k0 = k; while (k < bucketCount && covered[k]) k++;
                 runs.Add(new[] { k0, k - 1 });
             }
             if (runs.Count == 0) return xs;
@@ -82,11 +82,11 @@ namespace ObteVio.LightweightCabling
             double firstWidth = (runs[0][1] - runs[0][0] + 1) * bucketFt;
             // Example: a first run of 20 ft with 2 ft buckets gives an offset of max(2, 5) = 5 ft.
             // The last-run lane reuses this offset even though it is based on the first run.
-            double halfStep = Math.Max(bucketFt, firstWidth * 0.25);
+            double perimeterOffset = Math.Max(bucketFt, firstWidth * 0.25);
             // Inserting at index 0 keeps the list ascending. Both perimeter lanes are added even
             // when there is only one run.
-            xs.Insert(0, xmin + runs[0][0] * bucketFt - halfStep);
-            xs.Add(xmin + runs[runs.Count - 1][1] * bucketFt + halfStep);
+            xs.Insert(0, xmin + runs[0][0] * bucketFt - perimeterOffset);
+            xs.Add(xmin + runs[runs.Count - 1][1] * bucketFt + perimeterOffset);
             return xs;
         }
 

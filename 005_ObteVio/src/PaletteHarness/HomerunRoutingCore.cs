@@ -32,7 +32,7 @@ namespace ObteVio.PaletteHarness
         /// <summary>
         /// Defaults to true; the real router sets it to false. The stub sets it to true explicitly.
         /// </summary>
-        public bool IsStubReal { get; set; } = true;
+        public bool IsStub { get; set; } = true;
         public string Mode { get; set; } = "";
     }
     public static class HomerunRoutingCore
@@ -54,7 +54,7 @@ namespace ObteVio.PaletteHarness
             var result = new HomerunRoutingResult
             {
                 Mode = inputs.HubMode ? "Hub" : "Direct",
-                IsStubReal = true,
+                IsStub = true,
             };
             var endpoints = inputs.StringEndpoints;
             var invMap = inputs.Inverters;
@@ -154,7 +154,7 @@ namespace ObteVio.PaletteHarness
             var result = new HomerunRoutingResult
             {
                 Mode = inputs.HubMode ? "Hub" : "Direct",
-                IsStubReal = false,
+                IsStub = false,
             };
             var endpoints = inputs.StringEndpoints;
             var invMap = inputs.Inverters;

@@ -45,10 +45,10 @@ namespace ObteVio.PaletteHarness
                 int spi = inv.StringsPerInverter;
                 // A StringsPerInverter of zero or less falls back to 12 strings per inverter.
                 if (spi <= 0) spi = 12;
-                int tracker = inv.NumMpptTrackers > 0 ? inv.NumMpptTrackers : 1;
+                int trackerCount = inv.NumMpptTrackers > 0 ? inv.NumMpptTrackers : 1;
                 // Strings fill trackers in blocks; 12 strings on 2 trackers gives 6 per MPPT, so
                 // strings 0-5 go to 'A' and 6-11 to 'B'.
-                int maxPerMppt = (int)Math.Ceiling((double)spi / tracker);
+                int maxPerMppt = (int)Math.Ceiling((double)spi / trackerCount);
                 if (maxPerMppt <= 0) maxPerMppt = 1;
                 int remainingTotal = totalStrings - stringIdx;
                 int needed;
@@ -78,7 +78,7 @@ namespace ObteVio.PaletteHarness
                         int trackerIdx = k / maxPerMppt;
                         // Clamp keeps rounding from pushing a string onto a tracker the model does
                         // not have.
-                        if (trackerIdx >= tracker) trackerIdx = tracker - 1;
+                        if (trackerIdx >= trackerCount) trackerIdx = trackerCount - 1;
                         char mpptLetter = (char)('A' + trackerIdx);
                         var str = strings[stringIdx++];
                         str.InverterNumber = invNumber;
