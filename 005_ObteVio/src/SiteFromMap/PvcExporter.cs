@@ -286,39 +286,39 @@ namespace ObteVio.SiteFromMap
                             double fx0 = -arr.HalfX + i * frameW;
                             double fx1 = fx0 + frameW;
                             // 4 local corners (along the row axis, across the row axis).
-                            (double wx, double wy, double wz)[] wc = new (double, double, double)[4];
+                            (double wx, double wy, double wz)[] topCorners = new (double, double, double)[4];
                             double[,] localCorners = { {fx0, fy0}, {fx1, fy0}, {fx1, fy1}, {fx0, fy1} };
                             for (int k = 0; k < 4; k++)
                             {
-                                double alt = localCorners[k, 0];
-                                double dir = localCorners[k, 1];
+                                double along = localCorners[k, 0];
+                                double across = localCorners[k, 1];
                                 // Tilt changes only the height: the local across-row offset is
                                 // scaled by sin(tilt) and negated, then pvBaseZ is added. The
                                 // horizontal offset is shortened by cos(tilt). Top Z is not
                                 // shifted by the ground height or by subtractZ.
-                                double alongSlope = -dir * sineTheta + pvBaseZ;
-                                double downslope = dir * cosTheta;
+                                double topZ = -across * sineTheta + pvBaseZ;
+                                double downslope = across * cosTheta;
                                 // This is a standard 2D rotation by the azimuth, followed by
                                 // translation to the array centre.
-                                double wxk = alt * cosAz - downslope * sinAz + arr.CentreX;
-                                double wyk = alt * sinAz + downslope * cosAz + arr.CentreY;
-                                wc[k] = (wxk, wyk, alongSlope);
+                                double wxk = along * cosAz - downslope * sinAz + arr.CentreX;
+                                double wyk = along * sinAz + downslope * cosAz + arr.CentreY;
+                                topCorners[k] = (wxk, wyk, topZ);
                             }
                             // Sample DTM at the 4 world XYs.
-                            var wcTri = new (double, double, double)[4];
+                            var bottomCorners = new (double, double, double)[4];
                             for (int k = 0; k < 4; k++)
                             {
                                 // The bottom corners take the nearest DTM sample at the rotated XY
                                 // and use the same subtractZ as the ground, so they sit on the
                                 // emitted terrain.
-                                double dtmZ = SampleDtm(dtm, rows, cols, xMin, yMin, dx, dy, wc[k].wx, wc[k].wy);
-                                wcTri[k] = (wc[k].wx, wc[k].wy,
+                                double dtmZ = SampleDtm(dtm, rows, cols, xMin, yMin, dx, dy, topCorners[k].wx, topCorners[k].wy);
+                                bottomCorners[k] = (topCorners[k].wx, topCorners[k].wy,
                                              dtmZ - subtractZ);
                             }
                             frameList.Add(new PvFrameGeom
                             {
-                                Top    = wc,
-                                Bottom = wcTri,
+                                Top    = topCorners,
+                                Bottom = bottomCorners,
                                 ModuleWidthM    = arr.ModuleWidthM,
                                 ModuleHeightM   = arr.ModuleHeightM,
                                 ModuleXSpacingM = arr.ModuleXSpacingM,
