@@ -69,12 +69,12 @@ namespace ObteVio.Shading {
             var result = new FenceMeshResult();
             if (req == null) return result;
             // A non-positive or tiny MetersPerUnit falls back to 1.0, so the division below can
-            // never hit zero. The value is metres per drawing unit despite the local name.
-            double unitsPerMetre = req.MetersPerUnit > 1e-12 ? req.MetersPerUnit : 1.0;
+            // never hit zero. The value is metres per drawing unit.
+            double metresPerUnit = req.MetersPerUnit > 1e-12 ? req.MetersPerUnit : 1.0;
             // Feet go to metres, then to drawing units. For example, 6.5617 ft × 0.3048 = 2.0 m,
             // which is 6.5617 units in a feet drawing or 2.0 in a metre drawing.
-            double heightUnits = req.HeightFeet * FeetToMeters / unitsPerMetre;
-            double halfWidthUnits = req.HalfWidthFeet * FeetToMeters / unitsPerMetre;
+            double heightUnits = req.HeightFeet * FeetToMeters / metresPerUnit;
+            double halfWidthUnits = req.HalfWidthFeet * FeetToMeters / metresPerUnit;
             result.HeightDrawingUnits = heightUnits;
             // A zero or negative height stops the build before any run is read. Only this warning
             // is returned.

@@ -58,7 +58,7 @@ namespace ObteVio.Shading {
             // A zero or negative unit scale falls back to 1, so every feet value is treated as
             // meters per drawing unit.
             double mpu = req.MetersPerUnit > 1e-12 ? req.MetersPerUnit : 1.0;
-            double clearanceM = req.PanelClearanceFeet * FeetToMeters / mpu;
+            double clearanceDu = req.PanelClearanceFeet * FeetToMeters / mpu;
             IShadeTerrain terrain = ShadeTerrain.GridOrFlat(req.Terrain, req.FlatBaseZ);
             res.UsedTerrainGrid = terrain is GridShadeTerrain;
 
@@ -187,7 +187,7 @@ namespace ObteVio.Shading {
                 // clearance, so a panel really at z=0 gets lifted.
                 double z = p.Length >= 3 && Math.Abs(p[2]) > 1e-9
                     ? p[2]
-                    : (terrain.ZAt(p[0], p[1]) ?? req.FlatBaseZ) + clearanceM;
+                    : (terrain.ZAt(p[0], p[1]) ?? req.FlatBaseZ) + clearanceDu;
                 samples.Add(new PanelSample {
                     Index = samples.Count,
                     X = p[0],
@@ -199,8 +199,8 @@ namespace ObteVio.Shading {
             // Elevations run from 5 to 85 degrees; angle order here sets the column order of every
             // per-angle result.
             var angles = ShadingEngine.MakeSunAngleGrid(req.AzimuthStepDeg, req.AltitudeStepDeg, 5.0, 85, true);
-            double stepM = req.RayStepFeet * FeetToMeters / mpu;
-            double maxM = req.MaxRayFeet * FeetToMeters / mpu;
+            double stepDu = req.RayStepFeet * FeetToMeters / mpu;
+            double maxRayDu = req.MaxRayFeet * FeetToMeters / mpu;
 
             var rayTimer = Stopwatch.StartNew();
             ShadeResult shade = null;
@@ -209,8 +209,8 @@ namespace ObteVio.Shading {
                 // rather than the last cell edge.
                 var gridSnap = new ShadingSurfaceGridSnapshot(grid.Z, rows, cols, x0, y0,
                     (cols - 1) * cell, 0.0, 0.0, (rows - 1) * cell);
-                if (ShadingGpuEngine.TryRun(samples, angles, gridSnap, stepM, maxM, out var orr, out var engine, out var err)) {
-                    shade = orr;
+                if (ShadingGpuEngine.TryRun(samples, angles, gridSnap, stepDu, maxRayDu, out var gpuShade, out var engine, out var err)) {
+                    shade = gpuShade;
                     res.Engine = engine;
                 } else {
                     res.GpuFailureReason = err;
@@ -219,7 +219,7 @@ namespace ObteVio.Shading {
             // The CPU path runs whenever the GPU is off or TryRun fails; GpuFailureReason keeps
             // the GPU error.
             if (shade == null) {
-                shade = ShadingEngine.Run(samples, angles, grid, stepM, maxM, req.MaxWorkers);
+                shade = ShadingEngine.Run(samples, angles, grid, stepDu, maxRayDu, req.MaxWorkers);
                 res.Engine = "cpu";
             }
             rayTimer.Stop();
