@@ -375,8 +375,8 @@ namespace ObteVio.LightweightCabling
                     // A merged box may reach cap+4, so final box sizes can exceed FillCap by up to
                     // four strings.
                     if (boxes[k].Count + boxes[i].Count > cap + 4) continue;
-                    double dx = Math.Abs(boxes[i].Average(s => pts[s].Y) - boxes[k].Average(s => pts[s].Y));
-                    if (dx < bdSame) { bdSame = dx; bestSame = k; }
+                    double dy = Math.Abs(boxes[i].Average(s => pts[s].Y) - boxes[k].Average(s => pts[s].Y));
+                    if (dy < bdSame) { bdSame = dy; bestSame = k; }
                 }
                 int best = bestSame;
                 if (best < 0)
@@ -451,13 +451,13 @@ namespace ObteVio.LightweightCabling
                 {
                     var s = pts[sid];
                     double cx = c.Location.X, cy = c.Location.Y, xrow = c.XRow;
-                    XY[] pts2;
+                    XY[] routePts;
                     // A same-row string runs along its row axis to the box's Y, then across to the
                     // box. Strings from other rows leave via whichever row end is shorter in
                     // Manhattan length.
                     if (s2row[sid] == c.RowId)
                     {
-                        pts2 = DedupePath(new List<XY> { s, new XY(xrow, cy), new XY(cx, cy) });
+                        routePts = DedupePath(new List<XY> { s, new XY(xrow, cy), new XY(cx, cy) });
                     }
                     else
                     {
@@ -473,10 +473,10 @@ namespace ObteVio.LightweightCabling
                                 bestPts = DedupePath(new List<XY> { s, new XY(r.X, end.Y), new XY(xrow, end.Y), new XY(xrow, cy), new XY(cx, cy) });
                             }
                         }
-                        pts2 = bestPts;
+                        routePts = bestPts;
                     }
-                    if (pts2 != null && pts2.Length >= 2)
-                        paths.Add(new HomerunPath { StringId = sid, CbNumber = c.Number, Points = pts2 });
+                    if (routePts != null && routePts.Length >= 2)
+                        paths.Add(new HomerunPath { StringId = sid, CbNumber = c.Number, Points = routePts });
                 }
             }
             return paths;
@@ -508,9 +508,9 @@ namespace ObteVio.LightweightCabling
             // Strings are banded into 24 ft Y bands and walked in a serpentine: even bands left to
             // right, odd bands right to left. This lets seeds continue from where the previous
             // band ended.
-            int grp = 24;
-            var order = Enumerable.Range(0, n).OrderBy(i => (long)Math.Round(pts[i].Y / grp))
-                                  .ThenBy(i => ((long)Math.Round(pts[i].Y / grp) % 2 == 0) ? pts[i].X : -pts[i].X).ToList();
+            int bandFt = 24;
+            var order = Enumerable.Range(0, n).OrderBy(i => (long)Math.Round(pts[i].Y / bandFt))
+                                  .ThenBy(i => ((long)Math.Round(pts[i].Y / bandFt) % 2 == 0) ? pts[i].X : -pts[i].X).ToList();
 
             var used = new bool[n];
             var groupOf = new int[n]; for (int i = 0; i < n; i++) groupOf[i] = -1;
@@ -585,7 +585,7 @@ namespace ObteVio.LightweightCabling
                 }
             }
 
-            var sizes = new List<Group>();
+            var placedGroups = new List<Group>();
             foreach (var mi in groups)
             {
                 if (mi.Count == 0) continue;
@@ -598,9 +598,9 @@ namespace ObteVio.LightweightCabling
                     double d = (pts[i].X - cx) * (pts[i].X - cx) + (pts[i].Y - cy) * (pts[i].Y - cy);
                     if (d < bm) { bm = d; repI = i; }
                 }
-                sizes.Add(new Group { Pos = pts[repI], StringIds = mi });
+                placedGroups.Add(new Group { Pos = pts[repI], StringIds = mi });
             }
-            return sizes;
+            return placedGroups;
         }
 
         private static IEnumerable<int> Neighbors(int i, Dictionary<(long, long), List<int>> grid, List<XY> pts, double cell)
@@ -619,7 +619,7 @@ namespace ObteVio.LightweightCabling
         {
             // The 130 ft block cell sets how far apart combiners may be and still fall in the same
             // field section for inverter sizing.
-            var (cents0, assign0, bandLab) = PlaceInvertersPerSection(cbPts, cbW, opt.SkuAcKw(), opt.FreeDcAc, opt.StringKw, 130.0, opt.BandTol);
+            var (cents0, assign0, sectionLoads) = PlaceInvertersPerSection(cbPts, cbW, opt.SkuAcKw(), opt.FreeDcAc, opt.StringKw, 130.0, opt.BandTol);
 
             List<XY> cents;
             if (gear != null && opt.MvWeight > 0)
@@ -759,14 +759,14 @@ namespace ObteVio.LightweightCabling
             return res;
         }
 
-        private static (List<XY> cents, int[] assign, int[] bandLab) PlaceInvertersPerSection(List<XY> cbPts, List<int> cbW,
+        private static (List<XY> cents, int[] assign, int[] sectionLoads) PlaceInvertersPerSection(List<XY> cbPts, List<int> cbW,
             double acKw, double dcAc, double stringKw, double blockCell, double bandTol)
         {
             int n = cbPts.Count;
             var blocks = FieldBlocks(cbPts, blockCell);
             var cents = new List<XY>();
             var assign = new int[n];
-            var lab = new List<int>();
+            var sectionLoads = new List<int>();
             foreach (var bm in blocks)
             {
                 var pb = bm.Select(i => cbPts[i]).ToList();
@@ -782,10 +782,10 @@ namespace ObteVio.LightweightCabling
                 var (c, a, l) = BalancedKMeans(pb, wb, N, wcap, 16);
                 int off = cents.Count;
                 cents.AddRange(c);
-                lab.AddRange(l);
+                sectionLoads.AddRange(l);
                 for (int i = 0; i < bm.Count; i++) assign[bm[i]] = off + a[i];
             }
-            return (cents, assign, lab.ToArray());
+            return (cents, assign, sectionLoads.ToArray());
         }
 
         private static (List<XY> cents, int[] assign, int[] load) BalancedKMeans(List<XY> pts, List<int> w, int N, int wcap, int iters = 16)
@@ -799,24 +799,24 @@ namespace ObteVio.LightweightCabling
             double mx = pts.Average(p => p.X), my = pts.Average(p => p.Y);
             int si = 0; double bd = double.MaxValue;
             for (int i = 0; i < n; i++) { double d = (pts[i].X - mx) * (pts[i].X - mx) + (pts[i].Y - my) * (pts[i].Y - my); if (d < bd) { bd = d; si = i; } }
-            var I = new List<XY> { pts[si] };
-            while (I.Count < N)
+            var centres = new List<XY> { pts[si] };
+            while (centres.Count < N)
             {
-                int bi = 0; double bd2 = -1;
+                int bi = 0; double farthestDist = -1;
                 for (int i = 0; i < n; i++)
                 {
                     double d = double.MaxValue;
-                    foreach (var e in I) { double v = pts[i].DistanceTo(e); if (v < d) d = v; }
-                    if (d > bd2) { bd2 = d; bi = i; }
+                    foreach (var e in centres) { double v = pts[i].DistanceTo(e); if (v < d) d = v; }
+                    if (d > farthestDist) { farthestDist = d; bi = i; }
                 }
-                I.Add(pts[bi]);
+                centres.Add(pts[bi]);
             }
 
             var assign = new int[n];
             var load = new int[N];
             for (int it = 0; it < iters; it++)
             {
-                Assign(n, N, pts, I, wcap, w, assign, load);
+                Assign(n, N, pts, centres, wcap, w, assign, load);
                 var wx = new double[N]; var wy = new double[N]; var ws = new double[N];
                 for (int i = 0; i < n; i++)
                 {
@@ -829,8 +829,8 @@ namespace ObteVio.LightweightCabling
                     if (ws[j] > 0)
                     {
                         var nc = new XY(wx[j] / ws[j], wy[j] / ws[j]);
-                        move = Math.Max(move, I[j].DistanceTo(nc));
-                        I[j] = nc;
+                        move = Math.Max(move, centres[j].DistanceTo(nc));
+                        centres[j] = nc;
                     }
                 }
                 // Iteration stops once no centre moves more than 1 ft or after the given number of
@@ -838,11 +838,11 @@ namespace ObteVio.LightweightCabling
                 // centres.
                 if (move <= 1.0) break;
             }
-            Assign(n, N, pts, I, wcap, w, assign, load);
-            return (I, assign, load);
+            Assign(n, N, pts, centres, wcap, w, assign, load);
+            return (centres, assign, load);
         }
 
-        private static void Assign(int n, int N, List<XY> pts, List<XY> I, int wcap, List<int> w, int[] assign, int[] load)
+        private static void Assign(int n, int N, List<XY> pts, List<XY> centres, int wcap, List<int> w, int[] assign, int[] load)
         {
             Array.Clear(load, 0, N);
             // Points closest to any centre are assigned first, so those points get their nearest
@@ -853,7 +853,7 @@ namespace ObteVio.LightweightCabling
                 for (int j = 0; j < N; j++)
                 {
                     if (wcap > 0 && load[j] + w[i] > wcap) continue;
-                    double d = pts[i].DistanceTo(I[j]);
+                    double d = pts[i].DistanceTo(centres[j]);
                     if (d < bd) { bd = d; bj = j; }
                 }
                 // When no centre has room, the point goes to the least-loaded centre, so loads can
@@ -865,7 +865,7 @@ namespace ObteVio.LightweightCabling
                 }
                 assign[i] = bj; load[bj] += w[i];
             }
-            double buildDist(int i) { double d = double.MaxValue; foreach (var c in I) { double v = pts[i].DistanceTo(c); if (v < d) d = v; } return d; }
+            double buildDist(int i) { double d = double.MaxValue; foreach (var c in centres) { double v = pts[i].DistanceTo(c); if (v < d) d = v; } return d; }
         }
 
         private static List<List<int>> FieldBlocks(IReadOnlyList<XY> pts, double cell)
