@@ -917,8 +917,7 @@ namespace ObteVio.LightweightCabling
         {
             // Floor, not truncation, keeps negative coordinates in the correct cell, so -0.5 maps
             // to cell -1.
-            var q = v / cell;
-            return (long)Math.Floor(q);
+            return (long)Math.Floor(v / cell);
         }
 
         private static int Find(int[] p, int x)
