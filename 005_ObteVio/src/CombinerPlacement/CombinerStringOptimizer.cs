@@ -328,7 +328,7 @@ namespace ObteVio.CombinerPlacement
             {
                 // Each round moves at most one string, so the number of strings bounds the rounds.
                 // The loop ends early once no CB is under target or no donor is left.
-                for (int si = 0; si < strings.Count; si++)
+                for (int round = 0; round < strings.Count; round++)
                 {
                     // Find a CB that is under target (prefer one with fewest).
                     int receiver = -1;
@@ -357,13 +357,13 @@ namespace ObteVio.CombinerPlacement
                         // drop to the target, but not below it.
                         if (newCounts[c] <= targetPerCb) continue; // not above target
 
-                        foreach (int si2 in newAssignments[c])
+                        foreach (int candidateSi in newAssignments[c])
                         {
-                            double d = strings[si2].Midpoint.DistanceTo(recvPos);
+                            double d = strings[candidateSi].Midpoint.DistanceTo(recvPos);
                             if (d < bestStrDist)
                             {
                                 bestStrDist = d;
-                                bestSi = si2;
+                                bestSi = candidateSi;
                                 bestDonor = c;
                             }
                         }
@@ -556,7 +556,7 @@ namespace ObteVio.CombinerPlacement
             int targetPerCb = cbCount > 0 ? strings.Count / cbCount : 0;
             if (targetPerCb <= 0) return;
 
-            for (int s = 0; s < strings.Count; s++)
+            for (int round = 0; round < strings.Count; round++)
             {
                 int receiver = -1;
                 int minCount = int.MaxValue;
@@ -754,11 +754,11 @@ namespace ObteVio.CombinerPlacement
                 double bestDist = double.MaxValue;
                 int bestSite = -1;
 
-                for (int si = 0; si < mountSites.Count; si++)
+                for (int siteIdx = 0; siteIdx < mountSites.Count; siteIdx++)
                 {
-                    if (assignedSites.Contains(si)) continue;
+                    if (assignedSites.Contains(siteIdx)) continue;
 
-                    MountSite site = mountSites[si];
+                    MountSite site = mountSites[siteIdx];
 
                     // Skip sites that aren't on the aisle header line.
                     if (site.EdgeToAisleDist > MaxEdgeToAisleDist) continue;
@@ -777,7 +777,7 @@ namespace ObteVio.CombinerPlacement
                     if (dist < bestDist)
                     {
                         bestDist = dist;
-                        bestSite = si;
+                        bestSite = siteIdx;
                     }
                 }
 
