@@ -113,8 +113,8 @@ namespace ObteVio.PanelGroups
                     MergeCandidate bestB = null;
                     int bestRemainder = int.MaxValue;
                     double bestGap = double.PositiveInfinity;
-                    bool anySameZoneOtherLen = false;
-                    bool anySameZoneUnstringable = false;
+                    bool anySameZoneNeighbour = false;
+                    bool anySameZoneSameLen = false;
                     bool anySameZoneWithinGap = false;
                     foreach (var B in working)
                     {
@@ -122,11 +122,11 @@ namespace ObteVio.PanelGroups
                         if (!string.Equals(A.ZoneId, B.ZoneId, StringComparison.Ordinal)) continue;
                         // Set for any resolved neighbour in the same zone, whatever its string
                         // length; it drives the log messages below.
-                        anySameZoneOtherLen = true;
+                        anySameZoneNeighbour = true;
                         double gapToB = OutlineGap(A.Outlines, B.Outlines);
                         if (gapToB <= maxGap) anySameZoneWithinGap = true;
                         if (B.StringLen != stringLen) continue;
-                        anySameZoneUnstringable = true;
+                        anySameZoneSameLen = true;
                         long totalLong = (long)A.Count + B.Count;
                         // A total that does not fit in an int, or a zero or negative total, is
                         // skipped rather than merged.
@@ -190,14 +190,14 @@ namespace ObteVio.PanelGroups
 
                     // The no-neighbour-within-gap message is only logged when a finite maxGap was
                     // given.
-                    if (anySameZoneOtherLen && !anySameZoneWithinGap && maxGap < Double.PositiveInfinity)
+                    if (anySameZoneNeighbour && !anySameZoneWithinGap && maxGap < Double.PositiveInfinity)
                     {
                         if (log != null)
                             log(string.Format(CultureInfo.InvariantCulture,
                                 "\n[IxmeTor] Panel group \"{0}\": no stringable neighbour within {1:0.0}",
                                 A.Id, maxGap));
                     }
-                    else if (anySameZoneOtherLen && !anySameZoneUnstringable)
+                    else if (anySameZoneNeighbour && !anySameZoneSameLen)
                     {
                         if (log != null)
                             log(string.Format(
