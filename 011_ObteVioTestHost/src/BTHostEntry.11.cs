@@ -19,7 +19,7 @@ namespace ObteVio.TestHost
 {
     public partial class BTHostEntry : IExtensionApplication
     {
-        // F147: Transform any entity (Polyline/Line/Circle/Text/MText/Solid etc.)
+        // Transform any entity (Polyline/Line/Circle/Text/MText/Solid etc.)
         // by translation (dx, dy, dz). Load-bearing for upstream cross-domain:
         // shade_sweep needs to recompute footprints after panel tilt changes;
         // NEC violator jump needs to position cursor at violation; ADS
@@ -36,7 +36,7 @@ namespace ObteVio.TestHost
         // Uses Entity.TransformBy(Matrix3d.Displacement(Vector3d)), the
         // canonical AutoCAD API for any geometric transform. Captures
         // GeometricExtents before + after for caller verification.
-        // F200 #89 reg: move_entity covers cross-domain shade_sweep translate,
+        // move_entity covers cross-domain shade_sweep translate,
         // NEC jump cursor, overlay re-render.
         private static object MoveEntity(string handleHex, double dx, double dy, double dz)
         {
@@ -106,7 +106,7 @@ namespace ObteVio.TestHost
             return resp;
         }
 
-        // F148: Move a single vertex of a Polyline or Line by absolute world (x, y) coordinate.
+        // Move a single vertex of a Polyline or Line by absolute world (x, y) coordinate.
         // Load-bearing for upstream cross-domain: NEC violator jump-to-location can now
         // stretch the offending entity's vertex to expose the violation in the drawing,
         // Site tab stretch-select workflow can move panel corner verts, Engineering tab
@@ -119,7 +119,7 @@ namespace ObteVio.TestHost
         //            new_y: 36.0}             required, double
         //   Response: {handle, vertex_index, old_coord: [x, y]|null, new_coord: [x, y]}
         // Uses Polyline.SetPointAt for vertices and Line.StartPoint/EndPoint setters.
-        // F187 #119 reg: stretch_vertex Polyline vert + Line start/end coverage closes
+        // stretch_vertex Polyline vert + Line start/end coverage closes
         // NEC violator jump-to-location + stretch-select workflow gap.
         private static object StretchVertex(string handleHex, int vertexIndex, double newX, double newY)
         {
@@ -144,7 +144,7 @@ namespace ObteVio.TestHost
                 var ent = tr.GetObject(id, OpenMode.ForWrite) as Entity;
                 if (ent == null) throw new InvalidOperationException("not an Entity");
 
-                // F200 #89 reg: Polyline + Line vertex stretch coverage.
+                // Polyline + Line vertex stretch coverage.
                 if (ent is Polyline pl)
                 {
                     // Valid polyline indices run from 0 to NumberOfVertices-1; a four-vertex
@@ -200,7 +200,7 @@ namespace ObteVio.TestHost
             };
         }
 
-        // F139: Persistent entity selection so human user can SEE which rows / panels are
+        // Persistent entity selection so human user can SEE which rows / panels are
         // flagged. Sets the implied selection via Editor.SetImpliedSelection, which
         // AutoCAD renders as the standard "grip-ghost" highlight even without active user
         // selection. Load-bearing for upstream visual feedback: NEC violator list UI, Site
@@ -272,7 +272,7 @@ namespace ObteVio.TestHost
             };
         }
 
-        // F140: Force-close any floating AutoCAD PaletteSet windows via reflection.
+        // Force-close any floating AutoCAD PaletteSet windows via reflection.
         // Load-bearing for upstream visual cleanup: after Engineering / Site / GetQuote /
         // Admin flows, stale floats can stay visible to the user.
         // palette_close_all enumerates static PaletteSet-typed properties and fields of
@@ -358,8 +358,8 @@ namespace ObteVio.TestHost
             };
         }
 
-        // F151: Locate a top-level window (e.g. AutoCAD's native outer MDI frame) via
-        // UIAutomation. Companion to surface='autocad_window' (F150). Load-bearing for
+        // Locate a top-level window (e.g. AutoCAD's native outer MDI frame) via
+        // UIAutomation. Companion to surface='autocad_window'. Load-bearing for
         // upstream: native-AutoCAD-button click dispatch (palette auto-open
         // assert, related downstream activation tests) needs the parent window's bounds.
         // Matches on exact window name and/or class name when given.
@@ -369,7 +369,7 @@ namespace ObteVio.TestHost
         //            class_name               optional}
         //   Response: {found, name, class_name, automation_id, bounds: {x, y, width, height}}
         //             or {found: false}
-        // F162 #71 reg: uia_find_window locator for AutoCAD outer MDI frame
+        // uia_find_window locator for AutoCAD outer MDI frame
         // unblocks UIAutomation flow-in-AutoCAD-main-window coverage.
         private static object UiaFindWindow(string title, string className)
         {
@@ -408,8 +408,8 @@ namespace ObteVio.TestHost
             };
         }
 
-        // F162: Cross-process non-intrusive click via UIA InvokePattern.
-        // Closes the SendMessage P/Invoke gap — F156 attempted SendMessage on
+        // Cross-process non-intrusive click via UIA InvokePattern.
+        // Closes the SendMessage P/Invoke gap — an earlier attempt used SendMessage on
         // BUTTON child of ATTACH dockbar AutoCAD parent, but UWP buttons
         // implement Invoke pattern (not Click pattern), so SendMessage's
         // WM_LBUTTONDOWN/-UP didn't translate to UWP's Click event. UIA's
@@ -458,7 +458,7 @@ namespace ObteVio.TestHost
             };
         }
 
-        // F169: Enumerate top-level UIA windows for orchestrator discoverability
+        // Enumerate top-level UIA windows for orchestrator discoverability
         // Surfaces [{name, class_name, automation_id, x, y, width, height}] for all
         // RootElement children with ControlType.Window so test orchestrators can
         // locate IxmeTor dockbars without FindSurfaceByUIA trying every known alias.
@@ -466,7 +466,7 @@ namespace ObteVio.TestHost
         // Schema:
         //   params: none
         //   Response: {windows: [{name, class_name, automation_id, x, y, width, height}], count}
-        // F162 #87 reg: enum_uia_windows orchestrator-discoverable handler
+        // enum_uia_windows orchestrator-discoverable handler
         // enables flow-in-AutoCAD-main-window locator surface for UIA-targeted tests.
         private static object UiaListTopWindows()
         {
@@ -496,15 +496,15 @@ namespace ObteVio.TestHost
             return new JObject { ["windows"] = windows, ["count"] = windows.Count };
         }
 
-        // F141: Encode a TypedValue list, skipping the 1001 regapp-name entries. Handles
+        // Encode a TypedValue list, skipping the 1001 regapp-name entries. Handles
         // Point3d/Point2d/Vector3d as JSON-numeric arrays (load-bearing for upstream
         // cross-domain — caller can xy_dist panel-corner XData Point3d without
         // reverse-engineering by value cast). ObjectId as hex handle string,
-        // which fits downstream lookup via F144-style handle-based readback. Other
+        // which fits downstream handle-based readback. Other
         // supported types (1 string, 5 handle, 40-46 numeric, 60-63 boolean,
         // 140-147 numeric vec) fall through to JToken.FromObject.
         //
-        // F200 #89 reg: Point3d/Point2d/Vector3d as numeric arrays obviates upstream
+        // Point3d/Point2d/Vector3d as numeric arrays obviates upstream
         // xy_dist panel-corner reverse-engineering.
         private static JArray EncodeXDataPayload(ResultBuffer rb)
         {
@@ -524,7 +524,7 @@ namespace ObteVio.TestHost
             return payload;
         }
 
-        // F181 #118 reg: Multi-regid XData encoder. AcDbEntity may carry multiple
+        // Multi-regid XData encoder. AcDbEntity may carry multiple
         // 1001-bounded sections (one per regid). Each section emits a JArray
         // keyed by its regid string. Sections persist in document order so callers
         // iterating dict.Keys preserve regid insertion order. Values before the
@@ -563,7 +563,7 @@ namespace ObteVio.TestHost
         {
             // A null value is emitted as a JSON null.
             if (tv.Value == null) return null;
-            // F141: 3D/2D geometric types (load-bearing for spatial-identification UX).
+            // 3D/2D geometric types (load-bearing for spatial-identification UX).
             // Without these branches Point3d would fall through to generic
             // JToken.FromObject which produces an unstable object representation
             // downstream consumers can't reliably parse.
@@ -580,13 +580,13 @@ namespace ObteVio.TestHost
                     // the entity via TryGetObjectId(new Handle(Convert.ToInt64(hex, 16)), out id).
                     return oid.Handle.ToString();
             }
-            // F200 #89 reg: primitive types (string, Int16/Int32/Double) fall to
+            // Primitive types (string, Int16/Int32/Double) fall to
             // JToken.FromObject — covers code 1 string, 5 handle, 40-46 numeric,
             // 60-63 boolean, 140-147 numeric vec.
             return JToken.FromObject(tv.Value);
         }
 
-        // F142: Even-odd ray-casting algorithm for point-in-polygon test in 2D.
+        // Even-odd ray-casting algorithm for point-in-polygon test in 2D.
         // Counts ray crossings, odd => inside. Boundary points may resolve either
         // way (don't care about boundary semantics for node colocation — nodes near
         // boundary belong contextually with the region they're labeling, which is
@@ -615,9 +615,9 @@ namespace ObteVio.TestHost
             return inside;
         }
 
-        // F143: Shoelace computed 2D polygon signed area, caller takes abs.
+        // Shoelace computed 2D polygon signed area, caller takes abs.
         // Returns 0 for polygons with < 3 verts (and collinear ones come out as 0).
-        // F143 #245 reg: 2D polygon area, schema enables E202 multi-polygon
+        // 2D polygon area, schema enables multi-polygon
         // per-region overlay watcher to disambiguate region identity by area
         // AND by (centroid, area) compound key in single envelope.
         private static double PolygonArea2d(List<Point2d> verts)
@@ -638,7 +638,7 @@ namespace ObteVio.TestHost
             return 0.5 * area;
         }
 
-        // F150: Cast a sysvar value to {x, y, z} doubles. AutoCAD sysvars that
+        // Cast a sysvar value to {x, y, z} doubles. AutoCAD sysvars that
         // return geometric types come back as Point3d, Point2d, Vector3d, or
         // (defensively) double[size]. Tech consumers need predictable shape;
         // cast to double[3] for leaf emission.
