@@ -342,7 +342,7 @@ namespace ObteVio.TestHost
                             // DryRunPreview returns its preview without touching the drawing.
                             var preview = DryRunPreview("run", args);
                             result = preview ?? await OnUiThreadAsync(()
-                                => (object)RunCommand(args.Value<string>("command")));
+                                => RunCommand(args.Value<string>("command")));
                         }
                         break;
                     case "string_data_all":
@@ -354,11 +354,11 @@ namespace ObteVio.TestHost
                         break;
                     case "screenshot":
                         result = await OnUiThreadAsync(()
-                            => (object)DumpScreenshot(args.Value<string>("target"), args.Value<string>("path")));
+                            => DumpScreenshot(args.Value<string>("target"), args.Value<string>("path")));
                         break;
                     case "dump_dwg":
                         result = await OnUiThreadAsync(()
-                            => (object)DumpDwgAs(args.Value<string>("path"),
+                            => DumpDwgAs(args.Value<string>("path"),
                                                   args.Value<string>("version") ?? "2018"));
                         break;
                     case "list_forms":
@@ -386,7 +386,7 @@ namespace ObteVio.TestHost
                         break;
                     case "click":
                         result = await OnUiThreadAsync(()
-                            => (object)ClickControl(args.Value<string>("form"),
+                            => ClickControl(args.Value<string>("form"),
                                                      args.Value<string>("control")));
                         break;
                     case "click_async":
@@ -411,29 +411,29 @@ namespace ObteVio.TestHost
                     }
                     case "set_text":
                         result = await OnUiThreadAsync(()
-                            => (object)SetText(args.Value<string>("form"),
+                            => SetText(args.Value<string>("form"),
                                                args.Value<string>("control"),
                                                args.Value<string>("value")));
                         break;
                     case "select":
                         result = await OnUiThreadAsync(()
-                            => (object)SelectItem(args.Value<string>("form"),
+                            => SelectItem(args.Value<string>("form"),
                                                     args.Value<string>("control"),
                                                     args.Value<string>("item")));
                         break;
                     case "inspect_combo":
                         result = await OnUiThreadAsync(()
-                            => (object)InspectCombo(args.Value<string>("form"),
+                            => InspectCombo(args.Value<string>("form"),
                                                      args.Value<string>("control"), args.Value<int?>("max_items") ?? 50));
                         break;
                     case "inspect_form_field":
                         result = await OnUiThreadAsync(()
-                            => (object)InspectFormField(args.Value<string>("form"),
+                            => InspectFormField(args.Value<string>("form"),
                                                          args.Value<string>("path"), args.Value<int?>("max_depth") ?? 4));
                         break;
                     case "palette_inspect_field":
                         result = await OnUiThreadAsync(()
-                            => (object)PaletteInspectField(
+                            => PaletteInspectField(
                                 args.Value<string>("control"),
                                 args.Value<int?>("max_depth") ?? 4));
                         break;
@@ -442,10 +442,10 @@ namespace ObteVio.TestHost
                                                      args.Value<int?>("timeout_ms") ?? 10000);
                         break;
                     case "dismiss_dialogs":
-                        result = await OnUiThreadAsync(() => (object)DismissDialogs(args.Value<JArray>("keep")?.ToObject<List<string>>() ?? new List<string>()));
+                        result = await OnUiThreadAsync(() => DismissDialogs(args.Value<JArray>("keep")?.ToObject<List<string>>() ?? new List<string>()));
                         break;
                     case "accept_dialog":
-                        result = await OnUiThreadAsync(() => (object)AcceptDialog(args));
+                        result = await OnUiThreadAsync(() => AcceptDialog(args));
                         break;
                     case "quit":
                     {
@@ -454,36 +454,36 @@ namespace ObteVio.TestHost
                             // DBMOD is cleared so QUIT with _Y does not stop to ask about saving.
                             // If setting it fails, the quit still goes ahead.
                             try { Application.SetSystemVariable("DBMOD", 0); } catch { /* ignore */ }
-                            return (object)RunCommand("_.QUIT _Y");
+                            return RunCommand("_.QUIT _Y");
                         });
                         break;
                     }
                     case "open_dwg":
                         result = await OnUiThreadAsync(() =>
-                            (object)OpenDwg(args.Value<string>("path"),
+                            OpenDwg(args.Value<string>("path"),
                                             args.Value<bool?>("read_only") ?? false, args.Value<bool?>("close_others") ?? false));
                         break;
                     case "tail_cmdline":
-                        result = await OnUiThreadAsync(() => (object)TailCmdline(args.Value<int?>("lines") ?? 20));
+                        result = await OnUiThreadAsync(() => TailCmdline(args.Value<int?>("lines") ?? 20));
                         break;
                     case "palette_state":
-                        result = await OnUiThreadAsync(() => (object)PaletteState());
+                        result = await OnUiThreadAsync(() => PaletteState());
                         break;
                     case "list_assemblies":
-                        result = await OnUiThreadAsync(() => (object)ListAssemblies(args.Value<string>("filter")));
+                        result = await OnUiThreadAsync(() => ListAssemblies(args.Value<string>("filter")));
                         break;
                     case "list_acad_commands":
-                        result = await OnUiThreadAsync(() => (object)ListAcadCommands(args.Value<string>("filter")));
+                        result = await OnUiThreadAsync(() => ListAcadCommands(args.Value<string>("filter")));
                         break;
                     case "palette_list":
-                        result = await OnUiThreadAsync(() => (object)PaletteList(args.Value<bool?>("include_labels") ?? false));
+                        result = await OnUiThreadAsync(() => PaletteList(args.Value<bool?>("include_labels") ?? false));
                         break;
                     case "palette_click":
-                        result = await OnUiThreadAsync(() => (object)PaletteClick(
+                        result = await OnUiThreadAsync(() => PaletteClick(
                             args.Value<string>("control")));
                         break;
                     case "palette_set_text":
-                        result = await OnUiThreadAsync(() => (object)PaletteSetText(
+                        result = await OnUiThreadAsync(() => PaletteSetText(
                             args.Value<string>("control"),
                             args.Value<string>("value")));
                         break;
@@ -491,117 +491,117 @@ namespace ObteVio.TestHost
                     {
                         var preview = DryRunPreview("set_drawing_properties", args);
                         result = preview ?? await OnUiThreadAsync(()
-                            => (object)SetDrawingPropertiesWrite(args));
+                            => SetDrawingPropertiesWrite(args));
                         break;
                     }
                     case "get_drawing_properties":
-                        result = await OnUiThreadAsync(() => (object)GetDrawingProperties());
+                        result = await OnUiThreadAsync(() => GetDrawingProperties());
                         break;
                     case "get_settings":
-                        result = await OnUiThreadAsync(() => (object)GetSettings());
+                        result = await OnUiThreadAsync(() => GetSettings());
                         break;
                     case "list_panel_handles":
-                        result = await OnUiThreadAsync(() => (object)ListPanelHandles(args.Value<string>("layer")));
+                        result = await OnUiThreadAsync(() => ListPanelHandles(args.Value<string>("layer")));
                         break;
                     case "list_layers":
-                        result = await OnUiThreadAsync(() => (object)ListLayers());
+                        result = await OnUiThreadAsync(() => ListLayers());
                         break;
                     case "entity_property":
                         // An absent entity_handle is passed on as null and comes back as
                         // entity_not_found. The same applies to the other handle-based entity ops.
-                        result = await OnUiThreadAsync(() => (object)GetEntityProperty(
+                        result = await OnUiThreadAsync(() => GetEntityProperty(
                             args.Value<string>("entity_handle"),
                             args.Value<string>("property")));
                         break;
                     case "entity_bounds":
-                        result = await OnUiThreadAsync(() => (object)GetEntityBounds(
+                        result = await OnUiThreadAsync(() => GetEntityBounds(
                             args.Value<string>("entity_handle")));
                         break;
                     case "entity_xdata":
-                        result = await OnUiThreadAsync(() => (object)ReadEntityXData(
+                        result = await OnUiThreadAsync(() => ReadEntityXData(
                             args.Value<string>("entity_handle"), args.Value<string>("app_name")));
                         break;
                     case "read_panel_groups":
-                        result = await OnUiThreadAsync(() => (object)ReadPanelGroups());
+                        result = await OnUiThreadAsync(() => ReadPanelGroups());
                         break;
                     case "read_combiner_string_assignments":
-                        result = await OnUiThreadAsync(() => (object)ReadCombinerStringAssignments());
+                        result = await OnUiThreadAsync(() => ReadCombinerStringAssignments());
                         break;
                     case "read_estimator_artifacts":
-                        result = await OnUiThreadAsync(() => (object)ReadEstimatorArtifacts());
+                        result = await OnUiThreadAsync(() => ReadEstimatorArtifacts());
                         break;
                     case "read_resolve_journal":
-                        result = await OnUiThreadAsync(() => (object)ReadResolveJournal());
+                        result = await OnUiThreadAsync(() => ReadResolveJournal());
                         break;
                     case "read_block_xrecord":
-                        result = await OnUiThreadAsync(() => (object)ReadBlockXrecord(
+                        result = await OnUiThreadAsync(() => ReadBlockXrecord(
                             args.Value<string>("handle"),
                             args.Value<string>("key")));
                         break;
                     case "get_active_document":
-                        result = await OnUiThreadAsync(() => (object)GetActiveDocument());
+                        result = await OnUiThreadAsync(() => GetActiveDocument());
                         break;
                     case "add_electrical_zone":
                     {
                         var preview = DryRunPreview("add_electrical_zone", args);
                         result = preview ?? await OnUiThreadAsync(()
-                            => (object)AddElectricalZone(args.Value<string>("name"), args.Value<int?>("color_index") ?? 1, args.Value<JArray>("panel_handles")));
+                            => AddElectricalZone(args.Value<string>("name"), args.Value<int?>("color_index") ?? 1, args.Value<JArray>("panel_handles")));
                         break;
                     }
                     case "clear_electrical_zones":
                     {
                         var preview = DryRunPreview("clear_electrical_zones", args);
                         result = preview ?? await OnUiThreadAsync(
-                            () => (object)ClearElectricalZones());
+                            () => ClearElectricalZones());
                         break;
                     }
                     case "set_entity_xdata":
                     {
                         var preview = DryRunPreview("set_entity_xdata", args);
                         result = preview ?? await OnUiThreadAsync(()
-                            => (object)SetEntityXData(args));
+                            => SetEntityXData(args));
                         break;
                     }
                     case "set_entity_property":
                     {
                         var preview = DryRunPreview("set_entity_property", args);
                         result = preview ?? await OnUiThreadAsync(()
-                            => (object)SetEntityProperty(args));
+                            => SetEntityProperty(args));
                         break;
                     }
                     case "update_electrical_zone":
                     {
                         var preview = DryRunPreview("update_electrical_zone", args);
                         result = preview ?? await OnUiThreadAsync(()
-                            => (object)UpdateElectricalZone(args));
+                            => UpdateElectricalZone(args));
                         break;
                     }
                     case "remove_electrical_zone":
                     {
                         var preview = DryRunPreview("remove_electrical_zone", args);
                         result = preview ?? await OnUiThreadAsync(()
-                            => (object)RemoveElectricalZone(args));
+                            => RemoveElectricalZone(args));
                         break;
                     }
                     case "upsert_annotation":
                     {
                         var preview = DryRunPreview("upsert_annotation", args);
                         result = preview ?? await OnUiThreadAsync(()
-                            => (object)UpsertAnnotation(args));
+                            => UpsertAnnotation(args));
                         break;
                     }
                     case "upsert_schedule_table":
                     {
                         var preview = DryRunPreview("upsert_schedule_table", args);
                         result = preview ?? await OnUiThreadAsync(()
-                            => (object)UpsertScheduleTable(args));
+                            => UpsertScheduleTable(args));
                         break;
                     }
                     case "clear_estimator_artifact":
                     {
                         var preview = DryRunPreview("clear_estimator_artifact", args);
                         result = preview ?? await OnUiThreadAsync(()
-                            => (object)ClearEstimatorArtifact(args));
+                            => ClearEstimatorArtifact(args));
                         break;
                     }
                     // The batch submit and status ops run on the pipe thread. Only the confirm
@@ -619,14 +619,14 @@ namespace ObteVio.TestHost
                     {
                         var preview = DryRunPreview("palette_assign_strings_to_inverter", args);
                         result = preview ?? await OnUiThreadAsync(
-                            () => (object)PaletteAssignStringsToInverter(args.Value<string>("inverter_handle"), args.Value<JArray>("string_handles"), args.Value<string>("distribution_mode")));
+                            () => PaletteAssignStringsToInverter(args.Value<string>("inverter_handle"), args.Value<JArray>("string_handles"), args.Value<string>("distribution_mode")));
                         break;
                     }
                     case "palette_advance":
-                        result = await OnUiThreadAsync(() => (object)PaletteAdvance());
+                        result = await OnUiThreadAsync(() => PaletteAdvance());
                         break;
                     case "palette_back":
-                        result = await OnUiThreadAsync(() => (object)PaletteBack());
+                        result = await OnUiThreadAsync(() => PaletteBack());
                         break;
                     case "palette_set_step":
                     {
@@ -634,14 +634,14 @@ namespace ObteVio.TestHost
                         var dm  = args.Value<bool?>("demo_mode");
                         var ft  = args.Value<int?>("flow_type");
                         var sn  = args.Value<string>("scenario_name");
-                        result = await OnUiThreadAsync(() => (object)PaletteSetStep(idx, dm, ft, sn));
+                        result = await OnUiThreadAsync(() => PaletteSetStep(idx, dm, ft, sn));
                         break;
                     }
                     case "palette_refresh":
-                        result = await OnUiThreadAsync(() => (object)PaletteRefresh());
+                        result = await OnUiThreadAsync(() => PaletteRefresh());
                         break;
                     case "palette_set_flow":
-                        result = await OnUiThreadAsync(() => (object)PaletteSetFlow(args.Value<int?>("flow_type") ?? 0, args.Value<string>("confirm_wipe")));
+                        result = await OnUiThreadAsync(() => PaletteSetFlow(args.Value<int?>("flow_type") ?? 0, args.Value<string>("confirm_wipe")));
                         break;
                     // The native dialog and UIA ops also run off the UI thread. This lets them
                     // reach dialogs that may be blocking it.
@@ -682,19 +682,19 @@ namespace ObteVio.TestHost
                         break;
                     }
                     case "snapshot_form":
-                        result = await OnUiThreadAsync(() => (object)SnapshotForm(args.Value<string>("form")));
+                        result = await OnUiThreadAsync(() => SnapshotForm(args.Value<string>("form")));
                         break;
                     case "dump_entities":
-                        result = await OnUiThreadAsync(() => (object)DumpEntities(args.Value<JArray>("layers"), args.Value<JArray>("types"), args.Value<JArray>("xdata_apps"), args.Value<bool?>("include_bbox") ?? true));
+                        result = await OnUiThreadAsync(() => DumpEntities(args.Value<JArray>("layers"), args.Value<JArray>("types"), args.Value<JArray>("xdata_apps"), args.Value<bool?>("include_bbox") ?? true));
                         break;
                     case "dump_geometry":
-                        result = await OnUiThreadAsync(() => (object)DumpGeometry(args.Value<JArray>("layers"), args.Value<int?>("max_entities"), args.Value<int?>("max_points")));
+                        result = await OnUiThreadAsync(() => DumpGeometry(args.Value<JArray>("layers"), args.Value<int?>("max_entities"), args.Value<int?>("max_points")));
                         break;
                     case "entity_detail":
-                        result = await OnUiThreadAsync(() => (object)EntityDetail(args.Value<string>("handle")));
+                        result = await OnUiThreadAsync(() => EntityDetail(args.Value<string>("handle")));
                         break;
                     case "entity_details":
-                        result = await OnUiThreadAsync(() => (object)EntityDetails(
+                        result = await OnUiThreadAsync(() => EntityDetails(
                             args["handles"] as JArray));
                         break;
                     case "lisp_eval":
@@ -703,44 +703,44 @@ namespace ObteVio.TestHost
                             args.Value<int?>("timeout_ms") ?? 3000);
                         break;
                     case "viewport_transform":
-                        result = await OnUiThreadAsync(() => (object)ViewportTransform());
+                        result = await OnUiThreadAsync(() => ViewportTransform());
                         break;
                     case "point_at":
-                        result = await OnUiThreadAsync(() => (object)PointAt(
+                        result = await OnUiThreadAsync(() => PointAt(
                             args.Value<int?>("screen_x") ?? 0,
                             args.Value<int?>("screen_y") ?? 0));
                         break;
                     case "world_to_screen":
-                        result = await OnUiThreadAsync(() => (object)WorldToScreen(
+                        result = await OnUiThreadAsync(() => WorldToScreen(
                             args.Value<double?>("world_x") ?? 0,
                             args.Value<double?>("world_y") ?? 0,
                             args.Value<double?>("world_z") ?? 0));
                         break;
                     case "screen_to_world":
-                        result = await OnUiThreadAsync(() => (object)ScreenToWorldView(
+                        result = await OnUiThreadAsync(() => ScreenToWorldView(
                             args.Value<double?>("screen_x") ?? 0,
                             args.Value<double?>("screen_y") ?? 0));
                         break;
                     case "move_entity":
-                        result = await OnUiThreadAsync(() => (object)MoveEntity(
+                        result = await OnUiThreadAsync(() => MoveEntity(
                             args.Value<string>("handle"),
                             args.Value<double?>("dx") ?? 0,
                             args.Value<double?>("dy") ?? 0,
                             args.Value<double?>("dz") ?? 0));
                         break;
                     case "stretch_vertex":
-                        result = await OnUiThreadAsync(() => (object)StretchVertex(
+                        result = await OnUiThreadAsync(() => StretchVertex(
                             args.Value<string>("handle"),
                             args.Value<int?>("vertex_index") ?? -1,
                             args.Value<double?>("new_x") ?? 0,
                             args.Value<double?>("new_y") ?? 0));
                         break;
                     case "select_entity":
-                        result = await OnUiThreadAsync(() => (object)SelectEntities(
+                        result = await OnUiThreadAsync(() => SelectEntities(
                             args["handles"] as JArray));
                         break;
                     case "palette_close_all":
-                        result = await OnUiThreadAsync(() => (object)PaletteCloseAll());
+                        result = await OnUiThreadAsync(() => PaletteCloseAll());
                         break;
                     case "uia_find_window":
                         result = UiaFindWindow(
@@ -756,21 +756,21 @@ namespace ObteVio.TestHost
                         result = UiaListTopWindows();
                         break;
                     case "zoom_to_layer":
-                        result = await OnUiThreadAsync(() => (object)ZoomToLayer(
+                        result = await OnUiThreadAsync(() => ZoomToLayer(
                             args.Value<string>("layer") ?? "",
                             args.Value<double?>("margin") ?? 0.15));
                         break;
                     case "zoom_to_entity":
-                        result = await OnUiThreadAsync(() => (object)ZoomToEntity(
+                        result = await OnUiThreadAsync(() => ZoomToEntity(
                             args.Value<string>("handle"), args.Value<double?>("margin") ?? 0.15));
                         break;
                     case "flash_layer":
-                        result = await OnUiThreadAsync(() => (object)FlashLayer(
+                        result = await OnUiThreadAsync(() => FlashLayer(
                             args.Value<string>("layer") ?? "",
                             args.Value<int?>("count") ?? 3));
                         break;
                     case "validate_step":
-                        result = await OnUiThreadAsync(() => (object)ValidateStep(args.Value<int?>("step") ?? 0));
+                        result = await OnUiThreadAsync(() => ValidateStep(args.Value<int?>("step") ?? 0));
                         break;
                     default:
                         // Unknown ops return directly with ok false and never reach the success
