@@ -250,8 +250,8 @@ namespace ObteVio.TestHost
         private static object DryRunPreview(string op, JObject args)
         {
             if (args == null) return null;
-            var flag = args.Value<bool?>("_dry_run") ?? false;
-            if (!flag) return null;
+            var dryRun = args.Value<bool?>("_dry_run") ?? false;
+            if (!dryRun) return null;
             // The args are copied so that removing the flag does not change the caller's args.
             var copy = new JObject(args);
             copy.Remove("_dry_run");
