@@ -151,18 +151,18 @@ namespace ObteVio.ScriptHostPlugin
                         return loaded;
                 }
 
-                string loadedDllPath = Path.Combine(
+                string candidatePath = Path.Combine(
                     Path.GetDirectoryName(typeof(ScriptHostBootstrap).Assembly.Location),
                     requested.Name + ".dll");
-                if (!File.Exists(loadedDllPath))
+                if (!File.Exists(candidatePath))
                     return null;
                 // The name and version are read from the file before LoadFrom so a mismatched file
                 // is never loaded.
-                AssemblyName candidate = AssemblyName.GetAssemblyName(loadedDllPath);
+                AssemblyName candidate = AssemblyName.GetAssemblyName(candidatePath);
                 if (!string.Equals(candidate.Name, requested.Name, StringComparison.OrdinalIgnoreCase)
                     || (requested.Version != null && candidate.Version < requested.Version))
                     return null;
-                Assembly loadedAssembly = Assembly.LoadFrom(loadedDllPath);
+                Assembly loadedAssembly = Assembly.LoadFrom(candidatePath);
                 return requested.Version == null || loadedAssembly.GetName().Version >= requested.Version
                     ? loadedAssembly : null;
             }
