@@ -508,7 +508,7 @@ namespace Stringer
                         checkVal = (checkVal == fullStringCopy.Length) ? 0 : 1;
 
                         bool anyEqualsOne = false;
-                        for(int llll=0;llll<cv.copyAry.GetLength(0);llll++){for(int lllll=0;lllll<cv.copyAry.GetLength(1);lllll++){if(cv.copyAry[llll,lllll] == 1){anyEqualsOne = true;}}}
+                        for(int row=0;row<cv.copyAry.GetLength(0);row++){for(int col=0;col<cv.copyAry.GetLength(1);col++){if(cv.copyAry[row,col] == 1){anyEqualsOne = true;}}}
                         // An attempt is complete once no free cell (value 1) is left.
                         if (!anyEqualsOne) {checkVal = 0;}
 
