@@ -5,7 +5,7 @@ using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
-using Frontend = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using Exception = System.Exception;
 using System.Runtime.CompilerServices;
 using System.Collections.Generic;
@@ -28,7 +28,7 @@ namespace ObteVio.TestHost
         {
             try
             {
-                var doc = Frontend.DocumentManager.MdiActiveDocument;
+                var doc = Application.DocumentManager.MdiActiveDocument;
                 if (doc == null) return new JObject { ["ok"] = false, ["error"] = "no active document" };
                 var db = doc.Database;
                 var artifacts = new JArray();
@@ -95,7 +95,7 @@ namespace ObteVio.TestHost
         {
             try
             {
-                var doc = Frontend.DocumentManager.MdiActiveDocument;
+                var doc = Application.DocumentManager.MdiActiveDocument;
                 if (doc == null) return new JObject { ["present"] = false, ["error"] = "no active document" };
                 var db = doc.Database;
                 using (var tr = db.TransactionManager.StartOpenCloseTransaction())
@@ -204,7 +204,7 @@ namespace ObteVio.TestHost
         {
             try
             {
-                var doc = Frontend.DocumentManager.MdiActiveDocument;
+                var doc = Application.DocumentManager.MdiActiveDocument;
                 if (doc == null) return new JObject { ["ok"] = false, ["error"] = "no active document" };
                 var db = doc.Database;
                 var strings = new JArray();
@@ -315,7 +315,7 @@ namespace ObteVio.TestHost
         {
             try
             {
-                var doc = Frontend.DocumentManager.MdiActiveDocument;
+                var doc = Application.DocumentManager.MdiActiveDocument;
                 if (doc == null) return new JObject { ["ok"] = false, ["error"] = "no active document" };
                 if (string.IsNullOrWhiteSpace(handle))
                     return new JObject { ["ok"] = false, ["error"] = "handle is required" };
@@ -376,7 +376,7 @@ namespace ObteVio.TestHost
         {
             try
             {
-                Document doc = Frontend.DocumentManager.MdiActiveDocument;
+                Document doc = Application.DocumentManager.MdiActiveDocument;
                 if (doc == null)
                     return new JObject { ["ok"] = false, ["error"] = "no active document" };
                 // The id is kept per Document object for as long as that object lives, so repeated
@@ -389,7 +389,7 @@ namespace ObteVio.TestHost
                 {
                     // DBMOD is read from the application, so it describes the active document. Any
                     // nonzero bit counts as unsaved changes, which is what dirty reports.
-                    int dbmod = Convert.ToInt32(Frontend.GetSystemVariable("DBMOD"));
+                    int dbmod = Convert.ToInt32(Application.GetSystemVariable("DBMOD"));
                     string fingerprintGuid = db.FingerprintGuid.ToString();
                     string path = doc.Name ?? string.Empty;
                     tr.Commit();
