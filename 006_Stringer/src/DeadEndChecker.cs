@@ -50,29 +50,29 @@ namespace Stringer
                         for (int kk = 0; kk < sizeAry[1]; kk++) {
                             if (copyAry[k, kk] == 1) {
 
-                                int a41;
-                                int a42;
-                                int a43;
-                                int a44;
-                                a41 = copyAry[k - 1, kk];
-                                a42 = copyAry[k + 1, kk];
-                                a43 = copyAry[k, kk - 1];
-                                a44 = copyAry[k, kk + 1];
-                                if (a41 != 1) {
+                                int above;
+                                int below;
+                                int left;
+                                int right;
+                                above = copyAry[k - 1, kk];
+                                below = copyAry[k + 1, kk];
+                                left = copyAry[k, kk - 1];
+                                right = copyAry[k, kk + 1];
+                                if (above != 1) {
                                     // bandipcounter is never reset between cells, so it keeps
                                     // counting across the whole scan.
                                     bandipcounter++;
                                 }
 
-                                if (a42 != 1) {
+                                if (below != 1) {
                                     bandipcounter++;
                                 }
 
-                                if (a43 != 1) {
+                                if (left != 1) {
                                     bandipcounter++;
                                 }
 
-                                if (a44 != 1) {
+                                if (right != 1) {
                                     bandipcounter++;
                                 }
 

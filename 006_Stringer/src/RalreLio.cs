@@ -744,22 +744,22 @@ namespace Stringer
             // branches for k go unused. kk does run over border columns.
             for (int k = 1; k < copySizeAry[0] - 1; k++)
             {
-                int a41 = 0;
-                int a42 = 0;
-                int a43 = 0;
-                int a44 = 0;
+                int above = 0;
+                int below = 0;
+                int left = 0;
+                int right = 0;
                 for (int kk = 0; kk < copySizeAry[1]; kk++)
                 {
-                    int a4 = data.ary1[k, kk];
-                    if (a4 == 1)
+                    int cell = data.ary1[k, kk];
+                    if (cell == 1)
                     {
-                        a41 = data.ary1[k - 1, kk];
-                        a42 = data.ary1[k + 1, kk];
-                        a43 = data.ary1[k, kk - 1];
-                        a44 = data.ary1[k, kk + 1];
+                        above = data.ary1[k - 1, kk];
+                        below = data.ary1[k + 1, kk];
+                        left = data.ary1[k, kk - 1];
+                        right = data.ary1[k, kk + 1];
                         // An occupied cell with at most two occupied orthogonal neighbours counts
                         // as an extreme, that is an end or corner of the shape.
-                        if ((a41 + a42 + a43 + a44) <= 2)
+                        if ((above + below + left + right) <= 2)
                         {
                             data.extremeHolder.Add(new int[2]);
                             data.extremeHolder[data.extremeCounter][0] = k;
@@ -767,7 +767,7 @@ namespace Stringer
                             data.extremeCounter += 1;
                         }
                     }
-                    if (a4 == 0)
+                    if (cell == 0)
                     {
                         // Empty cells are examined too; one with all four neighbours occupied is
                         // stored as a great jump.
@@ -775,36 +775,36 @@ namespace Stringer
                         {
                             if ((k == 0) && (check1 != 1) && (kk != copySizeAry[1] - 1))
                             {
-                                a41 = 0;
-                                a42 = data.ary1[k + 1, kk];
-                                a43 = data.ary1[k, kk - 1];
-                                a44 = data.ary1[k, kk + 1];
+                                above = 0;
+                                below = data.ary1[k + 1, kk];
+                                left = data.ary1[k, kk - 1];
+                                right = data.ary1[k, kk + 1];
                             }
                             else if ((kk == 0) && (check1 != 1) && (k != copySizeAry[0] - 1))
                             {
-                                a41 = data.ary1[k - 1, kk];
-                                a42 = data.ary1[k + 1, kk];
-                                a43 = 0;
-                                a44 = data.ary1[k, kk + 1];
+                                above = data.ary1[k - 1, kk];
+                                below = data.ary1[k + 1, kk];
+                                left = 0;
+                                right = data.ary1[k, kk + 1];
                             }
                             else if ((k == copySizeAry[0] - 1) && (check1 != 1))
                             {
                                 // The bottom-left corner is skipped by continuing to the next
                                 // cell.
                                 if (kk == 0) {continue;}
-                                a41 = data.ary1[k-1,kk];a42=0; a43=data.ary1[k,kk-1]; a44=data.ary1[k,kk+1];}
-                                else if ( (kk==copySizeAry[1]-1) &&(check1!=1)){a41=data.ary1[k-1,kk];a42=data.ary1[k+1,kk]; a43=data.ary1[k,kk-1];a44=0;}
+                                above = data.ary1[k-1,kk];below=0; left=data.ary1[k,kk-1]; right=data.ary1[k,kk+1];}
+                                else if ( (kk==copySizeAry[1]-1) &&(check1!=1)){above=data.ary1[k-1,kk];below=data.ary1[k+1,kk]; left=data.ary1[k,kk-1];right=0;}
                             else if (check1 != 1)
                             {
-                                a41 = data.ary1[k - 1, kk];
-                                a42 = data.ary1[k + 1, kk];
-                                a43 = data.ary1[k, kk - 1];
-                                a44 = data.ary1[k, kk + 1];
+                                above = data.ary1[k - 1, kk];
+                                below = data.ary1[k + 1, kk];
+                                left = data.ary1[k, kk - 1];
+                                right = data.ary1[k, kk + 1];
                             }
 
-                            int sum4 = a41 + a42 + a43 + a44;
+                            int neighbourSum = above + below + left + right;
                             check1 = 0;
-                            if (sum4 == 4)
+                            if (neighbourSum == 4)
                             {
                                 data.greatJumpHolder.Add(new int[2]);
                                 data.greatJumpHolder[data.greatJumpCounter][0] = k;
