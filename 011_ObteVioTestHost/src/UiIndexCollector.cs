@@ -162,13 +162,13 @@ namespace ObteVio.TestHost
             var type = root.GetType();
             if (!Fields.TryGetValue(type, out fields))
             {
-                var on = new List<FieldInfo>();
+                var controlFields = new List<FieldInfo>();
                 // Fields are gathered from each class level down to Control. Private fields of
                 // base designer classes are included too.
                 for (var t = type; t != null && t != typeof(Control); t = t.BaseType)
-                    on.AddRange(t.GetFields(BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.NonPublic)
+                    controlFields.AddRange(t.GetFields(BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.NonPublic)
                         .Where(f => typeof(Control).IsAssignableFrom(f.FieldType)));
-                fields = on.ToArray();
+                fields = controlFields.ToArray();
                 Fields.Add(type, fields);
             }
             var names = new Dictionary<Control, string>();
