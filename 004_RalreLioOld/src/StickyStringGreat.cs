@@ -17,11 +17,11 @@ namespace RalreLioOld
             int ypos2 = Common.ypos + 1;
             int right = 0, left = 0, up = 0, down = 0;
             int upright = 0, upleft = 0, downright = 0, downleft = 0;
-            int summary;
+            int flagSum;
             // One row per candidate neighbour: row, column and a direction code from 1 to 8. Eight
             // rows are enough because at most eight neighbours can be found.
-            int[,] multiehelep = new int[8, 3];
-            int multi = 0;
+            int[,] candidates = new int[8, 3];
+            int candidateCount = 0;
             int rightup = 0, rightdown = 0, rightleft = 0;
             int leftup = 0, leftright = 0, leftdown = 0;
             int upright1 = 0, upleft1 = 0, updown = 0;
@@ -53,83 +53,83 @@ namespace RalreLioOld
             }
             // The codes follow the flag names as they stand: 1 is the xpos - 1 side ("right"), 2
             // is xpos + 1 ("left"), 3 is up, 4 is down, and 5 to 8 are the diagonals. The order of
-            // these checks fixes the row order in multiehelep.
+            // these checks fixes the row order in candidates.
             if (copyAry[Common.ypos, xpos1] == 1)
             {
                 right = 1;
-                multiehelep[multi, 0] = Common.ypos;
-                multiehelep[multi, 1] = xpos1;
-                multiehelep[multi, 2] = 1;
-                multi++;
+                candidates[candidateCount, 0] = Common.ypos;
+                candidates[candidateCount, 1] = xpos1;
+                candidates[candidateCount, 2] = 1;
+                candidateCount++;
             }
             if (copyAry[Common.ypos, xpos2] == 1)
             {
                 left = 1;
-                multiehelep[multi, 0] = Common.ypos;
-                multiehelep[multi, 1] = xpos2;
-                multiehelep[multi, 2] = 2;
-                multi++;
+                candidates[candidateCount, 0] = Common.ypos;
+                candidates[candidateCount, 1] = xpos2;
+                candidates[candidateCount, 2] = 2;
+                candidateCount++;
             }
             if (copyAry[ypos1, Common.xpos] == 1)
             {
                 up = 1;
-                multiehelep[multi, 0] = ypos1;
-                multiehelep[multi, 1] = Common.xpos;
-                multiehelep[multi, 2] = 3;
-                multi++;
+                candidates[candidateCount, 0] = ypos1;
+                candidates[candidateCount, 1] = Common.xpos;
+                candidates[candidateCount, 2] = 3;
+                candidateCount++;
             }
             if (copyAry[ypos2, Common.xpos] == 1)
             {
                 down = 1;
-                multiehelep[multi, 0] = ypos2;
-                multiehelep[multi, 1] = Common.xpos;
-                multiehelep[multi, 2] = 4;
-                multi++;
+                candidates[candidateCount, 0] = ypos2;
+                candidates[candidateCount, 1] = Common.xpos;
+                candidates[candidateCount, 2] = 4;
+                candidateCount++;
             }
             if (copyAry[ypos1, xpos1] == 1)
             {
                 upleft = 1;
-                multiehelep[multi, 0] = ypos1;
-                multiehelep[multi, 1] = xpos1;
-                multiehelep[multi, 2] = 5;
-                multi++;
+                candidates[candidateCount, 0] = ypos1;
+                candidates[candidateCount, 1] = xpos1;
+                candidates[candidateCount, 2] = 5;
+                candidateCount++;
             }
             if (copyAry[ypos1, xpos2] == 1)
             {
                 upright = 1;
-                multiehelep[multi, 0] = ypos1;
-                multiehelep[multi, 1] = xpos2;
-                multiehelep[multi, 2] = 6;
-                multi++;
+                candidates[candidateCount, 0] = ypos1;
+                candidates[candidateCount, 1] = xpos2;
+                candidates[candidateCount, 2] = 6;
+                candidateCount++;
             }
             if (copyAry[ypos2, xpos1] == 1)
             {
                 downleft = 1;
-                multiehelep[multi, 0] = ypos2;
-                multiehelep[multi, 1] = xpos1;
-                multiehelep[multi, 2] = 7;
-                multi++;
+                candidates[candidateCount, 0] = ypos2;
+                candidates[candidateCount, 1] = xpos1;
+                candidates[candidateCount, 2] = 7;
+                candidateCount++;
             }
             if (copyAry[ypos2, xpos2] == 1)
             {
                 downright = 1;
-                multiehelep[multi, 0] = ypos2;
-                multiehelep[multi, 1] = xpos2;
-                multiehelep[multi, 2] = 8;
-                multi++;
+                candidates[candidateCount, 0] = ypos2;
+                candidates[candidateCount, 1] = xpos2;
+                candidates[candidateCount, 2] = 8;
+                candidateCount++;
             }
-            // Each flag is 0 or 1, so summary equals multi, the number of filled rows in
-            // multiehelep.
-            summary = right + left + up + down + upleft + upright + downleft + downright;
-            if (summary > 1)
+            // Each flag is 0 or 1, so flagSum equals candidateCount, the number of filled rows in
+            // candidates.
+            flagSum = right + left + up + down + upleft + upright + downleft + downright;
+            if (flagSum > 1)
             {
                 // For each candidate, three cells around it are probed. branchCheck counts how
                 // many of those are not 1: 0 means all three are open and 3 means none are. The
                 // count, not which cells were open, picks the flag that is set.
-                for (int i = 0; i < summary; i++)
+                for (int i = 0; i < flagSum; i++)
                 {
-                    int ypos = multiehelep[i, 0];
-                    int xpos = multiehelep[i, 1];
+                    int ypos = candidates[i, 0];
+                    int xpos = candidates[i, 1];
                     // These reuse the outer offset variables for the candidate cell, which is why
                     // they are recomputed from Common.xpos/ypos after the loop.
                     xpos1 = xpos - 1;
@@ -140,7 +140,7 @@ namespace RalreLioOld
                     int data;
                     int data2;
                     int data3;
-                    switch (multiehelep[i, 2])
+                    switch (candidates[i, 2])
                     {
                         case 1:
                             data = copyAry[ypos1, xpos];

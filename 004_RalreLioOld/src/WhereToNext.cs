@@ -26,11 +26,11 @@ namespace RalreLioOld
             int left = 0;
             int up = 0;
             int down = 0;
-            int summary;
-            // Four rows cover the four straight neighbours. The down entry does not advance multi,
+            int flagSum;
+            // Four rows cover the four straight neighbours. The down entry does not advance candidateCount,
             // because it is the last one written.
-            int[,] multiehelep = new int[4, 3];
-            int multi = 0;
+            int[,] candidates = new int[4, 3];
+            int candidateCount = 0;
             int rightup = 0;
             int rightdown = 0;
             int rightleft = 0;
@@ -50,44 +50,44 @@ namespace RalreLioOld
             if (copyAry[Common.ypos, xpos1] == 1)
             {
                 right = 1;
-                multiehelep[multi, 0] = Common.ypos;
-                multiehelep[multi, 1] = xpos1;
-                multiehelep[multi, 2] = 1;
-                multi++;
+                candidates[candidateCount, 0] = Common.ypos;
+                candidates[candidateCount, 1] = xpos1;
+                candidates[candidateCount, 2] = 1;
+                candidateCount++;
             }
             if (copyAry[Common.ypos, xpos2] == 1)
             {
                 left = 1;
-                multiehelep[multi, 0] = Common.ypos;
-                multiehelep[multi, 1] = Common.xpos;
-                multiehelep[multi, 2] = 2;
-                multi++;
+                candidates[candidateCount, 0] = Common.ypos;
+                candidates[candidateCount, 1] = Common.xpos;
+                candidates[candidateCount, 2] = 2;
+                candidateCount++;
             }
             if (copyAry[ypos1, Common.xpos] == 1)
             {
                 up = 1;
-                multiehelep[multi, 0] = ypos1;
-                multiehelep[multi, 1] = Common.xpos;
-                multiehelep[multi, 2] = 3;
-                multi++;
+                candidates[candidateCount, 0] = ypos1;
+                candidates[candidateCount, 1] = Common.xpos;
+                candidates[candidateCount, 2] = 3;
+                candidateCount++;
             }
             if (copyAry[ypos2, Common.xpos] == 1)
             {
                 down = 1;
-                multiehelep[multi, 0] = ypos2;
-                multiehelep[multi, 1] = Common.xpos;
-                multiehelep[multi, 2] = 4;
+                candidates[candidateCount, 0] = ypos2;
+                candidates[candidateCount, 1] = Common.xpos;
+                candidates[candidateCount, 2] = 4;
             }
-            summary = right + left + up + down;
+            flagSum = right + left + up + down;
             //checking for branches
-            if (summary == 3)
+            if (flagSum == 3)
             {
-                // With summary 3, exactly three rows of multiehelep are filled, so the loop reads
+                // With flagSum 3, exactly three rows of candidates are filled, so the loop reads
                 // only those.
                 for (int i = 0; i < 3; i++)
                 {
-                    int ypos = multiehelep[i, 0];
-                    int xpos = multiehelep[i, 1];
+                    int ypos = candidates[i, 0];
+                    int xpos = candidates[i, 1];
                     xpos1 = xpos - 1;
                     xpos2 = xpos + 1;
                     ypos1 = ypos - 1;
@@ -99,7 +99,7 @@ namespace RalreLioOld
                     int data;
                     int data2;
                     int data3;
-                    switch (multiehelep[i, 2])
+                    switch (candidates[i, 2])
                     {
                         case 1:
                             data = copyAry[ypos1, xpos];
