@@ -15,7 +15,7 @@ namespace ObteVio
     using SimCorrection = AutoFillSimulator.SimCorrection;
 
     /// <summary>
-    /// Phase B: cloud-authoritative CloudAutofill client.
+    /// Cloud-authoritative CloudAutofill client.
     /// POSTs group centroids + extremes + panel coords to the CloudAutofill
     /// endpoint and returns the authoritative group→target assignment,
     /// transactions and string assignments.

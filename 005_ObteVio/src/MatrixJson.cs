@@ -70,7 +70,7 @@ namespace ObteVio
         /// Count of panels currently listed in the matrix rows. Used by Autofill to
         /// evaluate derate loss over the actual number of panels in the inverter/MPPT,
         /// which can exceed the simulator's baseline when an existing sub-minimum
-        /// contiguous run keeps its slots out of the pool (issue #145, Bug 5).
+        /// contiguous run keeps its slots out of the pool.
         /// </summary>
         public int MatrixSize()
         {

@@ -8,7 +8,7 @@ using System.Text;
 namespace ObteVio
 {
     /// <summary>
-    /// P29: Section-level layout resolution for Auto Fill.
+    /// Section-level layout resolution for Auto Fill.
     ///
     /// Partitions the SimPlan into connected components of "interesting" sections —
     /// groups within (PitchMultiplier × estimated panel pitch) of each other, same

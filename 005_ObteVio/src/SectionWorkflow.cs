@@ -113,7 +113,7 @@ namespace ObteVio
             _applicator = new SectionApplicator();
         }
 
-        /// <summary>P29: pre-pass that auto-applies "MinJumpers" to every section
+        /// <summary>Pre-pass that auto-applies "MinJumpers" to every section
         /// that has at least one infeasible group, subject to two strict gates:
         ///   (a) section-scope guarantee — MinJumpers must not leave any group in
         ///       its post-counts at an infeasible count.
@@ -215,7 +215,7 @@ namespace ObteVio
             return auto;
         }
 
-        /// <summary>P29: post-pass that handles orphan infeasibles — groups still
+        /// <summary>Post-pass that handles orphan infeasibles — groups still
         /// non-[2N-1] after Apply() that are not part of an overridden section.
         /// Each orphan tries, in order: partial trade (subset move with a partner),
         /// full absorb into one partner, multi-partner absorb, and finally a
@@ -309,7 +309,7 @@ namespace ObteVio
             return auto;
         }
 
-        /// <summary>P29 strategy 1: Partial trade. Both post counts must be feasible
+        /// <summary>Strategy 1: Partial trade. Both post counts must be feasible
         /// (or zero), and each side's post-trade component count must not exceed
         /// max(cap, its pre-trade component count).</summary>
         private static bool TryPartialTrade(AutoFillSimulator.SimGroup orphan, int orphanPreComp,
@@ -369,7 +369,7 @@ namespace ObteVio
                 int partnerPreCompTentative = partner.CurrentPanels.Count >= 2
                     ? ZigzagReachabilityChecker.Walk(partner.CurrentPanels, panelsPerString2, panelW, panelH).ConnectedComponents
                     : 1;
-                // Backward-compat rule (P22 productive trade): allow fragmented post-state
+                // Backward-compat rule (productive trade): allow fragmented post-state
                 // as long as it does not EXCEED what the group already had before the trade
                 // or the cap, whichever is larger.
                 int orphanMaxAllowed = Math.Max(orphanPreComp, maxComponentsPerGroup);
@@ -516,7 +516,7 @@ namespace ObteVio
             return false;
         }
 
-        /// <summary>P29 strategy 2: Full-absorb. Orphan moves whole into a
+        /// <summary>Strategy 2: Full-absorb. Orphan moves whole into a
         /// feasibility-preserving partner. Post-absorb components MUST not exceed
         /// max(partner pre-comp, cap) (same W14 backward-compatibility rule).
         /// Used as a fallback when no clean partial trade exists.</summary>
@@ -606,7 +606,7 @@ namespace ObteVio
             return true;
         }
 
-        /// <summary>P29 strategy 4 (reluctant fallback): partner whose SUM count is feasible
+        /// <summary>Strategy 4 (reluctant fallback): partner whose SUM count is feasible
         /// in panelsPerString, regardless of components. Used as the last resort when
         /// strategies 1-3 all refused; reported explicitly to the log so the engineer knows
         /// the group may have fragmented and requires manual review.</summary>
@@ -672,7 +672,7 @@ namespace ObteVio
             return true;
         }
 
-        /// <summary>P29 strategy 3: Multi-partner absorb. Distributes the orphan across
+        /// <summary>Strategy 3: Multi-partner absorb. Distributes the orphan across
         /// up to 24 nearest partners so that every receiving partner ends at a feasible
         /// count (chosen by a small dynamic program over the partners' feasible deltas).
         /// Receivers nearest the orphan pick first, each taking the remaining orphan
@@ -977,7 +977,7 @@ namespace ObteVio
             return picked.Count >= count ? picked.Select(p => p.Clone()).ToList() : null;
         }
 
-        // P29: evaluate one alternative's resulting layout (gate (b)). Apply the
+        // Evaluate one alternative's resulting layout (gate (b)). Apply the
         // alternative's corrections and trades to clones of the section groups' panel
         // sets, then walk each group; the worst component count must be <= cap.
         // Returns false when a section group is missing from the plan.

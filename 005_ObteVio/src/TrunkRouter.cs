@@ -57,12 +57,12 @@ namespace ObteVio
         public Dictionary<int, List<Point2d>> SharedTrunkPaths { get; private set; }
 
         /// <summary>
-        /// Phase 3: Provides access to the string endpoints used in routing.
+        /// Provides access to the string endpoints used in routing.
         /// </summary>
         private List<StringEndpointData> mStringEndpoints;
 
         /// <summary>
-        /// Phase 3: Provides access to the inverter positions dictionary.
+        /// Provides access to the inverter positions dictionary.
         /// </summary>
         private Dictionary<int, Point2d> mInverterPositions;
 
@@ -80,10 +80,10 @@ namespace ObteVio
         public Point2d? UserHubPoint { get; set; }
         private List<PanelGroupMetadata> mPanelGroupMetadata;
 
-        // Phase 1: Spatial indexing
+        // Spatial indexing
         private SpatialGrid mSpatialGrid;
 
-        // Phase 1: Caching
+        // Caching
         private Dictionary<(int x, int y), int> mPanelGroupCache;
         /// <summary>
         /// The key uses long coordinates, so callers must round points consistently or equal
@@ -93,11 +93,11 @@ namespace ObteVio
 
         private bool mSpatialIndexBuilt = false;
 
-        // Phase 7: Centralized logging
+        // Centralized logging
         private StringBuilder mMasterLog;
         private StringBuilder mBranchLog;
 
-        // Phase 9: Common routing angle for consistent routing direction
+        // Common routing angle for consistent routing direction
         private double? mCommonRoutingAngle;  // Dominant angle of panel rows (or null if mixed)
         private Point2d mRoutingOrigin;       // Reference point for rotation calculations
 
@@ -444,7 +444,7 @@ namespace ObteVio
 
             System.Diagnostics.Stopwatch routingTimer = System.Diagnostics.Stopwatch.StartNew();
 
-            // Phase 7: Initialize logging infrastructure
+            // Initialize logging infrastructure
             mMasterLog = new System.Text.StringBuilder();
             LogMaster($"\n{'=',0}{'=',59}\n");
             LogMaster($"[{DateTime.Now}] ComputeRouting called ({mStringEndpoints.Count} endpoints, {mInverterPositions.Count} inverters)\n");
@@ -508,7 +508,7 @@ namespace ObteVio
             // Store hub as routing origin for consistent rotation calculations
             mRoutingOrigin = hub;
 
-            // Phase 9: Detect common routing angle
+            // Detect common routing angle
             // If all panel groups have the same/aligned angle, use world-aligned routing
             // Otherwise, rotate each trunk independently to its own local frame
             mCommonRoutingAngle = DetectCommonRoutingAngle();
@@ -611,7 +611,7 @@ namespace ObteVio
                 LogMaster($"  Single entry point: ({tapPoint.X:F1}, {tapPoint.Y:F1})\n");
                 LogMaster($"  Endpoints to connect: {endpointsInGroup.Count}\n");
 
-                // Phase 2: Build local tree structure under the tray section
+                // Build local tree structure under the tray section
                 // Group endpoints by position, compute common path + individual branches
                 Dictionary<StringEndpointData, List<Point2d>> treeBranches = BuildUnderPanelTree(tapPoint, endpointsInGroup, panelGroupId);
 
@@ -707,7 +707,7 @@ namespace ObteVio
 
             AnalyzeOverlapStatistics(solution);
 
-            // Phase 8: Generate detailed branch routing log
+            // Generate detailed branch routing log
             LogBranchRoutingSummary(solution);
 
             routingTimer.Stop();
@@ -767,7 +767,7 @@ namespace ObteVio
         /// <summary>
         /// Detect if all panel groups have a common/aligned routing angle.
         /// If so, return that angle. Otherwise, return null (mixed angles).
-        /// Phase 9: Used to determine if world-aligned routing is safe.
+        /// Used to determine if world-aligned routing is safe.
         /// </summary>
         private double? DetectCommonRoutingAngle()
         {
