@@ -1359,8 +1359,8 @@ namespace ObteVio
                     var panelList = kvp.Value;
                     try
                     {
-                        var temp = new Dictionary<string, PanelGroup>();
-                        mPanelsAngleGroupedDictionaryList.Add(temp);
+                        var groupsByAngle = new Dictionary<string, PanelGroup>();
+                        mPanelsAngleGroupedDictionaryList.Add(groupsByAngle);
                         if (blockIds.Count > 0)
                         {
                             // The panel definition is re-chosen for each cluster from the first
@@ -1380,15 +1380,15 @@ namespace ObteVio
                                 var panel = panelList[i];
                                 PumpUiIfDue(ref assignPollScalar, ref assignPollTicks, 128, 200);
                                 string angleGroupId = panelClusterKeys[i];
-                                if (!temp.ContainsKey(angleGroupId))
+                                if (!groupsByAngle.ContainsKey(angleGroupId))
                                 {
                                     var panelGroup = new PanelGroup(panel.mAngle);
                                     panelGroup.mPanels.Add(panel);
-                                    temp.Add(angleGroupId, panelGroup);
+                                    groupsByAngle.Add(angleGroupId, panelGroup);
                                 }
                                 else
                                 {
-                                    temp[angleGroupId].mPanels.Add(panel);
+                                    groupsByAngle[angleGroupId].mPanels.Add(panel);
                                 }
                             }
 
@@ -1396,9 +1396,9 @@ namespace ObteVio
                             // hold more than one independent sub-array, which angle alone
                             // cannot separate. The lattice test separates adjacent
                             // sub-arrays without re-splitting legitimate single groups.
-                            foreach (var key in temp.Keys.ToList())
+                            foreach (var key in groupsByAngle.Keys.ToList())
                             {
-                                PanelGroup cluster = temp[key];
+                                PanelGroup cluster = groupsByAngle[key];
                                 Panel sample = cluster.mPanels[0];
                                 int[] labels = LatticeSplitter.Split(
                                     cluster.mPanels.Select(p => p.mCentrePt.X).ToArray(),
@@ -1414,10 +1414,10 @@ namespace ObteVio
                                 var subGroups = new PanelGroup[sub];
                                 for (int s = 0; s < sub; s++) subGroups[s] = new PanelGroup(cluster.mRowAngle);
                                 for (int i = 0; i < labels.Length; i++) subGroups[labels[i]].mPanels.Add(cluster.mPanels[i]);
-                                temp.Remove(key);
+                                groupsByAngle.Remove(key);
                                 // Sub-group keys take a "#n" suffix, so they sort next to their
                                 // parent key in the deterministic flatten.
-                                for (int s = 0; s < sub; s++) temp.Add(key + "#" + s.ToString(System.Globalization.CultureInfo.InvariantCulture), subGroups[s]);
+                                for (int s = 0; s < sub; s++) groupsByAngle.Add(key + "#" + s.ToString(System.Globalization.CultureInfo.InvariantCulture), subGroups[s]);
                                 mWriter.WriteMessage(string.Format(System.Globalization.CultureInfo.InvariantCulture,
                                     "\n  Lattice split: {0} panels -> {1} sub-arrays (pitch {2:F1} x {3:F1})",
                                     cluster.mPanels.Count, sub, pitchX, pitchY));

@@ -83,14 +83,14 @@ namespace ObteVio
             int angle = 0;
 
             // Proccess Polygon, Get total Anglular Delta based on Boundy approach with additional steps if an edge line intersects the +X axis.
-            int num = polygon.Count;
+            int vertexCount = polygon.Count;
 
-            for (int i = 0; i < num; i++)
+            for (int i = 0; i < vertexCount; i++)
             {
                 UV cur_pos = polygon[i];
                 // The last vertex links back to the first, so the ring is treated as closed
                 // whether or not the first vertex is repeated.
-                UV next_pos = polygon[i + 1 < num ? i + 1 : 0]; // Next Vertex Or First Vertex when at the end of the vertex list.
+                UV next_pos = polygon[i + 1 < vertexCount ? i + 1 : 0]; // Next Vertex Or First Vertex when at the end of the vertex list.
 
                 int next_quadrant = GetQuadrant(next_pos, point);
 

@@ -185,19 +185,19 @@ public static class PolylineExtensions
     {
         // Vertices are welded first, then collinear edges merged. For 0,0→4,0→4,2→0,2→0,2 the
         // duplicate 0,2 is dropped, leaving four sides.
-        var num = polyline.NumberOfVertices;
-        if (num < 3)
+        var vertexCount = polyline.NumberOfVertices;
+        if (vertexCount < 3)
             return null;
 
         // Only segments before the last vertex are checked here, because the closing segment's
         // type is checked by the caller when needed.
-        for (var i = 0; i < num - 1; i++)
+        for (var i = 0; i < vertexCount - 1; i++)
             if (polyline.GetSegmentType(i) == SegmentType.Arc)
                 return null;
 
         var verts = new List<Point2d>();
         verts.Add(polyline.GetPoint2dAt(0));
-        for (var i = 1; i < num; i++)
+        for (var i = 1; i < vertexCount; i++)
         {
             var v = polyline.GetPoint2dAt(i);
             var last = verts[verts.Count - 1];

@@ -329,11 +329,11 @@ namespace ObteVio
                         trunkPath = trunkPathsByEntryPoint[panelGroupId];
                     }
 
-                    long pgStart2 = stopwatch.ElapsedMilliseconds; // PERF
+                    long treeBuildStart = stopwatch.ElapsedMilliseconds; // PERF
                     var underPanelBranchPathForEndpoint = BuildUnderPanelTree(entryPoint, panelGroup, panelGroupId);
-                    long pgStart = stopwatch.ElapsedMilliseconds; // PERF
-                    if (pgStart - pgStart2 > 50)  // Only log if >50ms
-                        LogMaster($"  [T+{pgStart - setupStart}ms] BuildUnderPanelTree PG{panelGroupId}: {pgStart-pgStart2}ms ({panelGroup.Count} endpoints)\n");
+                    long treeBuildEnd = stopwatch.ElapsedMilliseconds; // PERF
+                    if (treeBuildEnd - treeBuildStart > 50)  // Only log if >50ms
+                        LogMaster($"  [T+{treeBuildEnd - setupStart}ms] BuildUnderPanelTree PG{panelGroupId}: {treeBuildEnd-treeBuildStart}ms ({panelGroup.Count} endpoints)\n");
 
 
 
