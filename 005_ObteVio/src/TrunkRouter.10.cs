@@ -597,8 +597,7 @@ namespace ObteVio
         return (closestPt, edgeIndex, param);
       }
 
-      var closestPoint = rayCrossings.OrderBy(x => x.point.GetDistanceTo(entryPoint)).First();
-      return closestPoint;
+      return rayCrossings.OrderBy(x => x.point.GetDistanceTo(entryPoint)).First();
     }
 
     private Point2d? LineSegmentIntersection(Point2d a1, Point2d a2, Point2d b1, Point2d b2)
