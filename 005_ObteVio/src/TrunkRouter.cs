@@ -105,7 +105,7 @@ namespace ObteVio
         /// Defaults to the same 24 units as LOOP_PROXIMITY_TOLERANCE, which the setter also uses as
         /// its fallback.
         /// </summary>
-        private double mCornerBuffer = 24.0;
+        private double mCornerBuffer = LOOP_PROXIMITY_TOLERANCE;
 
         /// <summary>
         /// When true, all string endpoints are routed individually to their nearest
