@@ -316,7 +316,6 @@ namespace ObteVio
                                             int panelsPerString, double panelW, double panelH,
                                             int maxComponentsPerGroup, Action<string> log, List<string> applied)
         {
-            int panelsPerString2 = panelsPerString;
             // Enumerate ALL feasibility-preserving (partner, delta) pairs, then sort by
             // smallest |delta| (minimal motion preference), then by weighted distance.
             var candidates = new List<(AutoFillSimulator.SimGroup Partner, int Delta, double Dist)>();
@@ -327,7 +326,7 @@ namespace ObteVio
                 // Trade sizes range over plus or minus two strings. For example, with 10 panels
                 // per string, delta runs from -20 to 20. Positive means the orphan gives panels
                 // and negative means it receives them.
-                int maxD = panelsPerString2 * 2;
+                int maxD = panelsPerString * 2;
                 for (int d = -maxD; d <= maxD; d++)
                 {
                     if (d == 0) continue;
@@ -336,8 +335,8 @@ namespace ObteVio
                     // A side may end at exactly zero, which empties it. Any positive post-count
                     // must be feasible.
                     if (orphanPost < 0 || partnerPost < 0) continue;
-                    if (orphanPost > 0 && !PanelGroupTradeCalculator.IsFeasibleCount(panelsPerString2, orphanPost)) continue;
-                    if (partnerPost > 0 && !PanelGroupTradeCalculator.IsFeasibleCount(panelsPerString2, partnerPost)) continue;
+                    if (orphanPost > 0 && !PanelGroupTradeCalculator.IsFeasibleCount(panelsPerString, orphanPost)) continue;
+                    if (partnerPost > 0 && !PanelGroupTradeCalculator.IsFeasibleCount(panelsPerString, partnerPost)) continue;
 
                     double ddx = p.CentroidX - orphan.CentroidX;
                     double ddy = p.CentroidY - orphan.CentroidY;
@@ -367,7 +366,7 @@ namespace ObteVio
                 // The partner's pre-components are computed only when its candidate is reached,
                 // since the walk is costly.
                 int partnerPreCompTentative = partner.CurrentPanels.Count >= 2
-                    ? ZigzagReachabilityChecker.Walk(partner.CurrentPanels, panelsPerString2, panelW, panelH).ConnectedComponents
+                    ? ZigzagReachabilityChecker.Walk(partner.CurrentPanels, panelsPerString, panelW, panelH).ConnectedComponents
                     : 1;
                 // Backward-compat rule (productive trade): allow fragmented post-state
                 // as long as it does not EXCEED what the group already had before the trade
@@ -419,9 +418,9 @@ namespace ObteVio
                         .Select(p => p.Clone()).ToList();
                     var postReceiver = receiver.CurrentPanels.Concat(subset).Select(p => p.Clone()).ToList();
                     int pDonorComp = postDonor.Count >= 2
-                        ? ZigzagReachabilityChecker.Walk(postDonor, panelsPerString2, panelW, panelH).ConnectedComponents : 1;
+                        ? ZigzagReachabilityChecker.Walk(postDonor, panelsPerString, panelW, panelH).ConnectedComponents : 1;
                     int pRecvComp = postReceiver.Count >= 2
-                        ? ZigzagReachabilityChecker.Walk(postReceiver, panelsPerString2, panelW, panelH).ConnectedComponents : 1;
+                        ? ZigzagReachabilityChecker.Walk(postReceiver, panelsPerString, panelW, panelH).ConnectedComponents : 1;
 
                     // Reference comparison decides which cap applies to the donor and which to the
                     // receiver.
@@ -681,7 +680,6 @@ namespace ObteVio
                                                   double panelW, double panelH,
                                                   Action<string> log, List<string> applied)
         {
-            int panelsPerString2 = panelsPerString;
             int orphanSize = orphan.CurrentCount;
             // An empty orphan has nothing to distribute.
             if (orphanSize <= 0) return false;
@@ -711,7 +709,7 @@ namespace ObteVio
                 for (int delta = 1; delta <= orphanSize; delta++)
                 {
                     int post = p.CurrentCount + delta;
-                    if (PanelGroupTradeCalculator.IsFeasibleCount(panelsPerString2, post))
+                    if (PanelGroupTradeCalculator.IsFeasibleCount(panelsPerString, post))
                         opts.Add(delta);
                 }
                 postOptions.Add(opts);
