@@ -54,12 +54,12 @@ namespace ObteVio
             {
                 if (visited.Contains(start)) continue;
                 components++;
-                var stack = new Queue<(int, int)>();
-                stack.Enqueue(start);
+                var queue = new Queue<(int, int)>();
+                queue.Enqueue(start);
                 visited.Add(start);
-                while (stack.Count > 0)
+                while (queue.Count > 0)
                 {
-                    var cur = stack.Dequeue();
+                    var cur = queue.Dequeue();
                     int ca = cur.Item1, cb = cur.Item2;
                     foreach (var d in dirs)
                     {
@@ -67,7 +67,7 @@ namespace ObteVio
                         if (!grid.ContainsKey(nb)) continue;
                         if (visited.Contains(nb)) continue;
                         visited.Add(nb);
-                        stack.Enqueue(nb);
+                        queue.Enqueue(nb);
                     }
                 }
             }
