@@ -113,7 +113,7 @@ namespace ObteVio
             _applicator = new SectionApplicator();
         }
 
-        /// <summary>P29: pre-pass that auto-applies "MinJumpers" to every section
+        /// <summary>Pre-pass that auto-applies "MinJumpers" to every section
         /// that has at least one infeasible group, subject to two strict gates:
         ///   (a) section-scope guarantee — MinJumpers must not leave any group in
         ///       its post-counts at an infeasible count.
@@ -215,7 +215,7 @@ namespace ObteVio
             return auto;
         }
 
-        /// <summary>P29: post-pass that handles orphan infeasibles — groups still
+        /// <summary>Post-pass that handles orphan infeasibles — groups still
         /// non-[2N-1] after Apply() that are not part of an overridden section.
         /// Each orphan tries, in order: partial trade (subset move with a partner),
         /// full absorb into one partner, multi-partner absorb, and finally a
@@ -309,14 +309,13 @@ namespace ObteVio
             return auto;
         }
 
-        /// <summary>P29 strategy 1: Partial trade. Both post counts must be feasible
+        /// <summary>Strategy 1: Partial trade. Both post counts must be feasible
         /// (or zero), and each side's post-trade component count must not exceed
         /// max(cap, its pre-trade component count).</summary>
         private static bool TryPartialTrade(AutoFillSimulator.SimGroup orphan, int orphanPreComp,
                                             int panelsPerString, double panelW, double panelH,
                                             int maxComponentsPerGroup, Action<string> log, List<string> applied)
         {
-            int panelsPerString2 = panelsPerString;
             // Enumerate ALL feasibility-preserving (partner, delta) pairs, then sort by
             // smallest |delta| (minimal motion preference), then by weighted distance.
             var candidates = new List<(AutoFillSimulator.SimGroup Partner, int Delta, double Dist)>();
@@ -327,7 +326,7 @@ namespace ObteVio
                 // Trade sizes range over plus or minus two strings. For example, with 10 panels
                 // per string, delta runs from -20 to 20. Positive means the orphan gives panels
                 // and negative means it receives them.
-                int maxD = panelsPerString2 * 2;
+                int maxD = panelsPerString * 2;
                 for (int d = -maxD; d <= maxD; d++)
                 {
                     if (d == 0) continue;
@@ -336,8 +335,8 @@ namespace ObteVio
                     // A side may end at exactly zero, which empties it. Any positive post-count
                     // must be feasible.
                     if (orphanPost < 0 || partnerPost < 0) continue;
-                    if (orphanPost > 0 && !PanelGroupTradeCalculator.IsFeasibleCount(panelsPerString2, orphanPost)) continue;
-                    if (partnerPost > 0 && !PanelGroupTradeCalculator.IsFeasibleCount(panelsPerString2, partnerPost)) continue;
+                    if (orphanPost > 0 && !PanelGroupTradeCalculator.IsFeasibleCount(panelsPerString, orphanPost)) continue;
+                    if (partnerPost > 0 && !PanelGroupTradeCalculator.IsFeasibleCount(panelsPerString, partnerPost)) continue;
 
                     double ddx = p.CentroidX - orphan.CentroidX;
                     double ddy = p.CentroidY - orphan.CentroidY;
@@ -367,9 +366,9 @@ namespace ObteVio
                 // The partner's pre-components are computed only when its candidate is reached,
                 // since the walk is costly.
                 int partnerPreCompTentative = partner.CurrentPanels.Count >= 2
-                    ? ZigzagReachabilityChecker.Walk(partner.CurrentPanels, panelsPerString2, panelW, panelH).ConnectedComponents
+                    ? ZigzagReachabilityChecker.Walk(partner.CurrentPanels, panelsPerString, panelW, panelH).ConnectedComponents
                     : 1;
-                // Backward-compat rule (P22 productive trade): allow fragmented post-state
+                // Backward-compat rule (productive trade): allow fragmented post-state
                 // as long as it does not EXCEED what the group already had before the trade
                 // or the cap, whichever is larger.
                 int orphanMaxAllowed = Math.Max(orphanPreComp, maxComponentsPerGroup);
@@ -419,9 +418,9 @@ namespace ObteVio
                         .Select(p => p.Clone()).ToList();
                     var postReceiver = receiver.CurrentPanels.Concat(subset).Select(p => p.Clone()).ToList();
                     int pDonorComp = postDonor.Count >= 2
-                        ? ZigzagReachabilityChecker.Walk(postDonor, panelsPerString2, panelW, panelH).ConnectedComponents : 1;
+                        ? ZigzagReachabilityChecker.Walk(postDonor, panelsPerString, panelW, panelH).ConnectedComponents : 1;
                     int pRecvComp = postReceiver.Count >= 2
-                        ? ZigzagReachabilityChecker.Walk(postReceiver, panelsPerString2, panelW, panelH).ConnectedComponents : 1;
+                        ? ZigzagReachabilityChecker.Walk(postReceiver, panelsPerString, panelW, panelH).ConnectedComponents : 1;
 
                     // Reference comparison decides which cap applies to the donor and which to the
                     // receiver.
@@ -516,7 +515,7 @@ namespace ObteVio
             return false;
         }
 
-        /// <summary>P29 strategy 2: Full-absorb. Orphan moves whole into a
+        /// <summary>Strategy 2: Full-absorb. Orphan moves whole into a
         /// feasibility-preserving partner. Post-absorb components MUST not exceed
         /// max(partner pre-comp, cap) (same W14 backward-compatibility rule).
         /// Used as a fallback when no clean partial trade exists.</summary>
@@ -606,7 +605,7 @@ namespace ObteVio
             return true;
         }
 
-        /// <summary>P29 strategy 4 (reluctant fallback): partner whose SUM count is feasible
+        /// <summary>Strategy 4 (reluctant fallback): partner whose SUM count is feasible
         /// in panelsPerString, regardless of components. Used as the last resort when
         /// strategies 1-3 all refused; reported explicitly to the log so the engineer knows
         /// the group may have fragmented and requires manual review.</summary>
@@ -672,7 +671,7 @@ namespace ObteVio
             return true;
         }
 
-        /// <summary>P29 strategy 3: Multi-partner absorb. Distributes the orphan across
+        /// <summary>Strategy 3: Multi-partner absorb. Distributes the orphan across
         /// up to 24 nearest partners so that every receiving partner ends at a feasible
         /// count (chosen by a small dynamic program over the partners' feasible deltas).
         /// Receivers nearest the orphan pick first, each taking the remaining orphan
@@ -681,7 +680,6 @@ namespace ObteVio
                                                   double panelW, double panelH,
                                                   Action<string> log, List<string> applied)
         {
-            int panelsPerString2 = panelsPerString;
             int orphanSize = orphan.CurrentCount;
             // An empty orphan has nothing to distribute.
             if (orphanSize <= 0) return false;
@@ -711,7 +709,7 @@ namespace ObteVio
                 for (int delta = 1; delta <= orphanSize; delta++)
                 {
                     int post = p.CurrentCount + delta;
-                    if (PanelGroupTradeCalculator.IsFeasibleCount(panelsPerString2, post))
+                    if (PanelGroupTradeCalculator.IsFeasibleCount(panelsPerString, post))
                         opts.Add(delta);
                 }
                 postOptions.Add(opts);
@@ -977,7 +975,7 @@ namespace ObteVio
             return picked.Count >= count ? picked.Select(p => p.Clone()).ToList() : null;
         }
 
-        // P29: evaluate one alternative's resulting layout (gate (b)). Apply the
+        // Evaluate one alternative's resulting layout (gate (b)). Apply the
         // alternative's corrections and trades to clones of the section groups' panel
         // sets, then walk each group; the worst component count must be <= cap.
         // Returns false when a section group is missing from the plan.
