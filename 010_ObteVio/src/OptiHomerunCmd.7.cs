@@ -425,7 +425,7 @@ namespace ObteVio {
         /// <summary>
         /// Same result as SelectDcWireGauge for the given length.
         /// </summary>
-        private string csl(double length) {
+        private string DcGaugeForLength(double length) {
             return SelectDcWireGauge(length);
         }
     }
