@@ -44,27 +44,27 @@ namespace ObteVio
             System.Net.ServicePointManager.DefaultConnectionLimit = 75;
             List<int> stringCounts = jsonStrings.Select(new Func<string, int>(GetStringCountFromJson)).ToList();
             int totalStrings = stringCounts.Sum();
-            List<List<int>> list = new List<List<int>>();
-            List<int> list2 = new List<int>();
-            int num2 = 0;
+            List<List<int>> batches = new List<List<int>>();
+            List<int> currentBatch = new List<int>();
+            int currentBatchStrings = 0;
             for (int i = 0; i < jsonStrings.Count; i++)
             {
                 // A piece joins the current batch only while the batch stays at or under 100
                 // strings. A piece over 100 on its own still gets a batch, because the Count check
                 // never splits off an empty batch. For example, counts 60, 50 and 30 give batches
                 // [0] and [1, 2].
-                if (num2 + stringCounts[i] > 100 && list2.Count > 0)
+                if (currentBatchStrings + stringCounts[i] > 100 && currentBatch.Count > 0)
                 {
-                    list.Add(list2);
-                    list2 = new List<int>();
-                    num2 = 0;
+                    batches.Add(currentBatch);
+                    currentBatch = new List<int>();
+                    currentBatchStrings = 0;
                 }
-                list2.Add(i);
-                num2 += stringCounts[i];
+                currentBatch.Add(i);
+                currentBatchStrings += stringCounts[i];
             }
-            if (list2.Count > 0)
+            if (currentBatch.Count > 0)
             {
-                list.Add(list2);
+                batches.Add(currentBatch);
             }
             // A cancellable caller already has a progress display open, so it is restarted rather
             // than opened. Only the non-cancellable path owns the display and closes it once all
@@ -72,11 +72,11 @@ namespace ObteVio
             if (cancellationToken.CanBeCanceled)
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                ProgressHelper.RestartDeterminate($"Processing {jsonStrings.Count} pieces ({totalStrings} strings) in {list.Count} batch(es)", totalStrings, null);
+                ProgressHelper.RestartDeterminate($"Processing {jsonStrings.Count} pieces ({totalStrings} strings) in {batches.Count} batch(es)", totalStrings, null);
             }
             else
             {
-                ProgressHelper.ShowDeterminate("Solve", $"Processing {jsonStrings.Count} pieces ({totalStrings} strings) in {list.Count} batch(es)", totalStrings, false);
+                ProgressHelper.ShowDeterminate("Solve", $"Processing {jsonStrings.Count} pieces ({totalStrings} strings) in {batches.Count} batch(es)", totalStrings, false);
             }
             // Slots are written by piece index, not by completion order, so the results line up
             // with the input pieces.
@@ -88,11 +88,11 @@ namespace ObteVio
             try
             {
                 int batchIdx = 0;
-                while (batchIdx < list.Count)
+                while (batchIdx < batches.Count)
                 {
-                    List<int> batch = list[batchIdx];
+                    List<int> batch = batches[batchIdx];
                     int batchStrings = batch.Sum((Func<int, int>)(i => stringCounts[i]));
-                    ProgressHelper.UpdateProgress($"Batch {batchIdx + 1}/{list.Count}: {batch.Count} pieces ({batchStrings} strings)", stringsProcessed, totalStrings);
+                    ProgressHelper.UpdateProgress($"Batch {batchIdx + 1}/{batches.Count}: {batch.Count} pieces ({batchStrings} strings)", stringsProcessed, totalStrings);
                     // All pieces of one batch are posted together and gathered before the next
                     // batch starts. Batches therefore run one after another, and pieces inside a
                     // batch run in parallel.
@@ -177,7 +177,7 @@ namespace ObteVio
                     // Progress moves forward by the batch's full string total, including pieces
                     // that were skipped, so the bar reaches totalStrings at the end.
                     stringsProcessed += batchStrings;
-                    ProgressHelper.UpdateProgress($"Processed {stringsProcessed}/{totalStrings} strings ({batchIdx + 1}/{list.Count} batches)", stringsProcessed, totalStrings);
+                    ProgressHelper.UpdateProgress($"Processed {stringsProcessed}/{totalStrings} strings ({batchIdx + 1}/{batches.Count} batches)", stringsProcessed, totalStrings);
                     batchIdx++;
                 }
             }

@@ -164,13 +164,13 @@ namespace ObteVio
             if (points.Count > requestedCount)
             {
                 List<BranchCmd.InverterPlacementPoint> placementPoints = points.Take<BranchCmd.InverterPlacementPoint>(requestedCount).ToList<BranchCmd.InverterPlacementPoint>();
-                foreach (BranchCmd.InverterPlacementPoint point1 in points.Skip<BranchCmd.InverterPlacementPoint>(requestedCount).ToList<BranchCmd.InverterPlacementPoint>())
+                foreach (BranchCmd.InverterPlacementPoint extraPoint in points.Skip<BranchCmd.InverterPlacementPoint>(requestedCount).ToList<BranchCmd.InverterPlacementPoint>())
                 {
-                    foreach (Dictionary<string, string> dictionary in point1.Strings)
+                    foreach (Dictionary<string, string> dictionary in extraPoint.Strings)
                     {
                         // The nearest point is looked up again for every string, so each addition
                         // counts against that point's capacity for the next one.
-                        BranchCmd.InverterPlacementPoint placementPoint = placementPoints[this.FindNearestPlacementPoint(placementPoints, point1.Position, stringsPerInverter, true)];
+                        BranchCmd.InverterPlacementPoint placementPoint = placementPoints[this.FindNearestPlacementPoint(placementPoints, extraPoint.Position, stringsPerInverter, true)];
                         placementPoint.Strings.Add(dictionary);
                     }
                 }
@@ -374,28 +374,28 @@ namespace ObteVio
           int capacity,
           bool preferCapacity)
         {
-            int index1 = 0;
-            double num1 = double.MaxValue;
-            int index2 = 0;
-            double num2 = double.MaxValue;
-            int num3 = Math.Max(1, capacity);
-            for (int index3 = 0; index3 < points.Count; ++index3)
+            int nearestWithRoomIndex = 0;
+            double nearestWithRoomDistSq = double.MaxValue;
+            int nearestIndex = 0;
+            double nearestDistSq = double.MaxValue;
+            int effectiveCapacity = Math.Max(1, capacity);
+            for (int index = 0; index < points.Count; ++index)
             {
-                double num4 = target.X - points[index3].Position.X;
-                double num5 = target.Y - points[index3].Position.Y;
-                double num6 = num4 * num4 + num5 * num5;
-                if (num6 < num2)
+                double dx = target.X - points[index].Position.X;
+                double dy = target.Y - points[index].Position.Y;
+                double distSq = dx * dx + dy * dy;
+                if (distSq < nearestDistSq)
                 {
-                    num2 = num6;
-                    index2 = index3;
+                    nearestDistSq = distSq;
+                    nearestIndex = index;
                 }
-                if ((!preferCapacity || points[index3].Strings.Count < num3) && num6 < num1)
+                if ((!preferCapacity || points[index].Strings.Count < effectiveCapacity) && distSq < nearestWithRoomDistSq)
                 {
-                    num1 = num6;
-                    index1 = index3;
+                    nearestWithRoomDistSq = distSq;
+                    nearestWithRoomIndex = index;
                 }
             }
-            return num1 < double.MaxValue ? index1 : index2;
+            return nearestWithRoomDistSq < double.MaxValue ? nearestWithRoomIndex : nearestIndex;
         }
 
         /// <summary>
@@ -414,26 +414,26 @@ namespace ObteVio
                 int count = outline.Count;
                 if (count >= 3)
                 {
-                    int num1 = 0;
-                    int index1 = 0;
-                    int index2 = count - 1;
-                    while (index1 < count)
+                    int crossings = 0;
+                    int index = 0;
+                    int previousIndex = count - 1;
+                    while (index < count)
                     {
-                        Point2d point2d1 = outline[index1];
-                        Point2d point2d2 = outline[index2];
+                        Point2d current = outline[index];
+                        Point2d previous = outline[previousIndex];
                         // The strict comparison skips horizontal edges, so the division below
                         // never has a zero denominator.
-                        if (point2d1.Y > py != point2d2.Y > py)
+                        if (current.Y > py != previous.Y > py)
                         {
-                            double num2 = (point2d2.X - point2d1.X) * (py - point2d1.Y) / (point2d2.Y - point2d1.Y) + point2d1.X;
-                            if (px < num2)
-                                ++num1;
+                            double crossingX = (previous.X - current.X) * (py - current.Y) / (previous.Y - current.Y) + current.X;
+                            if (px < crossingX)
+                                ++crossings;
                         }
-                        // index2 trails index1, starting at the last vertex, so the closing edge
+                        // previousIndex trails index, starting at the last vertex, so the closing edge
                         // from last to first is tested too.
-                        index2 = index1++;
+                        previousIndex = index++;
                     }
-                    if ((num1 & 1) == 1)
+                    if ((crossings & 1) == 1)
                         return true;
                 }
             }
@@ -452,23 +452,23 @@ namespace ObteVio
         {
             StringHomeRunCmd stringHomeCmd = new StringHomeRunCmd(false);
             JObject bodyObject = JObject.Parse(stringHomeCmd.GetStringData(unassignedStrings));
-            JArray jarray1 = new JArray();
+            JArray centroids = new JArray();
             foreach (Inverter inverter in inverters.OrderBy<Inverter, int>((Inverter i) => i.mNumber))
             {
-                int num = this.GetStringsPerInverter(inverter.mNumber) - inverter.mStrings.Count;
-                if (num < 0)
-                    num = 0;
-                JArray jarray2 = jarray1;
-                JObject jobject1 = new JObject();
-                jobject1["id"] = (JToken)inverter.mNumber;
-                JObject jobject2 = new JObject();
-                jobject2["x"] = (JToken)inverter.mInsertPt.X;
-                jobject2["y"] = (JToken)inverter.mInsertPt.Y;
-                jobject1["position"] = (JToken)jobject2;
-                jobject1["capacity"] = (JToken)num;
-                jarray2.Add((JToken)jobject1);
+                int capacity = this.GetStringsPerInverter(inverter.mNumber) - inverter.mStrings.Count;
+                if (capacity < 0)
+                    capacity = 0;
+                JArray centroidsArray = centroids;
+                JObject centroid = new JObject();
+                centroid["id"] = (JToken)inverter.mNumber;
+                JObject position = new JObject();
+                position["x"] = (JToken)inverter.mInsertPt.X;
+                position["y"] = (JToken)inverter.mInsertPt.Y;
+                centroid["position"] = (JToken)position;
+                centroid["capacity"] = (JToken)capacity;
+                centroidsArray.Add((JToken)centroid);
             }
-            bodyObject["fixed_centroids"] = (JToken)jarray1;
+            bodyObject["fixed_centroids"] = (JToken)centroids;
             return bodyObject.ToString();
         }
 
@@ -541,69 +541,69 @@ namespace ObteVio
                     return;
                 // Anything other than Manual, including Enter with no keyword, runs the automatic
                 // assignment.
-                bool flag = keywordPromptResult.StringResult != "Manual";
+                bool autoAssign = keywordPromptResult.StringResult != "Manual";
                 // Saved assignments map combiner box number to inverter number, and they are
                 // updated in place rather than rebuilt.
                 Dictionary<int, int> collectorAssignments = this.mDrawingProperties.Default.L1ToL2Assignments ?? new Dictionary<int, int>();
-                int num1 = this.mSettings.L1CollectorsPerL2;
+                int maxPerInverter = this.mSettings.L1CollectorsPerL2;
                 // Counts how many combiner boxes each inverter already holds, taken from the saved
                 // assignments.
-                Dictionary<int, int> dictionary1 = new Dictionary<int, int>();
-                foreach (int num2 in collectorAssignments.Values)
+                Dictionary<int, int> assignedCounts = new Dictionary<int, int>();
+                foreach (int assignedL2Number in collectorAssignments.Values)
                 {
-                    int targetL2CollectorNumber = num2;
-                    if (!dictionary1.ContainsKey(targetL2CollectorNumber))
-                        dictionary1[targetL2CollectorNumber] = 0;
-                    Dictionary<int, int> dictionary2 = dictionary1;
+                    int targetL2CollectorNumber = assignedL2Number;
+                    if (!assignedCounts.ContainsKey(targetL2CollectorNumber))
+                        assignedCounts[targetL2CollectorNumber] = 0;
+                    Dictionary<int, int> counts = assignedCounts;
                     int index = targetL2CollectorNumber;
-                    int num3 = dictionary2[index];
-                    dictionary2[index] = num3 + 1;
+                    int count = counts[index];
+                    counts[index] = count + 1;
                 }
-                if (flag)
+                if (autoAssign)
                 {
                     // Boxes are handled in list order, so earlier boxes get first pick of nearby
                     // inverters. A box for which every inverter is full keeps any earlier
                     // assignment and prints nothing.
                     foreach (Inverter gInverter in App.gInverterList)
                     {
-                        double num3 = double.MaxValue;
+                        double nearestDistance = double.MaxValue;
                         Inverter inverter = (Inverter)null;
                         foreach (Inverter gL2Collector in App.gL2CollectorList)
                         {
                             // An L1CollectorsPerL2 of zero or less means no per-inverter limit.
-                            if (num1 > 0)
+                            if (maxPerInverter > 0)
                             {
-                                int num4;
-                                if ((dictionary1.TryGetValue(gL2Collector.mNumber, out num4) ? num4 : 0) >= num1)
+                                int heldCount;
+                                if ((assignedCounts.TryGetValue(gL2Collector.mNumber, out heldCount) ? heldCount : 0) >= maxPerInverter)
                                     continue;
                             }
                             double distanceTo = gInverter.mInsertPt.GetDistanceTo(gL2Collector.mInsertPt);
-                            if (distanceTo < num3)
+                            if (distanceTo < nearestDistance)
                             {
-                                num3 = distanceTo;
+                                nearestDistance = distanceTo;
                                 inverter = gL2Collector;
                             }
                         }
                         if (inverter != null)
                         {
-                            int num4;
+                            int previousL2Number;
                             // The count of the previous inverter is lowered before the new one is
                             // raised, so a reassigned box is never counted twice.
-                            if (collectorAssignments.TryGetValue(gInverter.mNumber, out num4) && dictionary1.ContainsKey(num4) && dictionary1[num4] > 0)
+                            if (collectorAssignments.TryGetValue(gInverter.mNumber, out previousL2Number) && assignedCounts.ContainsKey(previousL2Number) && assignedCounts[previousL2Number] > 0)
                             {
-                                Dictionary<int, int> dictionary2 = dictionary1;
-                                int index = num4;
-                                int num7 = dictionary2[index];
-                                dictionary2[index] = num7 - 1;
+                                Dictionary<int, int> previousCounts = assignedCounts;
+                                int index = previousL2Number;
+                                int previousCount = previousCounts[index];
+                                previousCounts[index] = previousCount - 1;
                             }
                             collectorAssignments[gInverter.mNumber] = inverter.mNumber;
-                            if (!dictionary1.ContainsKey(inverter.mNumber))
-                                dictionary1[inverter.mNumber] = 0;
-                            Dictionary<int, int> dictionary3 = dictionary1;
+                            if (!assignedCounts.ContainsKey(inverter.mNumber))
+                                assignedCounts[inverter.mNumber] = 0;
+                            Dictionary<int, int> counts = assignedCounts;
                             int mNumber = inverter.mNumber;
-                            int num8 = dictionary3[mNumber];
-                            dictionary3[mNumber] = num8 + 1;
-                            this.mWriter.WriteMessage($"\nCombiner box {gInverter.mNumber} → Inverter {inverter.mNumber} (dist: {num3:F0})");
+                            int count = counts[mNumber];
+                            counts[mNumber] = count + 1;
+                            this.mWriter.WriteMessage($"\nCombiner box {gInverter.mNumber} → Inverter {inverter.mNumber} (dist: {nearestDistance:F0})");
                         }
                     }
                 }

@@ -181,18 +181,18 @@ public class StepView : UserControl
 			text = text + "\r\n\r\n───\r\n\r\nIn a real project:\r\n" + NormalizeLineEndings(module.RealWorldContext);
 		}
 		_explanationBox.Text = text;
-		bool flag = !string.IsNullOrEmpty(step.DetailedHelp);
-		_detailsBox.Text = (flag ? NormalizeLineEndings(step.DetailedHelp) : "");
+		bool hasDetails = !string.IsNullOrEmpty(step.DetailedHelp);
+		_detailsBox.Text = (hasDetails ? NormalizeLineEndings(step.DetailedHelp) : "");
 		_detailsBox.Visible = false;
 		_detailsToggle.Text = "More details...";
-		_detailsToggle.Visible = flag;
+		_detailsToggle.Visible = hasDetails;
 		_primaryButton.Text = step.PrimaryButtonLabel ?? "Continue";
 		_primaryButton.Visible = true;
 		// The secondary button shows when the step asks for it or when the step type is Optional.
 		// An Optional step with no button of its own is labelled "Skip".
-		bool flag2 = step.ShowSecondaryButton || (stepType == DemoStepType.Optional && !step.ShowSecondaryButton);
+		bool showSecondary = step.ShowSecondaryButton || (stepType == DemoStepType.Optional && !step.ShowSecondaryButton);
 		_secondaryButton.Text = ((stepType == DemoStepType.Optional && !step.ShowSecondaryButton) ? "Skip" : (step.SecondaryButtonLabel ?? "Skip"));
-		_secondaryButton.Visible = flag2;
+		_secondaryButton.Visible = showSecondary;
 		LayoutControls();
 	}
 
@@ -206,46 +206,46 @@ public class StepView : UserControl
 	{
 		int width = base.ClientSize.Width;
 		int height = base.ClientSize.Height;
-		int num = 20;
-		int num2 = width - num * 2;
+		int margin = 20;
+		int contentWidth = width - margin * 2;
 		// Capping the width makes a long title wrap, so _titleLabel.Bottom includes the wrapped
 		// lines before the explanation is placed below it.
-		_titleLabel.MaximumSize = new Size(num2, 0);
-		int num3 = _titleLabel.Bottom + 8;
-		int num4 = 56;
-		int num5 = 0;
+		_titleLabel.MaximumSize = new Size(contentWidth, 0);
+		int explanationTop = _titleLabel.Bottom + 8;
+		int buttonAreaHeight = 56;
+		int detailsHeight = 0;
 		if (_detailsToggle.Visible)
 		{
-			num5 += 24;
+			detailsHeight += 24;
 			if (_detailsBox.Visible)
 			{
-				num5 += 80;
+				detailsHeight += 80;
 			}
 		}
-		int num6 = height - num3 - num4 - num5 - 12;
-		num6 = Math.Max(num6, 60);
-		_explanationBox.Location = new Point(num, num3);
-		_explanationBox.Size = new Size(num2, num6);
-		int num7 = _explanationBox.Bottom + 4;
+		int explanationHeight = height - explanationTop - buttonAreaHeight - detailsHeight - 12;
+		explanationHeight = Math.Max(explanationHeight, 60);
+		_explanationBox.Location = new Point(margin, explanationTop);
+		_explanationBox.Size = new Size(contentWidth, explanationHeight);
+		int nextTop = _explanationBox.Bottom + 4;
 		if (_detailsToggle.Visible)
 		{
-			_detailsToggle.Location = new Point(num, num7);
-			num7 += 22;
+			_detailsToggle.Location = new Point(margin, nextTop);
+			nextTop += 22;
 			if (_detailsBox.Visible)
 			{
-				_detailsBox.Location = new Point(num, num7);
-				_detailsBox.Size = new Size(num2, 76);
-				num7 += 80;
+				_detailsBox.Location = new Point(margin, nextTop);
+				_detailsBox.Size = new Size(contentWidth, 76);
+				nextTop += 80;
 			}
 		}
 		// Buttons sit 48 px above the bottom, right-aligned. The secondary button sits 10 px left
 		// of the primary one.
-		int num8 = height - 48;
-		_primaryButton.Width = Math.Min(220, num2);
-		_primaryButton.Location = new Point(width - num - _primaryButton.Width, num8);
+		int buttonTop = height - 48;
+		_primaryButton.Width = Math.Min(220, contentWidth);
+		_primaryButton.Location = new Point(width - margin - _primaryButton.Width, buttonTop);
 		if (_secondaryButton.Visible)
 		{
-			_secondaryButton.Location = new Point(_primaryButton.Left - _secondaryButton.Width - 10, num8);
+			_secondaryButton.Location = new Point(_primaryButton.Left - _secondaryButton.Width - 10, buttonTop);
 		}
 	}
 

@@ -141,25 +141,25 @@ public class WarningCard : UserControl
 		{
 			return;
 		}
-		int num = Math.Max(base.Width - 24, 80);
-		if (num < 80)
+		int wrapWidth = Math.Max(base.Width - 24, 80);
+		if (wrapWidth < 80)
 		{
-			num = 300;
+			wrapWidth = 300;
 		}
-		_messageLabel.MaximumSize = new Size(num, 0);
+		_messageLabel.MaximumSize = new Size(wrapWidth, 0);
 		_messageLabel.AutoSize = true;
-		int val;
+		int textHeight;
 		// Without a window handle, the text is measured with TextRenderer at the same wrap width
 		// instead of PreferredHeight.
 		if (base.IsHandleCreated)
 		{
-			val = _messageLabel.PreferredHeight;
+			textHeight = _messageLabel.PreferredHeight;
 		}
 		else
 		{
-			Size proposedSize = new Size(num, int.MaxValue);
-			val = TextRenderer.MeasureText(_messageLabel.Text, _messageLabel.Font, proposedSize, TextFormatFlags.WordBreak).Height;
+			Size proposedSize = new Size(wrapWidth, int.MaxValue);
+			textHeight = TextRenderer.MeasureText(_messageLabel.Text, _messageLabel.Font, proposedSize, TextFormatFlags.WordBreak).Height;
 		}
-		base.Height = Math.Max(val + 46, 60);
+		base.Height = Math.Max(textHeight + 46, 60);
 	}
 }
