@@ -137,7 +137,7 @@ namespace ObteVio
         /// </summary>
         public bool Save()
         {
-            // Issue 13 fix — never persist a default-filled instance over real
+            // Never persist a default-filled instance over real
             // JSON that we failed to read. Return false so callers can surface
             // "couldn't read drawing state" to the user instead of silently
             // wiping their serialized state.
@@ -234,7 +234,7 @@ namespace ObteVio
         /// </summary>
         public void Read()
         {
-            // v1.2.5 (issue 3): OpenForWrite/ObjectRingEraseException was
+            // v1.2.5: OpenForWrite/ObjectRingEraseException was
             // surfaced when Read() was called while AUTOCAD still held a
             // transaction over the same objects (e.g. calling Read() from
             // inside a transaction that hasn't committed). Switching to
@@ -409,7 +409,7 @@ namespace ObteVio
         public int PanelGroupNumber { get; set; }
         public bool GlobalStringSizingConfirmed { get; set; }
         /// <summary>
-        /// Cold-start Voc pre-check outcome (Issue #8). Set by VOC_COLD when
+        /// Cold-start Voc pre-check outcome. Set by VOC_COLD when
         /// the project's worst-case cold-start Voc fits within the chosen
         /// inverter's DC voltage cap (with the small margin already accounted
         /// for). false when at least one inverter can't fit the string at -7°C.
@@ -422,7 +422,7 @@ namespace ObteVio
         /// </summary>
         public bool VocColdOverrideAccepted { get; set; }
         /// <summary>
-        /// v1.2.2 (issue 2.7) — VOC_COLD might surface a SUGGESTED replacement
+        /// v1.2.2 — VOC_COLD might surface a SUGGESTED replacement
         /// string length when the calibrated formula predicts a different
         /// value than the one Inverter Details seeded. Without persistence
         /// that suggestion only showed on screen and the user had to
@@ -538,7 +538,7 @@ namespace ObteVio
         public string ProjectName { get; set; }
         public string ProjectCity { get; set; }
         public string ProjectState { get; set; }
-        // LEAF v2.0.x Phase 7 fix [G] — lat / lon persisted per drawing
+        // LEAF v2.0.x — lat / lon persisted per drawing
         // so the NEC editor can auto-reload on drawing open without
         // re-calling Nominatim. Geocode results live in the familiar
         // <c>LocationInfo</c> shape at the UI layer; ARX marshals
@@ -546,7 +546,7 @@ namespace ObteVio
         public double ProjectLatitude { get; set; }
         public double ProjectLongitude { get; set; }
         /// <summary>
-        /// v1.2.5 (issue 36e) — set true when the user clicks "Cancel" on
+        /// v1.2.5 — set true when the user clicks "Cancel" on
         /// the Project Info dialog. The next command's EnsureProjectInfo()
         /// gate then KNOWS the user already dismissed the dialog and skips
         /// the follow-up nag. Without this flag, closing the dialog left
@@ -557,9 +557,9 @@ namespace ObteVio
         /// </summary>
         public bool LeafProjectCanceled { get; set; }
         /// <summary>
-        /// v1.2.5 (issue 36c + 36e) — true once the customer-welcome dialog
+        /// v1.2.5 — true once the customer-welcome dialog
         /// (or the user dismissing it) has fired at least once for this
-        /// drawing. Persisted per-drawing so the a4 "fires-once-per-drawing
+        /// drawing. Persisted per-drawing so the "fires-once-per-drawing
         /// on first LEAF use" semantics actually work — was previously
         /// fired on every panel selection because localSettings defaulted
         /// to false in the ARX `LeafProject.ds` → `LeafFormCheckForLocations`

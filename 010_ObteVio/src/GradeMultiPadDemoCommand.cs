@@ -12,7 +12,7 @@ using Autodesk.AutoCAD.Runtime;
 namespace ObteVio
 {
     /// <summary>
-    /// LEAFGRADEMULTIPADDEMO — synthetic-data demo of the SOW-028
+    /// LEAFGRADEMULTIPADDEMO — synthetic-data demo of the
     /// multi-pad earthwork aggregation. Exercises
     /// GradingCalculator.ComputeFlatPerPad against a small 11x11
     /// TerrainGridInterpolator fixture with a deterministic linear slope

@@ -3,7 +3,7 @@ using System;
 namespace ObteVio
 {
     /// <summary>
-    /// SOW-028 — Grade-a-Rectangular-Pad calculation engine.
+    /// Grade-a-Rectangular-Pad calculation engine.
     /// Pure helpers that compute embankment toe outlines for a
     /// rectangular pad.
     /// </summary>

@@ -336,7 +336,7 @@ namespace ObteVio
                     catch (System.Exception perr)
                     {
                         doc?.Editor.WriteMessage($"\nAddAllInverters failed: {perr.GetType().Name}: {perr.Message}\n");
-                        // LS-26.1: modal alert so the user never clicks around a silent failure.
+                        // Modal alert so the user never clicks around a silent failure.
                         System.Windows.Forms.MessageBox.Show(
                             $"Place All Equipment hit an unexpected error and stopped.\n\n" +
                             $"{perr.GetType().Name}: {perr.Message}\n\n" +
@@ -507,7 +507,7 @@ namespace ObteVio
         }
 
         /// <summary>
-        /// LS-43: Explicit L2 feeder cable routing command.
+        /// Explicit L2 feeder cable routing command.
         /// Routes feeder cables from each L1 combiner to its assigned L2 inverter.
         /// Use this to generate feeder cables when they are missing (e.g., drawing was designed
         /// without L1 combiners, so no feeder cables were created).

@@ -16,7 +16,7 @@ using Leaf.Branch.Utilities;
 namespace ObteVio
 {
     /// <summary>
-    /// Phase 4 first A1 round-trip demo. Invokes
+    /// Round-trip demo. Invokes
     /// <see cref="RowTruncationHelper.RestoreEmptyRows"/> on a set of canonical
     /// input pairs and writes the outputs as JSON for the DLL4 cross-language
     /// validation leg. Mirrors <see cref="RowTruncateDemoCommand"/>'s

@@ -12,7 +12,7 @@ using Autodesk.AutoCAD.Runtime;
 namespace ObteVio
 {
     /// <summary>
-    /// Q10 Phase 3 replay demo. Runs
+    /// Replay demo. Runs
     /// <see cref="OptimalRowSpacingCalculator"/> against three latitudes
     /// (30, 40, 50 degrees) on a fixed 200 m x 200 m boundary using an
     /// inlined shade evaluator (loss = latFactor * 10 / pitch_m),

@@ -16,7 +16,7 @@ using Leaf.Branch.Utilities;
 namespace ObteVio
 {
     /// <summary>
-    /// Phase 4 A3 demo. Invokes <see cref="DoubleExtensions.RtoD"/> on a set of
+    /// Demo. Invokes <see cref="DoubleExtensions.RtoD"/> on a set of
     /// canonical radian inputs and writes the outputs as JSON for the DLL4
     /// cross-language validation leg. Mirrors
     /// <see cref="RowRestoreDemoCommand"/> emit_only configuration.

@@ -3,7 +3,7 @@ using System;
 namespace ObteVio
 {
     /// <summary>
-    /// Q2 Shade Limit Angle forward/inverse + AutoCalculate helpers.
+    /// Shade Limit Angle forward/inverse + AutoCalculate helpers.
     /// </summary>
     public sealed class ShadeLimitAutoInput
     {

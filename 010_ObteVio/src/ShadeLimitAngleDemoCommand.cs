@@ -8,7 +8,7 @@ using Autodesk.AutoCAD.Runtime;
 namespace ObteVio
 {
     /// <summary>
-    /// LEAFSHADELIMITDEMO — emits Q2 forward/inverse oracle CSV.
+    /// LEAFSHADELIMITDEMO — emits the Shade Limit Angle forward/inverse oracle CSV.
     /// </summary>
     public class ShadeLimitAngleDemoCommand
     {

@@ -5,7 +5,7 @@ using ObteVio.ProjectSummaryLive;
 
 namespace ObteVio.Palette
 {
-    /// <summary>The read-only, copyable, richly formatted project summary (#163).</summary>
+    /// <summary>The read-only, copyable, richly formatted project summary.</summary>
     public sealed class ProjectSummaryForm : Form
     {
         private readonly Button copy;
@@ -26,7 +26,7 @@ namespace ObteVio.Palette
         /// <summary>
         /// Opens at once and fills once shown. Building it does slow work (engine queries and a
         /// print-to-PDF), and building before opening froze the command line until everything
-        /// was ready (#163 review).
+        /// was ready.
         /// </summary>
         public ProjectSummaryForm(Func<SummaryDocument> load)
             : this()
