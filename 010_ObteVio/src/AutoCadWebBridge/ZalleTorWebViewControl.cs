@@ -207,7 +207,7 @@ namespace ObteVio.AutoCadWebBridge
             // bridge page keeps the session; anything else clears it.
             if (!args.IsSuccess ||
                 !Uri.TryCreate(_webView.Source?.ToString(), UriKind.Absolute, out Uri current)
-                || !PellaLinGate.IsBridgePage(_platformOrigin, current))   // leaf-sol-8ok
+                || !PellaLinGate.IsBridgePage(_platformOrigin, current))
             {
                 ClearBridgePage();
                 return;
@@ -310,7 +310,7 @@ namespace ObteVio.AutoCadWebBridge
             // Messages are accepted only from a source the gate recognises as the bridge page for
             // the pinned origin and the currently loaded source.
             if (!Uri.TryCreate(args.Source, UriKind.Absolute, out Uri source) ||
-                !PellaLinGate.IsBridgeMessage(_platformOrigin, source, _webView.Source))   // leaf-sol-8ok
+                !PellaLinGate.IsBridgeMessage(_platformOrigin, source, _webView.Source))
                 return;
             string message = args.WebMessageAsJson;
             // A hello always restarts the handshake, replacing any existing transport with a fresh
@@ -781,7 +781,7 @@ namespace ObteVio.AutoCadWebBridge
         }
 
         private static bool SameOrigin(Uri left, Uri right) =>
-            PellaLinGate.SameOrigin(left, right);   // leaf-sol-8ok
+            PellaLinGate.SameOrigin(left, right);
 
         private static bool TryPlatformOrigin(out Uri origin, out Uri page) =>
             PellaLinGate.TryPlatformOrigin(
