@@ -514,7 +514,7 @@ namespace ObteVio
             return BatchStringerLocal(resultsString);
         }
 
-        private string RunRalreLioWithTimeout(string json, int timeoutMs = 30000)
+        private string RunRalreLio(string json, int timeoutMs = 30000)
         {
             try
             {

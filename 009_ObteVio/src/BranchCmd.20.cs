@@ -209,7 +209,7 @@ namespace ObteVio
 
                     // The 120000 ms limit must agree with the "timed out after 120 seconds"
                     // message in the TimeoutException handler; change both together.
-                    jsonResponse = RunRalreLioWithTimeout(solverJson, 120000);
+                    jsonResponse = RunRalreLio(solverJson, 120000);
 
                     if (singleStringDebugCaptureStarted)
                     {

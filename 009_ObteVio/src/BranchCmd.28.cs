@@ -309,7 +309,7 @@ namespace ObteVio
                                     // The local run is capped at 30000 ms and can be cancelled. A
                                     // cancellation is rethrown instead of being counted as a group
                                     // failure.
-                                    string text = await ProgressHelper.AwaitWithCancellation(Task.Run(() => RunRalreLioWithTimeout(localJson, 30000), cancellationToken), cancellationToken);
+                                    string text = await ProgressHelper.AwaitWithCancellation(Task.Run(() => RunRalreLio(localJson, 30000), cancellationToken), cancellationToken);
                                     cancellationToken.ThrowIfCancellationRequested();
                                     JObject jObject = JObject.Parse(text);
                                     JArray jArray = jObject["Sequences"] as JArray;

@@ -491,7 +491,7 @@ namespace ObteVio
             return BatchStringerLocal(json);
         }
 
-        private string RunRalreLioWithTimeout(string json, int timeoutMs = 30000)
+        private string RunRalreLio(string json, int timeoutMs = 30000)
         {
             try
             {

@@ -454,7 +454,7 @@ namespace ObteVio
                     }
                     // The limit is in milliseconds: 120000 ms is 120 s, which matches the timeout
                     // message below.
-                    solverResponse = RunRalreLioWithTimeout(finalJsonToSend, 120000);
+                    solverResponse = RunRalreLio(finalJsonToSend, 120000);
                     // The response is only dumped when the request dump succeeded, so every
                     // captured response has a matching request in the same session.
                     if (local_singleStringDumped)

@@ -285,7 +285,7 @@ namespace ObteVio
 									// The local solve runs on the thread pool with a 30000 ms
 									// limit, and AwaitWithCancellation lets the user cancel
 									// without waiting for it to finish.
-									string localResponse = await ProgressHelper.AwaitWithCancellation(Task.Run(() => RunRalreLioWithTimeout(localJson, 30000), cancellationToken), cancellationToken);
+									string localResponse = await ProgressHelper.AwaitWithCancellation(Task.Run(() => RunRalreLio(localJson, 30000), cancellationToken), cancellationToken);
 									cancellationToken.ThrowIfCancellationRequested();
 									JObject localResult = JObject.Parse(localResponse);
 									JArray localStrings = localResult["Sequences"] as JArray;

@@ -177,7 +177,7 @@ namespace ObteVio
             internal string dvz()
             {
                 // Runs the local solver with a 30000 ms (30 s) timeout.
-                return dvy.RunRalreLioWithTimeout(localJson, 30000);
+                return dvy.RunRalreLio(localJson, 30000);
             }
         }
     }
