@@ -495,8 +495,7 @@ namespace ObteVio
         {
             try
             {
-                string str = RalreLio.run(json, false);
-                return str;
+                return RalreLio.run(json, false);
             }
             catch (Exception ex)
             {
