@@ -28,11 +28,11 @@ namespace ObteVio
         {
             public double LongitudeDeg { get; set; }
             /// <summary>
-            /// These defaults match DefaultTargetCapture, DefaultSweepSteps and the calculator's
-            /// own defaults; change them together.
+            /// These defaults are DefaultTargetCapture and DefaultSweepSteps, which match the
+            /// calculator's own defaults; change them together.
             /// </summary>
-            public double TargetCapture { get; set; } = 0.99;
-            public int SweepSteps { get; set; } = 20;
+            public double TargetCapture { get; set; } = DefaultTargetCapture;
+            public int SweepSteps { get; set; } = DefaultSweepSteps;
             public double PitchMinMultiplier { get; set; } = 1.5;
             public double PitchMaxMultiplier { get; set; } = 3.0;
             public double ModuleAlongAxisM { get; set; } = 1.0;
