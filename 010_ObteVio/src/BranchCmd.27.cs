@@ -594,13 +594,13 @@ namespace ObteVio
                                 // count. Example: 2 central inverters with 6 MPPTs gives 12 boxes.
                                 int centralCount = App.gL2CollectorList != null ? App.gL2CollectorList.Count : 0;
                                 if (centralCount == 0) centralCount = mSettings.SuggestedInverterCount;
-                                int neworksPerCentral = mSettings.NumMppt;
-                                if (centralCount > 0 && neworksPerCentral > 0)
+                                int mpptsPerCentral = mSettings.NumMppt;
+                                if (centralCount > 0 && mpptsPerCentral > 0)
                                 {
-                                    fixedInverterCount = centralCount * neworksPerCentral;
+                                    fixedInverterCount = centralCount * mpptsPerCentral;
                                     useFixedCount = true;
                                     mWriter.WriteMessage(string.Format("\nCombiner count forced to {0} (L1/L2 fallback: {1} central × {2} MPPT). Run StringSizer to use the datasheet-aware count instead.",
-                                        fixedInverterCount, centralCount, neworksPerCentral));
+                                        fixedInverterCount, centralCount, mpptsPerCentral));
                                 }
                             }
                             if (useFixedCount)
