@@ -460,8 +460,7 @@ namespace ObteVio
                                 // Group numbers come from the drawing properties. The number
                                 // increments only after a block definition is made, so numbering
                                 // continues across runs.
-                                int temp = mDrawingProperties.Default.PanelGroupNumber;
-                                groupName = "Group " + temp;
+                                groupName = "Group " + mDrawingProperties.Default.PanelGroupNumber;
 
                                 string line0String = groupName + " [" + panelGroup.mPanels.Count + "] : " + pg.remainderLine1;
                                 double groupHeaderSize = GroupHeaderSize.Fit(
