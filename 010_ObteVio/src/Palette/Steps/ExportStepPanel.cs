@@ -243,13 +243,13 @@ namespace ObteVio.Palette.Steps
                 // y is the running top edge of the next control; each addLine and block moves it
                 // down so the content stacks without overlap.
                 int y = 14;
-                Color text = PaletteTheme.TextPrimary;
+                Color textColor = PaletteTheme.TextPrimary;
 
-                Action<string, Font, Color> addLine = (text2, font, color) =>
+                Action<string, Font, Color> addLine = (lineText, font, color) =>
                 {
                     Label lbl = new Label
                     {
-                        Text = text2,
+                        Text = lineText,
                         Font = font,
                         ForeColor = color,
                         AutoSize = false,
@@ -259,7 +259,7 @@ namespace ObteVio.Palette.Steps
                     // The label is measured with word wrap at the fixed 684-pixel width so a long
                     // line gets the height it needs; 2 pixels of slack stop the last line being
                     // clipped.
-                    Size measured = TextRenderer.MeasureText(text2, font,
+                    Size measured = TextRenderer.MeasureText(lineText, font,
                         new Size(684, 0), TextFormatFlags.WordBreak);
                     lbl.Size = new Size(684, measured.Height + 2);
                     dlg.Controls.Add(lbl);
@@ -268,11 +268,11 @@ namespace ObteVio.Palette.Steps
 
                 // Header
                 addLine("Sample Cable Schedule Preview",
-                    PaletteTheme.StepTitle, text);
+                    PaletteTheme.StepTitle, textColor);
                 y += 4;
                 addLine($"Conductor runs: {canned.Rows.Length}    " +
                         "Sized per NEC 310.16 + NEC 690.8(B)",
-                    PaletteTheme.Badge, text);
+                    PaletteTheme.Badge, textColor);
                 y += 4;
 
                 // Drawing-style table as a ListView
