@@ -30,7 +30,7 @@ namespace ObteVio
         /// </summary>
         private async global::System.Threading.Tasks.Task<global::System.Collections.Generic.List<BranchCmd.InverterPlacementPoint>> RunInverterPlacementBatchesAsync(global::System.Net.Http.HttpClient authClient, global::System.Collections.Generic.List<BranchCmd.InverterPlacementBatch> batches, ProgressSession progress, global::System.Threading.CancellationToken cancellationToken)
         {
-            global::System.Threading.SemaphoreSlim throttler = new global::System.Threading.SemaphoreSlim(8);
+            global::System.Threading.SemaphoreSlim throttler = new global::System.Threading.SemaphoreSlim(MaxParallelInverterPlacementRequests);
             try
             {
                 BranchCmd.InverterPlacementBatchResult[] results = await global::System.Threading.Tasks.Task.WhenAll<BranchCmd.InverterPlacementBatchResult>(batches.Select<BranchCmd.InverterPlacementBatch, global::System.Threading.Tasks.Task<BranchCmd.InverterPlacementBatchResult>>((BranchCmd.InverterPlacementBatch batch) => PostBounded(batch)).ToArray<global::System.Threading.Tasks.Task<BranchCmd.InverterPlacementBatchResult>>());

@@ -189,7 +189,7 @@ namespace ObteVio
                     Autodesk.AutoCAD.Geometry.Point2d b = new Autodesk.AutoCAD.Geometry.Point2d(path[k].X, path[k].Y);
                     // Parallel segments whose perpendicular offsets snap to the same multiple of 6
                     // drawing units are grouped as one corridor.
-                    AddPreviewInterval(groups, a, b, 6.0);
+                    AddPreviewInterval(groups, a, b, UtilityPreviewMergeOffsetToleranceDu);
                 }
             }
 
