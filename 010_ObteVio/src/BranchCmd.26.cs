@@ -38,17 +38,17 @@ namespace ObteVio
             App.gDocumentEventHandler?.GetAllInverters(mDoc);
             int inverterCount = App.gInverterList?.Count ?? 0;
             int l2CollectorCount = App.gL2CollectorList?.Count ?? 0;
-            string text;
+            string blockTypeLabel;
             if (mSettings.UseL2Collectors)
             {
                 // Label choice with L2 collectors on: both inverters and L2 collectors present
                 // gives "L1/L2 collector"; only L2 collectors gives "central inverter"; only
                 // inverters gives "combiner box"; neither falls back to the combiner box setting.
-                text = ((inverterCount > 0 && l2CollectorCount > 0) ? "L1/L2 collector" : ((l2CollectorCount > 0) ? "central inverter" : ((inverterCount > 0) ? "combiner box" : (mSettings.UseCombinerBox ? "combiner box" : "inverter"))));
+                blockTypeLabel = ((inverterCount > 0 && l2CollectorCount > 0) ? "L1/L2 collector" : ((l2CollectorCount > 0) ? "central inverter" : ((inverterCount > 0) ? "combiner box" : (mSettings.UseCombinerBox ? "combiner box" : "inverter"))));
             }
             else
             {
-                text = (mSettings.UseCombinerBox ? "combiner box" : "inverter");
+                blockTypeLabel = (mSettings.UseCombinerBox ? "combiner box" : "inverter");
             }
 
             // The document lock covers the dialog, the prompt and every assignment path, including
@@ -64,7 +64,7 @@ namespace ObteVio
                     {
                         try
                         {
-                            ObteVio.AssignModeChoice assignModeChoice = ObteVio.AssignModeDialog.Prompt(text);
+                            ObteVio.AssignModeChoice assignModeChoice = ObteVio.AssignModeDialog.Prompt(blockTypeLabel);
                             if (assignModeChoice == ObteVio.AssignModeChoice.Cancelled)
                             {
                                 return;
@@ -78,7 +78,7 @@ namespace ObteVio
                             mWriter.WriteMessage("\nAssign mode dialog failed (" + ex.Message + "), falling back to command-line prompt.");
                             KeywordPromptOptions keywordPromptOptions = new KeywordPromptOptions
                             {
-                                Message = "\nAssign strings to " + text + "s [Auto/Manual] <Auto>: "
+                                Message = "\nAssign strings to " + blockTypeLabel + "s [Auto/Manual] <Auto>: "
                             };
                             keywordPromptOptions.Keywords.Add("Auto");
                             keywordPromptOptions.Keywords.Add("Manual");
@@ -97,7 +97,7 @@ namespace ObteVio
 
                     if (!useAuto)
                     {
-                        AssignStringsManual(defaultStringsPerInverter, text);
+                        AssignStringsManual(defaultStringsPerInverter, blockTypeLabel);
                     }
                     else if (!forceCloudAuto && ObteVio.Properties.Settings.Default.UsePatternStringAssignment)
                     {
@@ -106,7 +106,7 @@ namespace ObteVio
                         List<Inverter> inverters;
                         // The pattern assignment runs only when preparation succeeds; otherwise
                         // the command ends with nothing assigned.
-                        if (TryPrepareAssignStringsAuto(text, out cables, out inverters))
+                        if (TryPrepareAssignStringsAuto(blockTypeLabel, out cables, out inverters))
                         {
                             stopwatch.Stop();
                             // Only preparation time is logged here; pattern assignment time is not
@@ -121,7 +121,7 @@ namespace ObteVio
                         {
                             mWriter.WriteMessage("\nLEAFASSIGNSTRINGSCLOUD: using legacy cloud string assignment.");
                         }
-                        await AssignStringsAuto(defaultStringsPerInverter, text);
+                        await AssignStringsAuto(defaultStringsPerInverter, blockTypeLabel);
                     }
                 }
                 catch (System.Exception ex2)

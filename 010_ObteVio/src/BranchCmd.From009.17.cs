@@ -409,8 +409,8 @@ namespace ObteVio
         private bool TryReadEndpointPoint(JToken endpoint, out Point2d point)
         {
             point = new Point2d(0, 0);
-            string text = endpoint == null ? null : (string)endpoint["coordinate"];
-            return TryParsePoint2d(text, out point);
+            string coordinate = endpoint == null ? null : (string)endpoint["coordinate"];
+            return TryParsePoint2d(coordinate, out point);
         }
 
         private bool TryParsePoint2d(string coordinate, out Point2d point)
