@@ -59,8 +59,7 @@ namespace ObteVio
 						{
 							try
 							{
-								string text = await client.StringGroupAsync(apiCalls[i], bearerToken).ConfigureAwait(continueOnCapturedContext: false);
-								apiResponses[i] = text;
+								apiResponses[i] = await client.StringGroupAsync(apiCalls[i], bearerToken).ConfigureAwait(continueOnCapturedContext: false);
 							}
 							catch
 							{
