@@ -45,7 +45,7 @@ namespace ObteVio
             return trimmed;
         }
 
-        private void outcomeSafeWarning(string message)
+        private void TryWriteWarning(string message)
         {
             // Any exception thrown while writing the message is swallowed.
             try { mWriter.WriteMessage("\n  Warning: " + message); } catch { }

@@ -152,7 +152,7 @@ namespace ObteVio
             return result;
         }
 
-        private void outcomeSafeWarning(string message)
+        private void TryWriteWarning(string message)
         {
             // Writer errors are swallowed so a warning can never abort the caller.
             try { mWriter.WriteMessage("\n  Warning: " + message); }
