@@ -491,12 +491,11 @@ namespace ObteVio
             return BatchStringerLocal(json);
         }
 
-        private string RunRalreLioWithTimeout(string json, int timeoutMs = 30000)
+        private string RunRalreLio(string json, int timeoutMs = 30000)
         {
             try
             {
-                string str = RalreLio.run(json, false);
-                return str;
+                return RalreLio.run(json, false);
             }
             catch (Exception ex)
             {
