@@ -14,7 +14,7 @@ using Newtonsoft.Json;
 namespace ObteVio
 {
     /// <summary>
-    /// Phase-16.b5 parity demo. Probes the C# CombinerPositioner.ComputeCentroid
+    /// Parity demo. Probes the C# CombinerPositioner.ComputeCentroid
     /// port against the same probe table used by
     /// scripts/leaf-geometry/port_verify_combiner_centroid.py and writes the
     /// probe results as JSON to the TEMP folder.

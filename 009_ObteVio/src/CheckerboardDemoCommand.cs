@@ -15,7 +15,7 @@ using Newtonsoft.Json;
 namespace ObteVio
 {
     /// <summary>
-    /// Phase-16.b7 parity demo. Probes the C# GridSplitHelper.DetectCheckerboardPattern
+    /// Parity demo. Probes the C# GridSplitHelper.DetectCheckerboardPattern
     /// port against the same probe table used by
     /// scripts/leaf-geometry/port_verify_node_detection_checkerboard_pattern.py.
     /// Every probe builds a grid_json string in-process from a fixed code table

@@ -14,7 +14,7 @@ using Newtonsoft.Json;
 namespace ObteVio
 {
     /// <summary>
-    /// Phase-15.b parity demo. Probes the C# CombinerPlacementEngine.ChooseSku
+    /// Parity demo. Probes the C# CombinerPlacementEngine.ChooseSku
     /// port against the same probe table used by the Python reference
     /// (scripts/leaf-geometry/port_verify_combiner_choose_sku.py).
     /// </summary>

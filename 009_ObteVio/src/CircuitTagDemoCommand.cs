@@ -11,7 +11,7 @@ using Newtonsoft.Json;
 
 namespace ObteVio
 {
-    // Parity probe for CircuitTagParser.Parse (#298.5). Mirrors the dumped
+    // Parity probe for CircuitTagParser.Parse. Mirrors the dumped
     // JSON shape consumed by scripts/leaf-geometry/port_verify_circuit_tag_parser.py.
     // Only exception type names (not parser internals) are serialized —
     // circuit-tag parsing is string -> tuple, no internal state crosses.

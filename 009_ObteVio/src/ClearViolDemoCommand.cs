@@ -13,7 +13,7 @@ using static Autodesk.AutoCAD.Runtime.DisposableWrapper;
 namespace ObteVio
 {
     /// <summary>
-    /// Phase 374 - dev / verification command: LEAFCLEARVIOLDEMO.
+    /// Dev / verification command: LEAFCLEARVIOLDEMO.
     ///
     /// Byte-exactness oracle for
     /// <see cref="CombinerPositioner.ClearanceViolation(XY, IReadOnlyList{PanelInputXY}, double)"/>.

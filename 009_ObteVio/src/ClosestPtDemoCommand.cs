@@ -15,7 +15,7 @@ using Newtonsoft.Json;
 namespace ObteVio
 {
     /// <summary>
-    /// Phase 396 — dev / verification command: LEAFCLOSESTPTDEMO.
+    /// Dev / verification command: LEAFCLOSESTPTDEMO.
     ///
     /// Byte-exactness oracle for
     /// <see cref="CombinerPositioner.ClosestPointOnSegment(XY, XY, XY)"/>.

@@ -12,7 +12,7 @@ using Newtonsoft.Json;
 namespace ObteVio
 {
     /// <summary>
-    /// Phase U slice 296 - control-side harness for
+    /// Control-side harness for
     /// <see cref="DesignTemperatureLookup.GetMinTempC"/> (both overloads)
     /// and the target's static default accessors
     /// <see cref="DesignTemperatureLookup.GetDefaultMinTempC"/> /

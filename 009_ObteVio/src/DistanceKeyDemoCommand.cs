@@ -11,7 +11,7 @@ using Newtonsoft.Json;
 namespace ObteVio
 {
     /// <summary>
-    /// Phase U slice 289 - control-side harness for
+    /// Control-side harness for
     /// <see cref="MpptBalanceAnalyzer.DistanceKey"/>. Emits a JSON blob of
     /// (name, handle, inverter, expectedKey) rows so the future Py
     /// cascade can replicate the byte-exact string contract without

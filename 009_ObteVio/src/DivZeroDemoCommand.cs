@@ -13,7 +13,7 @@ using Newtonsoft.Json;
 namespace ObteVio
 {
     /// <summary>
-    /// Phase U slice 299 - control-side harness for
+    /// Control-side harness for
     /// <see cref="DivisionByZeroGuardRule.Evaluate"/>. Emits a JSON
     /// envelope of (probe, expected_results) rows so the future Py
     /// cascade can replicate the Error/Pass predicate contract,

@@ -11,7 +11,7 @@ using Newtonsoft.Json;
 namespace ObteVio
 {
     /// <summary>
-    /// Phase U slice 278 — control-side harness for <see cref="DoubleExtensions.DtoR"/>.
+    /// Control-side harness for <see cref="DoubleExtensions.DtoR"/>.
     /// Emits a JSON blob of (angle_deg, expected_radians) rows so the future Py cascade
     /// can replicate the byte-exact conversion contract without having to execute
     /// .NET IL. Covers 11 probes:

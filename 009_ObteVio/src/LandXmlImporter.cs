@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace ObteVio
 {
     /// <summary>
-    /// Stage 3 — LandXML terrain wiring.
+    /// LandXML terrain wiring.
     /// Pure helpers (no AutoCAD live-document dependency) that sit on top of
     /// TerrainImporter, so they can be exercised from a headless host as well
     /// as the palette UI path.

@@ -10,7 +10,7 @@ using Newtonsoft.Json;
 namespace ObteVio
 {
     /// <summary>
-    /// Phase 4 Wave 2.1 demo command — LEAFPRINCIPALAXISDEMO. Emits
+    /// Demo command — LEAFPRINCIPALAXISDEMO. Emits
     /// 11 probes of PanelGroupTradeCalculator.ComputePrincipalAxis as
     /// .cs2py fixtures. No AutoCAD API objects are required, but the
     /// command is registered anyway so the .cs2py fixture format stays

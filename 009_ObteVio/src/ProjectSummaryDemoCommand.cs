@@ -9,7 +9,7 @@ using ObteVio.PaletteHarness;
 namespace ObteVio
 {
     /// <summary>
-    /// Phase 4 Wave 2.4 demo command — LEAFPROJECTSUMMARYDEMO. Emits 3
+    /// Demo command — LEAFPROJECTSUMMARYDEMO. Emits 3
     /// .cs2py fixtures (F1 EMPTY-project, F2 MIXED-realistic,
     /// F3 NULL LargestCableSizes entry) covering all 14 JSON keys
     /// + per-cable formatting variants. ProjectSummary is a POCO;

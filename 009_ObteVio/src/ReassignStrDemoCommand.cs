@@ -11,7 +11,7 @@ using ObteVio.CombinerPlacement;
 namespace ObteVio
 {
     /// <summary>
-    /// Phase 4 Wave 2.2 demo command — LEAFREASSIGNSTRDEMO. Emits 11
+    /// Demo command — LEAFREASSIGNSTRDEMO. Emits 11
     /// .cs2py fixtures covering ReassignStrings:
     /// empty cbCount, empty strings, single-string clean assign,
     /// no-improvement no-op, ownership swap, cap-overflow fallback,

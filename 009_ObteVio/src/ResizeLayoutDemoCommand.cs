@@ -11,7 +11,7 @@ using ObteVio.CombinerPlacement;
 namespace ObteVio
 {
     /// <summary>
-    /// Phase 4 Wave 1.6 Pre-flight Step 7 demo command — LEAFRESIZELAYOUTDEMO. Emits 11
+    /// Demo command — LEAFRESIZELAYOUTDEMO. Emits 11
     /// .cs2py fixtures covering CombinerBoxAutoResizer.ComputeLayout:
     /// totalStrings + sizePerBox → BoxCount + LastBoxStrings + LastBoxFillPct
     /// + MinFillPct.

@@ -11,7 +11,7 @@ using Leaf.Branch.Utilities;
 namespace ObteVio
 {
     /// <summary>
-    /// Phase 4 Wave 2.3 demo command — LEAFRESTORECOLDEMO. Emits 11
+    /// Demo command — LEAFRESTORECOLDEMO. Emits 11
     /// .cs2py fixtures covering RowTruncationHelper.RestoreEmptyColumns:
     /// post-truncation JSON restoration method that rebuilds dropped
     /// empty columns.

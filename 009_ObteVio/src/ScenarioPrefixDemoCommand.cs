@@ -10,7 +10,7 @@ using Newtonsoft.Json;
 namespace ObteVio
 {
     /// <summary>
-    /// LEAFSCENARIOPREFIXDEMO — runtime probe for SP-02.
+    /// LEAFSCENARIOPREFIXDEMO — runtime probe for ScenarioPrefixBuilder.
     ///
     /// Emits a JSON dump of <see cref="ScenarioPrefixBuilder.Build"/> over a
     /// matrix of inputs covering all 14 I-invariants, written to the TEMP
