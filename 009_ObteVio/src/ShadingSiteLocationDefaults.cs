@@ -41,7 +41,7 @@ namespace ObteVio
                 {
                     if (db == null) return null;
                     var s = TerrainCommand.TryReadSiteLocation(db);
-                    return s.HasValue ? ((double, double)?)((double)s.Value.Item1, (double)s.Value.Item2) : null;
+                    return s.HasValue ? ((double, double)?)(s.Value.Item1, s.Value.Item2) : null;
                 },
                 () =>
                 {
