@@ -5,8 +5,8 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
 using Leaf.Branch.Utilities;
-using CSLStrInfo = Leaf.Branch.Utilities.StringingPatternAnalyzer.StringInfo;
-using CSLMetrics = Leaf.Branch.Utilities.StringingPatternAnalyzer.StringingMetrics;
+using PatternStringInfo = Leaf.Branch.Utilities.StringingPatternAnalyzer.StringInfo;
+using StringingMetrics = Leaf.Branch.Utilities.StringingPatternAnalyzer.StringingMetrics;
 
 namespace ObteVio
 {
@@ -24,16 +24,16 @@ namespace ObteVio
 
             try
             {
-                CSLMetrics f1Empty = BuildF1Empty();
-                CSLMetrics f2Mixed = BuildF2Mixed();
-                CSLMetrics f3Solo = BuildF3Solo();
+                StringingMetrics f1Empty = BuildF1Empty();
+                StringingMetrics f2Mixed = BuildF2Mixed();
+                StringingMetrics f3Solo = BuildF3Solo();
 
                 WriteText("f1_detail", StringingPatternAnalyzer.GenerateDetailedReport(f1Empty, "F1_EMPTY"));
                 WriteText("f2_detail", StringingPatternAnalyzer.GenerateDetailedReport(f2Mixed, "F2_MIXED"));
                 WriteText("f3_detail", StringingPatternAnalyzer.GenerateDetailedReport(f3Solo, "F3_SOLO"));
 
-                CSLMetrics cmpBefore = BuildCompareBefore();
-                CSLMetrics cmpAfter = BuildCompareAfter();
+                StringingMetrics cmpBefore = BuildCompareBefore();
+                StringingMetrics cmpAfter = BuildCompareAfter();
                 string compareTxt = StringingPatternAnalyzer.CompareResults(
                     cmpBefore, cmpAfter, "Before_Carving", "After_Carving");
                 // This command uses Path.GetTempPath, unlike the other two commands, which read
@@ -67,9 +67,9 @@ namespace ObteVio
         /// All counts are zero with an empty but non-null string list, which exercises the report
         /// for a layout with no strings.
         /// </summary>
-        private static CSLMetrics BuildF1Empty()
+        private static StringingMetrics BuildF1Empty()
         {
-            return new CSLMetrics
+            return new StringingMetrics
             {
                 TotalPanels = 0,
                 TotalStrings = 0,
@@ -78,7 +78,7 @@ namespace ObteVio
                 HorizontalRatio = 0.0,
                 MaxVerticalRunLength = 0,
                 TotalVerticalRuns = 0,
-                Strings = new List<CSLStrInfo>()
+                Strings = new List<PatternStringInfo>()
             };
         }
 
@@ -86,10 +86,10 @@ namespace ObteVio
         /// Per-string moves add up to the totals: horizontal 10 + 7 + 5 = 22, vertical 2 + 3 + 4 =
         /// 9, and the ratio is 22 / 31 ≈ 0.71. Keep these in step if any string changes.
         /// </summary>
-        private static CSLMetrics BuildF2Mixed()
+        private static StringingMetrics BuildF2Mixed()
         {
-            var strings = new List<CSLStrInfo>();
-            strings.Add(new CSLStrInfo
+            var strings = new List<PatternStringInfo>();
+            strings.Add(new PatternStringInfo
             {
                 StringIndex = 1,
                 Length = 20,
@@ -97,7 +97,7 @@ namespace ObteVio
                 VerticalMoves = 2,
                 MaxVerticalRunLength = 1
             });
-            strings.Add(new CSLStrInfo
+            strings.Add(new PatternStringInfo
             {
                 StringIndex = 2,
                 Length = 20,
@@ -107,7 +107,7 @@ namespace ObteVio
             });
             // This string's vertical share is 4 / 9 ≈ 44.4% and string 2's is 3 / 10 = 30.0%, just
             // at the 0.3 line the banner mentions.
-            strings.Add(new CSLStrInfo
+            strings.Add(new PatternStringInfo
             {
                 StringIndex = 3,
                 Length = 20,
@@ -116,7 +116,7 @@ namespace ObteVio
                 MaxVerticalRunLength = 2
             });
 
-            return new CSLMetrics
+            return new StringingMetrics
             {
                 TotalPanels = 60,
                 TotalStrings = 3,
@@ -133,10 +133,10 @@ namespace ObteVio
         /// One string with 8 horizontal and 1 vertical move, so the ratio is 8 / 9 and the vertical
         /// share is 1 / 9 ≈ 11.1%.
         /// </summary>
-        private static CSLMetrics BuildF3Solo()
+        private static StringingMetrics BuildF3Solo()
         {
-            var strings = new List<CSLStrInfo>();
-            strings.Add(new CSLStrInfo
+            var strings = new List<PatternStringInfo>();
+            strings.Add(new PatternStringInfo
             {
                 StringIndex = 1,
                 Length = 10,
@@ -145,7 +145,7 @@ namespace ObteVio
                 MaxVerticalRunLength = 1
             });
 
-            return new CSLMetrics
+            return new StringingMetrics
             {
                 TotalPanels = 10,
                 TotalStrings = 1,
@@ -163,9 +163,9 @@ namespace ObteVio
         /// ratio and vertical-run figures differ between them: ratio 0.4 against 0.7, and maximum
         /// run 8 against 3.
         /// </summary>
-        private static CSLMetrics BuildCompareBefore()
+        private static StringingMetrics BuildCompareBefore()
         {
-            return new CSLMetrics
+            return new StringingMetrics
             {
                 TotalPanels = 100,
                 TotalStrings = 10,
@@ -174,13 +174,13 @@ namespace ObteVio
                 HorizontalRatio = 0.4,
                 MaxVerticalRunLength = 8,
                 TotalVerticalRuns = 15,
-                Strings = new List<CSLStrInfo>()
+                Strings = new List<PatternStringInfo>()
             };
         }
 
-        private static CSLMetrics BuildCompareAfter()
+        private static StringingMetrics BuildCompareAfter()
         {
-            return new CSLMetrics
+            return new StringingMetrics
             {
                 TotalPanels = 100,
                 TotalStrings = 10,
@@ -189,7 +189,7 @@ namespace ObteVio
                 HorizontalRatio = 0.7,
                 MaxVerticalRunLength = 3,
                 TotalVerticalRuns = 5,
-                Strings = new List<CSLStrInfo>()
+                Strings = new List<PatternStringInfo>()
             };
         }
     }
