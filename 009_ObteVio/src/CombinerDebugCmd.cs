@@ -357,20 +357,20 @@ namespace ObteVio
                 var p2 = new Point2d(pos.X, pos.Y);
 
                 // Check panel group membership
-                bool inPanel2 = false;
+                bool insidePanelGroup = false;
                 // Any outline containing the point marks it as inside; membership is tested before
                 // alleys, so a box inside a group is never classified by distance.
                 foreach (var poly in groupPolygons)
                 {
                     if (PointInPolygon(p2, poly))
                     {
-                        inPanel2 = true;
+                        insidePanelGroup = true;
                         break;
                     }
                 }
 
                 string classification;
-                if (inPanel2)
+                if (insidePanelGroup)
                 {
                     classification = "⚠ INSIDE panel group (bad)";
                     inPanel++;

@@ -149,14 +149,14 @@ namespace ObteVio
                 // generator must also hash UTF-8 without a BOM.
                 var bytes = sha.ComputeHash(Encoding.UTF8.GetBytes(sb.ToString()));
                 // SHA-256 gives 32 bytes, so the buffer is sized for 64 hex characters.
-                var sb2 = new StringBuilder(bytes.Length * 2);
+                var hex = new StringBuilder(bytes.Length * 2);
                 // The "x2" format gives two lowercase hex digits per byte, with a leading zero
                 // where needed. For example, a byte of 10 becomes "0a", and the full result is
                 // always 64 characters long.
-                foreach (var b in bytes) sb2.Append(b.ToString("x2"));
+                foreach (var b in bytes) hex.Append(b.ToString("x2"));
                 // Comparisons against the generator's value should be exact, since the case is
                 // always lower.
-                return sb2.ToString();
+                return hex.ToString();
             }
         }
 

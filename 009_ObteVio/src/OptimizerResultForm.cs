@@ -229,12 +229,12 @@ namespace ObteVio
 
                 // When B is unused, A's length is passed as B's string length so the planner never
                 // sees a zero length. B's count is 0, so the planner gives everything to A.
-                int stringSizeB2 = stringSizeB > 0 ? stringSizeB : finalStringLength;
+                int plannerStringSizeB = stringSizeB > 0 ? stringSizeB : finalStringLength;
 
                 var alloc = StringSizingAllocationPlanner.DistributeModules(
                     totalModules, inverterCountA, inverterCountB,
                     cachedInverterAcKw, typeBInverterAcKw,
-                    finalStringLength, stringSizeB2);
+                    finalStringLength, plannerStringSizeB);
 
                 // The Modules* fields are passed where the Compute arguments name strings, so the
                 // contract receives module counts in those slots.

@@ -128,8 +128,8 @@ namespace ObteVio
                 File.WriteAllText(outPath, sb.ToString(), Encoding.ASCII);
                 // The written size is read back from disk so the message reports the bytes
                 // actually on file.
-                var fi2 = new FileInfo(outPath);
-                ed.WriteMessage($"\nLEAFVARPITCHDEMO -- wrote {fi2.Length} bytes " +
+                var outFileInfo = new FileInfo(outPath);
+                ed.WriteMessage($"\nLEAFVARPITCHDEMO -- wrote {outFileInfo.Length} bytes " +
                                 $"to {outPath} ({totalRows} rows across " +
                                 $"{fixtures.Count} fixtures).");
                 foreach (var (label, n) in perFixtureCounts)
