@@ -1098,9 +1098,8 @@ namespace ObteVio.Pvcase
                     if (pv?.outputs != null)
                     {
                         double baseAnnual = pv.outputs.ac_annual;
-                        // Despite its name, this is kWh per kWp (annual AC divided by kWp), and it
-                        // is shown that way in the message.
-                        double perPanelKwhAvg = systemKW > 0 ? baseAnnual / systemKW : 0.0;
+                        // Annual AC divided by kWp, shown in the message as kWh/kWp.
+                        double kwhPerKwp = systemKW > 0 ? baseAnnual / systemKW : 0.0;
                         perPanelKwh = new double[panelCount];
                         // Baseline energy is split evenly across panels before each panel's own
                         // shade derate.
@@ -1139,7 +1138,7 @@ namespace ObteVio.Pvcase
                         }
                         pvwMsg = $"\nLEAFSHADESIM: PVWatts - station {pv.station_info?.weather_data_source}, " +
                                  $"system {systemKW:F0} kWp → baseline {(pv.outputs.ac_annual / 1000.0):F1} MWh/yr " +
-                                 $"({perPanelKwhAvg:F0} kWh/kWp), " +
+                                 $"({kwhPerKwp:F0} kWh/kWp), " +
                                  $"capacity factor {pv.outputs.capacity_factor:F1}%." +
                                  $"\nLEAFSHADESIM: shading-derated total = {(totalKwh.Value / 1000.0):F1} MWh/yr " +
                                  $"(loss {(1.0 - totalKwh.Value / pv.outputs.ac_annual) * 100.0:F2}%); " +
