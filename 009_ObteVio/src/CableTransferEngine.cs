@@ -133,30 +133,30 @@ namespace ObteVio
                 HashSet<string> nwSet = new HashSet<string>(nw.PanelHandles,StringComparer.OrdinalIgnoreCase);
                 int bestSourceIndex = -1;
                 int bestOverlap = 0;
-                int bestUnusedIndex = -1;
-                int bestUnusedOverlap = 0;
+                int bestClaimedIndex = -1;
+                int bestClaimedOverlap = 0;
 
                 for (int os = 0; os < stringSourceList.Count; os++)
                 {
                     // This counts the shared panels for every old string, claimed or not. A
                     // claimed string's count is only kept as the fallback used when no unclaimed
                     // string overlaps.
-                    int unusedOld = nwSet.Count(h => stringSourceList[os].HandleSet.Contains(h));
+                    int sharedPanels = nwSet.Count(h => stringSourceList[os].HandleSet.Contains(h));
 
                     // A claimed old string can still be chosen as the fallback below, so
                     // BuildOverlapMap alone may give one snapshot to several new strings.
                     // BuildOverlapMapWithLengthFallback later removes those duplicates.
                     if (usedOldIndices.Contains(os))
                     {
-                        if (unusedOld > bestUnusedOverlap)
+                        if (sharedPanels > bestClaimedOverlap)
                         {
-                            bestUnusedOverlap = unusedOld;
-                            bestUnusedIndex = os;
+                            bestClaimedOverlap = sharedPanels;
+                            bestClaimedIndex = os;
                         }
                         continue;
                     }
 
-                    int overlap = unusedOld;
+                    int overlap = sharedPanels;
 
                     // Strictly greater keeps the earliest old string on ties, so the result
                     // depends on the order of oldStrings. An overlap of zero never qualifies.
@@ -176,8 +176,8 @@ namespace ObteVio
                 }
                 else
                 {
-                    matchedIndex = bestUnusedIndex;
-                    matchedOverlap = bestUnusedOverlap;
+                    matchedIndex = bestClaimedIndex;
+                    matchedOverlap = bestClaimedOverlap;
                 }
 
                 // This keeps the rule that a new string sharing no panel with any old string stays
