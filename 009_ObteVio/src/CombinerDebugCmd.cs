@@ -176,11 +176,11 @@ namespace ObteVio
                 sb.Append("],\"combiners\":[");
                 if (App.gInverterList != null)
                 {
-                    bool fc = true;
+                    bool firstCombiner = true;
                     foreach (var inv in App.gInverterList)
                     {
-                        if (!fc) sb.Append(",");
-                        fc = false;
+                        if (!firstCombiner) sb.Append(",");
+                        firstCombiner = false;
                         sb.Append(
                             $"{{\"id\":{inv.mNumber},\"x\":{inv.mInsertPt.X.ToString("F1", CultureInfo.InvariantCulture)},\"y\":{inv.mInsertPt.Y.ToString("F1", CultureInfo.InvariantCulture)}}}");
                     }
