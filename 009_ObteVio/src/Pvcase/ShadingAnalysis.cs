@@ -240,19 +240,19 @@ public sealed class LeafShadingForm : Form
                 if (ent is null) { return; }
                 var layer = ent.Layer ?? "";
                 // Any polyline type counts here, whether or not it is actually closed.
-                bool isClosed = ent is Polyline || ent is Polyline2d || ent is Polyline3d;
+                bool isPolyline = ent is Polyline || ent is Polyline2d || ent is Polyline3d;
                 // Trees are matched by an exact layer name and must be circles; stations and
                 // vegetation need a polyline on their own exact layer.
                 if (layer == "LEAF-PVCASE-SHADING-TREE" && ent is Circle)
                     treeCount++;
-                if (layer == "LEAF-PVCASE-SHADING-STATION" && isClosed)
+                if (layer == "LEAF-PVCASE-SHADING-STATION" && isPolyline)
                     stationCount++;
                 // Fence layers are matched through CivilLayers rather than a fixed name, and only
                 // linear entities count.
                 if (ObteVio.Pvcase.CivilLayers.IsFenceLayer(layer) &&
                     CivilDrawingTraversal.IsLinearCivilEntity(ent))
                     fenceCount++;
-                if (layer == "LEAF-PVCASE-SHADING-VEGETATION" && isClosed)
+                if (layer == "LEAF-PVCASE-SHADING-VEGETATION" && isPolyline)
                     vegetationCount++;
             });
             // The transaction only reads, but it is committed so it ends normally.
