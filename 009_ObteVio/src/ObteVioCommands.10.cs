@@ -310,23 +310,23 @@ namespace ObteVio
                     double bestDist = double.PositiveInfinity;
                     foreach (ObjectId oid in ms)
                     {
-                        var p2 = t.GetObject(oid, OpenMode.ForRead) as Polyline;
-                        if (p2 == null) continue;
-                        if (!string.Equals(p2.Layer, trenchLayer, StringComparison.OrdinalIgnoreCase)) continue;
-                        if (p2.NumberOfVertices < 2) continue;
+                        var trench = t.GetObject(oid, OpenMode.ForRead) as Polyline;
+                        if (trench == null) continue;
+                        if (!string.Equals(trench.Layer, trenchLayer, StringComparison.OrdinalIgnoreCase)) continue;
+                        if (trench.NumberOfVertices < 2) continue;
 
-                        var closest = p2.GetClosestPointTo(new Point3d(mid.x, mid.y, 0), false);
+                        var closest = trench.GetClosestPointTo(new Point3d(mid.x, mid.y, 0), false);
                         double dx = closest.X - mid.x;
                         double dy = closest.Y - mid.y;
                         double dist = Math.Sqrt(dx * dx + dy * dy);
                         if (dist < bestDist)
                         {
                             bestDist = dist;
-                            nearestTrayHandle = p2.Handle.ToString();
-                            var pts = new List<(double x, double y)>(p2.NumberOfVertices);
-                            for (int i = 0; i < p2.NumberOfVertices; i++)
+                            nearestTrayHandle = trench.Handle.ToString();
+                            var pts = new List<(double x, double y)>(trench.NumberOfVertices);
+                            for (int i = 0; i < trench.NumberOfVertices; i++)
                             {
-                                var pp = p2.GetPoint2dAt(i);
+                                var pp = trench.GetPoint2dAt(i);
                                 pts.Add((pp.X, pp.Y));
                             }
                             nearestTrayPts = pts;
