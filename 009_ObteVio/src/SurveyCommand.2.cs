@@ -98,12 +98,12 @@ namespace ObteVio
 
                     // ── 3. Analyse ────────────────────────────────────────────
                     // One analyzer pass + one bucket lookup per face.
-                    var fastFaceRecords = new List<SurveyVertex[]>(faceVertexRecords.Count);
+                    var faceVertexArrays = new List<SurveyVertex[]>(faceVertexRecords.Count);
                     foreach ((ObjectId _, SurveyVertex[] v) in faceVertexRecords)
-                        fastFaceRecords.Add(v);
+                        faceVertexArrays.Add(v);
                     // Analyze returns one result per input in the same order, so faceResults[i]
                     // lines up with faceVertexRecords[i].
-                    var faceResults = SurveyFaceAnalyzer.Analyze(fastFaceRecords, metersPerUnit);
+                    var faceResults = SurveyFaceAnalyzer.Analyze(faceVertexArrays, metersPerUnit);
 
                     // ── 4. Colour faces ───────────────────────────────────────
                     int green = 0, yellow = 0, red = 0;
