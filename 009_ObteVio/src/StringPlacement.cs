@@ -1087,12 +1087,12 @@ namespace ObteVio
 
         /// <summary>
         /// Generate tag label using PDF-specific override values.
-        /// Falls back to GenerateNextTagLabelOld when mPdfOverrideMode is false.
+        /// Falls back to GenerateNextTagLabel when mPdfOverrideMode is false.
         /// </summary>
         public string GenerateTagLabelFromPdf()
         {
             if (!mPdfOverrideMode)
-                return GenerateNextTagLabelOld(mStringsOnInverter);
+                return GenerateNextTagLabel(mStringsOnInverter);
 
             // Overwrites the instance counters, so the XData written after this call reflects the
             // PDF values.
@@ -1142,7 +1142,7 @@ namespace ObteVio
             }
         }
 
-        public string GenerateNextTagLabelOld(int stringOnInverterNum)
+        public string GenerateNextTagLabel(int stringOnInverterNum)
         {
             mMpptLetter = 'a'; 
             // Once the count exceeds mMaxStringsPerInverter, numbering moves to the next inverter.
