@@ -65,7 +65,7 @@ namespace ObteVio
             }
 
             // When no dialog can be shown the message only goes to the trace output.
-            ShowLegacySpinner(message);
+            ShowTraceProgress(message);
         }
 
         public static void ShowDeterminate(string commandName, string phase, int totalSteps, bool canCancel = false)
@@ -77,7 +77,7 @@ namespace ObteVio
                 return;
             }
 
-            ShowLegacySpinner(phase);
+            ShowTraceProgress(phase);
         }
 
         public static void RestartDeterminate(string phase, int totalSteps, string detail = null)
@@ -238,7 +238,7 @@ namespace ObteVio
             progressSession.SetDetail(BuildCountDetail(0, totalSteps, phase));
         }
 
-        private static void ShowLegacySpinner(string message)
+        private static void ShowTraceProgress(string message)
         {
             legacyProgressMessage = string.IsNullOrWhiteSpace(message) ? "Working" : message.Trim();
             legacyProgressActive = true;
