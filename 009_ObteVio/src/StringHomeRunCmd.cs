@@ -748,10 +748,10 @@ namespace ObteVio
                     foreach (Cable cable in mStringList)
                     {
                         String str = CreateStringFromCable(tr, cable);
-                        Inverter existingInverter2 = App.gInverterList.Find(i => i.mNumber == cable.mInverterNumber);
-                        if (existingInverter2 != null)
+                        Inverter cableInverter = App.gInverterList.Find(i => i.mNumber == cable.mInverterNumber);
+                        if (cableInverter != null)
                         {
-                            existingInverter2.mStrings.Add(cable);
+                            cableInverter.mStrings.Add(cable);
                         }
                         if (str != null)
                         {
