@@ -860,10 +860,10 @@ namespace ObteVio
                         // own block.
                         foreach (KeyValuePair<StringGroup, List<StringTag>> kvp1 in mAlignedTagsDictionary)
                         {
-                            StringGroup stringGroup1 = kvp1.Key;
-                            if (stringGroup1.mInverterNumber == stringGroup.mInverterNumber)
+                            StringGroup candidateGroup = kvp1.Key;
+                            if (candidateGroup.mInverterNumber == stringGroup.mInverterNumber)
                             {
-                                stringGroup1.mInverter = stringGroup.mInverter;
+                                candidateGroup.mInverter = stringGroup.mInverter;
                             }
                         }
                     }
