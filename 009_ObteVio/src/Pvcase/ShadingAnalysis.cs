@@ -90,9 +90,9 @@ public sealed class LeafShadingForm : Form
         ClientSize = new System.Drawing.Size(440, 450);
 
         int y = 10;
-        var grp0 = new GroupBox { Text = "Site location", Left = 10, Top = y, Width = 415, Height = 92 };
-        _txtLat = AddRow(grp0, "Latitude (°N)", 0, 0, false);
-        _txtLon = AddRow(grp0, "Longitude (°E)", 0, 1, false);
+        var siteGroup = new GroupBox { Text = "Site location", Left = 10, Top = y, Width = 415, Height = 92 };
+        _txtLat = AddRow(siteGroup, "Latitude (°N)", 0, 0, false);
+        _txtLon = AddRow(siteGroup, "Longitude (°E)", 0, 1, false);
         _lblLocationWarning = new Label
         {
             Text = "⚠ Using placeholder location - set Lat/Lon in Project Setup for accurate shadows.",
@@ -104,47 +104,47 @@ public sealed class LeafShadingForm : Form
             AutoEllipsis = true,
             Visible = false,
         };
-        grp0.Controls.Add(_lblLocationWarning);
-        Controls.Add(grp0);
-        y += grp0.Height + 6;
+        siteGroup.Controls.Add(_lblLocationWarning);
+        Controls.Add(siteGroup);
+        y += siteGroup.Height + 6;
 
-        var grp = new GroupBox { Text = "Date / time (UTC)", Left = 10, Top = y, Width = 415, Height = 96 };
-        grp.Controls.Add(new Label { Text = "Date", Left = 10, Top = 30, Width = 40 });
+        var timeGroup = new GroupBox { Text = "Date / time (UTC)", Left = 10, Top = y, Width = 415, Height = 96 };
+        timeGroup.Controls.Add(new Label { Text = "Date", Left = 10, Top = 30, Width = 40 });
         _dpDate = new DateTimePicker { Left = 55, Top = 27, Width = 130, Format = DateTimePickerFormat.Short };
-        grp.Controls.Add(_dpDate);
-        grp.Controls.Add(new Label { Text = "Time", Left = 215, Top = 30, Width = 40 });
+        timeGroup.Controls.Add(_dpDate);
+        timeGroup.Controls.Add(new Label { Text = "Time", Left = 215, Top = 30, Width = 40 });
         _dpTime = new DateTimePicker { Left = 260, Top = 27, Width = 130, Format = DateTimePickerFormat.Time, ShowUpDown = true };
-        grp.Controls.Add(_dpTime);
+        timeGroup.Controls.Add(_dpTime);
 
         // Quick-jump buttons: drop the picker straight to the chosen moment in UTC. Avoids
         // the "is the sun up at this site at noon?" guessing game.
         var btnSunrise = new Button { Text = "Sunrise", Left = 10, Top = 60, Width = 85, Height = 26 };
         btnSunrise.Click += (_, _) => ApplySolarPreset(SolarPreset.Sunrise);
-        grp.Controls.Add(btnSunrise);
+        timeGroup.Controls.Add(btnSunrise);
         var btnNoon = new Button { Text = "Solar noon", Left = 100, Top = 60, Width = 85, Height = 26 };
         btnNoon.Click += (_, _) => ApplySolarPreset(SolarPreset.Noon);
-        grp.Controls.Add(btnNoon);
+        timeGroup.Controls.Add(btnNoon);
         var btnSunset = new Button { Text = "Sunset", Left = 190, Top = 60, Width = 85, Height = 26 };
         btnSunset.Click += (_, _) => ApplySolarPreset(SolarPreset.Sunset);
-        grp.Controls.Add(btnSunset);
+        timeGroup.Controls.Add(btnSunset);
 
-        Controls.Add(grp);
-        y += grp.Height + 6;
+        Controls.Add(timeGroup);
+        y += timeGroup.Height + 6;
 
-        var grp2 = new GroupBox { Text = "Sun position", Left = 10, Top = y, Width = 415, Height = 105 };
-        _txtElevation = AddRow(grp2, "Elevation (°)", 0, 0, true);
-        _txtAzimuth = AddRow(grp2, "Azimuth (°)", 1, 0, true);
-        _txtDayNight = AddRow(grp2, "Day / night", 0, 1, true);
-        Controls.Add(grp2);
-        y += grp2.Height + 6;
+        var sunGroup = new GroupBox { Text = "Sun position", Left = 10, Top = y, Width = 415, Height = 105 };
+        _txtElevation = AddRow(sunGroup, "Elevation (°)", 0, 0, true);
+        _txtAzimuth = AddRow(sunGroup, "Azimuth (°)", 1, 0, true);
+        _txtDayNight = AddRow(sunGroup, "Day / night", 0, 1, true);
+        Controls.Add(sunGroup);
+        y += sunGroup.Height + 6;
 
-        var grp3 = new GroupBox { Text = "Objects (from drawing)", Left = 10, Top = y, Width = 415, Height = 132 };
-        _txtTrees = AddRow(grp3, "Trees", 0, 0, true);
-        _txtStations = AddRow(grp3, "Stations", 1, 0, true);
-        _txtFences = AddRow(grp3, "Fences", 0, 1, true);
-        _txtVegetation = AddRow(grp3, "Vegetation", 1, 1, true);
-        Controls.Add(grp3);
-        y += grp3.Height + 8;
+        var objectsGroup = new GroupBox { Text = "Objects (from drawing)", Left = 10, Top = y, Width = 415, Height = 132 };
+        _txtTrees = AddRow(objectsGroup, "Trees", 0, 0, true);
+        _txtStations = AddRow(objectsGroup, "Stations", 1, 0, true);
+        _txtFences = AddRow(objectsGroup, "Fences", 0, 1, true);
+        _txtVegetation = AddRow(objectsGroup, "Vegetation", 1, 1, true);
+        Controls.Add(objectsGroup);
+        y += objectsGroup.Height + 8;
 
         _btnRecalc = new Button { Text = "Recalculate", Left = 12, Top = y, Width = 90 };
         _btnRecalc.Click += (_, _) => Recalculate();
