@@ -124,11 +124,9 @@ namespace ObteVio
             double limitAngle = System.Math.Acos(acosArg) * 180.0 / System.Math.PI;
 
             // Apply limit only to the forward-shade side (sign(idealAngle))
-            double backtrackAngle = System.Math.Abs(idealAngle) > limitAngle
+            return System.Math.Abs(idealAngle) > limitAngle
                 ? limitAngle * System.Math.Sign(idealAngle)
                 : idealAngle;
-
-            return backtrackAngle;
         }
 
         // ─────────────────────────────────────────────────────────────────────

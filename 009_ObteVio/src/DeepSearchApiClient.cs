@@ -118,7 +118,7 @@ namespace ObteVio
                 // poller treats that as a transient error.
                 var obj = JObject.Parse(content);
 
-                var status = new DeepSearchJobStatus
+                return new DeepSearchJobStatus
                 {
                     BgTotal = obj.Value<int>("bg_total"),
                     BgCompleted = obj.Value<int>("bg_completed"),
@@ -130,8 +130,6 @@ namespace ObteVio
                         ? ParseDeepSearchResult(obj["best_result"]?.ToString(), jobId)
                         : null
                 };
-
-                return status;
             }
         }
 
