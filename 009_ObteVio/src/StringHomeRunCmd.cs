@@ -1338,26 +1338,26 @@ namespace ObteVio
             // crosses the axis wherever the string lies within that reach.
             Point2d p2 = p1.Polar(ang, App.gBigDistance);
             Point2d p3 = p1.Polar(ang + Math.PI, App.gBigDistance);
-            Point2d[] int1 = new LineSegment2d(p2, p3).IntersectWith(axis);
-            if (int1 != null
-                && int1.Count() == 1)
+            Point2d[] axisCrossings = new LineSegment2d(p2, p3).IntersectWith(axis);
+            if (axisCrossings != null
+                && axisCrossings.Count() == 1)
             {
                 // The corner point is where the perpendicular meets the axis. The route is
                 // therefore p1 to foot to inverter, not a straight line.
-                Polyline tmpPolyline = AddPolyline(tr, new List<Point2d> { p1, int1.First(), inverterLocation }, layId, color, false);
-                tmpPolyline.ConstantWidth = VisualSize(ModuleVisualElement.HomerunCableWidth); 
+                Polyline homerunPolyline = AddPolyline(tr, new List<Point2d> { p1, axisCrossings.First(), inverterLocation }, layId, color, false);
+                homerunPolyline.ConstantWidth = VisualSize(ModuleVisualElement.HomerunCableWidth); 
                 CableXData cableXData = new CableXData(which, circuit, stringHandle, inverterHandle, stringTagHandle);
                 if (cableXData.mValid)
                 {
-                    tmpPolyline.XData = cableXData.BuildResultBuffer();
+                    homerunPolyline.XData = cableXData.BuildResultBuffer();
                 }
                 // CableData holds the new polyline's own handle, so the handle must be read after
                 // AddPolyline has added the entity to the database.
-                CableData cableData = new CableData(which, circuit, tmpPolyline.Handle.ToString(), stringHandle, inverterHandle, stringTagHandle);
+                CableData cableData = new CableData(which, circuit, homerunPolyline.Handle.ToString(), stringHandle, inverterHandle, stringTagHandle);
                 // The polyline length at creation is the length recorded for this cable. Moving
                 // vertices later does not update it.
-                Cable cable = new Cable(tmpPolyline.Id, tmpPolyline.Handle.ToString(), cableData, tmpPolyline.Length);
-                mHomerunObjectIds.Add(tmpPolyline.ObjectId);
+                Cable cable = new Cable(homerunPolyline.Id, homerunPolyline.Handle.ToString(), cableData, homerunPolyline.Length);
+                mHomerunObjectIds.Add(homerunPolyline.ObjectId);
                 mHomerunCables.Add(cable);
             }
         }
