@@ -19,7 +19,7 @@ namespace ObteVio
     using Test1;
     using Test1.Telemetry;
     using Test1.Ui;
-    using Teseract;
+    using Tesseract;
 
     public partial class BranchCmd : AcadCommandBase
     {

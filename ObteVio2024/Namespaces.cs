@@ -161,7 +161,6 @@ namespace SolarFarmer { }
 namespace SoltaNo.ObteVio.Core { }
 namespace Stringer.Telemetry { }
 namespace Stringer.Utilities { }
-namespace Teseract { }
 namespace Test1.Common { }
 namespace Test1.Extensions { }
 namespace Test1.Modules.API { }
