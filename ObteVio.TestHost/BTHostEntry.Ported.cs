@@ -11,9 +11,9 @@ using Exception = System.Exception;
 namespace ObteVio.TestHost
 {
     /// <summary>
-    /// Pieces 011 calls but only 007 holds, ported from 007 (BTHostEntry.12.cs: the pipe loop;
-    /// BTHostEntry.9.cs: the world/screen transforms, ScreenToWorld named as 011's dispatcher calls
-    /// it; BTHostEntry.11.cs: the state of one marshalled UI-thread call).
+    /// Pieces this copy calls but only the older copy (LeftOut/) holds, ported from it (BTHostEntry.RooftopOperationAndPipeLoop.cs: the pipe loop;
+    /// BTHostEntry.EntityEditsUiaAndXData.cs: the world/screen transforms, ScreenToWorld named as this dispatcher calls
+    /// it; BTHostEntry.OpAndMarshalClosures.cs: the state of one marshalled UI-thread call).
     /// </summary>
     public partial class BTHostEntry : IExtensionApplication
     {

@@ -680,7 +680,7 @@ namespace ObteVio
         }
 
         #region Leaf Combiner Tool
-        // Left out of the build: LEAFCOMBINERAUTO is ObteVioCommands.9.cs's CombinerAutoCmd; this copy calls a combiner orchestrator subsystem that no part holds.
+        // Left out of the build: LEAFCOMBINERAUTO is ObteVioCommands.AuthAndTrenchHelpers.cs's CombinerAutoCmd; this copy calls a combiner orchestrator subsystem that no part holds.
 #if LEAFCOMBINERAUTO_ORCHESTRATOR
         public async void LeafCombinerAutoCmd()
         {

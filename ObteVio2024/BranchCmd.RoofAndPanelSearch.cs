@@ -1,4 +1,4 @@
-// Members that only 009's copy of BranchCmd has, copied from ObteVio2024/LeftOut/BranchCmd.21.cs (010's copy is the one built).
+// Members that only 009's copy of BranchCmd has, copied from ObteVio2024/LeftOut/BranchCmd.RebuildAndFlipStrings.cs (010's copy is the one built).
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;

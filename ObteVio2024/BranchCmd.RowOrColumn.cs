@@ -1,4 +1,4 @@
-// Members that only 009's copy of BranchCmd has, copied from ObteVio2024/LeftOut/BranchCmd.11.cs (010's copy is the one built).
+// Members that only 009's copy of BranchCmd has, copied from ObteVio2024/LeftOut/BranchCmd.BatchStringerAndAddedPanels.cs (010's copy is the one built).
 using System;
 using System.Net;
 using System.Net.Http;

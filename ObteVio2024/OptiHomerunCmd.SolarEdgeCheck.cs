@@ -1,4 +1,4 @@
-// Members that only 009's copy of OptiHomerunCmd has, copied from ObteVio2024/LeftOut/OptiHomerunCmd.2.cs (010's copy is the one built).
+// Members that only 009's copy of OptiHomerunCmd has, copied from ObteVio2024/LeftOut/OptiHomerunCmd.L2FeederRouting.cs (010's copy is the one built).
 using System;
 using System.Linq;
 using Autodesk.AutoCAD.ApplicationServices;

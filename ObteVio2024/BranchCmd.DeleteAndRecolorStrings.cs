@@ -1,4 +1,4 @@
-// Members that only 009's copy of BranchCmd has, copied from ObteVio2024/LeftOut/BranchCmd.15.cs (010's copy is the one built).
+// Members that only 009's copy of BranchCmd has, copied from ObteVio2024/LeftOut/BranchCmd.InverterSizing.cs (010's copy is the one built).
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;

@@ -1,4 +1,4 @@
-// Members that only 009's copy of BranchCmd has, copied from ObteVio2024/LeftOut/BranchCmd.17.cs (010's copy is the one built).
+// Members that only 009's copy of BranchCmd has, copied from ObteVio2024/LeftOut/BranchCmd.InverterPlacement.cs (010's copy is the one built).
 using System;
 using System.IO;
 using System.Net.Http;
