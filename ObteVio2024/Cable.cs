@@ -477,10 +477,10 @@ namespace ObteVio
         // Reads the stored user information. A failed read degrades to the built-in defaults rather than aborting.
         internal static StoredDefaultsResult Create()
         {
-            return Create(Test1.Form9.retriveUserInformation);
+            return Create(Test1.CableSizingForm.retriveUserInformation);
         }
 
-        internal static StoredDefaultsResult Create(Func<Test1.Form9.UserInformation> readStored)
+        internal static StoredDefaultsResult Create(Func<Test1.CableSizingForm.UserInformation> readStored)
         {
             // One failed read degrades to the built-in defaults without aborting.
             string storedMaterial = null;

@@ -527,8 +527,8 @@ namespace ObteVio
         }
         private void CableExportCheck()
         {
-            Form9 f9 = new Form9(false);
-            var res = Form9.retriveUserInformation();
+            CableSizingForm cableSizingForm = new CableSizingForm(false);
+            var res = CableSizingForm.retriveUserInformation();
             if (res == null)
             {
                 SendToError();

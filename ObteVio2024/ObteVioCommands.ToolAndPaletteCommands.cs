@@ -216,7 +216,7 @@ namespace ObteVio
                             // The outcome is replaced by the one Run returns, and finally reports
                             // that object, not the one made by Start.
                             outcome = cmd.Run(false, DemoCmd.demoActive);
-                        } else if (Test1.Form9.retriveUserInformation() == null)
+                        } else if (Test1.CableSizingForm.retriveUserInformation() == null)
                         {
                             doc.Editor.WriteMessage("\nCable type not specified. Set your cable type in the Settings panel");
                             outcome.Fail(
@@ -289,20 +289,20 @@ namespace ObteVio
                 {
                     return;
                 }
-                StringSizeForm f9 = new StringSizeForm(DemoCmd.demoActive);
+                StringSizeForm stringSizeForm = new StringSizeForm(DemoCmd.demoActive);
                 // Zone name and module count are taken from the pending handoff values set
                 // elsewhere.
-                f9.ZoneName         = ObteVio.Palette.Steps.StringSizerHandoff.PendingZoneName;
-                f9.ZoneModuleCount  = ObteVio.Palette.Steps.StringSizerHandoff.PendingZoneModuleCount;
+                stringSizeForm.ZoneName         = ObteVio.Palette.Steps.StringSizerHandoff.PendingZoneName;
+                stringSizeForm.ZoneModuleCount  = ObteVio.Palette.Steps.StringSizerHandoff.PendingZoneModuleCount;
                 if (DemoCmd.demoActive)
                 {
                     // Hooking Shown makes the demo hint appear only after the form is on screen.
-                    f9.Shown += (sender, e) =>
+                    stringSizeForm.Shown += (sender, e) =>
                     {
                         MessageBox.Show("Follow the instructions in red");
                     };
                 }
-                Autodesk.AutoCAD.ApplicationServices.Application.ShowModalDialog(f9);
+                Autodesk.AutoCAD.ApplicationServices.Application.ShowModalDialog(stringSizeForm);
             }
             finally
             {

@@ -380,8 +380,8 @@ namespace ObteVio
                 NumPanels = s.NumPanels
             };
 
-            // Grab SPS cable settings from Form9 static UserInformation
-            var ui = Form9.retriveUserInformation();
+            // Grab SPS cable settings from CableSizingForm static UserInformation
+            var ui = CableSizingForm.retriveUserInformation();
             // When no cable information is stored, the cable and conduit fields keep their
             // empty-string defaults.
             if (ui != null)
@@ -459,12 +459,12 @@ namespace ObteVio
             s.L2InverterSelection = L2InverterSelection ?? "";
             s.NumPanels = NumPanels;
 
-            // Apply SPS cable settings to Form9 static UserInformation
+            // Apply SPS cable settings to CableSizingForm static UserInformation
             if (!string.IsNullOrEmpty(CableMaterial))
             {
                 // Cable settings are applied only when CableMaterial is non-empty, so a preset
                 // saved without cable data leaves the current cable settings unchanged.
-                var ui = new Form9.UserInformation(
+                var ui = new CableSizingForm.UserInformation(
                     CableMaterial ?? "", NecCableType ?? "", MaxConductorTemp ?? "",
                     ConduitType ?? "", CableInstallationMethod ?? "",
                     AmbientTemperature ?? "", NoGroupedConductors ?? "",
@@ -473,7 +473,7 @@ namespace ObteVio
                 // Set after construction because the constructor takes eleven values and the
                 // derating factor is not one of them.
                 ui.deratingfactor = DeratingFactor ?? "";
-                Form9.UpdateUserInformation(ui);
+                CableSizingForm.UpdateUserInformation(ui);
             }
 
             // Runs after the cable settings are applied, so an exception thrown there leaves the

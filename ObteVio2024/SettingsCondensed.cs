@@ -310,9 +310,9 @@ namespace ObteVio
 
         private void LoadCableSummary()
         {
-            Form9 temp = new Form9(false);
+            CableSizingForm temp = new CableSizingForm(false);
             // Try to get values from the cables db
-            Form9.UserInformation userInfo = Form9.retriveUserInformation();
+            CableSizingForm.UserInformation userInfo = CableSizingForm.retriveUserInformation();
             if (userInfo.material != null)
             {
                 string summaryText = $"{userInfo.material} {userInfo.necCableType} cable in {userInfo.conduitType} conduit with max temp {userInfo.maxConductorTemp}°C";
@@ -479,14 +479,14 @@ namespace ObteVio
 
                 if (validChanges)
                 {
-                    var userInfo = Form9.retriveUserInformation();
+                    var userInfo = CableSizingForm.retriveUserInformation();
                     userInfo.vdRunMax = maxVdTextBox.Text;
                     userInfo.safetyFactor = safetyFactorTextBox.Text;
-                    Form9.UpdateUserInformation(userInfo);
+                    CableSizingForm.UpdateUserInformation(userInfo);
 
                     // refresh warning box
-                    var parentForm9 = GetForm9();
-                    parentForm9?.LoadUserInformation();
+                    var parentCableSizingForm = GetCableSizingForm();
+                    parentCableSizingForm?.LoadUserInformation();
 
                     LoadCableSummary();
                 }
@@ -813,17 +813,17 @@ namespace ObteVio
             }
         }
 
-        private Form9 GetForm9()
+        private CableSizingForm GetCableSizingForm()
         {
             Form parentForm = this.ParentForm;
             if (parentForm == null) return null;
             // find the tabcontrol on the parent form
             TabControl tabControl = parentForm.Controls.OfType<TabControl>().FirstOrDefault();
             if (tabControl == null) return null;
-            // grab any Form9 assigned to a tabs controls
+            // grab any CableSizingForm assigned to a tabs controls
             return tabControl.TabPages
                              .Cast<TabPage>()
-                              .SelectMany(tp => tp.Controls.OfType<Form9>())
+                              .SelectMany(tp => tp.Controls.OfType<CableSizingForm>())
                               .FirstOrDefault();
         }
 

@@ -544,9 +544,9 @@ namespace ObteVio
 
         /// <summary>
         /// Looks only in the first TabControl of the parent form. Returns null when the form has no
-        /// parent or no Form9 is found.
+        /// parent or no CableSizingForm is found.
         /// </summary>
-        private Test1.Form9 GetForm9()
+        private Test1.CableSizingForm GetCableSizingForm()
         {
             Form parentForm = this.ParentForm;
             if (parentForm != null)
@@ -554,7 +554,7 @@ namespace ObteVio
                 var tabControl = parentForm.Controls.OfType<TabControl>().FirstOrDefault();
                 return tabControl?.TabPages
                                 .Cast<TabPage>()
-                                .SelectMany(tp => tp.Controls.OfType<Test1.Form9>())
+                                .SelectMany(tp => tp.Controls.OfType<Test1.CableSizingForm>())
                                 .FirstOrDefault();
             }
             return null;

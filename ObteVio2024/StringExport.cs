@@ -52,7 +52,7 @@ namespace ObteVio
         public bool ValidateUserSettings()
         {
             var settings = Properties.Settings.Default;
-            return Test1.Form9.retriveUserInformation() != null
+            return Test1.CableSizingForm.retriveUserInformation() != null
                 && !string.IsNullOrWhiteSpace(settings.ModuleSelection)
                 && !string.IsNullOrWhiteSpace(settings.InverterSelection);
         }

@@ -534,8 +534,8 @@ namespace ObteVio
         {
             // The instance is never used; the check relies only on the static
             // retriveUserInformation.
-            Form9 form9 = new Form9(false);
-            if (Form9.retriveUserInformation() == null)
+            CableSizingForm form9 = new CableSizingForm(false);
+            if (CableSizingForm.retriveUserInformation() == null)
             {
                 SendToError();
                 return;

@@ -223,7 +223,7 @@ namespace ObteVio
                         // A null user record is read as the cable type never having been set;
                         // otherwise the settings exist but the hardware part is incomplete, and
                         // the message differs accordingly.
-                        if (Test1.Form9.retriveUserInformation() == null)
+                        if (Test1.CableSizingForm.retriveUserInformation() == null)
                         {
                             doc.Editor.WriteMessage("\nCable type not specified. Set your cable type in the Settings panel");
                             outcome.Fail(

@@ -345,8 +345,8 @@ namespace ObteVio
 
         private void LoadCableSummary()
         {
-            new Test1.Form9(false);
-            Test1.Form9.UserInformation userInfo = Test1.Form9.retriveUserInformation();
+            new Test1.CableSizingForm(false);
+            Test1.CableSizingForm.UserInformation userInfo = Test1.CableSizingForm.retriveUserInformation();
 
             // A null material means no cable has been saved yet.
             if (userInfo.material != null)
@@ -542,16 +542,16 @@ namespace ObteVio
                     if (validInput)
                     {
                         // Call method in form9 to save the information given in this window
-                        Test1.Form9.UserInformation userInfo = Test1.Form9.retriveUserInformation();
+                        Test1.CableSizingForm.UserInformation userInfo = Test1.CableSizingForm.retriveUserInformation();
                         userInfo.vdRunMax = maxVdTextBox.Text;
                         userInfo.safetyFactor = safetyFactorTextBox.Text;
                         //cableSummary remains the same
 
-                        // Update the user information in Form9
-                        Test1.Form9.UpdateUserInformation(userInfo);
-                        // This Form9 lives in a tab of the parent form. When it is absent only the
+                        // Update the user information in CableSizingForm
+                        Test1.CableSizingForm.UpdateUserInformation(userInfo);
+                        // This CableSizingForm lives in a tab of the parent form. When it is absent only the
                         // stored user information is updated.
-                        var form9 = GetForm9();
+                        var form9 = GetCableSizingForm();
                         form9?.LoadUserInformation();
 
                         LoadCableSummary();
@@ -887,16 +887,16 @@ namespace ObteVio
             }
         }
 
-        private Test1.Form9 GetForm9()
+        private Test1.CableSizingForm GetCableSizingForm()
         {
             // Returns null when the form is not hosted, or when its parent has no tab control or
-            // no Form9 page.
+            // no CableSizingForm page.
             var form = this.ParentForm;
             if (form == null) return null;
             var tabs = form.Controls.OfType<TabControl>().FirstOrDefault();
             if (tabs == null) return null;
             return tabs.TabPages.Cast<TabPage>()
-                .SelectMany(tp => tp.Controls.OfType<Test1.Form9>())
+                .SelectMany(tp => tp.Controls.OfType<Test1.CableSizingForm>())
                 .FirstOrDefault();
         }
 

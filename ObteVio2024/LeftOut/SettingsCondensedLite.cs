@@ -547,14 +547,14 @@ namespace ObteVio
 		/// Returns null when this panel has no parent form or the parent has no TabControl. Only
 		/// the first TabControl on the parent is searched.
 		/// </summary>
-		private Test1.Form9 GetForm9()
+		private Test1.CableSizingForm GetCableSizingForm()
 		{
 			Form parent = this.ParentForm;
 			if (parent == null) return null;
 			var tabControl = parent.Controls.OfType<TabControl>().FirstOrDefault();
 			if (tabControl == null) return null;
 			return tabControl.TabPages.Cast<TabPage>()
-				.SelectMany(tp => tp.Controls.OfType<Test1.Form9>())
+				.SelectMany(tp => tp.Controls.OfType<Test1.CableSizingForm>())
 				.FirstOrDefault();
 		}
 

@@ -12,10 +12,10 @@ namespace Test1
     /// and derating factors) that cable sizing, the settings panes, project presets and CableExport
     /// read through retriveUserInformation. The choices are kept in the user's roaming application
     /// data folder (ObteVio\cable_user_information.json); until they are saved there is no stored
-    /// information (null). Building a Form9 loads them (an empty set when none is stored), so the
+    /// information (null). Building a CableSizingForm loads them (an empty set when none is stored), so the
     /// settings panes can read them right after. It can stand alone or sit in a tab page.
     /// </summary>
-    public class Form9 : BaseForm
+    public class CableSizingForm : BaseForm
     {
         public class UserInformation
         {
@@ -75,7 +75,7 @@ namespace Test1
         private TextBox deratingTextBox;
         private Label warningLabel;
 
-        public Form9(bool demoActive)
+        public CableSizingForm(bool demoActive)
         {
             if (current == null)
                 current = Load() ?? new UserInformation();
