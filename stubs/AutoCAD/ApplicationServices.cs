@@ -93,7 +93,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public bool IsReadOnly => false;
         public bool IsActive => ReferenceEquals(AcadStandIn.Session.Documents.MdiActiveDocument, this);
         public bool IsNamedDrawing => !string.IsNullOrEmpty(Database.Filename);
-        public bool IsDisposed2 => IsDisposed;
         public Hashtable UserData { get; } = new Hashtable();
         public DocumentLockMode LockMode(bool bIncludeMyLocks = true) => LockDepth > 0 ? DocumentLockMode.Write : DocumentLockMode.NotLocked;
         internal int LockDepth { get; set; }

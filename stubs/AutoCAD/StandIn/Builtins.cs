@@ -25,7 +25,7 @@ namespace AcadStandIn
             Session.RegisterBuiltin("SAVEAS", _ => DrawingFile.SaveAsCommand());
             Session.RegisterBuiltin("ZOOM", _ => Doc.Editor.GetString(new PromptStringOptions("Specify corner of window, enter a scale factor (nX or nXP), or [All/Center/Dynamic/Extents/Previous/Scale/Window/Object] <real time>: ")));
             Session.RegisterBuiltin("REGEN", _ => { });
-            Session.RegisterBuiltin("QUIT", _ => Session.RequestQuitPublic());
+            Session.RegisterBuiltin("QUIT", _ => Session.RequestQuit());
             RegisterBlockCommands();
         }
 
