@@ -629,7 +629,7 @@ namespace ObteVio
         // LEAFCLEARSHADEHEATMAP read it. Empty until LEAFSHADE has run.
         public System.Collections.Generic.Dictionary<string, double> ShadeLossPerModule { get; set; }
             = new System.Collections.Generic.Dictionary<string, double>(System.StringComparer.OrdinalIgnoreCase);
-        // v2.3.2 — LBD layer + trench geometry (T32b remaining)
+        // v2.3.2 — LBD layer + trench geometry
         // Layer name for LINE entities rendered as trenches. Default LBD.
         public string LbdLayer { get; set; }
         // Layer name for BLOCK INSERTs that should host LBD expansion (manufacturer-style

@@ -2,7 +2,7 @@ using System;
 
 namespace ObteVio.Routing
 {
-    // v1.1.4 Item 7 — Bend Radius Validator.
+    // Bend Radius Validator.
     //
     // Answers the user-facing question: "can the conductor actually be routed
     // around this bend at the angle the router produced?". Per NEC 300.34 /

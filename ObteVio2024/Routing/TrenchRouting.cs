@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace ObteVio.Routing
 {
-    // v1.1.4 Item 7 — Trench Routing.
+    // Trench Routing.
     //
     // A* grid-based router from (start) to (end) on a 1 m grid (configurable).
     // It honours obstacle outlines and discounts moves that run along
