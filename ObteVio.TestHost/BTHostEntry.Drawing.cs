@@ -394,7 +394,7 @@ namespace ObteVio.TestHost
                 if (!string.IsNullOrEmpty(appName))
                 {
                     var rb = entity.GetXDataForApplication(appName);
-                    xdata = rb == null ? (JToken)JValue.CreateNull() : EncodeXDataPayload(rb);
+                    xdata = rb == null ? JValue.CreateNull() : EncodeXDataPayload(rb);
                 }
                 else xdata = entity.XData == null ? new JObject() : EncodeAllXData(entity.XData);
                 tr.Commit();

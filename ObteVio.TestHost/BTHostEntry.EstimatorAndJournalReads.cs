@@ -55,13 +55,13 @@ namespace ObteVio.TestHost
                                 string syncRev = ReadLeafestField(e, "sync_rev");
                                 artifacts.Add(new JObject
                                 {
-                                    ["item_key"] = key == null ? (JToken)JValue.CreateNull() : new JValue(key),
-                                    ["item_kind"] = kind == null ? (JToken)JValue.CreateNull() : new JValue(kind),
-                                    ["content_hash"] = string.IsNullOrEmpty(hash) ? (JToken)JValue.CreateNull() : new JValue(hash),
+                                    ["item_key"] = key == null ? JValue.CreateNull() : new JValue(key),
+                                    ["item_kind"] = kind == null ? JValue.CreateNull() : new JValue(kind),
+                                    ["content_hash"] = string.IsNullOrEmpty(hash) ? JValue.CreateNull() : new JValue(hash),
                                     ["handle"] = e.Handle.ToString().ToUpperInvariant(),
                                     ["layer"] = e.Layer,
-                                    ["profile_id"] = profile == null ? (JToken)JValue.CreateNull() : new JValue(profile),
-                                    ["sync_rev"] = syncRev == null ? (JToken)JValue.CreateNull() : new JValue(syncRev)
+                                    ["profile_id"] = profile == null ? JValue.CreateNull() : new JValue(profile),
+                                    ["sync_rev"] = syncRev == null ? JValue.CreateNull() : new JValue(syncRev)
                                 });
                             }
                             catch (Exception entityEx)
@@ -282,9 +282,9 @@ namespace ObteVio.TestHost
                                     ["handle"] = pl.Handle.ToString().ToUpperInvariant(),
                                     ["which"] = cableData.Which ?? "",
                                     ["circuit"] = cableData.Circuit ?? "",
-                                    ["inverterNumber"] = inverterNumber.HasValue ? (JToken)new JValue(inverterNumber.Value) : JValue.CreateNull(),
+                                    ["inverterNumber"] = inverterNumber.HasValue ? new JValue(inverterNumber.Value) : JValue.CreateNull(),
                                     ["panelHandles"] = panelHandles,
-                                    ["combinerL1"] = combinerL1.HasValue ? (JToken)new JValue(combinerL1.Value) : JValue.CreateNull()
+                                    ["combinerL1"] = combinerL1.HasValue ? new JValue(combinerL1.Value) : JValue.CreateNull()
                                 });
                             }
                             catch (Exception polyEx)
@@ -362,7 +362,7 @@ namespace ObteVio.TestHost
                         ["handle"] = br.Handle.ToString().ToUpperInvariant(),
                         ["key"] = key,
                         ["found"] = found,
-                        ["value"] = value == null ? (JToken)JValue.CreateNull() : new JValue(value)
+                        ["value"] = value == null ? JValue.CreateNull() : new JValue(value)
                     };
                 }
             }

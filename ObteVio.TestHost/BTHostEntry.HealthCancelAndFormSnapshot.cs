@@ -258,7 +258,7 @@ namespace ObteVio.TestHost
                 ["active_pipe_requests"] = Thread.VolatileRead(ref _activePipeRequests),
                 ["last_pipe_request_utc"] = FormatUtcTicks(lastPipeTicks),
                 ["last_ui_idle_utc"] = FormatUtcTicks(lastUiTicks),
-                ["ui_idle_age_ms"] = uiAgeMs >= 0 ? Math.Round(uiAgeMs, 1) : (double)-1,
+                ["ui_idle_age_ms"] = uiAgeMs >= 0 ? Math.Round(uiAgeMs, 1) : -1,
                 ["ui_thread_recently_idle"] = uiAgeMs >= 0 && uiAgeMs < 2000,
                 ["marshal_fallback_available"] = _marshalControl != null && _marshalControl.IsHandleCreated,
                 ["marshal_fallback_used_count"] = Interlocked.Read(ref _marshalFallbackUsedCount),
@@ -502,7 +502,7 @@ namespace ObteVio.TestHost
                         object v = f.GetValue(owner);
                         // Reference comparison, so only the field that holds this exact instance
                         // matches.
-                        if (v == (object)target) return f.Name;
+                        if (v == target) return f.Name;
                     }
                     catch {}
                 }

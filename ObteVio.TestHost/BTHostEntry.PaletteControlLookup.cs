@@ -423,9 +423,9 @@ namespace ObteVio.TestHost
                 case ComboBox cb:
                     // Falls back from the selected item to the selected value and then to the
                     // text, so an editable combo with no selection still reports what was typed.
-                    return cb.SelectedItem ?? (cb.SelectedValue ?? (object)cb.Text);
+                    return cb.SelectedItem ?? (cb.SelectedValue ?? cb.Text);
                 case ListBox lb:
-                    return lb.SelectedItem ?? (object)lb.Text;
+                    return lb.SelectedItem ?? lb.Text;
                 case CheckBox chk:
                     return chk.Checked;
                 case RadioButton rb:
@@ -457,7 +457,7 @@ namespace ObteVio.TestHost
             }
 
             // Text is the final fallback, so the result is null only if Text itself is null.
-            return (object)ctl.Text;
+            return ctl.Text;
         }
 
         /// <summary>

@@ -289,7 +289,7 @@ namespace ObteVio.TestHost
                 device["zones"] = new JArray(resolved);
                 // A device gets a single zone only when its matched panels resolve to exactly one
                 // zone. With none or several, it gets null and the full set stays in "zones".
-                device["zone"] = resolved.Count == 1 ? (JToken)new JValue(resolved.First()) : JValue.CreateNull();
+                device["zone"] = resolved.Count == 1 ? new JValue(resolved.First()) : JValue.CreateNull();
             }
         }
 

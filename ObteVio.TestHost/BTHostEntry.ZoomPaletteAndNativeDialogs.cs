@@ -304,7 +304,7 @@ namespace ObteVio.TestHost
                 // stamped with the version this writer produces.
                 state["SchemaVersion"] = 3;
                 state["DemoMode"] = effectiveDemo;
-                state["DemoScenarioName"] = effectiveScenario == null ? (JToken)JValue.CreateNull() : effectiveScenario;
+                state["DemoScenarioName"] = effectiveScenario == null ? JValue.CreateNull() : effectiveScenario;
                 if (flowType.HasValue)
                     state["FlowType"] = flowType.Value;
                 else if (state["FlowType"] == null || state["FlowType"].Type == JTokenType.Null)

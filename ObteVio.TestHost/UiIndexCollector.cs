@@ -377,7 +377,7 @@ namespace ObteVio.TestHost
             // Work on the control is queued to the UI thread, so the result reports only that the
             // click was queued. Every check is repeated there because the control may have changed
             // in the meantime.
-            control.BeginInvoke((Action)(() =>
+            control.BeginInvoke(() =>
             {
                 if (control.IsDisposed || !control.IsHandleCreated || !InLiveRoot(control) || !control.Enabled ||
                     !(control is TabPage ? IsVisible(control.Parent) : IsVisible(control))) return;
@@ -394,7 +394,7 @@ namespace ObteVio.TestHost
                 // The root is dirtied directly because setting properties such as Checked or
                 // SelectedTab may raise none of the hooked events.
                 Changed(control);
-            }));
+            });
             return new { clicked = true, method = "BeginInvoke", control_type = item != null ? "ListViewItem" : control.GetType().Name };
         }
         private sealed class Identity { internal long Generation; }

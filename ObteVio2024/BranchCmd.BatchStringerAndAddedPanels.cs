@@ -91,7 +91,7 @@ namespace ObteVio
                 while (batchIdx < batches.Count)
                 {
                     List<int> batch = batches[batchIdx];
-                    int batchStrings = batch.Sum((Func<int, int>)(i => stringCounts[i]));
+                    int batchStrings = batch.Sum(i => stringCounts[i]);
                     ProgressHelper.UpdateProgress($"Batch {batchIdx + 1}/{batches.Count}: {batch.Count} pieces ({batchStrings} strings)", stringsProcessed, totalStrings);
                     // All pieces of one batch are posted together and gathered before the next
                     // batch starts. Batches therefore run one after another, and pieces inside a
@@ -216,7 +216,7 @@ namespace ObteVio
                 try
                 {
                     StringContent content = new StringContent(json, Encoding.UTF8, "application/json");
-                    HttpResponseMessage response = await client.PostAsync("https://api.solver.example/api/ml/", (HttpContent)content);
+                    HttpResponseMessage response = await client.PostAsync("https://api.solver.example/api/ml/", content);
                     if (response.IsSuccessStatusCode)
                     {
                         string responseText = await response.Content.ReadAsStringAsync();

@@ -280,7 +280,7 @@ namespace ObteVio
 									// list.
 									local["Sequences"] = new JArray((int)local["Sequences"][0]);
 									PadMatrixJsonForSolver(local);
-									string localJson = ((object)local).ToString();
+									string localJson = local.ToString();
 									// The local solve runs on the thread pool with a 30000 ms
 									// limit, and AwaitWithCancellation lets the user cancel
 									// without waiting for it to finish.
@@ -296,7 +296,7 @@ namespace ObteVio
 										throw new InvalidOperationException("The local solver returned no strings.");
 									}
 									StripMatrixJsonPadding(localResult);
-									finalResults[origIdx2] = ((object)localResult).ToString();
+									finalResults[origIdx2] = localResult.ToString();
 									totalStringCount += localStrings.Count;
 									successCount++;
 									activeGroups.Remove(state3);

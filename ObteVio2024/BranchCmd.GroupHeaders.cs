@@ -42,7 +42,7 @@ namespace ObteVio
                 {
                     Entity ent = tr.GetObject(objId, OpenMode.ForRead) as Entity;
                     Polyline pline = ent as Polyline;
-                    if (pline == null || (ent as Entity)?.Layer != stringLayer) continue;
+                    if (pline == null || ent?.Layer != stringLayer) continue;
                     ResultBuffer xdata = pline.GetXDataForApplication("LEAF");
                     if (xdata == null) continue;
                     CableXData cx = new CableXData(xdata);
@@ -59,7 +59,7 @@ namespace ObteVio
                 {
                     Entity ent = tr.GetObject(objId, OpenMode.ForRead) as Entity;
                     BlockReference br = ent as BlockReference;
-                    if (br == null || (ent as Entity)?.Layer != panelGroupLayer) continue;
+                    if (br == null || ent?.Layer != panelGroupLayer) continue;
 
                     int panelCount = 0;
                     List<string> panelHandlesInGroup = null;

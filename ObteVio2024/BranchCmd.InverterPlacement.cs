@@ -63,7 +63,7 @@ namespace ObteVio
             using (StringContent content = new StringContent(batch.PayloadJson, Encoding.UTF8, "application/json"))
             {
                 progress.MarkNetworkRequest($"inverter-placement batch {batch.Index + 1}");
-                HttpResponseMessage response = await authClient.PostAsync(endpoint, (HttpContent)content, cancellationToken);
+                HttpResponseMessage response = await authClient.PostAsync(endpoint, content, cancellationToken);
                 if (!response.IsSuccessStatusCode)
                 {
                     string body = await response.Content.ReadAsStringAsync();
@@ -206,7 +206,7 @@ namespace ObteVio
         {
             if (points == null || points.Count == 0 || unassignedStrings == null)
                 return;
-            HashSet<string> assignedHandles = new HashSet<string>((IEqualityComparer<string>)StringComparer.OrdinalIgnoreCase);
+            HashSet<string> assignedHandles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (BranchCmd.InverterPlacementPoint point in points)
             {
                 if (point.Strings == null)
@@ -293,7 +293,7 @@ namespace ObteVio
         /// </summary>
         private Dictionary<string, Point2d> GetCableMidpoints(List<Cable> cables)
         {
-            Dictionary<string, Point2d> cableMidpoints = new Dictionary<string, Point2d>((IEqualityComparer<string>)StringComparer.OrdinalIgnoreCase);
+            Dictionary<string, Point2d> cableMidpoints = new Dictionary<string, Point2d>(StringComparer.OrdinalIgnoreCase);
             if (cables == null || cables.Count == 0)
                 return cableMidpoints;
             using (Transaction transaction = this.mDb.TransactionManager.StartTransaction())
@@ -309,7 +309,7 @@ namespace ObteVio
                             Polyline polyline = transaction.GetObject(cable.mPolylineObjectId, OpenMode.ForRead, false) as Polyline;
                             if (polyline is not null && polyline.Length > 0.0)
                             {
-                                Point3d pointAtDist = ((Curve)polyline).GetPointAtDist(polyline.Length * 0.5);
+                                Point3d pointAtDist = polyline.GetPointAtDist(polyline.Length * 0.5);
                                 cableMidpoints[cable.mHandle] = new Point2d(pointAtDist.X, pointAtDist.Y);
                             }
                             else
@@ -341,7 +341,7 @@ namespace ObteVio
                     Polyline polyline = transaction.GetObject(cable.mPolylineObjectId, OpenMode.ForRead) as Polyline;
                     if (polyline is not null && polyline.Length > 0.0)
                     {
-                        Point3d pointAtDist = ((Curve)polyline).GetPointAtDist(polyline.Length * 0.5);
+                        Point3d pointAtDist = polyline.GetPointAtDist(polyline.Length * 0.5);
                         transaction.Commit();
                         return new Point2d(pointAtDist.X, pointAtDist.Y);
                     }
@@ -464,11 +464,11 @@ namespace ObteVio
                 JObject position = new JObject();
                 position["x"] = (JToken)inverter.mInsertPt.X;
                 position["y"] = (JToken)inverter.mInsertPt.Y;
-                centroid["position"] = (JToken)position;
+                centroid["position"] = position;
                 centroid["capacity"] = (JToken)capacity;
-                centroidsArray.Add((JToken)centroid);
+                centroidsArray.Add(centroid);
             }
-            bodyObject["fixed_centroids"] = (JToken)centroids;
+            bodyObject["fixed_centroids"] = centroids;
             return bodyObject.ToString();
         }
 
@@ -482,9 +482,9 @@ namespace ObteVio
                 // references.
                 TypedValue[] typedValueArray = new TypedValue[3]
                 {
-          new TypedValue(0, (object) "INSERT"),
-          new TypedValue(410, (object) "Model"),
-          new TypedValue(2, (object) "`*U*")
+          new TypedValue(0,  "INSERT"),
+          new TypedValue(410,  "Model"),
+          new TypedValue(2,  "`*U*")
                 };
                 SelectionResult selectionResult = this.mPrompt.SelectAll(typedValueArray);
                 if (selectionResult.Status == PromptResultStatus.OK)
@@ -567,7 +567,7 @@ namespace ObteVio
                     foreach (Inverter gInverter in App.gInverterList)
                     {
                         double nearestDistance = double.MaxValue;
-                        Inverter inverter = (Inverter)null;
+                        Inverter inverter = null;
                         foreach (Inverter gL2Collector in App.gL2CollectorList)
                         {
                             // An L1CollectorsPerL2 of zero or less means no per-inverter limit.
@@ -644,7 +644,7 @@ namespace ObteVio
                         {
                             SelectionPromptOptions options2 = new SelectionPromptOptions();
                             options2.MessageForAdding = $"\nSelect combiner boxes to assign to inverter {inverter.mNumber}: ";
-                            SelectionResult selection = this.mPrompt.GetSelection(options2, (TypedValue[])null);
+                            SelectionResult selection = this.mPrompt.GetSelection(options2, null);
                             if (selection.Status == PromptResultStatus.OK)
                             {
                                 foreach (ObjectId objectId in selection.ObjectIds)

@@ -375,7 +375,7 @@ namespace ObteVio
                     // empty group gets a string count of 1.
                     if (PreSolvedCacheRule.NeedsResolvedSequences(pgd.matrixJson.Sequences, stringLen, panelCount))
                     {
-                        int stringCount = panelCount > 0 ? (int)Math.Ceiling((double)panelCount / (double)stringLen) : 1;
+                        int stringCount = panelCount > 0 ? (int)Math.Ceiling(panelCount / (double)stringLen) : 1;
                         pgd.matrixJson.Sequences = new List<int> { stringLen, stringLen - 1, stringCount, 0 };
                     }
                     pgDataList.Add(pgd);
@@ -519,7 +519,7 @@ namespace ObteVio
                 {
                     string signature = StringSolvePatternReuse.BuildSignature(pgd.matrixJson, stringLen);
                     bool hasCached = _preSolvedCache.TryGetValue(cacheKey, out PreSolvedEntry cached);
-                    int? cachedLargest = hasCached ? SolveResponseStringSizes.Largest(cached.ResponseJson) : (int?)null;
+                    int? cachedLargest = hasCached ? SolveResponseStringSizes.Largest(cached.ResponseJson) : null;
 
                     if (hasCached)
                     {
@@ -914,7 +914,7 @@ namespace ObteVio
 
                             if ((i + 1) % perfInterval == 0 || i == solvedList.Count - 1)
                             {
-                                double rate = (double)totalStrings / Math.Max(0.001, totalWatch.Elapsed.TotalSeconds);
+                                double rate = totalStrings / Math.Max(0.001, totalWatch.Elapsed.TotalSeconds);
                                 WriteStringingPerf($"\n[StringingPerf] {i + 1}/{solvedList.Count} groups | wall {totalWatch.ElapsedMilliseconds}ms | AddStrings cum {addStringsMs}ms | strings {totalStrings} | rate {rate:F1}/s");
                             }
                             if (i == 0 || (i + 1) % progressInterval == 0 || i == solvedList.Count - 1)
@@ -987,7 +987,7 @@ namespace ObteVio
             regenWatch.Stop();
             totalWatch.Stop();
 
-            double finalRate = (double)totalStrings / Math.Max(0.001, totalWatch.Elapsed.TotalSeconds);
+            double finalRate = totalStrings / Math.Max(0.001, totalWatch.Elapsed.TotalSeconds);
             string assignmentText = assignmentOnlyStrings > 0 ? $" | visible strings {visibleStrings} | assignment-only strings {assignmentOnlyStrings}" : "";
             WriteStringingPerf($"\n[StringingPerf] FINAL | wall {totalWatch.ElapsedMilliseconds}ms ({totalWatch.Elapsed.TotalSeconds:F1}s) | AddStrings cum {addStringsMs}ms | regen {regenWatch.ElapsedMilliseconds}ms | groups {solvedGroupCount}/{solvedList.Count} | strings {totalStrings}{assignmentText} | rate {finalRate:F1}/s");
             mWriter.WriteMessage("\n" + BranchVerbose.StringingSummary(totalStrings, solvedGroupCount, totalWatch.Elapsed.TotalSeconds));

@@ -339,7 +339,7 @@ namespace ObteVio
                                 if (pline != null) collection.Add(pline);
                             }
 
-                            DBObjectCollection regionCollection = (DBObjectCollection)Autodesk.AutoCAD.DatabaseServices.Region.CreateFromCurves(collection);
+                            DBObjectCollection regionCollection = Autodesk.AutoCAD.DatabaseServices.Region.CreateFromCurves(collection);
                             // If no closed region forms, no block is drawn, no group number is
                             // used, and the group's data is still saved with a null block id.
                             if (regionCollection.Count > 0)

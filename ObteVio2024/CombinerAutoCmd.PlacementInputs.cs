@@ -224,7 +224,7 @@ namespace ObteVio
                             // last vertex, not along the polyline path. With 3 panels t is 0, 0.5
                             // and 1. A single panel sits at the midpoint, which also avoids
                             // dividing by zero.
-                            Double t = panelCount == 1 ? 0.5 : (Double)k / (Double)(panelCount - 1);
+                            Double t = panelCount == 1 ? 0.5 : k / (Double)(panelCount - 1);
                             CombinerPlacement.XY center = new CombinerPlacement.XY(
                                 a.X + (b.X - a.X) * t,
                                 a.Y + (b.Y - a.Y) * t);

@@ -1697,7 +1697,7 @@ namespace ObteVio
         {
             if (points == null)
                 return null;
-            return points.Select(p => (object)Point(p)).ToList();
+            return points.Select(p => Point(p)).ToList();
         }
 
         private static List<object> ProjectRoadLines(IReadOnlyList<IReadOnlyList<XY>> lines)

@@ -40,7 +40,7 @@ namespace ObteVio
             StartupScanStamp? stamp = null;
             // The stamp combines handseed, object count, path and flow flag; if reading any of
             // them throws, stamp stays null.
-            try { stamp = new StartupScanStamp((long)db.Handseed.Value, db.ApproxNumObjects, ctx.DrawingPath, openedViaBranchCustomerFlow); } catch { }
+            try { stamp = new StartupScanStamp(db.Handseed.Value, db.ApproxNumObjects, ctx.DrawingPath, openedViaBranchCustomerFlow); } catch { }
             bool reusedScan;
             // On a cache hit the delegate is skipped and result is a clone from the cache, so the
             // fields below must be reapplied from this call's ctx.

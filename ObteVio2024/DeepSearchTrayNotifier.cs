@@ -107,8 +107,8 @@ namespace ObteVio
             {
                 // The icon is taken from BranchSettings' form resources. If that lookup fails, the
                 // tray item keeps its default icon.
-                var icon = ((System.ComponentModel.ComponentResourceManager)
-                    new ComponentResourceManager(typeof(BranchSettings)))
+                var icon =
+                    new ComponentResourceManager(typeof(BranchSettings))
                     .GetObject("$this.Icon") as Icon;
                 if (icon != null)
                     _trayItem.Icon = icon;

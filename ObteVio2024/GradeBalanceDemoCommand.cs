@@ -42,7 +42,7 @@ namespace ObteVio
 
                 // --- F2: LINEAR_Y — E(r,c) = r / (rows - 1) ---
                 var linYInterp = BuildInterp(
-                    elevAt: (r, c) => (double)r / (double)(GRID_ROWS - 1));
+                    elevAt: (r, c) => r / (double)(GRID_ROWS - 1));
 
                 // --- F3: LINEAR_XY — E(r,c) = 0.01*c + 0.02*r ---
                 var linXYInterp = BuildInterp(

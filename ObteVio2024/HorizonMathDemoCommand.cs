@@ -194,7 +194,7 @@ namespace ObteVio
                     // This repeats IsSunBelowHorizon's own index arithmetic, so the JSON shows the
                     // intermediate values. Here position = 45 / 90 = 0.5, the indices are 0 and 1,
                     // and the interpolated value is 0.5 * 10 + 0.5 * 20 = 15.
-                    double stepDeg = 360.0 / (double)n;
+                    double stepDeg = 360.0 / n;
                     double position = sunAz / stepDeg;
                     int index0 = (int)Math.Floor(position) % n;
                     int index1 = (index0 + 1) % n;

@@ -191,7 +191,7 @@ namespace ObteVio
             // The spacing comes from the sample count alone, so the profile must cover the full
             // circle at equal steps starting at 0. A profile such as the 51-sample, step-7 case
             // would be misread.
-            double stepDeg = 360.0 / (double)n;
+            double stepDeg = 360.0 / n;
 
             // Linear interpolation between the two nearest azimuth samples
             double position = az / stepDeg;

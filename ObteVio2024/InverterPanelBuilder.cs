@@ -645,7 +645,7 @@ namespace ObteVio
             if (realContPower <= 0) return;
             // Scale example: a 380 px bar and an 11,000 W connected limit give about 0.0345 px per
             // watt, so a 9,500 W string fills about 328 px.
-            double pxPerWatt = (double)barW / realContPower;
+            double pxPerWatt = barW / realContPower;
 
             // Background bar
             using (SolidBrush bg = new SolidBrush(Color.FromArgb(240, 240, 240)))

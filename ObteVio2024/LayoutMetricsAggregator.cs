@@ -317,7 +317,7 @@ namespace ObteVio
                     int power = r.ModulePowerWatts > 0 ? r.ModulePowerWatts : (int)Math.Round(module.PmaxW);
                     // A negative override means no override. Those rows group under a null
                     // PilesPerFrame.
-                    int? piles = r.PileCountOverride >= 0 ? r.PileCountOverride : (int?)null;
+                    int? piles = r.PileCountOverride >= 0 ? r.PileCountOverride : null;
                     return (r.ModuleSlots, power, piles);
                 })
                 .OrderBy(g => g.Key.ModuleSlots)
@@ -364,7 +364,7 @@ namespace ObteVio
                     KwpTotal = bom.TotalDcCapacityKwp,
                     BoundaryAreaSqM = boundarySqM,
                     CoveredAreaSqM = coveredSqM,
-                    CoverageRatio = boundarySqM > 0 ? Math.Min(coveredSqM / boundarySqM, 1.0) : (double?)null,
+                    CoverageRatio = boundarySqM > 0 ? Math.Min(coveredSqM / boundarySqM, 1.0) : null,
                     GcrRatio = WeightedAverage(areaRows.Where(r => r.GcrRatio > 0), r => r.GcrRatio, r => Math.Max(1, r.ModuleSlots)),
                     MinPitchM = pitchedRows.Count > 0 ? pitchedRows.Min(r => r.PitchMeters) : area.PitchOverrideM,
                     MaxPitchM = pitchedRows.Count > 0 ? pitchedRows.Max(r => r.PitchMeters) : area.PitchOverrideM,
@@ -411,7 +411,7 @@ namespace ObteVio
                 weighted += value(row) * w;
                 totalWeight += w;
             }
-            return totalWeight > 0 ? weighted / totalWeight : (double?)null;
+            return totalWeight > 0 ? weighted / totalWeight : null;
         }
     }
 }

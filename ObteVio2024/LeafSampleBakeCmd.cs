@@ -140,7 +140,7 @@ namespace ObteVio
             {
                 // The double division keeps t fractional; with integer division t would be 0 for
                 // every year before the last.
-                double t = (double)i / 25.0;
+                double t = i / 25.0;
                 arr[i] = initial + (year25 - initial) * t;
             }
             return arr;

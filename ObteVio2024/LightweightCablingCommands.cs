@@ -479,7 +479,7 @@ namespace ObteVio
                 }).ToList(),
                 RackExtents = SwitchgearReader.ReadRackExtents(doc.Database),
                 // MV-bus tie: the collector is only read when MvWeight is ON.
-                Switchgear = opt.MvWeight > 0 ? SwitchgearReader.ReadCollector(doc.Database) : (CombinerPlacement.XY?)null,
+                Switchgear = opt.MvWeight > 0 ? SwitchgearReader.ReadCollector(doc.Database) : null,
                 Options = opt,
             };
         }

@@ -34,7 +34,7 @@ namespace ObteVio
             if (stringLengths == null
                 || numMppt < 1
                 || inputsPerMppt < 1
-                || (long)count > (long)numMppt * inputsPerMppt)
+                || count > (long)numMppt * inputsPerMppt)
             {
                 return sequential;
             }

@@ -210,7 +210,7 @@ namespace ObteVio
                 {
                     stringsPerInv = (int)Math.Ceiling(inverterAcPowerW / stringPower);
                     if (homerunStringsPerInverter > 0)
-                        savingsPct = (1.0 - (double)stringsPerInv / (double)homerunStringsPerInverter) * 100.0;
+                        savingsPct = (1.0 - stringsPerInv / (double)homerunStringsPerInverter) * 100.0;
                 }
 
                 result.Options.Add(new StringLengthOption

@@ -201,7 +201,7 @@ namespace ObteVio
             // boundary it stays null and prints as "--".
             total.CoverageRatio = total.BoundaryAreaSqM > 0
                 ? Math.Min(total.CoveredAreaSqM / total.BoundaryAreaSqM, 1.0)
-                : (double?)null;
+                : null;
             // GCR is weighted by module count, and an area with zero modules still counts once.
             // Example: GCR 0.4 over 100 modules and 0.5 over 0 modules gives (40 + 0.5) / 101 ≈
             // 0.401. Areas without a GCR are left out, so the total is null when none has one.
@@ -245,7 +245,7 @@ namespace ObteVio
                 numerator += value(row) * w;
                 denominator += w;
             }
-            return denominator > 0 ? numerator / denominator : (double?)null;
+            return denominator > 0 ? numerator / denominator : null;
         }
 
         private static int TotalModules(LayoutMetricsAggregator.LayoutMetrics metrics)

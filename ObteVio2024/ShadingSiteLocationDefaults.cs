@@ -41,12 +41,12 @@ namespace ObteVio
                 {
                     if (db == null) return null;
                     var s = TerrainCommand.TryReadSiteLocation(db);
-                    return s.HasValue ? ((double, double)?)(s.Value.Item1, s.Value.Item2) : null;
+                    return s.HasValue ? (s.Value.Item1, s.Value.Item2) : null;
                 },
                 () =>
                 {
                     if (db == null) return null;
-                    return TryReadEmbeddedLeafTopoCenter(db, out double l, out double n) ? ((double, double)?)(l, n) : null;
+                    return TryReadEmbeddedLeafTopoCenter(db, out double l, out double n) ? (l, n) : null;
                 },
                 () =>
                 {

@@ -93,7 +93,7 @@ namespace ObteVio
             // Ceiling of total over target, e.g. 47 over 12 gives 3.92 and so 4; a zero target
             // gives 0 and avoids division by zero.
             int spread = target > 0
-                ? (int)System.Math.Ceiling((double)total / (double)target)
+                ? (int)System.Math.Ceiling(total / (double)target)
                 : 0;
             probes.Add(new Probe
             {

@@ -260,7 +260,7 @@ namespace ObteVio
             // 
             // mCancelButton
             // 
-            mCancelButton.Anchor = ((AnchorStyles)((AnchorStyles.Bottom | AnchorStyles.Right)));
+            mCancelButton.Anchor = (AnchorStyles.Bottom | AnchorStyles.Right);
             mCancelButton.Location = new System.Drawing.Point(391, 126);
             mCancelButton.Name = "mCancelButton";
             mCancelButton.Size = new System.Drawing.Size(75, 23);
@@ -271,7 +271,7 @@ namespace ObteVio
             // 
             // mOkButton
             // 
-            mOkButton.Anchor = ((AnchorStyles)((AnchorStyles.Bottom | AnchorStyles.Right)));
+            mOkButton.Anchor = (AnchorStyles.Bottom | AnchorStyles.Right);
             mOkButton.Location = new System.Drawing.Point(310, 126);
             mOkButton.Name = "mOkButton";
             mOkButton.Size = new System.Drawing.Size(75, 23);
@@ -302,7 +302,7 @@ namespace ObteVio
             // 
             mLayersComboBox.FormattingEnabled = true;
             mLayersComboBox.Location = new System.Drawing.Point(145, 22);
-            mLayersComboBox.Anchor = ((System.Windows.Forms.AnchorStyles)((((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) | System.Windows.Forms.AnchorStyles.Right))));
+            mLayersComboBox.Anchor = (((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) | System.Windows.Forms.AnchorStyles.Right));
             mLayersComboBox.Name = "mLayersComboBox";
             mLayersComboBox.Size = new System.Drawing.Size(321, 21);
             mLayersComboBox.TabIndex = 115;
@@ -311,7 +311,7 @@ namespace ObteVio
             // 
             mInverterBlocksComboBox.FormattingEnabled = true;
             mInverterBlocksComboBox.Location = new System.Drawing.Point(145, 52);
-            mInverterBlocksComboBox.Anchor = ((System.Windows.Forms.AnchorStyles)((((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) | System.Windows.Forms.AnchorStyles.Right))));
+            mInverterBlocksComboBox.Anchor = (((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) | System.Windows.Forms.AnchorStyles.Right));
             mInverterBlocksComboBox.Name = "mInverterBlocksComboBox";
             mInverterBlocksComboBox.Size = new System.Drawing.Size(321, 21);
             mInverterBlocksComboBox.TabIndex = 116;
@@ -327,8 +327,8 @@ namespace ObteVio
             // 
             // mInverterBlockSizeTextBox
             // 
-            mInverterBlockSizeTextBox.Anchor = ((AnchorStyles)((((AnchorStyles.Top | AnchorStyles.Left)
-                        | AnchorStyles.Right))));
+            mInverterBlockSizeTextBox.Anchor = (((AnchorStyles.Top | AnchorStyles.Left)
+                        | AnchorStyles.Right));
             mInverterBlockSizeTextBox.Location = new System.Drawing.Point(145, 83);
             mInverterBlockSizeTextBox.Name = "mInverterBlockSizeTextBox";
             mInverterBlockSizeTextBox.Size = new System.Drawing.Size(321, 20);

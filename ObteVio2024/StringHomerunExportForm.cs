@@ -811,7 +811,7 @@ namespace ObteVio
             ws.Cells[row, 2].Value = "PV Module";
             ws.Cells[row, 3].Value = module.Manufacturer;
             ws.Cells[row, 4].Value = module.Model;
-            ws.Cells[row, 5].Value = moduleQty > 0 ? moduleQty : (object)"-";
+            ws.Cells[row, 5].Value = moduleQty > 0 ? moduleQty : "-";
             ws.Cells[row, 6].Value = modRating;
             ws.Cells[row, 7].Value = "UL 61730";
             ws.Cells[row, 8].Value = "690.4";
@@ -856,7 +856,7 @@ namespace ObteVio
             ws.Cells[row, 2].Value = "DC Power Optimizer";
             ws.Cells[row, 3].Value = "SolarEdge";
             ws.Cells[row, 4].Value = mOptimizer.Model;
-            ws.Cells[row, 5].Value = optQty > 0 ? optQty : (object)"-";
+            ws.Cells[row, 5].Value = optQty > 0 ? optQty : "-";
             ws.Cells[row, 6].Value = optRating;
             ws.Cells[row, 7].Value = "UL 1741";
             ws.Cells[row, 8].Value = "690.4";
@@ -1070,10 +1070,10 @@ namespace ObteVio
                ws.Cells[row, 4].Value = inputsStr;
                ws.Cells[row, 5].Value = modStr;
                ws.Cells[row, 6].Value = modules;
-               ws.Cells[row, 7].Value = panelPower > 0 ? (object)Math.Round(modules * panelPower / 1000.0, 2) : "-";
-               ws.Cells[row, 8].Value = hasModule ? (object)Math.Round(vocColdTotal, 1) : "-";
-               ws.Cells[row, 9].Value = maxDCVoltage > 0 ? (object)maxDCVoltage : "-";
-               ws.Cells[row, 10].Value = hasModule && iscValue.HasValue ? (object)Math.Round(isc * 1.25, 2) : "-";
+               ws.Cells[row, 7].Value = panelPower > 0 ? Math.Round(modules * panelPower / 1000.0, 2) : "-";
+               ws.Cells[row, 8].Value = hasModule ? Math.Round(vocColdTotal, 1) : "-";
+               ws.Cells[row, 9].Value = maxDCVoltage > 0 ? maxDCVoltage : "-";
+               ws.Cells[row, 10].Value = hasModule && iscValue.HasValue ? Math.Round(isc * 1.25, 2) : "-";
                ws.Cells[row, 11].Value = status;
                if (status.StartsWith("FAIL"))
                {
@@ -1098,7 +1098,7 @@ namespace ObteVio
             ws.Cells[row, 1].Value = "INV-" + invNum + " Total";
             ws.Cells[row, 3].Value = invStrings;
             ws.Cells[row, 6].Value = invModules;
-            ws.Cells[row, 7].Value = panelPower > 0 ? (object)Math.Round(invStrKw, 2) : "-";
+            ws.Cells[row, 7].Value = panelPower > 0 ? Math.Round(invStrKw, 2) : "-";
             ws.Cells[row, 11].Value = invKw > 0 ? "DC/AC: " + invStrDcAc : "";
             ApplyTotalsRowStyle(ws.Cells[row, 1, row, headers.Length]);
             ApplyAllBorders(ws.Cells[row, 1, row, headers.Length]);
@@ -1117,7 +1117,7 @@ namespace ObteVio
          ws.Cells[row, 1].Value = "GRAND TOTAL";
          ws.Cells[row, 3].Value = grandStrings;
          ws.Cells[row, 6].Value = grandModules;
-         ws.Cells[row, 7].Value = panelPower > 0 ? (object)Math.Round(grandKw, 2) : "-";
+         ws.Cells[row, 7].Value = panelPower > 0 ? Math.Round(grandKw, 2) : "-";
          ws.Cells[row, 11].Value = totalAcKw > 0 ? "DC/AC: " + grandDcAc : "";
          ApplyTotalsRowStyle(ws.Cells[row, 1, row, headers.Length]);
          ApplyAllBorders(ws.Cells[row, 1, row, headers.Length]);
@@ -1239,11 +1239,11 @@ namespace ObteVio
             ws.Cells[row, col++].Value = rec.MpptLetter;
             ws.Cells[row, col++].Value = !string.IsNullOrEmpty(rec.ElecZoneName) ? rec.ElecZoneName : "-";
             ws.Cells[row, col++].Value = rec.ModuleCount;
-            ws.Cells[row, col++].Value = hasModule ? (object)Math.Round(vocStc, 1) : "-";
+            ws.Cells[row, col++].Value = hasModule ? Math.Round(vocStc, 1) : "-";
             // The column is remembered so it can be coloured after the row is written.
             int vocColdCol = col;
-            ws.Cells[row, col++].Value = vocCold > 0 ? (object)Math.Round(vocCold, 1) : "-";
-            ws.Cells[row, col++].Value = appliedVmax > 0 ? (object)appliedVmax : "-";
+            ws.Cells[row, col++].Value = vocCold > 0 ? Math.Round(vocCold, 1) : "-";
+            ws.Cells[row, col++].Value = appliedVmax > 0 ? appliedVmax : "-";
             if (vocCold > 0 && appliedVmax > 0)
             {
                double margin = appliedVmax - vocCold;
@@ -1263,10 +1263,10 @@ namespace ObteVio
                ws.Cells[row, col].Value = "-";
             }
             col++;
-            ws.Cells[row, col++].Value = hasModule ? (object)Math.Round(rec.ModuleCount * vmp, 1) : "-";
-            ws.Cells[row, col++].Value = hasModule && iscValue.HasValue ? (object)Math.Round(isc, 2) : "-";
-            ws.Cells[row, col++].Value = hasModule && iscValue.HasValue ? (object)Math.Round(isc * 1.25, 2) : "-";
-            ws.Cells[row, col++].Value = hasModule ? (object)Math.Round(rec.ModuleCount * panelPower, 0) : "-";
+            ws.Cells[row, col++].Value = hasModule ? Math.Round(rec.ModuleCount * vmp, 1) : "-";
+            ws.Cells[row, col++].Value = hasModule && iscValue.HasValue ? Math.Round(isc, 2) : "-";
+            ws.Cells[row, col++].Value = hasModule && iscValue.HasValue ? Math.Round(isc * 1.25, 2) : "-";
+            ws.Cells[row, col++].Value = hasModule ? Math.Round(rec.ModuleCount * panelPower, 0) : "-";
             ws.Cells[row, col++].Value = Math.Round(rec.HomerunLengthInches / 12.0, 1);
             ws.Cells[row, col++].Value = gauge;
             ws.Cells[row, col++].Value = amp;
@@ -2764,9 +2764,9 @@ namespace ObteVio
          // 
          // mTabControl
          // 
-         this.mTabControl.Anchor = ((System.Windows.Forms.AnchorStyles)((((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom)
+         this.mTabControl.Anchor = (((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom)
             | System.Windows.Forms.AnchorStyles.Left)
-            | System.Windows.Forms.AnchorStyles.Right)));
+            | System.Windows.Forms.AnchorStyles.Right);
          this.mTabControl.Controls.Add(this.mHomerunsTab);
          this.mTabControl.Controls.Add(this.mEquipmentTab);
          this.mTabControl.Controls.Add(this.mInverterScheduleTab);
@@ -2904,7 +2904,7 @@ namespace ObteVio
          // 
          // mCloseButton
          // 
-         this.mCloseButton.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right)));
+         this.mCloseButton.Anchor = (System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right);
          this.mCloseButton.Location = new System.Drawing.Point(645, 372);
          this.mCloseButton.Name = "mCloseButton";
          this.mCloseButton.Size = new System.Drawing.Size(75, 23);
@@ -2915,7 +2915,7 @@ namespace ObteVio
          // 
          // mExportButton
          // 
-         this.mExportButton.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left)));
+         this.mExportButton.Anchor = (System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left);
          this.mExportButton.Location = new System.Drawing.Point(181, 372);
          this.mExportButton.Name = "mExportButton";
          this.mExportButton.Size = new System.Drawing.Size(110, 23);
@@ -2926,7 +2926,7 @@ namespace ObteVio
          // 
          // mExportTabButton
          // 
-         this.mExportTabButton.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left)));
+         this.mExportTabButton.Anchor = (System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left);
          this.mExportTabButton.Location = new System.Drawing.Point(297, 372);
          this.mExportTabButton.Name = "mExportTabButton";
          this.mExportTabButton.Size = new System.Drawing.Size(110, 23);
@@ -2937,7 +2937,7 @@ namespace ObteVio
          // 
          // mExportLinkLabel
          // 
-         this.mExportLinkLabel.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left)));
+         this.mExportLinkLabel.Anchor = (System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left);
          this.mExportLinkLabel.AutoSize = true;
          this.mExportLinkLabel.Location = new System.Drawing.Point(535, 377);
          this.mExportLinkLabel.Name = "mExportLinkLabel";
@@ -2949,7 +2949,7 @@ namespace ObteVio
          // 
          // d_export
          // 
-         this.d_export.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left)));
+         this.d_export.Anchor = (System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left);
          this.d_export.AutoSize = true;
          this.d_export.ForeColor = System.Drawing.Color.Red;
          this.d_export.Location = new System.Drawing.Point(181, 359);
@@ -2961,7 +2961,7 @@ namespace ObteVio
          // 
          // d_excel
          // 
-         this.d_excel.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left)));
+         this.d_excel.Anchor = (System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left);
          this.d_excel.AutoSize = true;
          this.d_excel.ForeColor = System.Drawing.Color.Red;
          this.d_excel.Location = new System.Drawing.Point(535, 359);
@@ -2973,7 +2973,7 @@ namespace ObteVio
          // 
          // d_close
          // 
-         this.d_close.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right)));
+         this.d_close.Anchor = (System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right);
          this.d_close.AutoSize = true;
          this.d_close.ForeColor = System.Drawing.Color.Red;
          this.d_close.Location = new System.Drawing.Point(609, 359);
@@ -2985,7 +2985,7 @@ namespace ObteVio
          // 
          // mToggleViewButton
          // 
-         this.mToggleViewButton.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left)));
+         this.mToggleViewButton.Anchor = (System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left);
          this.mToggleViewButton.Location = new System.Drawing.Point(9, 372);
          this.mToggleViewButton.Name = "mToggleViewButton";
          this.mToggleViewButton.Size = new System.Drawing.Size(154, 23);
@@ -2996,7 +2996,7 @@ namespace ObteVio
          // 
          // mInsertTableButton
          // 
-         this.mInsertTableButton.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left)));
+         this.mInsertTableButton.Anchor = (System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left);
          this.mInsertTableButton.Location = new System.Drawing.Point(413, 372);
          this.mInsertTableButton.Name = "mInsertTableButton";
          this.mInsertTableButton.Size = new System.Drawing.Size(110, 23);
@@ -3007,7 +3007,7 @@ namespace ObteVio
          // 
          // mInsertAllButton
          // 
-         this.mInsertAllButton.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left)));
+         this.mInsertAllButton.Anchor = (System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left);
          this.mInsertAllButton.Location = new System.Drawing.Point(529, 372);
          this.mInsertAllButton.Name = "mInsertAllButton";
          this.mInsertAllButton.Size = new System.Drawing.Size(130, 23);

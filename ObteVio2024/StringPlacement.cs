@@ -757,8 +757,8 @@ namespace ObteVio
                                     Point2d? previousOptimizerPos = null;
                                     for (int i = 0; i < panelList.Count; i++)
                                     {
-                                        Point2d? prevPanelCenter = i > 0 ? panelList[i - 1].mCentrePt : (Point2d?)null;
-                                        Point2d? nextPanelCenter = i < panelList.Count - 1 ? panelList[i + 1].mCentrePt : (Point2d?)null;
+                                        Point2d? prevPanelCenter = i > 0 ? panelList[i - 1].mCentrePt : null;
+                                        Point2d? nextPanelCenter = i < panelList.Count - 1 ? panelList[i + 1].mCentrePt : null;
                                         
                                         Point2d optimizerPos = GetOptimalOptimizerCorner(
                                             panelList[i], 

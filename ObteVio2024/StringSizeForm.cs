@@ -473,7 +473,7 @@ namespace ObteVio
                 if (d == null) return;
                 d.PanelsInSequence = length;
                 d.GlobalStringSizingConfirmed = true;
-                d.VocColdPasses = check.HasCompleteInputs ? check.Passes : (bool?)null;
+                d.VocColdPasses = check.HasCompleteInputs ? check.Passes : null;
                 d.VocColdOverrideAccepted = overrideAccepted;
                 d.VocColdSuggestedStringLength = check.SuggestedStringLength;
                 d.VocColdPerModule = check.VocCold;

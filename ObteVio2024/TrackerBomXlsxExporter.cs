@@ -202,11 +202,11 @@ namespace ObteVio
             ws.Cells[1, 1, 1, 3].Style.Font.Bold = true;
             var kvps = new[]
             {
-                ("Total rows (sections)", (object)bom.TotalRows, "ea"),
-                ("Total modules", (object)bom.TotalModules, "ea"),
-                ("Total tube length", (object)bom.TotalTubeLengthM, "m"),
-                ("Total piles", (object)bom.TotalPiles, "ea"),
-                ("Total drive units", (object)bom.TotalDriveUnits, "ea"),
+                ("Total rows (sections)", bom.TotalRows, "ea"),
+                ("Total modules", bom.TotalModules, "ea"),
+                ("Total tube length", bom.TotalTubeLengthM, "m"),
+                ("Total piles", bom.TotalPiles, "ea"),
+                ("Total drive units", bom.TotalDriveUnits, "ea"),
                 ("DC nameplate capacity", (object)bom.TotalDcCapacityKwp, "kWp")
             };
             for (int i = 0; i < kvps.Length; i++)

@@ -89,8 +89,8 @@ namespace ObteVio
                     // Edge paths are keyed as from*100000+to, so the key only stays unique while
                     // every node index is below 100000. A path stored under (b,a) is used here
                     // with reversed order.
-                    long fwd = (long)a * 100000L + b;
-                    long rev = (long)b * 100000L + a;
+                    long fwd = a * 100000L + b;
+                    long rev = b * 100000L + a;
 
                     List<Point2d> edgePath;
                     if (edgePaths.ContainsKey(fwd))

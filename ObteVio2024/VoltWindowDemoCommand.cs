@@ -123,7 +123,7 @@ namespace ObteVio
                     // For example, 45 * (1 + -0.003 * -65) = 53.775 V, and 15 modules give 806.6 V
                     // against 600.
                     double vocCold = moduleVoc * (1.0 + fraction * (designMinTempC - 25.0));
-                    stringVoltage = vocCold * (double)panelsInString;
+                    stringVoltage = vocCold * panelsInString;
                     compareAgainst = maxDcVoltage;
                     // Floor gives the most modules that stay within the maximum. For example, 600
                     // / 53.775 gives 11. A cold Voc of zero would divide by zero, and the cast
@@ -134,7 +134,7 @@ namespace ObteVio
                 {
                     // For example, 40 * (1 + -0.003 * 40) = 35.2 V per module at 65 C.
                     double vmpHot = moduleVmp * (1.0 + fraction * (designMaxTempC - 25.0));
-                    stringVoltage = vmpHot * (double)panelsInString;
+                    stringVoltage = vmpHot * panelsInString;
                     compareAgainst = mpptVoltageMin;
                     // Ceiling gives the fewest modules that reach the MPPT minimum. For example,
                     // 150 / 35.2 gives 5.

@@ -19,7 +19,7 @@ namespace RalreLioOld
             int sum;
             // The group count is fixed at the ceiling of totalPanels / numPanels. Only how many
             // groups take the larger size varies.
-            int totalnum = (int)Math.Ceiling((double)totalPanels / (double)numPanels);
+            int totalnum = (int)Math.Ceiling(totalPanels / (double)numPanels);
             int[,] cuttingOptions = new int[2, 2];
             bool optionFound = false;
             // Each extra larger group adds exactly one panel, so at most one i can match.

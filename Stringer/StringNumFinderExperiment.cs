@@ -16,7 +16,7 @@ namespace Stringer
             int shorterLength = numPanels - 2;
             // Example: numPanels 10 and totalPanels 47 give 5 strings. Two of length 10 plus three
             // of length 9 make 47, so the result is {{10,9},{2,3}}.
-            int stringCount = (int)Math.Ceiling((double)totalPanels / (double)numPanels);
+            int stringCount = (int)Math.Ceiling(totalPanels / (double)numPanels);
             int[,] split = new int[2, 2];
 
             bool splitFound = false;

@@ -70,7 +70,7 @@ namespace ObteVio.AutoCadWebBridge
             var layouts = (DBDictionary)transaction.GetObject(database.LayoutDictionaryId, OpenMode.ForRead);
             foreach (DBDictionaryEntry entry in layouts)
             {
-                var layout = (Layout)transaction.GetObject((ObjectId)entry.Value, OpenMode.ForRead);
+                var layout = (Layout)transaction.GetObject(entry.Value, OpenMode.ForRead);
                 // Model space is skipped, so title blocks placed there are never written or
                 // checked.
                 if (layout.ModelType) continue;

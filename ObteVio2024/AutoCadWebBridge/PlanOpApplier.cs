@@ -27,7 +27,7 @@ namespace ObteVio.AutoCadWebBridge
                 case LeafPlanOpKind.AddArc:
                     var layerId = AutoCadHostCommandTarget.EnsureLayer(database, transaction, op.Layer);
                     Entity entity = op.Kind == LeafPlanOpKind.AddCircle
-                        ? (Entity)new Circle(Point(op.Center), Vector3d.ZAxis, op.Radius)
+                        ? new Circle(Point(op.Center), Vector3d.ZAxis, op.Radius)
                         : new Arc(Point(op.Center), Vector3d.ZAxis, op.Radius, Radians(op.StartAngle), Radians(op.EndAngle));
                     // Disposing after AddNewlyCreatedDBObject releases only the managed wrapper;
                     // the transaction still owns the new entity.

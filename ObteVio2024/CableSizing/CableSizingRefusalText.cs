@@ -51,7 +51,7 @@ namespace ObteVio.CableSizing
             return !double.IsNaN(value)
                    && !double.IsInfinity(value)
                    && value > 0
-                ? (double?)value
+                ? value
                 : null;
         }
 

@@ -44,7 +44,7 @@ namespace ObteVio.Commands
             // Only OK supplies a value. None (Enter) means keep the current value, and any other
             // status counts as cancelled.
             var d = KeepOutClearanceSetting.Decide(current,
-                pr.Status == PromptStatus.OK ? pr.Value : (double?)null,
+                pr.Status == PromptStatus.OK ? pr.Value : null,
                 cancelled: pr.Status != PromptStatus.OK && pr.Status != PromptStatus.None);
 
             // The setting is written and saved only when Decide says so; the message is shown

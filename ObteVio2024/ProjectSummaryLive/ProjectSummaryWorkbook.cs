@@ -75,7 +75,7 @@ namespace ObteVio.ProjectSummaryLive {
                     GaugeLabel = g.Key.GaugeLabel,
                     Runs = g.Count(),
                     RunFt = g.Sum(c => c.LengthFt),
-                    ConductorFt = g.Key.Kind == "unknown" ? null : (double?)g.Sum(c =>
+                    ConductorFt = g.Key.Kind == "unknown" ? null : g.Sum(c =>
                         c.LengthFt * ((c.Kind == SummaryCircuitKind.AcFeeder) ? (c.Phase == 1 ? 2 : c.Phase) : 2) * c.ParallelRuns)
                 })
                 .OrderBy(b => b.Kind, StringComparer.Ordinal).ThenBy(b => b.GaugeLabel, StringComparer.Ordinal)
@@ -84,15 +84,15 @@ namespace ObteVio.ProjectSummaryLive {
             SummaryTotals totals = new SummaryTotals();
             // With no strings the count is null, not 0, so the report shows NotComputed and DC kW
             // and the ratio stay null.
-            totals.ModuleCount = strings.Count == 0 ? (int?)null : strings.Sum(s => s.PanelCount);
-            totals.StringCount = strings.Count == 0 ? (int?)null : strings.Count;
+            totals.ModuleCount = strings.Count == 0 ? null : strings.Sum(s => s.PanelCount);
+            totals.StringCount = strings.Count == 0 ? null : strings.Count;
             totals.GroupedModuleCount = input.GroupedModuleCount;
             totals.InverterCount = panelInverters.Count;
             totals.CombinerCount = inverters.Count(i => i.IsCombiner);
             // A single inverter with unknown AC makes the total null, so a partial sum is never
             // shown as the project AC.
-            totals.AcKw = panelInverters.Count == 0 ? (double?)null
-                : panelInverters.Any(i => i.AcKw == null) ? (double?)null : panelInverters.Sum(i => i.AcKw.Value);
+            totals.AcKw = panelInverters.Count == 0 ? null
+                : panelInverters.Any(i => i.AcKw == null) ? null : panelInverters.Sum(i => i.AcKw.Value);
             totals.HomerunFt = circuits.Where(c => c.Kind == SummaryCircuitKind.Homerun).Sum(c => c.LengthFt);
             totals.DcFeederFt = circuits.Where(c => c.Kind == SummaryCircuitKind.DcFeeder).Sum(c => c.LengthFt);
             totals.AcFeederFt = circuits.Where(c => c.Kind == SummaryCircuitKind.AcFeeder).Sum(c => c.LengthFt);
@@ -108,14 +108,14 @@ namespace ObteVio.ProjectSummaryLive {
             totals.CircuitsFailed = circuits.Count(c => !c.ChangedSinceSizing && c.Success == false);
             totals.CircuitsUnknown = circuits.Count(c => c.ChangedSinceSizing || c.Success == null);
             totals.DcKw = totals.ModuleCount == null || input.ModulePmaxW == null
-                ? (double?)null : totals.ModuleCount.Value * input.ModulePmaxW.Value / 1000.0;
+                ? null : totals.ModuleCount.Value * input.ModulePmaxW.Value / 1000.0;
             totals.DcAcRatio = Ratio(totals.DcKw, totals.AcKw);
 
             List<InverterRollup> inverterRollups = panelInverters.Select(i => {
                 List<SummaryString> rowStrings = stringsByInverter[i.Number].ToList();
                 // A null ModulePmaxW propagates through the lifted arithmetic and makes this
                 // inverter's DC kW null.
-                double? dcKw = strings.Count == 0 ? (double?)null
+                double? dcKw = strings.Count == 0 ? null
                     : rowStrings.Sum(s => s.PanelCount) * input.ModulePmaxW / 1000.0;
                 double? ratio = Ratio(dcKw, i.AcKw);
                 return new InverterRollup {
@@ -127,15 +127,15 @@ namespace ObteVio.ProjectSummaryLive {
                     DcAcRatio = ratio,
                     BandStatus = Band(ratio),
                     DcInputs = i.DcInputs,
-                    FillPct = strings.Count > 0 && i.DcInputs != null && i.DcInputs.Value != 0 ? rowStrings.Count * 100.0 / i.DcInputs.Value : (double?)null,
+                    FillPct = strings.Count > 0 && i.DcInputs != null && i.DcInputs.Value != 0 ? rowStrings.Count * 100.0 / i.DcInputs.Value : null,
                     WorstVdropPct = circuitsByInverter[i.Number].Select(c => c.VdropPct).DefaultIfEmpty(null).Max()
                 };
             }).ToList();
 
             SummaryFill fill = new SummaryFill();
-            fill.MinStrings = strings.Count == 0 || inverterRollups.Count == 0 ? (int?)null : inverterRollups.Min(i => i.Strings);
-            fill.AvgStrings = strings.Count == 0 || inverterRollups.Count == 0 ? (double?)null : inverterRollups.Average(i => i.Strings);
-            fill.MaxStrings = strings.Count == 0 || inverterRollups.Count == 0 ? (int?)null : inverterRollups.Max(i => i.Strings);
+            fill.MinStrings = strings.Count == 0 || inverterRollups.Count == 0 ? null : inverterRollups.Min(i => i.Strings);
+            fill.AvgStrings = strings.Count == 0 || inverterRollups.Count == 0 ? null : inverterRollups.Average(i => i.Strings);
+            fill.MaxStrings = strings.Count == 0 || inverterRollups.Count == 0 ? null : inverterRollups.Max(i => i.Strings);
             // With no strings this is 0 rather than null, while the min, average and max above are
             // null.
             fill.UnderFilledCount = strings.Count == 0 ? 0 : inverterRollups.Count(i => i.DcInputs != null && i.Strings < i.DcInputs.Value);
@@ -162,7 +162,7 @@ namespace ObteVio.ProjectSummaryLive {
                     SummaryInverter inv; invertersByNumber.TryGetValue(s.InverterNumber, out inv);
                     double? limit = inv == null ? null : inv.MaxDcVoltageV;
                     double? coldVoc = input.ModuleVocV == null || input.VocTempCoeffPctPerC == null || input.DesignMinTempC == null
-                        ? (double?)null
+                        ? null
                         : input.ModuleVocV.Value * s.PanelCount * (1.0 + (Math.Abs(input.VocTempCoeffPctPerC.Value) / 100.0) * (25.0 - input.DesignMinTempC.Value));
                     return new {
                         Limit = limit,

@@ -363,13 +363,13 @@ namespace Autodesk.AutoCAD.EditorInput
         public PromptDoubleResult GetDistance(string message) => GetDistance(new PromptDistanceOptions(message));
         public PromptDoubleResult GetDistance(PromptDistanceOptions o) => (PromptDoubleResult)Numeric(o, s =>
         {
-            if (TryParsePoint(s, out var p)) return o.UseBasePoint ? (true, (object)o.BasePoint.DistanceTo(p), null) : (false, 0, "Requires a distance.");
+            if (TryParsePoint(s, out var p)) return o.UseBasePoint ? (true, o.BasePoint.DistanceTo(p), null) : (false, 0, "Requires a distance.");
             return ParseReal(s, o);
         }, v => new PromptDoubleResult(PromptStatus.OK, null, (double)v), (st, str) => new PromptDoubleResult(st, str, 0), o.DefaultValue);
         public PromptDoubleResult GetAngle(string message) => GetAngle(new PromptAngleOptions(message));
         public PromptDoubleResult GetAngle(PromptAngleOptions o) => (PromptDoubleResult)Numeric(o, s =>
         {
-            var r = ParseReal(s, o); return r.ok ? (true, (object)((double)r.value * Math.PI / 180), null) : r;
+            var r = ParseReal(s, o); return r.ok ? (true, (double)r.value * Math.PI / 180, null) : r;
         }, v => new PromptDoubleResult(PromptStatus.OK, null, (double)v), (st, str) => new PromptDoubleResult(st, str, 0), o.DefaultValue);
 
         private static (bool ok, object value, string error) ParseReal(string s, PromptNumericalOptions o)

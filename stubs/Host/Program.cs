@@ -31,7 +31,7 @@ namespace AcadStandIn.Host
                 try { Session.NetLoad(plugin); }
                 catch (Exception ex) { Session.Write("NETLOAD failed for " + plugin + ": " + ex + "\n"); }
             }
-            using (var reader = script != null ? (TextReader)new StreamReader(script) : Console.In)
+            using (var reader = script != null ? new StreamReader(script) : Console.In)
                 Session.RunScript(reader);
             Session.RaiseIdle();
             Session.Terminate();

@@ -86,7 +86,7 @@ namespace ObteVio.Demo.V3.Panel
             }
 
             // Completed portion (filled blue)
-            double totalProgress = ((double)_completedSegments + _currentSegmentProgress) / _totalSegments;
+            double totalProgress = (_completedSegments + _currentSegmentProgress) / _totalSegments;
             // Progress past the total, such as more completed segments than TotalSegments, is
             // capped so the fill never runs beyond the track.
             int filledWidth = (int)(trackWidth * Math.Min(totalProgress, 1.0));
