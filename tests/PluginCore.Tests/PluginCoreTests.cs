@@ -17,7 +17,7 @@ using Xunit;
 
 namespace ObteVio.Tests
 {
-    public class Plugin005Tests
+    public class PluginCoreTests
     {
         // ---- NEC cable sizing (CableExport / InsertSchedules workbook) ----
 
