@@ -7,7 +7,7 @@ using Xunit;
 
 namespace ObteVio.Tests
 {
-    public partial class PluginJobsATests
+    public partial class PluginSetupJobsTests
     {
         private static Bitmap Paint(Control c)
         {

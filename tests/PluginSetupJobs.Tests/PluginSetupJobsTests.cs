@@ -17,7 +17,7 @@ namespace System.Runtime.CompilerServices { internal sealed class ModuleInitiali
 namespace ObteVio.Tests
 {
     /// <summary>Jobs J1-J3 and J5-J8: what the host shows, then the plug-in's classes below the subscription gate.</summary>
-    public partial class PluginJobsATests
+    public partial class PluginSetupJobsTests
     {
         private static readonly string Home = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "home");
 
