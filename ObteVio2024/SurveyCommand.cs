@@ -5,135 +5,160 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Colors;
+using Autodesk.AutoCAD.Runtime;
 using Test1.Telemetry;
 
 namespace ObteVio
 {
     /// <summary>
-    /// Represents one survey vertex (real-world coordinates in metres).
+    /// Surveys terrain mesh entities: measures slope of each face and changes
+    /// its colour based on risk level (green/yellow/red).
     /// </summary>
-    public class SurveyVertex
-    {
-        public double X { get; set; }
-        public double Y { get; set; }
-        public double Z { get; set; }
-    }
-
-    /// <summary>
-    /// A surveyed face — 3 or 4 vertices — used for slope classification
-    /// and risk colouring.
-    /// </summary>
-    public class SurveyFace
-    {
-        public SurveyVertex P1 { get; set; }
-        public SurveyVertex P2 { get; set; }
-        public SurveyVertex P3 { get; set; }
-        /// <summary>
-        /// For triangles P4 is the same object as P3, so the P3-to-P4 edge has zero length and adds
-        /// a slope of 0.
-        /// </summary>
-        public SurveyVertex P4 { get; set; } // equal to P3 for triangles
-
-        /// <summary>
-        /// Maximum edge slope as a % rise (0–∞), computed across all four edges
-        /// of the face (or three for a triangle).
-        /// </summary>
-        public double SlopePercent { get; set; }
-
-        /// <summary>
-        /// Risk classification: Green (0–5%), Yellow (5–15%), Red (15%+).
-        /// </summary>
-        public SlopeBucket Bucket { get; set; }
-    }
-
-    /// <summary>
-    /// Pure analysis helper: computes slope and bucket for a collection of
-    /// survey vertices (plain numbers — no AutoCAD dependencies).
-    /// </summary>
-    public static class SurveyFaceAnalyzer
+    public class SurveyCommand
     {
         /// <summary>
-        /// Analyses an array of quad/tri faces and returns a list of
-        /// <see cref="SurveyFace"/> instances with computed slope and bucket.
+        /// Selects 3D face entities (terrain mesh) and analyses their slopes,
+        /// colouring each face green (&lt;5%), yellow (5–15%), or red (&gt;15%).
+        /// Command: LEAFSURVEY
         /// </summary>
-        /// <param name="faces">Sequence of vertex arrays (3 or 4 vertices each).</param>
-        /// <param name="metersPerUnit">Drawing unit → metres conversion (default 1.0).</param>
-        public static List<SurveyFace> Analyze(
-            IEnumerable<SurveyVertex[]> faces,
-            double metersPerUnit = 1.0)
+        [CommandMethod("LEAFSURVEY")]
+        public void LeafSurveyCommand()
         {
-            // Fails on the first bad face, so nothing is returned if one face is invalid; any
-            // vertices beyond the fourth are ignored.
-            if (faces == null) throw new ArgumentNullException(nameof(faces));
-            if (metersPerUnit <= 0) throw new ArgumentException(
-                "metersPerUnit must be > 0", nameof(metersPerUnit));
+            Document doc    = Application.DocumentManager.MdiActiveDocument;
+            Database db     = doc.Database;
+            Autodesk.AutoCAD.EditorInput.Editor ed = doc.Editor;
 
-            var result = new List<SurveyFace>();
-
-            foreach (var verts in faces)
+            // The scope wraps the whole command, including the early returns on cancel or empty
+            // selection, which send no TrackEvent.
+            using (Test1.Telemetry.Telemetry.BeginCommandScope("LEAFSURVEY"))
             {
-                if (verts == null || verts.Length < 3)
-                    throw new ArgumentException("Each face must have 3 or 4 vertices.");
-
-                var p1 = verts[0];
-                var p2 = verts[1];
-                var p3 = verts[2];
-                // Duplicating P3 turns the triangle's edges into P1-P2, P2-P3, a zero edge, and
-                // P3-P1.
-                var p4 = verts.Length >= 4 ? verts[3] : verts[2]; // duplicate for triangles
-
-                double slope = MaxEdgeSlope(p1, p2, p3, p4, metersPerUnit);
-                var bucket = TerrainMeshBuilder.ClassifySlope(slope);
-
-                result.Add(new SurveyFace
+                try
                 {
-                    P1 = p1,
-                    P2 = p2,
-                    P3 = p3,
-                    P4 = p4,
-                    SlopePercent = slope,
-                    Bucket = bucket
-                });
+                    // ── 0. Determine drawing units ────────────────────────────
+                    double metersPerUnit;
+                    // Units are asked for before selection, so cancelling here means no faces are
+                    // read.
+                    if (!TerrainUnitsPrompt.TryPromptMetersPerDrawingUnit(
+                            ed, out metersPerUnit, false))
+                    {
+                        return; // user cancelled
+                    }
+
+                    // ── 1. Select 3D Faces ────────────────────────────────────
+                    var filter = new SelectionFilter(new[]
+                    {
+                        new TypedValue((int)DxfCode.Start, "3DFACE")
+                    });
+
+                    var psOpt = new PromptSelectionOptions
+                    {
+                        MessageForAdding  = "\nSelect 3D face entities to analyse (survey terrain): ",
+                        RejectObjectsOnLockedLayers = true,
+                    };
+
+                    var psr = ed.GetSelection(psOpt, filter);
+                    if (psr.Status != PromptStatus.OK) return;
+
+                    ed.WriteMessage($"\nAnalysing {psr.Value.Count} faces…");
+
+                    // ── 2. Read face geometry ─────────────────────────────────
+                    // (objectId, surveyVertices). Face vertices are read once and then
+                    // the same list drives analysis, recolouring and report fields.
+                    var faceVertexRecords = new List<(ObjectId, SurveyVertex[])>();
+
+                    // First transaction is read-only; it commits without changing anything, and
+                    // writing happens in a separate pass.
+                    using (var tr = db.TransactionManager.StartTransaction())
+                    {
+                        foreach (SelectedObject so in psr.Value)
+                        {
+                            var face = tr.GetObject(so.ObjectId, OpenMode.ForRead) as Face;
+                            if (face == null) continue;
+
+                            // All four corners are read; a triangle face repeats a corner, which
+                            // gives the zero-length edge the analyzer tolerates.
+                            var sv = new[]
+                            {
+                                ToSurveyVertex(face.GetVertexAt(0)),
+                                ToSurveyVertex(face.GetVertexAt(1)),
+                                ToSurveyVertex(face.GetVertexAt(2)),
+                                ToSurveyVertex(face.GetVertexAt(3)),
+                            };
+
+                            faceVertexRecords.Add((so.ObjectId, sv));
+                        }
+                        tr.Commit();
+                    }
+
+                    if (faceVertexRecords.Count == 0)
+                    {
+                        ed.WriteMessage("\nNo valid 3D Face entities found in selection.");
+                        return;
+                    }
+
+                    // ── 3. Analyse ────────────────────────────────────────────
+                    // One analyzer pass + one bucket lookup per face.
+                    var faceVertexArrays = new List<SurveyVertex[]>(faceVertexRecords.Count);
+                    foreach ((ObjectId _, SurveyVertex[] v) in faceVertexRecords)
+                        faceVertexArrays.Add(v);
+                    // Analyze returns one result per input in the same order, so faceResults[i]
+                    // lines up with faceVertexRecords[i].
+                    var faceResults = SurveyFaceAnalyzer.Analyze(faceVertexArrays, metersPerUnit);
+
+                    // ── 4. Colour faces ───────────────────────────────────────
+                    int green = 0, yellow = 0, red = 0;
+
+                    using (var tr = db.TransactionManager.StartTransaction())
+                    {
+                        for (int i = 0; i < faceVertexRecords.Count; i++)
+                        {
+                            var id = faceVertexRecords[i].Item1;
+                            var face = tr.GetObject(id, OpenMode.ForWrite) as Face;
+                            // A face that fails to open as a Face here is skipped uncounted, but
+                            // it is still included in the face total reported.
+                            if (face == null) continue;
+
+                            var result = faceResults[i];
+                            face.Color = BucketColor(result.Bucket);
+
+                            switch (result.Bucket)
+                            {
+                                case SlopeBucket.Green:  green++;  break;
+                                case SlopeBucket.Yellow: yellow++; break;
+                                // Any bucket other than Green or Yellow is counted as red.
+                                default:                 red++;    break;
+                            }
+                        }
+                        tr.Commit();
+                    }
+
+                    // ── 5. Summary ────────────────────────────────────────────
+                    ed.WriteMessage(
+                        $"\nLEAFSURVEY complete - {faceVertexRecords.Count} faces coloured: " +
+                        $"{green} green (≤5%), {yellow} yellow (5-15%), {red} red (>15%).");
+                    Test1.Telemetry.Telemetry.TrackEvent("LEAFSURVEY",
+                        new System.Collections.Generic.Dictionary<string, string>
+                        {
+                            ["command_status"] = "Succeeded",
+                            ["count_faces"]    = faceVertexRecords.Count.ToString(),
+                        });
+                }
+                catch (System.Exception ex)
+                {
+                    ed.WriteMessage("\nLEAFSURVEY error: " + ex.Message);
+                    Test1.Telemetry.Telemetry.TrackEvent("LEAFSURVEY",
+                        new System.Collections.Generic.Dictionary<string, string>
+                        {
+                            ["command_status"] = "Failed",
+                        });
+                }
             }
-
-            return result;
         }
 
-        /// <summary>
-        /// Returns the maximum rise/run % across all four edges of a quad face.
-        /// </summary>
-        public static double MaxEdgeSlope(
-            SurveyVertex p1, SurveyVertex p2,
-            SurveyVertex p3, SurveyVertex p4,
-            double metersPerUnit)
-        {
-            double s1 = EdgeSlopePercent(p1, p2, metersPerUnit);
-            double s2 = EdgeSlopePercent(p2, p3, metersPerUnit);
-            double s3 = EdgeSlopePercent(p3, p4, metersPerUnit);
-            double s4 = EdgeSlopePercent(p4, p1, metersPerUnit);
-            return Math.Max(Math.Max(s1, s2),
-                            Math.Max(s3, s4));
-        }
+        private static SurveyVertex ToSurveyVertex(Point3d pt)
+            => new SurveyVertex { X = pt.X, Y = pt.Y, Z = pt.Z };
 
-        /// <summary>
-        /// Computes the slope of a single edge as Rise/Run × 100 (%).
-        /// Horizontal and vertical distances are both converted to metres
-        /// with metersPerUnit before the ratio is taken.
-        /// </summary>
-        public static double EdgeSlopePercent(
-            SurveyVertex a, SurveyVertex b, double metersPerUnit)
-        {
-            // Because the same factor scales both rise and run, it cancels out of the percentage;
-            // it only changes where the 1e-9 threshold falls.
-            double dx = (b.X - a.X) * metersPerUnit;
-            double dy = (b.Y - a.Y) * metersPerUnit;
-            double run = Math.Sqrt(dx * dx + dy * dy);
-            // Edges that are vertical, or nearly so, return 0 rather than infinity, so a vertical
-            // face counts as flat.
-            if (run < 1e-9) return 0.0;
-            // A rise of 1 over a run of 20 gives 5 percent; direction is ignored.
-            double rise = Math.Abs(b.Z - a.Z) * metersPerUnit;
-            return rise / run * 100.0;
-        }
+        private static Autodesk.AutoCAD.Colors.Color BucketColor(SlopeBucket bucket)
+            => TerrainColors.BucketColor(bucket);
     }
 }
