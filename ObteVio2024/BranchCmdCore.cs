@@ -1529,9 +1529,9 @@ namespace ObteVio
         /// </summary>
         internal static List<GroupOutlineRegionBatch> BuildGroupOutlineRegionBatches(
             IList<GroupOutlineRegionInput> inputs,
-            int singleCallCurveLimit = 5000,
-            int targetBatchCurveCount = 3000,
-            int maxBatchCurveCount = 4000)
+            int singleCallCurveLimit = GroupOutlineSingleCallCurveLimit,
+            int targetBatchCurveCount = GroupOutlineTargetBatchCurveCount,
+            int maxBatchCurveCount = GroupOutlineMaxBatchCurveCount)
         {
             var batches = new List<GroupOutlineRegionBatch>();
             if (inputs == null || inputs.Count == 0)
