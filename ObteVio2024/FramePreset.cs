@@ -80,47 +80,47 @@ namespace ObteVio {
         /// <summary>
         /// Tracker axis azimuth in degrees.
         /// </summary>
-        public double AxisAzimuthDeg { get; set; } = 180.0;
+        public double AxisAzimuthDeg { get; set; } = DefaultAxisAzimuthDeg;
 
         /// <summary>
         /// Minimum intended tracker pan angle in degrees, relative to the simulation axis.
         /// </summary>
-        public double RomMinDeg { get; set; } = -60.0;
+        public double RomMinDeg { get; set; } = DefaultRomMinDeg;
 
         /// <summary>
         /// Maximum intended tracker pan angle in degrees, relative to the simulation axis.
         /// </summary>
-        public double RomMaxDeg { get; set; } = 60.0;
+        public double RomMaxDeg { get; set; } = DefaultRomMaxDeg;
 
         /// <summary>
         /// Drive-column axis height when the tracker is at <see cref="RomMinDeg"/>.
         /// </summary>
-        public double HeightAtLowPoseM { get; set; } = 0.8;
+        public double HeightAtLowPoseM { get; set; } = DefaultHeightAtLowPoseM;
 
         /// <summary>
         /// Drive-column axis height when the tracker is at <see cref="RomMaxDeg"/>.
         /// </summary>
-        public double HeightAtHighPoseM { get; set; } = 1.62;
+        public double HeightAtHighPoseM { get; set; } = DefaultHeightAtHighPoseM;
 
         /// <summary>
         /// Maximum allowed north-south grade in percent.
         /// </summary>
-        public double MaxNsSlopePct { get; set; } = 8.5;
+        public double MaxNsSlopePct { get; set; } = DefaultMaxNsSlopePct;
 
         /// <summary>
         /// Maximum allowed row-to-row east-west grade in percent.
         /// </summary>
-        public double MaxRowToRowEwSlopePct { get; set; } = 10.0;
+        public double MaxRowToRowEwSlopePct { get; set; } = DefaultMaxRowToRowEwSlopePct;
 
         /// <summary>
         /// Maximum same-row axial slope requested by the supplier, in percent.
         /// </summary>
-        public double MaxAxialSlopePct { get; set; } = 8.5;
+        public double MaxAxialSlopePct { get; set; } = DefaultMaxNsSlopePct;
 
         /// <summary>
         /// Maximum cross-axis slope requested by the supplier, in percent.
         /// </summary>
-        public double MaxCrossAxisSlopePct { get; set; } = 10.0;
+        public double MaxCrossAxisSlopePct { get; set; } = DefaultMaxRowToRowEwSlopePct;
 
         /// <summary>
         /// Maximum row-to-row slope angle requested by the supplier, in degrees.
