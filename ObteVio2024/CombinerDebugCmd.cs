@@ -443,7 +443,7 @@ namespace ObteVio
             int drawn = 0;
 
             // Ensure debug layer exists.
-            AcadCommandBase.GetLayer(mDb, DEBUG_LAYER, 6);
+            AcadCommandBase.GetLayer(mDb, DEBUG_LAYER, COLOR_MAGENTA);
 
             // Erase any prior debug entities so repeated runs don't pile up.
             EraseAllOnLayer(DEBUG_LAYER);
