@@ -3,8 +3,10 @@
 // stay valid as written. A class written later for one of them goes into the same namespace.
 // Names that would hide a type or namespace the code uses (ObteVio.Layout, ObteVio.Debug, Leaf.Math,
 // ObteVio.Telemetry, ObteVio.Acad, ObteVio.Leaf, ObteVio.Branch, Acad, Telemetry, Branching) are
-// not declared.
+// not declared. ObteVio.Aldalin's own files (LeftOut/Aldalin) are left out of the build;
+// GroundMountGradingStepPanel imports it and uses nothing from it.
 
+namespace ObteVio.Aldalin { }
 namespace ObteVio.API { }
 namespace ObteVio.AutoDesign { }
 namespace ObteVio.BranchCode.Algorithm { }
@@ -151,6 +153,7 @@ namespace Leaf_3dsMax.common { }
 namespace Leaf_Solar_Backend.Commands { }
 namespace LeafBom { }
 namespace LeafPdf { }
+namespace LeafTelemetry { }
 namespace ModernDialogs { }
 namespace ObteVio_ScriptHost_Externals { }
 namespace Optimization { }
@@ -168,4 +171,6 @@ namespace Test1.Service { }
 namespace Test1.Sizing { }
 namespace Test1.Structures { }
 namespace Test1.TelemetryUtils { }
+namespace Test1.Themes { }
+namespace Test1.Ui { }
 namespace Utils { }
