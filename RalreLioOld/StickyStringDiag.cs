@@ -548,9 +548,9 @@ namespace RalreLioOld
                         }
                         else if ((copyAry[y1, x2] == 0) && (copyAry[Common.ypos, x2] == 1))
                         {
-                            // This branch tests two rows above, while the branch at 790 tests two
-                            // rows below. Both branches move down when that test succeeds.
-                            if ((copyAry[y1 - 1, Common.xpos] > 1))
+                            // This branch tests two rows below, as the branch at 790 does. Both
+                            // branches move down when that test succeeds.
+                            if ((copyAry[y2 + 1, Common.xpos] > 1))
                             {
                                 Common.ypos = y2;
                                 Common.wheretonextskip = 2;
