@@ -495,7 +495,7 @@ namespace RalreLioOld
                 }
                 else if (upright1 == 1)
                 {
-                    // When going down, a horizontal neighbour whose diagonal below is empty is
+                    // When going up, a horizontal neighbour whose diagonal below is empty is
                     // preferred. The exception is a used cell two rows up, in which case the step
                     // goes up one row instead.
                     if (copyAry[Common.ypos, xpos1] == 1 || copyAry[Common.ypos, xpos2] == 1)
@@ -525,7 +525,7 @@ namespace RalreLioOld
                             return;
                         }
                     }
-                    Common.ypos++;
+                    Common.ypos--;
                     Common.wheretonextskip = 2;
                 }
                 else if (downright1 == 1)
@@ -534,8 +534,8 @@ namespace RalreLioOld
                     {
                         if ((copyAry[ypos1, xpos1] == 0) && (copyAry[Common.ypos, xpos1] == 1))
                         {
-                            // This mirrors the upright1 case. The first probe looks two rows down,
-                            // and the second looks at ypos1 - 1 while stepping to ypos2.
+                            // This mirrors the upright1 case. Both probes look two rows down
+                            // before stepping to ypos2.
                             if (copyAry[ypos2 + 1, Common.xpos] > 1)
                             {
                                 Common.ypos = ypos2;
@@ -549,7 +549,7 @@ namespace RalreLioOld
             
                         else if ((copyAry[ypos1, xpos2] == 0) && (copyAry[Common.ypos, xpos2] == 1))
                         {
-                            if (copyAry[ypos1 - 1, Common.xpos] > 1)
+                            if (copyAry[ypos2 + 1, Common.xpos] > 1)
                             {
                                 Common.ypos = ypos2;
                                 Common.wheretonextskip = 2;
