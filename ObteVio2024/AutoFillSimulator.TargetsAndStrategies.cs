@@ -440,7 +440,7 @@ namespace ObteVio
                                        + Dist(C.CentroidX, C.CentroidY, D.CentroidX, D.CentroidY);
                         double swapped = Dist(C.CentroidX, C.CentroidY, B.CentroidX, B.CentroidY)
                                        + Dist(A.CentroidX, A.CentroidY, D.CentroidX, D.CentroidY);
-                        if (swapped < current * 0.9)
+                        if (ti.Count == tj.Count && C.Handle != B.Handle && A.Handle != D.Handle && swapped < current * 0.9)
                         {
                             string tmp = ti.DonorHandle;
                             ti.DonorHandle = tj.DonorHandle;
