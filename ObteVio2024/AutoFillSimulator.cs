@@ -235,7 +235,7 @@ namespace ObteVio
                 : rmPass1;
 
             // Copy best results into the output SimPlan
-            if (best != rmPass1)
+            if (best != null)
             {
                 // The best plan's groups were reset after its own run. Its moves are replayed by
                 // panel handle onto fresh clones, in the same order: trades first, then
