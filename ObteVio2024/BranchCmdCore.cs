@@ -1364,9 +1364,10 @@ namespace ObteVio
                         if (blockIds.Count > 0)
                         {
                             // The panel definition is re-chosen for each cluster from the first
-                            // block id; if it comes back null the cluster is added but stays
-                            // empty.
-                            mPanelDef = ChoosePanelDefinition(tr, blockIds.First(), mInstallationDesign);
+                            // block id; if it comes back null the definition found earlier is
+                            // kept.
+                            var clusterPanelDef = ChoosePanelDefinition(tr, blockIds.First(), mInstallationDesign);
+                            if (clusterPanelDef != null) mPanelDef = clusterPanelDef;
                         }
                         if (mPanelDef != null)
                         {
@@ -2611,7 +2612,7 @@ namespace ObteVio
                                                     // later lookups skip the extraction.
                                                     var split = pHandle.Split(':');
                                                     var bId = GetObjectIdFromHandle(mDb, split[0]);
-                                                    var br2 = tr.GetObject(bId, OpenMode.ForRead) as BlockReference;
+                                                    var br2 = bId != ObjectId.Null ? tr.GetObject(bId, OpenMode.ForRead) as BlockReference : null;
                                                     if (br2 != null)
                                                     {
                                                         var panels = ExtractRectanglesFromBlock(tr, br2, br2.Handle.ToString());
