@@ -117,7 +117,16 @@ namespace ObteVio
                     result.Warnings.Add("CEC CSV has no header row");
                     return result;
                 }
-                List<string> headerCells = SplitCsvLine(headerLine);
+                List<string> headerCells;
+                try
+                {
+                    headerCells = SplitCsvLine(headerLine);
+                }
+                catch (FormatException ex)
+                {
+                    result.Warnings.Add($"CEC CSV header row is malformed - {ex.Message}");
+                    return result;
+                }
                 // BuildColumnIndex also fills RecognisedHeaders, so those entries stay in the
                 // result even when the import is then refused.
                 Dictionary<string, int> colIndex = BuildColumnIndex(headerCells, result);
