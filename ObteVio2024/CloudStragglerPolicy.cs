@@ -129,6 +129,7 @@ namespace ObteVio
                     if (deadline.HasValue)
                     {
                         var wait = deadline.Value - clock.Elapsed;
+                        if (wait > TimeSpan.FromMilliseconds(int.MaxValue)) wait = TimeSpan.FromMilliseconds(int.MaxValue);
                         delay = System.Threading.Tasks.Task.Delay(wait > TimeSpan.Zero ? wait : TimeSpan.Zero, delaySource.Token);
                         waits.Add(delay);
                     }
