@@ -291,6 +291,7 @@ namespace ObteVio.CombinerPlacement
         {
             // 1. Angle parallelism (treat θ and θ+π as the same axis)
             double dAngle = Math.Abs(a.RowAngleRad - b.RowAngleRad);
+            dAngle = dAngle % Math.PI;
             // Folds the difference onto [0, π/2] so opposite row directions count as parallel. For
             // example, 179° and 0° differ by 1°.
             if (dAngle > Math.PI / 2.0) dAngle = Math.PI - dAngle;
