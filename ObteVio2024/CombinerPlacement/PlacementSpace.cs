@@ -166,7 +166,7 @@ namespace ObteVio.CombinerPlacement
                 var s = segment[i];
                 AccumulateRowExtentPoint(s.EndpointA, cs, sn, ref minU, ref maxU, ref minPoint, ref maxPoint);
                 AccumulateRowExtentPoint(s.EndpointB, cs, sn, ref minU, ref maxU, ref minPoint, ref maxPoint);
-                AccumulateRowExtentPoint(s.Centroid, cs, sn, ref minU, ref maxU, ref minPoint, ref maxPoint);
+                AccumulateRowExtentPoint(ResolveStringPlacementPoint(s), cs, sn, ref minU, ref maxU, ref minPoint, ref maxPoint);
             }
 
             // This guards against a segment whose points all projected to NaN and so never updated
