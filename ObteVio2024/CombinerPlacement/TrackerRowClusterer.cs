@@ -80,7 +80,7 @@ namespace ObteVio.CombinerPlacement
             for (int i = 0; i < active.Count; i++)
             {
                 var cluster = active[i];
-                double theta = cluster.Theta;
+                double theta = axis;
                 double ncs = Math.Cos(theta);
                 double nsn = Math.Sin(theta);
                 clusters.Add(new TrackerRowInputXY
@@ -141,7 +141,8 @@ namespace ObteVio.CombinerPlacement
             {
                 var existing = clusters[i];
                 double tolerance = SamePhysicalRowToleranceFt(
-                    existing.MinChordWidth, tracker.ChordWidth);
+                    existing.MinChordWidth < double.MaxValue ? existing.MinChordWidth : 0.0,
+                    tracker.ChordWidth);
                 double crossDist = Math.Abs(tracker.CenterT - existing.CenterT);
                 if (crossDist > tolerance)
                 {
