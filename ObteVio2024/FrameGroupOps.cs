@@ -87,9 +87,10 @@ namespace ObteVio
             }
 
             // The collision check runs before the target is found. An existing new name is
-            // reported even when the old name does not exist. The check does not trim newName,
-            // although the stored name is trimmed.
-            if (FindByName(asList, newName) != null)
+            // reported even when the old name does not exist. The check trims newName, as the
+            // stored name is trimmed, and a match on the target's own name is not a collision.
+            var clash = FindByName(asList, newName.Trim());
+            if (clash != null && !string.Equals(clash.Name, oldName, StringComparison.OrdinalIgnoreCase))
                 return RenameResult.NewNameAlreadyExists;
 
             var target = FindByName(asList, oldName);
