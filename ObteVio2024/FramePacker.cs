@@ -274,12 +274,37 @@ namespace ObteVio {
 
         /// <summary>
         /// Returns true when every corner of <paramref name="pts"/> lies inside (or on)
-        /// <paramref name="poly"/>. Border-on-edge is treated as inside so a frame whose
+        /// <paramref name="poly"/> and no boundary edge or vertex enters the axis-aligned
+        /// frame's interior. Border-on-edge is treated as inside so a frame whose
         /// perimeter coincides with the boundary still packs.
         /// </summary>
         private static bool AllInside(IReadOnlyList<(double x, double y)> pts, IReadOnlyList<(double x, double y)> poly) {
             foreach (var p in pts) {
                 if (!PointInPolygon(p, poly)) return false;
+            }
+            // Corners alone miss a concave notch that cuts into the frame between them.
+            double fMinX = double.MaxValue, fMinY = double.MaxValue;
+            double fMaxX = double.MinValue, fMaxY = double.MinValue;
+            foreach (var p in pts) {
+                if (p.x < fMinX) fMinX = p.x;
+                if (p.y < fMinY) fMinY = p.y;
+                if (p.x > fMaxX) fMaxX = p.x;
+                if (p.y > fMaxY) fMaxY = p.y;
+            }
+            const double tol = 1e-9;
+            foreach (var v in poly) {
+                if (v.x > fMinX + tol && v.x < fMaxX - tol && v.y > fMinY + tol && v.y < fMaxY - tol) return false;
+            }
+            // The edges are tested on the frame shrunk by tol, so a frame that the grid's eps lets
+            // overhang a boundary edge by drift still packs.
+            var inner = new List<(double x, double y)> {
+                (fMinX + tol, fMinY + tol), (fMaxX - tol, fMinY + tol), (fMaxX - tol, fMaxY - tol), (fMinX + tol, fMaxY - tol),
+            };
+            int nq = poly.Count;
+            for (int i = 0, j = inner.Count - 1; i < inner.Count; j = i++) {
+                for (int k = 0, l = nq - 1; k < nq; l = k++) {
+                    if (SegmentsIntersect(inner[j], inner[i], poly[l], poly[k])) return false;
+                }
             }
             return true;
         }
