@@ -67,7 +67,7 @@ namespace ObteVio
 
         public static bool IsCompositeHandle(string handle) => handle?.IndexOf(':') >= 0;
 
-        public static bool TrySplitComposite(string handle, out string child, out string container)
+        public static bool TrySplitComposite(string handle, out string container, out string child)
         {
             child = null;
             container = null;
@@ -79,8 +79,8 @@ namespace ObteVio
             if (separator <= 0 || separator == handle.Length - 1 ||
                 handle.IndexOf(':', separator + 1) >= 0)
                 return false;
-            var childPart = handle.Substring(0, separator);
-            var containerPart = handle.Substring(separator + 1);
+            var containerPart = handle.Substring(0, separator);
+            var childPart = handle.Substring(separator + 1);
             if (!TryParseHandle(childPart, out _) || !TryParseHandle(containerPart, out _))
                 return false;
             child = childPart;
