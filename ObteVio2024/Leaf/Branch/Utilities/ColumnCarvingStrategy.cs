@@ -268,8 +268,8 @@ namespace Leaf.Branch.Utilities
             // Right edge: up to three full columns preceded by a sparse column
             var rightPeninsula = false;
             fullColumns = 0;
-            // This check runs after the left one, so when both match the right result overwrites
-            // splitColumn while leftPeninsula still selects the left-side partition.
+            // This check runs after the left one, and a right peninsula is only taken when no left
+            // peninsula was found, so splitColumn and the partition always agree.
             for (var c = maxCol; c >= Math.Max(maxCol - 2, minCol); c--)
             {
                 if (!(colDensity[c] >= height * 0.6))
@@ -280,7 +280,7 @@ namespace Leaf.Branch.Utilities
             if (fullColumns > 0 && fullColumns <= 3)
             {
                 var prevCol = maxCol - fullColumns;
-                if (prevCol >= minCol && colDensity[prevCol] < medianDensity * 0.5)
+                if (!leftPeninsula && prevCol >= minCol && colDensity[prevCol] < medianDensity * 0.5)
                 {
                     rightPeninsula = true;
                     splitColumn = prevCol + 1;
