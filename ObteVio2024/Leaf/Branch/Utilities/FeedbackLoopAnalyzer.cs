@@ -48,21 +48,22 @@ namespace Leaf.Branch.Utilities
             report.AppendLine($"\n## Carved Pieces Analysis");
             var pieceAnalyses = new List<PieceAnalysis>();
             
-            // Pieces are paired with outputs purely by position in the ordinal-sorted lists, not
-            // by suffix. If an output file is missing from the middle, every later piece is read
-            // against the wrong output.
+            // Pieces are paired with outputs by the file-name suffix shared after the
+            // "stitched_" and "output_" prefixes.
             for (int i = 0; i < stitchedFiles.Count; i++)
             {
                 string stitchedJson = File.ReadAllText(stitchedFiles[i]);
-                // A piece with no output file at this index keeps Succeeded false and is counted
+                string expectedOutputName = "output_" + Path.GetFileName(stitchedFiles[i]).Substring("stitched_".Length);
+                string outputPath = outputFiles.FirstOrDefault(f => string.Equals(Path.GetFileName(f), expectedOutputName, StringComparison.OrdinalIgnoreCase));
+                // A piece with no matching output file keeps Succeeded false and is counted
                 // as failed rather than skipped.
-                string outputJson = i < outputFiles.Count ? File.ReadAllText(outputFiles[i]) : null;
+                string outputJson = outputPath != null ? File.ReadAllText(outputPath) : null;
                 
                 var pa = new PieceAnalysis
                 {
                     Index = i,
                     StitchedPath = stitchedFiles[i],
-                    OutputPath = outputFiles.ElementAtOrDefault(i),
+                    OutputPath = outputPath,
                     PanelCount = RegionCarvingSplitter.CountPanels(stitchedJson)
                 };
                 
