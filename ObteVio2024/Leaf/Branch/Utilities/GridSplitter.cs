@@ -1623,14 +1623,14 @@ namespace Leaf.Branch.Utilities
                     startMaxJogs = _allPanels.Count >= AggressiveJogThreshold ? 2 : 1;
                 }
 
-                int endMaxJogs = 5;
+                int endMaxJogs = maxJogsOverride >= 0 ? maxJogsOverride : 5;
                 int candidateCutCap = int.MaxValue;
                 if (_allPanels.Count > GridSplitter.LargeGridJogCapThreshold)
                 {
                     // Very large grids can explode combinatorially with jog candidates.
                     // Cap jog complexity and total candidate cuts to keep split planning bounded.
                     startMaxJogs = Math.Min(startMaxJogs, 1);
-                    endMaxJogs = 1;
+                    endMaxJogs = Math.Min(endMaxJogs, 1);
                     candidateCutCap = GridSplitter.LargeGridMaxCandidateCuts;
                 }
 
