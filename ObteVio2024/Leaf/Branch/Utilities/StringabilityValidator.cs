@@ -22,10 +22,10 @@ namespace Leaf.Branch.Utilities
                 return false;
 
             // A panel with exactly one neighbour has to be an end of any path that covers the
-            // region, so the search starts only from such panels. If the region has none, it falls
-            // back to corner panels.
+            // region, so the search starts only from such panels. If the region has none, it tries
+            // corner panels first and then every other panel.
             var deadEnds = region.Where(p => CountStringNeighbors(p, region) == 1).ToList();
-            var startPanels = deadEnds.Count > 0 ? deadEnds : GetCornerPanels(region);
+            var startPanels = deadEnds.Count > 0 ? deadEnds : GetCornerPanels(region).Union(region).ToList();
             // The budget is shared across all start panels. It counts recursive calls, not depth,
             // so once it runs out every remaining start is skipped.
             int searchCount = 0;
@@ -52,7 +52,7 @@ namespace Leaf.Branch.Utilities
                 return null;
 
             var deadEnds = region.Where(p => CountStringNeighbors(p, region) == 1).ToList();
-            var startPanels = deadEnds.Count > 0 ? deadEnds : GetCornerPanels(region);
+            var startPanels = deadEnds.Count > 0 ? deadEnds : GetCornerPanels(region).Union(region).ToList();
             int searchCount = 0;
 
             foreach (var start in startPanels)
