@@ -1,6 +1,7 @@
 using Autodesk.AutoCAD.Geometry;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text.RegularExpressions;
 
 namespace LeafStringData
@@ -55,10 +56,10 @@ namespace LeafStringData
         public Point(string handle, Point2d pt)
         {
             this.handle = handle;
-            // ToString uses the current culture, so a comma decimal separator would make the text
-            // ambiguous with the "," separator; e.g. (12.345, 7) gives "12.35,7.00" under
+            // ToString is given the invariant culture, so a comma decimal separator cannot make the
+            // text ambiguous with the "," separator; e.g. (12.345, 7) gives "12.35,7.00" under
             // invariant culture.
-            this.coordinate = pt.X.ToString("0.00") + "," + pt.Y.ToString("0.00");
+            this.coordinate = pt.X.ToString("0.00", CultureInfo.InvariantCulture) + "," + pt.Y.ToString("0.00", CultureInfo.InvariantCulture);
         }
     }
 }
