@@ -131,7 +131,18 @@ namespace ObteVio.LightweightCabling
             // String home-run paths exist only in row-aware mode, because they follow the row
             // axes.
             if (opt.RowAwareRouting && s2row != null)
-                res.HomerunPaths = BuildHomerunPaths(combiners, panelPts, rows, s2row);
+            {
+                var idToIdx = new Dictionary<int, int>();
+                for (int i = 0; i < req.Strings.Count; i++) idToIdx[req.Strings[i].Id] = i;
+                var idxCombiners = combiners.Select(c => new PlacedCombinerLite
+                {
+                    Number = c.Number, Location = c.Location, RowId = c.RowId, XRow = c.XRow,
+                    StringIds = c.StringIds.Select(id => idToIdx[id]).ToList()
+                }).ToList();
+                res.HomerunPaths = BuildHomerunPaths(idxCombiners, panelPts, rows, s2row)
+                    .Select(h => new HomerunPath { StringId = req.Strings[h.StringId].Id, CbNumber = h.CbNumber, Points = h.Points })
+                    .ToList();
+            }
             BuildFindings(res, combiners, kept, weightCap, opt);
             res.Success = true;
             return res;
