@@ -242,10 +242,10 @@ namespace ObteVio.LightweightCabling
             if (gaps.Count > 0)
             {
                 gaps.Sort();
-                // Gaps above the requested tolerance are taken as spacing between rows. Using 2.25
-                // times their median admits rows that the narrower tolerance split. For example, a
-                // median gap of 8 ft gives 18 ft.
-                derived = gaps[gaps.Count / 2] * 2.25;
+                // Gaps above the requested tolerance are taken as spacing between rows. Using 0.45
+                // times their median keeps the tolerance below half the row spacing. For example, a
+                // median gap of 20 ft gives 9 ft.
+                derived = gaps[gaps.Count / 2] * 0.45;
             }
             else
             {
