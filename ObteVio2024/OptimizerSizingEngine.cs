@@ -220,8 +220,8 @@ namespace ObteVio
                     StringPowerW = stringPower,
                     ContinuousUtilPct = contUtil,
                     ConnectedUtilPct = connUtil,
-                    ExceedsContinuous = stringPower > optimizer.MaxContinuousPowerPerString,
-                    ExceedsConnected = stringPower > optimizer.MaxConnectedPowerPerString,
+                    ExceedsContinuous = optimizer.MaxContinuousPowerPerString > 0 && stringPower > optimizer.MaxContinuousPowerPerString,
+                    ExceedsConnected = optimizer.MaxConnectedPowerPerString > 0 && stringPower > optimizer.MaxConnectedPowerPerString,
                     StringsPerInverter = stringsPerInv,
                     ExceedsDcInputs = totalDcInputs > 0 && stringsPerInv > totalDcInputs,
                     HomerunSavingsPct = savingsPct
