@@ -100,7 +100,9 @@ namespace ObteVio.PaletteHarness
                         if (gb == null || gb.Count < 3) continue;
                         // An endpoint inside a group is expected to cross that group's edge, so
                         // only endpoints outside a group count as obstructed.
-                        if (!PointInPolygon(ep, gb) && SegmentCrossesPolygon(inv, ep, gb))
+                        if (!PointInPolygon(ep, gb) && ((inputs.HubMode && invList.Count > 1)
+                                ? (SegmentCrossesPolygon(inv, hub, gb) || SegmentCrossesPolygon(hub, ep, gb))
+                                : SegmentCrossesPolygon(inv, ep, gb)))
                         {
                             result.ObstructedPathWarningCount++;
                             break;
