@@ -365,7 +365,9 @@ namespace ObteVio
             if (distinct.Count <= 1) return 0;
 
             var gaps = new List<double>();
-            for (int i = 1; i < distinct.Count; i++) gaps.Add(distinct[i] - distinct[i - 1]);
+            // Gaps below the bucket tolerance are rounding noise within one row or column.
+            for (int i = 1; i < distinct.Count; i++) if (distinct[i] - distinct[i - 1] >= 1e-6) gaps.Add(distinct[i] - distinct[i - 1]);
+            if (gaps.Count == 0) return 0;
             gaps.Sort();
             // For an even number of gaps this takes the upper of the two middle gaps. Example:
             // sorted gaps 1, 1, 5 give a unit of 1.
@@ -482,7 +484,7 @@ namespace ObteVio
                 double firstAvgDist = firstRow.Values.Average(p => Distance(p.X, p.Y, targetCentroidX, targetCentroidY));
                 double nextAvgDist = nextRow.Values.Average(p => Distance(p.X, p.Y, targetCentroidX, targetCentroidY));
                 // Advances toward the row farther from the target. The rows nearer the target are
-                // then never visited, and the walk can end short of count.
+                // visited after the walk runs off the far end.
                 snakeDir = nextAvgDist > firstAvgDist ? +1 : -1;
             } else if (rowIdx == 0) {
                 snakeDir = +1;
@@ -492,6 +494,7 @@ namespace ObteVio
 
             int currentRowCursor = rowIdx;
             int currentDir = firstDir;
+            bool rowsReversed = false;
 
             // Start at the closest panel itself
             int startCol = closestCol;
@@ -516,8 +519,10 @@ namespace ObteVio
                 var walkOrder = new List<int>();
                 if (currentDir > 0) {
                     for (int k = startIdx; k < rowCols.Count; k++) walkOrder.Add(rowCols[k]);
+                    for (int k = startIdx - 1; k >= 0; k--) walkOrder.Add(rowCols[k]);
                 } else {
                     for (int k = startIdx; k >= 0; k--) walkOrder.Add(rowCols[k]);
+                    for (int k = startIdx + 1; k < rowCols.Count; k++) walkOrder.Add(rowCols[k]);
                 }
 
                 foreach (int c in walkOrder) {
@@ -534,9 +539,15 @@ namespace ObteVio
                 // taken column, so each row resumes near where the previous one ended.
                 currentDir = -currentDir;
                 currentRowCursor += snakeDir;
+                // Past the last row in snakeDir, the rows on the other side of the start row follow.
+                if (!rowsReversed && (currentRowCursor < 0 || currentRowCursor >= sortedRowKeys.Count)) {
+                    rowsReversed = true;
+                    snakeDir = -snakeDir;
+                    currentRowCursor = rowIdx + snakeDir;
+                }
             }
 
-            // May hold fewer than count panels when the walk runs off the last row in snakeDir.
+            // May hold fewer than count panels when panels share a grid cell.
             return moved;
         }
 
