@@ -118,10 +118,10 @@ namespace ObteVio
                 double maxDev = 0;
                 foreach (var r in piles)
                 {
-                    // The deviation computed below compares the plane with itself, so it is always
-                    // zero. OriginalTopZ holds the unseated value.
+                    // The deviation computed below compares the original top with the plane.
+                    // OriginalTopZ holds the unseated value.
                     double seated = plane.ZAt(r.X, r.Y);
-                    double dev = Math.Abs(seated - plane.ZAt(r.X, r.Y));
+                    double dev = Math.Abs(r.TopZ - seated);
                     if (dev > maxDev) maxDev = dev;
                     seg.Piles.Add(new SeatedPile
                     {
@@ -131,7 +131,7 @@ namespace ObteVio
                         BaseZ = r.BaseZ,
                         OriginalTopZ = r.TopZ,
                         SeatedTopZ = seated,
-                        DeviationFromPlaneZ = seated - plane.ZAt(r.X, r.Y),
+                        DeviationFromPlaneZ = r.TopZ - seated,
                         Tag = r.Tag
                     });
                 }
