@@ -39,6 +39,9 @@ public static class PolylineExtensions
         {
             var areVectorsParallel = new Tolerance(0.001, 0.001);
 
+            if (pline.Closed && pline.NumberOfVertices > 0 && pline.GetSegmentType(pline.NumberOfVertices - 1) == SegmentType.Arc)
+                return false;
+
             // Sides come from the deduplicated list, so repeated corners and collinear splits do
             // not change the count of four.
             var sides = DedupedLineSegments(pline);
