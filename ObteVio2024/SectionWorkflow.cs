@@ -263,6 +263,10 @@ namespace ObteVio
             // whole orphan, which leaves it at zero panels.
             foreach (var orphan in byDescSize)
             {
+                // An earlier orphan may have emptied this group or made its count feasible.
+                if (orphan.CurrentCount == 0 || PanelGroupTradeCalculator.IsFeasibleCount(panelsPerString, orphan.CurrentCount))
+                    continue;
+
                 // Pre-components are recomputed here, because earlier orphans in this loop may
                 // have added panels to this group.
                 int orphanPreComp = orphan.CurrentPanels.Count >= 2
@@ -322,7 +326,7 @@ namespace ObteVio
             int rejectedCandidates = 0, fragOrphanRej = 0, fragPartnerRej = 0;
             foreach (var p in _plan.Groups)
             {
-                if (p == orphan || p.CurrentCount == 0) continue;
+                if (p == orphan || p.CurrentCount == 0 || InOverriddenSection(p.Handle)) continue;
                 // Trade sizes range over plus or minus two strings. For example, with 10 panels
                 // per string, delta runs from -20 to 20. Positive means the orphan gives panels
                 // and negative means it receives them.
@@ -529,8 +533,8 @@ namespace ObteVio
             double bestDist = double.MaxValue;
             foreach (var partner in _plan.Groups)
             {
-                // The orphan itself and emptied groups are never absorbers.
-                if (partner == orphan || partner.CurrentCount == 0) continue;
+                // The orphan itself, emptied groups and overridden-section groups are never absorbers.
+                if (partner == orphan || partner.CurrentCount == 0 || InOverriddenSection(partner.Handle)) continue;
                 int sumCount = partner.CurrentCount + orphan.CurrentCount;
                 if (!PanelGroupTradeCalculator.IsFeasibleCount(panelsPerString, sumCount)) continue;
                 double dxp = partner.CentroidX - orphan.CentroidX;
@@ -617,7 +621,7 @@ namespace ObteVio
             double bestDist = double.MaxValue;
             foreach (var partner in _plan.Groups)
             {
-                if (partner == orphan || partner.CurrentCount == 0) continue;
+                if (partner == orphan || partner.CurrentCount == 0 || InOverriddenSection(partner.Handle)) continue;
                 int sumCount = partner.CurrentCount + orphan.CurrentCount;
                 if (!PanelGroupTradeCalculator.IsFeasibleCount(panelsPerString, sumCount)) continue;
                 double dxp = partner.CentroidX - orphan.CentroidX;
@@ -686,7 +690,7 @@ namespace ObteVio
 
             // Nearest 24 partners by vertical-weighted distance.
             var nearestK = _plan.Groups
-                .Where(g => g != orphan && g.CurrentCount > 0)
+                .Where(g => g != orphan && g.CurrentCount > 0 && !InOverriddenSection(g.Handle))
                 .OrderBy(g =>
                 {
                     double ddx = g.CentroidX - orphan.CentroidX;
@@ -786,6 +790,18 @@ namespace ObteVio
                     string.Join(", ", receivers.Select(d => string.Format("{0}+{1}", d.Partner.Name, d.Delta))));
             }
             return true;
+        }
+
+        /// <summary>
+        /// True when the group belongs to a section whose state is Overridden.
+        /// </summary>
+        private static bool InOverriddenSection(string handle)
+        {
+            foreach (var s in _sections)
+                if (_applicator.GetState(s.Id) == SectionApplicator.SectionState.Overridden
+                    && s.GroupHandles.Contains(handle))
+                    return true;
+            return false;
         }
 
         /// <summary>
