@@ -477,7 +477,7 @@ namespace ObteVio.Shading
 
         /// <summary>
         /// Sky-view factor: the unshaded fraction of the sweep grid, each bin
-        /// weighted by sin(alt)·cos(alt). Returns the factor and the total weight;
+        /// weighted by sin(alt)·cos(alt) times its altitude band width. Returns the factor and the total weight;
         /// an empty grid yields (1, 0).
         /// </summary>
         private static (double svf, double bilinearValidWeight) ComputeSkyViewFactor(
@@ -493,9 +493,10 @@ namespace ObteVio.Shading
                 double altRad = alt * Math.PI / 180.0;
                 double sinAlt = Math.Sin(altRad);
                 double cosAlt = Math.Cos(altRad);
-                // sin·cos weights bins by their solid-angle share as seen by a horizontal surface.
-                // At 5° the weight is about 0.087, at 45° it is 0.5, at 85° about 0.087 again.
-                double weight = sinAlt * cosAlt;
+                // sin·cos times the row's altitude band width weights bins by their solid-angle share
+                // as seen by a horizontal surface. Per degree, sin·cos is about 0.087 at 5°, 0.5 at 45°,
+                // and about 0.087 again at 85°.
+                double weight = sinAlt * cosAlt * AltitudeBandWidth(alts, alt);
                 foreach (var az in azs)
                 {
                     // Throws KeyNotFoundException if the angle list is not a full altitude ×
@@ -587,6 +588,16 @@ namespace ObteVio.Shading
             // Bilinear: weight alt first, then az within each altitude.
             return (1.0 - ta) * ((1.0 - tz) * v00 + tz * v01)
                  + ta * ((1.0 - tz) * v10 + tz * v11);
+        }
+
+        private static double AltitudeBandWidth(List<double> alts, double alt)
+        {
+            int i = alts.IndexOf(alt);
+            double above = i + 1 < alts.Count ? alts[i + 1] - alt : 0d;
+            double below = i > 0 ? alt - alts[i - 1] : above;
+            if (above == 0d) above = below;
+            double width = 0.5 * (above + below);
+            return width > 0d ? width : 1.0;
         }
 
         private static double NearestInList(List<double> sortedAsc, double v)
