@@ -51,11 +51,11 @@ namespace ObteVio.Shading
         }
 
         /// <summary>
-        /// Only the feet part before the apostrophe is read, so 4'-2" parses as 4 feet and the
-        /// inches are dropped.
+        /// The feet part before the apostrophe is read together with an optional inches part,
+        /// so 4'-2" parses as 4 feet plus 2 inches.
         /// </summary>
         private static readonly Regex HeightFeetRegex = new Regex(
-            @"(?<feet>\d+(?:\.\d+)?)\s*'",
+            @"(?<feet>\d+(?:\.\d+)?)\s*'(?:\s*-?\s*(?<inches>\d+(?:\.\d+)?)\s*"")?",
             RegexOptions.Compiled);
 
         /// <summary>
@@ -734,8 +734,17 @@ namespace ObteVio.Shading
 
             // Invariant culture keeps the decimal point as '.' whatever the machine locale; zero
             // heights are rejected.
-            return double.TryParse(match.Groups["feet"].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out heightFeet)
-                && heightFeet > 0.0;
+            if (!double.TryParse(match.Groups["feet"].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out heightFeet))
+            {
+                return false;
+            }
+            Group inches = match.Groups["inches"];
+            if (inches.Success
+                && double.TryParse(inches.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double inchValue))
+            {
+                heightFeet += inchValue / 12.0;
+            }
+            return heightFeet > 0.0;
         }
 
         // --- Geometry utilities -----------------------------------------------
