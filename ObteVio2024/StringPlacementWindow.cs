@@ -33,7 +33,13 @@ namespace ObteVio
         {
             StringSizingAllocation alloc = new StringSizingAllocation();
 
-            if (totalModules <= 0 || modulesPerStringA <= 0)
+            if (totalModules <= 0)
+                return alloc;
+
+            if ((aCount <= 0 || aAcKw <= 0) && bCount > 0 && modulesPerStringB > 0 && bAcKw > 0)
+                return AllocateTypeBOnly(totalModules, modulesPerStringB);
+
+            if (modulesPerStringA <= 0)
                 return alloc;
 
             if (bCount <= 0 || modulesPerStringB <= 0 || bAcKw <= 0)
