@@ -186,8 +186,9 @@ namespace ObteVio
             // DIAGONAL from entry to tap-offs - NO rectilinear L-path around panels
             if (filteredTapOffs.Count > 0)
             {
-                var firstTapOff = filteredTapOffs[0];
                 var lastTapOff = filteredTapOffs[filteredTapOffs.Count - 1];
+                // The other spine end is the tap-off farthest from the last one, so rows on both sides are spanned
+                var firstTapOff = filteredTapOffs.OrderByDescending(p => p.GetDistanceTo(lastTapOff)).First();
 
                 // STRATEGY: Find a diagonal that does NOT cross ANY panels
                 // The path may go in any direction as long as it's clear
@@ -455,6 +456,10 @@ namespace ObteVio
 
         currentEdge = (currentEdge + step + n) % n;
         edgeCount++;
+      }
+      if (currentEdge == endEdge)
+      {
+        path.Add(boundary[forward ? endEdge : (endEdge + 1) % n]);
       }
 
       return path;
