@@ -654,6 +654,8 @@ namespace ObteVio
             LogMaster($"Terminals: {terminals.Count} (1 hub + {entryPoints.Count} entries)\n");
 
             // STEP 2.2.2: Generate Hanan grid candidates
+            // Candidates are in LOCAL space, so blocked-region tests map them back to world.
+            mHananLocalFrame = useRotatedCoordinates ? (center, angle) : ((Point2d, double)?)null;
             var hananCandidates = BuildHananGrid(terminals);
             LogMaster($"Hanan grid candidates: {hananCandidates.Count}\n");
 
@@ -664,6 +666,7 @@ namespace ObteVio
             // STEP 2.2.4: Apply 1-Steiner improvement
             // Function adds Steiner points to workingPoints and returns the same list
             workingPoints = Improve1Steiner(workingPoints, hananCandidates, maxIterations: 3);
+            mHananLocalFrame = null;
             int steinerPointsAdded = workingPoints.Count - originalTerminalCount;
 
             // STEP 2.2.5: Compute final MST on terminals + Steiner points
@@ -791,8 +794,12 @@ namespace ObteVio
                 foreach (double key2 in uniqueY)
                 {
                     long y = (long)key2;
+                    Point2d candidatePt = new Point2d(key, key2);
+                    Point2d worldCandidatePt = mHananLocalFrame.HasValue
+                        ? LocalToWorld(candidatePt, mHananLocalFrame.Value.Center, mHananLocalFrame.Value.Angle)
+                        : candidatePt;
                     if (!terminalHashSet.Contains(PackXY(x, y)) &&
-                        !IsInsideAnyBlockedRoutingRegion(new Point2d(key, key2)))
+                        !IsInsideAnyBlockedRoutingRegion(worldCandidatePt))
                     {
                         filteredCandidates.Add(new Point2d(key, key2));
                     }
@@ -807,6 +814,12 @@ namespace ObteVio
         /// cleanly, but X beyond the 32-bit range would collide.
         /// </summary>
         private static long PackXY(long x, long y) => (x << 32) ^ (y & 0xFFFFFFFFL);
+
+        /// <summary>
+        /// When set, Hanan grid terminals are in this rotated local frame and candidates are
+        /// mapped to world space before blocked-region tests.
+        /// </summary>
+        private (Point2d Center, double Angle)? mHananLocalFrame;
 
         /// <summary>
         /// Computes a Minimum Spanning Tree using Prim's algorithm.
