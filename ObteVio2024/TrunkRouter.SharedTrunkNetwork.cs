@@ -165,6 +165,8 @@ namespace ObteVio
                 // the routing itself is done in the local frame. It is restored after
                 // consolidation.
                 mCommonRoutingAngle = null; // Prevent panel-aware routing
+                mSimpleLocalPivot = centroid;
+                mSimpleLocalAngle = localAngle;
             }
 
             // ========== Step 2: Route Each Entry from Hub ==========
@@ -184,6 +186,7 @@ namespace ObteVio
                 }
                 entryPaths[entryKey] = localPath;
             }
+            mSimpleLocalPivot = null;
 
             // These flags tell the consolidation passes that coordinates are local and rotated by
             // localAngle. They must be set before ConsolidateParallelSegments and reset right
@@ -250,6 +253,11 @@ namespace ObteVio
             return entryPaths;
         }
 
+        // Pivot and angle that BuildSharedTrunkNetwork used to build the local points, set only
+        // while its Step 2 runs.
+        private Point2d? mSimpleLocalPivot;
+        private double mSimpleLocalAngle;
+
         /// <summary>
         /// Builds a simple 2-segment L-shaped path in LOCAL coordinates.
         /// First aligns with long axis (inside panel row), then turns across.
@@ -268,11 +276,12 @@ namespace ObteVio
             }
 
             var path = new List<Point2d> { startLocal };
-            // Clearance checks work in world space, so each local point is mapped with
-            // mRoutingOrigin and gridAngle. That pair may differ from the hub pivot and angle used
-            // to build the local points.
-            Point2d startWorld = LocalToWorld(startLocal, origin, gridAngle);
-            Point2d endWorld = LocalToWorld(endLocal, origin, gridAngle);
+            // Clearance checks work in world space, so each local point is mapped with the same
+            // pivot and angle used to build the local points, when the caller has supplied them.
+            Point2d worldPivot = mSimpleLocalPivot ?? origin;
+            double worldAngle = mSimpleLocalPivot.HasValue ? mSimpleLocalAngle : gridAngle;
+            Point2d startWorld = LocalToWorld(startLocal, worldPivot, worldAngle);
+            Point2d endWorld = LocalToWorld(endLocal, worldPivot, worldAngle);
 
             // Check if already aligned (same local X or same local Y = same world axis)
             if (Math.Abs(startLocal.X - endLocal.X) < 1.0 || Math.Abs(startLocal.Y - endLocal.Y) < 1.0)
@@ -286,7 +295,7 @@ namespace ObteVio
 
             // Try: first move along local X (long axis, inside panel row), then local Y
             Point2d elbow = new Point2d(endLocal.X, startLocal.Y);
-            Point2d elbowWorld = LocalToWorld(elbow, origin, gridAngle);
+            Point2d elbowWorld = LocalToWorld(elbow, worldPivot, worldAngle);
             if (HasClearPath(startWorld, elbowWorld) && HasClearPath(elbowWorld, endWorld))
             {
                 path.Add(elbow);
@@ -296,7 +305,7 @@ namespace ObteVio
 
             // Try: first move along local Y, then local X
             elbow = new Point2d(startLocal.X, endLocal.Y);
-            elbowWorld = LocalToWorld(elbow, origin, gridAngle);
+            elbowWorld = LocalToWorld(elbow, worldPivot, worldAngle);
             if (HasClearPath(startWorld, elbowWorld) && HasClearPath(elbowWorld, endWorld))
             {
                 path.Add(elbow);
@@ -305,7 +314,7 @@ namespace ObteVio
             }
 
             // Fallback: use angle-aligned path finding
-            return FindAngleAlignedPath(startLocal, endLocal, origin, gridAngle);
+            return FindAngleAlignedPath(startLocal, endLocal, worldPivot, worldAngle);
         }
 
         /// <summary>
