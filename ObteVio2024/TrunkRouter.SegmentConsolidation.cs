@@ -224,10 +224,9 @@ namespace ObteVio
                 // the current item.
                 foreach (var targetY in yCount.Where(kv => kv.Value > 0).OrderBy(kv => Math.Abs(kv.Key - itemRounded)).ThenByDescending(kv => kv.Value).ToList())
                 {
-                    // Reaching the path's own Y (within 1 inch) before a clear alternative stops
-                    // the search, so a path never moves farther than a corridor it already sits
-                    // on.
-                    if (Math.Abs(itemRounded - targetY.Key) < 1.0) break;
+                    // The path's own Y (within 1 inch) is skipped, so only other corridors are
+                    // tried as targets.
+                    if (Math.Abs(itemRounded - targetY.Key) < 1.0) continue;
                     
                     var last = path[path.Count - 1];
                     var prev = path[path.Count - 2];
