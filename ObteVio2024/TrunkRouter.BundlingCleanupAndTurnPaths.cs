@@ -484,6 +484,13 @@ namespace ObteVio
             foreach (var groupBoundary in mPanelGroupBoundaries)
             {
                 int n = groupBoundary.Count;
+                double signedArea = 0.0;
+                for (int k = 0; k < n; k++)
+                {
+                    var a = groupBoundary[k];
+                    var b = groupBoundary[(k + 1) % n];
+                    signedArea += a.X * b.Y - b.X * a.Y;
+                }
                 for (int i = 0; i < n; i++)
                 {
                     var v = groupBoundary[i];
@@ -494,11 +501,11 @@ namespace ObteVio
                     var toNext = (next - v).GetNormal();
                     // The bisector of the two edges points toward the interior; negate it for "outside"
                     var outward = toPrev + toNext;
-                    // Cross-product tells us orientation (CCW > 0 means left turn = interior is left of travel)
+                    // Cross-product combined with the outline's signed area tells us whether the corner is convex
                     double cross = toPrev.X * toNext.Y - toPrev.Y * toNext.X;
                     // The bisector points inward on one winding; the cross product flips it so it
                     // points out for either winding of the outline.
-                    if (cross < 0.0)
+                    if (cross * signedArea < 0.0)
                         outward = -outward;
                     // At a straight vertex the two unit edges cancel and the bisector has no
                     // direction, so only the two axis-shifted points are added.
