@@ -595,9 +595,12 @@ namespace ObteVio
             gridPath.Reverse();
 
             var realPath = new List<Point2d>();
-            // The real start and end replace the snapped first and last cells, so cells at both
-            // ends are never emitted.
+            // The real start and end are joined to the snapped first and last cells by
+            // orthogonal legs, so the whole route stays axis-aligned.
             realPath.Add(actualStart);
+            AppendOrthogonalLeg(realPath, new Point2d(
+                gridPath[0].Item1 * gridSize + minX,
+                gridPath[0].Item2 * gridSize + minY));
 
             // Simplify: only keep direction changes
             for (int i = 1; i < gridPath.Count - 1; i++)
@@ -619,8 +622,28 @@ namespace ObteVio
                 }
             }
 
-            realPath.Add(actualEnd);
+            AppendOrthogonalLeg(realPath, new Point2d(
+                gridPath[gridPath.Count - 1].Item1 * gridSize + minX,
+                gridPath[gridPath.Count - 1].Item2 * gridSize + minY));
+            AppendOrthogonalLeg(realPath, actualEnd);
             return realPath;
+        }
+
+        private void AppendOrthogonalLeg(List<Point2d> path, Point2d to)
+        {
+            Point2d from = path[path.Count - 1];
+            bool sameX = Math.Abs(from.X - to.X) < 1e-9;
+            bool sameY = Math.Abs(from.Y - to.Y) < 1e-9;
+            if (sameX && sameY)
+                return;
+            if (!sameX && !sameY)
+            {
+                Point2d c = new Point2d(to.X, from.Y);
+                if (!(HasClearPath(from, c) && HasClearPath(c, to)))
+                    c = new Point2d(from.X, to.Y);
+                path.Add(c);
+            }
+            path.Add(to);
         }
 
         private List<Point2d> ReconstructAndSimplifyPath(
