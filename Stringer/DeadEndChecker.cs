@@ -49,6 +49,7 @@ namespace Stringer
                     for (int k = 0; k < sizeAry[0]; k++) {
                         for (int kk = 0; kk < sizeAry[1]; kk++) {
                             if (copyAry[k, kk] == 1) {
+                                bandipcounter = 0;
 
                                 int above;
                                 int below;
@@ -59,8 +60,8 @@ namespace Stringer
                                 left = copyAry[k, kk - 1];
                                 right = copyAry[k, kk + 1];
                                 if (above != 1) {
-                                    // bandipcounter is never reset between cells, so it keeps
-                                    // counting across the whole scan.
+                                    // bandipcounter is reset for each occupied cell, so it
+                                    // counts only that cell's neighbours.
                                     bandipcounter++;
                                 }
 
