@@ -414,7 +414,7 @@ namespace Stringer
                                     }
                                 }
 
-                                else if (zEnd == 1 && plusCheck <= (data.saveExtremes + 1) && i == extremeHolder2Cnt && stringSum > 1 && saveExtremes3Hldr < secondaryOverwrite)
+                                else if (zEnd == 1 && plusCheck <= (data.saveExtremes + 1) && i == extremeHolder2Cnt - 1 && stringSum > 1 && saveExtremes3Hldr < secondaryOverwrite)
                                 {
                                     performanceMetrics.done2 = performanceMetrics.done2 + 1;
                                     toReturnMax = Common.DeepCopy2D(dCopyAryhldr);
