@@ -17,7 +17,7 @@ namespace Stringer
             int sumAryNum = cv.stringValue - specificHolder;
             // Moves the string position back by the panels undone, wrapping to the previous row of
             // numbers when it would go below zero.
-            if (sumAryNum >= cv.strHldry)
+            if (sumAryNum > cv.strHldry)
             {
                 cv.strHldry = numPanelsrep - (sumAryNum - cv.strHldry);
                 cv.strHldrx = cv.strHldrx - 1;
