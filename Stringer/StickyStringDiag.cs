@@ -255,10 +255,10 @@ namespace Stringer
                         }
                         if (copyAry[boundaryAbovePos, boundaryRightPos] == 0 && copyAry[cv.ypos, boundaryRightPos] == 1)
                         {
-                            // This branch tests the cell two rows up (ypos-2) while the left
-                            // branch tests two rows down; the result decides between moving below
+                            // Like the left branch, this tests the cell two rows down (ypos+2);
+                            // the result decides between moving below
                             // and moving right.
-                            if (copyAry[boundaryAbovePos - 1, cv.xpos] > 1)
+                            if (copyAry[boundaryBelowPos + 1, cv.xpos] > 1)
                             {
                                 cv.ypos = boundaryBelowPos; cv.wheretonextskip = 2; return;
                             }
