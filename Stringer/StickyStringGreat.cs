@@ -538,7 +538,7 @@ namespace Stringer
                             return;
                         }
                     }
-                    cv.ypos++;
+                    cv.ypos--;
                     cv.wheretonextskip = 2;
                     return;
                 }
@@ -560,9 +560,9 @@ namespace Stringer
                         }
                         if (copyAry[northypos, eastxpos] == 0 && copyAry[cv.ypos, eastxpos] == 1)
                         {
-                            // This tests the cell two rows north of the cursor, but the move it
-                            // leads to goes south.
-                            if (copyAry[northypos - 1, cv.xpos] > 1)
+                            // This tests the cell two rows south of the cursor, the direction the
+                            // move it leads to goes.
+                            if (copyAry[southypos + 1, cv.xpos] > 1)
                             {
                                 cv.ypos = southypos;
                                 cv.wheretonextskip = 2;
