@@ -52,10 +52,9 @@ namespace Stringer
             {
                 eastcheck = 1;
                 coordAry[coordIndex, 0] = cv.ypos;
-                // The east entry stores the cursor's own column, not dxPosSub. The east
-                // classification therefore probes around the cursor cell, with its outward probe
-                // one column east of the cursor.
-                coordAry[coordIndex, 1] = cv.xpos;
+                // The east entry stores the east neighbour's column, dxPosSub, so the east
+                // classification probes around the east cell.
+                coordAry[coordIndex, 1] = dxPosSub;
                 coordAry[coordIndex, 2] = 2;
                 ++coordIndex;
             }
@@ -222,10 +221,14 @@ namespace Stringer
                 return;
             }
 
+            dxPos = cv.xpos - 1;
+            dxPosSub = cv.xpos + 1;
+            dyPos = cv.ypos - 1;
+            dyPosSub = cv.ypos + 1;
+
             if (tne == 1)
             {
-                // The coordinates here still surround the last classified neighbour, not the
-                // cursor, until they are reset below.
+                // The coordinates here surround the cursor.
                 if (copyAry[dyPos, dxPos] == 1 || copyAry[dyPos, dxPosSub] == 1
                     || copyAry[dyPosSub, dxPos] == 1 || copyAry[dyPosSub, dxPosSub] == 1)
                 {
