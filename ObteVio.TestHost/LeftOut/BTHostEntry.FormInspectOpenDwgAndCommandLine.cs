@@ -372,16 +372,17 @@ namespace ObteVio.TestHost
                 try { activeDoc?.Editor?.WriteMessage($"\n[open_dwg] close_others: scanning {docMgr.Count} doc(s); matched {targetDocsToClose.Count} for path '{fullPath}'\n"); } catch { }
 
                 // Only documents with the same path as the target are closed, not all other
-                // documents. Changes in them are discarded. The name is recorded after
-                // CloseAndDiscard, so it is read from the closed document.
+                // documents. Changes in them are discarded. The name is read before
+                // CloseAndDiscard, while the document is still open.
                 foreach (Document doc in targetDocsToClose)
                 {
+                    string docName = doc.Name;
                     try
                     {
                         bool closingActiveDoc = doc == activeDoc;
                         // Close without saving.
                         doc.CloseAndDiscard();
-                        closedDocNames.Add(doc.Name);
+                        closedDocNames.Add(docName);
                         if (closingActiveDoc)
                         {
                             // Pumping messages after closing the active document lets AutoCAD
@@ -391,7 +392,7 @@ namespace ObteVio.TestHost
                     }
                     catch (Exception ex)
                     {
-                        closedDocNames.Add(doc.Name + " (close failed: " + ex.Message + ")");
+                        closedDocNames.Add(docName + " (close failed: " + ex.Message + ")");
                     }
                 }
             }
