@@ -344,11 +344,13 @@ internal static class UiIndexCollector
                 try
                 {
                     // A walk started before the root changed again would mix old and new
-                    // structure, so it is dropped and restarted from the current revision.
-                    if (info.Walk is not null && info.WalkRevision != info.Revision)
+                    // structure, so it is dropped and restarted from the current revision once;
+                    // the restarted walk runs to completion so a busy root still publishes.
+                    if (info.Walk is not null && info.WalkRevision != info.Revision && !info.Restarted)
                     {
                         info.Walk.Dispose();
                         info.Walk = null;
+                        info.Restarted = true;
                     }
                     if (info.Walk is null)
                     {
@@ -379,6 +381,7 @@ internal static class UiIndexCollector
                     {
                         info.Walk.Dispose();
                         info.Walk = null;
+                        info.Restarted = false;
                         // Entries are swapped in only when a walk completes, so readers never see
                         // a half-walked root; until then the previous entries stay published.
                         info.Entries = info.Pending!;
@@ -551,6 +554,7 @@ internal static class UiIndexCollector
         internal IEnumerator<Entry>? Walk;
         internal long Revision;
         internal long WalkRevision;
+        internal bool Restarted;
         internal long LastFailure;
         internal List<Entry> Entries = new();
     }
