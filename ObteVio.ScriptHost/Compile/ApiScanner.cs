@@ -166,7 +166,7 @@ public static class ApiScanner
             var type = (symbol as IMethodSymbol)?.ReturnType ?? (symbol as IPropertySymbol)?.Type ?? (symbol as IFieldSymbol)?.Type ?? (symbol as ILocalSymbol)?.Type ?? (symbol as IParameterSymbol)?.Type;
             // Any member that yields System.Type is reported whatever its own name, to close the
             // step into reflection.
-            if (type?.ToDisplayString() == "System.Type") ApiScanner.Add(findings, location, "denied type", "System.Type");
+            if (type?.WithNullableAnnotation(NullableAnnotation.None).ToDisplayString() == "System.Type") ApiScanner.Add(findings, location, "denied type", "System.Type");
             if (symbol is IMethodSymbol or IPropertySymbol or IEventSymbol or IFieldSymbol) { var member = (symbol as IMethodSymbol)?.ReducedFrom ?? symbol; var id = Canonical(member); if (policy.DeniedMembers.Contains(id)) ApiScanner.Add(findings, location, "denied member", id); }
             if (display == "ObteVio.ScriptHost.IToolFiles" && !files) ApiScanner.Add(findings, location, "files capability required", display);
             if (display == "ObteVio.ScriptHost.IToolHttp" && !http) ApiScanner.Add(findings, location, "http capability required", display);
