@@ -124,7 +124,7 @@ namespace ObteVio
             probes.Add(new
             {
                 name,
-                split_responses = name,  // sentinel: echoes the probe name
+                split_responses = responses,  // the response list passed to the helper
                 responses,
                 split_mapping = splitMapping,
                 expected_all_successful = allSucc,
