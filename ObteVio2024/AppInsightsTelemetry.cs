@@ -20,10 +20,11 @@ namespace ObteVio
 
         /// <summary>Creates the Application Insights client, tags it with the user,
         /// session and versions, and starts the app-run operation.</summary>
-        /// <param name="connectionString">Not used; the default configuration applies.</param>
+        /// <param name="connectionString">Application Insights connection string for the configuration.</param>
         public AppInsightsTelemetry(String connectionString)
         {
             TelemetryConfiguration telemetryConfig = new TelemetryConfiguration();
+            if (!string.IsNullOrEmpty(connectionString)) telemetryConfig.ConnectionString = connectionString;
             appInsights = new TelemetryClient(telemetryConfig);
 
             // The Windows account name stays the user id until SetUser binds the signed-in user.
