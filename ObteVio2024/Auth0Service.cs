@@ -186,10 +186,16 @@ namespace ObteVio
                 {
                     // _refreshToken is read when the task runs, not when it was scheduled, so a
                     // logout in between leaves a null token here.
+                    var usedRefreshToken = _refreshToken;
                     var refresh = await ObteVio.Auth.Auth0Client
-                        .RefreshAsync(_refreshToken)
+                        .RefreshAsync(usedRefreshToken)
                         .ConfigureAwait(false);
-                    ApplyRefreshResult(refresh);
+                    lock (_lock)
+                    {
+                        // Applied only while the session that supplied the token is still current.
+                        if (usedRefreshToken != null && usedRefreshToken == _refreshToken)
+                            ApplyRefreshResult(refresh);
+                    }
                 }
                 catch (Exception ex)
                 {
