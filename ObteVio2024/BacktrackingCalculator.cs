@@ -86,7 +86,7 @@ namespace ObteVio
         /// rows to shade each other, the tracker backs off from the ideal tilt
         /// to prevent inter-row shading.
         ///
-        ///   limit = acos( gcr / cos(idealAngle) )
+        ///   limit = |idealAngle| − acos( cos(idealAngle) / gcr )
         ///   backtrackAngle = min(|idealAngle|, limit) × sign(idealAngle)
         ///
         /// gcr is the Ground Coverage Ratio = module_width / row_pitch. Must be
@@ -113,15 +113,16 @@ namespace ObteVio
                 return 0.0;
 
             // For example, an ideal angle of 60° has cosine 0.5, so gcr 0.5 gives an argument of
-            // 1, the limit is 0, and the row lies flat.
-            double acosArg = gcr / cosIdeal;
+            // 1, shading just begins, and the ideal tilt is kept.
+            double acosArg = cosIdeal / gcr;
 
-            // Out of acos range — backtrack to horizontal.
+            // Out of acos range — no inter-row shading, keep the ideal tilt.
             if (acosArg >= 1.0)
-                return 0.0;
+                return idealAngle;
 
-            // The limit is never negative, since Acos returns a value between 0 and 180°.
-            double limitAngle = System.Math.Acos(acosArg) * 180.0 / System.Math.PI;
+            // The limit is never negative, since cos(idealAngle) / gcr ≥ cos(idealAngle).
+            double limitAngle = System.Math.Abs(idealAngle)
+                - System.Math.Acos(acosArg) * 180.0 / System.Math.PI;
 
             // Apply limit only to the forward-shade side (sign(idealAngle))
             return System.Math.Abs(idealAngle) > limitAngle
