@@ -383,7 +383,8 @@ namespace ObteVio
 		{
 			try
 			{
-				var extents = new Extents3d();
+				Point3d firstPt = PointExtensions.as3d( newPanels[0].mCentrePt );
+				var extents = new Extents3d( firstPt, firstPt );
 				var origBlkRef = tr.GetObject( pgdata.blockObjectId, OpenMode.ForRead ) as BlockReference;
 
 				// Add extents of the original block
@@ -442,7 +443,8 @@ namespace ObteVio
 				if ( newPanels == null || newPanels.Count == 0 )
 					return;
 
-				var extents = new Extents3d();
+				Point3d firstPt = PointExtensions.as3d( newPanels[0].mCentrePt );
+				var extents = new Extents3d( firstPt, firstPt );
 
 				// Add extents of all new panels
 				foreach ( var panel in newPanels )
@@ -569,7 +571,7 @@ namespace ObteVio
 				}
 
 				// Second: fall back to original composite handle resolution
-				if ( !HandleResolver.TrySplitComposite( handle, out string outerHandle, out string insertHandle ) )
+				if ( !HandleResolver.TrySplitComposite( handle, out string insertHandle, out string outerHandle ) )
 					return null;
 
 				ObjectId outerId = HandleResolver.GetObjectIdFromHandle( mDb, outerHandle );
