@@ -260,10 +260,12 @@ namespace ObteVio
                 {
                     MessageBox.Show("Exception: " + ex.Message, "Contoso Design Tools", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     Telemetry.TrackException(ex, "BranchCmd.StringSwap");
+                    tr.Abort();
+                    return;
                 }
 
-                // Commits even when the swap threw, because the exception is caught above. Any
-                // partial changes made before the throw are kept.
+                // Reached only when the swap did not throw. A failed swap is aborted above, so no
+                // partial changes are kept.
                 tr.Commit();
             }
         }
