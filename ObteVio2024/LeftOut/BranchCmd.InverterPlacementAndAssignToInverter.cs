@@ -362,6 +362,8 @@ namespace ObteVio
                         if (maxPerL2 > 0)
                         {
                             int currentCount = countPerL2.TryGetValue(l2.mNumber, out int c) ? c : 0;
+                            if (currentAssignments.TryGetValue(combinerBox.mNumber, out int assignedL2) && assignedL2 == l2.mNumber && currentCount > 0)
+                                currentCount--;
                             if (currentCount >= maxPerL2)
                                 continue;
                         }
@@ -537,10 +539,13 @@ namespace ObteVio
                 return cableData;
             }
 
-            // The point markers are erased only after the new annotations exist. A handle equal to
-            // the polyline's is never erased.
+            // The point markers, and any endpoint boxes and tag that survived, are erased only after
+            // the new annotations exist. A handle equal to the polyline's is never erased.
             EraseSkeletonEndpointMarker(tr, cableData.mFromHandle, cableData.mPolylineHandle);
             EraseSkeletonEndpointMarker(tr, cableData.mToHandle, cableData.mPolylineHandle);
+            if (TryResolveEntity<BlockReference>(tr, cableData.mFromHandle, OpenMode.ForWrite, out _, out BlockReference oldFrom)) oldFrom.Erase();
+            if (TryResolveEntity<BlockReference>(tr, cableData.mToHandle, OpenMode.ForWrite, out _, out BlockReference oldTo)) oldTo.Erase();
+            if (TryResolveEntity<MText>(tr, cableData.mCircuitTextHandle, OpenMode.ForWrite, out _, out MText oldTag)) oldTag.Erase();
 
             CableData hydrated = new CableData(
                 cableData.mCableType,
@@ -661,7 +666,7 @@ namespace ObteVio
                         mSettings.Save();
                 }
             }
-            catch (System.SystemException ex)
+            catch (System.Exception ex)
             {
                 mWriter.WriteMessage("\nException in AssignStringToInverter: " + ex.Message);
             }
