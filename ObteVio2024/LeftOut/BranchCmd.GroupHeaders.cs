@@ -395,10 +395,10 @@ namespace ObteVio
             }
 
             DBObjectCollection rowPolysColl = new DBObjectCollection();
-            // Merging happens only when more than one region exists. With one or zero regions, no
+            // Merging happens only when more than one region exists. With zero regions, no
             // block is made and Null is returned.
             rowPolysColl = Region.CreateFromCurves(dbObjColRow);
-            if (rowPolysColl.Count > 1)
+            if (rowPolysColl.Count > 0)
             {
                 Region subRow = rowPolysColl[0] as Region;
                 for (int rs = 1; rs < rowPolysColl.Count; rs++)
