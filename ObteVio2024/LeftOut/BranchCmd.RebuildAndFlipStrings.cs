@@ -583,9 +583,9 @@ namespace ObteVio
                                 if (isComposite)
                                 {
                                     string rawParent, rawChild;
-                                    // The out order here is child, then parent.
+                                    // The out order here is parent, then child.
                                     if (!HandleResolver.TrySplitComposite(handle,
-                                            out rawChild, out rawParent))
+                                            out rawParent, out rawChild))
                                     {
                                         detail = "split=no";
                                     }
@@ -660,10 +660,13 @@ namespace ObteVio
                         }
                         // Width and height come from the group definition for the group's
                         // installation rows, and the rotation from the module.
-                        moduleRects.Add(new ModuleRect(
-                            panel.mCentrePt.X, panel.mCentrePt.Y,
-                            pgdata.panelDef.ColumnDimension(rows),
-                            pgdata.panelDef.RowDimension(rows), panel.mAngle));
+                        if (pgdata.panelDef != null)
+                        {
+                            moduleRects.Add(new ModuleRect(
+                                panel.mCentrePt.X, panel.mCentrePt.Y,
+                                pgdata.panelDef.ColumnDimension(rows),
+                                pgdata.panelDef.RowDimension(rows), panel.mAngle));
+                        }
                     }
                 }
             }
