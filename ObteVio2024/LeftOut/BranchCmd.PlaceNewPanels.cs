@@ -453,7 +453,10 @@ namespace ObteVio
 			allPanels.AddRange(newPanels);
 
 			// Update handle list
+			List<string> keptEntries = pgdata.panelGroupJson.PanelHandlesList.Where(h => h.Contains(":")).ToList();
 			pgdata.panelGroupJson.PanelHandlesList.Clear();
+			foreach (string kept in keptEntries)
+				pgdata.panelGroupJson.PanelHandlesList.Add(kept);
 			foreach (Panel p in allPanels)
 				pgdata.panelGroupJson.PanelHandlesList.Add(p.mHandle.ToUpper());
 			pgdata.panelGroupJson.AddedPanelHandlesList.Clear();
