@@ -560,6 +560,9 @@ namespace ObteVio
 
                     // Every handle the receiver now owns sits in its main list, so its added list
                     // is emptied to keep a panel from being counted twice on the next run.
+                    foreach (string added in receiver.panelGroupJson.AddedPanelHandlesList)
+                        if (!receiver.panelGroupJson.PanelHandlesList.Contains(added, StringComparer.OrdinalIgnoreCase))
+                            receiver.panelGroupJson.PanelHandlesList.Add(added);
                     receiver.panelGroupJson.AddedPanelHandlesList.Clear();
 
                     groupsNeedingSave.Add(trade.DonorHandle);
