@@ -262,7 +262,14 @@ namespace ObteVio
                         // Telemetry and editor output are each wrapped so a failure while
                         // reporting cannot escape the task.
                         try { Test1.Telemetry.Telemetry.TrackException(ex, "BranchCmd.KickOffSnakeWalk"); } catch { }
-                        try { mDoc?.Editor?.WriteMessage("\n[SnakeWalk] Failed - " + ex.Message); } catch { }
+                        try
+                        {
+                            uiDispatcher.BeginInvoke(new Action(() =>
+                            {
+                                try { mDoc?.Editor?.WriteMessage("\n[SnakeWalk] Failed - " + ex.Message); } catch { }
+                            }));
+                        }
+                        catch { }
                     }
                 });
             }
