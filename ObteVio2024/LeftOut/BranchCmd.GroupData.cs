@@ -462,12 +462,17 @@ namespace ObteVio
                             mWriter.WriteMessage($"\nRemoving {handlesToRemove.Count} panels from {pgdata.name}");
 
                             var panelsToKeep = new List<Panel>();
+                            var rootPanelCache = new Dictionary<string, Dictionary<string, Rectangle>>();
                             foreach (string handle in pgdata.panelGroupJson.PanelHandlesList)
                             {
-                                // Composite ':' handles are never carried into panelsToKeep, so
-                                // after the list is rebuilt below they are no longer in
-                                // PanelHandlesList either.
-                                if (!handlesToRemove.Contains(handle.ToUpper()) && !handle.Contains(":"))
+                                // Composite ':' handles are rebuilt from their root block, so they
+                                // stay in PanelHandlesList after it is rebuilt below.
+                                if (!handlesToRemove.Contains(handle.ToUpper()) && handle.Contains(":"))
+                                {
+                                    if (TryLocateCompositePanel(tr, handle, pgdata.panelGroupJson.InstallationDesign, rootPanelCache, out Panel compositePanel))
+                                        panelsToKeep.Add(compositePanel);
+                                }
+                                else if (!handlesToRemove.Contains(handle.ToUpper()))
                                 {
                                     ObjectId objId = AcadCommandBaseCore.GetObjectIdFromHandle(mDb, handle);
                                     if (objId == ObjectId.Null) continue;
@@ -492,6 +497,13 @@ namespace ObteVio
                                 }
                             }
 
+                            if (panelsToKeep.Count == 0)
+                            {
+                                mWriter.WriteMessage("\nCannot remove all panels from a group. Delete the group instead.");
+                                tr.Commit();
+                                return;
+                            }
+
                             // The handle list is rebuilt from the panels that were actually
                             // resolved, so handles whose objects no longer exist are dropped too.
                             pgdata.panelGroupJson.PanelHandlesList.Clear();
@@ -503,8 +515,8 @@ namespace ObteVio
                             pgdata.panelGroupJson.AddedPanelHandlesList.RemoveAll(h => handlesToRemove.Contains(h.ToUpper()));
 
                             // The old group block is erased and a new one is built at the same
-                            // position, colour and layer. If building the new block fails, the old
-                            // one stays erased once the transaction commits.
+                            // position, colour and layer. If building the new block fails, the
+                            // transaction is aborted so the old one is kept.
                             br.UpgradeOpen();
                             br.Erase();
 
@@ -547,16 +559,20 @@ namespace ObteVio
                             else
                             {
                                 mWriter.WriteMessage("\nFailed to create new panel group block.");
+                                tr.Abort();
+                                return;
                             }
                         }
                         catch (Exception ex)
                         {
                             mWriter.WriteMessage($"\nException in PanelGroupRemoveAdditionalPanels - removing panels from group: {ex.Message}");
                             Test1.Telemetry.Telemetry.TrackException(ex, "BranchCmd.PanelGroupRemoveAdditionalPanels.RemovePanels");
+                            tr.Abort();
+                            return;
                         }
                     }
-                    // The transaction commits even after a caught exception, so any edits made
-                    // before the failure are kept.
+                    // The transaction commits after a failed validation; a failure while removing
+                    // panels aborts it instead.
                     tr.Commit();
                 }
             }
