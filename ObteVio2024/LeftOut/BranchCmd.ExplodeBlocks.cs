@@ -170,8 +170,11 @@ namespace ObteVio
 												result.AddRange(nestedResults);
 
 												// Now erase this nested block after we've processed it
-												entity.UpgradeOpen();
-												entity.Erase();
+												if (!entity.IsErased)
+												{
+														entity.UpgradeOpen();
+														entity.Erase();
+												}
 										}
 										else if ((entity is Polyline || entity is Polyline3d) && hasNestedBlocks)
 										{
