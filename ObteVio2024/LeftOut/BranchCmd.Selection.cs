@@ -55,10 +55,10 @@ namespace ObteVio
                     // matches "ROOF-PV-01".
                     layerFilter = $"*{mDrawingProperties.Default.PanelLayerContains}*";
                 }
-                // Only block references and lightweight polylines pass this filter, so a
-                // Polyline3d cannot be picked through it.
+                // Block references, lightweight polylines and 3D polylines ("POLYLINE") pass
+                // this filter; a Polyline3d is converted below.
                 TypedValue[] filterlist = new TypedValue[2] {
-                    new TypedValue((int)DxfCode.Start, "INSERT,LWPOLYLINE"),
+                    new TypedValue((int)DxfCode.Start, "INSERT,LWPOLYLINE,POLYLINE"),
                     new TypedValue((int)DxfCode.LayerName, layerFilter)
                 };
 
@@ -106,9 +106,9 @@ namespace ObteVio
                                     // If not extracting, count as 1
                                     if (extractPanelsFromRackBlocks)
                                     {
-                                        // Rectangles are extracted whether or not extraction is
-                                        // enabled in the settings. The flag only affects this
-                                        // running count, not the panels that are returned.
+                                        // Rectangles are extracted only when extraction is
+                                        // enabled in the settings, in step with the panels that
+                                        // are returned.
                                         var rects = ExtractRectanglesFromBlock(tempTr, br, br.Handle.ToString());
                                         rects = FilterForBiggestGroup(rects);
                                         // A block that yields no rectangles counts as one panel,
@@ -245,7 +245,9 @@ namespace ObteVio
                                 if (groupData != null) continue; // Skip groups
 
                                 // Extract ALL rectangles first
-                                List<Rectangle> foundRectangles = ExtractRectanglesFromBlock(tr, curBlockRef, curBlockRef.Handle.ToString());
+                                List<Rectangle> foundRectangles = mDrawingProperties.Default.ExtractPanelsFromRackBlocks
+                                    ? ExtractRectanglesFromBlock(tr, curBlockRef, curBlockRef.Handle.ToString())
+                                    : new List<Rectangle>();
 
                                 // Then filter to keep only the biggest group
                                 foundRectangles = FilterForBiggestGroup(foundRectangles);
