@@ -500,12 +500,6 @@ namespace ObteVio
                 mRoofRadioButton.Checked = false;
             }
 
-            // Apply guided mode presets after basic initialization
-            if (_guidedMode && _presets != null)
-            {
-                ApplyPresets();
-            }
-
             mMaxOffsetTextBox.Text = Converter.DistanceToString(mDrawingProperties.Default.BranchMaxOffset, DistanceUnitFormat.Current, -1);
             mAlignmentToleranceTextBox.Text = Converter.DistanceToString(mDrawingProperties.Default.AlignmentTolerance, DistanceUnitFormat.Current, -1);
 
@@ -525,6 +519,12 @@ namespace ObteVio
             mStringWidthTextBox.Text = Converter.DistanceToString(mDrawingProperties.Default.StringWidth, DistanceUnitFormat.Current, -1);
 
             mTextHeightTextBox.Text = Converter.DistanceToString(mDrawingProperties.Default.TagHeight, DistanceUnitFormat.Current, -1);
+
+            // Apply guided mode presets after basic initialization
+            if (_guidedMode && _presets != null)
+            {
+                ApplyPresets();
+            }
 
             mColor = AcadCommandBase.GetColorFromDescription(mDrawingProperties.Default.TagColor);
 
@@ -1921,11 +1921,18 @@ namespace ObteVio
             hardwareGroupBox.Height = y;
 
             // Strings (groupBox2) sits below the taller of the hardware column and the right-hand
-            // Panels and Panel Groups column. The OK and Cancel buttons follow it.
+            // Panels and Panel Groups column. The guided info panel, when shown, and the OK and
+            // Cancel buttons follow it.
             int panelsBottom = Math.Max(hardwareGroupBox.Bottom, Math.Max(groupBox1.Bottom, groupBox3.Bottom));
             int gap = 4;
             groupBox2.Top = panelsBottom + gap;
-            mOkButton.Top = groupBox2.Bottom + gap + 2;
+            int buttonsAbove = groupBox2.Bottom;
+            if (_guidedInfoPanel != null)
+            {
+                _guidedInfoPanel.Top = groupBox2.Bottom + 10;
+                buttonsAbove = _guidedInfoPanel.Bottom;
+            }
+            mOkButton.Top = buttonsAbove + gap + 2;
             mCancelButton.Top = mOkButton.Top;
 
             int totalH = mCancelButton.Bottom + 10;
