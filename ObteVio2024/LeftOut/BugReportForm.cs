@@ -272,7 +272,7 @@ namespace ObteVio
                 try
                 {
                     info.AppendLine($"Authenticated: {Auth0Service.IsAuthenticated}");
-                    if (Auth0Service.IsAuthenticated)
+                    if (Auth0Service.IsAuthenticated && mIncludeContactInfo)
                     {
                         info.AppendLine($"User Email: {Auth0Service.UserEmail ?? "N/A"}");
                         info.AppendLine($"User Name: {Auth0Service.UserName ?? "N/A"}");
