@@ -1408,10 +1408,10 @@ groupMatrix = JsonConvert.DeserializeObject<MatrixJson>(json);
                 {
                     if (writer != null)
                         writer.WriteMessage($"\n[CableTransfer] ErasePanelGroupEntities error: {ex.Message}");
-                    // On failure the whole transaction is aborted, so nothing is erased and 0 is
-                    // returned. The caller still goes on to draw.
+                    // On failure the whole transaction is aborted, so nothing is erased, and the
+                    // error is passed on so the caller stops before drawing.
                     tr.Abort();
-                    erased = 0;
+                    throw;
                 }
             }
             return erased;
