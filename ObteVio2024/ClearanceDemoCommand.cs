@@ -46,7 +46,7 @@ namespace ObteVio
             {
                 // ---- 11x11 plane: z = 100 + 0.1*x + 0.2*y.
                 const int Cols = 11, Rows = 11;
-                const double StepM = 1.0;
+                const double StepM = 10.0;
                 // The samples are stored row by row: index = row * Cols + col, so row 2, col 3 is
                 // index 25.
                 var samples = new double[Cols * Rows];
@@ -57,8 +57,8 @@ namespace ObteVio
                         double y = row * StepM;
                         samples[row * Cols + col] = 100.0 + 0.1 * x + 0.2 * y;
                     }
-                // The arguments 0, 100, 0, 100 do not match the 11 points at a 1 m step, which
-                // would span only 0 to 10; the boundaries below are given in those 0 to 100 units.
+                // The arguments 0, 100, 0, 100 match the 11 points at a 10 m step, which span
+                // 0 to 100; the boundaries below are given in those 0 to 100 units.
                 var interp = new TerrainGridInterpolator(
                     samples, Cols, Rows,
                     0.0, 100.0, 0.0, 100.0, StepM);
