@@ -279,10 +279,13 @@ namespace ObteVio
             if (!hydrated)
                 return cableData;
 
-            // Old markers are erased only after the replacements exist. Only DBPoints are erased,
-            // and the polyline handle is excluded.
+            // Old markers are erased only after the replacements exist. Old point markers, any
+            // surviving endpoint boxes and the old tag text are erased; the polyline handle is excluded.
             EraseSkeletonEndpointMarker(tr, cableData.mFromHandle, cableData.mPolylineHandle);
             EraseSkeletonEndpointMarker(tr, cableData.mToHandle, cableData.mPolylineHandle);
+            EraseStaleStringAnnotation<BlockReference>(tr, cableData.mFromHandle, cableData.mPolylineHandle);
+            EraseStaleStringAnnotation<BlockReference>(tr, cableData.mToHandle, cableData.mPolylineHandle);
+            EraseStaleStringAnnotation<MText>(tr, cableData.mCircuitTextHandle, cableData.mPolylineHandle);
 
             // A fresh CableData is built with the new handles. Circuit, type, polyline handle and
             // panel count carry over unchanged.
@@ -303,6 +306,15 @@ namespace ObteVio
 
             cable.mCableData = updated;
             return updated;
+        }
+
+        private void EraseStaleStringAnnotation<T>(Transaction tr, string handle, string polylineHandle) where T : Entity
+        {
+            if (string.Equals(handle, polylineHandle, StringComparison.OrdinalIgnoreCase))
+                return;
+
+            if (TryResolveEntity<T>(tr, handle, out _, out T entity) && !entity.IsErased)
+                entity.Erase();
         }
 
         /// <summary>
