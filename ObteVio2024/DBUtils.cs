@@ -337,7 +337,7 @@ namespace ObteVio
             // Values are parsed from their text with the invariant culture, so a decimal point is
             // expected regardless of the machine's locale; text that does not parse reads as null
             // rather than throwing.
-            if (double.TryParse(v.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var d)) return d;
+            if (double.TryParse(Convert.ToString(v, CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out var d)) return d;
             return null;
         }
 
