@@ -226,12 +226,15 @@ namespace ObteVio
                 }
             }
 
-            // This runs after the time limit, completion or an auth stop. It can also dispose a
-            // newer _cts created by a later StartPolling.
+            // This runs after the time limit, completion or an auth stop. A newer _cts created
+            // by a later StartPolling is left alone.
             lock (_lock)
             {
-                _cts?.Dispose();
-                _cts = null;
+                if (_cts != null && _cts.Token == token)
+                {
+                    _cts.Dispose();
+                    _cts = null;
+                }
             }
         }
     }
