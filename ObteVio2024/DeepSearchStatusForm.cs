@@ -152,7 +152,9 @@ namespace ObteVio
         private void PopulateSessions()
         {
             _sessionsPanel.SuspendLayout();
+            var oldControls = _sessionsPanel.Controls.Cast<Control>().ToList();
             _sessionsPanel.Controls.Clear();
+            foreach (var old in oldControls) DisposeTree(old);
 
             var sessions = DeepSearchPoller.AllSessions;
             if (sessions.Count == 0)
@@ -426,6 +428,17 @@ namespace ObteVio
             }
 
             return card;
+        }
+
+        /// <summary>
+        /// Disposes a control with its children, and the fonts that labels and buttons were given.
+        /// </summary>
+        private static void DisposeTree(Control c)
+        {
+            foreach (var child in c.Controls.Cast<Control>().ToList()) DisposeTree(child);
+            var font = (c is Label || c is Button) ? c.Font : null;
+            c.Dispose();
+            font?.Dispose();
         }
 
         /// <summary>
