@@ -124,12 +124,12 @@ namespace ObteVio
             if (bubble != null)
                 bubble.Closed -= OnBubbleClosed;
 
-            // Unless the user closed the bubble, open the status form (which shows all sessions)
-            if (e.CloseReason != TrayItemBubbleWindowCloseReason.ClosedByUser)
+            // When the user clicked the link, open the status form (which shows all sessions)
+            if (e.CloseReason == TrayItemBubbleWindowCloseReason.HyperlinkClicked)
             {
                 ShowStatusForm();
             }
-            // Otherwise, user dismissed bubble — ignore
+            // Otherwise, bubble was dismissed or timed out — ignore
         }
 
         /// <summary>
