@@ -55,9 +55,14 @@ namespace ObteVio.Demo.Tracks
             try
             {
                 // The source drawing is copied to a fixed temp file name and overwritten each run,
-                // so a restart begins from the unmodified source. The copy fails if that temp file
-                // is locked, and the catch below reports it.
-                System.IO.File.Copy(demoDwgPath, tempPath, overwrite: true);
+                // so a restart begins from the unmodified source. A temp copy that is still open is
+                // left as it is and activated below.
+                bool copyIsOpen = false;
+                foreach (Autodesk.AutoCAD.ApplicationServices.Document openDoc in Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager)
+                {
+                    if (string.Equals(openDoc.Name, tempPath, System.StringComparison.OrdinalIgnoreCase)) copyIsOpen = true;
+                }
+                if (!copyIsOpen) System.IO.File.Copy(demoDwgPath, tempPath, overwrite: true);
             }
             catch (System.Exception copyEx)
             {
@@ -158,6 +163,10 @@ namespace ObteVio.Demo.Tracks
             // MdiActiveDocument can be null when no drawing is open, and LockDocument would then
             // throw.
             var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+            if (doc == null)
+            {
+                return Task.FromResult(false);
+            }
             // The document lock is held while the modal form is open, so any drawing changes the
             // form makes happen under the lock.
             using (doc.LockDocument())
