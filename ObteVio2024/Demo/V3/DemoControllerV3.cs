@@ -400,7 +400,7 @@ namespace ObteVio.Demo.V3
                 SyncV2Adapter();
 
                 // Execute the step's primary action
-                bool stepResult = await step.ExecutePrimaryAction(_v2StateAdapter).ConfigureAwait(false);
+                bool stepResult = await step.ExecutePrimaryAction(_v2StateAdapter);
 
                 // The command is queued to the active document only after the primary action
                 // succeeds; the trailing newline submits it at the command line. Failures sending
