@@ -112,13 +112,18 @@ The drawing is copied to a temp folder so you can edit freely without affecting 
                 }
 
                 // Copying into the temp folder leaves the source drawing untouched; a copy left
-                // from an earlier run is overwritten because overwrite is true.
+                // from an earlier run is overwritten because overwrite is true, unless it is open.
                 var tempFolder = Path.GetTempPath();
                 var destPath = Path.Combine(tempFolder, Path.GetFileName(sourcePath));
 
                 try
                 {
-                    File.Copy(sourcePath, destPath, true);
+                    bool copyIsOpen = false;
+                    foreach (Document openDoc in Application.DocumentManager)
+                    {
+                        if (string.Equals(openDoc.Name, destPath, StringComparison.OrdinalIgnoreCase)) copyIsOpen = true;
+                    }
+                    if (!copyIsOpen) File.Copy(sourcePath, destPath, true);
                 }
                 catch (Exception ex)
                 {
