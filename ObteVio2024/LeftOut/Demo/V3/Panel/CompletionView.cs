@@ -160,15 +160,23 @@ namespace ObteVio.Demo.V3.Panel
                 _timeLabel.Text = data.TimeNote;
                 _timeLabel.Visible = true;
             }
+            else
+            {
+                _timeLabel.Visible = false;
+            }
 
             if (!string.IsNullOrEmpty(data.NextTeaser))
             {
                 _nextTeaserLabel.Text = data.NextTeaser;
                 _nextTeaserLabel.Visible = true;
             }
+            else
+            {
+                _nextTeaserLabel.Visible = false;
+            }
 
-            // This does not restore the "Next Module" caption; after a track completion the button
-            // keeps the text "Try Another Track".
+            // This restores the "Next Module" caption that a track completion changes.
+            _nextModuleButton.Text = "Next Module";
             _nextModuleButton.Visible = true;
             _tryOwnDrawingButton.Visible = false;
         }
