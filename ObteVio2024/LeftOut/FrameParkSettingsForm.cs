@@ -798,7 +798,7 @@ namespace ObteVio
                 DialogResult = DialogResult.None;
                 return;
             }
-            if (!ValidateTrackerPack())
+            if (_working.FramingType == FramingType.SingleAxisTracker && !ValidateTrackerPack())
             {
                 DialogResult = DialogResult.None;
                 tabControlMain.SelectedTab = _tabTrackerPack;
