@@ -141,12 +141,12 @@ namespace ObteVio
             double midY = (pad.MinY + pad.MaxY) * 0.5;
 
             // Sample terrain Z at the middle of each edge
-            double zSouth = terrain.InterpolateZ(midX, pad.MinY).GetValueOrDefault();  // south edge
-            // A midpoint with no terrain data becomes 0 m instead of being skipped. The run there
-            // is then the full pad elevation times H, which makes that toe very wide.
-            double zNorth = terrain.InterpolateZ(midX, pad.MaxY).GetValueOrDefault();  // north edge
-            double zWest  = terrain.InterpolateZ(pad.MinX, midY).GetValueOrDefault();  // west edge
-            double zEast  = terrain.InterpolateZ(pad.MaxX, midY).GetValueOrDefault();  // east edge
+            double zSouth = terrain.InterpolateZ(midX, pad.MinY).GetValueOrDefault(padElevM);  // south edge
+            // A midpoint with no terrain data takes the pad elevation, so that edge gets no run
+            // instead of a toe sized from 0 m terrain.
+            double zNorth = terrain.InterpolateZ(midX, pad.MaxY).GetValueOrDefault(padElevM);  // north edge
+            double zWest  = terrain.InterpolateZ(pad.MinX, midY).GetValueOrDefault(padElevM);  // west edge
+            double zEast  = terrain.InterpolateZ(pad.MaxX, midY).GetValueOrDefault(padElevM);  // east edge
 
             // Per-edge run: abs(padElevM - edgeZ) * H / metersPerUnit
             double runS = System.Math.Abs(padElevM - zSouth) * slopeRatioH / metersPerUnit;
