@@ -227,6 +227,14 @@ namespace ObteVio.Guardrails.UI
             // Reset the viewport after content changes so the scrollbar does not grow without bound.
             _contentPanel.AutoScrollPosition = Point.Empty;
 
+            while (_cardsPanel.Controls.Count > 0)
+            {
+                Control old = _cardsPanel.Controls[0];
+                Font ownFont = old is Label ? old.Font : null;
+                _cardsPanel.Controls.RemoveAt(0);
+                old.Dispose();
+                if (ownFont != null) ownFont.Dispose();
+            }
             _cardsPanel.Controls.Clear();
 
             if (ordered.Count == 0)
