@@ -68,7 +68,7 @@ namespace ObteVio.Guardrails.UI
         {
             // There may be no active document, so the editor can be null; every message below is
             // guarded for that.
-            Document doc = Application.DocumentManager.MdiActiveDocument;
+            Document doc = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
             Editor ed = doc != null ? doc.Editor : null;
 
             // Any failure, such as an unwritable temp folder, is reported on the command line
@@ -84,7 +84,7 @@ namespace ObteVio.Guardrails.UI
                     ed.WriteMessage("\nLEAFGUARDRAILSREPORTDEMO: emitted 3 fixtures (f1/f2/f3) .txt + .json to " + Path.GetTempPath());
                 }
             }
-            catch (Exception ex)
+            catch (System.Exception ex)
             {
                 if (ed != null)
                 {
