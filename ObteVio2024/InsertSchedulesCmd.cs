@@ -568,14 +568,14 @@ namespace ObteVio
                 if (stringCable == null || stringCable.mInverterNumber <= 0) continue; // skip non-string circuits (combiner homeruns, combiner-to-amb, etc.)
 
                 // Build formatted circuit label for display in schedule
-                string circuitLabel = stringCable.mCircuit;
+                string circuitLabel = stringCable.mCircuit ?? "";
                 if (taggingInfo != null && delims != null)
                 {
                     // The circuit ID is split on the first character of each delimiter setting.
                     // Tag positions come from the order of FirstTag/SecondTag/ThirdTag. With fewer
                     // than three parts the raw ID is used as the label, and a tag not configured
                     // adds an empty segment.
-                    var parts = stringCable.mCircuit.Split(delims);
+                    var parts = circuitLabel.Split(delims);
                     if (parts.Length >= 3)
                         circuitLabel = "+" + (stringIdx >= 0 ? parts[stringIdx] : "") + "/" +
                                       (invIdx >= 0 ? parts[invIdx] : "") +
