@@ -952,7 +952,17 @@ namespace ObteVio
                             success = false;
                             break;
                         }
-                        cmd.SwapStrings(tr, dataA, dataB);
+                        if (!cmd.SwapStrings(tr, dataA, dataB))
+                        {
+                            MessageBox.Show(
+                                $"Could not swap back the strings for step #{entry.StepNumber}.\n" +
+                                "The drawing may have been modified outside the Inverter Manager.",
+                                "Revert Failed",
+                                MessageBoxButtons.OK,
+                                MessageBoxIcon.Warning);
+                            success = false;
+                            break;
+                        }
                     }
                     // If any step's strings cannot be found, the whole revert is aborted. This
                     // keeps the drawing and the history list from getting out of step.
@@ -1180,7 +1190,8 @@ namespace ObteVio
                     // the whole batch or none of it.
                     foreach (var swap in swaps)
                     {
-                        cmd.SwapStrings(tr, swap.StringA.mCableData, swap.StringB.mCableData);
+                        if (!cmd.SwapStrings(tr, swap.StringA.mCableData, swap.StringB.mCableData))
+                            continue;
                         // Entries are recorded inside the loop, before the commit. The cable
                         // objects in the suggestions still describe the pre-swap circuits at that
                         // point.
