@@ -196,7 +196,9 @@ namespace ObteVio
 
                     foreach (string voltageString in voltageStrings)
                     {
-                        vNomComboBox.Items.Add(voltageString);
+                        string trimmedVoltage = voltageString.Trim();
+                        if (!vNomComboBox.Items.Contains(trimmedVoltage))
+                            vNomComboBox.Items.Add(trimmedVoltage);
                     }
                 }
 
