@@ -244,11 +244,10 @@ namespace ObteVio
                     }
                     var xr = tr.GetObject(dict.GetAt("grid"),
                         OpenMode.ForRead) as Xrecord;
-                    // The Xrecord's Data is read after the commit while the transaction is still
-                    // in scope.
+                    // The Xrecord's Data is read before the commit while the record is still
+                    // open.
+                    var arr = xr?.Data?.AsArray();
                     tr.Commit();
-                    if (xr == null || xr.Data == null) return false;
-                    var arr = xr.Data.AsArray();
                     if (arr == null || arr.Length < 2) return false;
                     centerLat = Convert.ToDouble(arr[0].Value);
                     centerLon = Convert.ToDouble(arr[1].Value);
