@@ -104,7 +104,7 @@ namespace ObteVio
             probes.Add(new
             {
                 probe = probeName,
-                input_prefix = probeName,
+                input_prefix = prefix,
                 active_prefix = activePrefix,
                 input_name = inputName,
                 resolved
