@@ -113,9 +113,9 @@ namespace ObteVio
             SumPolylineAreas(db, trackersUsePvcaseDrawingUnits, out boundaryDrawingSq, out otherDrawingSq, out boundaryUsesPvcaseUnits);
             double boundaryAreaSqM = boundaryDrawingSq
                 * (boundaryUsesPvcaseUnits ? trackerAreaToMetersSq : drawingUnitSqToSqM);
-            // Tracker area is added in meters squared directly, because the rows already report it
-            // that way. Only the remaining closed polylines need the unit conversion.
-            double otherAreaSqM = otherDrawingSq * drawingUnitSqToSqM + trackerAreaSqM;
+            // Tracker area is taken in meters squared directly, because the rows already report it
+            // that way. The tracker polylines are converted and used only when no row reports area.
+            double otherAreaSqM = trackerAreaSqM > 0d ? trackerAreaSqM : otherDrawingSq * drawingUnitSqToSqM;
             result.BoundaryAreaSqM = boundaryAreaSqM;
             if (boundaryAreaSqM > 0)
                 result.CoverageRatio = Math.Min(otherAreaSqM / boundaryAreaSqM, 1.0);
