@@ -127,10 +127,9 @@ namespace ObteVio
                         continue;
                     }
                     var h = new Handle(hLong);
-                    // Passing false means erased objects are not requested. An id that is null or
-                    // invalid is counted as stale.
-                    ObjectId id = db.GetObjectId(false, h, 0);
-                    if (id.IsNull || !id.IsValid)
+                    // A handle that is not found in the database is counted as stale. An id that
+                    // is null, invalid or erased is counted as stale too.
+                    if (!db.TryGetObjectId(h, out ObjectId id) || id.IsNull || !id.IsValid || id.IsErased)
                     {
                         staleCount++;
                         continue;
