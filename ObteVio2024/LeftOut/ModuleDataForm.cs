@@ -25,6 +25,8 @@ namespace ObteVio
             {
                 txtManufacturer.ReadOnly = false;
                 txtModel.ReadOnly = false;
+                txtManufacturer.TextChanged += (s, e) => UpdateFlags();
+                txtModel.TextChanged += (s, e) => UpdateFlags();
                 this.Text = "Branch - Add Module";
             }
             else
@@ -59,8 +61,7 @@ namespace ObteVio
             bool idOk = !_isNew || (txtManufacturer.Text.Trim().Length > 0 &&
                                      txtModel.Text.Trim().Length > 0);
 
-            // Only Pmax and Voc text changes call this, so Confirm's state after typing a maker or
-            // model updates only on the next Pmax or Voc edit.
+            // Pmax and Voc text changes call this, and so do maker and model changes when adding.
             btnConfirm.Enabled = pmaxOk && vocOk && idOk;
         }
 
