@@ -425,7 +425,7 @@ namespace ObteVio
                     var filter = new SelectionFilter(new[]
                     {
                         new TypedValue((int)DxfCode.Start, "INSERT,LWPOLYLINE"),
-                        new TypedValue((int)DxfCode.LayerName, layerName == "*" ? "*" : "*" + layerName + "*")
+                        new TypedValue((int)DxfCode.LayerName, layerName == "*" ? "*" : System.Text.RegularExpressions.Regex.Replace(layerName, @"([#@.*?~\[\]\-,`])", "`$1"))
                     });
                     var psr = GetSelectionWithCommandLineMethods(ed, $"\nSelect panels on layer \"{layerName}\" to assign to height zone \"{zoneName}\":", filter);
                     if (psr == null || psr.Status != PromptStatus.OK || psr.Value == null) return;
