@@ -10,6 +10,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Colors;
 using Test1.Telemetry;
 using ApplicationService = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using Exception = System.Exception;
 
 
 namespace ObteVio
@@ -156,7 +157,7 @@ namespace ObteVio
                     var line = (Polyline)trPick.GetObject(pr.ObjectId, OpenMode.ForRead);
                     // false means no extension: the point is clamped onto the feeder itself, never
                     // beyond its ends.
-                    insertPt = line.GetClosestPointTo(pr.PickedPoint, false);
+                    insertPt = line.GetClosestPointTo(pr.PickedPoint.TransformBy(ed.CurrentUserCoordinateSystem), false);
                     // The handle string, not the ObjectId, is kept because it stays stable across
                     // sessions and is what goes into xdata.
                     feederHandle = line.Handle.ToString();
