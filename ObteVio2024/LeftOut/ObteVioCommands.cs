@@ -474,8 +474,9 @@ namespace ObteVio
             if (RefuseRooftopOnlyInSolarEdge(doc, "AUTOFILLSOLVE")) { return; }
             if (!IsHardwareConfigured(doc.Editor)) { return; }
 
-            // Auto-fill runs before the solve; the cold-Voc acknowledgement is not checked on this
+            // Auto-fill runs before the solve; the cold-Voc acknowledgement is checked first on this
             // path.
+            if (!EnsureVocColdAcknowledged(doc.Editor, "AutoFillSolve")) { return; }
             var autoFillCmd = new BranchCmd(false);
             autoFillCmd.AutoFillAllPanelGroups(null);
             Telemetry.Telemetry.TrackEvent("Solve");
@@ -557,6 +558,12 @@ namespace ObteVio
                 if (!IsHardwareConfigured(acDoc.Editor)) { return; }
                 var branchOptionsMenu = new BranchCmd(false);
                 await branchOptionsMenu.AddCombiner(DemoCmd.demoActive);
+            }
+            catch (System.Exception ex)
+            {
+                Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument?.Editor
+                    .WriteMessage(Diagnostics.ErrorLogger.LogAndSummarize(ex, "Commands.LEAFCOMBINERAUTO"));
+                Telemetry.Telemetry.TrackException(ex, "Commands.LEAFCOMBINERAUTO");
             }
             finally
             {
