@@ -149,22 +149,24 @@ namespace ObteVio
                         if (pl == null || pl.LayerId != trunkLayerId)
                             continue;
 
-                        // Only intermediate vertices qualify, so endpoints never move. The first
-                        // vertex within 100 ft in index order is taken, not the nearest one, and
-                        // at most one per polyline.
+                        // Only intermediate vertices qualify, so endpoints never move. The
+                        // nearest vertex within 100 ft is taken, at most one per polyline.
+                        int bestIdx = -1;
+                        double bestDist = 100.0;
                         for (int i = 1; i < pl.NumberOfVertices - 1; i++) // Skip first and last (start/end points)
                         {
                             Point2d v = pl.GetPoint2dAt(i);
                             double dist = clickPt.GetDistanceTo(v);
-                            // This 100 ft radius is wider than PICK_TOLERANCE. Vertices of
-                            // overlapping polylines only need to be near the click, not identical
-                            // to each other.
-                            if (dist < 100.0)
+                            // This 100 ft radius is wider than PICK_TOLERANCE. Candidates are
+                            // narrowed below to those at the selected vertex position.
+                            if (dist < bestDist)
                             {
-                                sharedVertices.Add((objId, i, v));
-                                break; // One vertex per polyline
+                                bestDist = dist;
+                                bestIdx = i;
                             }
                         }
+                        if (bestIdx >= 0)
+                            sharedVertices.Add((objId, bestIdx, pl.GetPoint2dAt(bestIdx))); // One vertex per polyline
                     }
                 }
                 catch (Exception ex)
@@ -181,9 +183,13 @@ namespace ObteVio
                 return;
             }
 
-            // The jig starts from the first polyline's vertex. Each polyline still moves its own
-            // stored index to the same new position.
+            // The jig starts from the vertex nearest the click. Only polylines with a vertex at
+            // that position are kept, and each moves its own stored index to the new position.
             selectedVertex = sharedVertices[0].vertex;
+            foreach (var sv in sharedVertices)
+                if (clickPt.GetDistanceTo(sv.vertex) < clickPt.GetDistanceTo(selectedVertex))
+                    selectedVertex = sv.vertex;
+            sharedVertices.RemoveAll(sv => sv.vertex.GetDistanceTo(selectedVertex) > POINT_TOLERANCE);
             mDoc.Editor.WriteMessage($"\nSelected vertex at ({selectedVertex.X:F1}, {selectedVertex.Y:F1}). {sharedVertices.Count} polyline(s) share this vertex.");
 
             // Use drag to move vertex
@@ -356,16 +362,20 @@ namespace ObteVio
                             if (pl.NumberOfVertices <= 2)
                                 continue; // Can't delete if only 2 vertices
 
+                            int bestIdx = -1;
+                            double bestDist = 100.0;
                             for (int i = 1; i < pl.NumberOfVertices - 1; i++) // Skip first and last
                             {
                                 Point2d v = pl.GetPoint2dAt(i);
                                 double dist = clickPt.GetDistanceTo(v);
-                                if (dist < 100.0)
+                                if (dist < bestDist)
                                 {
-                                    verticesToDelete.Add((pl, i, v));
-                                    break; // One vertex per polyline
+                                    bestDist = dist;
+                                    bestIdx = i;
                                 }
                             }
+                            if (bestIdx >= 0)
+                                verticesToDelete.Add((pl, bestIdx, pl.GetPoint2dAt(bestIdx))); // One vertex per polyline
                         }
                     }
                     catch (Exception ex)
@@ -386,8 +396,13 @@ namespace ObteVio
                         return;
                     }
 
-                    // Get the vertex position for display
+                    // Get the vertex position for display: the one nearest the click. Only
+                    // polylines with a vertex at that position lose a vertex.
                     Point2d deletedPos = verticesToDelete[0].vertex;
+                    foreach (var item in verticesToDelete)
+                        if (clickPt.GetDistanceTo(item.vertex) < clickPt.GetDistanceTo(deletedPos))
+                            deletedPos = item.vertex;
+                    verticesToDelete.RemoveAll(item => item.vertex.GetDistanceTo(deletedPos) > POINT_TOLERANCE);
                     int modifiedCount = 0;
 
                     // Delete vertices from each polyline
