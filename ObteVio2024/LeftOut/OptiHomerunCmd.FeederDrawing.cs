@@ -24,6 +24,8 @@ namespace ObteVio
 
             int adoptedCount = 0;
             int unmatchedCount = 0;
+            var taggedFeeders = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var newlyAdopted = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             try
             {
                 // The application has to be registered before XData under it is written on any
@@ -58,6 +60,7 @@ namespace ObteVio
                                 && !string.IsNullOrWhiteSpace(xd.mCircuit))
                             {
                                 adopted.Add(xd.mCircuit);
+                                taggedFeeders.Add(xd.mCircuit);
                             }
                             continue;
                         }
@@ -125,6 +128,7 @@ namespace ObteVio
                         pl.UpgradeOpen();
                         pl.XData = adoptedData.BuildResultBuffer();
                         adopted.Add(circuit);
+                        newlyAdopted.Add(circuit);
                         adoptedCount++;
                     }
                     tr.Commit();
@@ -133,6 +137,8 @@ namespace ObteVio
             catch (Exception ex)
             {
                 mDoc.Editor.WriteMessage("\nExisting EU feeder adoption skipped: " + ex.Message);
+                adopted.ExceptWith(newlyAdopted);
+                adopted.UnionWith(taggedFeeders);
                 Test1.Telemetry.Telemetry.TrackException(ex, "OptiHomerunCmd.AdoptExistingElectricalUtilityFeeders");
             }
 
