@@ -87,7 +87,14 @@ namespace ObteVio
         public void RunForInverter(int inverterNumber)
         {
             mSingleInverterNumber = inverterNumber;
-            Run(autoSelectAll: true, skipPrompts: true);
+            try
+            {
+                Run(autoSelectAll: true, skipPrompts: true);
+            }
+            finally
+            {
+                mSingleInverterNumber = null;
+            }
         }
 
         /// <summary>Run optimized routing. When skipPrompts is true (e.g. from palette), mode comes from PendingHubMode; avoids blocking dialogs so the command completes.</summary>
