@@ -363,6 +363,7 @@ namespace ObteVio.Palette
 			Cursor.Current = Cursors.WaitCursor;
 			try
 			{
+				_lastRes = null;
 				var opt = ReadOptions();
 				// The environment is read lazily, once, only when no Load has happened. Later
 				// Simulates keep the first snapshot even if the drawing has changed.
@@ -691,13 +692,13 @@ namespace ObteVio.Palette
 
 			// Reached only on success. A parse failure returns early and leaves the previous model
 			// and summary in place.
-			_summary.Text = (_model.Title ?? "Cabling redesign") + "\n" + (_model.Summary ?? "");
+			_summary.Text = (_model?.Title ?? "Cabling redesign") + "\n" + (_model?.Summary ?? "");
 			BuildToggles();
 			_fitPending = true;
 			if (_canvas.Width > 0) Fit();
 			_canvas.Invalidate();
 
-			int layerCount = _model.Layers?.Count ?? 0;
+			int layerCount = _model?.Layers?.Count ?? 0;
 			return $"loaded {layerCount} layer(s) from {Path.GetFileName(path)}";
 		}
 
