@@ -391,7 +391,7 @@ namespace ObteVio.Palette
                         {
                             new DemoSummaryLine { Label = "DC homeruns",       Value = "16 × 8 AWG THWN-2 Cu",
                                 NecRef = "NEC 310.16 - 50 A ampacity" },
-                            new DemoSummaryLine { Label = "Worst-case Vd",     Value = "0.27% (HR-4C, 132 ft, 1 string)",
+                            new DemoSummaryLine { Label = "Worst-case Vd",     Value = "0.87% (HR-4B, 124 ft, 2 strings)",
                                 NecRef = "NEC 690.31(A) - target ≤ 2%" },
                             new DemoSummaryLine { Label = "AC inverter trunks", Value = "4 × 350 kcmil THWN-2 Cu",
                                 NecRef = "NEC 705.12(B)(2) - OCPD per inverter" },
