@@ -590,7 +590,10 @@ namespace ObteVio.Palette
             _progressPanel.SuspendLayout();
             // Clearing removes the old pills and badges; their tooltips are dropped just below so
             // no entries point to removed labels.
+            var oldControls = new Control[_progressPanel.Controls.Count];
+            _progressPanel.Controls.CopyTo(oldControls, 0);
             _progressPanel.Controls.Clear();
+            DisposeControlsLater(oldControls);
             _stepIndicators.Clear();
             _stepTooltip.RemoveAll();
 
@@ -710,6 +713,14 @@ namespace ObteVio.Palette
             // Height follows the last row: with one row, 40 + 32 + 4 = 76.
             _progressPanel.Height = y + chipHeight + 4;
             _progressPanel.ResumeLayout(true);
+        }
+
+        private void DisposeControlsLater(Control[] controls)
+        {
+            // Deferred so a pill whose own click triggered the rebuild is not disposed mid-event.
+            Action dispose = () => { foreach (var c in controls) c.Dispose(); };
+            if (IsHandleCreated && !IsDisposed) BeginInvoke(dispose);
+            else dispose();
         }
 
         // ═══════════════════════════════════════
