@@ -643,6 +643,7 @@ namespace ObteVio.Palette.Steps
                 // the label to show the routed count.
                 try { Activate(); }
                 catch { } // the next Activate() refreshes it anyway
+                PaletteController.Instance?.NotifyStepStateChanged();
             });
         }
 
