@@ -1445,6 +1445,7 @@ namespace ObteVio.Palette.Steps
                     int target = ObteVio.Properties.Settings.Default.SuggestedInverterCount;
                     if (target > 0 && _l2Count < target)
                     {
+                        LockActionButtons();
                         StartPlaceOneSequence();
                         return;
                     }
@@ -1468,6 +1469,7 @@ namespace ObteVio.Palette.Steps
             var clock = System.Diagnostics.Stopwatch.StartNew();
             bool completed = false;
             bool endedNormally = false;
+            bool cancelled = false;
             int idleCount = 0;
             IDisposable refreshDispatch = null;
             IDisposable refreshPoll = null;
@@ -1528,7 +1530,10 @@ namespace ObteVio.Palette.Steps
                     // This callback runs last, after the counts have been refreshed. The place-one
                     // loop depends on this order, because it reads _l2Count to decide whether to
                     // start another placement.
-                    try { onRefreshed?.Invoke(); } catch (Exception ex) { ReportRefreshFailure(ex, "CommandRefresh"); }
+                    if (!cancelled)
+                    {
+                        try { onRefreshed?.Invoke(); } catch (Exception ex) { ReportRefreshFailure(ex, "CommandRefresh"); }
+                    }
                 }
 
                 void CommandWillStartHandler(object s, CommandEventArgs ea)
@@ -1560,8 +1565,9 @@ namespace ObteVio.Palette.Steps
                 void CommandCancelledHandler(object s, CommandEventArgs ea)
                 {
                     Trace($"CommandCancelled: GlobalCommandName={ea.GlobalCommandName}, matched={string.Equals(ea.GlobalCommandName, expectedCommand, StringComparison.OrdinalIgnoreCase)}", automation);
-                    // A cancelled or failed command is handled exactly like a normal end. The
-                    // panel refreshes whether or not the command succeeded.
+                    // A cancelled or failed command refreshes the panel like a normal end, whether
+                    // or not the command succeeded. A cancel also skips the follow-up callback.
+                    if (string.Equals(ea.GlobalCommandName, expectedCommand, StringComparison.OrdinalIgnoreCase) && !(completed || endedNormally)) cancelled = true;
                     CommandEndedHandler(s, ea);
                 }
 
@@ -1613,11 +1619,11 @@ namespace ObteVio.Palette.Steps
                     }
                     catch (Exception ex)
                     {
-                        // If the document is unavailable, the refresh is marked completed without
-                        // unlocking the buttons or calling Activate. _commandInFlight stays true
-                        // in this case.
+                        // If the document is unavailable, the refresh is marked completed and the
+                        // buttons are unlocked without calling Activate.
                         completed = true;
                         DetachHandlers();
+                        try { UnlockActionButtons(); } catch { }
                         Trace($"OnIdle: document unavailable, refresh abandoned ({ex.GetType().Name})", automation);
                     }
                 }
