@@ -392,7 +392,7 @@ namespace ObteVio.Palette.Steps
                     _summaryLabel.Text = $"Layers: {defaults.StringLayer} / {defaults.PanelGroupLayer} / {defaults.HomeRunLayer}";
                 }
             }
-            catch { }
+            catch { _loadedDocument = null; }
             finally
             {
                 _loading = false;
