@@ -139,8 +139,9 @@ namespace ObteVio.Palette.TutorialForms
             // Toggle sits 28 pixels from the right edge, so at the 32-pixel collapsed width it
             // still shows in the remaining strip.
             _collapseToggle.Location = new Point(Width - 28, 4);
+            _collapseToggle.BringToFront();
             // Content is inset 16 pixels on each axis, matching its 12,8 origin, so it stays clear
-            // of the 2-pixel accent border and the toggle button.
+            // of the 2-pixel accent border. The toggle it overlaps is kept in front.
             _content.Size = new Size(Width - 16, Height - 16);
 
             // Sections are stacked from the measured bottoms of the labels above, because the
