@@ -633,10 +633,10 @@ namespace ObteVio
             Point2d a = new Point2d(row.AxisStart.Item1, row.AxisStart.Item2);
             Point2d b = new Point2d(row.AxisEnd.Item1, row.AxisEnd.Item2);
             Point2d endpoint = useMaxX
-                ? (a.X >= b.X ? a : b)
-                : (a.X <= b.X ? a : b);
+                ? (a.X > b.X || (a.X == b.X && a.Y >= b.Y) ? a : b)
+                : (a.X < b.X || (a.X == b.X && a.Y <= b.Y) ? a : b);
             // The other end is the endpoint that was not picked. When both ends share the same X,
-            // a is picked for both sides, so the offset still points outward along the axis.
+            // Y decides the side, and the offset still points outward along the axis.
             Point2d other = Math.Abs(endpoint.X - a.X) <= 1e-9 && Math.Abs(endpoint.Y - a.Y) <= 1e-9 ? b : a;
 
             double dx = endpoint.X - other.X;
