@@ -238,6 +238,8 @@ namespace ObteVio.Performance
             // Only clearly missing references are detached; when the check is inconclusive the xref is kept,
             // preventing accidental removal of a legitimate project xref.
             string status = SafePropertyString(btr, "XrefStatus");
+            if (string.Equals(status, "Resolved", StringComparison.OrdinalIgnoreCase))
+                return false;
             // "NotFound" already matches "FileNotFound"; both are tested without regard to case.
             if (status.IndexOf("FileNotFound", StringComparison.OrdinalIgnoreCase) >= 0 ||
                 status.IndexOf("Unresolved", StringComparison.OrdinalIgnoreCase) >= 0 ||
