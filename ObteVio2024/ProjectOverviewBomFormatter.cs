@@ -86,8 +86,8 @@ namespace ObteVio
         private static string FormatAreaLine(LayoutMetricsAggregator.AreaMetric area)
         {
             string frames = FormatFrameTypes(area.FrameTypes);
-            string coverage = area.CoverageRatio.HasValue
-                ? (area.CoverageRatio.Value * 100.0).ToString("0.##", CultureInfo.InvariantCulture) + "%"
+            string coverage = area.GcrRatio.HasValue
+                ? area.GcrRatio.Value.ToString("0.###", CultureInfo.InvariantCulture)
                 : "--";
             return string.Format(
                 CultureInfo.InvariantCulture,
@@ -99,8 +99,8 @@ namespace ObteVio
         {
             var total = BuildTotalAreaMetric(metrics);
             string frames = FormatFrameTypes(total.FrameTypes);
-            string coverage = total.CoverageRatio.HasValue
-                ? (total.CoverageRatio.Value * 100.0).ToString("0.##", CultureInfo.InvariantCulture) + "%"
+            string coverage = total.GcrRatio.HasValue
+                ? total.GcrRatio.Value.ToString("0.###", CultureInfo.InvariantCulture)
                 : "--";
             return string.Format(
                 CultureInfo.InvariantCulture,
