@@ -267,8 +267,8 @@ namespace ObteVio
                         count++;
                     }
                 }
-                // The sum of two unit normals is averaged, then renormalised at line 252. The edge
-                // at a bend therefore moves the full offset along the bisector rather than keeping
+                // The sum of two unit normals is averaged, then divided by its squared length
+                // below. The edge at a bend therefore moves along the bisector far enough to keep
                 // a constant width from each segment.
                 if (count > 1)
                 {
@@ -278,7 +278,7 @@ namespace ObteVio
                 double tl = Math.Sqrt(tx * tx + ty * ty);
                 // If both normals cancel, for example on a 180° reversal, or every neighbour
                 // coincides, the vertex falls back to the +Y direction.
-                uTan[i] = tl > 1e-9 ? (tx / tl, ty / tl) : (0.0, 1.0);
+                uTan[i] = tl > 1e-9 ? (tx / (tl * tl), ty / (tl * tl)) : (0.0, 1.0);
             }
             var offsetPts = new List<(double x, double y)>(n);
             for (int i = 0; i < n; i++)
