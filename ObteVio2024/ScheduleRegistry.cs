@@ -737,9 +737,9 @@ namespace ObteVio
             if (num <= 0) num = 1;
             if (den <= 0) den = 1;
 
-            // The count is modules × num / den, rounded up. For 25 modules at "2:1", that is 50.
-            // For 25 modules at "1:2", 12.5 rounds up to 13.
-            return (int)Math.Ceiling(totalModules * (double)num / den);
+            // The count is modules × den / num, rounded up. For 25 modules at "2:1", 12.5 rounds up to 13.
+            // For 25 modules at "1:2", that is 50.
+            return (int)Math.Ceiling(totalModules * (double)den / num);
         }
 
         private static double SafeParseDouble(string value, double defaultValue = 0)
