@@ -245,10 +245,10 @@ namespace ObteVio
 			{
 				control.Enabled = enabled;
 			}
-			// ToggleCombinerBox runs after the loop, so it has the last say on the hardware
+			// When enabling, ToggleCombinerBox runs after the loop, so it has the last say on the hardware
 			// fields. With combiner boxes on, only the CB size and strings fields are editable.
 			// With them off, only the two MPPT fields are.
-			if (groupBox == hardwareGroupBox)
+			if (groupBox == hardwareGroupBox && enabled)
 				ToggleCombinerBox(combinerBoxCheckBox.Checked);
 		}
 
@@ -340,6 +340,8 @@ namespace ObteVio
 			else if (groupBox == drawingGroupBox)
 			{
 				ObteVio.Properties.Settings.Default.StringLayer = stringLayerComboBox.Text;
+				ObteVio.Properties.Settings.Default.PanelGroupLayer = subArrayLayerComboBox.Text;
+				ObteVio.Properties.Settings.Default.ModuleLayer = panelLayerComboBox.Text;
 				ObteVio.Properties.Settings.Default.Save();
 			}
 			else if (groupBox == hardwareGroupBox)
@@ -522,7 +524,9 @@ namespace ObteVio
 
 		private void combinerBoxCheckBox_CheckedChanged(object sender, EventArgs e)
 		{
-			ToggleCombinerBox(combinerBoxCheckBox.Checked);
+			// Load also sets Checked; a locked hardware group keeps its fields disabled.
+			if (combinerBoxCheckBox.Enabled)
+				ToggleCombinerBox(combinerBoxCheckBox.Checked);
 		}
 
 		private void ToggleCombinerBox(bool on)
