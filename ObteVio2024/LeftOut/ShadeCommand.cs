@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -182,12 +183,12 @@ namespace ObteVio
             var sb = new StringBuilder();
 
             sb.AppendLine("LEAFSHADE Shade Analysis");
-            sb.AppendLine("Site lat (deg)," + latDeg.ToString("F4"));
-            sb.AppendLine("Site lon (deg)," + lonDeg.ToString("F4"));
-            // Every number is written with "F2" or "F4" under the current culture, so the decimal
-            // separator follows the machine's locale.
-            sb.AppendLine("Clear-sky energy-weighted annual shading loss (%)," + table.AnnualEnergyWeightedShadeLoss.ToString("F2"));
-            sb.AppendLine("Time-weighted annual shading loss (%)," + table.AnnualTimeWeightedShadeLoss.ToString("F2"));
+            sb.AppendLine("Site lat (deg)," + latDeg.ToString("F4", CultureInfo.InvariantCulture));
+            sb.AppendLine("Site lon (deg)," + lonDeg.ToString("F4", CultureInfo.InvariantCulture));
+            // Every number is written with "F2" or "F4" under the invariant culture, so the decimal
+            // separator is always a period regardless of the machine's locale.
+            sb.AppendLine("Clear-sky energy-weighted annual shading loss (%)," + table.AnnualEnergyWeightedShadeLoss.ToString("F2", CultureInfo.InvariantCulture));
+            sb.AppendLine("Time-weighted annual shading loss (%)," + table.AnnualTimeWeightedShadeLoss.ToString("F2", CultureInfo.InvariantCulture));
             // A blank line separates the site summary block from the per-row table.
             sb.AppendLine();
 
@@ -197,8 +198,8 @@ namespace ObteVio
             {
                 sb.AppendLine(
                     EscapeCsv(profile.RowId) + "," +
-                    profile.AnnualEnergyWeightedShadeLoss.ToString("F2") + "," +
-                    profile.AnnualTimeWeightedShadeLoss.ToString("F2"));
+                    profile.AnnualEnergyWeightedShadeLoss.ToString("F2", CultureInfo.InvariantCulture) + "," +
+                    profile.AnnualTimeWeightedShadeLoss.ToString("F2", CultureInfo.InvariantCulture));
             }
 
             return sb.ToString();
