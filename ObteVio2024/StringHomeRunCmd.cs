@@ -67,8 +67,8 @@ namespace ObteVio
 
         /// <summary>
         /// Rebuilds the inverter lookup and then redraws homeruns one inverter at a time.
-        /// AddStringsToInverter already calls AddHomeRunsToEachInverter, so the second call in the
-        /// loop draws the same groups again.
+        /// AddStringsToInverter calls AddHomeRunsToEachInverter itself, so each inverter's groups
+        /// are drawn once.
         /// </summary>
         public void ActivateDocument()
         {
@@ -76,7 +76,6 @@ namespace ObteVio
             foreach (Inverter inverter in App.gInverterList)
             {
                 AddStringsToInverter(inverter);
-                AddHomeRunsToEachInverter();
             }
         }
 
@@ -737,11 +736,9 @@ namespace ObteVio
                 try
                 {
                     int ignoredTagCount = 0;
-                    // Only the inverter of the first cable has its string list cleared. Strings
-                    // for other inverter numbers are appended onto whatever lists they already
-                    // hold.
-                    Inverter firstInverter = App.gInverterList.Find(i => i.mNumber == mStringList[0].mInverterNumber);
-                    if(firstInverter != null)
+                    // Every inverter whose number appears in mStringList has its string list
+                    // cleared before the strings are added again.
+                    foreach (Inverter firstInverter in App.gInverterList.Where(i => mStringList.Any(c => c.mInverterNumber == i.mNumber)))
                     {
                         firstInverter.mStrings.Clear();
                     }
@@ -844,6 +841,7 @@ namespace ObteVio
         /// </summary>
         private void AddHomeRunsToEachInverter()
         {
+            HashSet<Inverter> homerunsAssigned = new HashSet<Inverter>();
             foreach (KeyValuePair<StringGroup, List<StringTag>> kvp in mAlignedTagsDictionary)
             {
                 StringGroup stringGroup = kvp.Key;
@@ -912,10 +910,17 @@ namespace ObteVio
                     }
 
                     DrawHomeRuns(inverterLocation, mXAxis, inverterLocation, inverterHandle, stringGroup.mColor, kvp.Value);
-                    // Overwrites the inverter's homeruns with this group's cables. When one
-                    // inverter serves several rotation groups, only the last group's cables stay
-                    // in mHomeRuns.
-                    stringGroup.mInverter.mHomeRuns = mHomerunCables;
+                    // The first group of an inverter replaces its homeruns. When one inverter
+                    // serves several rotation groups, later groups' cables are appended to
+                    // mHomeRuns.
+                    if (homerunsAssigned.Add(stringGroup.mInverter))
+                    {
+                        stringGroup.mInverter.mHomeRuns = mHomerunCables;
+                    }
+                    else
+                    {
+                        stringGroup.mInverter.mHomeRuns = stringGroup.mInverter.mHomeRuns.Concat(mHomerunCables).ToList();
+                    }
                 }
             }
         }
@@ -1219,7 +1224,10 @@ namespace ObteVio
 
                             RegisterApp(mDb);
                             // XData is written after RegisterApp, on a block opened for write.
-                            br.UpgradeOpen();
+                            if (!br.IsWriteEnabled)
+                            {
+                                br.UpgradeOpen();
+                            }
                             Inverter.WriteInverterXData(tr, br, isL2, typeKey, boxInputs, null);
 
                             DocumentEventHandler documentEvents = App.TryGetDocumentEvents();
