@@ -97,7 +97,7 @@ namespace ObteVio
                         if (interPts != null && interPts.Count() == 1) {
                             // The polyline is only drawn for the preview and is never added to the
                             // database.
-                            Polyline l1 = new Polyline();
+                            using (Polyline l1 = new Polyline()) {
                             l1.Points = new Point3dCollection()
                             {
                                 startPt.as3d(),
@@ -105,13 +105,14 @@ namespace ObteVio
                                 this.mInverterLocation
                             };
                             geo.Polyline(l1);
+                            }
                         }
                         Point2d endPt = st.mString.mEndPt;
                         Point2d newEndPt1 = endPt.Polar(newAngle, App.gBigDistance);
                         Point2d newEndPt2 = endPt.Polar(newAngle + Math.PI, App.gBigDistance);
                         interPts = new LineSegment2d(newEndPt1, newEndPt2).IntersectWith(this.mAxis);
                         if (interPts != null && interPts.Count() == 1) {
-                            Polyline l1 = new Polyline();
+                            using (Polyline l1 = new Polyline()) {
                             l1.Points = new Point3dCollection()
                             {
                                 endPt.as3d(),
@@ -119,6 +120,7 @@ namespace ObteVio
                                 this.mInverterLocation
                             };
                             geo.Polyline(l1);
+                            }
                         }
                     }
                 }
