@@ -1126,6 +1126,8 @@ namespace ObteVio
                 {
                     foreach (var id in mAddedObjectIdList)
                     {
+                        if (id.IsErased)
+                            continue;
                         // A single failing id ends the loop through the empty catch. Ids after it
                         // are not erased, but the erasures already done are still committed.
                         var dbObj = mTrans.GetObject(id, OpenMode.ForWrite);
@@ -1345,6 +1347,8 @@ namespace ObteVio
                 // becomes −π/4, and an angle near 2π becomes 0.
                 if (rowAngle.vClose(2 * Math.PI, 0.001))
                     rowAngle = 0; // Normalize to 0 radians if the angle is effectively a full turn
+                else if (rowAngle > 3 * Math.PI / 2)
+                    rowAngle -= 2 * Math.PI;
                 else if (rowAngle > Math.PI / 2)
                     rowAngle -= Math.PI;
 
@@ -2063,6 +2067,8 @@ namespace ObteVio
             double rowAngle = mMatrixGen?.mRowAngle ?? 0;
             if (rowAngle.vClose(2 * Math.PI, 0.001))
                 rowAngle = 0;
+            else if (rowAngle > 3 * Math.PI / 2)
+                rowAngle -= 2 * Math.PI;
             else if (rowAngle > Math.PI / 2)
                 rowAngle -= Math.PI;
 
