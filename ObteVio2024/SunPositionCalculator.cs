@@ -91,8 +91,8 @@ namespace ObteVio
             sinAzArg = Math.Max(-1.0, Math.Min(1.0, sinAzArg));
             double azimuth = Math.Acos(sinAzArg) * RadToDeg;
 
-            // Correct for east/west: when hour angle > 0 (afternoon sun is in west)
-            if (hourAngleRad > 0)
+            // Correct for east/west: when the wrapped hour angle is > 0 (afternoon sun is in west)
+            if (Math.Sin(hourAngleRad) > 0)
                 azimuth = 360.0 - azimuth;
 
             return new SunPosition { AzimuthDeg = azimuth, ElevationDeg = elevationDeg, IsNighttime = false };
