@@ -81,9 +81,11 @@ namespace ObteVio
                 {
                     // Best-effort: a failure only means the history is not persisted - the
                     // edit itself is already applied. Never disturb the manual edit.
+                    // Returning without commit lets dispose abort the transaction, so the
+                    // previously stored record is kept.
+                    return;
                 }
-                // Commit also runs after a caught failure, so whatever was changed before the
-                // failure is kept.
+                // Commit runs only when no failure was caught.
                 tr.Commit();
             }
         }
