@@ -109,9 +109,9 @@ namespace ObteVio
             sb.AppendLine("    <Metric linearUnit=\"meter\" areaUnit=\"squareMeter\" volumeUnit=\"cubicMeter\"/>");
             sb.AppendLine("  </Units>");
             sb.AppendLine("  <Surfaces>");
-            // surfaceName is written into the attribute without escaping, so a quote or ampersand
-            // in it ends up in the XML as typed.
-            sb.AppendLine($"    <Surface name=\"{surfaceName}\" desc=\"Example Works terrain import\">");
+            // surfaceName is escaped before it goes into the attribute, so a quote or ampersand
+            // in it stays part of the attribute value.
+            sb.AppendLine($"    <Surface name=\"{System.Security.SecurityElement.Escape(surfaceName)}\" desc=\"Example Works terrain import\">");
             sb.AppendLine("      <Definition surfType=\"TIN\">");
             sb.AppendLine("        <Pnts>");
 
