@@ -627,9 +627,11 @@ namespace ObteVio
                 {
                     MessageBox.Show("Exception: " + e.Message, AppConstants.ProgramName, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     Test1.Telemetry.Telemetry.TrackException(e, "BranchCmd.StringSwap");
+                    tr.Abort();
+                    return;
                 }
 
-                // Commit runs even after an exception, so any changes made before the failure are
+                // Commit runs only when no exception was raised, so a partial swap is never
                 // kept.
                 tr.Commit();
             }
