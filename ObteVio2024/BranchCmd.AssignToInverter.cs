@@ -156,9 +156,22 @@ namespace ObteVio
                 return cableData;
             }
 
-            // One object per string: erase the old separate endpoint markers.
+            // One object per string: erase the old separate endpoint markers, and any endpoint
+            // boxes and tag that survived, so none is left twice.
             EraseSkeletonEndpointMarker(tr, cableData.mFromHandle, cableData.mPolylineHandle);
             EraseSkeletonEndpointMarker(tr, cableData.mToHandle, cableData.mPolylineHandle);
+            if (TryResolveEntity<BlockReference>(tr, cableData.mFromHandle, OpenMode.ForWrite, out _, out BlockReference oldFrom))
+            {
+                oldFrom.Erase();
+            }
+            if (TryResolveEntity<BlockReference>(tr, cableData.mToHandle, OpenMode.ForWrite, out _, out BlockReference oldTo))
+            {
+                oldTo.Erase();
+            }
+            if (TryResolveEntity<MText>(tr, cableData.mCircuitTextHandle, OpenMode.ForWrite, out _, out MText oldTag))
+            {
+                oldTag.Erase();
+            }
 
             // A new record replaces the old one instead of editing it in place. The circuit, type,
             // polyline and panel count carry over, while the three annotation handles are
@@ -319,7 +332,7 @@ namespace ObteVio
                     }
                 }
             }
-            catch (System.SystemException ex)
+            catch (System.Exception ex)
             {
 
                 mWriter.WriteMessage("\nException in AssignStringToInverter: " + ex.Message);
@@ -576,7 +589,8 @@ namespace ObteVio
                                 stringPlacement,
                                 cable,
                                 inverter,
-                                mStringNumber++);
+                                mStringNumber++,
+                                saveSettings: false);
                         }
 
                         // The commit comes before settings are saved, so the settings file never
