@@ -141,7 +141,7 @@ namespace ObteVio
 							if (isComposite)
 							{
 								string childH, containerH;
-								if (!HandleResolver.TrySplitComposite(handle, out childH, out containerH))
+								if (!HandleResolver.TrySplitComposite(handle, out containerH, out childH))
 								{
 									detail = "split=no";
 								}
@@ -212,9 +212,9 @@ namespace ObteVio
 						}
 						catch { }
 					}
-					// panelDef is used without a null check; a group counted in noPanelDef can
-					// still reach here only if CreatePanelForSearch resolved it through the
-					// rectangle cache.
+					// A group counted in noPanelDef can still reach here if CreatePanelForSearch
+					// resolved it through the rectangle cache; it has no dimensions to add.
+					if (panelDef != null)
 					moduleRects.Add(new ModuleRect(
 						panel.mCentrePt.X,
 						panel.mCentrePt.Y,
@@ -634,10 +634,13 @@ namespace ObteVio
 
 				// 5. Update XData (Swap From/To)
 				string oldFrom = cableXData.mFromHandle;
-				// Swapping the handles after the positions keeps each handle pointing to the same
-				// block, now on the opposite end.
-				cableXData.mFromHandle = cableXData.mToHandle;
-				cableXData.mToHandle = oldFrom;
+				// After a position swap each handle already names the block on its new end, so the
+				// handles are swapped only when the blocks were not moved.
+				if (fromBlockRef == null || toBlockRef == null)
+				{
+					cableXData.mFromHandle = cableXData.mToHandle;
+					cableXData.mToHandle = oldFrom;
+				}
 
 				// 6. Update PanelHandles order (Reverse)
 				if (cableXData.mPanelHandles != null && cableXData.mPanelHandles.Count > 0)
