@@ -1374,7 +1374,8 @@ namespace ObteVio
                                 Test1.Telemetry.Telemetry.TrackException(localEx, "BranchCmd.InverterAdd.LocalEngine");
                             }
                             ProgressHelper.Close();
-                            transaction.Commit();
+                            if (inverterDetailDictionary.Count > 0)
+                                transaction.Commit();
                         }
 
                         // The cloud optimizer runs whenever no positions exist yet. That means
@@ -2106,6 +2107,11 @@ namespace ObteVio
                                 gridCells.TryGetValue(boxIndex, out GridCell gridCell);
                                 inverterDetailDictionary.TryGetValue(boxIndex, out var placement);
                                 // A slot without a stored position is not inserted.
+                                if (placement == null)
+                                {
+                                    inverter = null;
+                                    continue;
+                                }
                                 if (placement != null)
                                 {
                                     Point3d placement3d = PointExtensions.as3d(new Point2d(placement["x"], placement["y"]));
