@@ -130,9 +130,8 @@ namespace ObteVio
                                             // Test if the selected block is a panel group
                                             if (t.GetObject(id, OpenMode.ForRead) is BlockReference br)
                                             {
-                                                // An exception here ends the scan for all remaining
-                                                // blocks. The lookup then holds only the groups read
-                                                // before it.
+                                                // An exception here ends the scan and the command,
+                                                // so no panel is moved with a partial lookup.
                                                 PanelGroupData pgDataTemp = ReadBlockGroupData(t, id);
 
                                                 // If the selected block is a panel group, add the panels to the group's list
@@ -168,6 +167,7 @@ namespace ObteVio
                             {
                                 mWriter.WriteMessage("\nException in PanelGroupAdd - reading Panel Groups: " + exc.Message);
                                 Test1.Telemetry.Telemetry.TrackException(exc, "BranchCmd.PanelGroupAdd.ReadPanelGroups");
+                                return result;
                             }
 
                             if (demo)
@@ -299,12 +299,9 @@ namespace ObteVio
                                 // Clear the added panels list since we're directly adding them
                                 pgData.panelGroupJson.AddedPanelHandlesList.Clear();
 
-                                // Delete the old Panel Group block
-                                targetBlock.UpgradeOpen();
-                                // The old block is erased before the new one is created. If
-                                // creation returns Null, no block replaces it and the group data
+                                // The old block is erased only after the new one is created. If
+                                // creation returns Null, the old block stays and the group data
                                 // is not saved.
-                                targetBlock.Erase();
 
                                 // Create a new PanelGroup with the selected group angle
                                 var group = new PanelGroup(groupPanels[0].mAngle);
@@ -330,6 +327,9 @@ namespace ObteVio
 
                                 if (newBlockId != ObjectId.Null)
                                 {
+                                    // Delete the old Panel Group block
+                                    targetBlock.UpgradeOpen();
+                                    targetBlock.Erase();
                                     BlockReference br2 = t.GetObject(newBlockId, OpenMode.ForWrite) as BlockReference;
                                     // CreatePanelGroupBlock takes no layer, so the old block's
                                     // layer is put back here.
@@ -355,6 +355,14 @@ namespace ObteVio
                             {
                                 // Handle the case where we have panels from other groups that need to be removed
                                 mWriter.WriteMessage("\nUsing deferred addition for panels from other groups");
+
+                                // A ':' entry in the target stops the command before any group changes.
+                                if (pgData.panelGroupJson.PanelHandlesList.Any(h => h.Contains(":")))
+                                {
+                                    mWriter.WriteMessage("\nUnable to add panels to panel rack block.");
+                                    t.Commit();
+                                    return null;
+                                }
 
                                 // Store the detailed information for panels that will be added to the target group
                                 foreach (Panel panel in panels)
@@ -426,7 +434,11 @@ namespace ObteVio
                                             // Delete the original group and create a new one
                                             foreach (string handStr in pgDel.panelGroupJson.PanelHandlesList)
                                             {
+                                                if (handStr.Contains(":"))
+                                                    continue;
                                                 ObjectId objectId = AcadCommandBaseCore.GetObjectIdFromHandle(mDb, handStr);
+                                                if (objectId == ObjectId.Null)
+                                                    continue;
                                                 BlockReference blockRef = t.GetObject(objectId, OpenMode.ForRead) as BlockReference;
                                                 Polyline polyline = t.GetObject(objectId, OpenMode.ForRead) as Polyline;
                                                 Panel pan = null;
@@ -487,6 +499,8 @@ namespace ObteVio
                                         if (!handStr.Contains(":"))
                                         {
                                             ObjectId objectId = AcadCommandBaseCore.GetObjectIdFromHandle(mDb, handStr);
+                                            if (objectId == ObjectId.Null)
+                                                continue;
                                             BlockReference blockRef = t.GetObject(objectId, OpenMode.ForRead) as BlockReference;
                                             Polyline polyline = t.GetObject(objectId, OpenMode.ForRead) as Polyline;
                                             Panel pan = null;
@@ -507,8 +521,8 @@ namespace ObteVio
                                         {
                                             // One ':' entry stops the rebuild of the target,
                                             // leaves its old block in place and makes the whole
-                                            // result null. The source groups already rebuilt above
-                                            // still change when the transaction commits.
+                                            // result null. The check made before the source groups
+                                            // change normally returns first.
                                             mWriter.WriteMessage("\nUnable to add panels to panel rack block.");
                                             result = null;
                                             break;
