@@ -354,6 +354,7 @@ namespace ObteVio
                 if (response?.Strings == null) return;
 
                 int drawn = 0;
+                using (Application.DocumentManager.GetDocument(mDb)?.LockDocument())
                 using (Transaction tr = mDb.TransactionManager.StartTransaction())
                 {
                     var lt = tr.GetObject(mDb.LayerTableId, OpenMode.ForRead) as LayerTable;
