@@ -435,13 +435,16 @@ namespace ObteVio {
                     // Keep only the panels NOT in the removal list
                     // Loop through ALL handles in the group
                     var remainingPanels = new List<Panel>();
+                    var rootPanelCache = new Dictionary<string, Dictionary<string, Rectangle>>();
                     foreach (string handle in pgdata.panelGroupJson.PanelHandlesList) {
                         // Only keep handles that are NOT in our removal list
                         if (!handlesToRemove.Contains(handle.ToUpper())) {
-                            // Composite handles are not rebuilt as panels here, so they do not
-                            // carry over into the new handle list. Handles that no longer resolve
-                            // are dropped the same way.
+                            // Composite handles are rebuilt from their root block. Handles that
+                            // no longer resolve do not carry over into the new handle list.
                             if (handle.Contains(":")) {
+                                if (TryLocateCompositePanel(tr, handle, pgdata.panelGroupJson.InstallationDesign, rootPanelCache, out Panel compositePanel)) {
+                                    remainingPanels.Add(compositePanel);
+                                }
                                 continue;
                             }
                             // Get the panel from database
@@ -520,7 +523,11 @@ namespace ObteVio {
                         // The id is switched to the new block before saving so the group data is
                         // attached to it rather than to the erased one.
                         pgdata.blockObjectId = newBlockId;
-                        SaveBlockGroupData(pgdata);
+                        if (!SaveBlockGroupData(pgdata)) {
+                            mWriter.WriteMessage("\nFailed to save panel group data.");
+                            tr.Abort();
+                            return;
+                        }
 
                         // Update settings
                         mSettings.NumPanels = remainingPanels.Count;
@@ -532,11 +539,15 @@ namespace ObteVio {
                     }
                     else {
                         mWriter.WriteMessage("\nFailed to create new panel group block.");
+                        tr.Abort();
+                        return;
                     }
                 }
                 catch (System.Exception ex) {
                     mWriter.WriteMessage("\nException in PanelGroupRemoveAdditionalPanels - removing panels from group: " + ex.Message);
                     Test1.Telemetry.Telemetry.TrackException(ex, "BranchCmd.PanelGroupRemoveAdditionalPanels.RemovePanels");
+                    tr.Abort();
+                    return;
                 }
 
                 tr.Commit();
