@@ -59,7 +59,7 @@ namespace ObteVio
             }
             var filterDxf = new[]
             {
-                new TypedValue((int)DxfCode.Start, "INSERT,LWPOLYLINE"),
+                new TypedValue((int)DxfCode.Start, "INSERT,LWPOLYLINE,POLYLINE"),
                 new TypedValue((int)DxfCode.LayerName, layerFilter)
             };
 
