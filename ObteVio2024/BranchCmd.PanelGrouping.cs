@@ -400,10 +400,10 @@ namespace ObteVio
 											// so an outline whose definition fails still counts as
 											// a group, just an empty one.
 											mPanelsAngleGroupedDictionaryList.Add(module1AngleGroupedDictionary);
-											// The definition is rebuilt from the first selected id
-											// for each outline, not from that outline's own
-											// panels.
-											mPanelDef = CreatePanelDef(tr, selectedPanelIds.First());
+											// The definition found earlier is kept. It is rebuilt
+											// from the first selected id only if it is missing, not
+											// from that outline's own panels.
+											mPanelDef ??= CreatePanelDef(tr, selectedPanelIds.First());
 
 											if (mPanelDef != null)
 											{
@@ -540,11 +540,11 @@ namespace ObteVio
 			optApply.Keywords.Add("No");
 			optApply.AllowNone = true;
 			// AllowNone with a Yes default means pressing Enter applies the gap. Any keyword
-			// status is also accepted as applying it, including when the keyword is No.
+			// status applies it only when the keyword is Yes.
 			optApply.DefaultKeyword = "Yes";
 
 			var resApply = mPrompt.GetKeywords(optApply);
-			if (resApply.Status == PromptResultStatus.Keyword ||
+			if ((resApply.Status == PromptResultStatus.Keyword && resApply.StringResult == "Yes") ||
 				(resApply.Status == PromptResultStatus.OK && resApply.StringResult == "Yes"))
 			{
 				// Only the in-memory drawing property is changed here. Nothing in this method
