@@ -27,6 +27,7 @@ namespace ObteVio
             if (panelsPerString <= 0) panelsPerString = mPanelsInSequence;
 
             var panelGroups = new Dictionary<string, PanelGroupData>();
+            var plannedByKey = new Dictionary<string, List<string>>();
             var modifiedHandles = new HashSet<string>();
             int telemetryFailures = 0;
             AutoFillSimulator.SimPlan plan = null;
@@ -117,6 +118,7 @@ namespace ObteVio
                             continue;
 
                         panelGroups[keyOfRecord] = pgd;
+                        plannedByKey[keyOfRecord] = planned;
 
                         // Restore stored matrix positions and save them when any were restored.
                         int healed = HealMatrixPositions(tr, pgd, handleToPosition);
@@ -529,7 +531,8 @@ namespace ObteVio
                     // Removing a handle from the donor list and blanking its matrix cell go
                     // together: the cell keeps its grid slot but Id "" and Code 0 mark it empty,
                     // so the donor's matrix no longer lists a panel it has given away.
-                    donor.panelGroupJson.PanelHandlesList.Remove(handle);
+                    if (!donor.panelGroupJson.PanelHandlesList.Remove(handle))
+                        donor.panelGroupJson.AddedPanelHandlesList.Remove(handle);
 
                     var panelJson = donor.matrixJson.GetPanel(handle);
                     if (panelJson != null)
@@ -540,9 +543,15 @@ namespace ObteVio
 
                     receiver.panelGroupJson.PanelHandlesList.Add(handle);
                 }
-                // The receiver's added-panel list is emptied after each trade, so any stale
+                // Added panels counted in the receiver's planned set move to its main list first;
+                // the added-panel list is then emptied after each trade, so any stale
                 // additions are dropped once the receiver holds the traded panels on its main
                 // list.
+                var receiverPlanned = plannedByKey[trade.ReceiverHandle];
+                receiver.panelGroupJson.PanelHandlesList.AddRange(receiver.panelGroupJson.AddedPanelHandlesList
+                    .Where(ah => receiverPlanned.Contains(ah, StringComparer.OrdinalIgnoreCase)
+                                 && !receiver.panelGroupJson.PanelHandlesList.Contains(ah, StringComparer.OrdinalIgnoreCase))
+                    .ToList());
                 receiver.panelGroupJson.AddedPanelHandlesList.Clear();
                 modifiedHandles.Add(trade.DonorHandle);
                 modifiedHandles.Add(trade.ReceiverHandle);
@@ -564,6 +573,14 @@ namespace ObteVio
                 foreach (var handle in correction.PanelHandles)
                 {
                     fromGroup.panelGroupJson.PanelHandlesList.Remove(handle);
+
+                    var panelJson = fromGroup.matrixJson.GetPanel(handle);
+                    if (panelJson != null)
+                    {
+                        panelJson.Id = "";
+                        panelJson.Code = 0;
+                    }
+
                     toGroup.panelGroupJson.PanelHandlesList.Add(handle);
                 }
 
