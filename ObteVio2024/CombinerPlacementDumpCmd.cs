@@ -926,12 +926,12 @@ namespace ObteVio
                 return false;
             // Xref separators ("|" and "$0$"), dashes and underscores are turned into spaces
             // before a case-insensitive substring test. So "SITE_ACCESS-ROAD" matches "ACCESS
-            // ROAD" and "ROAD". Needles that contain "-" can then only match where the normalized
-            // text keeps a dash, which it never does.
+            // ROAD" and "ROAD". Dashes in needles are turned into spaces the same way, so they
+            // match the normalized text.
             string normalized = value.Replace("|", " ").Replace("$0$", " ").Replace("-", " ").Replace("_", " ").ToUpperInvariant();
             foreach (string n in needles)
             {
-                if (!string.IsNullOrWhiteSpace(n) && normalized.Contains(n.ToUpperInvariant()))
+                if (!string.IsNullOrWhiteSpace(n) && normalized.Contains(n.Replace("-", " ").ToUpperInvariant()))
                     return true;
             }
             return false;
