@@ -192,7 +192,8 @@ public partial class ObteVioCommands
             Polyline feeder = (Polyline)readTr.GetObject(per.ObjectId, OpenMode.ForRead);
             // Passing false keeps the point on the polyline itself rather than on an extension of
             // an end segment, so a pick past either end lands on that end vertex.
-            insertPoint = feeder.GetClosestPointTo(per.PickedPoint, false);
+            insertPoint = feeder.GetClosestPointTo(
+                per.PickedPoint.TransformBy(ed.CurrentUserCoordinateSystem), false);
             // The handle string is stored rather than the ObjectId, because handles persist with
             // the drawing and ObjectIds do not outlive the session.
             feederHandle = feeder.Handle.ToString();
