@@ -131,8 +131,8 @@ namespace ObteVio
             if (bubble != null)
                 bubble.Closed -= OnBubbleClosed;
 
-            // Open the status form unless the user just closed the bubble
-            if (e.CloseReason != TrayItemBubbleWindowCloseReason.ClosedByUser)
+            // Open the status form only when the user clicked the bubble's hyperlink
+            if (e.CloseReason == TrayItemBubbleWindowCloseReason.HyperlinkClicked)
                 ShowStatusForm();
         }
 
