@@ -102,6 +102,7 @@ namespace ObteVio.Demo
                 this.Close();
             };
             this.Controls.Add(cancelButton);
+            cancelButton.BringToFront();
 
             // Setup Wizard Link (bottom left)
             var setupLink = new LinkLabel
@@ -119,6 +120,7 @@ namespace ObteVio.Demo
                 ObteVioCommands.ShowSetupWizard();
             };
             this.Controls.Add(setupLink);
+            setupLink.BringToFront();
 
             this.ResumeLayout(false);
         }
