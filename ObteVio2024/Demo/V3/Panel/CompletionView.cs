@@ -109,7 +109,7 @@ namespace ObteVio.Demo.V3.Panel
             };
 
             // The text set here is overwritten to "Try Another Track" by ShowTrackCompletion.
-            // ShowModuleCompletion never sets it back.
+            // ShowModuleCompletion sets it back.
             _nextModuleButton = new Button
             {
                 Text = "Next Module",
@@ -170,22 +170,30 @@ namespace ObteVio.Demo.V3.Panel
 
             PopulateStats(data.Stats);
 
-            // When the note is empty the label keeps its previous text and visibility. A track
-            // completion shown earlier can therefore leave the time visible here.
+            // When the note is empty the label is hidden, so no earlier completion's time stays
+            // visible here.
             if (!string.IsNullOrEmpty(data.TimeNote))
             {
                 _timeLabel.Text = data.TimeNote;
                 _timeLabel.Visible = true;
             }
+            else
+            {
+                _timeLabel.Visible = false;
+            }
 
-            // When the teaser is empty the label keeps its previous state, in the same way as the
-            // time note.
+            // When the teaser is empty the label is hidden, in the same way as the time note.
             if (!string.IsNullOrEmpty(data.NextTeaser))
             {
                 _nextTeaserLabel.Text = data.NextTeaser;
                 _nextTeaserLabel.Visible = true;
             }
+            else
+            {
+                _nextTeaserLabel.Visible = false;
+            }
 
+            _nextModuleButton.Text = "Next Module";
             _nextModuleButton.Visible = true;
             // Hidden on module completion because the option is only offered after the whole track
             // is finished.
