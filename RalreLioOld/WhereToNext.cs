@@ -59,7 +59,7 @@ namespace RalreLioOld
             {
                 left = 1;
                 candidates[candidateCount, 0] = Common.ypos;
-                candidates[candidateCount, 1] = Common.xpos;
+                candidates[candidateCount, 1] = xpos2;
                 candidates[candidateCount, 2] = 2;
                 candidateCount++;
             }
@@ -237,7 +237,7 @@ namespace RalreLioOld
             //skip branches
             if (upend == 1)
             {
-                if (copyAry[ypos1, xpos1] == 1 || copyAry[ypos1, xpos2] == 1 || copyAry[ypos2, xpos1] == 1 || copyAry[ypos2, xpos2] == 1)
+                if (copyAry[Common.ypos - 1, Common.xpos - 1] == 1 || copyAry[Common.ypos - 1, Common.xpos + 1] == 1 || copyAry[Common.ypos + 1, Common.xpos - 1] == 1 || copyAry[Common.ypos + 1, Common.xpos + 1] == 1)
                 {
                     Common.ypos--;
                     Common.wheretonextskip = 1;
@@ -250,7 +250,7 @@ namespace RalreLioOld
                 }
             }
             // The offsets are recomputed here because the branch loop replaced them with candidate
-            // coordinates. The upend check just above still uses the loop's values.
+            // coordinates. The upend check just above computes its offsets from the current cell inline.
             xpos1 = Common.xpos - 1;
             xpos2 = Common.xpos + 1;
             ypos1 = Common.ypos - 1;
