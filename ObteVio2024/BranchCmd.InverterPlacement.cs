@@ -574,7 +574,9 @@ namespace ObteVio
                             if (maxPerInverter > 0)
                             {
                                 int heldCount;
-                                if ((assignedCounts.TryGetValue(gL2Collector.mNumber, out heldCount) ? heldCount : 0) >= maxPerInverter)
+                                int current;
+                                int own = collectorAssignments.TryGetValue(gInverter.mNumber, out current) && current == gL2Collector.mNumber ? 1 : 0;
+                                if ((assignedCounts.TryGetValue(gL2Collector.mNumber, out heldCount) ? heldCount : 0) - own >= maxPerInverter)
                                     continue;
                             }
                             double distanceTo = gInverter.mInsertPt.GetDistanceTo(gL2Collector.mInsertPt);
