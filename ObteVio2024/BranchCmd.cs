@@ -340,6 +340,7 @@ namespace ObteVio
                             }
 
                             DBObjectCollection regionCollection = Autodesk.AutoCAD.DatabaseServices.Region.CreateFromCurves(collection);
+                            foreach (DBObject tempCurve in collection) tempCurve.Dispose();
                             // If no closed region forms, no block is drawn, no group number is
                             // used, and the group's data is still saved with a null block id.
                             if (regionCollection.Count > 0)
@@ -441,6 +442,8 @@ namespace ObteVio
                                         }
                                     }
                                 }
+
+                                uniteDIFFRegion.Dispose();
 
                                 double? angleMaxToMin = null;
                                 foreach (Point2d pt in lineRegions)
