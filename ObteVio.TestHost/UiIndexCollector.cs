@@ -277,13 +277,14 @@ namespace ObteVio.TestHost
                     try
                     {
                         // A walk started before the root's latest revision is abandoned. Resuming
-                        // it would merge entries from two different states of the tree.
-                        if (r.Walk != null && r.WalkRevision != r.Revision) { r.Walk.Dispose(); r.Walk = null; }
+                        // it would merge entries from two different states of the tree. Only one
+                        // restart is made, so a root that changes every slice still publishes.
+                        if (r.Walk != null && r.WalkRevision != r.Revision && !r.Restarted) { r.Walk.Dispose(); r.Walk = null; r.Restarted = true; }
                         if (r.Walk == null)
                         {
                             // The revision is captured when the walk begins. A change arriving
                             // during a sliced walk therefore bumps Revision past WalkRevision and
-                            // forces a restart on the next turn.
+                            // forces a restart on the next turn, unless this walk is itself a restart.
                             r.Pending = new List<Entry>(); r.WalkRevision = r.Revision;
                             var rootTitle = UiRootTitle.Choose(HostWindowTitle(r.Control), r.Control.Text);
                             r.Walk = Walk(r, r.Control, "", null, 0, FieldNames(r.Control), rootTitle).GetEnumerator();
@@ -299,7 +300,7 @@ namespace ObteVio.TestHost
                         }
                         if (finished)
                         {
-                            r.Walk.Dispose(); r.Walk = null;
+                            r.Walk.Dispose(); r.Walk = null; r.Restarted = false;
                             // Entries is swapped only when a walk completes, so readers between
                             // turns keep seeing the last whole snapshot rather than a half-built
                             // one.
@@ -399,6 +400,6 @@ namespace ObteVio.TestHost
         }
         private sealed class Identity { internal long Generation; }
         private sealed class Entry { internal UiElement Element; internal WeakReference Target; }
-        private sealed class RootInfo { internal Control Control; internal string Name; internal List<Entry> Entries = new List<Entry>(); internal List<Entry> Pending; internal IEnumerator<Entry> Walk; internal long Revision, WalkRevision, LastFailure; }
+        private sealed class RootInfo { internal Control Control; internal string Name; internal List<Entry> Entries = new List<Entry>(); internal List<Entry> Pending; internal IEnumerator<Entry> Walk; internal bool Restarted; internal long Revision, WalkRevision, LastFailure; }
     }
 }
