@@ -39,6 +39,15 @@ namespace ObteVio.Tests
             Assert.Equal(6, ShadeProjection.WipeLayer(d.Db, "LEAF-PVCASE-SHADOWS") + 1);
         }
 
+        // J28 LEAFSHADINGOBJECT: far east (Tokyo) at 23:00 UTC it is 8 am solar time, so the sun stands in the east.
+        [Fact]
+        public void SunPosition_MorningFarEastIsInTheEast()
+        {
+            var sun = SunPositionCalculator.Calculate(35.7, 139.7, new DateTime(2026, 6, 20, 23, 0, 0, DateTimeKind.Utc));
+            Assert.False(sun.IsNighttime);
+            Assert.InRange(sun.AzimuthDeg, 45, 135);
+        }
+
         // J29 LEAFSHADE: the 8760-hour clear-sky table over drawn tracker rows; inner rows lose more than the edge
         // rows (shaded from one side only), closer rows lose more, and the CSV lists one line per row.
         [Fact]
