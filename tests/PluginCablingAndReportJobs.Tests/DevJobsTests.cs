@@ -143,6 +143,13 @@ namespace ObteVio.Tests
         }
 
         [Fact]
+        public void Probes_TrackerMath_BacktrackingShadeLimit()   // LEAFBACKTRACKDEMO
+        {
+            Assert.Equal(50.0, BacktrackingCalculator.BacktrackingAngle(50, 0, 0.5), 9);                 // cos 50° > gcr: no shading, ideal tilt kept
+            Assert.InRange(BacktrackingCalculator.BacktrackingAngle(75, 0, 0.5), 16.1, 16.3);           // 75° − acos(cos 75° / 0.5)
+        }
+
+        [Fact]
         public void Probes_Geometry_PolarAndAngles()    // LEAFPOLARDEMO, LEAFANGLERATDEMO, LEAFRTODDEMO
         {
             var p = new Point2d(2, 3).Polar(Math.PI / 4, Math.Sqrt(2));
