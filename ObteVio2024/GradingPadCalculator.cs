@@ -106,7 +106,8 @@ namespace ObteVio
         /// Per-edge embankment toe: each pad edge is offset outward by its
         /// own run, <c>abs(padElev − terrainZ) × slopeRatioH</c>, where
         /// terrainZ is sampled at the edge's midpoint (a missing sample
-        /// counts as 0). <see cref="EmbankmentToes.HorizontalRunM"/> is the
+        /// takes the pad elevation, so that edge gets no run).
+        /// <see cref="EmbankmentToes.HorizontalRunM"/> is the
         /// largest of the four runs and
         /// <see cref="EmbankmentToes.HeightDeltaM"/> is measured against the
         /// mean of the four samples.
@@ -131,12 +132,12 @@ namespace ObteVio
 
             // These two samples lie on the bottom and top edges (y = MinY and y = MaxY), both at
             // the middle of X. They set the Y-direction offsets of the toe.
-            double zMinX = terrain.InterpolateZ(cornerMinX, pad.MinY) ?? 0;
-            double zMaxX = terrain.InterpolateZ(cornerMaxX, pad.MaxY) ?? 0;
+            double zMinX = terrain.InterpolateZ(cornerMinX, pad.MinY) ?? padElevM;
+            double zMaxX = terrain.InterpolateZ(cornerMaxX, pad.MaxY) ?? padElevM;
             // These two samples lie on the left and right edges at the middle of Y. They set the
             // X-direction offsets.
-            double zMinY = terrain.InterpolateZ(pad.MinX, (pad.MinY + pad.MaxY) * 0.5) ?? 0;
-            double zMaxY = terrain.InterpolateZ(pad.MaxX, (pad.MinY + pad.MaxY) * 0.5) ?? 0;
+            double zMinY = terrain.InterpolateZ(pad.MinX, (pad.MinY + pad.MaxY) * 0.5) ?? padElevM;
+            double zMaxY = terrain.InterpolateZ(pad.MaxX, (pad.MinY + pad.MaxY) * 0.5) ?? padElevM;
 
             // Each edge's run uses its own height difference. For example, a pad at 101 with
             // terrain at 100.2 and a 2:1 slope gives a run of 0.8 × 2 = 1.6 units when
@@ -151,7 +152,7 @@ namespace ObteVio
             maxRunDu = Math.Max(maxRunDu, runMinYDu);
             maxRunDu = Math.Max(maxRunDu, runMaxYDu);
 
-            // Missing samples count as 0 both in this mean and in the runs above.
+            // Missing samples take the pad elevation both in this mean and in the runs above.
             double meanTerrainZ = 0.25 * (zMinX + zMaxX + zMinY + zMaxY);
 
             return new EmbankmentToes
