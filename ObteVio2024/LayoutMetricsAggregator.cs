@@ -122,9 +122,9 @@ namespace ObteVio
             double polyTrackerSqM = polyTrackerDrawingSq * metersPerUnitSq;
 
             double boundarySqM = polyBoundarySqM;
-            // Covered area adds closed tracker or module polylines to the row coverage. A drawing
-            // holding both can count the same ground twice, so the ratio is capped at 1.0.
-            double coveredSqM = polyTrackerSqM + measuredBoundarySqM;
+            // Covered area is the row coverage. The closed tracker or module polylines are used
+            // only when no row reports area, so the same ground is not counted twice.
+            double coveredSqM = measuredBoundarySqM > 0 ? measuredBoundarySqM : polyTrackerSqM;
 
             layoutMetrics.BoundaryAreaSqM = boundarySqM;
             // CoverageRatio stays null when no boundary area was found. This avoids dividing by
