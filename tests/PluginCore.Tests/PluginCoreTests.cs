@@ -92,6 +92,14 @@ namespace ObteVio.Tests
             Assert.All(result.Combiners, c => Assert.Equal(1, result.L1ToL2Assignments[c.L1Number]));
         }
 
+        // Tracker rows of unknown chord width (0) 20 ft apart stay separate physical rows.
+        [Fact]
+        public void TrackerRowClusterer_KeepsRowsOfUnknownWidthApart()
+        {
+            var rows = Enumerable.Range(0, 3).Select(i => new TrackerRowInputXY { Handle = "T" + i, AxisStart = new XY(0, i * 20.0), AxisEnd = new XY(100, i * 20.0) }).ToList();
+            Assert.Equal(3, TrackerRowClusterer.ClusterPhysicalRows(rows).Count);
+        }
+
         // ---- Grid splitters (panel-group lattices, cloud grid pieces) ----
 
         [Fact]
