@@ -362,8 +362,8 @@ namespace Leaf.Branch.Utilities
             // Find endpoints (panels with exactly 1 string-neighbor)
             var endpoints = region.Where(p => CountStringNeighbors(p, region) == 1).ToList();
             // Regions with no dead ends, such as full rectangles, have no natural endpoint, so
-            // bounding-box corners are tried as starts instead.
-            if (endpoints.Count == 0) endpoints = GetCornerPanels(region); // Try corners as potential endpoints
+            // bounding-box corners are tried as starts first and then every other panel.
+            if (endpoints.Count == 0) endpoints = GetCornerPanels(region).Union(region).ToList(); // Try corners as potential endpoints
 
             int searchCount = 0;
             foreach (var start in endpoints)
