@@ -107,6 +107,26 @@ namespace ObteVio.Tests
             Assert.Equal("environment: 0 strings, 1 inverters - Simulate to string.", Palette.CablingViewPaletteSet.ShowStudio(false));
         }
 
+        // J26 LEAFLITEPLACE: string ids need not be list positions (here they start at 1); each row-aware home run
+        // starts at its own string's A terminal.
+        [Fact]
+        public void CablingStudio_HomerunsFollowStringIds()
+        {
+            var strings = new List<StringInput>();
+            for (int col = 0; col < 2; col++)
+                for (int i = 0; i < 20; i++)
+                    strings.Add(new StringInput { Id = strings.Count + 1, A = new CombinerPlacement.XY(col * 200, i * 10), B = new CombinerPlacement.XY(col * 200, i * 10 + 8) });
+            var res = LightweightCablingEngine.Place(new LightweightCablingRequest
+            {
+                Strings = strings, Options = LightweightCablingOptions.CreateDefault(),
+                ExistingInverters = new[] { new InverterInput { Number = 1, Pos = new CombinerPlacement.XY(100, -50) } },
+                RackExtents = new RackExtent[0],
+            });
+            Assert.True(res.Success, string.Join("; ", res.Warnings));
+            Assert.Equal(Enumerable.Range(1, 40), res.HomerunPaths.Select(h => h.StringId).OrderBy(i => i));
+            Assert.All(res.HomerunPaths, h => Assert.Equal(res.StringATerminals[h.StringId], h.Points[0]));
+        }
+
         // J27 AddLBD / LEAFPLACELBD / LEAFLBDDIAG: 1.5 m down the picked direction (east when none); the LBD block
         // is defined once and tagged with its parent feeder.
         [Fact]
