@@ -660,7 +660,7 @@ namespace ObteVio
             int fillW = Math.Min((int)(stringPower * pxPerWatt), barW);
             // Color: red if above connected, amber if above continuous, green otherwise
             Color barColor = stringPower > realContPower ? CautionRed :
-                             stringPower > realMaxPower ? WarningAmber : SuccessGreen;
+                             realMaxPower > 0 && stringPower > realMaxPower ? WarningAmber : SuccessGreen;
 
             // Alpha 180 lets the background and the kW text stay readable through the fill.
             using (SolidBrush fill = new SolidBrush(Color.FromArgb(180, barColor)))
