@@ -556,7 +556,7 @@ namespace ObteVio
             // shows the overflow.
             int barW = Math.Min((int)(currentW * scale), bw);
             Color barColor = currentW > maxConn ? CautionRed :
-                             currentW > maxContinuous ? WarningAmber : SuccessGreen;
+                             maxContinuous > 0 && currentW > maxContinuous ? WarningAmber : SuccessGreen;
             using (var accent = new SolidBrush(Color.FromArgb(180, barColor)))
                 g.FillRectangle(accent, left, top, barW, bh);
 
