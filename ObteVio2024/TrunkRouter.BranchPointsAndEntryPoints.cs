@@ -188,6 +188,11 @@ namespace ObteVio
             foreach (var boundary in EnumerateRoutingBoundaryVertices())
             {
                 int n = boundary.Count;
+                // Twice the signed area; a clockwise outline (negative) passes its neighbours in
+                // reverse, so the bisector below still points outward.
+                double signedArea = 0.0;
+                for (int k = 0; k < n; k++)
+                    signedArea += boundary[k].X * boundary[(k + 1) % n].Y - boundary[(k + 1) % n].X * boundary[k].Y;
 
                 for (int i = 0; i < n; i++)
                 {
@@ -197,7 +202,9 @@ namespace ObteVio
 
                     // Corners are pushed outward by mCornerBuffer so waypoints sit beside, not on,
                     // the boundary edges that HasClearPath tests against.
-                    Point2d buffered = ComputeBufferedCorner(prev, curr, next, mCornerBuffer);
+                    Point2d buffered = signedArea < 0.0
+                        ? ComputeBufferedCorner(next, curr, prev, mCornerBuffer)
+                        : ComputeBufferedCorner(prev, curr, next, mCornerBuffer);
                     // A buffered corner can land inside a neighbouring blocked region; such points
                     // would never get a clear edge, so they are dropped up front.
                     if (!IsInsideAnyBlockedRoutingRegion(buffered))
