@@ -319,16 +319,20 @@ namespace ObteVio
                         }
                     }
 
-                    // Update Handles in XData
-                    string tempText = xData.mFromHandle;
-                    xData.mFromHandle = xData.mToHandle;
-                    xData.mToHandle = tempText;
+                    // Update Handles in XData: after a position swap each handle already names
+                    // the block on its new end, so they are swapped only when nothing moved.
+                    if (fromBr == null || toBr == null)
+                    {
+                        string tempText = xData.mFromHandle;
+                        xData.mFromHandle = xData.mToHandle;
+                        xData.mToHandle = tempText;
+                    }
 
                     // Reverse the panel list:
                     if (xData.mPanelHandles != null && xData.mPanelHandles.Count > 0)
                     {
                         // The panel list is reversed so its order runs from the new start. This
-                        // keeps it consistent with the swapped handles.
+                        // keeps it consistent with the new From end.
                         xData.mPanelHandles.Reverse();
                     }
 
