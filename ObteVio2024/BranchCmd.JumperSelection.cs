@@ -21,8 +21,10 @@ namespace ObteVio
         {
             try
             {
-                // A new Extents3d starts empty, and each AddExtents or AddPoint call widens it.
-                Extents3d extents = new Extents3d();
+                // The extents start at the first new panel, and each AddExtents or AddPoint call
+                // widens them; a default Extents3d would hold the origin.
+                Point3d first = newPanels[0].mCentrePt.as3d();
+                Extents3d extents = new Extents3d(first, first);
 
                 // Include the Panel Group outline bounds
                 BlockReference pgBlock = tr.GetObject(pgdata.blockObjectId, OpenMode.ForRead) as BlockReference;
@@ -82,7 +84,8 @@ namespace ObteVio
                 if (newPanels == null || newPanels.Count == 0)
                     return;
 
-                Extents3d extents = new Extents3d();
+                Point3d first = newPanels[0].mCentrePt.as3d();
+                Extents3d extents = new Extents3d(first, first);
 
                 // Add the new panels
                 foreach (Panel p in newPanels)
