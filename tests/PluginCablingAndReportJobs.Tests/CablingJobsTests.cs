@@ -52,6 +52,30 @@ namespace ObteVio.Tests
                 homeruns.Select(p => new CableXData(p.GetXDataForApplication("LEAF")).mCircuit).OrderBy(c => c));
         }
 
+        // J25 string homeruns on document activation: each string gets its start and end homerun to its inverter, once.
+        [Fact]
+        public void StringHomeruns_ActivationDrawsEachOnce()
+        {
+            Properties.Settings.Default.TaggingInformation = null;
+            var d = new Drawing();
+            var inv = d.Add(new BlockReference(new Point3d(30, -100, 0), ObjectId.Null))[0];
+            App.gInverterList.Add(new Inverter { mNumber = 1, mId = inv.ObjectId, mHandle = inv.Handle.ToString(), mInsertPt = new Autodesk.AutoCAD.Geometry.Point2d(30, -100) });
+            for (int i = 0; i < 2; i++)
+            {
+                var pl = d.Cable(AppConstants.String, "+" + (i + 1) + "/1a", "10", i * 20, 0, i * 20, 100);
+                var tag = d.Add(new MText { Contents = "+" + (i + 1) + "/1a", Location = new Point3d(i * 20, 110, 0) })[0];
+                using (var tr = d.Db.TransactionManager.StartTransaction())
+                {
+                    var x = new CableXData(pl.GetXDataForApplication("LEAF")) { mCircuitTextHandle = tag.Handle.ToString() };
+                    ((Polyline)tr.GetObject(pl.ObjectId, OpenMode.ForWrite)).XData = x.BuildResultBufferPanels();
+                    tr.Commit();
+                }
+            }
+            new StringHomeRunCmd(false).ActivateDocument();
+            var homeruns = d.All<Polyline>().Select(p => new CableXData(p.GetXDataForApplication("LEAF"))).Where(x => x.mValid && x.mWhich != AppConstants.String).ToList();
+            Assert.Equal(4, homeruns.Count);   // drawn once, not once more per inverter
+        }
+
         // J25 LEAFTRENCH / LEAFCABLETOTRAY: the grid router walks round a panel-group outline, scales its grid to the
         // drawing units and refuses a grid too fine; the tray's bend check refuses a cable of no diameter.
         [Fact]
