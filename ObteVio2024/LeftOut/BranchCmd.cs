@@ -344,6 +344,7 @@ namespace ObteVio
                                 // If no region can be built from the curves, no block is made for
                                 // the group, but the colour counter still advances.
                                 DBObjectCollection regions = Region.CreateFromCurves(curves);
+                                foreach (DBObject curve in curves) curve.Dispose();
                                 if (regions.Count > 0)
                                 {
                                     List<Region> regionList = new List<Region>();
@@ -549,6 +550,7 @@ namespace ObteVio
                                             batchTrans.AddNewlyCreatedDBObject(ar1, true);
                                         }
                                     }
+                                    bgRegion.Dispose();
                                 }
                                 App.mColorCtr++;
                             }
