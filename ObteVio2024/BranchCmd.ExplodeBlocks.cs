@@ -163,8 +163,11 @@ namespace ObteVio
                         panelPolylines.AddRange(nestedPolylines);
                         
                         // Clean up the block reference
-                        explodedEntity.UpgradeOpen();
-                        explodedEntity.Erase();
+                        if (!explodedEntity.IsErased)
+                        {
+                            explodedEntity.UpgradeOpen();
+                            explodedEntity.Erase();
+                        }
                     }
                     else if ((explodedEntity is Polyline || explodedEntity is Polyline3d) && hasNestedBlocks)
                     {
