@@ -362,10 +362,13 @@ namespace ObteVio
             if (!ok)
                 return original;
 
-            // The old markers are erased only after the new annotations exist, so a failed rebuild
-            // leaves the drawing as it was.
+            // The old markers, any surviving endpoint boxes and the old tag text are erased only
+            // after the new annotations exist, so a failed rebuild leaves the drawing as it was.
             EraseSkeletonEndpointMarker(tr, original.mFromHandle, original.mPolylineHandle);
             EraseSkeletonEndpointMarker(tr, original.mToHandle, original.mPolylineHandle);
+            EraseStaleStringAnnotation<BlockReference>(tr, original.mFromHandle, original.mPolylineHandle);
+            EraseStaleStringAnnotation<BlockReference>(tr, original.mToHandle, original.mPolylineHandle);
+            EraseStaleStringAnnotation<L2NameText>(tr, original.mCircuitTextHandle, original.mPolylineHandle);
 
             var hydrated = new CableData(
                 original.mCableType,
@@ -382,6 +385,14 @@ namespace ObteVio
                 : new System.Collections.Generic.List<string>(original.mPanelHandles);
             cable.mCableData = hydrated;
             return hydrated;
+        }
+
+        private void EraseStaleStringAnnotation<T>(AcadTransaction tr, string handle, string polylineHandle) where T : Entity
+        {
+            if (string.Equals(handle, polylineHandle, StringComparison.OrdinalIgnoreCase))
+                return;
+            if (TryResolveEntity(tr, handle, out ObjectId _, out T entity) && !entity.IsErased)
+                entity.Erase();
         }
 
         private void EraseSkeletonEndpointMarker(
