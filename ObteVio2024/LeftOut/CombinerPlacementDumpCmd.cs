@@ -884,9 +884,8 @@ namespace ObteVio
         {
             if (string.IsNullOrWhiteSpace(value) || needles == null) return false;
             // Pipes, "$0$", hyphens and underscores become spaces before matching, so
-            // xref-prefixed and bound layer names match by substring. Needles that contain
-            // hyphens, such as "LEAF-TRENCH", therefore only match through their other parts or
-            // not at all, because the value no longer holds hyphens.
+            // xref-prefixed and bound layer names match by substring. Hyphens in needles, such as
+            // "LEAF-TRENCH", become spaces the same way, so they match the normalized value.
             string upper = value
                 .Replace("|", " ")
                 .Replace("$0$", " ")
@@ -898,7 +897,7 @@ namespace ObteVio
                 if (string.IsNullOrWhiteSpace(needle)) continue;
                 // This is a substring test, so short needles like "PROP" or "LANE" also match any
                 // longer word that contains them.
-                if (upper.Contains(needle.ToUpperInvariant())) return true;
+                if (upper.Contains(needle.Replace("-", " ").ToUpperInvariant())) return true;
             }
             return false;
         }
