@@ -119,10 +119,17 @@ namespace ObteVio
         /// <summary>Routes home-runs for a SINGLE inverter only.</summary>
         public void RunForInverter(int inverterNumber)
         {
-            // The inverter number is kept on the instance and Run() never clears it, so a later
-            // Run() on the same instance is still restricted to this inverter.
+            // The inverter number is cleared once the run ends, so a later Run() on the same
+            // instance routes all inverters again.
             mSingleInverterNumber = inverterNumber;
-            Run(true, true);
+            try
+            {
+                Run(true, true);
+            }
+            finally
+            {
+                mSingleInverterNumber = null;
+            }
         }
 
         /// <summary>
