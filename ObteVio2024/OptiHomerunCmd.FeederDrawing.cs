@@ -31,6 +31,8 @@ namespace ObteVio
 
             int adoptedCount = 0;
             int skippedCount = 0;
+            var taggedFeeders = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var newlyAdopted = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             try
             {
                 // The application names must be registered in the drawing before XData using them
@@ -68,6 +70,7 @@ namespace ObteVio
                                 && !string.IsNullOrWhiteSpace(xd.mCircuit))
                             {
                                 adopted.Add(xd.mCircuit);
+                                taggedFeeders.Add(xd.mCircuit);
                             }
                             continue;
                         }
@@ -142,6 +145,7 @@ namespace ObteVio
                         pl.UpgradeOpen();
                         pl.XData = newXd.BuildResultBuffer();
                         adopted.Add(circuit);
+                        newlyAdopted.Add(circuit);
                         adoptedCount++;
                     }
 
@@ -151,9 +155,12 @@ namespace ObteVio
             catch (Exception ex)
             {
                 // An exception disposes the transaction uncommitted, so none of this call's XData
-                // changes remain. The names and counts collected before the failure are still
-                // returned and reported.
+                // changes remain. The names of lines adopted in this call are dropped again, so
+                // those feeders are still drawn; the counts collected before the failure are
+                // reported.
                 mDoc.Editor.WriteMessage("\nExisting EU feeder adoption skipped: " + ex.Message);
+                adopted.ExceptWith(newlyAdopted);
+                adopted.UnionWith(taggedFeeders);
                 Test1.Telemetry.Telemetry.TrackException(ex, "OptiHomerunCmd.AdoptExistingElectricalUtilityFeeders");
             }
 
