@@ -392,9 +392,9 @@ namespace ObteVio
             outline = new DBObjectCollection();
             outline = Region.CreateFromCurves(entityCol);
 
-            // A block is only built when there are at least two regions; with zero or one, no
-            // block is made and ObjectId.Null is returned.
-            if (outline.Count > 1)
+            // A block is built when there is at least one region; with zero, no block is made
+            // and ObjectId.Null is returned.
+            if (outline.Count > 0)
             {
                 Region region1, region2;
                 region1 = (Region)outline[0];
