@@ -31,8 +31,8 @@ namespace ObteVio
 
             foreach (string handleStr in pgdata.panelGroupJson.PanelHandlesList)
             {
-                // Entries containing a colon never become panels. Because the handle list is
-                // rebuilt from allPanels later on, they are also dropped from the saved list.
+                // Entries containing a colon never become panels. They are kept in the saved list
+                // when it is rebuilt from allPanels later on.
                 if (handleStr.Contains(":")) continue;
 
                 ObjectId objId = AcadCommandBaseCore.GetObjectIdFromHandle(mDb, handleStr);
@@ -453,7 +453,9 @@ namespace ObteVio
             allPanels.AddRange(newPanels);
 
             // Update grouping metadata
+            var keptEntries = pgdata.panelGroupJson.PanelHandlesList.Where(h => h.Contains(":")).ToList();
             pgdata.panelGroupJson.PanelHandlesList.Clear();
+            pgdata.panelGroupJson.PanelHandlesList.AddRange(keptEntries);
             foreach (var panel in allPanels)
                 pgdata.panelGroupJson.PanelHandlesList.Add(panel.mHandle.ToUpper());
             pgdata.panelGroupJson.AddedPanelHandlesList.Clear();
