@@ -181,6 +181,7 @@ namespace ObteVio
                         {
                             mWriter.WriteMessage("\nException in PanelGroupAdd - reading Panel Groups: " + ex.Message);
                             Telemetry.TrackException(ex, "BranchCmd.PanelGroupAdd.ReadPanelGroups");
+                            return results;
                         }
 
                         if (demo)
@@ -292,10 +293,6 @@ namespace ObteVio
                             // Also clear the AddedPanels list since we're doing direct addition
                             rackdata.panelGroupJson.AddedPanelHandlesList.Clear();
 
-                            // Delete the old group at its current position
-                            br.UpgradeOpen();
-                            br.Erase();
-
                             // Create new panel group with all panels at the original position
                             PanelGroup merged = new PanelGroup(allPanels[0].mAngle);
                             merged.mPanels = allPanels;
@@ -328,6 +325,9 @@ namespace ObteVio
 
                             if (brId != ObjectId.Null)
                             {
+                                // Delete the old group only once the new one exists
+                                br.UpgradeOpen();
+                                br.Erase();
                                 var bref = transaction.GetObject(brId, OpenMode.ForWrite) as BlockReference;
                                 bref.LayerId = layerId;
                                 rackdata.blockObjectId = brId;
@@ -348,6 +348,14 @@ namespace ObteVio
                         {
                             // Handle complex case with associated panels
                             mWriter.WriteMessage("\nUsing deferred addition for panels from other groups");
+
+                            // A rack handle in the target stops the command before any group changes.
+                            if (rackdata.panelGroupJson.PanelHandlesList.Any(h => h.Contains(":")))
+                            {
+                                mWriter.WriteMessage("\nUnable to add panels to panel rack block.");
+                                transaction.Commit();
+                                return null;
+                            }
 
                             // Every new handle goes into both lists. AddedPanelHandlesList marks
                             // them as pending, and later calls are refused by the check at the
@@ -414,7 +422,11 @@ namespace ObteVio
                                     {
                                         foreach (string handle in additionalPanelGroup.panelGroupJson.PanelHandlesList)
                                         {
+                                            if (handle.Contains(":"))
+                                                continue;
                                             ObjectId oid = AcadCommandBaseCore.GetObjectIdFromHandle(mDb, handle);
+                                            if (oid == ObjectId.Null)
+                                                continue;
                                             var br = transaction.GetObject(oid, OpenMode.ForRead) as BlockReference;
                                             var pline = transaction.GetObject(oid, OpenMode.ForRead) as Polyline;
                                             Panel panel = null;
@@ -478,11 +490,14 @@ namespace ObteVio
                                 foreach (string handle in rackdata.panelGroupJson.PanelHandlesList)
                                 {
                                     // A rack handle aborts the rebuild of the target group.
-                                    // results becomes null and the target's block is not replaced,
-                                    // even though the source groups may already have been rebuilt.
+                                    // results becomes null and the target's block is not replaced;
+                                    // the check made before the source groups change normally
+                                    // returns first.
                                     if (!handle.Contains(":"))
                                     {
                                         ObjectId oid = AcadCommandBaseCore.GetObjectIdFromHandle(mDb, handle);
+                                        if (oid == ObjectId.Null)
+                                            continue;
                                         var panelbr = transaction.GetObject(oid, OpenMode.ForRead) as BlockReference;
                                         var pline = transaction.GetObject(oid, OpenMode.ForRead) as Polyline;
                                         Panel panel = null;
