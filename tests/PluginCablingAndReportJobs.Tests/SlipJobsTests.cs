@@ -95,6 +95,18 @@ namespace ObteVio.Tests
             Assert.Equal(2000, large.All<Polyline>().Count(p => p.Layer == "LEAF-DC-HOMERUN"));
         }
 
+        // HOMERUNADJUST Angle: the intermediate vertex nearest the click moves, not an earlier one within 100 ft.
+        [Fact]
+        public void HomerunAdjust_AngleMovesTheClickedVertex()
+        {
+            var d = new Drawing();
+            var trunk = d.Add(Drawing.Pline("HOMERUN-TRUNK", false, 0, 0, 30, 0, 60, 0, 90, 0))[0];
+            AcadStandIn.Session.PushInput(new[] { "Angle", "60,1", "60,40" });
+            new OptiAdjustCmd().Run();
+            Assert.Equal(new[] { new Point2d(0, 0), new Point2d(30, 0), new Point2d(60, 40), new Point2d(90, 0) },
+                Enumerable.Range(0, trunk.NumberOfVertices).Select(trunk.GetPoint2dAt));
+        }
+
         // J26 LEAFCABLEVIEW Commit: the combiner blocks of an earlier run are all replaced although each erase takes
         // the combiner out of the list the erase walks (the document handler's reaction to the erase).
         [Fact]
