@@ -257,7 +257,7 @@ namespace ObteVio
                 try
                 {
                     sb.AppendLine($"Authenticated: {Auth0Service.IsAuthenticated}");
-                    if (Auth0Service.IsAuthenticated)
+                    if (Auth0Service.IsAuthenticated && mIncludeContactInfo)
                     {
                         sb.AppendLine($"User Email: {Auth0Service.UserEmail ?? "N/A"}");
                         sb.AppendLine($"User Name: {Auth0Service.UserName ?? "N/A"}");
