@@ -79,6 +79,26 @@ namespace ObteVio.Tests
             Assert.Equal(new[] { "1 A 1 10", "1 B 2 12" }, Enumerable.Range(2, 2).Select(r => string.Join(" ", new[] { 0, 1, 2, 4 }.Select(c => strings.Cells[r, c].TextString))));
         }
 
+        // J31 InsertSchedules with optimizers at 2:1 (two modules per optimizer): the 22 modules of the two strings need 11.
+        [Fact]
+        public void Schedules_OptimizerQuantityAtTwoModulesPerOptimizer()
+        {
+            var d = Strings();
+            var (use, ratio) = (Properties.Settings.Default.UseOptimizers, Properties.Settings.Default.OptimizerRatio);
+            Properties.Settings.Default.UseOptimizers = true;
+            Properties.Settings.Default.OptimizerRatio = "2:1";
+            try
+            {
+                AcadStandIn.Session.PushInput(new[] { "0,0" });
+                new InsertSchedulesCmd().Run();
+            }
+            finally { (Properties.Settings.Default.UseOptimizers, Properties.Settings.Default.OptimizerRatio) = (use, ratio); }
+            var eq = d.All<Table>().Single(t => t.Cells[0, 0].TextString == "EQUIPMENT SCHEDULE");
+            int optimizer = Enumerable.Range(0, eq.Rows.Count).First(r => eq.Cells[r, 0].TextString == "- OPTIMIZER -");
+            int quantity = Enumerable.Range(optimizer, eq.Rows.Count - optimizer).First(r => eq.Cells[r, 0].TextString == "Quantity");
+            Assert.Equal("11", eq.Cells[quantity, 1].TextString);
+        }
+
         // J32 LEAFPROJECTSUMMARY + LEAFLAYOUTINFO: circuits read from the drawing into the summary workbook; layout metrics
         // over drawn tracker rows and the site boundary.
         [Fact]
