@@ -479,10 +479,10 @@ namespace ObteVio
                continue;
 
             // Build tag string and parse circuit number to get MPPT letter and string number
-            string tagStr = stringCable.mCircuit;
+            string tagStr = stringCable.mCircuit ?? "";
             if (taggingInfo != null && delimiters != null)
             {
-               string[] tokens = stringCable.mCircuit.Split(delimiters);
+               string[] tokens = tagStr.Split(delimiters);
                if (tokens.Length >= 3)
                {
                   // Tokens are reordered into the "+string/inverter mppt" shape the regex expects,
@@ -2446,11 +2446,11 @@ namespace ObteVio
                if (hr.mCableData == null)
                   continue;
                // Convert circuit string to expected format using AutoCAD-tagger tokens
-               string circuitToMatch = hr.mCircuit;
+               string circuitToMatch = hr.mCircuit ?? "";
                if (taggingInfo != null)
                {
                   // Parse the circuit string using the delimiters
-                  string[] circuitTokens = hr.mCircuit.Split(delimiters);
+                  string[] circuitTokens = circuitToMatch.Split(delimiters);
                   if (circuitTokens.Length >= 3)
                   {
                      // Build the circuit string in expected format: +Stringtoken/Invertertoken(MPPT)
