@@ -108,6 +108,7 @@ namespace ObteVio.Demo
                 this.Close();
             };
             this.Controls.Add(cancelButton);
+            cancelButton.BringToFront();
             
             // Setup Wizard link
             var wizardLink = new LinkLabel
@@ -122,6 +123,7 @@ namespace ObteVio.Demo
             };
             wizardLink.LinkClicked += (s, e) => ObteVioCommands.ShowSetupWizard();
             this.Controls.Add(wizardLink);
+            wizardLink.BringToFront();
             
             this.ResumeLayout(false);
         }
