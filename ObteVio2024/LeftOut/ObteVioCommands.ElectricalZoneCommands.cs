@@ -558,7 +558,7 @@ namespace ObteVio
                 SelectionFilter filter = new SelectionFilter(new TypedValue[]
                 {
                     new TypedValue(0, "INSERT,LWPOLYLINE"),
-                    new TypedValue(8, layerName == "*" ? "*" : "*" + layerName + "*")
+                    new TypedValue(8, layerName == "*" ? "*" : System.Text.RegularExpressions.Regex.Replace(layerName, @"([#@.*?~\[\]\-,`])", "`$1"))
                 });
 
                 PromptSelectionResult psr = GetSelectionWithCommandLineMethods(
