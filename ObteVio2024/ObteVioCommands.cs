@@ -596,6 +596,8 @@ namespace ObteVio
 
             if (!IsHardwareConfigured(acDoc.Editor))
                 return;
+            if (!EnsureVocColdAcknowledged(acDoc.Editor, "AutoFillSolve"))
+                return;
 
             // Run the auto-fill pass first, then start the solve.
             BranchCmd cmd = new BranchCmd(false);
