@@ -79,8 +79,10 @@ namespace ObteVio.Demo.Steps
         /// </summary>
         protected void ExecuteCommand(Action<Branch.ObteVioCommands> commandAction)
         {
-            // MdiActiveDocument is used with no null check, so a document must be open.
-            using (Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.LockDocument())
+            // With no drawing open there is nothing to lock or run, so the command is skipped.
+            var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+            if (doc == null) return;
+            using (doc.LockDocument())
             {
                 var commands = new Branch.ObteVioCommands();
                 commandAction(commands);
@@ -108,7 +110,9 @@ namespace ObteVio.Demo.Steps
             int maxWaitSeconds = 300)
         {
             // Start the command (which should initialize progress)
-            using (Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.LockDocument())
+            var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+            if (doc == null) return;
+            using (doc.LockDocument())
             {
                 var commands = new Branch.ObteVioCommands();
                 commandAction(commands);
