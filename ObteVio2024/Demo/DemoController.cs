@@ -268,9 +268,7 @@ namespace ObteVio.Demo
                 return false;
             }
 
-            // ConfigureAwait(false) means the code after it can run off the UI thread, including
-            // the StateChanged raised by GoToErrorState. Handlers must marshal to the UI thread.
-            var result = await step.ExecutePrimaryAction(CurrentState).ConfigureAwait(false);
+            var result = await step.ExecutePrimaryAction(CurrentState);
 
             if (step.RequiresValidation)
             {
