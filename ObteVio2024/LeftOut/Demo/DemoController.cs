@@ -286,7 +286,7 @@ namespace ObteVio.Demo
             if (step == null) return false;
 
             // Execute primary action
-            var result = await step.ExecutePrimaryAction(CurrentState!).ConfigureAwait(false);
+            var result = await step.ExecutePrimaryAction(CurrentState!);
 
             // If step requires validation, check that what we expected was created
             if (step.RequiresValidation)
