@@ -213,8 +213,13 @@ namespace ObteVio.Demo.Tracks
             try
             {
                 // Overwriting resets the temp copy to the clean source drawing on every start. If
-                // that copy is open in AutoCAD the copy can fail, and the catch below reports it.
-                System.IO.File.Copy(demoDwgPath, tempPath, overwrite: true);
+                // that copy is open in AutoCAD it is left as it is and activated below.
+                bool copyIsOpen = false;
+                foreach (Autodesk.AutoCAD.ApplicationServices.Document openDoc in Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager)
+                {
+                    if (string.Equals(openDoc.Name, tempPath, System.StringComparison.OrdinalIgnoreCase)) copyIsOpen = true;
+                }
+                if (!copyIsOpen) System.IO.File.Copy(demoDwgPath, tempPath, overwrite: true);
             }
             catch (System.Exception copyEx)
             {
