@@ -168,9 +168,14 @@ namespace ObteVio.Demo.Tracks
 
             try
             {
-                // The copy fails if the temp copy is still open in AutoCAD; that case falls into
-                // the error message below rather than reaching the activation check.
-                System.IO.File.Copy(demoDrawingPath, normalizedPath, overwrite: true);
+                // A temp copy still open in AutoCAD is not overwritten, so it reaches the
+                // activation check below.
+                bool copyIsOpen = false;
+                foreach (Autodesk.AutoCAD.ApplicationServices.Document openDoc in Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager)
+                {
+                    if (string.Equals(openDoc.Name, normalizedPath, StringComparison.OrdinalIgnoreCase)) copyIsOpen = true;
+                }
+                if (!copyIsOpen) System.IO.File.Copy(demoDrawingPath, normalizedPath, overwrite: true);
             }
             catch (Exception copyEx)
             {
