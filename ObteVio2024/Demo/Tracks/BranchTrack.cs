@@ -65,8 +65,8 @@ namespace ObteVio.Demo.Tracks
             DemoPresets.GetPresetApplicator(_track)?.Invoke();
 
             // The modal form is shown while the active document is locked, so it can write to the
-            // drawing from outside a command context; this assumes a document is open, since a
-            // null active document would throw here.
+            // drawing from outside a command context; with no document open the step fails.
+            if (Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument == null) return Task.FromResult(false);
             using (DocumentLock doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.LockDocument())
             {
                 // Every track other than GroundMount gets the rooftop preset, matching the
