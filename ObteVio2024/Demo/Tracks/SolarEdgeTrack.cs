@@ -282,6 +282,7 @@ namespace ObteVio.Demo.Tracks
             // opens the form with the rooftop preset.
             DemoPresets.ApplySolarEdgePresets();
 
+            if (Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument == null) return Task.FromResult(false);
             using (DocumentLock doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.LockDocument())
             {
                 Autodesk.AutoCAD.ApplicationServices.Application.ShowModalDialog(
