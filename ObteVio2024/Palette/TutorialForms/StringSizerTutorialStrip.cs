@@ -109,7 +109,7 @@ namespace ObteVio.Palette.TutorialForms
             _content.Controls.Add(_thermalSection);
 
             // The toggle is added after the content panel; WinForms paints later-added controls
-            // underneath, so this order and overlap decide z-order at the top right corner.
+            // underneath, so Relayout brings the toggle to the front where the two overlap.
             Controls.Add(_content);
             Controls.Add(_collapseToggle);
 
@@ -124,6 +124,7 @@ namespace ObteVio.Palette.TutorialForms
             // The toggle is re-anchored to the right edge on every layout, so it stays reachable
             // at both 320 and 32 px.
             _collapseToggle.Location = new Point(Width - 28, 4);
+            _collapseToggle.BringToFront();
             // Width - 16 and Height - 16 give the content panel a margin inside the strip; at 32
             // px this is tiny, which is fine because the panel is hidden then.
             _content.Size = new Size(Width - 16, Height - 16);
