@@ -233,7 +233,14 @@ namespace ObteVio.Guardrails.UI
             // Scrolling to the top before clearing stops the old scroll offset from being applied
             // to the newly added cards.
             _contentPanel.AutoScrollPosition = Point.Empty;
-            _cardsPanel.Controls.Clear();
+            while (_cardsPanel.Controls.Count > 0)
+            {
+                var old = _cardsPanel.Controls[0];
+                Font ownFont = old is Label ? old.Font : null;
+                _cardsPanel.Controls.RemoveAt(0);
+                old.Dispose();
+                if (ownFont != null) ownFont.Dispose();
+            }
 
             // An empty result set shows a hint in place of cards, but the banner is still updated
             // so it does not keep showing the previous health.
