@@ -136,7 +136,7 @@ namespace ObteVio
                     var handle = new Handle(hVal);
                     // With createIfNotFound false, handles absent from this database raise an
                     // unknown-handle error, which is treated as a null id and counted as missed
-                    // rather than created. Erased objects are not filtered out here.
+                    // rather than created. Erased objects are counted as missed too.
                     ObjectId id;
                     try
                     {
@@ -146,7 +146,7 @@ namespace ObteVio
                     {
                         id = ObjectId.Null;
                     }
-                    if (id.IsNull || !id.IsValid)
+                    if (id.IsNull || !id.IsValid || id.IsErased)
                     {
                         missed++;
                         continue;
