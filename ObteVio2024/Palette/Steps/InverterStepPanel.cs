@@ -1568,9 +1568,10 @@ namespace ObteVio.Palette.Steps
                     catch (Exception dispEx)
                     {
                         // completed is set before cleanup so a later Idle or poll tick returns at
-                        // once. The buttons are not unlocked on this path.
+                        // once. The buttons are unlocked without calling Activate.
                         completed = true;
                         StopCommandRefresh();
+                        try { UnlockActionButtons(); } catch { }
                         Trace($"OnIdle: document unavailable, refresh abandoned ({dispEx.GetType().Name})", automation);
                     }
                 }
