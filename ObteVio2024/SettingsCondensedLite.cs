@@ -191,7 +191,7 @@ namespace ObteVio
             {
                 control.Enabled = enabled;
             }
-            if (groupBox == hardwareGroupBox)
+            if (groupBox == hardwareGroupBox && enabled)
             {
                 // Applied after enabling every child so the combiner fields and the MPPT fields
                 // are never enabled together.
@@ -296,6 +296,8 @@ namespace ObteVio
             else if (groupBox == drawingGroupBox)
             {
                 ObteVio.Properties.Settings.Default.StringLayer = stringLayerComboBox.Text;
+                ObteVio.Properties.Settings.Default.PanelGroupLayer = subArrayLayerComboBox.Text;
+                ObteVio.Properties.Settings.Default.ModuleLayer = panelLayerComboBox.Text;
                 ObteVio.Properties.Settings.Default.Save();
             }
             //HARDWARE GROUP
@@ -517,7 +519,9 @@ namespace ObteVio
 
         private void combinerBoxCheckBox_CheckedChanged(object sender, EventArgs e)
         {
-            ToggleCombinerBox(combinerBoxCheckBox.Checked);
+            // Load also sets Checked; a locked hardware group keeps its fields disabled.
+            if (combinerBoxCheckBox.Enabled)
+                ToggleCombinerBox(combinerBoxCheckBox.Checked);
         }
 
         /// <summary>
