@@ -265,5 +265,32 @@ namespace ObteVio.Tests
             Assert.DoesNotContain("LEAFPERF failed", d.Log.ToString());
             Assert.Null(AcadStandIn.Session.ReadAnswer(""));
         }
+
+        // J35 LEAFPERF's command center, Settings tab: committing the Drawing group keeps the panel group and panel
+        // layers chosen there, not only the string layer.
+        [Fact]
+        public void CommandCenterSettings_DrawingGroupSavesEveryLayer()
+        {
+            var d = new Drawing();
+            d.Add(Drawing.Pline("Arrays", true, 0, 0, 1, 0, 1, 1), Drawing.Pline("Modules", true, 0, 0, 1, 0, 1, 1));
+            var settings = Properties.Settings.Default;
+            var saved = (settings.PanelGroupLayer, settings.ModuleLayer);
+            try
+            {
+                using (var form = new SettingsCondensedLite())
+                {
+                    form.RefreshData(null, EventArgs.Empty);
+                    form.subArrayLayerComboBox.SelectedItem = "Arrays";
+                    form.panelLayerComboBox.SelectedItem = "Modules";
+                    Assert.True(form.CommitChanges(form.drawingGroupBox));
+                }
+                Assert.Equal(("Arrays", "Modules"), (settings.PanelGroupLayer, settings.ModuleLayer));
+            }
+            finally
+            {
+                (settings.PanelGroupLayer, settings.ModuleLayer) = saved;
+                settings.Save();
+            }
+        }
     }
 }
