@@ -243,11 +243,6 @@ namespace Stringer
                 }
             }
 
-            dxPos = cv.xpos - 1;
-            dxPosSub = cv.xpos + 1;
-            dyPos = cv.ypos - 1;
-            dyPosSub = cv.ypos + 1;
-
             if (tnw == 1)
             {
                 if (copyAry[dyPos, dxPos] == 1 || copyAry[dyPos, dxPosSub] == 1
