@@ -234,10 +234,16 @@ namespace RalreLioOld
             {
                 goto end;
             }
+            // The offsets are recomputed here because the branch loop replaced them with candidate
+            // coordinates.
+            xpos1 = Common.xpos - 1;
+            xpos2 = Common.xpos + 1;
+            ypos1 = Common.ypos - 1;
+            ypos2 = Common.ypos + 1;
             //skip branches
             if (upend == 1)
             {
-                if (copyAry[Common.ypos - 1, Common.xpos - 1] == 1 || copyAry[Common.ypos - 1, Common.xpos + 1] == 1 || copyAry[Common.ypos + 1, Common.xpos - 1] == 1 || copyAry[Common.ypos + 1, Common.xpos + 1] == 1)
+                if (copyAry[ypos1, xpos1] == 1 || copyAry[ypos1, xpos2] == 1 || copyAry[ypos2, xpos1] == 1 || copyAry[ypos2, xpos2] == 1)
                 {
                     Common.ypos--;
                     Common.wheretonextskip = 1;
@@ -249,12 +255,6 @@ namespace RalreLioOld
                     goto end;
                 }
             }
-            // The offsets are recomputed here because the branch loop replaced them with candidate
-            // coordinates. The upend check just above computes its offsets from the current cell inline.
-            xpos1 = Common.xpos - 1;
-            xpos2 = Common.xpos + 1;
-            ypos1 = Common.ypos - 1;
-            ypos2 = Common.ypos + 1;
             if (downend == 1)
             {
                 if (copyAry[ypos1, xpos1] == 1 || copyAry[ypos1, xpos2] == 1 || copyAry[ypos2, xpos1] == 1 || copyAry[ypos2, xpos2] == 1)
