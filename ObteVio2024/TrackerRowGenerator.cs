@@ -284,7 +284,7 @@ namespace ObteVio
                 double rowMidY = columnSpans.Count > 0
                     ? (columnSpans[0].YMin + columnSpans[columnSpans.Count - 1].YMax) * 0.5
                     : 0.0;
-                double worldX = xi * cosBack - rowMidY * sinBack;
+                double worldX = Rotate((xi, rowMidY), cosBack, sinBack).X;
                 double ns = terrain?.GetEWSlopeRad(worldX) ?? 0.0;
                 // A NaN or infinite slope from the terrain query is treated as flat, so xi can
                 // never become non-finite and stall or break the loop.
