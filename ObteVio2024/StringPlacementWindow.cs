@@ -45,9 +45,6 @@ namespace ObteVio
             if (bCount <= 0 || modulesPerStringB <= 0 || bAcKw <= 0)
                 return AllocateTypeAOnly(totalModules, modulesPerStringA);
 
-            if (aCount <= 0 || aAcKw <= 0)
-                return AllocateTypeBOnly(totalModules, modulesPerStringB);
-
             double totalAc = aCount * aAcKw + bCount * bAcKw;
             if (totalAc <= 0)
                 return AllocateTypeAOnly(totalModules, modulesPerStringA);
