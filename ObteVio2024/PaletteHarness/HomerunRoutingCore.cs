@@ -79,7 +79,8 @@ namespace ObteVio.PaletteHarness
                 }
                 // Hub routing applies only with two or more inverters; with one, the hub would
                 // coincide with it, so the direct path is used.
-                if (inputs.HubMode && invList.Count > 1)
+                bool viaHub = inputs.HubMode && invList.Count > 1;
+                if (viaHub)
                 {
                     result.TotalTrunkLength += inv.DistanceTo(hub) + hub.DistanceTo(ep);
                     result.RoutePolylines.Add(new[] { inv, hub, ep });
@@ -100,7 +101,7 @@ namespace ObteVio.PaletteHarness
                         if (gb == null || gb.Count < 3) continue;
                         // An endpoint inside a group is expected to cross that group's edge, so
                         // only endpoints outside a group count as obstructed.
-                        if (!PointInPolygon(ep, gb) && ((inputs.HubMode && invList.Count > 1)
+                        if (!PointInPolygon(ep, gb) && (viaHub
                                 ? (SegmentCrossesPolygon(inv, hub, gb) || SegmentCrossesPolygon(hub, ep, gb))
                                 : SegmentCrossesPolygon(inv, ep, gb)))
                         {
