@@ -165,8 +165,6 @@ namespace ObteVio
                 // the routing itself is done in the local frame. It is restored after
                 // consolidation.
                 mCommonRoutingAngle = null; // Prevent panel-aware routing
-                mSimpleLocalPivot = centroid;
-                mSimpleLocalAngle = localAngle;
             }
 
             // ========== Step 2: Route Each Entry from Hub ==========
@@ -178,7 +176,7 @@ namespace ObteVio
                 List<Point2d> localPath;
                 if (useLocal)
                 {
-                    localPath = BuildSimpleLocalPath(localHub, localEnd);
+                    localPath = BuildSimpleLocalPath(localHub, localEnd, centroid, localAngle);
                 }
                 else
                 {
@@ -186,7 +184,6 @@ namespace ObteVio
                 }
                 entryPaths[entryKey] = localPath;
             }
-            mSimpleLocalPivot = null;
 
             // These flags tell the consolidation passes that coordinates are local and rotated by
             // localAngle. They must be set before ConsolidateParallelSegments and reset right
@@ -253,33 +250,15 @@ namespace ObteVio
             return entryPaths;
         }
 
-        // Pivot and angle that BuildSharedTrunkNetwork used to build the local points, set only
-        // while its Step 2 runs.
-        private Point2d? mSimpleLocalPivot;
-        private double mSimpleLocalAngle;
-
         /// <summary>
         /// Builds a simple 2-segment L-shaped path in LOCAL coordinates.
         /// First aligns with long axis (inside panel row), then turns across.
         /// </summary>
-        private List<Point2d> BuildSimpleLocalPath(Point2d startLocal, Point2d endLocal)
+        private List<Point2d> BuildSimpleLocalPath(Point2d startLocal, Point2d endLocal, Point2d worldPivot, double worldAngle)
         {
-            // mCommonRoutingAngle has been set to null by the caller during GIS routing. In that
-            // case the angle falls back to 0 unless panel metadata supplies a row angle.
-            double gridAngle = mCommonRoutingAngle ?? 0;
-            Point2d origin = mRoutingOrigin;
-
-            // If panel metadata exists, use mounting row angle (may differ from common angle)
-            if (mPanelGroupMetadata.Count > 0)
-            {
-                gridAngle = mPanelGroupMetadata[0].RowAngle;
-            }
-
             var path = new List<Point2d> { startLocal };
             // Clearance checks work in world space, so each local point is mapped with the same
-            // pivot and angle used to build the local points, when the caller has supplied them.
-            Point2d worldPivot = mSimpleLocalPivot ?? origin;
-            double worldAngle = mSimpleLocalPivot.HasValue ? mSimpleLocalAngle : gridAngle;
+            // pivot and angle the caller used to build the local points.
             Point2d startWorld = LocalToWorld(startLocal, worldPivot, worldAngle);
             Point2d endWorld = LocalToWorld(endLocal, worldPivot, worldAngle);
 
