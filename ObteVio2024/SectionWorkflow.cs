@@ -228,19 +228,12 @@ namespace ObteVio
 
             // Groups of overridden sections are excluded, so the orphan pass never undoes an
             // engineer's chosen resolution. Sections in any other state stay eligible.
-            var resolvedSectionGroups = new HashSet<string>();
-            foreach (var s in _sections)
-            {
-                if (_applicator.GetState(s.Id) == SectionApplicator.SectionState.Overridden)
-                    foreach (var h in s.GroupHandles) resolvedSectionGroups.Add(h);
-            }
-
             // Order by components DESC, then gap to the nearest feasible count DESC,
             // then size DESC.
             var byDescSize = _plan.Groups
                 .Where(g => g.CurrentCount > 0)
                 .Where(g => !PanelGroupTradeCalculator.IsFeasibleCount(panelsPerString, g.CurrentCount))
-                .Where(g => !resolvedSectionGroups.Contains(g.Handle))
+                .Where(g => !InOverriddenSection(g.Handle))
                 .Select(g =>
                 {
                     // Walk is only run for two or more panels. A single panel counts as one
