@@ -235,7 +235,6 @@ namespace ObteVio.Guardrails.UI
                 old.Dispose();
                 if (ownFont != null) ownFont.Dispose();
             }
-            _cardsPanel.Controls.Clear();
 
             if (ordered.Count == 0)
             {
