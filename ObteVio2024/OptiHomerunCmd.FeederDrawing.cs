@@ -32,7 +32,6 @@ namespace ObteVio
             int adoptedCount = 0;
             int skippedCount = 0;
             var taggedFeeders = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            var newlyAdopted = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             try
             {
                 // The application names must be registered in the drawing before XData using them
@@ -145,7 +144,6 @@ namespace ObteVio
                         pl.UpgradeOpen();
                         pl.XData = newXd.BuildResultBuffer();
                         adopted.Add(circuit);
-                        newlyAdopted.Add(circuit);
                         adoptedCount++;
                     }
 
@@ -159,7 +157,7 @@ namespace ObteVio
                 // those feeders are still drawn; the counts collected before the failure are
                 // reported.
                 mDoc.Editor.WriteMessage("\nExisting EU feeder adoption skipped: " + ex.Message);
-                adopted.ExceptWith(newlyAdopted);
+                adopted.Clear();
                 adopted.UnionWith(taggedFeeders);
                 Test1.Telemetry.Telemetry.TrackException(ex, "OptiHomerunCmd.AdoptExistingElectricalUtilityFeeders");
             }
