@@ -465,14 +465,15 @@ namespace ObteVio
                             var rootPanelCache = new Dictionary<string, Dictionary<string, Rectangle>>();
                             foreach (string handle in pgdata.panelGroupJson.PanelHandlesList)
                             {
+                                if (handlesToRemove.Contains(handle.ToUpper())) continue;
                                 // Composite ':' handles are rebuilt from their root block, so they
                                 // stay in PanelHandlesList after it is rebuilt below.
-                                if (!handlesToRemove.Contains(handle.ToUpper()) && handle.Contains(":"))
+                                if (handle.Contains(":"))
                                 {
                                     if (TryLocateCompositePanel(tr, handle, pgdata.panelGroupJson.InstallationDesign, rootPanelCache, out Panel compositePanel))
                                         panelsToKeep.Add(compositePanel);
                                 }
-                                else if (!handlesToRemove.Contains(handle.ToUpper()))
+                                else
                                 {
                                     ObjectId objId = AcadCommandBaseCore.GetObjectIdFromHandle(mDb, handle);
                                     if (objId == ObjectId.Null) continue;
