@@ -210,16 +210,18 @@ namespace ObteVio.Demo.Tracks
             // path.
             string tempPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(),
                 System.IO.Path.GetFileName(demoDwgPath));
+            Autodesk.AutoCAD.ApplicationServices.Document openCopy = null;
             try
             {
                 // Overwriting resets the temp copy to the clean source drawing on every start. If
                 // that copy is open in AutoCAD it is left as it is and activated below.
-                bool copyIsOpen = false;
                 foreach (Autodesk.AutoCAD.ApplicationServices.Document openDoc in Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager)
                 {
-                    if (string.Equals(openDoc.Name, tempPath, System.StringComparison.OrdinalIgnoreCase)) copyIsOpen = true;
+                    // Document names are compared case-insensitively, matching how Windows treats
+                    // paths.
+                    if (openCopy == null && string.Equals(openDoc.Name, tempPath, System.StringComparison.OrdinalIgnoreCase)) openCopy = openDoc;
                 }
-                if (!copyIsOpen) System.IO.File.Copy(demoDwgPath, tempPath, overwrite: true);
+                if (openCopy == null) System.IO.File.Copy(demoDwgPath, tempPath, overwrite: true);
             }
             catch (System.Exception copyEx)
             {
@@ -231,18 +233,12 @@ namespace ObteVio.Demo.Tracks
                 return Task.FromResult(true);
             }
 
-            bool docAlreadyOpen = false;
-            foreach (Autodesk.AutoCAD.ApplicationServices.Document acDoc in Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager)
+            // If the temp copy is already open, that document is made active instead of opening a
+            // second one.
+            bool docAlreadyOpen = openCopy != null;
+            if (docAlreadyOpen)
             {
-                // Document names are compared case-insensitively, matching how Windows treats
-                // paths. If the temp copy is already open, that document is made active instead of
-                // opening a second one.
-                if (string.Equals(acDoc.Name, tempPath, System.StringComparison.OrdinalIgnoreCase))
-                {
-                    docAlreadyOpen = true;
-                    Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument = acDoc;
-                    break;
-                }
+                Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument = openCopy;
             }
 
             if (!docAlreadyOpen)
