@@ -2107,11 +2107,6 @@ namespace ObteVio
                                 gridCells.TryGetValue(boxIndex, out GridCell gridCell);
                                 inverterDetailDictionary.TryGetValue(boxIndex, out var placement);
                                 // A slot without a stored position is not inserted.
-                                if (placement == null)
-                                {
-                                    inverter = null;
-                                    continue;
-                                }
                                 if (placement != null)
                                 {
                                     Point3d placement3d = PointExtensions.as3d(new Point2d(placement["x"], placement["y"]));
@@ -2326,6 +2321,11 @@ namespace ObteVio
                                         catch { }
                                     }
                                     placedInverters.Add(inverter);
+                                }
+                                else
+                                {
+                                    inverter = null;
+                                    continue;
                                 }
                             }
                             if (inverter != null)
