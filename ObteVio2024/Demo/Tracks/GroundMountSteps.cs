@@ -52,17 +52,17 @@ namespace ObteVio.Demo.Tracks
 
             // Copy demo drawing to temp folder
             string tempPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetFileName(demoDwgPath));
+            Autodesk.AutoCAD.ApplicationServices.Document openCopy = null;
             try
             {
                 // The source drawing is copied to a fixed temp file name and overwritten each run,
                 // so a restart begins from the unmodified source. A temp copy that is still open is
                 // left as it is and activated below.
-                bool copyIsOpen = false;
                 foreach (Autodesk.AutoCAD.ApplicationServices.Document openDoc in Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager)
                 {
-                    if (string.Equals(openDoc.Name, tempPath, System.StringComparison.OrdinalIgnoreCase)) copyIsOpen = true;
+                    if (openCopy == null && string.Equals(openDoc.Name, tempPath, System.StringComparison.OrdinalIgnoreCase)) openCopy = openDoc;
                 }
-                if (!copyIsOpen) System.IO.File.Copy(demoDwgPath, tempPath, overwrite: true);
+                if (openCopy == null) System.IO.File.Copy(demoDwgPath, tempPath, overwrite: true);
             }
             catch (System.Exception copyEx)
             {
@@ -74,21 +74,13 @@ namespace ObteVio.Demo.Tracks
                 return Task.FromResult(true);
             }
 
-            // Check if this file is already open
-            bool docAlreadyOpen = false;
-            foreach (Autodesk.AutoCAD.ApplicationServices.Document acDoc in Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager)
+            // If the temp copy is already open, it is made the active document instead of being
+            // opened twice.
+            if (openCopy != null)
             {
-                // If the temp copy is already open, it is made the active document instead of
-                // being opened twice.
-                if (string.Equals(acDoc.Name, tempPath, System.StringComparison.OrdinalIgnoreCase))
-                {
-                    docAlreadyOpen = true;
-                    Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument = acDoc;
-                    break;
-                }
+                Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument = openCopy;
             }
-
-            if (!docAlreadyOpen)
+            else
             {
                 try
                 {

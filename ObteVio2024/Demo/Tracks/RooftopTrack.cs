@@ -235,13 +235,11 @@ namespace ObteVio.Demo.Tracks
 
             // If the temp copy is already open, that document is made active instead of opening a
             // second one.
-            bool docAlreadyOpen = openCopy != null;
-            if (docAlreadyOpen)
+            if (openCopy != null)
             {
                 Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument = openCopy;
             }
-
-            if (!docAlreadyOpen)
+            else
             {
                 try
                 {

@@ -165,17 +165,19 @@ namespace ObteVio.Demo.Tracks
             string normalizedPath = System.IO.Path.Combine(
                 System.IO.Path.GetTempPath(),
                 System.IO.Path.GetFileName(demoDrawingPath));
+            Autodesk.AutoCAD.ApplicationServices.Document openCopy = null;
 
             try
             {
                 // A temp copy still open in AutoCAD is not overwritten, so it reaches the
                 // activation check below.
-                bool copyIsOpen = false;
                 foreach (Autodesk.AutoCAD.ApplicationServices.Document openDoc in Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager)
                 {
-                    if (string.Equals(openDoc.Name, normalizedPath, StringComparison.OrdinalIgnoreCase)) copyIsOpen = true;
+                    // Matches by full path, ignoring case, so the temp copy is found whatever case
+                    // AutoCAD reports for the document name.
+                    if (openCopy == null && string.Equals(openDoc.Name, normalizedPath, StringComparison.OrdinalIgnoreCase)) openCopy = openDoc;
                 }
-                if (!copyIsOpen) System.IO.File.Copy(demoDrawingPath, normalizedPath, overwrite: true);
+                if (openCopy == null) System.IO.File.Copy(demoDrawingPath, normalizedPath, overwrite: true);
             }
             catch (Exception copyEx)
             {
@@ -187,20 +189,11 @@ namespace ObteVio.Demo.Tracks
                 return Task.FromResult(true);
             }
 
-            bool alreadyOpen = false;
-            foreach (Autodesk.AutoCAD.ApplicationServices.Document doc in Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager)
+            if (openCopy != null)
             {
-                // Matches by full path, ignoring case, so the temp copy is found whatever case
-                // AutoCAD reports for the document name.
-                if (string.Equals(doc.Name, normalizedPath, StringComparison.OrdinalIgnoreCase))
-                {
-                    alreadyOpen = true;
-                    Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument = doc;
-                    break;
-                }
+                Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument = openCopy;
             }
-
-            if (!alreadyOpen)
+            else
             {
                 try
                 {

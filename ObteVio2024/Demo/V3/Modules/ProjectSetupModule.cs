@@ -115,15 +115,16 @@ The drawing is copied to a temp folder so you can edit freely without affecting 
                 // from an earlier run is overwritten because overwrite is true, unless it is open.
                 var tempFolder = Path.GetTempPath();
                 var destPath = Path.Combine(tempFolder, Path.GetFileName(sourcePath));
+                Document openCopy = null;
 
                 try
                 {
-                    bool copyIsOpen = false;
+                    // Names are compared without regard to case, as Windows paths are.
                     foreach (Document openDoc in Application.DocumentManager)
                     {
-                        if (string.Equals(openDoc.Name, destPath, StringComparison.OrdinalIgnoreCase)) copyIsOpen = true;
+                        if (openCopy == null && string.Equals(openDoc.Name, destPath, StringComparison.OrdinalIgnoreCase)) openCopy = openDoc;
                     }
-                    if (!copyIsOpen) File.Copy(sourcePath, destPath, true);
+                    if (openCopy == null) File.Copy(sourcePath, destPath, true);
                 }
                 catch (Exception ex)
                 {
@@ -135,20 +136,13 @@ The drawing is copied to a temp folder so you can edit freely without affecting 
                 }
 
                 // If the temp copy is already open, it is activated instead of being opened a
-                // second time. Names are compared without regard to case, as Windows paths are.
-                bool alreadyOpen = false;
-                foreach (Document doc in Application.DocumentManager)
+                // second time.
+                if (openCopy != null)
                 {
-                    if (string.Equals(doc.Name, destPath, StringComparison.OrdinalIgnoreCase))
-                    {
-                        alreadyOpen = true;
-                        Application.DocumentManager.MdiActiveDocument = doc;
-                        break;
-                    }
+                    Application.DocumentManager.MdiActiveDocument = openCopy;
                 }
-
                 // Opened read-write (false); a null document leaves the active document as it was.
-                if (!alreadyOpen)
+                else
                 {
                     try
                     {
