@@ -134,19 +134,9 @@ namespace ObteVio
                         continue;
                     }
                     var handle = new Handle(hVal);
-                    // With createIfNotFound false, handles absent from this database raise an
-                    // unknown-handle error, which is treated as a null id and counted as missed
-                    // rather than created. Erased objects are counted as missed too.
-                    ObjectId id;
-                    try
-                    {
-                        id = db.GetObjectId(false, handle, 0);
-                    }
-                    catch (Autodesk.AutoCAD.Runtime.Exception ex) when (ex.ErrorStatus == ErrorStatus.UnknownHandle)
-                    {
-                        id = ObjectId.Null;
-                    }
-                    if (id.IsNull || !id.IsValid || id.IsErased)
+                    // Handles absent from this database are counted as missed rather than
+                    // created. Erased objects are counted as missed too.
+                    if (!db.TryGetObjectId(handle, out ObjectId id) || id.IsNull || !id.IsValid || id.IsErased)
                     {
                         missed++;
                         continue;
