@@ -817,33 +817,22 @@ namespace ObteVio.Palette.Steps
                 // a solve has no effect here.
                 if (!string.Equals(ea.GlobalCommandName, "Solve", StringComparison.OrdinalIgnoreCase))
                     return;
-                // All three handlers are removed together whichever one fires, so each Solve click
-                // gets exactly one refresh. CommandFailed shares the cancel handler, so it is
-                // removed through the same delegate.
+                // The handler is removed from all three events whichever one fires, so each Solve
+                // click gets exactly one refresh.
                 doc.CommandEnded   -= OnCmdEnded;
-                doc.CommandCancelled -= OnCmdCancelled;
-                doc.CommandFailed    -= OnCmdCancelled;
+                doc.CommandCancelled -= OnCmdEnded;
+                doc.CommandFailed    -= OnCmdEnded;
+                // Ended, cancelled and failed runs all release the lock and repaint on the same
+                // idle-or-fallback gate, since a cancelled or failed Solve still wrote whatever
+                // it left behind.
                 try { UnlockActionButtons(); } catch { }
                 // The 750 ms RefreshFallbackMs bounds the wait when the UI never reports idle.
                 refreshDispatch = PaletteUiDispatch.RunOnceWhenIdleOrPumped(
                     () => RunDeferredRefresh(), RefreshFallbackMs, null);
             }
-            void OnCmdCancelled(object s, Autodesk.AutoCAD.ApplicationServices.CommandEventArgs ea)
-            {
-                if (!string.Equals(ea.GlobalCommandName, "Solve", StringComparison.OrdinalIgnoreCase))
-                    return;
-                doc.CommandEnded   -= OnCmdEnded;
-                doc.CommandCancelled -= OnCmdCancelled;
-                doc.CommandFailed    -= OnCmdCancelled;
-                // Cancelled/failed runs still wrote whatever Solve left behind;
-                // release the lock and repaint on the same idle-or-fallback gate.
-                try { UnlockActionButtons(); } catch { }
-                refreshDispatch = PaletteUiDispatch.RunOnceWhenIdleOrPumped(
-                    () => RunDeferredRefresh(), RefreshFallbackMs, null);
-            }
             doc.CommandEnded   += OnCmdEnded;
-            doc.CommandCancelled += OnCmdCancelled;
-            doc.CommandFailed    += OnCmdCancelled;
+            doc.CommandCancelled += OnCmdEnded;
+            doc.CommandFailed    += OnCmdEnded;
         }
 
         private void BuildDemoCliffBanner(FlowLayoutPanel parent)
