@@ -109,9 +109,10 @@ namespace ObteVio.Palette.TutorialForms
             _content.Controls.Add(_thermalSection);
 
             // The toggle is added after the content panel; WinForms paints later-added controls
-            // underneath, so Relayout brings the toggle to the front where the two overlap.
+            // underneath, so the toggle is brought to the front where the two overlap.
             Controls.Add(_content);
             Controls.Add(_collapseToggle);
+            _collapseToggle.BringToFront();
 
             // Resize drives Relayout so docking or height changes keep the toggle and content
             // sized.
@@ -124,7 +125,6 @@ namespace ObteVio.Palette.TutorialForms
             // The toggle is re-anchored to the right edge on every layout, so it stays reachable
             // at both 320 and 32 px.
             _collapseToggle.Location = new Point(Width - 28, 4);
-            _collapseToggle.BringToFront();
             // Width - 16 and Height - 16 give the content panel a margin inside the strip; at 32
             // px this is tiny, which is fine because the panel is hidden then.
             _content.Size = new Size(Width - 16, Height - 16);
