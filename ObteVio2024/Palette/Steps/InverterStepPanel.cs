@@ -1391,7 +1391,6 @@ namespace ObteVio.Palette.Steps
             // Placing a single inverter does nothing in demo mode.
             if (PaletteController.Instance?.State?.DemoMode ?? false) return;
 
-            LockActionButtons();
             StartPlaceOneSequence();
         }
 
@@ -1403,6 +1402,8 @@ namespace ObteVio.Palette.Steps
         /// </summary>
         private void StartPlaceOneSequence()
         {
+            // Each placement, the first and every re-armed one, runs with the buttons locked.
+            LockActionButtons();
             // This flag tells the AddInverter command to place the block as a central (L2)
             // collector. It is set before the command is sent so the command sees it.
             if (_useL2)
@@ -1416,10 +1417,7 @@ namespace ObteVio.Palette.Steps
                     // The _l2Count checked here is the value Activate just refreshed, because
                     // onRefreshed runs after Activate.
                     if (target > 0 && _l2Count < target)
-                    {
-                        LockActionButtons();
                         StartPlaceOneSequence();
-                    }
                 }
             });
             SendCommand("AddInverter");
