@@ -80,9 +80,6 @@ namespace ObteVio.CombinerPlacement
             for (int i = 0; i < active.Count; i++)
             {
                 var cluster = active[i];
-                double theta = axis;
-                double ncs = Math.Cos(theta);
-                double nsn = Math.Sin(theta);
                 clusters.Add(new TrackerRowInputXY
                 {
                     Handle = "physical-row-" + i.ToString(
@@ -90,8 +87,8 @@ namespace ObteVio.CombinerPlacement
                         + " (" + cluster.Items.Count.ToString(
                             System.Globalization.CultureInfo.InvariantCulture)
                         + " trackers)",
-                    AxisStart = PointFromFrame(cluster.MinU, cluster.CenterT, ncs, nsn),
-                    AxisEnd = PointFromFrame(cluster.MaxU, cluster.CenterT, ncs, nsn),
+                    AxisStart = PointFromFrame(cluster.MinU, cluster.CenterT, cs, sn),
+                    AxisEnd = PointFromFrame(cluster.MaxU, cluster.CenterT, cs, sn),
                     ChordWidth = ResolveClusterChordWidth(cluster),
                     RackSegments = cluster.RackSegments
                 });
