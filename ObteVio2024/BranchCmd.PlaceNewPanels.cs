@@ -453,9 +453,8 @@ namespace ObteVio
             allPanels.AddRange(newPanels);
 
             // Update grouping metadata
-            var keptEntries = pgdata.panelGroupJson.PanelHandlesList.Where(h => h.Contains(":")).ToList();
-            pgdata.panelGroupJson.PanelHandlesList.Clear();
-            pgdata.panelGroupJson.PanelHandlesList.AddRange(keptEntries);
+            // Colon entries stay at the head of the list; the panel handles are rebuilt after them.
+            pgdata.panelGroupJson.PanelHandlesList.RemoveAll(h => !h.Contains(":"));
             foreach (var panel in allPanels)
                 pgdata.panelGroupJson.PanelHandlesList.Add(panel.mHandle.ToUpper());
             pgdata.panelGroupJson.AddedPanelHandlesList.Clear();
