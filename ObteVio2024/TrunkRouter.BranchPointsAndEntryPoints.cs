@@ -190,9 +190,7 @@ namespace ObteVio
                 int n = boundary.Count;
                 // Twice the signed area; a clockwise outline (negative) passes its neighbours in
                 // reverse, so the bisector below still points outward.
-                double signedArea = 0.0;
-                for (int k = 0; k < n; k++)
-                    signedArea += boundary[k].X * boundary[(k + 1) % n].Y - boundary[(k + 1) % n].X * boundary[k].Y;
+                double signedArea = TwiceSignedArea(boundary);
 
                 for (int i = 0; i < n; i++)
                 {

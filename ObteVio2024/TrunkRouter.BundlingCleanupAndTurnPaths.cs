@@ -186,6 +186,19 @@ namespace ObteVio
             return true;
         }
 
+        /// <summary>
+        /// Twice the signed area of a closed outline: positive when counter-clockwise, negative
+        /// when clockwise.
+        /// </summary>
+        private static double TwiceSignedArea(IReadOnlyList<Autodesk.AutoCAD.Geometry.Point2d> outline)
+        {
+            int n = outline.Count;
+            double signedArea = 0.0;
+            for (int k = 0; k < n; k++)
+                signedArea += outline[k].X * outline[(k + 1) % n].Y - outline[(k + 1) % n].X * outline[k].Y;
+            return signedArea;
+        }
+
         private IEnumerable<IReadOnlyList<Autodesk.AutoCAD.Geometry.Point2d>> EnumerateRoutingBoundaryVertices()
         {
             // Panel groups are listed first and obstacles after, and both are treated alike as
@@ -484,13 +497,7 @@ namespace ObteVio
             foreach (var groupBoundary in mPanelGroupBoundaries)
             {
                 int n = groupBoundary.Count;
-                double signedArea = 0.0;
-                for (int k = 0; k < n; k++)
-                {
-                    var a = groupBoundary[k];
-                    var b = groupBoundary[(k + 1) % n];
-                    signedArea += a.X * b.Y - b.X * a.Y;
-                }
+                double signedArea = TwiceSignedArea(groupBoundary);
                 for (int i = 0; i < n; i++)
                 {
                     var v = groupBoundary[i];
