@@ -655,8 +655,8 @@ namespace ObteVio
 
             // STEP 2.2.2: Generate Hanan grid candidates
             // Candidates are in LOCAL space, so blocked-region tests map them back to world.
-            mHananLocalFrame = useRotatedCoordinates ? (center, angle) : ((Point2d, double)?)null;
-            var hananCandidates = BuildHananGrid(terminals);
+            var localFrame = useRotatedCoordinates ? (center, angle) : ((Point2d, double)?)null;
+            var hananCandidates = BuildHananGrid(terminals, localFrame);
             LogMaster($"Hanan grid candidates: {hananCandidates.Count}\n");
 
             // STEP 2.2.3: Make a working copy - 1-Steiner will ADD points to this list
@@ -665,8 +665,7 @@ namespace ObteVio
 
             // STEP 2.2.4: Apply 1-Steiner improvement
             // Function adds Steiner points to workingPoints and returns the same list
-            workingPoints = Improve1Steiner(workingPoints, hananCandidates, maxIterations: 3);
-            mHananLocalFrame = null;
+            workingPoints = Improve1Steiner(workingPoints, hananCandidates, maxIterations: 3, localFrame);
             int steinerPointsAdded = workingPoints.Count - originalTerminalCount;
 
             // STEP 2.2.5: Compute final MST on terminals + Steiner points
@@ -753,8 +752,10 @@ namespace ObteVio
         /// BUILDING BLOCK 1: Generate Hanan Grid candidates.
         /// Hanan grid points are at intersections of horizontal and vertical lines through terminals.
         /// This dramatically reduces the search space for optimal Steiner points.
+        /// When localFrame is set, the terminals are in that rotated local frame and candidates
+        /// are mapped to world space before blocked-region tests.
         /// </summary>
-        private List<Point2d> BuildHananGrid(List<Point2d> terminals)
+        private List<Point2d> BuildHananGrid(List<Point2d> terminals, (Point2d Center, double Angle)? localFrame = null)
         {
             // Collect all unique X and Y coordinates from terminals
             HashSet<double> uniqueX = new HashSet<double>();
@@ -795,11 +796,10 @@ namespace ObteVio
                 {
                     long y = (long)key2;
                     Point2d candidatePt = new Point2d(key, key2);
-                    Point2d worldCandidatePt = mHananLocalFrame.HasValue
-                        ? LocalToWorld(candidatePt, mHananLocalFrame.Value.Center, mHananLocalFrame.Value.Angle)
-                        : candidatePt;
                     if (!terminalHashSet.Contains(PackXY(x, y)) &&
-                        !IsInsideAnyBlockedRoutingRegion(worldCandidatePt))
+                        !IsInsideAnyBlockedRoutingRegion(localFrame.HasValue
+                            ? LocalToWorld(candidatePt, localFrame.Value.Center, localFrame.Value.Angle)
+                            : candidatePt))
                     {
                         filteredCandidates.Add(new Point2d(key, key2));
                     }
@@ -814,12 +814,6 @@ namespace ObteVio
         /// cleanly, but X beyond the 32-bit range would collide.
         /// </summary>
         private static long PackXY(long x, long y) => (x << 32) ^ (y & 0xFFFFFFFFL);
-
-        /// <summary>
-        /// When set, Hanan grid terminals are in this rotated local frame and candidates are
-        /// mapped to world space before blocked-region tests.
-        /// </summary>
-        private (Point2d Center, double Angle)? mHananLocalFrame;
 
         /// <summary>
         /// Computes a Minimum Spanning Tree using Prim's algorithm.
@@ -884,7 +878,8 @@ namespace ObteVio
         private List<Point2d> Improve1Steiner(
             List<Point2d> terminals,
             List<Point2d> hananCandidates,
-            int maxIterations)
+            int maxIterations,
+            (Point2d Center, double Angle)? localFrame = null)
         {
             List<Point2d> currentPoints = new List<Point2d>(terminals);
 
@@ -940,7 +935,7 @@ namespace ObteVio
                     currentPoints.Add(bestSteinerPoint);
 
                     // Regenerate Hanan grid with new point (for next iteration)
-                    hananCandidates = BuildHananGrid(currentPoints);
+                    hananCandidates = BuildHananGrid(currentPoints, localFrame);
 
                     LogMaster($"  1-Steiner iter {iter + 1}: added ({bestSteinerPoint.X:F0},{bestSteinerPoint.Y:F0}), " +
                             $"MST {currentLength / 12.0:F1}ft -> {bestImprovement / 12.0:F1}ft\n");
