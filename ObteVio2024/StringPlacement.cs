@@ -1341,16 +1341,7 @@ namespace ObteVio
                 mAddedObjectIdList.Add(bor.Id);
                 // string end
                 // Get the row angle (in radians)
-                double rowAngle = mMatrixGen.mRowAngle;
-
-                // Folds the row angle so the tag never reads upside down. For example, 3π/4
-                // becomes −π/4, and an angle near 2π becomes 0.
-                if (rowAngle.vClose(2 * Math.PI, 0.001))
-                    rowAngle = 0; // Normalize to 0 radians if the angle is effectively a full turn
-                else if (rowAngle > 3 * Math.PI / 2)
-                    rowAngle -= 2 * Math.PI;
-                else if (rowAngle > Math.PI / 2)
-                    rowAngle -= Math.PI;
+                double rowAngle = ReadableRowAngle(mMatrixGen.mRowAngle);
 
                 // Check if using AlongSegment label placement
                 bool useAlongSegment = Settings.Default.LabelPlacement == "AlongSegment";
@@ -2064,13 +2055,7 @@ namespace ObteVio
             tr.AddNewlyCreatedDBObject(endBor, true);
             endBlockHandle = endBor.Handle.ToString();
 
-            double rowAngle = mMatrixGen?.mRowAngle ?? 0;
-            if (rowAngle.vClose(2 * Math.PI, 0.001))
-                rowAngle = 0;
-            else if (rowAngle > 3 * Math.PI / 2)
-                rowAngle -= 2 * Math.PI;
-            else if (rowAngle > Math.PI / 2)
-                rowAngle -= Math.PI;
+            double rowAngle = ReadableRowAngle(mMatrixGen?.mRowAngle ?? 0);
 
             var mText = new MText();
             mText.SetDatabaseDefaults();
@@ -2289,6 +2274,21 @@ namespace ObteVio
                 Autodesk.AutoCAD.Colors.Color.FromColorIndex(
                     Autodesk.AutoCAD.Colors.ColorMethod.ByAci,
                     (short)value));
+        }
+
+        /// <summary>
+        /// Folds a row angle so the tag never reads upside down. For example, 3π/4 becomes −π/4,
+        /// and an angle near 2π becomes 0.
+        /// </summary>
+        private static double ReadableRowAngle(double rowAngle)
+        {
+            if (rowAngle.vClose(2 * Math.PI, 0.001))
+                return 0; // Normalize to 0 radians if the angle is effectively a full turn
+            if (rowAngle > 3 * Math.PI / 2)
+                return rowAngle - 2 * Math.PI;
+            if (rowAngle > Math.PI / 2)
+                return rowAngle - Math.PI;
+            return rowAngle;
         }
     }
 }
