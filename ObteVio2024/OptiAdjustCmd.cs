@@ -149,22 +149,8 @@ namespace ObteVio
                         if (pl == null || pl.LayerId != trunkLayerId)
                             continue;
 
-                        // Only intermediate vertices qualify, so endpoints never move. The
-                        // nearest vertex within 100 ft is taken, at most one per polyline.
-                        int bestIdx = -1;
-                        double bestDist = 100.0;
-                        for (int i = 1; i < pl.NumberOfVertices - 1; i++) // Skip first and last (start/end points)
-                        {
-                            Point2d v = pl.GetPoint2dAt(i);
-                            double dist = clickPt.GetDistanceTo(v);
-                            // This 100 ft radius is wider than PICK_TOLERANCE. Candidates are
-                            // narrowed below to those at the selected vertex position.
-                            if (dist < bestDist)
-                            {
-                                bestDist = dist;
-                                bestIdx = i;
-                            }
-                        }
+                        // Only intermediate vertices qualify, so endpoints never move.
+                        int bestIdx = NearestInteriorVertex(pl, clickPt);
                         if (bestIdx >= 0)
                             sharedVertices.Add((objId, bestIdx, pl.GetPoint2dAt(bestIdx))); // One vertex per polyline
                     }
@@ -362,18 +348,7 @@ namespace ObteVio
                             if (pl.NumberOfVertices <= 2)
                                 continue; // Can't delete if only 2 vertices
 
-                            int bestIdx = -1;
-                            double bestDist = 100.0;
-                            for (int i = 1; i < pl.NumberOfVertices - 1; i++) // Skip first and last
-                            {
-                                Point2d v = pl.GetPoint2dAt(i);
-                                double dist = clickPt.GetDistanceTo(v);
-                                if (dist < bestDist)
-                                {
-                                    bestDist = dist;
-                                    bestIdx = i;
-                                }
-                            }
+                            int bestIdx = NearestInteriorVertex(pl, clickPt);
                             if (bestIdx >= 0)
                                 verticesToDelete.Add((pl, bestIdx, pl.GetPoint2dAt(bestIdx))); // One vertex per polyline
                         }
@@ -442,6 +417,27 @@ namespace ObteVio
         /// <summary>
         /// Selects a segment by clicking.
         /// </summary>
+        /// <summary>
+        /// Index of the intermediate vertex nearest the click within 100 ft, or -1. The first and
+        /// last vertices are skipped, so endpoints never move. The 100 ft radius is wider than
+        /// PICK_TOLERANCE; callers narrow the candidates to those at the chosen vertex position.
+        /// </summary>
+        private static int NearestInteriorVertex(Polyline pl, Point2d clickPt)
+        {
+            int bestIdx = -1;
+            double bestDist = 100.0;
+            for (int i = 1; i < pl.NumberOfVertices - 1; i++)
+            {
+                double dist = clickPt.GetDistanceTo(pl.GetPoint2dAt(i));
+                if (dist < bestDist)
+                {
+                    bestDist = dist;
+                    bestIdx = i;
+                }
+            }
+            return bestIdx;
+        }
+
         private bool SelectSegment()
         {
             var pPtOptions = new PromptPointOptions("\nClick on trunk segment to select (ESC to exit): ");
