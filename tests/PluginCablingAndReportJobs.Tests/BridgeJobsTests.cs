@@ -9,7 +9,7 @@ using Xunit;
 
 namespace ObteVio.Tests
 {
-    /// <summary>Job J36 (ZALLETOR web palette): what the palette does with the page's messages, without WebView2.</summary>
+    /// <summary>ZALLETOR web palette: what the palette does with the page's messages, without WebView2.</summary>
     public class BridgeJobsTests
     {
         private static readonly Uri Origin = new Uri("https://app.fernvale-studio.example/");

@@ -11,13 +11,13 @@ using RPoint = ObteVio.Routing.Point2d;
 
 namespace ObteVio.Tests
 {
-    /// <summary>Jobs J25-J27 (homerun/feeder/trench routing, cabling studio, load-break disconnects) below the gate.</summary>
+    /// <summary>Homerun, feeder and trench routing, the cabling studio and load-break disconnects below the gate.</summary>
     public class CablingJobsTests
     {
         private static Inverter Device(int n, double x, double y, bool l2 = false) =>
             new Inverter { mNumber = n, mHandle = (l2 ? "B" : "A") + n, mInsertPt = new Autodesk.AutoCAD.Geometry.Point2d(x, y), IsL2 = l2 };
 
-        // J25 RouteL2Feeders: each combiner goes to its nearest inverter with room (at most ceil(3/2) = 2 each);
+        // RouteL2Feeders: each combiner goes to its nearest inverter with room (at most ceil(3/2) = 2 each);
         // the pairs are saved in the drawing and one LEAF feeder cable is drawn per pair.
         [Fact]
         public void RouteL2Feeders_AssignsNearestWithRoomAndDrawsFeeders()
@@ -32,7 +32,7 @@ namespace ObteVio.Tests
             Assert.Contains("3 feeder cable(s) routed", d.Log.ToString());
         }
 
-        // J25 Homeruns / HomerunsAuto: every string gets a start and an end homerun from its end points to its inverter;
+        // Homeruns / HomerunsAuto: every string gets a start and an end homerun from its end points to its inverter;
         // a second run replaces them.
         [Fact]
         public void Homeruns_RouteEachStringEndToItsInverter()
@@ -52,7 +52,7 @@ namespace ObteVio.Tests
                 homeruns.Select(p => new CableXData(p.GetXDataForApplication("LEAF")).mCircuit).OrderBy(c => c));
         }
 
-        // J25 string homeruns on document activation: each string gets its start and end homerun to its inverter, once.
+        // String homeruns on document activation: each string gets its start and end homerun to its inverter, once.
         [Fact]
         public void StringHomeruns_ActivationDrawsEachOnce()
         {
@@ -76,7 +76,7 @@ namespace ObteVio.Tests
             Assert.Equal(4, homeruns.Count);   // drawn once, not once more per inverter
         }
 
-        // J25 LEAFTRENCH / LEAFCABLETOTRAY: the grid router walks round a panel-group outline, scales its grid to the
+        // LEAFTRENCH / LEAFCABLETOTRAY: the grid router walks round a panel-group outline, scales its grid to the
         // drawing units and refuses a grid too fine; the tray's bend check refuses a cable of no diameter.
         [Fact]
         public void TrenchRouter_DetoursAroundObstacles()
@@ -97,7 +97,7 @@ namespace ObteVio.Tests
             Assert.False(BendRadiusValidator.IsValid(90, 0, BendRadiusStandard.Nec300_34_PowerLowVoltage));
         }
 
-        // J26 LEAFLITEPLACE / LEAFLITEFEEDERS: the studio's engine groups two columns of strings into combiners, row by
+        // LEAFLITEPLACE / LEAFLITEFEEDERS: the studio's engine groups two columns of strings into combiners, row by
         // row, for the one inverter; committing its feeders and rerouting them replaces the run instead of stacking it.
         [Fact]
         public void CablingStudio_PlacesCombinersAndReplacesFeeders()
@@ -131,7 +131,7 @@ namespace ObteVio.Tests
             Assert.Equal("environment: 0 strings, 1 inverters - Simulate to string.", Palette.CablingViewPaletteSet.ShowStudio(false));
         }
 
-        // J26 LEAFLITEPLACE: string ids need not be list positions (here they start at 1); each row-aware home run
+        // LEAFLITEPLACE: string ids need not be list positions (here they start at 1); each row-aware home run
         // starts at its own string's A terminal.
         [Fact]
         public void CablingStudio_HomerunsFollowStringIds()
@@ -151,7 +151,7 @@ namespace ObteVio.Tests
             Assert.All(res.HomerunPaths, h => Assert.Equal(res.StringATerminals[h.StringId], h.Points[0]));
         }
 
-        // J27 AddLBD / LEAFPLACELBD / LEAFLBDDIAG: 1.5 m down the picked direction (east when none); the LBD block
+        // AddLBD / LEAFPLACELBD / LEAFLBDDIAG: 1.5 m down the picked direction (east when none); the LBD block
         // is defined once and tagged with its parent feeder.
         [Fact]
         public void LoadBreakDisconnect_OffsetAndBlock()

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace ObteVio.Tests
 {
-    /// <summary>J7 (opening a customer drawing) and J35 LEAFOPTIMIZE on a drawing that has a file, below the gate.</summary>
+    /// <summary>Opening a customer drawing and LEAFOPTIMIZE on a drawing that has a file, below the gate.</summary>
     public class CustomerDrawingJobsTests
     {
         // A grouped layout saved to a file and opened again: the customer-drawing scan finds its panel group and names

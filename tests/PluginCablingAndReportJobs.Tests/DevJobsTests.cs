@@ -10,13 +10,13 @@ using Xunit;
 
 namespace ObteVio.Tests
 {
-    /// <summary>Jobs J38-J40 (diagnostics, automation sensors and smoke harnesses, parity probes) below the gate, and
-    /// what a user sees of J25-J40 in the host.</summary>
+    /// <summary>Diagnostics, automation sensors and smoke harnesses, and parity probes below the gate, and
+    /// what a user sees of the routing, report, studio and developer commands in the host.</summary>
     public class DevJobsTests
     {
-        // Every command of J25-J35 and J38-J40 typed after the loader started: the subscription gate vetoes each one,
-        // the ~160 *DEMO probes included. ZALLETOR is a studio command: its palette opens and, with no WebView2 here,
-        // offers the system browser instead.
+        // Every routing, cabling, shading, report and developer command typed after the loader started: the
+        // subscription gate vetoes each one, the ~160 *DEMO probes included. ZALLETOR is a studio command: its palette
+        // opens and, with no WebView2 here, offers the system browser instead.
         [Fact]
         public void Host_VetoesBranchCommandsAndOpensZalletor()
         {
@@ -44,7 +44,7 @@ namespace ObteVio.Tests
             finally { Directory.Delete(home, true); }
         }
 
-        // J38 LEAFSOLVERDEBUG + LEAFCOMBINERDUMP/DIAG: with the trace on, each solve writes numbered request/response files
+        // LEAFSOLVERDEBUG + LEAFCOMBINERDUMP/DIAG: with the trace on, each solve writes numbered request/response files
         // into a session folder; the combiner dump writes the problem (devices of the drawing) and the engine's answer; the
         // diagnosis classes each combiner against the panel groups and alleys.
         [Fact]
@@ -75,7 +75,7 @@ namespace ObteVio.Tests
             Assert.Contains("1 outside detected alleys", d.Log.ToString());
         }
 
-        // J39 LEAFSMOKE*: each dialog the smoke commands open builds and closes through AutoCAD's modal dialog
+        // LEAFSMOKE*: each dialog the smoke commands open builds and closes through AutoCAD's modal dialog
         // (StringHomeRunOptionsForm reads its icon from form resources this snapshot does not hold).
         [Fact]
         public void SmokeForms_OpenAndCancel()
@@ -113,7 +113,7 @@ namespace ObteVio.Tests
             }
         }
 
-        // J40 parity probes, one representative per group: the value each probe writes to its JSON file.
+        // Parity probes, one representative per group: the value each probe writes to its JSON file.
         [Fact]
         public void Probes_NecCable_VoltageDrop()
         {

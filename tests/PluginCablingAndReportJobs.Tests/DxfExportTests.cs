@@ -8,7 +8,7 @@ using Xunit;
 
 namespace ObteVio.Tests
 {
-    /// <summary>Job J36 (ZALLETOR web palette) below the gate: the host bridge's export_dxf.</summary>
+    /// <summary>ZALLETOR web palette below the gate: the host bridge's export_dxf.</summary>
     public class DxfExportTests
     {
         // export_dxf hands the page the drawing as DXF bytes with their SHA-256.

@@ -13,8 +13,8 @@ using Xunit;
 
 namespace ObteVio.Tests
 {
-    /// <summary>Jobs J30-J35 (design-rule checks, cable export and schedules, summary and layout metrics, BOM and
-    /// piling, design profiles, drawing performance) below the gate.</summary>
+    /// <summary>Design-rule checks, cable export and schedules, summary and layout metrics, BOM and
+    /// piling, design profiles, drawing performance below the gate.</summary>
     public class ReportJobsTests
     {
         /// <summary>Two strings on inverter 1 (10 and 12 panels) with their start/end homeruns, as Homeruns leaves them.</summary>
@@ -29,7 +29,7 @@ namespace ObteVio.Tests
             return d;
         }
 
-        // J30 GUARDRAILS: the snapshot is read from the drawing (site temperature from its coordinates, each device
+        // GUARDRAILS: the snapshot is read from the drawing (site temperature from its coordinates, each device
         // once), the engine grades it and the report is exported as JSON.
         [Fact]
         public void Guardrails_CollectsSnapshotFromDrawingAndExports()
@@ -59,7 +59,7 @@ namespace ObteVio.Tests
             Assert.Equal(results.Count, json.Descendants().OfType<JProperty>().Count(p => p.Name == "ruleId" || p.Name == "RuleId"));
         }
 
-        // J31 CableExport + InsertSchedules: two string circuits (default "+string/inverter mppt" tags) with their
+        // CableExport + InsertSchedules: two string circuits (default "+string/inverter mppt" tags) with their
         // homeruns; every non-empty schedule is inserted as a table at the picked point, the strings by inverter and MPPT.
         [Fact]
         public void Schedules_CircuitsAndTablesFromCables()
@@ -79,7 +79,7 @@ namespace ObteVio.Tests
             Assert.Equal(new[] { "1 A 1 10", "1 B 2 12" }, Enumerable.Range(2, 2).Select(r => string.Join(" ", new[] { 0, 1, 2, 4 }.Select(c => strings.Cells[r, c].TextString))));
         }
 
-        // J31 InsertSchedules with optimizers at 2:1 (two modules per optimizer): the 22 modules of the two strings need 11.
+        // InsertSchedules with optimizers at 2:1 (two modules per optimizer): the 22 modules of the two strings need 11.
         [Fact]
         public void Schedules_OptimizerQuantityAtTwoModulesPerOptimizer()
         {
@@ -99,7 +99,7 @@ namespace ObteVio.Tests
             Assert.Equal("11", eq.Cells[quantity, 1].TextString);
         }
 
-        // J32 LEAFPROJECTSUMMARY + LEAFLAYOUTINFO: circuits read from the drawing into the summary workbook; layout metrics
+        // LEAFPROJECTSUMMARY + LEAFLAYOUTINFO: circuits read from the drawing into the summary workbook; layout metrics
         // over drawn tracker rows and the site boundary.
         [Fact]
         public void Summary_AndLayoutMetricsFromDrawing()
@@ -148,7 +148,7 @@ namespace ObteVio.Tests
             Assert.Equal("A1", Assert.Single(PvAreaStore.Load(site.Db)).SubAreaId);
         }
 
-        // J33 LEAFBOM + LEAFPILEBLOCKMAP: the BOM CSV of drawn rows; the tracker polylines form one pile source, and a
+        // LEAFBOM + LEAFPILEBLOCKMAP: the BOM CSV of drawn rows; the tracker polylines form one pile source, and a
         // mapping saved in the drawing is found again.
         [Fact]
         public void BomAndPileMapping_FromTrackerRows()
@@ -187,7 +187,7 @@ namespace ObteVio.Tests
             Assert.EndsWith(",m," + bom.TotalTubeLengthM.ToString("F2", System.Globalization.CultureInfo.InvariantCulture), tube);
         }
 
-        // J34 LeafProfile (+ LEAFSAMPLEBAKE, ReOpt): profiles made at the command line are saved in the drawing and read
+        // LeafProfile (+ LEAFSAMPLEBAKE, ReOpt): profiles made at the command line are saved in the drawing and read
         // back; ReOpt counts each string's panels once.
         [Fact]
         public void Profiles_CreateSwitchAndPersist()
@@ -207,7 +207,7 @@ namespace ObteVio.Tests
             Assert.Equal(8.8, ReoptProjectFacts.DcKw(22, 400), 9);
         }
 
-        // J34: a new profile freezes the active profile's layers; deleting a profile erases its entities in paper space too.
+        // A new profile freezes the active profile's layers; deleting a profile erases its entities in paper space too.
         [Fact]
         public void Profiles_NewFreezesActiveAndDeleteErasesPaperSpace()
         {
@@ -235,7 +235,7 @@ namespace ObteVio.Tests
             finally { DesignProfileManager.InvalidateCache(d.Db); }
         }
 
-        // J35 LEAFHEALTHCHECK, LEAFSTORAGEAUDIT, LEAFPERFPROFILE(CLEAR): the scan counts what the drawing holds; the
+        // LEAFHEALTHCHECK, LEAFSTORAGEAUDIT, LEAFPERFPROFILE(CLEAR): the scan counts what the drawing holds; the
         // profile lists measured commands until cleared.
         [Fact]
         public void Performance_HealthStorageAndProfile()
@@ -255,7 +255,7 @@ namespace ObteVio.Tests
             Assert.Contains("No profiled commands", PerformanceCommandProfiler.BuildReport());
         }
 
-        // J35 LEAFPERF: the command center opens on its Performance tab (its designer reads the form's resource set).
+        // LEAFPERF: the command center opens on its Performance tab (its designer reads the form's resource set).
         [Fact]
         public void Perf_OpensTheCommandCenter()
         {
@@ -266,7 +266,7 @@ namespace ObteVio.Tests
             Assert.Null(AcadStandIn.Session.ReadAnswer(""));
         }
 
-        // J35 LEAFPERF's command center, Settings tab: committing the Drawing group keeps the panel group and panel
+        // LEAFPERF's command center, Settings tab: committing the Drawing group keeps the panel group and panel
         // layers chosen there, not only the string layer.
         [Fact]
         public void CommandCenterSettings_DrawingGroupSavesEveryLayer()

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace ObteVio.Tests
 {
-    /// <summary>Jobs J28-J29 (shading scene, shading simulation) below the gate.</summary>
+    /// <summary>Shading scene and shading simulation below the gate.</summary>
     public class ShadingJobsTests
     {
         /// <summary>LEAFTRACK's north-south rows over a 30 m x 50 m site at the given pitch, drawn as LEAFTRACK draws them.</summary>
@@ -17,7 +17,7 @@ namespace ObteVio.Tests
             TrackerDrawer.DrawRows(db, TrackerRowGenerator.Generate(site, pitch, new TrackerModuleSpec(), 1.0, 0.0, null), new TrackerModuleSpec(), 1.0, 0.0, pitch, "LEAFTRACK");
         }
 
-        // J28 LEAFSHADINGOBJECT + LEAFSHADINGSHOWAT: a tree (canopy circle) and a station (rectangle) cast tails away
+        // LEAFSHADINGOBJECT + LEAFSHADINGSHOWAT: a tree (canopy circle) and a station (rectangle) cast tails away
         // from the sun, as long as height / tan(elevation), on the shadows layer.
         [Fact]
         public void ShowAt_DrawsShadowTailsAwayFromTheSun()
@@ -39,7 +39,7 @@ namespace ObteVio.Tests
             Assert.Equal(6, ShadeProjection.WipeLayer(d.Db, "LEAF-PVCASE-SHADOWS") + 1);
         }
 
-        // J28 LEAFSHADINGOBJECT: far east (Tokyo) at 23:00 UTC it is 8 am solar time, so the sun stands in the east.
+        // LEAFSHADINGOBJECT: far east (Tokyo) at 23:00 UTC it is 8 am solar time, so the sun stands in the east.
         [Fact]
         public void SunPosition_MorningFarEastIsInTheEast()
         {
@@ -48,7 +48,7 @@ namespace ObteVio.Tests
             Assert.InRange(sun.AzimuthDeg, 45, 135);
         }
 
-        // J29 LEAFSHADE: the 8760-hour clear-sky table over drawn tracker rows; inner rows lose more than the edge
+        // LEAFSHADE: the 8760-hour clear-sky table over drawn tracker rows; inner rows lose more than the edge
         // rows (shaded from one side only), closer rows lose more, and the CSV lists one line per row.
         [Fact]
         public void AnnualShade_RowsReadBackIntoTableAndCsv()

@@ -11,11 +11,11 @@ using Xunit;
 
 namespace ObteVio.Tests
 {
-    /// <summary>Shading scene and loss map, layout BOM, homerun routing branch and the cabling studio's commit (J25-J32)
+    /// <summary>Shading scene and loss map, layout BOM, homerun routing branch and the cabling studio's commit
     /// below the gate.</summary>
     public class SlipJobsTests
     {
-        // J28 LEAFSHADINGOBJECT: the fence polyline lands on its own layer, so the shading scene casts its shadow.
+        // LEAFSHADINGOBJECT: the fence polyline lands on its own layer, so the shading scene casts its shadow.
         [Fact]
         public void ShadingObjectFence_OnItsLayerCastsShadow()
         {
@@ -27,7 +27,7 @@ namespace ObteVio.Tests
             Assert.Equal(2, ShadeProjection.DropShadowTails(d.Db, 45, 180, 6, 2.5, 2, 200, "LEAF-PVCASE-SHADOWS", 1));
         }
 
-        // J29 LEAFSHADE: each row's yearly loss (%) is kept under the row's block handle, which is what
+        // LEAFSHADE: each row's yearly loss (%) is kept under the row's block handle, which is what
         // LEAFSHADELOSSMAP and LEAFCLEARSHADEHEATMAP read back.
         [Fact]
         public void Shade_StoresEachRowsLossUnderItsBlockHandle()
@@ -54,7 +54,7 @@ namespace ObteVio.Tests
                 }
         }
 
-        // J32 LEAFLAYOUTINFO: the BOM's single total row shows the modules placed, not frames x 48.
+        // LEAFLAYOUTINFO: the BOM's single total row shows the modules placed, not frames x 48.
         [Fact]
         public void LayoutInfoBom_TotalIsModulesPlaced()
         {
@@ -70,7 +70,7 @@ namespace ObteVio.Tests
             Assert.NotEqual(m.Frames * 48, m.Modules);
         }
 
-        // J25 Homeruns: a small job is asked Hub/Direct and gets trunks HomerunAdjust can edit; only a very large one
+        // Homeruns: a small job is asked Hub/Direct and gets trunks HomerunAdjust can edit; only a very large one
         // (the 1000-string threshold) takes the direct utility-scale branch.
         [Fact]
         public void Homeruns_DirectBranchOnlyForVeryLargeJobs()
@@ -107,7 +107,7 @@ namespace ObteVio.Tests
                 Enumerable.Range(0, trunk.NumberOfVertices).Select(trunk.GetPoint2dAt));
         }
 
-        // J26 LEAFCABLEVIEW Commit: the combiner blocks of an earlier run are all replaced although each erase takes
+        // LEAFCABLEVIEW Commit: the combiner blocks of an earlier run are all replaced although each erase takes
         // the combiner out of the list the erase walks (the document handler's reaction to the erase).
         [Fact]
         public void CablingStudioCommit_ErasesEveryWatchedCombiner()

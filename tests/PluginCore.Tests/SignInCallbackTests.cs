@@ -9,7 +9,7 @@ using Xunit;
 
 namespace ObteVio.Tests
 {
-    /// <summary>J4: LEAFLOGIN's loopback callback under Mono, with the code-pages provider App.Initialize registers.</summary>
+    /// <summary>LEAFLOGIN's loopback callback under Mono, with the code-pages provider App.Initialize registers.</summary>
     public class SignInCallbackTests
     {
         // The callback address is pinned by the code (http://localhost:8080/callback/): wait while

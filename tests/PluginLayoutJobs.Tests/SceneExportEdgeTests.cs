@@ -7,7 +7,7 @@ using Xunit;
 
 namespace ObteVio.Tests
 {
-    /// <summary>J11 LEAFEXPORTSCENE: the decimated ground keeps the grid's last row and column.</summary>
+    /// <summary>LEAFEXPORTSCENE: the decimated ground keeps the grid's last row and column.</summary>
     public class SceneExportEdgeTests
     {
         // A 10 x 10 grid over 0..200 m: the DAE (every 4th point) and the PVC (every 12th) ground both reach 200 m.

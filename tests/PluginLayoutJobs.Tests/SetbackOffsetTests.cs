@@ -8,7 +8,7 @@ using Xunit;
 
 namespace ObteVio.Tests
 {
-    /// <summary>Job J13 LEAFSETBACK below the gate: the inward ring it appends, or none when the setback is too large.</summary>
+    /// <summary>LEAFSETBACK below the gate: the inward ring it appends, or none when the setback is too large.</summary>
     public class SetbackOffsetTests
     {
         // An inward offset that collapses the boundary gives no ring (the "setback too large" branch), one that fits gives the inset ring.

@@ -11,7 +11,8 @@ using Xunit;
 
 namespace ObteVio.Tests
 {
-    /// <summary>J9 and J29 through the maps proxy's stand-in (stubs/MapsProxy) serving a surveyed LandXML TIN.</summary>
+    /// <summary>Site from map and shading simulation through the maps proxy's stand-in (stubs/MapsProxy) serving a
+    /// surveyed LandXML TIN.</summary>
     public class SiteFromMapProxyTests
     {
         // LEAFSITEFROMMAPFIT's import of a 100 m square centred 50 m east and north of the site location (the file's

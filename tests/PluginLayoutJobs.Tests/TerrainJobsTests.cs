@@ -15,7 +15,7 @@ using Xunit;
 
 namespace ObteVio.Tests
 {
-    /// <summary>Jobs J9-J12 (site and terrain import, terrain analysis, export, grading) below the gate.</summary>
+    /// <summary>Site and terrain import, terrain analysis, export and grading below the gate.</summary>
     public class TerrainJobsTests
     {
         /// <summary>A drawing whose LEAFTOPO grid (rows along Y from 0, cols along X from 0) holds z(x, y) metres.</summary>
@@ -36,7 +36,7 @@ namespace ObteVio.Tests
                     .Cast<ObjectId>().Where(id => !id.IsErased).Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<T>().ToList();
         }
 
-        // Each command of J9-J15 started from the loader: the subscription gate vetoes it before it prompts.
+        // Each site, terrain and layout command started from the loader: the subscription gate vetoes it before it prompts.
         [Fact]
         public void Host_VetoesEveryTerrainAndLayoutCommand()
         {
@@ -54,7 +54,7 @@ namespace ObteVio.Tests
             finally { Directory.Delete(home, true); }
         }
 
-        // J9 LEAFIMPORTLANDXML: survey points (northing easting z) resampled, stored as LEAFTOPO as the command does, and meshed.
+        // LEAFIMPORTLANDXML: survey points (northing easting z) resampled, stored as LEAFTOPO as the command does, and meshed.
         [Fact]
         public void LandXmlImport_StoresResampledSurveyAndMeshesIt()
         {
@@ -85,7 +85,7 @@ namespace ObteVio.Tests
             Assert.Empty(ModelSpace<Face>(db));
         }
 
-        // J9 LEAFSITEFROMMAP*: the map service is refused before any request while nobody is signed in.
+        // LEAFSITEFROMMAP*: the map service is refused before any request while nobody is signed in.
         [Fact]
         public void SiteFromMap_RefusesWithoutSignIn()
         {
@@ -98,7 +98,7 @@ namespace ObteVio.Tests
             Assert.Equal(5000, SiteFromMapAutomation.ResolveSpan("200000", double.NaN).SpanMeters);
         }
 
-        // J10 LEAFSURVEY / LEAFSLOPE / LEAFCROSS over one terrain: 2 % then 20 % grade along X.
+        // LEAFSURVEY / LEAFSLOPE / LEAFCROSS over one terrain: 2 % then 20 % grade along X.
         [Fact]
         public void TerrainAnalysis_SurveySlopeAndCrossSection()
         {
@@ -123,7 +123,7 @@ namespace ObteVio.Tests
             Assert.Equal(2, profile.Count(p => double.IsNaN(p.ElevationM)));
         }
 
-        // J10 LEAFCOLLISION: overlapping frame boxes are reported, frames that only touch are not.
+        // LEAFCOLLISION: overlapping frame boxes are reported, frames that only touch are not.
         [Fact]
         public void Collision_ReportsAreaOverlapsOnly()
         {
@@ -133,7 +133,7 @@ namespace ObteVio.Tests
             Assert.Equal((0, 1, 1.0, 2.0), (hit.FrameAIndex, hit.FrameBCol, hit.MinX, hit.MaxX));
         }
 
-        // J11 LEAFLANDXML / LEAFTERRAINCSV (feet drawing, metres out) read back by the LandXML importer, and LEAFKMLEXPORT's KML.
+        // LEAFLANDXML / LEAFTERRAINCSV (feet drawing, metres out) read back by the LandXML importer, and LEAFKMLEXPORT's KML.
         [Fact]
         public void TerrainExport_LandXmlCsvAndKmlRoundTrip()
         {
@@ -156,7 +156,7 @@ namespace ObteVio.Tests
             Assert.Throws<ArgumentException>(() => KmlBoundaryExporter.WriteKmlFromProjected(new[] { ("p", (IReadOnlyList<KmlProjectedPoint>)square) }, 90, 0, "x"));
         }
 
-        // J11 LEAFEXPORTSCENE: the stored arrays and the ground grid as a COLLADA scene whose highest ground point sits at -2 m.
+        // LEAFEXPORTSCENE: the stored arrays and the ground grid as a COLLADA scene whose highest ground point sits at -2 m.
         [Fact]
         public void ExportScene_WritesColladaGroundBelowZero()
         {
@@ -187,7 +187,7 @@ namespace ObteVio.Tests
             finally { File.Delete(path); }
         }
 
-        // J12 LEAFGRADE / LEAFGRADEMULTI on a 10 % grade: balance, cut = fill, clearance; LEAFGRADINGPAD's embankment toes.
+        // LEAFGRADE / LEAFGRADEMULTI on a 10 % grade: balance, cut = fill, clearance; LEAFGRADINGPAD's embankment toes.
         [Fact]
         public void Grading_BalancesPadsAndBuildsEmbankmentToes()
         {

@@ -16,7 +16,8 @@ namespace System.Runtime.CompilerServices { internal sealed class ModuleInitiali
 
 namespace ObteVio.Tests
 {
-    /// <summary>Jobs J1-J3 and J5-J8: what the host shows, then the plug-in's classes below the subscription gate.</summary>
+    /// <summary>Palette, demo, help, updates, privacy, customer drawings and settings: what the host shows, then the
+    /// plug-in's classes below the subscription gate.</summary>
     public partial class PluginSetupJobsTests
     {
         private static readonly string Home = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "home");
@@ -47,7 +48,7 @@ namespace ObteVio.Tests
             Assert.DoesNotContain("; error:", output);
         }
 
-        // ---- J1 workflow palette ----
+        // ---- workflow palette ----
 
         [Fact]
         public void Palette_switches_flows_into_their_steps_and_remembers_them()
@@ -85,7 +86,7 @@ namespace ObteVio.Tests
             Assert.Equal(want, PaletteController.DetectFlowForDocumentOpen(props, layers.Split(','), out _));
         }
 
-        // ---- J2 guided demo and sample project ----
+        // ---- guided demo and sample project ----
 
         [Fact]
         public void Demo_walks_its_track_and_resumes_from_the_saved_step()
@@ -114,7 +115,7 @@ namespace ObteVio.Tests
             Assert.False(DemoModeController.Instance.IsActive);
         }
 
-        // ---- J3 help: the command reference ----
+        // ---- help: the command reference ----
 
         [Fact]
         public void Command_reference_names_registered_commands()
@@ -130,7 +131,7 @@ namespace ObteVio.Tests
             }
         }
 
-        // ---- J5 updates ----
+        // ---- updates ----
 
         private const string Sha = "aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa";
 
@@ -160,7 +161,7 @@ namespace ObteVio.Tests
             Assert.Equal(error, why);
         }
 
-        // ---- J6 privacy ----
+        // ---- privacy ----
 
         [Fact]
         public void Telemetry_choice_names_the_stored_modes()
@@ -178,7 +179,7 @@ namespace ObteVio.Tests
         [InlineData("id a:1 http://x", "id a:1 http://x")]
         public void Telemetry_redacts_local_paths(string text, string want) => Assert.Equal(want, TelemetryPathRedactor.Redact(text));
 
-        // ---- J7 customer drawings ----
+        // ---- customer drawings ----
 
         [Fact]
         public void Customer_drawing_is_recognised_and_welcomed_once()
@@ -222,7 +223,7 @@ namespace ObteVio.Tests
             Assert.Equal((false, (short)1), (CustomerDwgStartupDialogPolicy.SuppressionEnabled, Autodesk.AutoCAD.ApplicationServices.Application.GetSystemVariable("PROXYNOTICE")));
         }
 
-        // ---- J8 project, hardware and unit settings ----
+        // ---- project, hardware and unit settings ----
 
         [Fact]
         public void Pan_module_and_branch_options_reach_the_settings()
@@ -250,7 +251,7 @@ namespace ObteVio.Tests
             Assert.Equal(2, Core.UnitSync.ToInsUnitsCode(LeafUnitSyncCommand.ToLengthUnit(Pvcase.LayoutGenerationSettingsStore.Load().Distance)));
         }
 
-        // J8 BranchOptions on fresh settings: OK saves, and a built-in preset's string tags pass its delimiter check.
+        // BranchOptions on fresh settings: OK saves, and a built-in preset's string tags pass its delimiter check.
         [Fact]
         public void Branch_options_save_on_ok_from_fresh_settings_with_a_built_in_preset()
         {

@@ -6,7 +6,7 @@ namespace ObteVio.Tests
 {
     public class CancelLoginStartTests
     {
-        // J4 LEAFCANCELLOGIN, which LEAFLOGIN's own "login already in progress" message names, runs at the start
+        // LEAFCANCELLOGIN, which LEAFLOGIN's own "login already in progress" message names, runs at the start
         // like the other sign-in commands instead of meeting the Branch gate.
         [Fact]
         public void CancelLogin_RunsAtTheStart()
