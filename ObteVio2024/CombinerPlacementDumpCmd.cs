@@ -822,7 +822,7 @@ namespace ObteVio
             // the vertex list is downsampled.
             if (CivilDrawingTraversal.IsLinearCivilEntity(ent) &&
                 CivilDrawingTraversal.TryReadLinearVertices3d(ent, tr, transform, false,
-                    out List<Point3d> vertices, out bool closed, out bool decimated))
+                    out List<Point3d> vertices, out bool closed, out bool hasSourceZ))
             {
                 return new
                 {
@@ -833,7 +833,7 @@ namespace ObteVio
                     entityType = ent.GetType().Name,
                     layer = ent.Layer,
                     closed = closed,
-                    decimated = decimated,
+                    decimated = hasSourceZ,
                     vertexCount = vertices.Count,
                     bounds = BoundsFromPoints(vertices),
                     vertices = ProjectPointList(vertices, MaxCadContextVerticesPerEntity)
@@ -1219,7 +1219,7 @@ namespace ObteVio
                             return;
 
                         if (!CivilDrawingTraversal.TryReadLinearVertices3d(ent, tr, transform, false,
-                                out List<Point3d> vertices, out bool closed, out bool decimated))
+                                out List<Point3d> vertices, out bool closed, out bool hasSourceZ))
                         {
                             return;
                         }
@@ -1231,7 +1231,7 @@ namespace ObteVio
                             entityType = ent.GetType().Name,
                             layer = ent.Layer,
                             closed = closed,
-                            decimated = decimated,
+                            decimated = hasSourceZ,
                             vertices = vertices.Select(p => (object)Point(p.X, p.Y, p.Z)).ToList()
                         });
                     });

@@ -73,7 +73,7 @@ namespace ObteVio
         public IReadOnlyList<ObteVio.CombinerPlacement.CombinerDrawnVdrop> LastCombinerDrawnVdrop { get; private set; } = new List<ObteVio.CombinerPlacement.CombinerDrawnVdrop>();
 
         // Once-per-run memo for the cable-sizing electricals and stored defaults; reset at the top of Run().
-        private (double Vmpp, double Isc, string Source, string ModuleId)? mCableSizingElectricals = null;
+        private (double Vmpp, double Isc, string VmpSource, string IscSource)? mCableSizingElectricals = null;
         private StoredDefaultsResult mStoredCableSizingDefaults = null;
         private bool mStoredCableSizingRefusalPrinted = false;
 
@@ -421,7 +421,7 @@ namespace ObteVio
         }
 
 
-        private (double Vmpp, double Isc, string Source, string ModuleId) ResolveCableSizingElectricals()
+        private (double Vmpp, double Isc, string VmpSource, string IscSource) ResolveCableSizingElectricals()
         {
             // The memo holds the first resolution for the rest of the run, so a module or Vmp
             // setting changed mid-run is not seen until Run() clears it.
@@ -472,9 +472,9 @@ namespace ObteVio
 
         private bool CableSizingRefused()
         {
-            // Sizing is refused against the module id resolved for this run, so both memos must be
+            // Sizing is refused against the Isc source resolved for this run, so both memos must be
             // current before the result means anything.
-            return CableSizingStoredDefaults.SizingRefused(ResolveCableSizingElectricals().ModuleId, ResolveStoredCableSizingDefaults());
+            return CableSizingStoredDefaults.SizingRefused(ResolveCableSizingElectricals().IscSource, ResolveStoredCableSizingDefaults());
         }
     }
 }

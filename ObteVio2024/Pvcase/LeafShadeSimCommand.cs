@@ -1406,9 +1406,9 @@ namespace ObteVio.Pvcase
                                 transform,
                                 false,
                                 out List<Point3d> rawVertices,
-                                out bool rawIsPolyline,
-                                out bool unreadableSingleSpan)
-                            || unreadableSingleSpan)
+                                out bool rawClosed,
+                                out bool hasSourceZ)
+                            || hasSourceZ)
                         {
                             return;
                         }
@@ -1422,7 +1422,7 @@ namespace ObteVio.Pvcase
                                 vertices.Add(v);
                         }
                         // A repeated closing vertex is dropped and marks the run as closed.
-                        bool isClosed = rawIsPolyline;
+                        bool isClosed = rawClosed;
                         if (vertices.Count > 1
                             && vertices[vertices.Count - 1].DistanceTo(vertices[0]) <= 1e-6)
                         {
