@@ -415,9 +415,6 @@ namespace ObteVio
         }
 
         /// <summary>
-        /// Selects a segment by clicking.
-        /// </summary>
-        /// <summary>
         /// Index of the intermediate vertex nearest the click within 100 ft, or -1. The first and
         /// last vertices are skipped, so endpoints never move. The 100 ft radius is wider than
         /// PICK_TOLERANCE; callers narrow the candidates to those at the chosen vertex position.
@@ -438,6 +435,9 @@ namespace ObteVio
             return bestIdx;
         }
 
+        /// <summary>
+        /// Selects a segment by clicking.
+        /// </summary>
         private bool SelectSegment()
         {
             var pPtOptions = new PromptPointOptions("\nClick on trunk segment to select (ESC to exit): ");

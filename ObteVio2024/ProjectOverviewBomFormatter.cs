@@ -86,26 +86,26 @@ namespace ObteVio
         private static string FormatAreaLine(LayoutMetricsAggregator.AreaMetric area)
         {
             string frames = FormatFrameTypes(area.FrameTypes);
-            string coverage = area.GcrRatio.HasValue
+            string gcr = area.GcrRatio.HasValue
                 ? area.GcrRatio.Value.ToString("0.###", CultureInfo.InvariantCulture)
                 : "--";
             return string.Format(
                 CultureInfo.InvariantCulture,
                 "{0}: {1} = {2} modules ({3:0.##} kWp, GCR {4})",
-                area.Name, frames, area.Modules, area.KwpTotal, coverage);
+                area.Name, frames, area.Modules, area.KwpTotal, gcr);
         }
 
         private static string FormatTotalLine(LayoutMetricsAggregator.LayoutMetrics metrics)
         {
             var total = BuildTotalAreaMetric(metrics);
             string frames = FormatFrameTypes(total.FrameTypes);
-            string coverage = total.GcrRatio.HasValue
+            string gcr = total.GcrRatio.HasValue
                 ? total.GcrRatio.Value.ToString("0.###", CultureInfo.InvariantCulture)
                 : "--";
             return string.Format(
                 CultureInfo.InvariantCulture,
                 "Total: {0} = {1} modules ({2:0.##} kWp, GCR {3})",
-                frames, total.Modules, total.KwpTotal, coverage);
+                frames, total.Modules, total.KwpTotal, gcr);
         }
 
         private static string FormatFrameTypes(IReadOnlyList<LayoutMetricsAggregator.FrameTypeMetric> frameTypes)

@@ -236,7 +236,7 @@ namespace ObteVio
             if (centerPts == null || centerPts.Count < 2)
                 throw new ArgumentException("Need at least 2 centre points.", "centerPts");
             int n = centerPts.Count;
-            var uTan = new (double tx, double ty)[n];
+            var offsetDir = new (double tx, double ty)[n];
             for (int i = 0; i < n; i++)
             {
                 double tx = 0.0, ty = 0.0;
@@ -278,12 +278,12 @@ namespace ObteVio
                 double tl = Math.Sqrt(tx * tx + ty * ty);
                 // If both normals cancel, for example on a 180° reversal, or every neighbour
                 // coincides, the vertex falls back to the +Y direction.
-                uTan[i] = tl > 1e-9 ? (tx / (tl * tl), ty / (tl * tl)) : (0.0, 1.0);
+                offsetDir[i] = tl > 1e-9 ? (tx / (tl * tl), ty / (tl * tl)) : (0.0, 1.0);
             }
             var offsetPts = new List<(double x, double y)>(n);
             for (int i = 0; i < n; i++)
-                offsetPts.Add((centerPts[i].x + uTan[i].tx * offsetDu,
-                               centerPts[i].y + uTan[i].ty * offsetDu));
+                offsetPts.Add((centerPts[i].x + offsetDir[i].tx * offsetDu,
+                               centerPts[i].y + offsetDir[i].ty * offsetDu));
             return offsetPts;
         }
 

@@ -723,9 +723,7 @@ namespace ObteVio
 
         /// <summary>
         /// Builds mStrings and mStringTags from mStringList, then buckets the tags into
-        /// mAlignedTagsDictionary by rotation (to within 0.001) and inverter number. Expects
-        /// mStringList to be non-empty because it reads element 0; both callers return early when
-        /// the count is below 1.
+        /// mAlignedTagsDictionary by rotation (to within 0.001) and inverter number.
         /// </summary>
         private void GroupInverterStrings()
         {
@@ -738,9 +736,9 @@ namespace ObteVio
                     int ignoredTagCount = 0;
                     // Every inverter whose number appears in mStringList has its string list
                     // cleared before the strings are added again.
-                    foreach (Inverter firstInverter in App.gInverterList.Where(i => mStringList.Any(c => c.mInverterNumber == i.mNumber)))
+                    foreach (Inverter inverter in App.gInverterList.Where(i => mStringList.Any(c => c.mInverterNumber == i.mNumber)))
                     {
-                        firstInverter.mStrings.Clear();
+                        inverter.mStrings.Clear();
                     }
                     foreach (Cable cable in mStringList)
                     {

@@ -801,7 +801,7 @@ namespace ObteVio
                             ? LocalToWorld(candidatePt, localFrame.Value.Center, localFrame.Value.Angle)
                             : candidatePt))
                     {
-                        filteredCandidates.Add(new Point2d(key, key2));
+                        filteredCandidates.Add(candidatePt);
                     }
                 }
             }

@@ -188,7 +188,7 @@ namespace ObteVio
             {
                 var lastTapOff = filteredTapOffs[filteredTapOffs.Count - 1];
                 // The other spine end is the tap-off farthest from the last one, so rows on both sides are spanned
-                var firstTapOff = filteredTapOffs.OrderByDescending(p => p.GetDistanceTo(lastTapOff)).First();
+                var farTapOff = filteredTapOffs.OrderByDescending(p => p.GetDistanceTo(lastTapOff)).First();
 
                 // STRATEGY: Find a diagonal that does NOT cross ANY panels
                 // The path may go in any direction as long as it's clear
@@ -201,18 +201,18 @@ namespace ObteVio
 
                     // A second tap-off is added only when it is more than 1.0 unit from the first,
                     // which keeps a single-row group to a two-point spine.
-                    if (filteredTapOffs.Count > 1 && firstTapOff.GetDistanceTo(lastTapOff) > 1.0)
+                    if (filteredTapOffs.Count > 1 && farTapOff.GetDistanceTo(lastTapOff) > 1.0)
                     {
-                        spinePath.Add(firstTapOff);
+                        spinePath.Add(farTapOff);
                     }
                 }
-                else if (!LineCrossesAnyPanelWithBuffer(entryPoint, firstTapOff, panelGroupIndex))
+                else if (!LineCrossesAnyPanelWithBuffer(entryPoint, farTapOff, panelGroupIndex))
                 {
                     // Diagonal to first tap-off is clear
-                    spinePath.Add(firstTapOff);
+                    spinePath.Add(farTapOff);
                     LogBranch("    DIAGONAL: Entry -> first tap-off (clear)\n");
 
-                    if (filteredTapOffs.Count > 1 && lastTapOff.GetDistanceTo(firstTapOff) > 1.0)
+                    if (filteredTapOffs.Count > 1 && lastTapOff.GetDistanceTo(farTapOff) > 1.0)
                     {
                         spinePath.Add(lastTapOff);
                     }
@@ -240,20 +240,20 @@ namespace ObteVio
                         {
                             spinePath.Add(perpEntry);
                             spinePath.Add(lastTapOff);
-                            if (filteredTapOffs.Count > 1 && firstTapOff.GetDistanceTo(lastTapOff) > 1.0)
+                            if (filteredTapOffs.Count > 1 && farTapOff.GetDistanceTo(lastTapOff) > 1.0)
                             {
-                                spinePath.Add(firstTapOff);
+                                spinePath.Add(farTapOff);
                             }
                             foundTranslated = true;
                             // Lengths are in inches, so dividing by 12 logs feet. The same applies
                             // to the other /12.0 conversions here.
                             LogBranch(string.Format("    TRANSLATED DIAGONAL: Entry + {0:F1}ft extension -> last tap-off\n", offset / 12.0));
                         }
-                        else if (!LineCrossesAnyPanelWithBuffer(perpEntry, firstTapOff, panelGroupIndex))
+                        else if (!LineCrossesAnyPanelWithBuffer(perpEntry, farTapOff, panelGroupIndex))
                         {
                             spinePath.Add(perpEntry);
-                            spinePath.Add(firstTapOff);
-                            if (filteredTapOffs.Count > 1 && lastTapOff.GetDistanceTo(firstTapOff) > 1.0)
+                            spinePath.Add(farTapOff);
+                            if (filteredTapOffs.Count > 1 && lastTapOff.GetDistanceTo(farTapOff) > 1.0)
                             {
                                 spinePath.Add(lastTapOff);
                             }
@@ -274,9 +274,9 @@ namespace ObteVio
                         {
                             spinePath.Add(cornerWorld);
                         }
-                        if (firstTapOff.GetDistanceTo(spinePath.Last()) > 1.0)
+                        if (farTapOff.GetDistanceTo(spinePath.Last()) > 1.0)
                         {
-                            spinePath.Add(firstTapOff);
+                            spinePath.Add(farTapOff);
                         }
                         if (filteredTapOffs.Count > 1 && lastTapOff.GetDistanceTo(spinePath.Last()) > 1.0)
                         {

@@ -548,7 +548,7 @@ namespace RalreLioOld
                         }
                         else if ((copyAry[y1, x2] == 0) && (copyAry[Common.ypos, x2] == 1))
                         {
-                            // This branch tests two rows below, as the branch at 790 does. Both
+                            // This branch tests two rows below, as the branch above does. Both
                             // branches move down when that test succeeds.
                             if ((copyAry[y2 + 1, Common.xpos] > 1))
                             {
