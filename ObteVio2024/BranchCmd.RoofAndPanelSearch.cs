@@ -163,8 +163,8 @@ namespace ObteVio
             // Roof candidates need extents that fully contain the array box. The comparison is
             // inclusive, so touching edges count. Keep-out candidates only need BoxHugsArray with
             // the module long side as the margin.
-            InverterRoofEdge.OutlineCandidates roofCandidates = new InverterRoofEdge.OutlineCandidates(64);
-            InverterRoofEdge.OutlineCandidates nonRoofKeepOuts = new InverterRoofEdge.OutlineCandidates(64);
+            InverterRoofEdge.OutlineCandidates roofCandidates = new InverterRoofEdge.OutlineCandidates(InverterRoofEdge.MaxOutlineCandidates);
+            InverterRoofEdge.OutlineCandidates nonRoofKeepOuts = new InverterRoofEdge.OutlineCandidates(InverterRoofEdge.MaxOutlineCandidates);
 
             BlockTable blockTable = (BlockTable)tr.GetObject(mDb.BlockTableId, OpenMode.ForRead);
             BlockTableRecord modelSpace = (BlockTableRecord)tr.GetObject(blockTable[BlockTableRecord.ModelSpace], OpenMode.ForRead);
@@ -214,12 +214,12 @@ namespace ObteVio
                     }
 
                     // Reserve a slot by extents area before the vertices are read.
-                    double specificArea = (e.MaxPoint.X - e.MinPoint.X)
+                    double boxArea = (e.MaxPoint.X - e.MinPoint.X)
                         * (e.MaxPoint.Y - e.MinPoint.Y);
-                    int roofOffset = target.Reserve(specificArea);
-                    // A negative offset means the collection declined the entry, and the polyline
+                    int slot = target.Reserve(boxArea);
+                    // A negative slot means the collection declined the entry, and the polyline
                     // is skipped before any vertices are read.
-                    if (roofOffset < 0)
+                    if (slot < 0)
                     {
                         continue;
                     }
@@ -345,11 +345,11 @@ namespace ObteVio
                     // The cleaned outline may be shorter than the raw vertices. Above 500 points
                     // it is dropped, and a null result means cleaning rejected it.
                     if (cleaned == null
-                        || cleaned.Count > 500)
+                        || cleaned.Count > InverterRoofEdge.MaxRoofVertices)
                     {
                         continue;
                     }
-                    target.Commit(roofOffset, cleaned, layerName, specificArea);
+                    target.Commit(slot, cleaned, layerName, boxArea);
                 }
                 catch (System.Exception)
                 {
@@ -471,7 +471,7 @@ namespace ObteVio
                     keepOutLayers.Add(entity.Layer);
                     // Collection stops at 2000 outlines. Later keep-outs in model space are
                     // ignored and are not counted as open or invalid.
-                    if (keepOuts.Count >= 2000)
+                    if (keepOuts.Count >= InverterPathwayKeepOuts.MaxOutlines)
                     {
                         break;
                     }
