@@ -30,7 +30,7 @@ namespace ObteVio
             var strings = GetStrings(false);
             if (strings.Count > 0)
             {
-                int orphans = 0;
+                int unmatchedOptimizers = 0;
                 bool anyDeleted = false;
                 using (Transaction tr = mDb.TransactionManager.StartTransaction())
                 {
@@ -83,7 +83,7 @@ namespace ObteVio
                         }
 
                         // Find and delete any optimizer symbols that were linked to the strings being deleted.
-                        int orphan = 0;
+                        int erasedOptimizers = 0;
                         // This pass runs after the loop above so that deletedPolylineHandles
                         // already holds every erased string polyline. Symbols are matched against
                         // the whole set in a single walk of model space.
@@ -121,14 +121,14 @@ namespace ObteVio
                                 // if it was erased earlier in this transaction.
                                 Entity erased = (Entity)tr.GetObject(id, OpenMode.ForWrite, false, true);
                                 erased.Erase();
-                                orphan++;
+                                erasedOptimizers++;
                             }
                             else
                             {
                                 // Counted even when the symbol belongs to a string that still
                                 // exists, so this is a count of unmatched objects and not of true
                                 // orphans.
-                                orphans++;
+                                unmatchedOptimizers++;
                             }
                         }
                         tr.Commit();
@@ -136,8 +136,8 @@ namespace ObteVio
                         // aborted and the orphan warning below is skipped.
                         anyDeleted = deletedPolylineHandles.Count > 0;
 
-                        if (orphan > 0)
-                            mWriter.WriteMessage($"\nErased {orphan} optimizer symbol(s) with those strings.");
+                        if (erasedOptimizers > 0)
+                            mWriter.WriteMessage($"\nErased {erasedOptimizers} optimizer symbol(s) with those strings.");
                     }
                     catch (System.Exception ex)
                     {
@@ -149,8 +149,8 @@ namespace ObteVio
 
                 // If strings were deleted, none remain, and objects on the Optimizers layer have no
                 // string link, warn rather than silently leave orphaned optimizers behind.
-                if (anyDeleted && orphans > 0 && ObteVio.Palette.Steps.PaletteDrawingCounts.CountStringPolylines(mDb) == 0)
-                    mWriter.WriteMessage($"\n{orphans} object(s) on the Optimizers layer have no string link and were left in place.");
+                if (anyDeleted && unmatchedOptimizers > 0 && ObteVio.Palette.Steps.PaletteDrawingCounts.CountStringPolylines(mDb) == 0)
+                    mWriter.WriteMessage($"\n{unmatchedOptimizers} object(s) on the Optimizers layer have no string link and were left in place.");
             }
         }
 
