@@ -213,7 +213,7 @@ namespace ObteVio
             }
 
             // Groups are summed by Handle, while targets above are keyed by Name. The fallback in
-            // line 204 covers any handle that has no target.
+            // the materialize loop above covers any handle that has no target.
             int beforeProx = groups.Sum(g => g.CurrentCount);
             int afterProx = groups.Sum(g => result.GroupTargets.TryGetValue(g.Handle, out int t) ? t : g.CurrentCount);
             // In this solve, drift is only reported as a diagnostic. Feasible stays true.
@@ -234,7 +234,7 @@ namespace ObteVio
         // to set the distance cutoff for receivers outside the island.
         private static double MedianPairwiseDist(List<AutoFillSimulator.SimGroup> members)
         {
-            // This gives a cutoff of 2000 at line 132, so a lone member can still reach fairly
+            // This gives a cross-island cutoff of 2000, so a lone member can still reach fairly
             // distant groups.
             if (members.Count < 2) return 1000.0; // sentinel for single-member islands.
             var dists = new List<double>();

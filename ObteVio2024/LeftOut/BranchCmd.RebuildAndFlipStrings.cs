@@ -230,7 +230,7 @@ namespace ObteVio
                     if (polyline != null)
                     {
                         // More than 501 vertices is rejected before reading. The same limit is
-                        // applied to the other polyline kinds and again at line 285.
+                        // applied to the other polyline kinds and again after the vertices are read.
                         if (polyline.NumberOfVertices > 501)
                         {
                             continue;
@@ -278,7 +278,7 @@ namespace ObteVio
                                 }
                                 Point3d p = polyline2d.VertexPosition(v);
                                 vertices.Add(new ValueTuple<double, double>(p.X, p.Y));
-                                // Reading stops one vertex past the limit. The check at line 285
+                                // Reading stops one vertex past the limit. The check after the vertex loops
                                 // then discards the outline rather than truncating it.
                                 if (vertices.Count > 501)
                                 {
