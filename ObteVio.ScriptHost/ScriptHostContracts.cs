@@ -13,7 +13,7 @@ using ObteVio.ScriptHost.Run;
 using ObteVio.ScriptHost.Security;
 
 namespace ObteVio.ScriptHost {
-    // Host-API contract (C7). Scripts reference ONLY these types plus the AutoCAD/BCL allowed
+    // Host-API contract. Scripts reference ONLY these types plus the AutoCAD/BCL allowed
     // surface; the host implements them around a real drawing transaction.
     public interface IToolContext {
         Document Doc { get; }
@@ -22,7 +22,7 @@ namespace ObteVio.ScriptHost {
         JObject Args { get; }
         IToolLog Log { get; }
         CancellationToken Cancel { get; }
-        // Capability-gated typed service (F4). Only capabilities the running host implements are
+        // Capability-gated typed service. Only capabilities the running host implements are
         // resolvable.
         T Service<T>();
     }

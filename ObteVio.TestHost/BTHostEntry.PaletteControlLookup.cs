@@ -123,7 +123,7 @@ namespace ObteVio.TestHost
         }
 
         // ===================================================================
-        // GUIDE GPS-INT: reflect into the plugin's PaletteController singleton
+        // Reflect into the plugin's PaletteController singleton
         // and pull out the live step index / step count / flow type. All
         // three are wrapped in TryCatch — if the plugin DLL isn't loaded
         // (e.g. running under bare AutoCAD without the Leaf plugin), we
@@ -270,7 +270,7 @@ namespace ObteVio.TestHost
             catch { return false; }
         }
 
-        // GUIDE PaletteClick: locate a button by its Control.Name across the
+        // Locate a button by its Control.Name across the
         // palette's UserControl tree (all step UCs are mounted simultaneously
         // in the SplashStep pattern; non-active steps are Visible=false but
         // Enabled=true, so we still reach them).
@@ -292,7 +292,7 @@ namespace ObteVio.TestHost
 
         /// <summary>
         /// Invokes Button's protected OnClick on the palette UI thread via
-        /// panel.BeginInvoke (GUIDE GPS-CLICK solution). We use reflection
+        /// panel.BeginInvoke. We use reflection
         /// instead of Button.PerformClick because OnClick fires the same event
         /// chain as a real user click.
         /// Fire-and-forget at the marshaling layer: success means dispatch

@@ -97,7 +97,7 @@ namespace ObteVio.ScriptHost.Catalog {
                 // tenant packages.
                 Discover(root, EnvelopeSource.Downloaded, revocations, found, bundled, scans, tenantRevocations);
             }
-            // F3: one runnable version per tool name — highest version wins. With multiple
+            // One runnable version per tool name — highest version wins. With multiple
             // signing keys (tenant keys joining first party) an older version under a second
             // registry namespace must not run alongside the newer one.
             foreach (var group in found.Where(e => e.Runnable).GroupBy(e => e.Name, StringComparer.Ordinal)) {
@@ -287,7 +287,7 @@ namespace ObteVio.ScriptHost.Catalog {
                     entry.PackageDigest, gen, compiled.Decision, false, null,
                     compiled.Diagnostics.FirstOrDefault(), 0L);
                 var runner = new ScriptRunner();
-                // F4: host services built per invocation under the same gate as DoIt.
+                // Host services are built per invocation under the same gate as the script's entry.
                 Func<JObject, System.Threading.CancellationToken, HostGate, ToolGlobals> servicesGlobals =
                     globals == null ? null : (bound, cancel, gate) => globals(bound, cancel, gate, capabilities);
                 return runner.Run(new RunRequest(name, entry.Version, entry.PackageDigest, gen, capabilities,

@@ -8,7 +8,7 @@ using ObteVio.ScriptHost.Run;
 using ObteVio.ScriptHost.Services;
 
 namespace ObteVio.ScriptHost.Catalog {
-    // F4: capability-gated typed services for scripts. files.read:<g> or files.write:<g> yields
+    // Capability-gated typed services for scripts. files.read:<g> or files.write:<g> yields
     // IToolFiles ONLY for an existing current drawing folder; net.http:<group> yields an
     // IToolHttp. A capability the running host cannot serve is simply absent from the services
     // map — the script fails at lookup, never by probing.
