@@ -100,9 +100,9 @@ namespace ObteVio
                     string dllPath=SafeFile(directory,"Contents/"+yearText+"/ObteVio"+yearText+".dll");
                     if(isTrustedLeafSigned==null||!isTrustedLeafSigned(dllPath))return Invalid("Untrusted Contoso Tools executable: Contents/"+yearText+"/ObteVio"+yearText+".dll");
                     if(mainFileVersion==null)return Invalid("MainDllVersionUnreadable");
-                    Version fileCached=mainFileVersion(dllPath);
-                    if(fileCached==null)return Invalid("MainDllVersionUnreadable");
-                    if(!fileCached.Equals(cached))return Invalid("MainDllVersionMismatch");
+                    Version fileVersion=mainFileVersion(dllPath);
+                    if(fileVersion==null)return Invalid("MainDllVersionUnreadable");
+                    if(!fileVersion.Equals(cached))return Invalid("MainDllVersionMismatch");
                     return new PayloadVerificationResult{Valid=true,Version=cached,Reason="cache hit"};
                 }
                 var result=Verify(generationDir,year,isTrustedLeafSigned,mainFileVersion);

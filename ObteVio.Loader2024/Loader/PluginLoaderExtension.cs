@@ -243,8 +243,8 @@ namespace ObteVio.Loader {
                         // example, a 262000-byte log keeps bytes 130928 onward, minus the partial
                         // first line.
                         if (output.Length + bytes.Length >= 262144) {
-                            const int replayRetainBytes = 131072;
-                            var keep = (int)Math.Min(output.Length, (long)replayRetainBytes);
+                            const int keptTailBytes = 131072;
+                            var keep = (int)Math.Min(output.Length, (long)keptTailBytes);
                             var buffer = new byte[keep];
                             output.Position = output.Length - keep;
                             var read = 0;
