@@ -236,7 +236,7 @@ namespace Autodesk.AutoCAD.Geometry
         public Vector3d Translation => new Vector3d(D[3], D[7], D[11]);
         public Matrix3d PreMultiplyBy(Matrix3d left) => left * this;
         public Matrix3d PostMultiplyBy(Matrix3d right) => this * right;
-        public double GetScale() { var x = ApplyVector(Vector3d.XAxis).Length; return x; }
+        public double GetScale() => ApplyVector(Vector3d.XAxis).Length;
         public bool IsEqualTo(Matrix3d o) { for (int i = 0; i < 16; i++) if (Math.Abs(D[i] - o.D[i]) > 1e-10) return false; return true; }
         public CoordinateSystem3d CoordinateSystem3d => new CoordinateSystem3d(Apply(Point3d.Origin), ApplyVector(Vector3d.XAxis), ApplyVector(Vector3d.YAxis));
         public static Matrix3d operator *(Matrix3d a, Matrix3d b)

@@ -1,7 +1,7 @@
 // Stand-in for AutoCAD's Database (AutoCAD is not rebuilt): its save and modify events, the table
 // style, Purge and linetype loading. Purge works out references from the objects in memory;
 // linetypes are read from a .lin file found on the support path. DxfOut writes a plain DXF
-// (DxfOut.cs); cloning between drawings is not modelled (drawing files are the stand-in's own,
+// (StandIn/DxfFile.cs); cloning between drawings is not modelled (drawing files are the stand-in's own,
 // StandIn/DrawingFile.cs).
 using System;
 using System.Collections.Generic;

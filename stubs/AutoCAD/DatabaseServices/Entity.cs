@@ -104,7 +104,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d Origin { get; set; }
         public string Comments { get; set; } = "";
         public string PathName { get; set; } = "";
-        public bool IsLayout => Name.StartsWith("*Model_Space", StringComparison.OrdinalIgnoreCase) || Name.StartsWith("*Paper_Space", StringComparison.OrdinalIgnoreCase);
+        public bool IsLayout => Name.StartsWith(ModelSpace, StringComparison.OrdinalIgnoreCase) || Name.StartsWith(PaperSpace, StringComparison.OrdinalIgnoreCase);
         public bool IsAnonymous => Name.StartsWith("*", StringComparison.Ordinal) && !IsLayout;
         public bool IsFromExternalReference { get; set; }
         public bool IsFromOverlayReference { get; set; }

@@ -56,7 +56,7 @@ namespace AcadStandIn
                     else if (control is TabPage tab) ((TabControl)tab.Parent).SelectedTab = tab;
                     break;
                 case "set": control.Text = arg; if (control is NumericUpDown nud && decimal.TryParse(arg, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var d)) nud.Value = d; break;
-                case "check": if (control is CheckBox c2) c2.Checked = arg.Equals("on", StringComparison.OrdinalIgnoreCase); else if (control is RadioButton r2) r2.Checked = true; break;
+                case "check": if (control is CheckBox checkBox) checkBox.Checked = arg.Equals("on", StringComparison.OrdinalIgnoreCase); else if (control is RadioButton radioButton) radioButton.Checked = true; break;
                 case "select":
                     if (control is ComboBox combo) { var i = combo.FindStringExact(arg); combo.SelectedIndex = i >= 0 ? i : int.TryParse(arg, out var n) ? n : -1; }
                     else if (control is ListBox list) { var i = list.FindStringExact(arg); list.SelectedIndex = i >= 0 ? i : int.TryParse(arg, out var n) ? n : -1; }
