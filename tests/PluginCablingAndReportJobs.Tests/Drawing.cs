@@ -23,7 +23,7 @@ namespace ObteVio.Tests
         [System.Runtime.CompilerServices.ModuleInitializer]
         internal static void Set()
         {
-            string home = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "pjd-" + System.Guid.NewGuid().ToString("N"))).FullName;
+            string home = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "cabling-" + System.Guid.NewGuid().ToString("N"))).FullName;
             foreach (var (k, v) in new[] { ("HOME", ""), ("XDG_DATA_HOME", "/data"), ("XDG_CONFIG_HOME", "/config") }) System.Environment.SetEnvironmentVariable(k, home + v);
         }
     }

@@ -22,7 +22,7 @@ namespace ObteVio.Tests
         [Fact]
         public void SiteFromMap_ImportsTheSurveyedTerrainImageAndWeather()
         {
-            string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "i14-" + Guid.NewGuid().ToString("N"))).FullName;
+            string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "sitefrommap-" + Guid.NewGuid().ToString("N"))).FullName;
             string xml = Path.Combine(dir, "site.xml");
             var nodes = new[] { (0, 0), (0, 100), (100, 100), (100, 0) };   // northing, easting
             File.WriteAllText(xml, "<LandXML xmlns='http://www.landxml.org/schema/LandXML-1.2'><Surfaces><Surface name='s'><Definition><Pnts>" +

@@ -44,7 +44,7 @@ namespace ObteVio.Tests
                 "LEAFSURVEY LEAFCROSS LEAFCIVIL LEAFSLOPE LEAFTRACKERSLOPEVIOLATIONS LEAFCLEARTRACKERSLOPEVIOLATIONS LEAFCOLLISION LEAFCOLLISIONRANGE " +
                 "LEAFLANDXML LEAFTERRAINCSV LEAFKMLEXPORT LEAFEXPORTSCENE LEAFGRADE LEAFGRADEMULTI LEAFGRADECLEARANCE LEAFGRADINGPAD " +
                 "LEAFSETBACK LEAFROAD LEAFDRAWROAD LEAFTUBE3D LEAFMODULE LEAFTRACK LEAFSAT LEAFSPACING LEAFOPTIMALSPACING LEAFCAPACITYITERATE").Split(' ');
-            var home = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "q2-" + Guid.NewGuid().ToString("N"))).FullName;
+            var home = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "terrain-host-" + Guid.NewGuid().ToString("N"))).FullName;
             try
             {
                 string output = Repo.RunHost(string.Join("\n", commands) + "\n", home, "ObteVio.Loader2024.dll");

@@ -16,7 +16,7 @@ namespace ObteVio.Tests
             return bmp;
         }
 
-        // S2 first-run wizard (and the demo panel's bar, the tools palette): sizes in device units under Mono.
+        // The first-run wizard (and the demo panel's bar, the tools palette): sizes in device units under Mono.
         [Fact]
         public void Wizard_dots_bar_and_tools_palette_are_laid_out_at_96_dpi_sizes()
         {
