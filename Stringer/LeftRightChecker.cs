@@ -8,16 +8,16 @@ namespace Stringer
         /// </summary>
         public static void leftRightChecker(int[,] copyAry, CommonValues cv)
         {
-            int eyPlus1 = cv.xpos - 1;
-            int wxMins1 = cv.xpos + 1;
-            if (copyAry[cv.ypos, eyPlus1] == 1)
+            int westX = cv.xpos - 1;
+            int eastX = cv.xpos + 1;
+            if (copyAry[cv.ypos, westX] == 1)
             {
-                cv.xpos = eyPlus1;
+                cv.xpos = westX;
                 cv.LRskip = 1;
             }
-            if (copyAry[cv.ypos, wxMins1] == 1)
+            if (copyAry[cv.ypos, eastX] == 1)
             {
-                cv.xpos = wxMins1;
+                cv.xpos = eastX;
                 cv.LRskip = 1;
             }
 
