@@ -7,33 +7,33 @@ namespace Stringer
     public class DiagChecker
     {
         public static void diagChecker(int[,] copyAry, CommonValues cv) {
-            int rypos = cv.xpos - 1;
-            int lypos = cv.xpos + 1;
-            int tippos = cv.ypos - 1;
-            int bipos = cv.ypos + 1;
+            int leftX = cv.xpos - 1;
+            int rightX = cv.xpos + 1;
+            int aboveY = cv.ypos - 1;
+            int belowY = cv.ypos + 1;
 
-            tippos = cv.ypos - 1;
-            bipos = cv.ypos + 1;
-            rypos = cv.xpos - 1;
-            lypos = cv.xpos + 1;
-            if (copyAry[tippos, rypos] == 1) {
-                cv.ypos = tippos;
-                cv.xpos = rypos;
+            aboveY = cv.ypos - 1;
+            belowY = cv.ypos + 1;
+            leftX = cv.xpos - 1;
+            rightX = cv.xpos + 1;
+            if (copyAry[aboveY, leftX] == 1) {
+                cv.ypos = aboveY;
+                cv.xpos = leftX;
             }
 
-            if (copyAry[tippos, lypos] == 1) {
-                cv.ypos = tippos;
-                cv.xpos = lypos;
+            if (copyAry[aboveY, rightX] == 1) {
+                cv.ypos = aboveY;
+                cv.xpos = rightX;
             }
 
-            if (copyAry[bipos, rypos] == 1) {
-                cv.ypos = bipos;
-                cv.xpos = rypos;
+            if (copyAry[belowY, leftX] == 1) {
+                cv.ypos = belowY;
+                cv.xpos = leftX;
             }
 
-            if (copyAry[bipos, lypos] == 1) {
-                cv.ypos = bipos;
-                cv.xpos = lypos;
+            if (copyAry[belowY, rightX] == 1) {
+                cv.ypos = belowY;
+                cv.xpos = rightX;
             }
         }
     }
