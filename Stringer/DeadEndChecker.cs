@@ -15,26 +15,24 @@ namespace Stringer
             int bandipcounter = 0;
             if (wheretonextskip == 1 || wheretonextskip == 2)
             {
-                // Here the names run against the axes: lypos and rypos are columns, while tippos
-                // and bipos are rows.
-                int lypos = cv.xpos - 1;
-                int rypos = cv.xpos + 1;
-                int tippos = cv.ypos - 1;
-                int bipos = cv.ypos + 1;
+                int leftX = cv.xpos - 1;
+                int rightX = cv.xpos + 1;
+                int aboveY = cv.ypos - 1;
+                int belowY = cv.ypos + 1;
                 // maxCode is zero only when a is a multiple of numPanels, for example a = 28 with
                 // numPanels = 14.
                 int maxCode = a % numPanels;
                 extremeCounter = 1;
-                if (copyAry[cv.ypos, rypos] == 1) {
+                if (copyAry[cv.ypos, rightX] == 1) {
                     return;
                 }
-                if (copyAry[cv.ypos, lypos] == 1) {
+                if (copyAry[cv.ypos, leftX] == 1) {
                     return;
                 }
-                if (copyAry[tippos, cv.xpos] == 1) {
+                if (copyAry[aboveY, cv.xpos] == 1) {
                     return;
                 }
-                if (copyAry[bipos, cv.xpos] == 1) {
+                if (copyAry[belowY, cv.xpos] == 1) {
                     return;
                 }
 
