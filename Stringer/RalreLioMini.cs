@@ -457,41 +457,39 @@ namespace Stringer
                             int x_old = cv.xpos;
 
                             // Sets the up, right, down, left holders
-                            int WxPlus1 = cv.xpos - 1;
-                            // The E, S and N names do not match the direction of each offset; only
-                            // the offsets -1 and +1 are used.
-                            int EyPlus1 = cv.xpos + 1;
-                            int SxMins1 = cv.ypos - 1;
-                            int NyMins1 = cv.ypos + 1;
-                            if (initAry2[cv.ypos, WxPlus1] == 1)
+                            int xMinus1 = cv.xpos - 1;
+                            int xPlus1 = cv.xpos + 1;
+                            int yMinus1 = cv.ypos - 1;
+                            int yPlus1 = cv.ypos + 1;
+                            if (initAry2[cv.ypos, xMinus1] == 1)
                             {
                                 westFree = 1;
                             }
-                            if (initAry2[cv.ypos, EyPlus1] == 1)
+                            if (initAry2[cv.ypos, xPlus1] == 1)
                             {
                                 eastFree = 1;
                             }
-                            if (initAry2[SxMins1, cv.xpos] == 1)
+                            if (initAry2[yMinus1, cv.xpos] == 1)
                             {
                                 southFree = 1;
                             }
-                            if (initAry2[NyMins1, cv.xpos] == 1)
+                            if (initAry2[yPlus1, cv.xpos] == 1)
                             {
                                 northFree = 1;
                             }
-                            if (initAry2[SxMins1, WxPlus1] == 1)
+                            if (initAry2[yMinus1, xMinus1] == 1)
                             {
                                 southWestFree = 1;
                             }
-                            if (initAry2[SxMins1, EyPlus1] == 1)
+                            if (initAry2[yMinus1, xPlus1] == 1)
                             {
                                 southEastFree = 1;
                             }
-                            if (initAry2[NyMins1, WxPlus1] == 1)
+                            if (initAry2[yPlus1, xMinus1] == 1)
                             {
                                 northWestFree = 1;
                             }
-                            if (initAry2[NyMins1, EyPlus1] == 1)
+                            if (initAry2[yPlus1, xPlus1] == 1)
                             {
                                 northEastFree = 1;
                             }
@@ -520,7 +518,7 @@ namespace Stringer
                             }
                             // No free cell in any of the eight neighbours: marked isolated, and
                             // wheretonextskip 2 keeps the later checkers from running.
-                            if ((nSE == 0) && (skipFlag == 0) && (initAry2[SxMins1, WxPlus1] != 1) && (initAry2[SxMins1, EyPlus1] != 1) && (initAry2[NyMins1, WxPlus1] != 1) && (initAry2[NyMins1, EyPlus1] != 1))
+                            if ((nSE == 0) && (skipFlag == 0) && (initAry2[yMinus1, xMinus1] != 1) && (initAry2[yMinus1, xPlus1] != 1) && (initAry2[yPlus1, xMinus1] != 1) && (initAry2[yPlus1, xPlus1] != 1))
                             {
                                 isolatedFlag = 1;
                                 cv.wheretonextskip = 2;
@@ -564,7 +562,7 @@ namespace Stringer
 
                             // If there is a free panel to the W or E, check the panels to the left and right
 
-                            if (initAry2[cv.ypos, WxPlus1] == 1 || initAry2[cv.ypos, EyPlus1] == 1)
+                            if (initAry2[cv.ypos, xMinus1] == 1 || initAry2[cv.ypos, xPlus1] == 1)
                             {
                                 if (skipFlag == 0 && cv.wheretonextskip != 1 && cv.wheretonextskip != 2)
                                 {
@@ -575,17 +573,17 @@ namespace Stringer
 
 
 
-                            int SyPlus1 = cv.ypos;
-                            // NyMins1 is ypos+1 here unless a checker moved ypos up, in which case
+                            int yAfterMove = cv.ypos;
+                            // yPlus1 is ypos+1 here unless a checker moved ypos up, in which case
                             // it is pulled back by one.
-                            if ((NyMins1 - SyPlus1) >= 2)
+                            if ((yPlus1 - yAfterMove) >= 2)
                             {
-                                NyMins1 = NyMins1 - 1;
+                                yPlus1 = yPlus1 - 1;
                             }
-                            bool noWestEast = initAry2[cv.ypos, WxPlus1] != 1 && initAry2[cv.ypos, EyPlus1] != 1;
-                            bool noSouthNorth = initAry2[SxMins1, cv.xpos] != 1 && initAry2[NyMins1, cv.xpos] != 1;
-                            bool noDiagonals = (initAry2[SxMins1, WxPlus1] != 1) && (initAry2[SxMins1, EyPlus1] != 1) && (initAry2[NyMins1, WxPlus1] != 1) && (initAry2[NyMins1, EyPlus1] != 1);
-                            bool roomBelow = cv.ypos == 1 || cv.ypos < cv.copySizeAry[0] - 1 && NyMins1 < (cv.copySizeAry[0] - 1) && (initAry2[NyMins1 + 1, cv.xpos] == 0);
+                            bool noWestEast = initAry2[cv.ypos, xMinus1] != 1 && initAry2[cv.ypos, xPlus1] != 1;
+                            bool noSouthNorth = initAry2[yMinus1, cv.xpos] != 1 && initAry2[yPlus1, cv.xpos] != 1;
+                            bool noDiagonals = (initAry2[yMinus1, xMinus1] != 1) && (initAry2[yMinus1, xPlus1] != 1) && (initAry2[yPlus1, xMinus1] != 1) && (initAry2[yPlus1, xPlus1] != 1);
+                            bool roomBelow = cv.ypos == 1 || cv.ypos < cv.copySizeAry[0] - 1 && yPlus1 < (cv.copySizeAry[0] - 1) && (initAry2[yPlus1 + 1, cv.xpos] == 0);
                             if (noWestEast && skipFlag == 0)
                             {
                                 if (roomBelow)
