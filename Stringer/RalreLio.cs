@@ -446,11 +446,11 @@ namespace Stringer
                     // just above.
                     cv.copyAry = Common.DeepCopy2D(ary1);
 
-                    int checkVal2 = 0;
+                    int lastEndX = 0;
                     int upDownVal2 = 0;
                     double sol2 = 0;
                     int[,] condAry = new int[cv.copyAry.GetLength(0), cv.copyAry.GetLength(1)];
-                    int tempCheck2 = 0;
+                    int lastEndY = 0;
 
                     // Loops through every piece of the string (iterate along diagonal of the copyAry)
                     for (int i = 0; i < stringNum; i++)
@@ -482,15 +482,15 @@ namespace Stringer
                         }
 
                         var miniOut = RalreLioMini.miniCode(stringNum2, currentLocation, condAry, goodJH, greatJH, extremeData.goodJumpCounter, 
-                                            checkVal2, tempCheck2, totalProjectPanels, zEnd, metrics, cv, suppressZigZag);
-                        checkVal2 = miniOut.Item2;
+                                            lastEndX, lastEndY, totalProjectPanels, zEnd, metrics, cv, suppressZigZag);
+                        lastEndX = miniOut.Item2;
                         condAry = miniOut.Item1;
-                        tempCheck2 = miniOut.Item3;
+                        lastEndY = miniOut.Item3;
                         upDownVal2 = miniOut.Item4;
                         sol2 = miniOut.Item5;
                         metrics = miniOut.Item6;
-                        // Returns 0 for checkVal2 and tempCheck2 on failure
-                        if (checkVal2 == 0 && tempCheck2 == 0) break; 
+                        // miniCode hands back 0 for lastEndX and lastEndY when it kept no layout
+                        if (lastEndX == 0 && lastEndY == 0) break; 
                         upDownVal += upDownVal2;
                         sol += sol2;
 

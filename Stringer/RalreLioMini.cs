@@ -35,8 +35,8 @@ namespace Stringer
             }
 
             int[,] initAry2 = new int[initAry.GetLength(0), initAry.GetLength(1)];
-            int saveExtremes2 = 0;
-            int saveExtremes1 = 0;
+            int bestEndY = 0;
+            int bestEndX = 0;
 
             initAry2 = Common.DeepCopy2D(initAry);
             int panelCount = 0;
@@ -404,8 +404,8 @@ namespace Stringer
                                     // Lowering saveExtremes makes the bar for later starts
                                     // stricter.
                                     data.saveExtremes = plusCheck;
-                                    saveExtremes1 = cv.xpos;
-                                    saveExtremes2 = cv.ypos;
+                                    bestEndX = cv.xpos;
+                                    bestEndY = cv.ypos;
                                     // Only the first string records where it started.
                                     if (stringSum == 1)
                                     {
@@ -421,8 +421,8 @@ namespace Stringer
                                     overwriteSol = stringSaveVar;
                                     secondaryOverwrite = saveExtremes3Hldr;
                                     data.saveExtremes = plusCheck;
-                                    saveExtremes1 = cv.xpos;
-                                    saveExtremes2 = cv.ypos;
+                                    bestEndX = cv.xpos;
+                                    bestEndY = cv.ypos;
                                     if (stringSum == 1)
                                     {
                                         cv.firstx = extX;
@@ -436,8 +436,8 @@ namespace Stringer
                                     overwriteSol = stringSaveVar;
                                     secondaryOverwrite = saveExtremes3Hldr;
                                     data.saveExtremes = plusCheck;
-                                    saveExtremes1 = cv.xpos;
-                                    saveExtremes2 = cv.ypos;
+                                    bestEndX = cv.xpos;
+                                    bestEndY = cv.ypos;
                                     if (stringSum == 1)
                                     {
                                         cv.firstx = extX;
@@ -449,7 +449,7 @@ namespace Stringer
                                 // Stop searching once the final project panel has been placed.
                                 if (totalProjectPanels == cv.stringValue)
                                 {
-                                    return (new Tuple<int[,], int, int, int, double, PerformanceMetrics>(toReturn2, saveExtremes1, saveExtremes2, overwriteSol, secondaryOverwrite, performanceMetrics));
+                                    return (new Tuple<int[,], int, int, int, double, PerformanceMetrics>(toReturn2, bestEndX, bestEndY, overwriteSol, secondaryOverwrite, performanceMetrics));
 
                                 }
                             }
@@ -660,7 +660,7 @@ namespace Stringer
                     }
                 }
             }
-            return (new Tuple<int[,], int, int, int, double, PerformanceMetrics>(toReturnMax, saveExtremes1, saveExtremes2, overwriteSol, secondaryOverwrite, performanceMetrics));
+            return (new Tuple<int[,], int, int, int, double, PerformanceMetrics>(toReturnMax, bestEndX, bestEndY, overwriteSol, secondaryOverwrite, performanceMetrics));
         }
 
         /// <summary>
