@@ -92,10 +92,10 @@ namespace Stringer
             int gjh = 0;
             int[,] toReturn = new int[initAry.GetLength(0), initAry.GetLength(1)];
             int[,] dCopyAryhldr = new int[initAry.GetLength(0), initAry.GetLength(1)];
-            int stringSaveVar = int.MaxValue;
+            int endUpDownCount = int.MaxValue;
             int[,] toReturnMax = new int[initAry.GetLength(0), initAry.GetLength(1)];
-            int overwriteSol = int.MaxValue;
-            double secondaryOverwrite = double.MaxValue;
+            int bestUpDownCount = int.MaxValue;
+            double bestZigZagPenalty = double.MaxValue;
 
             List<int[]> extremeHolder2 = data.extremeHolder;
             int extremeHolder2Cnt = extremeHolder2.Count;
@@ -143,7 +143,7 @@ namespace Stringer
                 performanceMetrics.innerZ = performanceMetrics.innerZ + 1;
                 // If the first pass stored no layout, the second pass is run with zig-zag
                 // suppression on.
-                if (z == 1 && overwriteSol == int.MaxValue)
+                if (z == 1 && bestUpDownCount == int.MaxValue)
                 {
                     suppressZigZag = true;
                 }
@@ -196,9 +196,9 @@ namespace Stringer
                     // breaks once it reaches 1.3 times psumarylen (for example 130 for 100
                     // panels), which caps backtracking.
                     cv.sumAryCopy = psumarylen;
-                    int saveExtremes1Hldr = 0;
-                    double saveExtremes3Hldr = 0;
-                    int checkDone2 = 0;
+                    int upDownCount = 0;
+                    double zigZagPenalty = 0;
+                    int verticalRun = 0;
                     for (int j = 0; j < numPanels; j++)
                     {
 
@@ -292,7 +292,7 @@ namespace Stringer
                             {
                                 performanceMetrics.doneMiniTotal = performanceMetrics.doneMiniTotal + 1;
                                 dCopyAryhldr = Common.DeepCopy2D(initAry2);
-                                stringSaveVar = saveExtremes1Hldr;
+                                endUpDownCount = upDownCount;
                                 int plusCheck = 0;
                                 gjh = 0;
                                 // Straight away, if we are on the last space, we need to delete all suns from the initArray copy
@@ -395,12 +395,12 @@ namespace Stringer
                                 // no worse than the best so far and its zig-zag penalty is no
                                 // higher. zEnd 1 and 2 widen the penalty margin by 1 and 3 but
                                 // need a strictly lower zig-zag penalty.
-                                if (plusCheck <= data.saveExtremes && saveExtremes3Hldr <= secondaryOverwrite)
+                                if (plusCheck <= data.saveExtremes && zigZagPenalty <= bestZigZagPenalty)
                                 {
                                     performanceMetrics.done1 = performanceMetrics.done1 + 1;
                                     toReturnMax = Common.DeepCopy2D(dCopyAryhldr);
-                                    overwriteSol = stringSaveVar;
-                                    secondaryOverwrite = saveExtremes3Hldr;
+                                    bestUpDownCount = endUpDownCount;
+                                    bestZigZagPenalty = zigZagPenalty;
                                     // Lowering saveExtremes makes the bar for later starts
                                     // stricter.
                                     data.saveExtremes = plusCheck;
@@ -414,12 +414,12 @@ namespace Stringer
                                     }
                                 }
 
-                                else if (zEnd == 1 && plusCheck <= (data.saveExtremes + 1) && i == extremeHolder2Cnt - 1 && stringSum > 1 && saveExtremes3Hldr < secondaryOverwrite)
+                                else if (zEnd == 1 && plusCheck <= (data.saveExtremes + 1) && i == extremeHolder2Cnt - 1 && stringSum > 1 && zigZagPenalty < bestZigZagPenalty)
                                 {
                                     performanceMetrics.done2 = performanceMetrics.done2 + 1;
                                     toReturnMax = Common.DeepCopy2D(dCopyAryhldr);
-                                    overwriteSol = stringSaveVar;
-                                    secondaryOverwrite = saveExtremes3Hldr;
+                                    bestUpDownCount = endUpDownCount;
+                                    bestZigZagPenalty = zigZagPenalty;
                                     data.saveExtremes = plusCheck;
                                     bestEndX = cv.xpos;
                                     bestEndY = cv.ypos;
@@ -429,12 +429,12 @@ namespace Stringer
                                         cv.firsty = extY;
                                     }
                                 }
-                                else if (zEnd == 2 && plusCheck <= data.saveExtremes + 3 && saveExtremes3Hldr < secondaryOverwrite)
+                                else if (zEnd == 2 && plusCheck <= data.saveExtremes + 3 && zigZagPenalty < bestZigZagPenalty)
                                 {
                                     performanceMetrics.done3 = performanceMetrics.done3 + 1;
                                     toReturnMax = Common.DeepCopy2D(dCopyAryhldr);
-                                    overwriteSol = stringSaveVar;
-                                    secondaryOverwrite = saveExtremes3Hldr;
+                                    bestUpDownCount = endUpDownCount;
+                                    bestZigZagPenalty = zigZagPenalty;
                                     data.saveExtremes = plusCheck;
                                     bestEndX = cv.xpos;
                                     bestEndY = cv.ypos;
@@ -449,7 +449,7 @@ namespace Stringer
                                 // Stop searching once the final project panel has been placed.
                                 if (totalProjectPanels == cv.stringValue)
                                 {
-                                    return (new Tuple<int[,], int, int, int, double, PerformanceMetrics>(toReturn2, bestEndX, bestEndY, overwriteSol, secondaryOverwrite, performanceMetrics));
+                                    return (new Tuple<int[,], int, int, int, double, PerformanceMetrics>(toReturn2, bestEndX, bestEndY, bestUpDownCount, bestZigZagPenalty, performanceMetrics));
 
                                 }
                             }
@@ -638,29 +638,29 @@ namespace Stringer
                             {
                                 if (initAry2[cv.ypos, cv.xpos - 1] == 0 || initAry2[cv.ypos, cv.xpos + 1] == 0)
                                 {
-                                    if (checkDone2 > 0)
+                                    if (verticalRun > 0)
                                     {
-                                        saveExtremes3Hldr += Math.Pow(checkDone2, 2);
+                                        zigZagPenalty += Math.Pow(verticalRun, 2);
                                     }
-                                    checkDone2++;
+                                    verticalRun++;
                                 }
                                 else
                                 {
-                                    saveExtremes1Hldr++;
-                                    saveExtremes3Hldr += 1;
-                                    checkDone2 = 0;
+                                    upDownCount++;
+                                    zigZagPenalty += 1;
+                                    verticalRun = 0;
                                 }
                             }
                             else
                             {
-                                checkDone2 = 0;
+                                verticalRun = 0;
                             }
                         }
                         skipFlag = 0;
                     }
                 }
             }
-            return (new Tuple<int[,], int, int, int, double, PerformanceMetrics>(toReturnMax, bestEndX, bestEndY, overwriteSol, secondaryOverwrite, performanceMetrics));
+            return (new Tuple<int[,], int, int, int, double, PerformanceMetrics>(toReturnMax, bestEndX, bestEndY, bestUpDownCount, bestZigZagPenalty, performanceMetrics));
         }
 
         /// <summary>
