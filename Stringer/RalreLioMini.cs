@@ -493,12 +493,12 @@ namespace Stringer
                             {
                                 northEastFree = 1;
                             }
-                            int nSE = westFree + eastFree + northFree + southFree;
+                            int freeStraightCount = westFree + eastFree + northFree + southFree;
                             // skipFlag is reset to 0 before every use, so this block runs only if
                             // something else sets it.
                             if (skipFlag == 1)
                             {
-                                if (nSE == 3)
+                                if (freeStraightCount == 3)
                                 {
                                     performanceMetrics.whereToNextCount = performanceMetrics.whereToNextCount + 1;
                                     WhereToNext.whereToNext(initAry2, cv.sumAryCopy, cv);
@@ -518,33 +518,33 @@ namespace Stringer
                             }
                             // No free cell in any of the eight neighbours: marked isolated, and
                             // wheretonextskip 2 keeps the later checkers from running.
-                            if ((nSE == 0) && (skipFlag == 0) && (initAry2[yMinus1, xMinus1] != 1) && (initAry2[yMinus1, xPlus1] != 1) && (initAry2[yPlus1, xMinus1] != 1) && (initAry2[yPlus1, xPlus1] != 1))
+                            if ((freeStraightCount == 0) && (skipFlag == 0) && (initAry2[yMinus1, xMinus1] != 1) && (initAry2[yMinus1, xPlus1] != 1) && (initAry2[yPlus1, xMinus1] != 1) && (initAry2[yPlus1, xPlus1] != 1))
                             {
                                 isolatedFlag = 1;
                                 cv.wheretonextskip = 2;
                             }
-                            if ((nSE == 3) && (skipFlag == 0))
+                            if ((freeStraightCount == 3) && (skipFlag == 0))
                             {
                                 performanceMetrics.whereToNextCount = performanceMetrics.whereToNextCount + 1;
                                 WhereToNext.whereToNext(initAry2, cv.sumAryCopy, cv);
                             }
-                            int FoursPlus1 = westFree + eastFree + northFree + southFree + southWestFree + southEastFree + northWestFree + northEastFree; // counts the free neighbours, including diagonals
+                            int freeNeighbourCount = westFree + eastFree + northFree + southFree + southWestFree + southEastFree + northWestFree + northEastFree; // counts the free neighbours, including diagonals
 
                             // sticky string  
 
                             if (cv.wheretonextskip != 1)
                             {
-                                if ((skipFlag == 0) && (nSE == 2))
+                                if ((skipFlag == 0) && (freeStraightCount == 2))
                                 {
                                     performanceMetrics.stickyStringCount = performanceMetrics.stickyStringCount + 1;
                                     StickyString.stickyString(initAry2, suppressZigZag ? 1 : 0, cv);
                                 }
-                                else if ((skipFlag == 0) && (FoursPlus1 == 2))
+                                else if ((skipFlag == 0) && (freeNeighbourCount == 2))
                                 {
                                     performanceMetrics.stickyStringDiagCount = performanceMetrics.stickyStringDiagCount + 1;
                                     StickyStringDiag.stickyStringDiag(initAry2, suppressZigZag ? 1 : 0, cv);
                                 }
-                                else if ((skipFlag == 0) && (FoursPlus1 == 3))
+                                else if ((skipFlag == 0) && (freeNeighbourCount == 3))
                                 {
                                     performanceMetrics.stickyStringGreatCount = performanceMetrics.stickyStringGreatCount + 1;
                                     StickyStringGreat.stickyStringGreat(initAry2, cv);
@@ -593,7 +593,7 @@ namespace Stringer
                                 }
                                 // No free neighbour at all: this walk has hit a dead end and the
                                 // attempt stops.
-                                if (FoursPlus1 == 0)
+                                if (freeNeighbourCount == 0)
                                 {
                                     break;
                                 }
