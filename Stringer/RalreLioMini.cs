@@ -327,33 +327,33 @@ namespace Stringer
                                 {
                                     int northD = 0;
                                     int southD = 0;
-                                    int eastD = 0;
                                     int westD = 0;
+                                    int eastD = 0;
                                     for (int n = 0; n < cv.copySizeAry[1]; n++)
                                     {
                                         if (initAry2[m, n] == 1)
                                         {
                                             northD = initAry2[m - 1, n];
                                             southD = initAry2[m + 1, n];
-                                            eastD = initAry2[m, n - 1];
-                                            westD = initAry2[m, n + 1];
-                                            if ((northD > 1) && (southD > 1) && (eastD > 1))
+                                            westD = initAry2[m, n - 1];
+                                            eastD = initAry2[m, n + 1];
+                                            if ((northD > 1) && (southD > 1) && (westD > 1))
                                             {
                                                 plusCheck = plusCheck + 100;
                                             }
-                                            else if ((northD > 1) && (southD > 1) && (westD > 1))
+                                            else if ((northD > 1) && (southD > 1) && (eastD > 1))
                                             {
                                                 plusCheck = plusCheck + 100;
                                             }
-                                            else if ((northD > 1) && (eastD > 1) && (westD > 1))
+                                            else if ((northD > 1) && (westD > 1) && (eastD > 1))
                                             {
                                                 plusCheck = plusCheck + 100;
                                             }
-                                            else if ((eastD > 1) && (southD > 1) && (westD > 1))
+                                            else if ((westD > 1) && (southD > 1) && (eastD > 1))
                                             {
                                                 plusCheck = plusCheck + 100;
                                             }
-                                            else if ((northD != 1) && (southD != 1) && (eastD !=1) && (westD != 1))
+                                            else if ((northD != 1) && (southD != 1) && (westD !=1) && (eastD != 1))
                                             {
                                                 plusCheck = plusCheck + 100;
                                             }
@@ -365,20 +365,20 @@ namespace Stringer
                                             {
                                                 southD = 0;
                                             }
-                                            if (eastD != 1)
-                                            {
-                                                eastD = 0;
-                                            }
                                             if (westD != 1)
                                             {
                                                 westD = 0;
                                             }
-                                            if (eastD == 1 && westD == 1)
+                                            if (eastD != 1)
                                             {
-                                                eastD = 2;
-                                                westD = 2;
+                                                eastD = 0;
                                             }
-                                            if (northD + southD + eastD + westD <= 2)
+                                            if (westD == 1 && eastD == 1)
+                                            {
+                                                westD = 2;
+                                                eastD = 2;
+                                            }
+                                            if (northD + southD + westD + eastD <= 2)
                                             {
                                                 plusCheck = plusCheck + 1;
                                             }
@@ -681,8 +681,8 @@ namespace Stringer
             {
                 int up = 0;
                 int down = 0;
-                int right = 0;
                 int left = 0;
+                int right = 0;
 
                 for (int j = 0; j < cv.copySizeAry[1]; j++)
                 {
@@ -690,8 +690,8 @@ namespace Stringer
                     {
                         up = data.copyAry[i - 1, j];
                         down = data.copyAry[i + 1, j];
-                        right = data.copyAry[i, j - 1];
-                        left = data.copyAry[i, j + 1];
+                        left = data.copyAry[i, j - 1];
+                        right = data.copyAry[i, j + 1];
                         if (up != 1)
                         {
                             up = 0;
@@ -700,20 +700,20 @@ namespace Stringer
                         {
                             down = 0;
                         }
-                        if (right != 1)
-                        {
-                            right = 0;
-                        }
                         if (left != 1)
                         {
                             left = 0;
                         }
-                        if (right == 1 && left == 1)
+                        if (right != 1)
                         {
-                            right = 2;
-                            left = 2;
+                            right = 0;
                         }
-                        if (up + down + right + left <= 2)
+                        if (left == 1 && right == 1)
+                        {
+                            left = 2;
+                            right = 2;
+                        }
+                        if (up + down + left + right <= 2)
                         {
                             data.extremeHolder.Add(new int[2]);
                             data.extremeHolder[data.extremeCounter][0] = i;
