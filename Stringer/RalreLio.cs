@@ -458,7 +458,7 @@ namespace Stringer
                         metrics.outerI++;
 
                         // Establish the current string's length
-                        int stringNum2 = fullStringCopy[i] ? (stringCombos[0,0]) : stringCombos[0, 1];
+                        int stringLength = fullStringCopy[i] ? (stringCombos[0,0]) : stringCombos[0, 1];
 
                         // currentLocation is the first sequence number of this string: 1 plus the
                         // lengths of all earlier strings. With lengths 14,14,13 the third string
@@ -481,7 +481,7 @@ namespace Stringer
                             }
                         }
 
-                        var miniOut = RalreLioMini.miniCode(stringNum2, currentLocation, condAry, goodJH, greatJH, extremeData.goodJumpCounter, 
+                        var miniOut = RalreLioMini.miniCode(stringLength, currentLocation, condAry, goodJH, greatJH, extremeData.goodJumpCounter, 
                                             lastEndX, lastEndY, totalProjectPanels, zEnd, metrics, cv, suppressZigZag);
                         lastEndX = miniOut.Item2;
                         condAry = miniOut.Item1;
