@@ -666,7 +666,7 @@ namespace Stringer
         /// </summary>
         private static Dictionary<int[], int> GenerateNewSequence(int[,] mat, int[] lengths, int[] newLengths)
         {
-            Dictionary<int, int[]> U_d = new Dictionary<int, int[]>();
+            Dictionary<int, int[]> cellBySeq = new Dictionary<int, int[]>();
             Dictionary<int[], int[]> indexToSeq = new Dictionary<int[], int[]>();
             int rowSize = mat.GetLength(0), columnSize = mat.GetLength(1);
 
@@ -677,13 +677,13 @@ namespace Stringer
                     if (mat[i, j] != 0)
                     {
                         int[] indexKey = new int[] { i, j };
-                        U_d.Add(mat[i, j], indexKey);
+                        cellBySeq.Add(mat[i, j], indexKey);
                     }
                 }
             }
 
             // Generate Dictionary unsorted
-            int N = U_d.Count;
+            int N = cellBySeq.Count;
 
             int counter = 1, row = 0;
             // A string starts at each sequence number where counter lands: 1, 1+lengths[0], and so
@@ -692,7 +692,7 @@ namespace Stringer
             {
                 if (i == counter)
                 {
-                    int[] value = U_d[i];
+                    int[] value = cellBySeq[i];
                     int[] newSequenceValue = new int[] { i, lengths[row] };
                     indexToSeq.Add(value, newSequenceValue);
 
@@ -723,7 +723,7 @@ namespace Stringer
                 // old order within the string.
                 for (int i = 0; i < length; i++)
                 {
-                    int[] oldIndex = U_d[seq + i];
+                    int[] oldIndex = cellBySeq[seq + i];
                     indexToNewSequence.Add(oldIndex, currCount);
                     currCount += 1;
                 }
