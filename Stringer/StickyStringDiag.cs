@@ -12,8 +12,8 @@ namespace Stringer
             // xpos-2, so the current cell must sit at least two cells in from every edge.
             int boundaryLeftPos = cv.xpos - 1, boundaryRightPos = cv.xpos + 1, boundaryAbovePos = cv.ypos - 1, boundaryBelowPos = cv.ypos + 1; // positions of boundary
             int rightcount = 0, leftcount = 0, abovecount = 0, belowcount = 0; // initial variable setting for no touching up/down/left/right squares.
-            int taburtldcount = 0, tabdrtldcount = 0, tabutrdcount = 0; // above left, below left, above right squares
-            int tabdutlcount = 0; // below right square
+            int aboveleftcount = 0, belowleftcount = 0, aboverightcount = 0; // above left, below left, above right squares
+            int belowrightcount = 0; // below right square
             // Holds up to eight neighbours starting at row 0. Direction codes: 1 left, 2 right, 3
             // above, 4 below, 5 above left, 6 above right, 7 below left, 8 below right.
             int[,] testarry = new int[8,3];
@@ -38,13 +38,13 @@ namespace Stringer
             if (copyAry[boundaryAbovePos, cv.xpos] == 1) { abovecount = 1; testarry[testcount, 0] = boundaryAbovePos; testarry[testcount, 1] = cv.xpos; testarry[testcount, 2] = 3; testcount = testcount + 1; }// above
             if (copyAry[boundaryBelowPos, cv.xpos] == 1) { belowcount = 1; testarry[testcount, 0] = boundaryBelowPos; testarry[testcount, 1] = cv.xpos; testarry[testcount, 2] = 4; testcount = testcount + 1; } // below
             // The corner squares
-            if (copyAry[boundaryAbovePos, boundaryLeftPos] == 1) { taburtldcount = 1; testarry[testcount, 0] = boundaryAbovePos; testarry[testcount, 1] = boundaryLeftPos; testarry[testcount, 2] = 5; testcount = testcount + 1; }
-            if (copyAry[boundaryAbovePos, boundaryRightPos] == 1) { tabutrdcount = 1; testarry[testcount, 0] = boundaryAbovePos; testarry[testcount, 1] = boundaryRightPos; testarry[testcount, 2] = 6; testcount = testcount + 1; }
-            if (copyAry[boundaryBelowPos, boundaryLeftPos] == 1) { tabdrtldcount = 1; testarry[testcount, 0] = boundaryBelowPos; testarry[testcount, 1] = boundaryLeftPos; testarry[testcount, 2] = 7; testcount = testcount + 1; }
-            if (copyAry[boundaryBelowPos, boundaryRightPos] == 1) { tabdutlcount = 1; testarry[testcount, 0] = boundaryBelowPos; testarry[testcount, 1] = boundaryRightPos; testarry[testcount, 2] = 8; testcount = testcount + 1; }
+            if (copyAry[boundaryAbovePos, boundaryLeftPos] == 1) { aboveleftcount = 1; testarry[testcount, 0] = boundaryAbovePos; testarry[testcount, 1] = boundaryLeftPos; testarry[testcount, 2] = 5; testcount = testcount + 1; }
+            if (copyAry[boundaryAbovePos, boundaryRightPos] == 1) { aboverightcount = 1; testarry[testcount, 0] = boundaryAbovePos; testarry[testcount, 1] = boundaryRightPos; testarry[testcount, 2] = 6; testcount = testcount + 1; }
+            if (copyAry[boundaryBelowPos, boundaryLeftPos] == 1) { belowleftcount = 1; testarry[testcount, 0] = boundaryBelowPos; testarry[testcount, 1] = boundaryLeftPos; testarry[testcount, 2] = 7; testcount = testcount + 1; }
+            if (copyAry[boundaryBelowPos, boundaryRightPos] == 1) { belowrightcount = 1; testarry[testcount, 0] = boundaryBelowPos; testarry[testcount, 1] = boundaryRightPos; testarry[testcount, 2] = 8; testcount = testcount + 1; }
             // Each flag is 0 or 1, so total equals the number of filled rows in testarry (0 to 8),
             // and the loop reads exactly those rows.
-            int total = leftcount + rightcount + abovecount + belowcount + taburtldcount + tabutrdcount + tabdrtldcount + tabdutlcount; //total # of neighbours
+            int total = leftcount + rightcount + abovecount + belowcount + aboveleftcount + aboverightcount + belowleftcount + belowrightcount; //total # of neighbours
 
             // For each neighbour we set the new boundaries around it and count its outer squares that aren't free.
             if (total > 1)
