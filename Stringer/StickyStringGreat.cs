@@ -34,19 +34,19 @@ namespace Stringer
             int[,] coordAry = new int[8, 3];
             int coordIndex = 0;
 
-            int nwne = 0;
-            int nwsw = 0;
-            int nwse = 0;
-            int nene = 0;
-            int nesw = 0;
-            int nese = 0;
-            int swse = 0;
-            int swne = 0;
-            int tnw = 0;
-            int tsw = 0;
-            int tne = 0;
-            int tse = 0;
-            int ts = 0;
+            int ar2count = 0;
+            int al2count = 0;
+            int a2count = 0;
+            int l2count = 0;
+            int b2count = 0;
+            int r2count = 0;
+            int bl2count = 0;
+            int br2count = 0;
+            int lcount = 0;
+            int rcount = 0;
+            int acount = 0;
+            int a3count = 0;
+            int bcount = 0;
 
             // When stringValue is 2, an open west or east neighbour is taken at once and the
             // pattern analysis below is skipped. West wins if both are open.
@@ -183,10 +183,10 @@ namespace Stringer
                                 case 3:
                                     break;
                                 case 1:
-                                    tnw = 1;
+                                    lcount = 1;
                                     break;
                                 case 2:
-                                    nene = 1;
+                                    l2count = 1;
                                     break;
                                 default:
                                     break;
@@ -211,18 +211,18 @@ namespace Stringer
                                 case 0:
                                     break;
                                 case 1:
-                                    tsw = 1;
+                                    rcount = 1;
                                     break;
                                 case 2:
-                                    nese = 1;
+                                    r2count = 1;
                                     break;
                                 case 3:
                                     // An east neighbour closed on all three outer sides still sets
-                                    // nese, but only if one of its diagonal cells is 1.
+                                    // r2count, but only if one of its diagonal cells is 1.
                                     if (copyAry[northypos, westxpos] == 1 || copyAry[northypos, eastxpos] == 1
                                         || copyAry[southypos, westxpos] == 1 || copyAry[southypos, eastxpos] == 1)
                                     {
-                                        nese = 1;
+                                        r2count = 1;
                                     }
                                         break;
                             default:
@@ -248,13 +248,13 @@ namespace Stringer
                                 case 0:
                                     break;
                                 case 1:
-                                    tne = 1;
+                                    acount = 1;
                                     break;
                                 case 2:
-                                    nwse = 1;
+                                    a2count = 1;
                                     break;
                                 case 3:
-                                    tse = 1;
+                                    a3count = 1;
                                     break;
                                 default:
                                     break;
@@ -279,10 +279,10 @@ namespace Stringer
                                 case 0:
                                     break;
                                 case 1:
-                                    ts = 1;
+                                    bcount = 1;
                                     break;
                                 case 2:
-                                    nesw = 1;
+                                    b2count = 1;
                                     break;
                                 case 3:
                                     break;
@@ -313,7 +313,7 @@ namespace Stringer
                                 case 3:
                                     break;
                                 case 2:
-                                    nwsw = 1;
+                                    al2count = 1;
                                     break;
                                 default:
                                     break;
@@ -342,7 +342,7 @@ namespace Stringer
                                 case 3:
                                     break;
                                 case 2:
-                                    nwne = 1;
+                                    ar2count = 1;
                                     break;
                                 default:
                                     break;
@@ -372,7 +372,7 @@ namespace Stringer
                                 case 3:
                                     break;
                                 case 2:
-                                    swse = 1;
+                                    bl2count = 1;
                                     break;
                                 default:
                                     break;
@@ -402,7 +402,7 @@ namespace Stringer
                                 case 3:
                                     break;
                                 case 2:
-                                    swne = 1;
+                                    br2count = 1;
                                     break;
                                 default:
                                     break;
@@ -483,8 +483,8 @@ namespace Stringer
             southypos = cv.ypos + 1;
 
             // This combination is checked before the single-flag rules and moves north, even
-            // though nene on its own would move west.
-            if ((tse == 1 && nene == 1))
+            // though l2count on its own would move west.
+            if ((a3count == 1 && l2count == 1))
             {
                 cv.ypos = cv.ypos - 1;
                 cv.wheretonextskip = 2;
@@ -492,21 +492,21 @@ namespace Stringer
             }
             // The flags are checked in a fixed priority order. The first match moves the cursor
             // and returns. If none of them applies, the method ends without moving.
-            if (nene == 1 || nese == 1 || nwse == 1 || nesw == 1 || nwsw == 1 || nwne == 1 || swse == 1 || swne == 1)
+            if (l2count == 1 || r2count == 1 || a2count == 1 || b2count == 1 || al2count == 1 || ar2count == 1 || bl2count == 1 || br2count == 1)
             {
-                if (nene == 1)
+                if (l2count == 1)
                 {
                     cv.xpos = cv.xpos - 1;
                     cv.wheretonextskip = 2;
                     return;
                 }
-                if (nese == 1)
+                if (r2count == 1)
                 {
                     cv.xpos = cv.xpos + 1;
                     cv.wheretonextskip = 2;
                     return;
                 }
-                if (nwse == 1)
+                if (a2count == 1)
                 {
                     if (copyAry[cv.ypos, westxpos] == 1 || copyAry[cv.ypos, eastxpos] == 1)
                     {
@@ -542,7 +542,7 @@ namespace Stringer
                     cv.wheretonextskip = 2;
                     return;
                 }
-                if (nesw == 1)
+                if (b2count == 1)
                 {
                     if (copyAry[cv.ypos, westxpos] == 1 || copyAry[cv.ypos, eastxpos] == 1)
                     {
@@ -577,26 +577,26 @@ namespace Stringer
                     cv.wheretonextskip = 2;
                     return;
                 }
-                // The diagonal moves are taken only when none of the t-flags were raised by the
-                // classification.
-                if (nwsw == 1 && tnw != 1 && tsw != 1 && tne != 1 && ts != 1)
+                // The diagonal moves are taken only when none of lcount, rcount, acount and bcount
+                // were raised by the classification.
+                if (al2count == 1 && lcount != 1 && rcount != 1 && acount != 1 && bcount != 1)
                 {
                     cv.xpos = westxpos;
                     cv.ypos = northypos;
                     cv.wheretonextskip = 2;
                     return;
                 }
-                if (nwne == 1 && tnw != 1 && tsw != 1 && tne != 1 && ts != 1)
+                if (ar2count == 1 && lcount != 1 && rcount != 1 && acount != 1 && bcount != 1)
                 {
                     cv.xpos = eastxpos;
                     cv.ypos = northypos;
                     cv.wheretonextskip = 2;
                     return;
                 }
-                if (swse == 1)
+                if (bl2count == 1)
                 {
                     // cv.ypos + 2 reads two rows below the cursor. A 0 there allows the southwest
-                    // move whatever the t-flags say.
+                    // move whatever lcount, rcount, acount and bcount say.
                     if (copyAry[cv.ypos + 2, cv.xpos] == 0)
                     {
                         cv.xpos = westxpos;
@@ -606,7 +606,7 @@ namespace Stringer
                     }
                     else
                     {
-                        if (tnw != 1 && tsw != 1 && tne != 1 && ts != 1)
+                        if (lcount != 1 && rcount != 1 && acount != 1 && bcount != 1)
                         {
                             cv.xpos = westxpos;
                             cv.ypos = southypos;
@@ -615,7 +615,7 @@ namespace Stringer
                         }
                     }
                 }
-                if (swne == 1 && tnw != 1 && tsw != 1 && tne != 1 && ts != 1)
+                if (br2count == 1 && lcount != 1 && rcount != 1 && acount != 1 && bcount != 1)
                 {
                     cv.xpos = eastxpos;
                     cv.ypos = southypos;
