@@ -29,16 +29,16 @@ namespace Stringer
             int southcheck = 0;
             int[,] coordAry = new int[4, 3];
             int coordIndex = 0;
-            int nene = 0;
-            int nwne = 0;
-            int nwse = 0;
-            int tnw = 0;
-            int tne = 0;
+            int r2count = 0;
+            int a2count = 0;
+            int b2count = 0;
+            int bcount = 0;
+            int acount = 0;
             int tn = 0;
-            int tw = 0;
-            int te = 0;
+            int lcount = 0;
+            int rcount = 0;
             int tws = 0;
-            int twn = 0;
+            int l2count = 0;
 
             if (copyAry[cv.ypos, dxPos] == 1)
             {
@@ -106,7 +106,7 @@ namespace Stringer
                             }
                             // No case here has a default, so a counter value the cases do not
                             // handle leaves the flags untouched. For north, counts 1 and 3 both
-                            // set tne; for south, counts 1 and 3 both set tnw.
+                            // set acount; for south, counts 1 and 3 both set bcount.
                             switch (counter)
                             {
                                 case 0:
@@ -114,10 +114,10 @@ namespace Stringer
                                 case 3:
                                     break;
                                 case 1:
-                                    tw = 1;
+                                    lcount = 1;
                                     break;
                                 case 2:
-                                    twn = 1;
+                                    l2count = 1;
                                     break;
                             }
                             break;
@@ -143,10 +143,10 @@ namespace Stringer
                                 case 3:
                                     break;
                                 case 1:
-                                    te = 1;
+                                    rcount = 1;
                                     break;
                                 case 2:
-                                    nene = 1;
+                                    r2count = 1;
                                     break;
                             }
                             break;
@@ -170,13 +170,13 @@ namespace Stringer
                                 case 0:
                                     break;
                                 case 1:
-                                    tne = 1;
+                                    acount = 1;
                                     break;
                                 case 2:
-                                    nwne = 1;
+                                    a2count = 1;
                                     break;
                                 case 3:
-                                    tne = 1;
+                                    acount = 1;
                                     break;
                             }
                             break;
@@ -200,13 +200,13 @@ namespace Stringer
                                 case 0:
                                     break;
                                 case 1:
-                                    tnw = 1;
+                                    bcount = 1;
                                     break;
                                 case 2:
-                                    nwse = 1;
+                                    b2count = 1;
                                     break;
                                 case 3:
-                                    tnw = 1;
+                                    bcount = 1;
                                     break;
                             }
                             break;
@@ -226,7 +226,7 @@ namespace Stringer
             dyPos = cv.ypos - 1;
             dyPosSub = cv.ypos + 1;
 
-            if (tne == 1)
+            if (acount == 1)
             {
                 // The coordinates here surround the cursor.
                 if (copyAry[dyPos, dxPos] == 1 || copyAry[dyPos, dxPosSub] == 1
@@ -243,7 +243,7 @@ namespace Stringer
                 }
             }
 
-            if (tnw == 1)
+            if (bcount == 1)
             {
                 if (copyAry[dyPos, dxPos] == 1 || copyAry[dyPos, dxPosSub] == 1
                     || copyAry[dyPosSub, dxPos] == 1 || copyAry[dyPosSub, dxPosSub] == 1)
@@ -261,19 +261,19 @@ namespace Stringer
 
             // updownoverride was set to 0 at the top of the method, so these two blocks never
             // change anything.
-            if (nwne == 1 && cv.updownoverride == 1)
+            if (a2count == 1 && cv.updownoverride == 1)
             {
                 cv.updownoverride = 0;
             }
 
-            if (nwse == 1 && cv.updownoverride == 1)
+            if (b2count == 1 && cv.updownoverride == 1)
             {
                 cv.updownoverride = 0;
             }
 
-            if (twn == 1 || nene == 1 || nwne == 1 || nwse == 1)
+            if (l2count == 1 || r2count == 1 || a2count == 1 || b2count == 1)
             {
-                if (twn == 1)
+                if (l2count == 1)
                 {
                     // && binds tighter than ||, so this reads (lastD == 1 && xpos differs) || ypos
                     // differs. It is true whenever ypos differs from lastDypos, which was reset to
@@ -303,7 +303,7 @@ namespace Stringer
                     }
                 }
 
-                if (nene == 1)
+                if (r2count == 1)
                 {
                     if (cv.lastD == 2 && cv.xpos != cv.lastDxpos || cv.ypos != cv.lastDypos)
                     {
@@ -329,7 +329,7 @@ namespace Stringer
                     }
                 }
 
-                if (nwne == 1)
+                if (a2count == 1)
                 {
                     if (cv.lastD == 3 && cv.xpos != cv.lastDxpos || cv.ypos != cv.lastDypos)
                     {
@@ -356,7 +356,7 @@ namespace Stringer
                     }
                 }
 
-                if (nwse == 1)
+                if (b2count == 1)
                 {
                     if (cv.lastD == 4 && cv.xpos != cv.lastDxpos || cv.ypos != cv.lastDypos)
                     {
@@ -386,9 +386,9 @@ namespace Stringer
 
             else
             {
-                // tn and tws are never set anywhere in the method. Only the tw and te moves can
-                // happen here.
-                if (tw == 1)
+                // tn and tws are never set anywhere in the method. Only the lcount and rcount
+                // moves can happen here.
+                if (lcount == 1)
                 {
                     cv.xpos = cv.xpos - 1;
                     cv.wheretonextskip = 1;
@@ -402,7 +402,7 @@ namespace Stringer
                     return;
                 }
 
-                if (te == 1)
+                if (rcount == 1)
                 {
                     cv.xpos = cv.xpos + 1;
                     cv.wheretonextskip = 1;
