@@ -86,8 +86,8 @@ namespace RalreLioOld
             }
 
             touchingNum = xcl + xcr + xct + xcb;
-            int tAx;
-            int tAy;
+            int neighbourY;
+            int neighbourX;
 
             // Only a pixel with exactly two straight neighbours is handled. Zero, one, three or
             // four neighbours return without moving. Example: if the left and right neighbours are
@@ -96,14 +96,14 @@ namespace RalreLioOld
             {
                 for (int j = 1; j <= 2; j++)
                 {
-                    tAx = touchingAry[j, 0];
-                    tAy = touchingAry[j, 1];
+                    neighbourY = touchingAry[j, 0];
+                    neighbourX = touchingAry[j, 1];
                     // From here until the reset below, x1, x2, y1 and y2 describe the neighbour's
                     // surroundings, not the current pixel's.
-                    x1 = tAy - 1;
-                    x2 = tAy + 1;
-                    y1 = tAx - 1;
-                    y2 = tAx + 1;
+                    x1 = neighbourX - 1;
+                    x2 = neighbourX + 1;
+                    y1 = neighbourY - 1;
+                    y2 = neighbourY + 1;
                     // sc counts how many of the three cells around the neighbour, excluding the
                     // cell it came from, are not 1. 0 means all three are set, and 3 means the
                     // neighbour has no further straight continuation. The flag set next depends
@@ -112,11 +112,11 @@ namespace RalreLioOld
                     switch (touchingAry[j, 2])
                     {
                         case 1:
-                            if (copyAry[y1, tAy] != 1)
+                            if (copyAry[y1, neighbourX] != 1)
                             { sc++; }
-                            if (copyAry[tAx, x1] != 1)
+                            if (copyAry[neighbourY, x1] != 1)
                             { sc++; }
-                            if (copyAry[y2, tAy] != 1)
+                            if (copyAry[y2, neighbourX] != 1)
                             { sc++; }
                             switch (sc)
                             {
@@ -135,11 +135,11 @@ namespace RalreLioOld
                             }
                             break;
                         case 2:
-                            if (copyAry[y1, tAy] != 1)
+                            if (copyAry[y1, neighbourX] != 1)
                             { sc++; }
-                            if (copyAry[tAx, x2] != 1)
+                            if (copyAry[neighbourY, x2] != 1)
                             { sc++; }
-                            if (copyAry[y2, tAy] != 1)
+                            if (copyAry[y2, neighbourX] != 1)
                             { sc++; }
                             switch (sc)
                             {
@@ -158,11 +158,11 @@ namespace RalreLioOld
                             }
                             break;
                         case 3:
-                            if (copyAry[y1, tAy] != 1)
+                            if (copyAry[y1, neighbourX] != 1)
                             { sc++; }
-                            if (copyAry[tAx, x1] != 1)
+                            if (copyAry[neighbourY, x1] != 1)
                             { sc++; }
-                            if (copyAry[tAx, x2] != 1)
+                            if (copyAry[neighbourY, x2] != 1)
                             { sc++; }
                             switch (sc)
                             {
@@ -181,11 +181,11 @@ namespace RalreLioOld
                             }
                             break;
                         case 4:
-                            if (copyAry[y2, tAy] != 1)
+                            if (copyAry[y2, neighbourX] != 1)
                             { sc++; }
-                            if (copyAry[tAx, x1] != 1)
+                            if (copyAry[neighbourY, x1] != 1)
                             { sc++; }
-                            if (copyAry[tAx, x2] != 1)
+                            if (copyAry[neighbourY, x2] != 1)
                             { sc++; }
                             switch (sc)
                             {

@@ -157,25 +157,25 @@ namespace RalreLioOld
                 // touchy equals anum here, so the loop visits exactly the rows that were filled.
                 for (int j = 0; j < touchy; j++)
                 {
-                    int tAx = touchyAry[j, 0];
-                    int tAy = touchyAry[j, 1];
-                    x1 = tAy - 1;
-                    x2 = tAy + 1;
-                    y1 = tAx - 1;
-                    y2 = tAx + 1;
+                    int neighbourY = touchyAry[j, 0];
+                    int neighbourX = touchyAry[j, 1];
+                    x1 = neighbourX - 1;
+                    x2 = neighbourX + 1;
+                    y1 = neighbourY - 1;
+                    y2 = neighbourY + 1;
                     int sc = 0;
                     switch (touchyAry[j, 2])
                     {
                         case 1:
-                            if (copyAry[y1, tAy] != 1)
+                            if (copyAry[y1, neighbourX] != 1)
                             {
                                 sc++;
                             }
-                            if (copyAry[tAx, x1] != 1)
+                            if (copyAry[neighbourY, x1] != 1)
                             {
                                 sc++;
                             }
-                            if (copyAry[y2, tAy] != 1)
+                            if (copyAry[y2, neighbourX] != 1)
                             {
                                 sc++;
                             }
@@ -196,15 +196,15 @@ namespace RalreLioOld
                             }
                             break;
                         case 2:
-                            if (copyAry[y1, tAy] != 1)
+                            if (copyAry[y1, neighbourX] != 1)
                             {
                                 sc++;
                             }
-                            if (copyAry[tAx, x2] != 1)
+                            if (copyAry[neighbourY, x2] != 1)
                             {
                                 sc++;
                             }
-                            if (copyAry[y2, tAy] != 1)
+                            if (copyAry[y2, neighbourX] != 1)
                             {
                                 sc++;
                             }
@@ -232,15 +232,15 @@ namespace RalreLioOld
                             }
                             break;
                         case 3:
-                            if (copyAry[y1, tAy] != 1)
+                            if (copyAry[y1, neighbourX] != 1)
                             {
                                 sc++;
                             }
-                            if (copyAry[tAx, x1] != 1)
+                            if (copyAry[neighbourY, x1] != 1)
                             {
                                 sc++;
                             }
-                            if (copyAry[tAx, x2] != 1)
+                            if (copyAry[neighbourY, x2] != 1)
                             {
                                 sc++;
                             }
@@ -261,15 +261,15 @@ namespace RalreLioOld
                             }
                             break;
                         case 4:
-                            if (copyAry[y2, tAy] != 1)
+                            if (copyAry[y2, neighbourX] != 1)
                             {
                                 sc++;
                             }
-                            if (copyAry[tAx, x1] != 1)
+                            if (copyAry[neighbourY, x1] != 1)
                             {
                                 sc++;
                             }
-                            if (copyAry[tAx, x2] != 1)
+                            if (copyAry[neighbourY, x2] != 1)
                             {
                                 sc++;
                             }
@@ -293,15 +293,15 @@ namespace RalreLioOld
                         // right of that diagonal pixel, whichever corner it sits in. Only the flag
                         // names differ.
                         case 5:
-                            if (copyAry[y2, tAy] != 1)
+                            if (copyAry[y2, neighbourX] != 1)
                             {
                                 sc++;
                             }
-                            if (copyAry[tAx, x1] != 1)
+                            if (copyAry[neighbourY, x1] != 1)
                             {
                                 sc++;
                             }
-                            if (copyAry[tAx, x2] != 1)
+                            if (copyAry[neighbourY, x2] != 1)
                             {
                                 sc++;
                             }
@@ -322,15 +322,15 @@ namespace RalreLioOld
                             }
                             break;
                         case 6:
-                            if (copyAry[y2, tAy] != 1)
+                            if (copyAry[y2, neighbourX] != 1)
                             {
                                 sc++;
                             }
-                            if (copyAry[tAx, x1] != 1)
+                            if (copyAry[neighbourY, x1] != 1)
                             {
                                 sc++;
                             }
-                            if (copyAry[tAx, x2] != 1)
+                            if (copyAry[neighbourY, x2] != 1)
                             {
                                 sc++;
                             }
@@ -351,15 +351,15 @@ namespace RalreLioOld
                             }
                             break;
                         case 7:
-                            if (copyAry[y2, tAy] != 1)
+                            if (copyAry[y2, neighbourX] != 1)
                             {
                                 sc++;
                             }
-                            if (copyAry[tAx, x1] != 1)
+                            if (copyAry[neighbourY, x1] != 1)
                             {
                                 sc++;
                             }
-                            if (copyAry[tAx, x2] != 1)
+                            if (copyAry[neighbourY, x2] != 1)
                             {
                                 sc++;
                             }
@@ -380,15 +380,15 @@ namespace RalreLioOld
                             }
                             break;
                         case 8:
-                            if (copyAry[y2, tAy] != 1)
+                            if (copyAry[y2, neighbourX] != 1)
                             {
                                 sc++;
                             }
-                            if (copyAry[tAx, x1] != 1)
+                            if (copyAry[neighbourY, x1] != 1)
                             {
                                 sc++;
                             }
-                            if (copyAry[tAx, x2] != 1)
+                            if (copyAry[neighbourY, x2] != 1)
                             {
                                 sc++;
                             }
