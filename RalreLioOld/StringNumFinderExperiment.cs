@@ -25,9 +25,9 @@ namespace RalreLioOld
             // Each extra larger group adds exactly one panel, so at most one i can match.
             for (int i = 0; i <= totalnum; i++)
             {
-                int mediumCut = i * largeSlices;
-                int mediumCutWP = (totalnum - i) * mediumSlices;
-                sum = mediumCut + mediumCutWP;
+                int largeCut = i * largeSlices;
+                int mediumCut = (totalnum - i) * mediumSlices;
+                sum = largeCut + mediumCut;
                 if (sum == totalPanels)
                 {
                     cuttingOptions[0, 0] = largeSlices;
@@ -44,8 +44,8 @@ namespace RalreLioOld
                 for (int i = 0; i <= totalnum; i++)
                 {
                     int mediumCut = i * mediumSlices;
-                    int smallCutWP = (totalnum - i) * smallSlices;
-                    sum = mediumCut + smallCutWP;
+                    int smallCut = (totalnum - i) * smallSlices;
+                    sum = mediumCut + smallCut;
                     if (sum == totalPanels)
                     {
                         cuttingOptions[0, 0] = mediumSlices;
