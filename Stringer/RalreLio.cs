@@ -446,11 +446,11 @@ namespace Stringer
                     // just above.
                     cv.copyAry = Common.DeepCopy2D(ary1);
 
-                    int checkVal2 = 0;
+                    int lastEndX = 0;
                     int upDownVal2 = 0;
                     double sol2 = 0;
                     int[,] condAry = new int[cv.copyAry.GetLength(0), cv.copyAry.GetLength(1)];
-                    int tempCheck2 = 0;
+                    int lastEndY = 0;
 
                     // Loops through every piece of the string (iterate along diagonal of the copyAry)
                     for (int i = 0; i < stringNum; i++)
@@ -458,7 +458,7 @@ namespace Stringer
                         metrics.outerI++;
 
                         // Establish the current string's length
-                        int stringNum2 = fullStringCopy[i] ? (stringCombos[0,0]) : stringCombos[0, 1];
+                        int stringLength = fullStringCopy[i] ? (stringCombos[0,0]) : stringCombos[0, 1];
 
                         // currentLocation is the first sequence number of this string: 1 plus the
                         // lengths of all earlier strings. With lengths 14,14,13 the third string
@@ -481,16 +481,16 @@ namespace Stringer
                             }
                         }
 
-                        var miniOut = RalreLioMini.miniCode(stringNum2, currentLocation, condAry, goodJH, greatJH, extremeData.goodJumpCounter, 
-                                            checkVal2, tempCheck2, totalProjectPanels, zEnd, metrics, cv, suppressZigZag);
-                        checkVal2 = miniOut.Item2;
+                        var miniOut = RalreLioMini.miniCode(stringLength, currentLocation, condAry, goodJH, greatJH, extremeData.goodJumpCounter, 
+                                            lastEndX, lastEndY, totalProjectPanels, zEnd, metrics, cv, suppressZigZag);
+                        lastEndX = miniOut.Item2;
                         condAry = miniOut.Item1;
-                        tempCheck2 = miniOut.Item3;
+                        lastEndY = miniOut.Item3;
                         upDownVal2 = miniOut.Item4;
                         sol2 = miniOut.Item5;
                         metrics = miniOut.Item6;
-                        // Returns 0 for checkVal2 and tempCheck2 on failure
-                        if (checkVal2 == 0 && tempCheck2 == 0) break; 
+                        // miniCode hands back 0 for lastEndX and lastEndY when it kept no layout
+                        if (lastEndX == 0 && lastEndY == 0) break; 
                         upDownVal += upDownVal2;
                         sol += sol2;
 
@@ -666,7 +666,7 @@ namespace Stringer
         /// </summary>
         private static Dictionary<int[], int> GenerateNewSequence(int[,] mat, int[] lengths, int[] newLengths)
         {
-            Dictionary<int, int[]> U_d = new Dictionary<int, int[]>();
+            Dictionary<int, int[]> cellBySeq = new Dictionary<int, int[]>();
             Dictionary<int[], int[]> indexToSeq = new Dictionary<int[], int[]>();
             int rowSize = mat.GetLength(0), columnSize = mat.GetLength(1);
 
@@ -677,13 +677,13 @@ namespace Stringer
                     if (mat[i, j] != 0)
                     {
                         int[] indexKey = new int[] { i, j };
-                        U_d.Add(mat[i, j], indexKey);
+                        cellBySeq.Add(mat[i, j], indexKey);
                     }
                 }
             }
 
             // Generate Dictionary unsorted
-            int N = U_d.Count;
+            int N = cellBySeq.Count;
 
             int counter = 1, row = 0;
             // A string starts at each sequence number where counter lands: 1, 1+lengths[0], and so
@@ -692,7 +692,7 @@ namespace Stringer
             {
                 if (i == counter)
                 {
-                    int[] value = U_d[i];
+                    int[] value = cellBySeq[i];
                     int[] newSequenceValue = new int[] { i, lengths[row] };
                     indexToSeq.Add(value, newSequenceValue);
 
@@ -723,7 +723,7 @@ namespace Stringer
                 // old order within the string.
                 for (int i = 0; i < length; i++)
                 {
-                    int[] oldIndex = U_d[seq + i];
+                    int[] oldIndex = cellBySeq[seq + i];
                     indexToNewSequence.Add(oldIndex, currCount);
                     currCount += 1;
                 }

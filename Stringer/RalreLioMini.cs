@@ -35,8 +35,8 @@ namespace Stringer
             }
 
             int[,] initAry2 = new int[initAry.GetLength(0), initAry.GetLength(1)];
-            int saveExtremes2 = 0;
-            int saveExtremes1 = 0;
+            int bestEndY = 0;
+            int bestEndX = 0;
 
             initAry2 = Common.DeepCopy2D(initAry);
             int panelCount = 0;
@@ -92,10 +92,10 @@ namespace Stringer
             int gjh = 0;
             int[,] toReturn = new int[initAry.GetLength(0), initAry.GetLength(1)];
             int[,] dCopyAryhldr = new int[initAry.GetLength(0), initAry.GetLength(1)];
-            int stringSaveVar = int.MaxValue;
+            int endUpDownCount = int.MaxValue;
             int[,] toReturnMax = new int[initAry.GetLength(0), initAry.GetLength(1)];
-            int overwriteSol = int.MaxValue;
-            double secondaryOverwrite = double.MaxValue;
+            int bestUpDownCount = int.MaxValue;
+            double bestZigZagPenalty = double.MaxValue;
 
             List<int[]> extremeHolder2 = data.extremeHolder;
             int extremeHolder2Cnt = extremeHolder2.Count;
@@ -143,7 +143,7 @@ namespace Stringer
                 performanceMetrics.innerZ = performanceMetrics.innerZ + 1;
                 // If the first pass stored no layout, the second pass is run with zig-zag
                 // suppression on.
-                if (z == 1 && overwriteSol == int.MaxValue)
+                if (z == 1 && bestUpDownCount == int.MaxValue)
                 {
                     suppressZigZag = true;
                 }
@@ -196,9 +196,9 @@ namespace Stringer
                     // breaks once it reaches 1.3 times psumarylen (for example 130 for 100
                     // panels), which caps backtracking.
                     cv.sumAryCopy = psumarylen;
-                    int saveExtremes1Hldr = 0;
-                    double saveExtremes3Hldr = 0;
-                    int checkDone2 = 0;
+                    int upDownCount = 0;
+                    double zigZagPenalty = 0;
+                    int verticalRun = 0;
                     for (int j = 0; j < numPanels; j++)
                     {
 
@@ -292,7 +292,7 @@ namespace Stringer
                             {
                                 performanceMetrics.doneMiniTotal = performanceMetrics.doneMiniTotal + 1;
                                 dCopyAryhldr = Common.DeepCopy2D(initAry2);
-                                stringSaveVar = saveExtremes1Hldr;
+                                endUpDownCount = upDownCount;
                                 int plusCheck = 0;
                                 gjh = 0;
                                 // Straight away, if we are on the last space, we need to delete all suns from the initArray copy
@@ -327,33 +327,33 @@ namespace Stringer
                                 {
                                     int northD = 0;
                                     int southD = 0;
-                                    int eastD = 0;
                                     int westD = 0;
+                                    int eastD = 0;
                                     for (int n = 0; n < cv.copySizeAry[1]; n++)
                                     {
                                         if (initAry2[m, n] == 1)
                                         {
                                             northD = initAry2[m - 1, n];
                                             southD = initAry2[m + 1, n];
-                                            eastD = initAry2[m, n - 1];
-                                            westD = initAry2[m, n + 1];
-                                            if ((northD > 1) && (southD > 1) && (eastD > 1))
+                                            westD = initAry2[m, n - 1];
+                                            eastD = initAry2[m, n + 1];
+                                            if ((northD > 1) && (southD > 1) && (westD > 1))
                                             {
                                                 plusCheck = plusCheck + 100;
                                             }
-                                            else if ((northD > 1) && (southD > 1) && (westD > 1))
+                                            else if ((northD > 1) && (southD > 1) && (eastD > 1))
                                             {
                                                 plusCheck = plusCheck + 100;
                                             }
-                                            else if ((northD > 1) && (eastD > 1) && (westD > 1))
+                                            else if ((northD > 1) && (westD > 1) && (eastD > 1))
                                             {
                                                 plusCheck = plusCheck + 100;
                                             }
-                                            else if ((eastD > 1) && (southD > 1) && (westD > 1))
+                                            else if ((westD > 1) && (southD > 1) && (eastD > 1))
                                             {
                                                 plusCheck = plusCheck + 100;
                                             }
-                                            else if ((northD != 1) && (southD != 1) && (eastD !=1) && (westD != 1))
+                                            else if ((northD != 1) && (southD != 1) && (westD !=1) && (eastD != 1))
                                             {
                                                 plusCheck = plusCheck + 100;
                                             }
@@ -365,20 +365,20 @@ namespace Stringer
                                             {
                                                 southD = 0;
                                             }
-                                            if (eastD != 1)
-                                            {
-                                                eastD = 0;
-                                            }
                                             if (westD != 1)
                                             {
                                                 westD = 0;
                                             }
-                                            if (eastD == 1 && westD == 1)
+                                            if (eastD != 1)
                                             {
-                                                eastD = 2;
-                                                westD = 2;
+                                                eastD = 0;
                                             }
-                                            if (northD + southD + eastD + westD <= 2)
+                                            if (westD == 1 && eastD == 1)
+                                            {
+                                                westD = 2;
+                                                eastD = 2;
+                                            }
+                                            if (northD + southD + westD + eastD <= 2)
                                             {
                                                 plusCheck = plusCheck + 1;
                                             }
@@ -395,17 +395,17 @@ namespace Stringer
                                 // no worse than the best so far and its zig-zag penalty is no
                                 // higher. zEnd 1 and 2 widen the penalty margin by 1 and 3 but
                                 // need a strictly lower zig-zag penalty.
-                                if (plusCheck <= data.saveExtremes && saveExtremes3Hldr <= secondaryOverwrite)
+                                if (plusCheck <= data.saveExtremes && zigZagPenalty <= bestZigZagPenalty)
                                 {
                                     performanceMetrics.done1 = performanceMetrics.done1 + 1;
                                     toReturnMax = Common.DeepCopy2D(dCopyAryhldr);
-                                    overwriteSol = stringSaveVar;
-                                    secondaryOverwrite = saveExtremes3Hldr;
+                                    bestUpDownCount = endUpDownCount;
+                                    bestZigZagPenalty = zigZagPenalty;
                                     // Lowering saveExtremes makes the bar for later starts
                                     // stricter.
                                     data.saveExtremes = plusCheck;
-                                    saveExtremes1 = cv.xpos;
-                                    saveExtremes2 = cv.ypos;
+                                    bestEndX = cv.xpos;
+                                    bestEndY = cv.ypos;
                                     // Only the first string records where it started.
                                     if (stringSum == 1)
                                     {
@@ -414,30 +414,30 @@ namespace Stringer
                                     }
                                 }
 
-                                else if (zEnd == 1 && plusCheck <= (data.saveExtremes + 1) && i == extremeHolder2Cnt - 1 && stringSum > 1 && saveExtremes3Hldr < secondaryOverwrite)
+                                else if (zEnd == 1 && plusCheck <= (data.saveExtremes + 1) && i == extremeHolder2Cnt - 1 && stringSum > 1 && zigZagPenalty < bestZigZagPenalty)
                                 {
                                     performanceMetrics.done2 = performanceMetrics.done2 + 1;
                                     toReturnMax = Common.DeepCopy2D(dCopyAryhldr);
-                                    overwriteSol = stringSaveVar;
-                                    secondaryOverwrite = saveExtremes3Hldr;
+                                    bestUpDownCount = endUpDownCount;
+                                    bestZigZagPenalty = zigZagPenalty;
                                     data.saveExtremes = plusCheck;
-                                    saveExtremes1 = cv.xpos;
-                                    saveExtremes2 = cv.ypos;
+                                    bestEndX = cv.xpos;
+                                    bestEndY = cv.ypos;
                                     if (stringSum == 1)
                                     {
                                         cv.firstx = extX;
                                         cv.firsty = extY;
                                     }
                                 }
-                                else if (zEnd == 2 && plusCheck <= data.saveExtremes + 3 && saveExtremes3Hldr < secondaryOverwrite)
+                                else if (zEnd == 2 && plusCheck <= data.saveExtremes + 3 && zigZagPenalty < bestZigZagPenalty)
                                 {
                                     performanceMetrics.done3 = performanceMetrics.done3 + 1;
                                     toReturnMax = Common.DeepCopy2D(dCopyAryhldr);
-                                    overwriteSol = stringSaveVar;
-                                    secondaryOverwrite = saveExtremes3Hldr;
+                                    bestUpDownCount = endUpDownCount;
+                                    bestZigZagPenalty = zigZagPenalty;
                                     data.saveExtremes = plusCheck;
-                                    saveExtremes1 = cv.xpos;
-                                    saveExtremes2 = cv.ypos;
+                                    bestEndX = cv.xpos;
+                                    bestEndY = cv.ypos;
                                     if (stringSum == 1)
                                     {
                                         cv.firstx = extX;
@@ -449,7 +449,7 @@ namespace Stringer
                                 // Stop searching once the final project panel has been placed.
                                 if (totalProjectPanels == cv.stringValue)
                                 {
-                                    return (new Tuple<int[,], int, int, int, double, PerformanceMetrics>(toReturn2, saveExtremes1, saveExtremes2, overwriteSol, secondaryOverwrite, performanceMetrics));
+                                    return (new Tuple<int[,], int, int, int, double, PerformanceMetrics>(toReturn2, bestEndX, bestEndY, bestUpDownCount, bestZigZagPenalty, performanceMetrics));
 
                                 }
                             }
@@ -457,50 +457,48 @@ namespace Stringer
                             int x_old = cv.xpos;
 
                             // Sets the up, right, down, left holders
-                            int WxPlus1 = cv.xpos - 1;
-                            // The E, S and N names do not match the direction of each offset; only
-                            // the offsets -1 and +1 are used.
-                            int EyPlus1 = cv.xpos + 1;
-                            int SxMins1 = cv.ypos - 1;
-                            int NyMins1 = cv.ypos + 1;
-                            if (initAry2[cv.ypos, WxPlus1] == 1)
+                            int xMinus1 = cv.xpos - 1;
+                            int xPlus1 = cv.xpos + 1;
+                            int yMinus1 = cv.ypos - 1;
+                            int yPlus1 = cv.ypos + 1;
+                            if (initAry2[cv.ypos, xMinus1] == 1)
                             {
                                 westFree = 1;
                             }
-                            if (initAry2[cv.ypos, EyPlus1] == 1)
+                            if (initAry2[cv.ypos, xPlus1] == 1)
                             {
                                 eastFree = 1;
                             }
-                            if (initAry2[SxMins1, cv.xpos] == 1)
+                            if (initAry2[yMinus1, cv.xpos] == 1)
                             {
                                 southFree = 1;
                             }
-                            if (initAry2[NyMins1, cv.xpos] == 1)
+                            if (initAry2[yPlus1, cv.xpos] == 1)
                             {
                                 northFree = 1;
                             }
-                            if (initAry2[SxMins1, WxPlus1] == 1)
+                            if (initAry2[yMinus1, xMinus1] == 1)
                             {
                                 southWestFree = 1;
                             }
-                            if (initAry2[SxMins1, EyPlus1] == 1)
+                            if (initAry2[yMinus1, xPlus1] == 1)
                             {
                                 southEastFree = 1;
                             }
-                            if (initAry2[NyMins1, WxPlus1] == 1)
+                            if (initAry2[yPlus1, xMinus1] == 1)
                             {
                                 northWestFree = 1;
                             }
-                            if (initAry2[NyMins1, EyPlus1] == 1)
+                            if (initAry2[yPlus1, xPlus1] == 1)
                             {
                                 northEastFree = 1;
                             }
-                            int nSE = westFree + eastFree + northFree + southFree;
+                            int freeStraightCount = westFree + eastFree + northFree + southFree;
                             // skipFlag is reset to 0 before every use, so this block runs only if
                             // something else sets it.
                             if (skipFlag == 1)
                             {
-                                if (nSE == 3)
+                                if (freeStraightCount == 3)
                                 {
                                     performanceMetrics.whereToNextCount = performanceMetrics.whereToNextCount + 1;
                                     WhereToNext.whereToNext(initAry2, cv.sumAryCopy, cv);
@@ -520,33 +518,33 @@ namespace Stringer
                             }
                             // No free cell in any of the eight neighbours: marked isolated, and
                             // wheretonextskip 2 keeps the later checkers from running.
-                            if ((nSE == 0) && (skipFlag == 0) && (initAry2[SxMins1, WxPlus1] != 1) && (initAry2[SxMins1, EyPlus1] != 1) && (initAry2[NyMins1, WxPlus1] != 1) && (initAry2[NyMins1, EyPlus1] != 1))
+                            if ((freeStraightCount == 0) && (skipFlag == 0) && (initAry2[yMinus1, xMinus1] != 1) && (initAry2[yMinus1, xPlus1] != 1) && (initAry2[yPlus1, xMinus1] != 1) && (initAry2[yPlus1, xPlus1] != 1))
                             {
                                 isolatedFlag = 1;
                                 cv.wheretonextskip = 2;
                             }
-                            if ((nSE == 3) && (skipFlag == 0))
+                            if ((freeStraightCount == 3) && (skipFlag == 0))
                             {
                                 performanceMetrics.whereToNextCount = performanceMetrics.whereToNextCount + 1;
                                 WhereToNext.whereToNext(initAry2, cv.sumAryCopy, cv);
                             }
-                            int FoursPlus1 = westFree + eastFree + northFree + southFree + southWestFree + southEastFree + northWestFree + northEastFree; // counts the free neighbours, including diagonals
+                            int freeNeighbourCount = westFree + eastFree + northFree + southFree + southWestFree + southEastFree + northWestFree + northEastFree; // counts the free neighbours, including diagonals
 
                             // sticky string  
 
                             if (cv.wheretonextskip != 1)
                             {
-                                if ((skipFlag == 0) && (nSE == 2))
+                                if ((skipFlag == 0) && (freeStraightCount == 2))
                                 {
                                     performanceMetrics.stickyStringCount = performanceMetrics.stickyStringCount + 1;
                                     StickyString.stickyString(initAry2, suppressZigZag ? 1 : 0, cv);
                                 }
-                                else if ((skipFlag == 0) && (FoursPlus1 == 2))
+                                else if ((skipFlag == 0) && (freeNeighbourCount == 2))
                                 {
                                     performanceMetrics.stickyStringDiagCount = performanceMetrics.stickyStringDiagCount + 1;
                                     StickyStringDiag.stickyStringDiag(initAry2, suppressZigZag ? 1 : 0, cv);
                                 }
-                                else if ((skipFlag == 0) && (FoursPlus1 == 3))
+                                else if ((skipFlag == 0) && (freeNeighbourCount == 3))
                                 {
                                     performanceMetrics.stickyStringGreatCount = performanceMetrics.stickyStringGreatCount + 1;
                                     StickyStringGreat.stickyStringGreat(initAry2, cv);
@@ -564,7 +562,7 @@ namespace Stringer
 
                             // If there is a free panel to the W or E, check the panels to the left and right
 
-                            if (initAry2[cv.ypos, WxPlus1] == 1 || initAry2[cv.ypos, EyPlus1] == 1)
+                            if (initAry2[cv.ypos, xMinus1] == 1 || initAry2[cv.ypos, xPlus1] == 1)
                             {
                                 if (skipFlag == 0 && cv.wheretonextskip != 1 && cv.wheretonextskip != 2)
                                 {
@@ -575,17 +573,17 @@ namespace Stringer
 
 
 
-                            int SyPlus1 = cv.ypos;
-                            // NyMins1 is ypos+1 here unless a checker moved ypos up, in which case
+                            int yAfterMove = cv.ypos;
+                            // yPlus1 is ypos+1 here unless a checker moved ypos up, in which case
                             // it is pulled back by one.
-                            if ((NyMins1 - SyPlus1) >= 2)
+                            if ((yPlus1 - yAfterMove) >= 2)
                             {
-                                NyMins1 = NyMins1 - 1;
+                                yPlus1 = yPlus1 - 1;
                             }
-                            bool noWestEast = initAry2[cv.ypos, WxPlus1] != 1 && initAry2[cv.ypos, EyPlus1] != 1;
-                            bool noSouthNorth = initAry2[SxMins1, cv.xpos] != 1 && initAry2[NyMins1, cv.xpos] != 1;
-                            bool noDiagonals = (initAry2[SxMins1, WxPlus1] != 1) && (initAry2[SxMins1, EyPlus1] != 1) && (initAry2[NyMins1, WxPlus1] != 1) && (initAry2[NyMins1, EyPlus1] != 1);
-                            bool roomBelow = cv.ypos == 1 || cv.ypos < cv.copySizeAry[0] - 1 && NyMins1 < (cv.copySizeAry[0] - 1) && (initAry2[NyMins1 + 1, cv.xpos] == 0);
+                            bool noWestEast = initAry2[cv.ypos, xMinus1] != 1 && initAry2[cv.ypos, xPlus1] != 1;
+                            bool noSouthNorth = initAry2[yMinus1, cv.xpos] != 1 && initAry2[yPlus1, cv.xpos] != 1;
+                            bool noDiagonals = (initAry2[yMinus1, xMinus1] != 1) && (initAry2[yMinus1, xPlus1] != 1) && (initAry2[yPlus1, xMinus1] != 1) && (initAry2[yPlus1, xPlus1] != 1);
+                            bool roomBelow = cv.ypos == 1 || cv.ypos < cv.copySizeAry[0] - 1 && yPlus1 < (cv.copySizeAry[0] - 1) && (initAry2[yPlus1 + 1, cv.xpos] == 0);
                             if (noWestEast && skipFlag == 0)
                             {
                                 if (roomBelow)
@@ -595,7 +593,7 @@ namespace Stringer
                                 }
                                 // No free neighbour at all: this walk has hit a dead end and the
                                 // attempt stops.
-                                if (FoursPlus1 == 0)
+                                if (freeNeighbourCount == 0)
                                 {
                                     break;
                                 }
@@ -640,29 +638,29 @@ namespace Stringer
                             {
                                 if (initAry2[cv.ypos, cv.xpos - 1] == 0 || initAry2[cv.ypos, cv.xpos + 1] == 0)
                                 {
-                                    if (checkDone2 > 0)
+                                    if (verticalRun > 0)
                                     {
-                                        saveExtremes3Hldr += Math.Pow(checkDone2, 2);
+                                        zigZagPenalty += Math.Pow(verticalRun, 2);
                                     }
-                                    checkDone2++;
+                                    verticalRun++;
                                 }
                                 else
                                 {
-                                    saveExtremes1Hldr++;
-                                    saveExtremes3Hldr += 1;
-                                    checkDone2 = 0;
+                                    upDownCount++;
+                                    zigZagPenalty += 1;
+                                    verticalRun = 0;
                                 }
                             }
                             else
                             {
-                                checkDone2 = 0;
+                                verticalRun = 0;
                             }
                         }
                         skipFlag = 0;
                     }
                 }
             }
-            return (new Tuple<int[,], int, int, int, double, PerformanceMetrics>(toReturnMax, saveExtremes1, saveExtremes2, overwriteSol, secondaryOverwrite, performanceMetrics));
+            return (new Tuple<int[,], int, int, int, double, PerformanceMetrics>(toReturnMax, bestEndX, bestEndY, bestUpDownCount, bestZigZagPenalty, performanceMetrics));
         }
 
         /// <summary>
@@ -683,8 +681,8 @@ namespace Stringer
             {
                 int up = 0;
                 int down = 0;
-                int right = 0;
                 int left = 0;
+                int right = 0;
 
                 for (int j = 0; j < cv.copySizeAry[1]; j++)
                 {
@@ -692,8 +690,8 @@ namespace Stringer
                     {
                         up = data.copyAry[i - 1, j];
                         down = data.copyAry[i + 1, j];
-                        right = data.copyAry[i, j - 1];
-                        left = data.copyAry[i, j + 1];
+                        left = data.copyAry[i, j - 1];
+                        right = data.copyAry[i, j + 1];
                         if (up != 1)
                         {
                             up = 0;
@@ -702,20 +700,20 @@ namespace Stringer
                         {
                             down = 0;
                         }
-                        if (right != 1)
-                        {
-                            right = 0;
-                        }
                         if (left != 1)
                         {
                             left = 0;
                         }
-                        if (right == 1 && left == 1)
+                        if (right != 1)
                         {
-                            right = 2;
-                            left = 2;
+                            right = 0;
                         }
-                        if (up + down + right + left <= 2)
+                        if (left == 1 && right == 1)
+                        {
+                            left = 2;
+                            right = 2;
+                        }
+                        if (up + down + left + right <= 2)
                         {
                             data.extremeHolder.Add(new int[2]);
                             data.extremeHolder[data.extremeCounter][0] = i;
