@@ -323,8 +323,8 @@ namespace ObteVio.TestHost
 
             // Runs only for non-radio targets; throws if the control is not a Button or is
             // disabled.
-            var (countdownPanel, btnCheck) = ResolvePaletteButton(controlName);
-            countdownPanel.BeginInvoke(new Action(() =>
+            var (resolvedPanel, button) = ResolvePaletteButton(controlName);
+            resolvedPanel.BeginInvoke(new Action(() =>
             {
                 try
                 {
@@ -332,12 +332,12 @@ namespace ObteVio.TestHost
                     // still dispatches to the button's override.
                     var onClick = typeof(Control).GetMethod("OnClick",
                         BindingFlags.NonPublic | BindingFlags.Instance);
-                    onClick?.Invoke(btnCheck, new object[] { EventArgs.Empty });
+                    onClick?.Invoke(button, new object[] { EventArgs.Empty });
                 }
                 catch { }
             }));
             // The reply is sent before the click runs; it confirms only that dispatch happened.
-            return new { dispatched = controlName, controlType = btnCheck.GetType().Name, dispatchMode = "OnClick(BeginInvoke)" };
+            return new { dispatched = controlName, controlType = button.GetType().Name, dispatchMode = "OnClick(BeginInvoke)" };
         }
 
         /// <summary>

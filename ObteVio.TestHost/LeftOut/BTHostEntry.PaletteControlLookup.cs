@@ -263,14 +263,14 @@ namespace ObteVio.TestHost
             // lookup, the Button checks apply to the fresh result.
             var resolved = ResolvePaletteButton(controlName);
             var palette = resolved.palette;
-            var btnCheck = resolved.btn;
+            var button = resolved.btn;
             // PerformClick is posted rather than invoked, so a click that opens a modal dialog
             // cannot block this caller.
             palette.BeginInvoke(new Action(() =>
             {
-                btnCheck.PerformClick();
+                button.PerformClick();
             }));
-            return new { control = controlName, controlType = btnCheck.GetType().Name, mode = "OnClick(BeginInvoke)" };
+            return new { control = controlName, controlType = button.GetType().Name, mode = "OnClick(BeginInvoke)" };
         }
 
         // SETTEXT: skips ResolvePaletteButton (which is Button-only) so any named control
