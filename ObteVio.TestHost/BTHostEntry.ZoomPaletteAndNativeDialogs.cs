@@ -205,8 +205,8 @@ namespace ObteVio.TestHost
 
             if (step >= 3)
             {
-                var investorsMi = helperType.GetMethod("CountInverters");
-                int inverters = (int)investorsMi.Invoke(null, null);
+                var invertersMi = helperType.GetMethod("CountInverters");
+                int inverters = (int)invertersMi.Invoke(null, null);
                 result["inverters"] = inverters;
                 if (inverters == 0)
                 {
