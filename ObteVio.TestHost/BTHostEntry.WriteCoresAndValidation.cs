@@ -384,7 +384,7 @@ namespace ObteVio.TestHost
             EnsureRegApp(tr, db, LeafEstRegAppName);
             var rb = new ResultBuffer();
             var existing = ent.XData?.AsArray();
-            bool copyingLeafest = false;
+            bool inLeafestGroup = false;
             if (existing != null)
             {
                 foreach (var tv in existing)
@@ -393,8 +393,8 @@ namespace ObteVio.TestHost
                     // until the next 1001, so every value in the LeafEst group is skipped and
                     // other applications' groups are copied through unchanged.
                     if (tv.TypeCode == 1001)
-                        copyingLeafest = string.Equals(tv.Value?.ToString(), LeafEstRegAppName, StringComparison.Ordinal);
-                    if (!copyingLeafest)
+                        inLeafestGroup = string.Equals(tv.Value?.ToString(), LeafEstRegAppName, StringComparison.Ordinal);
+                    if (!inLeafestGroup)
                         rb.Add(tv);
                 }
             }
