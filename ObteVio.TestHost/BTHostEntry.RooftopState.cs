@@ -69,9 +69,9 @@ namespace ObteVio.TestHost
                                 if (recognized == null) throw new MissingMethodException(inv.FullName, "IsRecognizedInverterBlockName");
                                 // The second argument is passed as null.
                                 bool expected = (bool)recognized.Invoke(null, new object[] { definition.Name, null });
-                                using (ResultBuffer habitat = block.GetXDataForApplication(LeafRegAppName))
+                                using (ResultBuffer xdata = block.GetXDataForApplication(LeafRegAppName))
                                 {
-                                    TypedValue[] values = habitat?.AsArray();
+                                    TypedValue[] values = xdata?.AsArray();
                                     expected = RooftopReceiptLogic.IsRecognizedDevice(
                                         expected, values?.Select(value => value.TypeCode).ToArray(),
                                         values?.Select(value => value.Value).ToArray());
@@ -102,11 +102,11 @@ namespace ObteVio.TestHost
                         Polyline polyline = entity as Polyline;
                         if (polyline != null)
                         {
-                            using (ResultBuffer habitat = polyline.GetXDataForApplication(LeafRegAppName))
+                            using (ResultBuffer xdata = polyline.GetXDataForApplication(LeafRegAppName))
                             {
-                                if (habitat != null)
+                                if (xdata != null)
                                 {
-                                    TypedValue[] values = habitat.AsArray();
+                                    TypedValue[] values = xdata.AsArray();
                                     // The first XData value is the application name, so the cable
                                     // kind is read from the second value.
                                     string which = values.Length > 1 ? values[1].Value as string : null;
@@ -115,7 +115,7 @@ namespace ObteVio.TestHost
                                         // The plugin's own XData parser builds the cable, so the
                                         // receipt reflects how the plugin reads it. An invalid
                                         // parse aborts.
-                                        object cable = Activator.CreateInstance(cableXData, new object[] { habitat });
+                                        object cable = Activator.CreateInstance(cableXData, new object[] { xdata });
                                         if (!(bool)RooftopMember(cable, "mValid")) throw new InvalidOperationException(
                                             "invalid cable XData: " + handle);
                                         cables.Add(new JObject {
@@ -319,9 +319,9 @@ namespace ObteVio.TestHost
                         throw new InvalidOperationException("string scan limit exceeded");
                     Polyline polyline = tr.GetObject(id, OpenMode.ForRead) as Polyline;
                     if (polyline == null) continue;
-                    using (ResultBuffer habitat = polyline.GetXDataForApplication(LeafRegAppName))
+                    using (ResultBuffer xdata = polyline.GetXDataForApplication(LeafRegAppName))
                     {
-                        TypedValue[] values = habitat?.AsArray();
+                        TypedValue[] values = xdata?.AsArray();
                         if (values == null || values.Length < 2 || !string.Equals(values[1].Value as string,
                             "String", StringComparison.OrdinalIgnoreCase)) continue;
                         object cable = create.Invoke(plugin, new object[] { polyline });
