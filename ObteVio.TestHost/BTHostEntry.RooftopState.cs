@@ -59,10 +59,10 @@ namespace ObteVio.TestHost
                             // The factory returns null for blocks it does not treat as devices.
                             // That case is only an error when the block name or XData still marks
                             // it as a device.
-                            object plugin = factory.Invoke(null, new object[] { tr, block });
+                            object inverter = factory.Invoke(null, new object[] { tr, block });
                             BlockTableRecord definition = (BlockTableRecord)tr.GetObject(
                                 block.IsDynamicBlock ? block.DynamicBlockTableRecord : block.BlockTableRecord, OpenMode.ForRead);
-                            if (plugin == null)
+                            if (inverter == null)
                             {
                                 MethodInfo recognized = inv.GetMethod("IsRecognizedInverterBlockName",
                                     BindingFlags.NonPublic | BindingFlags.Static);
@@ -81,21 +81,21 @@ namespace ObteVio.TestHost
                                 if (expected) throw new InvalidOperationException(
                                     "recognized device " + handle + " has no Number attribute");
                             }
-                            if (plugin != null)
+                            if (inverter != null)
                             {
                                 // Device numbers must be positive. Zero or a negative number
                                 // aborts instead of being reported.
-                                int number = Convert.ToInt32(RooftopMember(plugin, "mNumber"));
+                                int number = Convert.ToInt32(RooftopMember(inverter, "mNumber"));
                                 if (number <= 0) throw new InvalidOperationException("device " + handle + " has an invalid Number attribute");
                                 devices.Add(new JObject {
                                     ["handle"] = handle,
-                                    ["level"] = (bool)RooftopMember(plugin, "IsL2") ? "L2" : "L1",
+                                    ["level"] = (bool)RooftopMember(inverter, "IsL2") ? "L2" : "L1",
                                     ["number"] = number,
-                                    ["typeKey"] = RooftopMember(plugin, "TypeKey").ToString(),
+                                    ["typeKey"] = RooftopMember(inverter, "TypeKey").ToString(),
                                     ["blockName"] = definition.Name,
                                     ["position"] = RooftopPoint(block.Position),
-                                    ["zone"] = (string)RooftopMember(plugin, "ElectricalZoneName"),
-                                    ["inputCount"] = Convert.ToInt32(RooftopMember(plugin, "BoxInputCount"))
+                                    ["zone"] = (string)RooftopMember(inverter, "ElectricalZoneName"),
+                                    ["inputCount"] = Convert.ToInt32(RooftopMember(inverter, "BoxInputCount"))
                                 });
                             }
                         }
@@ -297,7 +297,7 @@ namespace ObteVio.TestHost
         {
             Document document = RooftopDocument(false);
             Type type = RooftopPluginType("StringHomeRunCmd");
-            object plugin = Activator.CreateInstance(type, new object[] { false });
+            object command = Activator.CreateInstance(type, new object[] { false });
             MethodInfo get = type.GetMethod("GetStringData");
             MethodInfo create = type.GetMethod("CreateCableFromPolyline", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.FlattenHierarchy);
             if (get == null || create == null) throw new MissingMethodException("string data factories unavailable");
@@ -324,7 +324,7 @@ namespace ObteVio.TestHost
                         TypedValue[] values = xdata?.AsArray();
                         if (values == null || values.Length < 2 || !string.Equals(values[1].Value as string,
                             "String", StringComparison.OrdinalIgnoreCase)) continue;
-                        object cable = create.Invoke(plugin, new object[] { polyline });
+                        object cable = create.Invoke(command, new object[] { polyline });
                         if (cable == null) throw new InvalidOperationException(
                             "invalid string cable: " + polyline.Handle);
                         expected.Add(polyline.Handle.ToString().ToUpperInvariant());
@@ -338,7 +338,7 @@ namespace ObteVio.TestHost
             // With no string cables, GetStringData is never called and an empty group list is
             // returned.
             if (cables.Count == 0) return new JObject { ["groups"] = new JArray() };
-            string data = (string)get.Invoke(plugin, new object[] { cables });
+            string data = (string)get.Invoke(command, new object[] { cables });
             if (string.IsNullOrWhiteSpace(data)) throw new InvalidOperationException(
                 "GetStringData returned no data");
             JObject output = JObject.Parse(data);
