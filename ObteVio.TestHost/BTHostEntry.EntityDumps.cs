@@ -337,10 +337,10 @@ namespace ObteVio.TestHost
         static object EntityDetails(JArray handles)
         {
             // The parsed handle list drives one detail entry per handle, in the order returned.
-            IReadOnlyList<string> unique = EntityDetailsRequest.Parse(handles);
+            IReadOnlyList<string> parsedHandles = EntityDetailsRequest.Parse(handles);
             JArray details = new JArray();
             int errors = 0;
-            foreach (string handle in unique)
+            foreach (string handle in parsedHandles)
             {
                 // Each handle is handled on its own. A failure adds an entry with the handle and
                 // error message and increments "errors", so "count" always equals the number of
