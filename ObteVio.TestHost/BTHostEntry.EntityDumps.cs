@@ -113,7 +113,7 @@ namespace ObteVio.TestHost
             Func<Point3d, JArray> pt = p => new JArray() { p.X, p.Y, p.Z };
             Func<Vector3d, JArray> nrm = n => new JArray() { n.X, n.Y, n.Z };
             JArray entities = new JArray();
-            int total = 0, errors = 0, budget = 0;
+            int total = 0, errors = 0, pointsUsed = 0;
             bool truncated = false;
             using (OpenCloseTransaction tr = doc.Database.TransactionManager.StartOpenCloseTransaction())
             {
@@ -146,7 +146,7 @@ namespace ObteVio.TestHost
                         // The remaining points are fixed before encoding. The vertex loops below
                         // stop at this value, and the cost check after the switch compares against
                         // it.
-                        int remain = ptCap - budget;
+                        int remain = ptCap - pointsUsed;
                         int cost = 0;
                         switch (e)
                         {
@@ -317,7 +317,7 @@ namespace ObteVio.TestHost
                         // 2 if its extents could be read and 0 otherwise.
                         if (cost > remain) { truncated = true; continue; }
                         entities.Add(g);
-                        budget += cost;
+                        pointsUsed += cost;
                     }
                     catch (System.Exception)
                     {
