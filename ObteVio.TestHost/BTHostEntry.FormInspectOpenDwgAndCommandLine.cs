@@ -714,22 +714,22 @@ namespace ObteVio.TestHost
 
             double width = maxX - minX;
             double height = maxY - minY;
-            double viewSize = Math.Max(width, height) * margin;
+            double padding = Math.Max(width, height) * margin;
             // Degenerate extents, such as a single point or zero-length geometry, or a margin of
             // zero, would give a zero-sized view. Fall back to a fixed padding of 10 drawing units
             // instead.
-            if (viewSize < 1e-6) viewSize = 10; // sane fallback for tiny extents
+            if (padding < 1e-6) padding = 10; // sane fallback for tiny extents
 
             // Apply via Editor.SetCurrentView instead of editor.Command():
             // Command() is unavailable while the editor has a modal Form open
             // ("Cannot call command when the command prompt is not active").
             var cv = doc.Editor.GetCurrentView();
-            // Worked example: extents 0..100 by 0..40 with margin 0.1 give viewSize = 100 * 0.1 =
+            // Worked example: extents 0..100 by 0..40 with margin 0.1 give padding = 100 * 0.1 =
             // 10. That makes Width = 100 + 20 = 120 and Height = 40 + 20 = 60, centred on (50,
             // 20).
             cv.CenterPoint = new Point2d((minX + maxX) / 2.0, (minY + maxY) / 2.0);
-            cv.Height = height + viewSize * 2.0;
-            cv.Width  = width  + viewSize * 2.0;
+            cv.Height = height + padding * 2.0;
+            cv.Width  = width  + padding * 2.0;
             doc.Editor.SetCurrentView(cv);
             // The view record is only a copy. Changes take effect through SetCurrentView above, so
             // disposing it afterwards does not undo the zoom.
