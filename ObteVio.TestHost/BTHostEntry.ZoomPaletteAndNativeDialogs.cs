@@ -51,18 +51,18 @@ namespace ObteVio.TestHost
                     double height = ext.MaxPoint.Y - ext.MinPoint.Y;
                     // margin scales the larger side: a 100 by 40 entity with margin 0.5 gives 50,
                     // so the view becomes 200 by 140.
-                    double extent = Math.Max(width, height) * margin;
+                    double padding = Math.Max(width, height) * margin;
                     // A point or zero-size entity would give a zero-size view, so a fixed padding
                     // of 10 drawing units is used instead.
-                    if (extent < 1e-6) extent = 10;
+                    if (padding < 1e-6) padding = 10;
 
                     var view = doc.Editor.GetCurrentView();
                     view.CenterPoint = new Point2d(
                         (ext.MinPoint.X + ext.MaxPoint.X) / 2,
                         (ext.MinPoint.Y + ext.MaxPoint.Y) / 2
                     );
-                    view.Height = height + extent * 2;
-                    view.Width = width + extent * 2;
+                    view.Height = height + padding * 2;
+                    view.Width = width + padding * 2;
                     doc.Editor.SetCurrentView(view);
                     // The view record from GetCurrentView is disposed after SetCurrentView has
                     // used it.
