@@ -624,10 +624,10 @@ namespace ObteVio.TestHost
                 return new { ok=false, found=false, error="no window matches title: " + title };
 
             // Only the first matching window is used when several share the title.
-            var matches = winElements[0];
+            var window = winElements[0];
 
             AutomationElement pickedBtn = null;
-            foreach (AutomationElement d in matches.FindAll(TreeScope.Descendants, buttonCond))
+            foreach (AutomationElement d in window.FindAll(TreeScope.Descendants, buttonCond))
             {
                 // A null or empty button name matches no named button, so the call falls through
                 // to the Enter key.
@@ -639,7 +639,7 @@ namespace ObteVio.TestHost
                 // Fallback: send Enter to the window
                 try
                 {
-                    var hParent = new IntPtr(matches.Current.NativeWindowHandle);
+                    var hParent = new IntPtr(window.Current.NativeWindowHandle);
                     if (hParent != IntPtr.Zero)
                     {
                         SetForegroundWindow(hParent);
@@ -689,7 +689,7 @@ namespace ObteVio.TestHost
             if (winElements.Count == 0)
                 return new { ok = false, found = false, error = "no window matches title: " + title };
 
-            var matches = winElements[0];
+            var window = winElements[0];
 
             var editOrCombo = new OrCondition(
                 new PropertyCondition(AutomationElement.ControlTypeProperty, ControlType.Edit),
@@ -698,7 +698,7 @@ namespace ObteVio.TestHost
             AutomationElement byId = null, byExactName = null, byCaseInsensitive = null;
             // The loop stops at an AutomationId match but keeps scanning otherwise, so an ID match
             // anywhere beats a name match found earlier.
-            foreach (AutomationElement d in matches.FindAll(TreeScope.Descendants, editOrCombo))
+            foreach (AutomationElement d in window.FindAll(TreeScope.Descendants, editOrCombo))
             {
                 var info = d.Current;
                 if (byId == null && string.Equals(info.AutomationId, control, StringComparison.Ordinal)) { byId = d; break; }
