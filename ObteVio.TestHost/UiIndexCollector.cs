@@ -372,8 +372,8 @@ namespace ObteVio.TestHost
             {
                 // No single identity-driven action applies to this control type,
                 // so decline rather than click blindly at the node center.
-                var cb = control.RectangleToScreen(control.ClientRectangle);
-                return new { clicked = false, why = "not identity-clickable", rect = new[] { cb.X, cb.Y, cb.Width, cb.Height } };
+                var rect = control.RectangleToScreen(control.ClientRectangle);
+                return new { clicked = false, why = "not identity-clickable", rect = new[] { rect.X, rect.Y, rect.Width, rect.Height } };
             }
             // Work on the control is queued to the UI thread, so the result reports only that the
             // click was queued. Every check is repeated there because the control may have changed
