@@ -345,13 +345,13 @@ namespace ObteVio.TestHost
                     string value = null;
                     if (br.ExtensionDictionary != ObjectId.Null)
                     {
-                        var ed = tr.GetObject(br.ExtensionDictionary, OpenMode.ForRead) as DBDictionary;
-                        if (ed != null && ed.Contains(key))
+                        var extDict = tr.GetObject(br.ExtensionDictionary, OpenMode.ForRead) as DBDictionary;
+                        if (extDict != null && extDict.Contains(key))
                         {
                             found = true;
                             // The entry may be something other than an Xrecord; then xr is null
                             // and value stays null while found stays true.
-                            var xr = tr.GetObject(ed.GetAt(key), OpenMode.ForRead) as Xrecord;
+                            var xr = tr.GetObject(extDict.GetAt(key), OpenMode.ForRead) as Xrecord;
                             var values = xr == null || xr.Data == null ? null : xr.Data.AsArray();
                             int idx = 0;
                             value = ReadChunkedString(values, ref idx);
@@ -417,9 +417,9 @@ namespace ObteVio.TestHost
         private static JObject TryReadPanelGroupJsonObject(Transaction tr, BlockReference br)
         {
             if (tr == null || br == null || br.ExtensionDictionary == ObjectId.Null) return null;
-            var ed = tr.GetObject(br.ExtensionDictionary, OpenMode.ForRead) as DBDictionary;
-            if (ed == null || !ed.Contains(LeafPanelGroupDictionaryKey)) return null;
-            var values = (tr.GetObject(ed.GetAt(LeafPanelGroupDictionaryKey), OpenMode.ForRead) as Xrecord)?.Data?.AsArray();
+            var extDict = tr.GetObject(br.ExtensionDictionary, OpenMode.ForRead) as DBDictionary;
+            if (extDict == null || !extDict.Contains(LeafPanelGroupDictionaryKey)) return null;
+            var values = (tr.GetObject(extDict.GetAt(LeafPanelGroupDictionaryKey), OpenMode.ForRead) as Xrecord)?.Data?.AsArray();
             // Fewer than two values cannot hold both chunked strings read below, so the record is
             // treated as absent.
             if (values == null || values.Length < 2) return null;
