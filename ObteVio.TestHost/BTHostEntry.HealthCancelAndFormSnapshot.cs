@@ -252,7 +252,7 @@ namespace ObteVio.TestHost
                 catch { }
             }
 
-            JObject health = new JObject
+            return new JObject
             {
                 ["pipe_alive"] = true,
                 ["active_pipe_requests"] = Thread.VolatileRead(ref _activePipeRequests),
@@ -286,7 +286,6 @@ namespace ObteVio.TestHost
                 ["app_quiescent"] = appQuiescent,
                 ["cmdline_tail"] = new JArray(TailFallbackCommandLines(5)),
             };
-            return health;
         }
 
         /// <summary>
