@@ -170,7 +170,7 @@ namespace ObteVio.TestHost
                 xd[4].TypeCode != (short)DxfCode.ExtendedDataHandle) return false;
             string which = CanonicalizeCableWhich(xd[1].Value?.ToString());
             if (which == null) return false;
-            var result = new CableXDataRead
+            cable = new CableXDataRead
             {
                 Which = which,
                 Circuit = xd[2].Value?.ToString() ?? ""
@@ -179,7 +179,6 @@ namespace ObteVio.TestHost
                     ? xd[5].Value?.ToString() ?? ""
                     : ""
             };
-            cable = result;
             if (xd.Length >= 8 && xd[7].TypeCode == (short)DxfCode.ExtendedDataAsciiString)
             {
                 string panels = ReadPanelHandlesCsv(xd, 7);
