@@ -21,8 +21,9 @@ namespace ObteVio.TestHost
     /// </summary>
     public partial class BTHostEntry : IExtensionApplication
     {
-        // The plug-in's own names (005 Constants/NameConstants.cs, XDataStringChunker.cs; 009
-        // CableTransferEngine.cs, CombinerStringAssignmentStore.cs).
+        // The plug-in's own names (ObteVio2024/Constants/NameConstants.cs,
+        // ObteVio2024/XDataStringChunker.cs, ObteVio2024/CableTransferEngine.cs,
+        // ObteVio2024/CombinerStringAssignmentStore.cs).
         private const string LeafRegAppName = "LEAF";
         private const string LeafPropertiesDictionaryKey = "LEAF-PROPERTIES";
         private const string LeafPanelGroupDictionaryKey = "LEAF-PANELGROUP";
@@ -491,7 +492,8 @@ namespace ObteVio.TestHost
         /// <summary>
         /// A block the plug-in could not read as a device is still a device when its name says so
         /// or its LEAF XData has the device layout: app name, the L2 flag ("L2" or empty), a
-        /// one-character type key, then a 16-bit integer (009 FixedL2InverterMetadata.Write).
+        /// one-character type key, then a 16-bit integer (FixedL2InverterMetadata.Write in
+        /// ObteVio2024/FixedL2InverterMetadata.cs).
         /// </summary>
         private static class RooftopReceiptLogic
         {
