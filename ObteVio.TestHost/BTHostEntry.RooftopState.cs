@@ -59,19 +59,19 @@ namespace ObteVio.TestHost
                             // The factory returns null for blocks it does not treat as devices.
                             // That case is only an error when the block name or XData still marks
                             // it as a device.
-                            object plugin = factory.Invoke(null, new object[] { tr, block });
+                            object inverter = factory.Invoke(null, new object[] { tr, block });
                             BlockTableRecord definition = (BlockTableRecord)tr.GetObject(
                                 block.IsDynamicBlock ? block.DynamicBlockTableRecord : block.BlockTableRecord, OpenMode.ForRead);
-                            if (plugin == null)
+                            if (inverter == null)
                             {
                                 MethodInfo recognized = inv.GetMethod("IsRecognizedInverterBlockName",
                                     BindingFlags.NonPublic | BindingFlags.Static);
                                 if (recognized == null) throw new MissingMethodException(inv.FullName, "IsRecognizedInverterBlockName");
                                 // The second argument is passed as null.
                                 bool expected = (bool)recognized.Invoke(null, new object[] { definition.Name, null });
-                                using (ResultBuffer habitat = block.GetXDataForApplication(LeafRegAppName))
+                                using (ResultBuffer xdata = block.GetXDataForApplication(LeafRegAppName))
                                 {
-                                    TypedValue[] values = habitat?.AsArray();
+                                    TypedValue[] values = xdata?.AsArray();
                                     expected = RooftopReceiptLogic.IsRecognizedDevice(
                                         expected, values?.Select(value => value.TypeCode).ToArray(),
                                         values?.Select(value => value.Value).ToArray());
@@ -81,32 +81,32 @@ namespace ObteVio.TestHost
                                 if (expected) throw new InvalidOperationException(
                                     "recognized device " + handle + " has no Number attribute");
                             }
-                            if (plugin != null)
+                            if (inverter != null)
                             {
                                 // Device numbers must be positive. Zero or a negative number
                                 // aborts instead of being reported.
-                                int number = Convert.ToInt32(RooftopMember(plugin, "mNumber"));
+                                int number = Convert.ToInt32(RooftopMember(inverter, "mNumber"));
                                 if (number <= 0) throw new InvalidOperationException("device " + handle + " has an invalid Number attribute");
                                 devices.Add(new JObject {
                                     ["handle"] = handle,
-                                    ["level"] = (bool)RooftopMember(plugin, "IsL2") ? "L2" : "L1",
+                                    ["level"] = (bool)RooftopMember(inverter, "IsL2") ? "L2" : "L1",
                                     ["number"] = number,
-                                    ["typeKey"] = RooftopMember(plugin, "TypeKey").ToString(),
+                                    ["typeKey"] = RooftopMember(inverter, "TypeKey").ToString(),
                                     ["blockName"] = definition.Name,
                                     ["position"] = RooftopPoint(block.Position),
-                                    ["zone"] = (string)RooftopMember(plugin, "ElectricalZoneName"),
-                                    ["inputCount"] = Convert.ToInt32(RooftopMember(plugin, "BoxInputCount"))
+                                    ["zone"] = (string)RooftopMember(inverter, "ElectricalZoneName"),
+                                    ["inputCount"] = Convert.ToInt32(RooftopMember(inverter, "BoxInputCount"))
                                 });
                             }
                         }
                         Polyline polyline = entity as Polyline;
                         if (polyline != null)
                         {
-                            using (ResultBuffer habitat = polyline.GetXDataForApplication(LeafRegAppName))
+                            using (ResultBuffer xdata = polyline.GetXDataForApplication(LeafRegAppName))
                             {
-                                if (habitat != null)
+                                if (xdata != null)
                                 {
-                                    TypedValue[] values = habitat.AsArray();
+                                    TypedValue[] values = xdata.AsArray();
                                     // The first XData value is the application name, so the cable
                                     // kind is read from the second value.
                                     string which = values.Length > 1 ? values[1].Value as string : null;
@@ -115,7 +115,7 @@ namespace ObteVio.TestHost
                                         // The plugin's own XData parser builds the cable, so the
                                         // receipt reflects how the plugin reads it. An invalid
                                         // parse aborts.
-                                        object cable = Activator.CreateInstance(cableXData, new object[] { habitat });
+                                        object cable = Activator.CreateInstance(cableXData, new object[] { xdata });
                                         if (!(bool)RooftopMember(cable, "mValid")) throw new InvalidOperationException(
                                             "invalid cable XData: " + handle);
                                         cables.Add(new JObject {
@@ -297,7 +297,7 @@ namespace ObteVio.TestHost
         {
             Document document = RooftopDocument(false);
             Type type = RooftopPluginType("StringHomeRunCmd");
-            object plugin = Activator.CreateInstance(type, new object[] { false });
+            object command = Activator.CreateInstance(type, new object[] { false });
             MethodInfo get = type.GetMethod("GetStringData");
             MethodInfo create = type.GetMethod("CreateCableFromPolyline", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.FlattenHierarchy);
             if (get == null || create == null) throw new MissingMethodException("string data factories unavailable");
@@ -319,12 +319,12 @@ namespace ObteVio.TestHost
                         throw new InvalidOperationException("string scan limit exceeded");
                     Polyline polyline = tr.GetObject(id, OpenMode.ForRead) as Polyline;
                     if (polyline == null) continue;
-                    using (ResultBuffer habitat = polyline.GetXDataForApplication(LeafRegAppName))
+                    using (ResultBuffer xdata = polyline.GetXDataForApplication(LeafRegAppName))
                     {
-                        TypedValue[] values = habitat?.AsArray();
+                        TypedValue[] values = xdata?.AsArray();
                         if (values == null || values.Length < 2 || !string.Equals(values[1].Value as string,
                             "String", StringComparison.OrdinalIgnoreCase)) continue;
-                        object cable = create.Invoke(plugin, new object[] { polyline });
+                        object cable = create.Invoke(command, new object[] { polyline });
                         if (cable == null) throw new InvalidOperationException(
                             "invalid string cable: " + polyline.Handle);
                         expected.Add(polyline.Handle.ToString().ToUpperInvariant());
@@ -338,7 +338,7 @@ namespace ObteVio.TestHost
             // With no string cables, GetStringData is never called and an empty group list is
             // returned.
             if (cables.Count == 0) return new JObject { ["groups"] = new JArray() };
-            string data = (string)get.Invoke(plugin, new object[] { cables });
+            string data = (string)get.Invoke(command, new object[] { cables });
             if (string.IsNullOrWhiteSpace(data)) throw new InvalidOperationException(
                 "GetStringData returned no data");
             JObject output = JObject.Parse(data);

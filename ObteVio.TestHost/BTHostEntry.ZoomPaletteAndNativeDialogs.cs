@@ -51,18 +51,18 @@ namespace ObteVio.TestHost
                     double height = ext.MaxPoint.Y - ext.MinPoint.Y;
                     // margin scales the larger side: a 100 by 40 entity with margin 0.5 gives 50,
                     // so the view becomes 200 by 140.
-                    double extent = Math.Max(width, height) * margin;
+                    double padding = Math.Max(width, height) * margin;
                     // A point or zero-size entity would give a zero-size view, so a fixed padding
                     // of 10 drawing units is used instead.
-                    if (extent < 1e-6) extent = 10;
+                    if (padding < 1e-6) padding = 10;
 
                     var view = doc.Editor.GetCurrentView();
                     view.CenterPoint = new Point2d(
                         (ext.MinPoint.X + ext.MaxPoint.X) / 2,
                         (ext.MinPoint.Y + ext.MaxPoint.Y) / 2
                     );
-                    view.Height = height + extent * 2;
-                    view.Width = width + extent * 2;
+                    view.Height = height + padding * 2;
+                    view.Width = width + padding * 2;
                     doc.Editor.SetCurrentView(view);
                     // The view record from GetCurrentView is disposed after SetCurrentView has
                     // used it.
@@ -205,8 +205,8 @@ namespace ObteVio.TestHost
 
             if (step >= 3)
             {
-                var investorsMi = helperType.GetMethod("CountInverters");
-                int inverters = (int)investorsMi.Invoke(null, null);
+                var invertersMi = helperType.GetMethod("CountInverters");
+                int inverters = (int)invertersMi.Invoke(null, null);
                 result["inverters"] = inverters;
                 if (inverters == 0)
                 {
@@ -624,10 +624,10 @@ namespace ObteVio.TestHost
                 return new { ok=false, found=false, error="no window matches title: " + title };
 
             // Only the first matching window is used when several share the title.
-            var matches = winElements[0];
+            var window = winElements[0];
 
             AutomationElement pickedBtn = null;
-            foreach (AutomationElement d in matches.FindAll(TreeScope.Descendants, buttonCond))
+            foreach (AutomationElement d in window.FindAll(TreeScope.Descendants, buttonCond))
             {
                 // A null or empty button name matches no named button, so the call falls through
                 // to the Enter key.
@@ -639,7 +639,7 @@ namespace ObteVio.TestHost
                 // Fallback: send Enter to the window
                 try
                 {
-                    var hParent = new IntPtr(matches.Current.NativeWindowHandle);
+                    var hParent = new IntPtr(window.Current.NativeWindowHandle);
                     if (hParent != IntPtr.Zero)
                     {
                         SetForegroundWindow(hParent);
@@ -689,7 +689,7 @@ namespace ObteVio.TestHost
             if (winElements.Count == 0)
                 return new { ok = false, found = false, error = "no window matches title: " + title };
 
-            var matches = winElements[0];
+            var window = winElements[0];
 
             var editOrCombo = new OrCondition(
                 new PropertyCondition(AutomationElement.ControlTypeProperty, ControlType.Edit),
@@ -698,7 +698,7 @@ namespace ObteVio.TestHost
             AutomationElement byId = null, byExactName = null, byCaseInsensitive = null;
             // The loop stops at an AutomationId match but keeps scanning otherwise, so an ID match
             // anywhere beats a name match found earlier.
-            foreach (AutomationElement d in matches.FindAll(TreeScope.Descendants, editOrCombo))
+            foreach (AutomationElement d in window.FindAll(TreeScope.Descendants, editOrCombo))
             {
                 var info = d.Current;
                 if (byId == null && string.Equals(info.AutomationId, control, StringComparison.Ordinal)) { byId = d; break; }
