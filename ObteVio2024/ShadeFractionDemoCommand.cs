@@ -23,10 +23,10 @@ namespace ObteVio
             {
                 List<object> probes = new List<object>();
 
-                TrackerRow recvY0 = Row(0.0, 0.0, 0.0, 10.0);   // fixed receiver
-                TrackerRow castY4 = Row(5.0, 0.0, 5.0, 10.0);   // cast row 5 m in +x
+                TrackerRow cast = Row(0.0, 0.0, 0.0, 10.0);   // fixed caster
+                TrackerRow recv = Row(5.0, 0.0, 5.0, 10.0);   // receiving row 5 m in +x
                 // This row is built but never used by any probe.
-                Row(10.0, 0.0, 10.0, 10.0);   // cast row 10 m in +x
+                Row(10.0, 0.0, 10.0, 10.0);   // row 10 m in +x
                 TrackerRow coloc = Row(0.0, 0.0, 0.0, 10.0); // co-located
 
                 SunPosition sun225 = Sun(225.0, 30.0, false);
@@ -39,26 +39,24 @@ namespace ObteVio
                 // fail to cast shade.
                 SunPosition belowHorizonSun = Sun(180.0, -5.0, false);
 
-                // AddProbe takes the cast row first, so these probes pass recvY0 as the caster and
-                // castY4 as the receiver, despite the variable names.
-                AddProbe(probes, "nighttime", "nighttime", recvY0, castY4, nightSun, 2.0);
-                AddProbe(probes, "sun_at_horizon", "sun_at_horizon", recvY0, castY4, subHorizonSun, 2.0);
-                AddProbe(probes, "negative_elevation", "negative_elevation", recvY0, castY4, belowHorizonSun, 2.0);
-                AddProbe(probes, "zero_height", "zero_height", recvY0, castY4, sun225, 0.0);
-                AddProbe(probes, "negative_height", "negative_height", recvY0, castY4, sun225, -2.0);
-                AddProbe(probes, "same_position", "same_position", recvY0, coloc, sun225, 2.0);
-                AddProbe(probes, "back_projection", "back_projection", recvY0, castY4, sun45, 2.0);
-                AddProbe(probes, "partial_shade", "partial_shade", recvY0, castY4, sun225, 2.0);
+                AddProbe(probes, "nighttime", "nighttime", cast, recv, nightSun, 2.0);
+                AddProbe(probes, "sun_at_horizon", "sun_at_horizon", cast, recv, subHorizonSun, 2.0);
+                AddProbe(probes, "negative_elevation", "negative_elevation", cast, recv, belowHorizonSun, 2.0);
+                AddProbe(probes, "zero_height", "zero_height", cast, recv, sun225, 0.0);
+                AddProbe(probes, "negative_height", "negative_height", cast, recv, sun225, -2.0);
+                AddProbe(probes, "same_position", "same_position", cast, coloc, sun225, 2.0);
+                AddProbe(probes, "back_projection", "back_projection", cast, recv, sun45, 2.0);
+                AddProbe(probes, "partial_shade", "partial_shade", cast, recv, sun225, 2.0);
 
                 TrackerRow nearRecv = Row(2.0, 0.0, 2.0, 10.0);
                 // A 3 m width at a 10° sun with rows 2 m apart is chosen to drive the fraction to
                 // its upper clamp.
-                AddProbe(probes, "full_shade_clamp", "full_shade_clamp", recvY0, nearRecv, sun270, 3.0);
-                AddProbe(probes, "high_sun_small", "high_sun_small", recvY0, castY4, sun225hi, 2.0);
+                AddProbe(probes, "full_shade_clamp", "full_shade_clamp", cast, nearRecv, sun270, 3.0);
+                AddProbe(probes, "high_sun_small", "high_sun_small", cast, recv, sun225hi, 2.0);
 
                 // This row is offset and longer in y, so the projection is not axis-aligned.
-                TrackerRow yOffsetCast = Row(5.0, 5.0, 5.0, 15.0);
-                AddProbe(probes, "oblique_projection", "oblique_projection", recvY0, yOffsetCast, sun225, 2.0);
+                TrackerRow obliqueRecv = Row(5.0, 5.0, 5.0, 15.0);
+                AddProbe(probes, "oblique_projection", "oblique_projection", cast, obliqueRecv, sun225, 2.0);
 
                 string json = Newtonsoft.Json.JsonConvert.SerializeObject(probes, Newtonsoft.Json.Formatting.Indented);
                 // The TEMP environment variable is assumed to exist; if it is missing,
