@@ -127,33 +127,32 @@ namespace ObteVio
                 throw new ArgumentException($"metersPerUnit must be > 0, got {metersPerUnit}.");
 
             // Sample terrain at the midpoint of each of the 4 pad edges.
-            double cornerMinX = (pad.MinX + pad.MaxX) * 0.5;
-            double cornerMaxX = cornerMinX;
+            double midX = (pad.MinX + pad.MaxX) * 0.5;
 
             // These two samples lie on the bottom and top edges (y = MinY and y = MaxY), both at
             // the middle of X. They set the Y-direction offsets of the toe.
-            double zMinX = terrain.InterpolateZ(cornerMinX, pad.MinY) ?? padElevM;
-            double zMaxX = terrain.InterpolateZ(cornerMaxX, pad.MaxY) ?? padElevM;
+            double zSouth = terrain.InterpolateZ(midX, pad.MinY) ?? padElevM;
+            double zNorth = terrain.InterpolateZ(midX, pad.MaxY) ?? padElevM;
             // These two samples lie on the left and right edges at the middle of Y. They set the
             // X-direction offsets.
-            double zMinY = terrain.InterpolateZ(pad.MinX, (pad.MinY + pad.MaxY) * 0.5) ?? padElevM;
-            double zMaxY = terrain.InterpolateZ(pad.MaxX, (pad.MinY + pad.MaxY) * 0.5) ?? padElevM;
+            double zWest = terrain.InterpolateZ(pad.MinX, (pad.MinY + pad.MaxY) * 0.5) ?? padElevM;
+            double zEast = terrain.InterpolateZ(pad.MaxX, (pad.MinY + pad.MaxY) * 0.5) ?? padElevM;
 
             // Each edge's run uses its own height difference. For example, a pad at 101 with
             // terrain at 100.2 and a 2:1 slope gives a run of 0.8 × 2 = 1.6 units when
             // metersPerUnit is 1.
-            double runMinXDu = Math.Abs(padElevM - zMinX) * slopeRatioH / metersPerUnit;
-            double runMaxXDu = Math.Abs(padElevM - zMaxX) * slopeRatioH / metersPerUnit;
-            double runMinYDu = Math.Abs(padElevM - zMinY) * slopeRatioH / metersPerUnit;
-            double runMaxYDu = Math.Abs(padElevM - zMaxY) * slopeRatioH / metersPerUnit;
+            double runSouthDu = Math.Abs(padElevM - zSouth) * slopeRatioH / metersPerUnit;
+            double runNorthDu = Math.Abs(padElevM - zNorth) * slopeRatioH / metersPerUnit;
+            double runWestDu = Math.Abs(padElevM - zWest) * slopeRatioH / metersPerUnit;
+            double runEastDu = Math.Abs(padElevM - zEast) * slopeRatioH / metersPerUnit;
 
             // Max run across all 4 edges.
-            double maxRunDu = Math.Max(runMinXDu, runMaxXDu);
-            maxRunDu = Math.Max(maxRunDu, runMinYDu);
-            maxRunDu = Math.Max(maxRunDu, runMaxYDu);
+            double maxRunDu = Math.Max(runSouthDu, runNorthDu);
+            maxRunDu = Math.Max(maxRunDu, runWestDu);
+            maxRunDu = Math.Max(maxRunDu, runEastDu);
 
             // Missing samples take the pad elevation both in this mean and in the runs above.
-            double meanTerrainZ = 0.25 * (zMinX + zMaxX + zMinY + zMaxY);
+            double meanTerrainZ = 0.25 * (zSouth + zNorth + zWest + zEast);
 
             return new EmbankmentToes
             {
@@ -162,10 +161,10 @@ namespace ObteVio
                 SlopeRatioH = slopeRatioH,
                 CornersDu = new[]
                 {
-                    (pad.MinX - runMinYDu, pad.MinY - runMinXDu),
-                    (pad.MaxX + runMaxYDu, pad.MinY - runMinXDu),
-                    (pad.MaxX + runMaxYDu, pad.MaxY + runMaxXDu),
-                    (pad.MinX - runMinYDu, pad.MaxY + runMaxXDu),
+                    (pad.MinX - runWestDu, pad.MinY - runSouthDu),
+                    (pad.MaxX + runEastDu, pad.MinY - runSouthDu),
+                    (pad.MaxX + runEastDu, pad.MaxY + runNorthDu),
+                    (pad.MinX - runWestDu, pad.MaxY + runNorthDu),
                 },
             };
         }
