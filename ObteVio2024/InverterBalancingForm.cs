@@ -376,7 +376,7 @@ namespace ObteVio
             int centralBalancedCount = allSummaries.Count(s => !s.IsSolarEdge && !s.IsCombinerBox && s.TotalWastedPanels == 0);
             int centralWastedPanels = allSummaries.Where(s => !s.IsSolarEdge && !s.IsCombinerBox).Sum(s => s.TotalWastedPanels);
             int combinerBalancedCount = allSummaries.Count(s => s.IsCombinerBox && s.TotalWastedPanels == 0);
-            int combinerWattedPanels = allSummaries.Where(s => s.IsCombinerBox).Sum(s => s.TotalWastedPanels);
+            int combinerWastedPanels = allSummaries.Where(s => s.IsCombinerBox).Sum(s => s.TotalWastedPanels);
             // Critical findings are counted across all units, not only SolarEdge and combiner
             // units.
             int criticalCount = allSummaries.Sum(s => s.Findings == null ? 0 : s.Findings.Count(f => f.Severity == BalanceFindingSeverity.Critical));
@@ -392,8 +392,8 @@ namespace ObteVio
             {
                 if (statusText.Length > 0) statusText.Append("  |  ");
                 statusText.Append($"{combinerBalancedCount}/{combinerCount} combiners balanced");
-                if (combinerWattedPanels > 0)
-                    statusText.Append($" ({combinerWattedPanels} wasted)");
+                if (combinerWastedPanels > 0)
+                    statusText.Append($" ({combinerWastedPanels} wasted)");
             }
             if (seCount > 0)
             {

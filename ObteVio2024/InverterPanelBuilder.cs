@@ -634,18 +634,17 @@ namespace ObteVio
             int barX = 10;
 
             // Real rated values from inverter specs (not our safety limits)
-            double realContPower = result.SelectedOptimizer.MaxConnectedPowerPerString;
+            double realConnectedPower = result.SelectedOptimizer.MaxConnectedPowerPerString;
             // The bar's full width is the connected limit, and the continuous limit is a marker
-            // inside it. The names are crossed: realContPower holds the connected value and
-            // realMaxPower holds the continuous value.
-            double realMaxPower = result.SelectedOptimizer.MaxContinuousPowerPerString;
+            // inside it.
+            double realContinuousPower = result.SelectedOptimizer.MaxContinuousPowerPerString;
 
             // A zero or negative connected limit would give a zero or negative scale, so nothing
             // past the cleared background is drawn.
-            if (realContPower <= 0) return;
+            if (realConnectedPower <= 0) return;
             // Scale example: a 380 px bar and an 11,000 W connected limit give about 0.0345 px per
             // watt, so a 9,500 W string fills about 328 px.
-            double pxPerWatt = barW / realContPower;
+            double pxPerWatt = barW / realConnectedPower;
 
             // Background bar
             using (SolidBrush bg = new SolidBrush(Color.FromArgb(240, 240, 240)))
@@ -659,8 +658,8 @@ namespace ObteVio
             // Fill bar based on position — clamped to the bar width
             int fillW = Math.Min((int)(stringPower * pxPerWatt), barW);
             // Color: red if above connected, amber if above continuous, green otherwise
-            Color barColor = stringPower > realContPower ? CautionRed :
-                             realMaxPower > 0 && stringPower > realMaxPower ? WarningAmber : SuccessGreen;
+            Color barColor = stringPower > realConnectedPower ? CautionRed :
+                             realContinuousPower > 0 && stringPower > realContinuousPower ? WarningAmber : SuccessGreen;
 
             // Alpha 180 lets the background and the kW text stay readable through the fill.
             using (SolidBrush fill = new SolidBrush(Color.FromArgb(180, barColor)))
@@ -670,7 +669,7 @@ namespace ObteVio
                 g.DrawRectangle(penB, barX, barY, barW, barH);
 
             // Draw max (continuous) line
-            int maxLineX = barX + (int)(realMaxPower * pxPerWatt);
+            int maxLineX = barX + (int)(realContinuousPower * pxPerWatt);
             using (Pen maxPen = new Pen(WarningAmber, 2))
             {
                 maxPen.DashStyle = DashStyle.Dash;
@@ -678,7 +677,7 @@ namespace ObteVio
             }
 
             // Draw cont (connected) line — at REAL value position
-            int contLineX = barX + (int)(realContPower * pxPerWatt);
+            int contLineX = barX + (int)(realConnectedPower * pxPerWatt);
             using (Pen contPen = new Pen(CautionRed, 2))
             {
                 g.DrawLine(contPen, contLineX, barY - 2, contLineX, barY + barH + 2);
@@ -697,8 +696,8 @@ namespace ObteVio
                     using (SolidBrush amber = new SolidBrush(WarningAmber))
                     using (SolidBrush gray = new SolidBrush(TextSecondary))
                     {
-                        string contText = $"{realMaxPower / 1000.0:F0} kW cont";
-                        string connText = $"{realContPower / 1000.0:F0} kW connected";
+                        string contText = $"{realContinuousPower / 1000.0:F0} kW cont";
+                        string connText = $"{realConnectedPower / 1000.0:F0} kW connected";
                         SizeF contSize = g.MeasureString(contText, lblFont);
                         SizeF connSize = g.MeasureString(connText, lblFont);
 

@@ -93,12 +93,12 @@ namespace ObteVio
                 return result;
             }
 
-            // This is per optimizer input, not per string, despite the name; it is compared with
-            // MaxInputPower below.
-            double powerPerString = modulePmax * optimizer.ModulesPerOptimizer;
+            // This is per optimizer input, not per string; it is compared with MaxInputPower
+            // below.
+            double powerPerOptimizerInput = modulePmax * optimizer.ModulesPerOptimizer;
             
             // 1. Compatibility Check (Soft)
-            bool isCompatible = moduleIsc <= optimizer.MaxInputIsc && powerPerString <= optimizer.MaxInputPower;
+            bool isCompatible = moduleIsc <= optimizer.MaxInputIsc && powerPerOptimizerInput <= optimizer.MaxInputPower;
             if (!isCompatible)
             {
                 result.MinStringLength = 0;
@@ -107,7 +107,7 @@ namespace ObteVio
                 result.ModulesPerString = 0;
                 result.Notes = $"Module incompatible with {optimizer.Model}: " +
                                $"Isc {moduleIsc:F1}A (max {optimizer.MaxInputIsc:F1}A), " +
-                               $"Power {powerPerString:F0}W (max {optimizer.MaxInputPower:F0}W). " +
+                               $"Power {powerPerOptimizerInput:F0}W (max {optimizer.MaxInputPower:F0}W). " +
                                $"Note: downstream conductor sizing must additionally apply NEC 690.8(A) 1.25x continuous current factor (Isc×1.25 = {moduleIsc * 1.25:F2}A) - see CurrentSafetyFactorRule.";
                 return result;
             }

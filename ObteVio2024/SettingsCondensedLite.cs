@@ -306,8 +306,8 @@ namespace ObteVio
                 bool goodC = true;
                 if (combinerBoxCheckBox.Checked)
                 {
-                    int counterA;
-                    goodC = int.TryParse(cbStringsTextBox.Text, out counterA);
+                    int combinerStrings;
+                    goodC = int.TryParse(cbStringsTextBox.Text, out combinerStrings);
                 }
                 bool goodP = int.TryParse(numMpptTextBox.Text, out int numM);
                 // Both fields are parsed before the && so numM and perM are always assigned. A

@@ -30,9 +30,9 @@ namespace ObteVio.Guardrails.Rules.Electrical
             double bvocPctPerC = snapshot.ModuleBVocPct / 100.0;
             double tCold       = snapshot.DesignMinTempC;
             double tRef        = 25.0;
-            // Despite its name this is one module's cold Voc; e.g. 40 V at -10 °C with -0.28 %/°C
+            // One module's cold Voc; e.g. 40 V at -10 °C with -0.28 %/°C
             // gives 40 × (1 + 0.098) ≈ 43.9 V.
-            double stringVocCold = snapshot.ModuleVoc * (1.0 + bvocPctPerC * (tCold - tRef));
+            double moduleVocCold = snapshot.ModuleVoc * (1.0 + bvocPctPerC * (tCold - tRef));
 
             // Names of defaulted inputs, passed to the citation so it can mark them as assumed.
             var coldSynth = new System.Collections.Generic.List<string>();
@@ -44,7 +44,7 @@ namespace ObteVio.Guardrails.Rules.Electrical
             }
 
             // The string total is per-module cold Voc times the modules in series.
-            double totalStringVocCold = stringVocCold * snapshot.PanelsInSequence;
+            double totalStringVocCold = moduleVocCold * snapshot.PanelsInSequence;
             ObteVio.Engineering.NecCitation.MaxSystemVoltage_690_7A3(snapshot.ModuleVoc, bvocPctPerC, tCold, 0.0, coldSynth);
 
             bool foundRealFleet = false;
@@ -66,13 +66,13 @@ namespace ObteVio.Guardrails.Rules.Electrical
                 // all was checked or skipped.
                 foundRealFleet = true;
                 string fleetLabel = $"Type {invType} ({info.ModelName ?? "unknown"})";
-                NecCitation fleetCitation = ObteVio.Engineering.NecCitation.MaxStringLength_690_7A3(stringVocCold, info.MaxDcVoltage, coldSynth);
+                NecCitation fleetCitation = ObteVio.Engineering.NecCitation.MaxStringLength_690_7A3(moduleVocCold, info.MaxDcVoltage, coldSynth);
 
                 if (totalStringVocCold > info.MaxDcVoltage)
                 {
                     // Floor gives the largest count that stays at or under the limit, e.g. 600 /
                     // 43.9 → 13 modules.
-                    int maxModulesAtColdLimit = (int)Math.Floor(info.MaxDcVoltage / stringVocCold);
+                    int maxModulesAtColdLimit = (int)Math.Floor(info.MaxDcVoltage / moduleVocCold);
                     var critical = Result(GuardrailSeverity.Critical,
                         string.Format(
                             "String Voc at {0:F0}°C = {1:F0}V exceeds {2} max DC voltage {3:F0}V. NEC 690.7(A)(3) requires string voltage ≤ inverter max at coldest location temperature.",
@@ -94,7 +94,7 @@ namespace ObteVio.Guardrails.Rules.Electrical
                 string text;
                 if (marginPct < 1.0)
                 {
-                    int maxModulesAtColdLimit = (int)Math.Floor(info.MaxDcVoltage / stringVocCold);
+                    int maxModulesAtColdLimit = (int)Math.Floor(info.MaxDcVoltage / moduleVocCold);
                     text = string.Format(
                         "String Voc at {0:F0}°C = {1:F0}V is only {2:F2}% ({3:F0}V) below {4} max {5:F0}V. CRITICAL: any further cold snap will exceed the inverter limit.",
                         tCold, totalStringVocCold, marginPct, info.MaxDcVoltage - totalStringVocCold, fleetLabel, info.MaxDcVoltage);

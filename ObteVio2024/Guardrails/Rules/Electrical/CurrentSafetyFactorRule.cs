@@ -60,9 +60,9 @@ namespace ObteVio.Guardrails.Rules.Electrical
                 return results;
             }
 
-            // Despite the name this is utilization, not headroom: 13.75 A of 15 A reports 92 %.
-            double headroomPct = (requiredCurrent / optimizerInputImax) * 100.0;
-            var pass = Pass($"Isc × 1.25 = {requiredCurrent:F2}A ≤ {snapshot.Optimizer.Model} max {optimizerInputImax:F1}A ({headroomPct:F0}% utilization).",
+            // Share of the optimizer input rating used: 13.75 A of 15 A reports 92 %.
+            double utilizationPct = (requiredCurrent / optimizerInputImax) * 100.0;
+            var pass = Pass($"Isc × 1.25 = {requiredCurrent:F2}A ≤ {snapshot.Optimizer.Model} max {optimizerInputImax:F1}A ({utilizationPct:F0}% utilization).",
                 actual: $"{requiredCurrent:F2}A",
                 limit:  $"{optimizerInputImax:F1}A max");
             pass.StructuredCitation = necCitation;
