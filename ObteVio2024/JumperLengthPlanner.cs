@@ -55,32 +55,32 @@ namespace ObteVio
             }
 
             // suffix sums of minimums for later constraint propagation
-            int[] prefixMin = new int[N + 1];
-            // prefixMin[i] holds the sum of the minimums from cluster i to the end, so
-            // prefixMin[N] is 0.
+            int[] suffixMinSums = new int[N + 1];
+            // suffixMinSums[i] holds the sum of the minimums from cluster i to the end, so
+            // suffixMinSums[N] is 0.
             for (int i = N - 1; i >= 0; i--)
-                prefixMin[i] = prefixMin[i + 1] + minTargets[i];
+                suffixMinSums[i] = suffixMinSums[i + 1] + minTargets[i];
 
             // Remaining main-only panels must be 0 or a feasible count
-            int stringsLeft = -1;
+            int totalTarget = -1;
             // The combined jumper length can hold at most P per cluster and cannot exceed the
             // panels available.
-            int maxStrings = Math.Min(N * P, totalAvailablePanels);
+            int maxTotalTarget = Math.Min(N * P, totalAvailablePanels);
             // This tries the smallest total first, which leaves the most panels on the main island
             // for ordinary strings.
-            for (int numSumLen = sumMinTargets; numSumLen <= maxStrings; numSumLen++)
+            for (int numSumLen = sumMinTargets; numSumLen <= maxTotalTarget; numSumLen++)
             {
                 int mainPanels = totalAvailablePanels - numSumLen;
                 // What is left on the main island must be either nothing or a count that full
                 // strings can use up.
                 if (mainPanels == 0 || PanelGroupTradeCalculator.IsFeasibleCount(P, mainPanels))
                 {
-                    stringsLeft = numSumLen;
+                    totalTarget = numSumLen;
                     break;
                 }
             }
 
-            if (stringsLeft < 0)
+            if (totalTarget < 0)
                 return null; // no combo found
 
             // Distribute totalTarget across N clusters, innermost first
@@ -91,8 +91,8 @@ namespace ObteVio
                 // Each cluster takes as much as it can, up to P, while leaving the minimums for
                 // later clusters. For example, with a total of 17, P=10 and a later minimum of 8,
                 // this cluster gets min(10, 9) = 9.
-                int remaining = stringsLeft - placedSoFar;
-                int suffixMin = prefixMin[i + 1];
+                int remaining = totalTarget - placedSoFar;
+                int suffixMin = suffixMinSums[i + 1];
                 int target = Math.Min(P, remaining - suffixMin);
 
                 placedSoFar += target;

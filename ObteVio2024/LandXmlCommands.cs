@@ -515,7 +515,7 @@ namespace ObteVio
                     if (elevR.Status == PromptStatus.Cancel) return;
                     // An empty response (AllowNone) keeps metres as the elevation unit; only an
                     // explicit Feet answer changes the factor.
-                    double elevDivisor = (elevR.Status == PromptStatus.OK
+                    double elevToMeters = (elevR.Status == PromptStatus.OK
                         && string.Equals(elevR.StringResult, "Feet", StringComparison.OrdinalIgnoreCase))
                         ? 0.3048 : 1.0;
 
@@ -619,7 +619,7 @@ namespace ObteVio
                         {
                             Lat = grid.DrawingYMin + r * stepY,
                             Lon = grid.DrawingXMin + c * stepX,
-                            ElevationMeters = grid.Elevations[r * grid.Cols + c] * elevDivisor
+                            ElevationMeters = grid.Elevations[r * grid.Cols + c] * elevToMeters
                         });
                     }
 
@@ -657,13 +657,12 @@ namespace ObteVio
                             double y2 = grid.DrawingYMin + (r + 1) * stepY;
 
                             // Grid elevations are in the chosen elevation units; multiplying by
-                            // elevDivisor gives metres for the slope maths. The divisor is 0.3048
-                            // for Feet, which turns feet into metres, so the name describes a
-                            // multiplier.
-                            double z11 = grid.Elevations[r * grid.Cols + c]       * elevDivisor;
-                            double z12 = grid.Elevations[r * grid.Cols + (c + 1)] * elevDivisor;
-                            double z22 = grid.Elevations[(r + 1) * grid.Cols + (c + 1)] * elevDivisor;
-                            double z21 = grid.Elevations[(r + 1) * grid.Cols + c] * elevDivisor;
+                            // elevToMeters gives metres for the slope maths. The factor is 0.3048
+                            // for Feet, which turns feet into metres.
+                            double z11 = grid.Elevations[r * grid.Cols + c]       * elevToMeters;
+                            double z12 = grid.Elevations[r * grid.Cols + (c + 1)] * elevToMeters;
+                            double z22 = grid.Elevations[(r + 1) * grid.Cols + (c + 1)] * elevToMeters;
+                            double z21 = grid.Elevations[(r + 1) * grid.Cols + c] * elevToMeters;
 
                             // Slope along each cell edge, then the
                             // maximum as the per-cell slope%.

@@ -182,10 +182,10 @@ namespace ObteVio
 
                     // The label sits at the hull's left edge, half a margin above its top point.
                     // Its height is 1.5 times the margin, so a 2.0 margin gives 3.0-high text.
-                    double minX = hull.Min(p => p.X);
-                    double maxY = hull.Max(p => p.Y) + offset * 0.5;
+                    double labelX = hull.Min(p => p.X);
+                    double labelY = hull.Max(p => p.Y) + offset * 0.5;
                     var label = new DBText();
-                    label.Position = new Point3d(minX, maxY, 0);
+                    label.Position = new Point3d(labelX, labelY, 0);
                     label.TextString = zone.Name;
                     label.Height = offset * 1.5;
                     label.Layer = boundaryLayer;

@@ -306,7 +306,7 @@ namespace ObteVio
 
         /// <summary>
         /// Station mode: walk the template's Stations list; for each station emit
-        /// one pile at <c>axisStart ± offsetM</c> along the template's station axis,
+        /// one pile at <c>axisStart ± offsetUnits</c> along the template's station axis,
         /// perpendicular coordinate at the frame midpoint plus the station's
         /// cross-axis offset.
         /// </summary>
@@ -329,7 +329,7 @@ namespace ObteVio
             double axisMin = axisIsX ? minX : minY;
             double axisMax = axisIsX ? maxX : maxY;
             double perpCenter = axisIsX ? (minY + maxY) * 0.5 : (minX + maxX) * 0.5;
-            double axisSpanM = Math.Abs(axisMax - axisMin);
+            double axisSpan = Math.Abs(axisMax - axisMin);
             // When reversed, stations are measured back from the max end. An offset of 2 on a span
             // of 0 to 10 lands at 8.
             double axisStart = template.ReverseStationStart ? axisMax : axisMin;
@@ -340,13 +340,13 @@ namespace ObteVio
             foreach (var st in template.Stations)
             {
                 if (st == null) continue;
-                // Station offsets are in metres and are converted to project units. axisSpanM is
-                // already in project units despite its name.
-                double offsetM = st.OffsetM / mpu;
+                // Station offsets are in metres and are converted to project units, the units
+                // axisSpan is in.
+                double offsetUnits = st.OffsetM / mpu;
                 // Stations beyond the frame are dropped. idx advances only for stations that are
                 // placed, so PileH stays contiguous.
-                if (offsetM < -1e-9 || offsetM > axisSpanM + 1e-9) continue;
-                double along = axisStart + sign * offsetM;
+                if (offsetUnits < -1e-9 || offsetUnits > axisSpan + 1e-9) continue;
+                double along = axisStart + sign * offsetUnits;
                 double cross = perpCenter + (st.CrossAxisOffsetM / mpu);
                 double px = axisIsX ? along : cross;
                 double py = axisIsX ? cross : along;

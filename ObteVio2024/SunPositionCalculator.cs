@@ -85,11 +85,11 @@ namespace ObteVio
             // Azimuth (degrees clockwise from North)
             double cosEl = Math.Cos(elevation);
             double cosLat = Math.Cos(latRad);
-            // Cosine of azimuth from north, despite the variable name; it divides by zero at a
-            // pole or with the sun at the zenith, and the clamp then limits the result.
-            double sinAzArg = (Math.Sin(decl) - Math.Sin(latRad) * sinEl) / (cosEl * cosLat);
-            sinAzArg = Math.Max(-1.0, Math.Min(1.0, sinAzArg));
-            double azimuth = Math.Acos(sinAzArg) * RadToDeg;
+            // Cosine of azimuth from north; it divides by zero at a pole or with the sun at the
+            // zenith, and the clamp then limits the result.
+            double cosAzArg = (Math.Sin(decl) - Math.Sin(latRad) * sinEl) / (cosEl * cosLat);
+            cosAzArg = Math.Max(-1.0, Math.Min(1.0, cosAzArg));
+            double azimuth = Math.Acos(cosAzArg) * RadToDeg;
 
             // Correct for east/west: when the wrapped hour angle is > 0 (afternoon sun is in west)
             if (Math.Sin(hourAngleRad) > 0)

@@ -497,11 +497,11 @@ namespace ObteVio.Pvcase
         {
             // An open fence line with n vertices has n - 1 edges. A closed footprint gets one more
             // edge, from the last vertex back to the first, through the modulo below.
-            int ptCount = closed ? pts.Count : pts.Count - 1;
+            int edgeCount = closed ? pts.Count : pts.Count - 1;
             // A single vertex, or an empty open list, has no edges and so cannot cross anything.
-            if (ptCount <= 0) return false;
+            if (edgeCount <= 0) return false;
 
-            for (int i = 0; i < ptCount; i++)
+            for (int i = 0; i < edgeCount; i++)
             {
                 var a = pts[i];
                 var b = pts[(i + 1) % pts.Count];
