@@ -1099,7 +1099,7 @@ namespace ObteVio
             if (br == null) return;
 
             string prefix = char.ToUpperInvariant(typeKey).ToString();
-            string number2 = prefix + number.ToString(CultureInfo.InvariantCulture);
+            string numberText = prefix + number.ToString(CultureInfo.InvariantCulture);
             string stamp = "INV-" + prefix;
 
             try
@@ -1110,7 +1110,7 @@ namespace ObteVio
             }
             catch { }
 
-            UpsertNumberAttribute(tr, br, number2);
+            UpsertNumberAttribute(tr, br, numberText);
 
             // Editing the stamp text in the block definition changes every reference to that
             // definition. If the definition has no placeholder, an invisible LEAF_TYPE attribute
@@ -1177,17 +1177,17 @@ namespace ObteVio
                 return;
             }
 
-            var newId = new AttributeReference();
-            newId.SetDatabaseDefaults();
-            newId.Tag = "LEAF_TYPE";
-            newId.TextString = stampText;
-            newId.Height = EstimateIdentityTextHeight(br);
-            newId.Position = EstimateIdentityTextPosition(br, newId.Height);
-            newId.Invisible = !visible;
-            newId.Justify = AttachmentPoint.MiddleCenter;
-            newId.AlignmentPoint = newId.Position;
-            br.AttributeCollection.AppendAttribute(newId);
-            tr.AddNewlyCreatedDBObject(newId, true);
+            var newTypeRef = new AttributeReference();
+            newTypeRef.SetDatabaseDefaults();
+            newTypeRef.Tag = "LEAF_TYPE";
+            newTypeRef.TextString = stampText;
+            newTypeRef.Height = EstimateIdentityTextHeight(br);
+            newTypeRef.Position = EstimateIdentityTextPosition(br, newTypeRef.Height);
+            newTypeRef.Invisible = !visible;
+            newTypeRef.Justify = AttachmentPoint.MiddleCenter;
+            newTypeRef.AlignmentPoint = newTypeRef.Position;
+            br.AttributeCollection.AppendAttribute(newTypeRef);
+            tr.AddNewlyCreatedDBObject(newTypeRef, true);
         }
 
         private static double EstimateIdentityTextHeight(BlockReference br)

@@ -176,13 +176,13 @@ namespace ObteVio
                 {
                     // 720 % 360 is 0, so both calls must land on the same sample, index 0, at 10
                     // deg; with 5 deg of sun elevation, both should report below.
-                    bool wrapTrue = HorizonProfileCalculator.IsSunBelowHorizon(sunProfile,
+                    bool isBelowWrap = HorizonProfileCalculator.IsSunBelowHorizon(sunProfile,
                         sunAzimuthDeg: 720.0, sunElevationDeg: 5.0);
-                    bool origTrue = HorizonProfileCalculator.IsSunBelowHorizon(sunProfile,
+                    bool isBelowOrig = HorizonProfileCalculator.IsSunBelowHorizon(sunProfile,
                         sunAzimuthDeg: 0.0, sunElevationDeg: 5.0);
                     probes.Add(new { name = "sun_wrap", mode = "sun_wrap", profile = sunProfile,
                                      sunAz = 720.0, sunEl = 5.0,
-                                     isBelowOrig = origTrue, isBelowWrap = wrapTrue });
+                                     isBelowOrig = isBelowOrig, isBelowWrap = isBelowWrap });
                 }
 
                 // Probe 9: linear-interp test. Sun Az=45 (midway between 0

@@ -497,7 +497,7 @@ namespace ObteVio {
             {
                 // Enter with no entity — scan the model for panel-like entities
                 // and pick a layer from them.
-                var panelLayerSet = new List<string>();
+                var candidateLayers = new List<string>();
                 using (doc.LockDocument())
                 {
                     using (Transaction scanTr = db.TransactionManager.StartTransaction())
@@ -512,7 +512,7 @@ namespace ObteVio {
                             if (scanEnt is BlockReference
                                 || (scanPl != null && scanPl.Closed && scanPl.NumberOfVertices == 4))
                             {
-                                panelLayerSet.Add(scanEnt.Layer);
+                                candidateLayers.Add(scanEnt.Layer);
                             }
                             // Caps the scan at 200000 entities. On very large drawings the layer
                             // is chosen from the entities seen so far.
@@ -526,7 +526,7 @@ namespace ObteVio {
                     }
                 }
 
-                string detected = ModuleLayerDetector.Choose(panelLayerSet);
+                string detected = ModuleLayerDetector.Choose(candidateLayers);
                 // When no layer is detected, the previous setting or "*" stays in effect.
                 if (detected != null)
                 {

@@ -282,13 +282,13 @@ namespace ObteVio
         private void FilterPhantomL2Collectors()
         {
             if (App.gL2CollectorList == null || App.gInverterList == null) return;
-            List<Inverter> grid = App.gL2CollectorList;
+            List<Inverter> l2Collectors = App.gL2CollectorList;
             List<Inverter> l1 = App.gInverterList;
-            if (l1.Count == 0 || grid.Count < 4) return;
+            if (l1.Count == 0 || l2Collectors.Count < 4) return;
 
             // Per-collector nearest-L1 distance.
             List<double> nearest = new List<double>();
-            foreach (Inverter g in grid)
+            foreach (Inverter g in l2Collectors)
             {
                 double mn = double.MaxValue;
                 foreach (Inverter a in l1)
@@ -302,26 +302,26 @@ namespace ObteVio
             List<double> sorted = new List<double>(nearest);
             sorted.Sort();
             // Median nearest-L1 distance times 4, floored at 1. Example: medians of 50 give a
-            // threshold of 200; a collector 300 from every combiner is a candidate. The grid.Count
-            // < 4 guard above keeps the median meaningful.
+            // threshold of 200; a collector 300 from every combiner is a candidate. The
+            // l2Collectors.Count < 4 guard above keeps the median meaningful.
             double threshold = Math.Max(sorted[sorted.Count / 2] * 4.0, 1.0);
 
             // A far collector is dropped only when it is stacked near another collector.
             List<int> dropped = new List<int>();
-            for (int i = 0; i < grid.Count; i++)
+            for (int i = 0; i < l2Collectors.Count; i++)
             {
                 if (nearest[i] <= threshold) continue;
                 // Being far alone is not enough: a distant but isolated L2 is kept, and only one
                 // stacked within UtilityPreviewGuideMinLengthDu of another collector is dropped.
                 bool hasSibling = false;
-                for (int j = 0; j < grid.Count && !hasSibling; j++)
+                for (int j = 0; j < l2Collectors.Count && !hasSibling; j++)
                 {
                     if (j == i) continue;
-                    if (grid[i].mInsertPt.GetDistanceTo(grid[j].mInsertPt)
+                    if (l2Collectors[i].mInsertPt.GetDistanceTo(l2Collectors[j].mInsertPt)
                         < UtilityPreviewGuideMinLengthDu) hasSibling = true;
                 }
                 if (!hasSibling) continue;
-                dropped.Add(grid[i].mNumber);
+                dropped.Add(l2Collectors[i].mNumber);
             }
             if (dropped.Count > 0)
             {

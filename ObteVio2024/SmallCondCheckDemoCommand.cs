@@ -73,14 +73,14 @@ namespace ObteVio
         private static void AddProbe(List<object> probes, string name, int wireIndex, double breakerAmps)
         {
             // The bool is stored as returned; tag repeats name.
-            bool emitted = NecCableSizingEngine.PassesSmallConductorCheck(wireIndex, breakerAmps);
+            bool passes = NecCableSizingEngine.PassesSmallConductorCheck(wireIndex, breakerAmps);
             probes.Add(new
             {
                 name = name,
                 tag = name,
                 wireIndex = wireIndex,
                 breakerAmps = breakerAmps,
-                csharpResult = emitted
+                csharpResult = passes
             });
         }
     }

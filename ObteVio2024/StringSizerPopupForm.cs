@@ -226,8 +226,8 @@ namespace ObteVio
             // proceed with the saved values.
             recalcButton.Click += (s, e) =>
             {
-                ObteVioCommands obj = new ObteVioCommands();
-                obj.StringSizer();
+                ObteVioCommands commands = new ObteVioCommands();
+                commands.StringSizer();
 
                 this.DialogResult = DialogResult.OK;
                 this.Close();
