@@ -2,7 +2,7 @@ namespace ObteVio
 {
     using System.Windows.Forms;
 
-    // Slice 2 dialog. Existing callers that call plain `new FrameParkSettingsForm()` keep working
+    // Existing callers that call plain `new FrameParkSettingsForm()` keep working
     // because the other part of this partial class adds a parameterless ctor that constructs a default store.
     public partial class FrameParkSettingsForm : Form
     {
@@ -51,7 +51,7 @@ namespace ObteVio
         private System.Windows.Forms.Label lblPlacementPlaceholder;
         private System.Windows.Forms.Label lblParkPlaceholder;
 
-        // Custom-piling tab (Slice B.1.b.2): editable horizontal/vertical pole counts + diameter +
+        // Custom-piling tab: editable horizontal/vertical pole counts + diameter +
         // depth, with a read-only PilesPerFrame derived field.
         private System.Windows.Forms.GroupBox grpPiling;
         private System.Windows.Forms.Label lblPilingHCount;

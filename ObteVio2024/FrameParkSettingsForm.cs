@@ -25,7 +25,7 @@ namespace ObteVio
         private System.Windows.Forms.TextBox _txtMaxNsSlope;
         private System.Windows.Forms.TextBox _txtMaxEwSlope;
 
-        // Custom tracker-pack tab (Slice B.1.b.2b).
+        // Custom tracker-pack tab.
         private System.Windows.Forms.TabPage _tabTrackerPack;
         private System.Windows.Forms.DataGridView _gridTrackerPack;
         private System.Windows.Forms.TextBox _txtPackJointGap;
@@ -60,7 +60,7 @@ namespace ObteVio
         {
         }
 
-        // Test/UI seam for Slice 2: callers (UI tasks + Slice 3 cmd) can inject a store.
+        // Test/UI seam: callers (UI tasks and commands) can inject a store.
         public FrameParkSettingsForm(FramePresetStore store)
         {
             // The store is required; a null store throws here, before any control is built.
@@ -331,7 +331,7 @@ namespace ObteVio
             }
         }
 
-        // Slice 6 - presets Import / Export buttons placed along the bottom edge so they don't
+        // Presets Import / Export buttons placed along the bottom edge so they don't
         // collide with OK / Cancel. Forward to FramePresetStore.ExportToFile / ImportFromFile.
         private void BuildPresetIoButtons()
         {

@@ -10,10 +10,9 @@ using Test1.Telemetry;
 namespace ObteVio
 {
     /// <summary>
-    /// <c>LEAFIMPORTPAN</c> — parse a vendor <c>.pan</c> file per
-    /// <c>BIM/27_Inverter_and_Module_Library_Specification_v0_1.md</c> §3.6
-    /// (Decision D10). The command writes a one-line summary of the parsed
-    /// identity, electrical, and thermal fields to the AutoCAD command line.
+    /// <c>LEAFIMPORTPAN</c> — parse a vendor <c>.pan</c> file. The command
+    /// writes a one-line summary of the parsed identity, electrical, and
+    /// thermal fields to the AutoCAD command line.
     ///
     /// <para>
     /// The command is parse-only: the pipeline

@@ -12,7 +12,7 @@ using Test1.Telemetry;
 namespace ObteVio
 {
     /// <summary>
-    /// D28/D29 LBD placement + persistence. Two commands:
+    /// LBD placement + persistence. Two commands:
     ///   AddLBD: user picks an upstream device; the pick point gives the
     ///   cable direction. The placement primitive moves the LBD 1.5 m
     ///   down-cable-axis of the upstream anchor, creates a circle entity

@@ -7,8 +7,7 @@ using Test1.Telemetry;
 namespace ObteVio
 {
     /// <summary>
-    /// <c>LEAFLAYOUTINFO</c> — toggle the Layout Information palette entry
-    /// (Decision A15).
+    /// <c>LEAFLAYOUTINFO</c> — toggle the Layout Information palette entry.
     ///
     /// <para>
     /// The palette itself is non-modal:

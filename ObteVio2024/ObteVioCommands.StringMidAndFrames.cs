@@ -178,7 +178,7 @@ namespace ObteVio
                         return;
                     }
 
-                    // --- 4. Run the slice-1 placer (pure C#) ---
+                    // --- 4. Run the placer (pure C#) ---
                     double distMaxMM = minAssumedDiag; // generous adjacency radius
                     IReadOnlyDictionary<string, PanelNode> adj =
                         StringMidpointPlacer.BuildAdjacencyByProximity(candidates, distMaxMM);
@@ -328,7 +328,7 @@ namespace ObteVio
             tr.AddNewlyCreatedDBObject(rec, true);
         }
 
-        // G46 - LEAFSTRINGCROSS. Not yet implemented; prints a pointer to the
+        // LEAFSTRINGCROSS. Not yet implemented; prints a pointer to the
         // design notes.
         [CommandMethod("ObteVio", "LEAFSTRINGCROSS", "LEAFSTRINGCROSS", CommandFlags.Modal)]
         public void LeafStringCross()
@@ -357,7 +357,7 @@ namespace ObteVio
             }
         }
 
-        // G22 (slice 1) — LEAFFRAMEGROUPCREATE. Mints a new FrameGroup record into
+        // LEAFFRAMEGROUPCREATE. Mints a new FrameGroup record into
         // DrawingProperties.FrameGroups (unique by case-insensitive Name) from the
         // user-selected panel-group blocks on the configured layer. FrameHandles
         // keep the selection's first-encounter order; commits via
@@ -509,7 +509,7 @@ namespace ObteVio
             }
         }
 
-        // G22 (slice 2) - LEAFCONVERTLEGACYFRAMES. Not yet implemented; prints a
+        // LEAFCONVERTLEGACYFRAMES. Not yet implemented; prints a
         // pointer to the design notes.
         [CommandMethod("ObteVio", "LEAFCONVERTLEGACYFRAMES", "LEAFCONVERTLEGACYFRAMES", CommandFlags.Modal)]
         public void LeafConvertLegacyFrames()
@@ -651,7 +651,7 @@ namespace ObteVio
             {
                 acDoc.Editor.WriteMessage("\n✗ Not authenticated. Run LEAFLOGIN to login.\n");
             }
-            } // G5/T.16: end LEAFSTATUS telemetry scope
+            } // end LEAFSTATUS telemetry scope
         }
 
         [CommandMethod("LEAFUPDATE")]
@@ -664,7 +664,7 @@ namespace ObteVio
                 ed?.WriteMessage("\nChecking for updates...\n");
                 // Reports progress before calling CheckNow so the message appears first.
                 UpdateChecker.CheckNow();
-            } // G5/T.16: end LEAFUPDATE telemetry scope
+            } // end LEAFUPDATE telemetry scope
         }
 
     [CommandMethod("LEAFVERSION")]
@@ -688,7 +688,7 @@ namespace ObteVio
             if (ed == null) return;
 
             ed.WriteMessage($"\n{LeafVersionText.Format(version?.ToString(), buildSha)}\n");
-        } // G5/T.16: end LEAFVERSION telemetry scope
+        } // end LEAFVERSION telemetry scope
         }
     }
 }

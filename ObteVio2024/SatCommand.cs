@@ -188,7 +188,7 @@ namespace ObteVio
 
                 ed.WriteMessage("\nGenerating tracker layout…");
 
-                // Load terrain slope data for variable pitch (Enhancement #5).
+                // Load terrain slope data for variable pitch.
                 // `meters` is the same value we pass to the row generator —
                 // keep them in sync so the terrain sampler converts the
                 // cached mesh into world-space meters without guessing.
