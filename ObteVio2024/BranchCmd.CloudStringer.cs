@@ -193,8 +193,8 @@ namespace ObteVio
 							List<string> restitched = GridSplitHelper.RestitchResponses(responses, batchMapping);
 							for (int n = 0; n < groupStates.Count && n < restitched.Count; n++)
 							{
-								int originalIdx2 = groupStates[n].OriginalIndex;
-								finalResults[originalIdx2] = restitched[n];
+								int originalIdx = groupStates[n].OriginalIndex;
+								finalResults[originalIdx] = restitched[n];
 								try
 								{
 									JArray strsProp = JObject.Parse(restitched[n])["Strings"] as JArray;
@@ -217,33 +217,33 @@ namespace ObteVio
 						{
 							List<string> successfulRestitched = GridSplitHelper.RestitchSuccessfulOnly(responses, batchMapping);
 							HashSet<int> failedOriginalSet = new HashSet<int>(failedOriginalIndices);
-							for (int j3 = 0; j3 < groupStates.Count && j3 < successfulRestitched.Count; j3++)
+							for (int j = 0; j < groupStates.Count && j < successfulRestitched.Count; j++)
 							{
-								RetryState state2 = groupStates[j3];
+								RetryState state = groupStates[j];
 								// failedOriginalSet holds original indices, yet it is tested
-								// against j3, the position within this batch, so the two only
+								// against j, the position within this batch, so the two only
 								// agree when a batch's indices start at zero and run in order.
-								if (failedOriginalSet.Contains(j3))
+								if (failedOriginalSet.Contains(j))
 								{
 									// A piece the cloud accepted but never answered is not
 									// escalated here, because the loop below solves that group
 									// locally instead of sending it back to the cloud.
-									if (!Enumerable.Any(batchMapping.PieceIndices[j3], (int piece) => _lastAcceptedNoAnswerPieces.Contains(piece)))
+									if (!Enumerable.Any(batchMapping.PieceIndices[j], (int piece) => _lastAcceptedNoAnswerPieces.Contains(piece)))
 									{
-										EscalateRetryState(state2, 2, 10);
+										EscalateRetryState(state, 2, 10);
 									}
 									continue;
 								}
-								int originalIdx3 = state2.OriginalIndex;
-								finalResults[originalIdx3] = successfulRestitched[j3];
+								int originalIdx = state.OriginalIndex;
+								finalResults[originalIdx] = successfulRestitched[j];
 								successCount++;
-								activeGroups.Remove(state2);
+								activeGroups.Remove(state);
 								try
 								{
-									JArray strsProp2 = JObject.Parse(successfulRestitched[j3])["Strings"] as JArray;
-									if (strsProp2 != null)
+									JArray strsProp = JObject.Parse(successfulRestitched[j])["Strings"] as JArray;
+									if (strsProp != null)
 									{
-										totalStringCount += strsProp2.Count;
+										totalStringCount += strsProp.Count;
 									}
 								}
 								catch
@@ -252,29 +252,29 @@ namespace ObteVio
 							}
 							// This counts the groups that succeeded, and the message is shown only
 							// when some succeeded while others still need a retry.
-							int retryCount = groupStates.Count - failedOriginalIndices.Count;
-							if (retryCount > 0)
+							int solvedCount = groupStates.Count - failedOriginalIndices.Count;
+							if (solvedCount > 0)
 							{
-								mWriter.WriteMessage($"\n{retryCount} group(s) solved successfully, {failedOriginalIndices.Count} need retry.");
+								mWriter.WriteMessage($"\n{solvedCount} group(s) solved successfully, {failedOriginalIndices.Count} need retry.");
 							}
 						}
 						for (int k = 0; k < groupStates.Count; k++)
 						{
-							RetryState state3 = groupStates[k];
-							int origIdx2 = state3.OriginalIndex;
-							string logName2 = ((groupNames == null || origIdx2 >= groupNames.Count) ? $"Group {origIdx2 + 1}" : (groupNames[origIdx2] ?? $"Group {origIdx2 + 1}"));
+							RetryState state = groupStates[k];
+							int origIdx = state.OriginalIndex;
+							string logName = ((groupNames == null || origIdx >= groupNames.Count) ? $"Group {origIdx + 1}" : (groupNames[origIdx] ?? $"Group {origIdx + 1}"));
 							// Accepted-but-unanswered groups are solved locally once; success or
 							// failure, the group then leaves the cloud retry path through the
 							// continue below.
 							if (Enumerable.Any(batchMapping.PieceIndices[k], (int piece) => _lastAcceptedNoAnswerPieces.Contains(piece)))
 							{
 								cancellationToken.ThrowIfCancellationRequested();
-								string localMsg = $"[Solve] The cloud solver accepted {logName2} but did not answer within {CloudSolveTransport.PostAcceptBudget.TotalMinutes.ToString("0", CultureInfo.InvariantCulture)} min; solving it locally, which can take a few minutes.";
+								string localMsg = $"[Solve] The cloud solver accepted {logName} but did not answer within {CloudSolveTransport.PostAcceptBudget.TotalMinutes.ToString("0", CultureInfo.InvariantCulture)} min; solving it locally, which can take a few minutes.";
 								mWriter.WriteMessage("\n" + localMsg);
 								ProgressHelper.Update(localMsg);
 								try
 								{
-									JObject local = JObject.Parse(jsonList[origIdx2]);
+									JObject local = JObject.Parse(jsonList[origIdx]);
 									// The local solver receives only the first sequence value, the
 									// panels-per-string count, instead of the full cloud sequence
 									// list.
@@ -296,22 +296,22 @@ namespace ObteVio
 										throw new InvalidOperationException("The local solver returned no strings.");
 									}
 									StripMatrixJsonPadding(localResult);
-									finalResults[origIdx2] = localResult.ToString();
+									finalResults[origIdx] = localResult.ToString();
 									totalStringCount += localStrings.Count;
 									successCount++;
-									activeGroups.Remove(state3);
-									mWriter.WriteMessage($"\n[Solve] {logName2} solved locally: {localStrings.Count} string(s).");
+									activeGroups.Remove(state);
+									mWriter.WriteMessage($"\n[Solve] {logName} solved locally: {localStrings.Count} string(s).");
 								}
 								catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
 								{
 									throw;
 								}
-								catch (Exception ex2)
+								catch (Exception ex)
 								{
-									state3.Exhausted = true;
-									lastErrorType = ex2.GetType().Name;
-									Telemetry.TrackExceptionNoThrow(ex2, "BranchCmd.SolveAsync.AcceptedNoAnswerLocal");
-									mWriter.WriteMessage("\n[Solve] " + logName2 + " could not be solved locally either; it was left unsolved.");
+									state.Exhausted = true;
+									lastErrorType = ex.GetType().Name;
+									Telemetry.TrackExceptionNoThrow(ex, "BranchCmd.SolveAsync.AcceptedNoAnswerLocal");
+									mWriter.WriteMessage("\n[Solve] " + logName + " could not be solved locally either; it was left unsolved.");
 								}
 								continue;
 							}
@@ -320,14 +320,14 @@ namespace ObteVio
 								// stragglerRetried lets each group retry only once after a
 								// straggler timeout; on the second timeout the group is marked
 								// exhausted and leaves at the end of the pass.
-								if (stragglerRetried.Add(origIdx2))
+								if (stragglerRetried.Add(origIdx))
 								{
-									mWriter.WriteMessage("\n[Solve] " + logName2 + ": a cloud piece did not answer in time; retrying this group once.");
+									mWriter.WriteMessage("\n[Solve] " + logName + ": a cloud piece did not answer in time; retrying this group once.");
 								}
 								else
 								{
-									state3.Exhausted = true;
-									mWriter.WriteMessage("\n[Solve] " + logName2 + ": a cloud piece did not answer in time, so this group was left unsolved.");
+									state.Exhausted = true;
+									mWriter.WriteMessage("\n[Solve] " + logName + ": a cloud piece did not answer in time, so this group was left unsolved.");
 								}
 							}
 						}
@@ -340,9 +340,9 @@ namespace ObteVio
 					}
 				}
 				List<RetryState> exhausted = activeGroups.Where((RetryState p) => p.Exhausted).ToList();
-				foreach (RetryState state4 in exhausted)
+				foreach (RetryState state in exhausted)
 				{
-					activeGroups.Remove(state4);
+					activeGroups.Remove(state);
 					failedCount++;
 				}
 				if (exhausted.Count > 0)
