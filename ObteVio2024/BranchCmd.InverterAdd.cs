@@ -141,14 +141,14 @@ namespace ObteVio
             {
             try
             {
-                bool eco = false;
+                bool placeAsL2 = false;
                 InverterSizingRecommendation stringSizing = null;
-                // eco is true when the devices being placed are central inverters. A full run in
+                // placeAsL2 is true when the devices being placed are central inverters. A full run in
                 // L1/L2 mode always places central inverters and discards any palette preset; a
                 // single add uses the preset once, or asks.
                 if (mSettings.UseL2Collectors && mAddAll)
                 {
-                    eco = true;
+                    placeAsL2 = true;
                     // The preset is cleared here as well, so a value left by the palette cannot
                     // carry into a later single add.
                     BranchCmd.PendingPlaceAsL2 = null;
@@ -157,10 +157,10 @@ namespace ObteVio
                 }
                 else if (mSettings.UseL2Collectors && BranchCmd.PendingPlaceAsL2.HasValue)
                 {
-                    eco = BranchCmd.PendingPlaceAsL2.Value;
+                    placeAsL2 = BranchCmd.PendingPlaceAsL2.Value;
                     BranchCmd.PendingPlaceAsL2 = null;
-                    mWriter.WriteMessage("\nEquipment type preset by palette: " + (eco ? "Central inverter" : "Combiner box") + ".");
-                    stringsPerInverter = GetDefaultStringsPerInverter(!eco);
+                    mWriter.WriteMessage("\nEquipment type preset by palette: " + (placeAsL2 ? "Central inverter" : "Combiner box") + ".");
+                    stringsPerInverter = GetDefaultStringsPerInverter(!placeAsL2);
                 }
                 else if (mSettings.UseL2Collectors)
                 {
@@ -203,8 +203,8 @@ namespace ObteVio
                         lockDoc = null;
                         return;
                     }
-                    eco = equipmentChoice == EquipmentTypeChoice.L2Central;
-                    stringsPerInverter = GetDefaultStringsPerInverter(!eco);
+                    placeAsL2 = equipmentChoice == EquipmentTypeChoice.L2Central;
+                    stringsPerInverter = GetDefaultStringsPerInverter(!placeAsL2);
                 }
 
                 if (mAddAll)
@@ -251,7 +251,7 @@ namespace ObteVio
                         App.TryGetDocumentEvents()?.GetAllInverters(mDoc);
                         // Central inverters are checked against the L2 collector list, and every
                         // other device against the inverter list.
-                        var cbsInvList = mSettings.UseL2Collectors && eco ? App.gL2CollectorList : App.gInverterList;
+                        var cbsInvList = mSettings.UseL2Collectors && placeAsL2 ? App.gL2CollectorList : App.gInverterList;
                         if (cbsInvList != null && cbsInvList.Count > 0)
                         {
                             var invsWithCap = new List<Inverter>();
@@ -266,7 +266,7 @@ namespace ObteVio
                             if (invsWithCap.Count > 0)
                             {
                                 bool isCol = mSettings.UseL2Collectors
-                                    ? !eco
+                                    ? !placeAsL2
                                     : mSettings.UseCombinerBox;
                                 string noun = isCol ? "combiner box" : "inverter";
                                 string nounPlural = isCol ? "combiner boxes" : "inverters";
@@ -319,7 +319,7 @@ namespace ObteVio
                         if (stringsInLast != 0) desiredInverterCount++;
                         // && binds tighter than ||, so collector mode means L1/L2 with combiner
                         // boxes chosen, or plain mode with the combiner-box setting on.
-                        bool isCollectorMode = mSettings.UseL2Collectors && !eco || !mSettings.UseL2Collectors && mSettings.UseCombinerBox;
+                        bool isCollectorMode = mSettings.UseL2Collectors && !placeAsL2 || !mSettings.UseL2Collectors && mSettings.UseCombinerBox;
                         // Zone-aware sizing runs only for plain string inverters, not for combiner
                         // boxes or L1/L2. When it runs, the bucket count or the shared allocation
                         // replaces desiredInverterCount.
@@ -524,7 +524,7 @@ namespace ObteVio
 
                         // L2Collector (central inverter) sizing: run the sizer so the recommended
                         // central-inverter count and strings per inverter flow into placement.
-                        if (mSettings.UseL2Collectors && eco)
+                        if (mSettings.UseL2Collectors && placeAsL2)
                         {
                             // For central inverters the sizer's recommendation overrides the
                             // string-based count. The rated maximum strings per inverter is
@@ -634,7 +634,7 @@ namespace ObteVio
                         // The StringSizer mismatch check applies to plain mode and to central
                         // inverters, never to L1/L2 combiner boxes. It is skipped when the sizer
                         // already ran in this command.
-                        bool showMismatchDialog = !mSettings.UseL2Collectors || eco;
+                        bool showMismatchDialog = !mSettings.UseL2Collectors || placeAsL2;
                         if (showMismatchDialog && stringSizing == null
                             && sugCount > 0 && sugCount != desiredInverterCount)
                         {
@@ -797,7 +797,7 @@ namespace ObteVio
                                 // The new size is saved as the combiner box connection setting for
                                 // fixed-count runs and for any device other than a central
                                 // inverter.
-                                bool userDrivenCustomSize = useFixedCount || !eco;
+                                bool userDrivenCustomSize = useFixedCount || !placeAsL2;
                                 if (userDrivenCustomSize)
                                 {
                                     Properties.Settings.Default.CombinerBoxConnections = recommendedSize;
@@ -1554,7 +1554,7 @@ namespace ObteVio
                                 // ShouldUsePatternFallbackAfterCloud decides between pattern
                                 // placement, which ends this command, and grid placement into the
                                 // same slot dictionaries.
-                                if (ShouldUsePatternFallbackAfterCloud(eco, demo))
+                                if (ShouldUsePatternFallbackAfterCloud(placeAsL2, demo))
                                 {
                                     mWriter.WriteMessage("\nCloud optimizer timed out or was canceled by the HTTP stack. Falling back to pattern device placement.");
                                     transaction.Commit();
@@ -1600,7 +1600,7 @@ namespace ObteVio
                                 cloudOptimizationFailed = true;
                                 cloudOptimizationFailureReason = ex.Message;
                                 mWriter.WriteMessage($"\nFailed to optimize inverter placement: {ex.Message}");
-                                if (ShouldUsePatternFallbackAfterCloud(eco, demo))
+                                if (ShouldUsePatternFallbackAfterCloud(placeAsL2, demo))
                                 {
                                     mWriter.WriteMessage("\nFalling back to pattern device placement.");
                                     transaction.Commit();
@@ -1703,9 +1703,9 @@ namespace ObteVio
                 {
                     // The single-add path places one block interactively. A central inverter is
                     // placed without string assignment, so the method ends there.
-                    inverter = mStringHomeRunCmd.PlaceNewInverterBlock(null, false, null, demo, eco, 'A');
+                    inverter = mStringHomeRunCmd.PlaceNewInverterBlock(null, false, null, demo, placeAsL2, 'A');
                     if (inverter == null) return;
-                    if (eco) return;
+                    if (placeAsL2) return;
                 }
 
                 if (mAddAll)
@@ -1718,7 +1718,7 @@ namespace ObteVio
                 // For a full run the next string number is computed once, one above the highest
                 // existing number, and then incremented across all boxes. stringCounterUnique
                 // stops the per-box loop from recomputing it.
-                if (addAll && !eco)
+                if (addAll && !placeAsL2)
                 {
                     using (var counterTr = mDb.TransactionManager.StartTransaction())
                     {
@@ -2137,7 +2137,7 @@ namespace ObteVio
                                                 // The position moves to the nearest edge found
                                                 // across all groups. Outside that mode, only an
                                                 // outline that contains the point pushes it out.
-                                                bool emergencyOut = cloudOptimizationFailed && !eco;
+                                                bool emergencyOut = cloudOptimizationFailed && !placeAsL2;
                                                 Point2d containmentProbe = emergencyOut ? PointExtensions.as2d(cloudInteriorLabeledAnchor) : new Point2d(placement3d.X, placement3d.Y);
                                                 bool containsProbe = PolylineExtensions.PointIsInside(outline, containmentProbe);
                                                 if (containsProbe || emergencyOut)
@@ -2259,7 +2259,7 @@ namespace ObteVio
                                     // When an edge was matched, the block is inserted at the
                                     // original anchor and then moved relative to the matched edge
                                     // point below.
-                                    inverter = mStringHomeRunCmd.PlaceNewInverterBlock(null, true, matchedInterior.HasValue ? cloudInteriorLabeledAnchor : placement3d, demo, eco, 'A');
+                                    inverter = mStringHomeRunCmd.PlaceNewInverterBlock(null, true, matchedInterior.HasValue ? cloudInteriorLabeledAnchor : placement3d, demo, placeAsL2, 'A');
                                     if (matchedInterior.HasValue && inverter != null)
                                     {
                                         BlockReference placedBlock = null;
@@ -2350,18 +2350,18 @@ namespace ObteVio
                                     // marker.
                                     Inverter.WriteInverterXData(transaction, inverterBlock, inverter.IsL2, inverter.TypeKey, inverter.BoxInputCount, InverterPlacementFallbackMarker);
                                 }
-                                bool isCombiner = mSettings.UseL2Collectors ? !eco : mSettings.UseCombinerBox;
+                                bool isCombiner = mSettings.UseL2Collectors ? !placeAsL2 : mSettings.UseCombinerBox;
                                 string equipmentLabel = isCombiner ? "combiner box" : "inverter";
                                 if (addAll)
                                 {
                                     // Central inverters never receive strings here. Other devices
                                     // with no strings in their slot are left empty with a warning.
-                                    if (!eco && !allPreAssignedStrings.ContainsKey(boxIndex))
+                                    if (!placeAsL2 && !allPreAssignedStrings.ContainsKey(boxIndex))
                                     {
                                         mWriter.WriteMessage(string.Format("\nWarning: cloud returned no strings for {0} #{1} (slot {2} of {3}). Block placed empty; use Assign Strings to populate.",
                                             equipmentLabel, inverter.mNumber, boxIndex, desiredInverterCount));
                                     }
-                                    if (!eco && allPreAssignedStrings.ContainsKey(boxIndex))
+                                    if (!placeAsL2 && allPreAssignedStrings.ContainsKey(boxIndex))
                                     {
                                         var slotEntries = allPreAssignedStrings[boxIndex];
                                         // An inverter served by more than one zone has no single
@@ -2614,7 +2614,7 @@ namespace ObteVio
                 {
                     if (addAll && placedInverters != null && placedInverters.Count > 0)
                     {
-                        string placedLabel = (mSettings.UseL2Collectors ? !eco : mSettings.UseCombinerBox) ? "combiner box" : "inverter";
+                        string placedLabel = (mSettings.UseL2Collectors ? !placeAsL2 : mSettings.UseCombinerBox) ? "combiner box" : "inverter";
                         mWriter.WriteMessage("\n\n--- Placed " + placedInverters.Count.ToString() + " " + placedLabel + "(s) ---");
                         foreach (var placedInverter in placedInverters)
                         {
@@ -2636,7 +2636,7 @@ namespace ObteVio
                     Test1.Telemetry.Telemetry.TrackException(diagEx, "BranchCmd.InverterAdd.PostPlacementDiagnostics");
                 }
 
-                if (mSettings.UseL2Collectors && addAll && !eco && placedInverters != null && placedInverters.Count > 0)
+                if (mSettings.UseL2Collectors && addAll && !placeAsL2 && placedInverters != null && placedInverters.Count > 0)
                 {
                     string tgtDesignYYY = mDrawingProperties.Default.InstallationDesign;
                     string labelPlxYyy = tgtDesignYYY == AppConstants.Ground || tgtDesignYYY != AppConstants.Roof
@@ -2659,7 +2659,7 @@ namespace ObteVio
                         }
                     }
 
-                    string invLabel = (mSettings.UseL2Collectors ? !eco : mSettings.UseCombinerBox) ? "combiner boxes" : (eco ? "central inverters" : "inverters");
+                    string invLabel = (mSettings.UseL2Collectors ? !placeAsL2 : mSettings.UseCombinerBox) ? "combiner boxes" : (placeAsL2 ? "central inverters" : "inverters");
                     addAllOutcome
                         .AddCount("inverters", inverterCountForOutcome)
                         .AddCount("requested_inverters", desiredInverterCount)
