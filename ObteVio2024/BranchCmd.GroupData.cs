@@ -60,8 +60,8 @@ namespace ObteVio {
                 resultbuf = new ResultBuffer();
                 // Matrix JSON is written first and panel group JSON second, each split into
                 // 240-character chunks. The reader must take them back in this order.
-                BranchCmdCore.WriteChunkedStringPublic(resultbuf, matrixStr, 240);
-                BranchCmdCore.WriteChunkedStringPublic(resultbuf, panelStr, 240);
+                BranchCmdCore.WriteChunkedStringPublic(resultbuf, matrixStr, PanelGroupXRecordMaxChunk);
+                BranchCmdCore.WriteChunkedStringPublic(resultbuf, panelStr, PanelGroupXRecordMaxChunk);
 
                 PanelGroupRecordWrite.ReplaceOrRestore(
                     xRec.Data,
@@ -70,8 +70,8 @@ namespace ObteVio {
             } else {
                 Xrecord xRec = new Xrecord();
                 resultbuf = new ResultBuffer();
-                BranchCmdCore.WriteChunkedStringPublic(resultbuf, matrixStr, 240);
-                BranchCmdCore.WriteChunkedStringPublic(resultbuf, panelStr, 240);
+                BranchCmdCore.WriteChunkedStringPublic(resultbuf, matrixStr, PanelGroupXRecordMaxChunk);
+                BranchCmdCore.WriteChunkedStringPublic(resultbuf, panelStr, PanelGroupXRecordMaxChunk);
                 xRec.Data = resultbuf;
 
                 extDict.SetAt("LEAF-PANELGROUP", xRec);

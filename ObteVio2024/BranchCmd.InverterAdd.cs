@@ -403,7 +403,7 @@ namespace ObteVio
                                     ? unzonedCables
                                     : cablesByZone[share.ZoneName];
                                 var pointsList = shareCables.Select(c => zonePointsByHandle[c.mHandle]).ToList();
-                                var buckets = ArrayInverterPlanner.Plan(pointsList, allocationStrings, minRefinedSize, 1.6, 8.0);
+                                var buckets = ArrayInverterPlanner.Plan(pointsList, allocationStrings, minRefinedSize, 1.6, ArrayInverterPlanner.JoinGapL);
                                 var lengths = shareCables.Select((c, _) =>
                                 {
                                     // A missing or non-numeric panel count parses as 0.
@@ -1860,7 +1860,7 @@ namespace ObteVio
                                 // explains a stored value outside 0 to 8, and a read failure falls
                                 // back to 1 module length.
                                 keepOutClearance = InverterPointRefiner.ResolveKeepOutClearanceL(storedClearance);
-                                if (double.IsNaN(storedClearance) || double.IsInfinity(storedClearance) || storedClearance < 0.0 || storedClearance > 8.0)
+                                if (double.IsNaN(storedClearance) || double.IsInfinity(storedClearance) || storedClearance < 0.0 || storedClearance > InverterPointRefiner.MaxKeepOutClearanceL)
                                 {
                                     clearanceNote = $" (stored {storedClearance} is out of range 0 to 8, using 1)";
                                 }
@@ -1927,8 +1927,8 @@ namespace ObteVio
                                     if (obstacleExtents.MaxPoint.Y < arrayMinY - reach) continue;
                                     if (obstacleExtents.MinPoint.Y > arrayMaxY + reach) continue;
                                     obstacleBoxes.Add((obstacleExtents.MinPoint.X, obstacleExtents.MinPoint.Y, obstacleExtents.MaxPoint.X, obstacleExtents.MaxPoint.Y));
-                                    // The scan stops at 50000 candidate boxes.
-                                    if (obstacleBoxes.Count == 50000) break;
+                                    // The scan stops at MaxCandidates, the most boxes Select accepts.
+                                    if (obstacleBoxes.Count == InverterKeepOutDetector.MaxCandidates) break;
                                 }
                                 var placementKeepOuts = InverterKeepOutDetector.Select(obstacleBoxes, moduleCentres, minRefinedSize);
                                 InverterPointRefiner.AddKeepOuts(clearanceIndex, placementKeepOuts, keepOutClearance);

@@ -127,7 +127,7 @@ namespace ObteVio
 								int[] sizeClusters = NearRectangle.ClusterSizes(
 									panelRects.Select(r => r.mLength).ToArray(),
 									panelRects.Select(r => r.mWidth).ToArray(),
-									0.01);
+									NearRectangle.ModuleSideTolerance);
 
 								// Find the cluster with the most panels, then get that panel's actual layer
 								Dictionary<int, List<ObjectId>> clusterGroups = new Dictionary<int, List<ObjectId>>();
@@ -408,7 +408,7 @@ namespace ObteVio
 											if (mPanelDef != null)
 											{
 												// Bucket panels by clustered angle so near-equal orientations share a group.
-												string[] angleKeys = PanelAngleClusters.ClusterKeys(panelsForOutline.Select(p => p.mAngle).ToList(), 0.5);
+												string[] angleKeys = PanelAngleClusters.ClusterKeys(panelsForOutline.Select(p => p.mAngle).ToList(), PanelAngleClusters.DefaultToleranceDeg);
 												for (int i = 0; i < panelsForOutline.Count; i++)
 												{
 													Panel panel = panelsForOutline[i];

@@ -1375,7 +1375,7 @@ namespace ObteVio
                             long assignPollTicks = PumpTimestamp();
                             // Panels whose angles fall in the same cluster (0.5 tolerance) share a
                             // key and start out in one group.
-                            var panelClusterKeys = PanelAngleClusters.ClusterKeys(panelList.Select(p => p.mAngle).ToList(), 0.5);
+                            var panelClusterKeys = PanelAngleClusters.ClusterKeys(panelList.Select(p => p.mAngle).ToList(), PanelAngleClusters.DefaultToleranceDeg);
                             for (int i = 0; i < panelList.Count; i++)
                             {
                                 var panel = panelList[i];

@@ -202,9 +202,9 @@ namespace ObteVio
             IReadOnlyList<Alley> alleys;
             try
             {
-                // The arguments are positional numbers; 0.08726646259971647 is 5° in radians.
-                // RunDiag passes the same values so both commands see the same alleys.
-                alleys = AlleyDetector.Detect(groups, 3.0, 60.0, 0.08726646259971647, 10.0);
+                // The arguments are AlleyDetector's defaults (the parallel tolerance is 5° in
+                // radians). RunDiag passes the same values so both commands see the same alleys.
+                alleys = AlleyDetector.Detect(groups, AlleyDetector.DefaultMinAlleyWidth, AlleyDetector.DefaultMaxRoadWidth, AlleyDetector.DefaultParallelToleranceRad, AlleyDetector.DefaultMinAisleWidth);
             }
             catch (Exception ex)
             {
@@ -315,7 +315,7 @@ namespace ObteVio
                     pGroupList, mDb, tr, out _);
                 tr.Commit();
             }
-            var alleys = AlleyDetector.Detect(groups, 3.0, 60.0, 0.08726646259971647, 10.0);
+            var alleys = AlleyDetector.Detect(groups, AlleyDetector.DefaultMinAlleyWidth, AlleyDetector.DefaultMaxRoadWidth, AlleyDetector.DefaultParallelToleranceRad, AlleyDetector.DefaultMinAisleWidth);
 
             // Build polygon outlines too, so we can tell whether a combiner
             // is inside a panel group (bad) vs in an inner-row gap (bad)

@@ -407,7 +407,7 @@ namespace ObteVio
                             else
                             {
                                 // Distinguish partial-group skip from a genuine failure
-                                if (updatedCount == -2)
+                                if (updatedCount == CableTransferEngine.PartialGroupResult)
                                 {
                                     WriteToCommandLine("[DeepSearch] Improvement not applied: it covers part of a panel group.");
                                     MessageBox.Show(

@@ -109,12 +109,12 @@ public static class PolylineExtensions
             }
 
             // Only the start point of each merged side is passed, so the fitter sees the corner
-            // list. 0.01 and 1.0 are tuning values passed on to NearRectangle.TryFit.
+            // list. The side and angle tolerances are NearRectangle's module defaults.
             return NearRectangle.TryFit(
                 sides.Select(s => s.StartPoint.X).ToArray(),
                 sides.Select(s => s.StartPoint.Y).ToArray(),
-                0.01,
-                1.0,
+                NearRectangle.ModuleSideTolerance,
+                NearRectangle.ModuleAngleTolDeg,
                 out fit,
                 out reason);
         }

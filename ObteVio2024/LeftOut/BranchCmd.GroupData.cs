@@ -65,8 +65,8 @@ namespace ObteVio
                 ObjectId xrecId = extDict.GetAt("LEAF-PANELGROUP");
                 var xrec = tr.GetObject(xrecId, OpenMode.ForWrite) as Xrecord;
                 var rb = new ResultBuffer();
-                BranchCmdCore.WriteChunkedStringPublic(rb, matrixJsonStr, 240);
-                BranchCmdCore.WriteChunkedStringPublic(rb, panelGroupJsonStr, 240);
+                BranchCmdCore.WriteChunkedStringPublic(rb, matrixJsonStr, PanelGroupXRecordMaxChunk);
+                BranchCmdCore.WriteChunkedStringPublic(rb, panelGroupJsonStr, PanelGroupXRecordMaxChunk);
                 // The existing record data is replaced through ReplaceOrRestore rather than by
                 // assigning it directly.
                 PanelGroupRecordWrite.ReplaceOrRestore<ResultBuffer>(xrec.Data, rb, data => { xrec.Data = data; });
@@ -76,8 +76,8 @@ namespace ObteVio
             {
                 var xrec = new Xrecord();
                 var rb = new ResultBuffer();
-                BranchCmdCore.WriteChunkedStringPublic(rb, matrixJsonStr, 240);
-                BranchCmdCore.WriteChunkedStringPublic(rb, panelGroupJsonStr, 240);
+                BranchCmdCore.WriteChunkedStringPublic(rb, matrixJsonStr, PanelGroupXRecordMaxChunk);
+                BranchCmdCore.WriteChunkedStringPublic(rb, panelGroupJsonStr, PanelGroupXRecordMaxChunk);
                 xrec.Data = rb;
 
                 // A new record must be added to the dictionary and registered with the transaction
