@@ -20,7 +20,7 @@ namespace ObteVio
         // REBUILD — delete old block, create fresh from stored panel data
         // ═════════════════════════════════════════════════════════════════════
 
-        private bool RebuildPanelGroupBlockFromPgd(Transaction tr4, PanelGroupData pgd, int panelsPerString, bool merge = false)
+        private bool RebuildPanelGroupBlockFromPgd(Transaction tr, PanelGroupData pgd, int panelsPerString, bool merge = false)
         {
             var panels = new List<Panel>();
             var matrixPanelPowerById = new Dictionary<string, PanelJson>(StringComparer.OrdinalIgnoreCase);
@@ -51,9 +51,9 @@ namespace ObteVio
                     // shorter than PanelHandlesList. Merge mode rejects that at the count check
                     // below.
                     if (rootId == ObjectId.Null) continue;
-                    var rootBlock = tr4.GetObject(rootId, OpenMode.ForRead) as BlockReference;
+                    var rootBlock = tr.GetObject(rootId, OpenMode.ForRead) as BlockReference;
                     if (rootBlock == null) continue;
-                    foreach (var rect in ExtractRectanglesFromBlock(tr4, rootBlock, rootBlock.Handle.ToString()))
+                    foreach (var rect in ExtractRectanglesFromBlock(tr, rootBlock, rootBlock.Handle.ToString()))
                     {
                         if (rect.mHandle != null && rect.mHandle.Equals(handle,StringComparison.OrdinalIgnoreCase))
                         {
@@ -72,10 +72,10 @@ namespace ObteVio
                 {
                     ObjectId id = GetObjectIdFromHandle(mDb, handle);
                     if (id == ObjectId.Null) continue;
-                    var br = tr4.GetObject(id, OpenMode.ForRead) as BlockReference;
+                    var br = tr.GetObject(id, OpenMode.ForRead) as BlockReference;
                     // The same id is tried as a block reference first and then as a polyline. Any
                     // other entity type contributes no panel.
-                    var pl = tr4.GetObject(id, OpenMode.ForRead) as Polyline;
+                    var pl = tr.GetObject(id, OpenMode.ForRead) as Polyline;
                     Panel p = null;
                     if (br != null) p = new Panel(br, pgd.panelDef);
                     else if (pl != null) p = new Panel(pl, pgd.panelDef, pgd.panelGroupJson.InstallationDesign);
@@ -91,7 +91,7 @@ namespace ObteVio
             if (merge && panels.Count != pgd.panelGroupJson.PanelHandlesList.Count)
                 throw new InvalidOperationException("Panel group merge could not resolve every panel.");
 
-            var oldBr = tr4.GetObject(pgd.blockObjectId, OpenMode.ForRead) as BlockReference;
+            var oldBr = tr.GetObject(pgd.blockObjectId, OpenMode.ForRead) as BlockReference;
             // A group whose block can no longer be opened as a block reference returns false
             // before any state is changed.
             if (oldBr == null) return false;
@@ -106,7 +106,7 @@ namespace ObteVio
             ObjectId oldLayer = oldBr.LayerId;
 
             // Preserve GroupNumber attribute for new block
-            AttributeReference oldGroupAttr = GetGroupAttribute(tr4, oldBr);
+            AttributeReference oldGroupAttr = GetGroupAttribute(tr, oldBr);
 
             // Reconstruct PanelGroup for matrix writing and angle normalization
             var groupNew = new PanelGroup(panels[0].mAngle);
@@ -140,7 +140,7 @@ namespace ObteVio
             pgd.matrixJson.Sequences = new List<int>();
 
             // Create new block
-            ObjectId newBlockId = CreatePanelGroupBlock(tr4, oldPos, 0.0, oldColor,
+            ObjectId newBlockId = CreatePanelGroupBlock(tr, oldPos, 0.0, oldColor,
                                                          pgd.panelGroupJson, panels, oldGroupAttr);
             // On failure the old block stays, and pgd.blockObjectId still points to it. matrixJson
             // has already been changed in memory.
@@ -151,7 +151,7 @@ namespace ObteVio
             // The old block is erased only after the new one exists, so a failed create never
             // leaves the group without a block.
             oldBr.Erase();
-            var newBr = tr4.GetObject(newBlockId, OpenMode.ForWrite) as BlockReference;
+            var newBr = tr.GetObject(newBlockId, OpenMode.ForWrite) as BlockReference;
             // The layer is copied here because CreatePanelGroupBlock receives no layer argument.
             newBr.LayerId = oldLayer;
 
@@ -162,7 +162,7 @@ namespace ObteVio
             if (merge)
             {
                 pgd.handle = newBr.Handle.ToString();
-                SaveXRecordInline(tr4, pgd);
+                SaveXRecordInline(tr, pgd);
             }
             else
             {

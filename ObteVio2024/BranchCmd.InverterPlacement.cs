@@ -627,12 +627,12 @@ namespace ObteVio
                     this.mWriter.WriteMessage("\nSelect an inverter (L2) block, then select combiner boxes to assign.");
                     while (true)
                     {
-                        EntityPickOptions options1 = new EntityPickOptions()
+                        EntityPickOptions pickOptions = new EntityPickOptions()
                         {
                             Message = "\nSelect inverter (L2) block [or Enter to finish]: "
                         };
-                        options1.AllowNone = true;
-                        EntityPickResult entity = this.mPrompt.GetEntity(options1);
+                        pickOptions.AllowNone = true;
+                        EntityPickResult entity = this.mPrompt.GetEntity(pickOptions);
                         // Enter, Escape, or any other non-OK result ends manual picking.
                         if (entity.Status != PromptResultStatus.OK)
                             break;
@@ -644,9 +644,9 @@ namespace ObteVio
                         }
                         else
                         {
-                            SelectionPromptOptions options2 = new SelectionPromptOptions();
-                            options2.MessageForAdding = $"\nSelect combiner boxes to assign to inverter {inverter.mNumber}: ";
-                            SelectionResult selection = this.mPrompt.GetSelection(options2, null);
+                            SelectionPromptOptions selectionOptions = new SelectionPromptOptions();
+                            selectionOptions.MessageForAdding = $"\nSelect combiner boxes to assign to inverter {inverter.mNumber}: ";
+                            SelectionResult selection = this.mPrompt.GetSelection(selectionOptions, null);
                             if (selection.Status == PromptResultStatus.OK)
                             {
                                 foreach (ObjectId objectId in selection.ObjectIds)

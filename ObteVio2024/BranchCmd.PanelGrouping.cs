@@ -189,9 +189,9 @@ namespace ObteVio
 							// hold upper-case handles.
 							var panelsAlreadyInGroups = GetPanelsAlreadyInGroups(tr);
 							// Collect panel objects - don't filter by layer
-							foreach (ObjectId panString in panels)
+							foreach (ObjectId panelId in panels)
 							{
-								Entity ent = tr.GetObject(panString, OpenMode.ForRead) as Entity;
+								Entity ent = tr.GetObject(panelId, OpenMode.ForRead) as Entity;
 
 								BlockReference blkRef = ent as BlockReference;
 								if (blkRef != null)
@@ -200,9 +200,9 @@ namespace ObteVio
 									if (panelsAlreadyInGroups.Contains(panelHandle)) { skippedAlreadyInGroup++; continue; }
 									// Blocks that already carry group data are passed over
 									// silently and are not counted in skippedAlreadyInGroup.
-									if (ReadBlockGroupData(tr, panString) == null)
+									if (ReadBlockGroupData(tr, panelId) == null)
 									{
-										selectedPanelIds.Add(panString);
+										selectedPanelIds.Add(panelId);
 									}
 									continue;
 								}
@@ -227,7 +227,7 @@ namespace ObteVio
 									// summary message.
 									if (pline.IsRectangular() || pline.IsNearRectangular(out nearFit1, out fitFailureReason))
 									{
-										selectedPanelIds.Add(panString);
+										selectedPanelIds.Add(panelId);
 									}
 									else
 									{
@@ -266,17 +266,17 @@ namespace ObteVio
 									// mDisplayProgress then also drives the later restarts.
 									if (selectedPanelIds.Count > 500) { StartDeterminateProgress("Validating selected entities", selectedPanelIds.Count); mDisplayProgress = true; }
 
-									foreach (ObjectId panString in selectedPanelIds)
+									foreach (ObjectId panelId in selectedPanelIds)
 									{
-										Entity ent = tr.GetObject(panString, OpenMode.ForRead) as Entity;
+										Entity ent = tr.GetObject(panelId, OpenMode.ForRead) as Entity;
 										BlockReference blkRef = ent as BlockReference;
 										if (blkRef != null)
 										{
 											// This repeats the group-data check because the ids
 											// include blocks that were not re-checked after the
 											// first pass.
-											if (ReadBlockGroupData(tr, panString) != null) { continue; }
-											PanelDef panelDef = ChoosePanelDefinition(tr, panString, mInstallationDesign);
+											if (ReadBlockGroupData(tr, panelId) != null) { continue; }
+											PanelDef panelDef = ChoosePanelDefinition(tr, panelId, mInstallationDesign);
 											if (panelDef != null)
 											{
 												Panel newPanel = new Panel(blkRef, panelDef);
@@ -395,11 +395,11 @@ namespace ObteVio
 
 										try
 										{
-											Dictionary<string, PanelGroup> module1AngleGroupedDictionary = new Dictionary<string, PanelGroup>();
+											Dictionary<string, PanelGroup> angleGroupedDictionary = new Dictionary<string, PanelGroup>();
 											// The dictionary is added before mPanelDef is checked,
 											// so an outline whose definition fails still counts as
 											// a group, just an empty one.
-											mPanelsAngleGroupedDictionaryList.Add(module1AngleGroupedDictionary);
+											mPanelsAngleGroupedDictionaryList.Add(angleGroupedDictionary);
 											// The definition found earlier is kept. It is rebuilt
 											// from the first selected id only if it is missing, not
 											// from that outline's own panels.
@@ -413,17 +413,17 @@ namespace ObteVio
 												{
 													Panel panel = panelsForOutline[i];
 													string angleKey = angleKeys[i];
-													if (!module1AngleGroupedDictionary.ContainsKey(angleKey))
+													if (!angleGroupedDictionary.ContainsKey(angleKey))
 													{
 														// The group takes its angle from the first panel
 														// seen in that cluster.
 														PanelGroup panelGroup = new PanelGroup(panel.mAngle);
 														panelGroup.mPanels.Add(panel);
-														module1AngleGroupedDictionary.Add(angleKey, panelGroup);
+														angleGroupedDictionary.Add(angleKey, panelGroup);
 													}
 													else
 													{
-														module1AngleGroupedDictionary[angleKey].mPanels.Add(panel);
+														angleGroupedDictionary[angleKey].mPanels.Add(panel);
 													}
 												}
 												// This reports clusters that merged more than one

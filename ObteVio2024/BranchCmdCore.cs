@@ -2028,11 +2028,11 @@ namespace ObteVio
             int total = ResolveEffectiveNumPanelsInSequence();
             if (total <= 0)
                 return "-0 / +0\r\nString length not set";
-            var truc = StringComboCalculator.StringComboFunc(total, panelGroup.mPanels.Count);
-            int stringNum1Start = truc[0][0];
-            int stringNum1End = truc[0][1];
-            int stringNum2Start = truc[1][0];
-            int stringNum2End = truc[1][1];
+            var combos = StringComboCalculator.StringComboFunc(total, panelGroup.mPanels.Count);
+            int stringNum1Start = combos[0][0];
+            int stringNum1End = combos[0][1];
+            int stringNum2Start = combos[1][0];
+            int stringNum2End = combos[1][1];
             int remainder = panelGroup.mPanels.Count % total;
             int modifyBy;
             if (remainder == 0) modifyBy = 0;
@@ -2047,11 +2047,11 @@ namespace ObteVio
             int total = ResolveEffectiveNumPanelsInSequence();
             if (total <= 0)
                 return "-0 / +0\r\nString length not set";
-            var truc = StringComboCalculator.StringComboFunc(total, numPanels);
-            int stringNum1Start = truc[0][0];
-            int stringNum1End = truc[0][1];
-            int stringNum2Start = truc[1][0];
-            int stringNum2End = truc[1][1];
+            var combos = StringComboCalculator.StringComboFunc(total, numPanels);
+            int stringNum1Start = combos[0][0];
+            int stringNum1End = combos[0][1];
+            int stringNum2Start = combos[1][0];
+            int stringNum2End = combos[1][1];
             int remainder = numPanels % total;
             int modifyBy;
             if (remainder == 0) modifyBy = 0;

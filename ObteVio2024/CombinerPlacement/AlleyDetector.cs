@@ -54,26 +54,26 @@ namespace ObteVio.CombinerPlacement
             // positive column-across-row dimension so detection stays geometry-relative.
             if (panelGroups.Count > 0)
             {
-                double colAlongRow = 0.0;
+                double colAcrossRow = 0.0;
                 // Takes the first positive HeightAcrossRow found in any group, synthesized groups
                 // included, and stops there. Heights in later groups have no effect on the
                 // thresholds.
-                for (int gi = 0; gi < panelGroups.Count && colAlongRow <= 0.0; gi++)
+                for (int gi = 0; gi < panelGroups.Count && colAcrossRow <= 0.0; gi++)
                 {
                     PanelGroupInputXY grp = panelGroups[gi];
                     if (grp == null || grp.Panels == null) continue;
                     for (int pi = 0; pi < grp.Panels.Count; pi++)
                     {
                         double h = grp.Panels[pi].HeightAcrossRow;
-                        if (h > 0.0) { colAlongRow = h; break; }
+                        if (h > 0.0) { colAcrossRow = h; break; }
                     }
                 }
-                if (colAlongRow > 0.0)
+                if (colAcrossRow > 0.0)
                 {
                     // Aisle ≈ 3× column footprint.
-                    if (minAisleWidth == DefaultMinAisleWidth) minAisleWidth = 3.0 * colAlongRow;
+                    if (minAisleWidth == DefaultMinAisleWidth) minAisleWidth = 3.0 * colAcrossRow;
                     // Road alley ≈ 60× column footprint.
-                    if (maxRoadWidth == DefaultMaxRoadWidth) maxRoadWidth = DefaultMaxRoadWidth * colAlongRow;
+                    if (maxRoadWidth == DefaultMaxRoadWidth) maxRoadWidth = DefaultMaxRoadWidth * colAcrossRow;
                 }
             }
 

@@ -21,7 +21,7 @@ namespace ObteVio
         /// With merge set, a partial resolve or a matrix that loses panels throws instead of saving
         /// a smaller group.
         /// </summary>
-        private bool RebuildPanelGroupBlockFromPgd(Transaction tr4, PanelGroupData pgd, int panelsPerString, bool merge = false)
+        private bool RebuildPanelGroupBlockFromPgd(Transaction tr, PanelGroupData pgd, int panelsPerString, bool merge = false)
         {
             List<Panel> panelsInGroup = new List<Panel>();
             // Only active cells (Code 1) with an Id are indexed; duplicate Ids keep the last cell,
@@ -47,9 +47,9 @@ namespace ObteVio
                     if (blockId == ObjectId.Null) continue;
                         // A root handle that is gone or is not a block reference skips this panel,
                         // so with merge set the count check below will throw.
-                        if (!(tr4.GetObject(blockId, OpenMode.ForRead) is BlockReference parentBlock)) continue;
+                        if (!(tr.GetObject(blockId, OpenMode.ForRead) is BlockReference parentBlock)) continue;
                     {
-                        List<Rectangle> allRects = ExtractRectanglesFromBlock(tr4, parentBlock, parentBlock.Handle.ToString());
+                        List<Rectangle> allRects = ExtractRectanglesFromBlock(tr, parentBlock, parentBlock.Handle.ToString());
                         foreach (Rectangle rect in allRects)
                         {
                             // Only the first rectangle whose handle matches, ignoring case,
@@ -72,10 +72,10 @@ namespace ObteVio
                 {
                     ObjectId panelId = AcadCommandBaseCore.GetObjectIdFromHandle(mDb, handle);
                     if (panelId == ObjectId.Null) continue;
-                    BlockReference panelBlock = tr4.GetObject(panelId, OpenMode.ForRead) as BlockReference;
+                    BlockReference panelBlock = tr.GetObject(panelId, OpenMode.ForRead) as BlockReference;
                     // A plain handle may point at a block reference or a polyline; anything else
                     // resolves to no panel and is skipped.
-                    autocad_layer.Polyline polylinePanel = tr4.GetObject(panelId, OpenMode.ForRead) as autocad_layer.Polyline;
+                    autocad_layer.Polyline polylinePanel = tr.GetObject(panelId, OpenMode.ForRead) as autocad_layer.Polyline;
                     Panel panel = null;
                     if (panelBlock != null)
                         panel = new Panel(panelBlock, pgd.panelDef);
@@ -92,7 +92,7 @@ namespace ObteVio
             if (merge && panelsInGroup.Count != pgd.panelGroupJson.PanelHandlesList.Count)
                 throw new InvalidOperationException("Panel group merge could not resolve every panel.");
 
-            BlockReference existingBlockRef = tr4.GetObject(pgd.blockObjectId, OpenMode.ForRead) as BlockReference;
+            BlockReference existingBlockRef = tr.GetObject(pgd.blockObjectId, OpenMode.ForRead) as BlockReference;
             if (existingBlockRef == null) return false;
 
             mWriter.WriteMessage(string.Format("\n  Rebuilding {0} ({1} panels)...", pgd.name, panelsInGroup.Count));
@@ -102,7 +102,7 @@ namespace ObteVio
             Point3d oldPos = existingBlockRef.Position;
             Color oldColor = existingBlockRef.Color;
             ObjectId oldLayerId = existingBlockRef.LayerId;
-            AttributeReference oldAttRef = GetGroupAttribute(tr4, existingBlockRef);
+            AttributeReference oldAttRef = GetGroupAttribute(tr, existingBlockRef);
 
             // The group takes its row angle from the first panel; the list is known to be
             // non-empty here.
@@ -137,7 +137,7 @@ namespace ObteVio
 
             // Rotation is passed as 0.0; the panel geometry carries the angle.
             ObjectId newBlockId = CreatePanelGroupBlock(
-                tr4, oldPos, 0.0, oldColor,
+                tr, oldPos, 0.0, oldColor,
                 pgd.panelGroupJson, panelsInGroup, oldAttRef);
 
             // The old block is erased only after the new one exists, so a failed create leaves the
@@ -147,7 +147,7 @@ namespace ObteVio
                 existingBlockRef.UpgradeOpen();
                 existingBlockRef.Erase();
 
-                BlockReference newBlockRef = tr4.GetObject(newBlockId, OpenMode.ForWrite) as BlockReference;
+                BlockReference newBlockRef = tr.GetObject(newBlockId, OpenMode.ForWrite) as BlockReference;
                 newBlockRef.LayerId = oldLayerId;
 
                 pgd.blockObjectId = newBlockId;
@@ -156,7 +156,7 @@ namespace ObteVio
                 if (merge)
                 {
                     pgd.handle = newBlockRef.Handle.ToString();
-                    SaveXRecordInline(tr4, pgd);
+                    SaveXRecordInline(tr, pgd);
                 }
                 else
                     SaveBlockGroupData(pgd);
