@@ -55,7 +55,7 @@ namespace ObteVio
                 {
                     int pgCount = 0;
                     List<PanelGroupData> pgDataList = new List<PanelGroupData>();
-                    int mStringLength;
+                    int stringLength;
                     bool hasStrEntered = GetStringLength(false);
                     var groupDataById = new Dictionary<ObjectId, PanelGroupData>();
                     var gapMatrixPositions = new Dictionary<string, Dictionary<string, Rectangle>>(StringComparer.OrdinalIgnoreCase);
@@ -89,17 +89,17 @@ namespace ObteVio
                             calculatePlusMinus();
                             PlaceIslandAndAddedPanels(pgData);
 
-                            mStringLength = ResolveGroupStringLength(pgData);
+                            stringLength = ResolveGroupStringLength(pgData);
                             int pv = pgData.matrixJson.Rows.Sum(r => r.Panels.Count(p => p.Code == (int)MatrixValues.Panel));
                             // If the rule says the stored sequences must be rebuilt, they become
                             // [length, length - 1, string count, 0]. For example, 25 PV panels at
                             // length 12 give ceil(25 / 12) = 3 and [12, 11, 3, 0]. Zero PV panels
                             // give a string count of 1.
                             if (PreSolvedCacheRule.NeedsResolvedSequences(
-                                    pgData.matrixJson.Sequences, mStringLength, pv))
+                                    pgData.matrixJson.Sequences, stringLength, pv))
                             {
-                                int strings = pv > 0 ? (int)Math.Ceiling(pv / (double)mStringLength) : 1;
-                                pgData.matrixJson.Sequences = new List<int> { mStringLength, mStringLength - 1, strings, 0 };
+                                int strings = pv > 0 ? (int)Math.Ceiling(pv / (double)stringLength) : 1;
+                                pgData.matrixJson.Sequences = new List<int> { stringLength, stringLength - 1, strings, 0 };
                             }
 
                             pgDataList.Add(pgData);

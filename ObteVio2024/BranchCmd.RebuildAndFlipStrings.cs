@@ -599,16 +599,16 @@ namespace ObteVio
 					BlockTableRecord fromDef = trans.GetObject(fromBlockRef.BlockTableRecord, OpenMode.ForRead) as BlockTableRecord;
 					BlockTableRecord toDef = trans.GetObject(toBlockRef.BlockTableRecord, OpenMode.ForRead) as BlockTableRecord;
 
-					bool fromIsString = fromDef != null && fromDef.Name.StartsWith("StringEnd_");
-					bool toIsString = toDef != null && toDef.Name.StartsWith("StringEnd_");
+					bool fromIsStringEnd = fromDef != null && fromDef.Name.StartsWith("StringEnd_");
+					bool toIsStringEnd = toDef != null && toDef.Name.StartsWith("StringEnd_");
 
 					// Calculate Delta to move associated text
 					Vector3d delta;
 					// The label follows the StringEnd_ marker; for example with from at (0,0) and
 					// to at (10,0), a StringEnd_ from block gives delta (10,0), moving the label
 					// along with it.
-					if (fromIsString) delta = (toPos - fromPos); // StringEnd stays at string end
-					else if (toIsString) delta = (fromPos - toPos); // StringEnd is the 'to' block
+					if (fromIsStringEnd) delta = (toPos - fromPos); // StringEnd stays at string end
+					else if (toIsStringEnd) delta = (fromPos - toPos); // StringEnd is the 'to' block
 					else delta = new Vector3d(0, 0, 0);
 
 					// Move Blocks
