@@ -122,10 +122,9 @@ namespace ObteVio
                                 SelectionResult psr = mPrompt.SelectAll(tva);
                                 if (psr.Status == PromptResultStatus.OK)
                                 {
-                                    SelectionResult set = psr;
-                                    if (set != null)
+                                    if (psr != null)
                                     {
-                                        foreach (ObjectId id in set)
+                                        foreach (ObjectId id in psr)
                                         {
                                             // Test if the selected block is a panel group
                                             if (t.GetObject(id, OpenMode.ForRead) is BlockReference br)

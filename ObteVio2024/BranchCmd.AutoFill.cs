@@ -50,14 +50,13 @@ namespace ObteVio
 
                 if (groupSelResult.Status == PromptResultStatus.OK)
                 {
-                    var gSelSet = groupSelResult;
-                    if (gSelSet != null)
+                    if (groupSelResult != null)
                     {
                     var handleToPosition = new Dictionary<string,
                         Dictionary<string, Rectangle>>(StringComparer.OrdinalIgnoreCase);
 
                     var groupDataList = new List<PanelGroupData>();
-                    foreach (ObjectId id in gSelSet)
+                    foreach (ObjectId id in groupSelResult)
                     {
                         try
                         {

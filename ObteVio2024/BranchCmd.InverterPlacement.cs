@@ -458,7 +458,6 @@ namespace ObteVio
                 int capacity = this.GetStringsPerInverter(inverter.mNumber) - inverter.mStrings.Count;
                 if (capacity < 0)
                     capacity = 0;
-                JArray centroidsArray = centroids;
                 JObject centroid = new JObject();
                 centroid["id"] = (JToken)inverter.mNumber;
                 JObject position = new JObject();
@@ -466,7 +465,7 @@ namespace ObteVio
                 position["y"] = (JToken)inverter.mInsertPt.Y;
                 centroid["position"] = position;
                 centroid["capacity"] = (JToken)capacity;
-                centroidsArray.Add(centroid);
+                centroids.Add(centroid);
             }
             bodyObject["fixed_centroids"] = centroids;
             return bodyObject.ToString();
@@ -489,10 +488,9 @@ namespace ObteVio
                 SelectionResult selectionResult = this.mPrompt.SelectAll(typedValueArray);
                 if (selectionResult.Status == PromptResultStatus.OK)
                 {
-                    SelectionResult objectIds = selectionResult;
-                    if (objectIds != null)
+                    if (selectionResult != null)
                     {
-                        foreach (ObjectId objectId in objectIds)
+                        foreach (ObjectId objectId in selectionResult)
                         {
                             if (tr.GetObject(objectId, OpenMode.ForRead) as BlockReference != null)
                             {
@@ -551,13 +549,9 @@ namespace ObteVio
                 Dictionary<int, int> assignedCounts = new Dictionary<int, int>();
                 foreach (int assignedL2Number in collectorAssignments.Values)
                 {
-                    int targetL2CollectorNumber = assignedL2Number;
-                    if (!assignedCounts.ContainsKey(targetL2CollectorNumber))
-                        assignedCounts[targetL2CollectorNumber] = 0;
-                    Dictionary<int, int> counts = assignedCounts;
-                    int index = targetL2CollectorNumber;
-                    int count = counts[index];
-                    counts[index] = count + 1;
+                    if (!assignedCounts.ContainsKey(assignedL2Number))
+                        assignedCounts[assignedL2Number] = 0;
+                    ++assignedCounts[assignedL2Number];
                 }
                 if (autoAssign)
                 {
@@ -592,19 +586,11 @@ namespace ObteVio
                             // The count of the previous inverter is lowered before the new one is
                             // raised, so a reassigned box is never counted twice.
                             if (collectorAssignments.TryGetValue(gInverter.mNumber, out previousL2Number) && assignedCounts.ContainsKey(previousL2Number) && assignedCounts[previousL2Number] > 0)
-                            {
-                                Dictionary<int, int> previousCounts = assignedCounts;
-                                int index = previousL2Number;
-                                int previousCount = previousCounts[index];
-                                previousCounts[index] = previousCount - 1;
-                            }
+                                --assignedCounts[previousL2Number];
                             collectorAssignments[gInverter.mNumber] = inverter.mNumber;
                             if (!assignedCounts.ContainsKey(inverter.mNumber))
                                 assignedCounts[inverter.mNumber] = 0;
-                            Dictionary<int, int> counts = assignedCounts;
-                            int mNumber = inverter.mNumber;
-                            int count = counts[mNumber];
-                            counts[mNumber] = count + 1;
+                            ++assignedCounts[inverter.mNumber];
                             this.mWriter.WriteMessage($"\nCombiner box {gInverter.mNumber} → Inverter {inverter.mNumber} (dist: {nearestDistance:F0})");
                         }
                     }

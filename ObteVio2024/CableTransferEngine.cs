@@ -156,13 +156,11 @@ namespace ObteVio
                         continue;
                     }
 
-                    int overlap = sharedPanels;
-
                     // Strictly greater keeps the earliest old string on ties, so the result
                     // depends on the order of oldStrings. An overlap of zero never qualifies.
-                    if (overlap > bestOverlap)
+                    if (sharedPanels > bestOverlap)
                     {
-                        bestOverlap = overlap;
+                        bestOverlap = sharedPanels;
                         bestSourceIndex = os;
                     }
                 }
