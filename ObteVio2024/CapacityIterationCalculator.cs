@@ -5,7 +5,7 @@ using System.Linq;
 namespace ObteVio
 {
     /// <summary>
-    /// S31 CapacityIterationCalculator — pure arithmetic engine.
+    /// CapacityIterationCalculator — pure arithmetic engine.
     /// <para>
     /// Enumerates scenarios across a (GCR, tilt) cross product. For each
     /// scenario, computes row count, module count, and DC kWp via

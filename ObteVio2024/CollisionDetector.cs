@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace ObteVio
 {
     /// <summary>
-    /// Pure geometric helper for SPEC §6.1. Given a list of <see
+    /// Pure geometric helper. Given a list of <see
     /// cref="FramePacker"/>-style packed frames, reports every pair whose axis-aligned
     /// bounding box overlaps on both axes. The caller can use the output to draw
     /// conflict rings or to gate destructive operations (e.g., pile regen) on

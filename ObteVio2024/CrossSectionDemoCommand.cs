@@ -13,7 +13,7 @@ namespace ObteVio
     // (z = a*sin(2*pi*x/200)*cos(2*pi*y/200), 41x41 grid at 10 m spacing)
     // then samples the terrain with TerrainProfileCalculator along a
     // 100-sample cut line. Writes sampled vs closed-form max & mean absolute
-    // error to a CSV under %TEMP% so the accuracy audit (Q20, <= 5 cm)
+    // error to a CSV under %TEMP% so the accuracy audit (<= 5 cm)
     // is independently reproducible.
     public class CrossSectionDemoCommand
     {
