@@ -147,7 +147,7 @@ namespace Stringer
                 {
                     suppressZigZag = true;
                 }
-                int panelsLeft = 1, westFree = 0, eastFree = 0, southFree = 0, northFree = 0, southWestFree = 0, southEastFree = 0, northWestFree = 0, northEastFree = 0, skipFlag = 0, isolatedFlag = 0,
+                int panelsLeft = 1, westFree = 0, eastFree = 0, northFree = 0, southFree = 0, northWestFree = 0, northEastFree = 0, southWestFree = 0, southEastFree = 0, skipFlag = 0, isolatedFlag = 0,
                 sunX = 0, sunY = 0;
                 gjh = 0;
                 cv.wheretonextskip = 0;
@@ -471,29 +471,29 @@ namespace Stringer
                             }
                             if (initAry2[yMinus1, cv.xpos] == 1)
                             {
-                                southFree = 1;
+                                northFree = 1;
                             }
                             if (initAry2[yPlus1, cv.xpos] == 1)
                             {
-                                northFree = 1;
+                                southFree = 1;
                             }
                             if (initAry2[yMinus1, xMinus1] == 1)
                             {
-                                southWestFree = 1;
+                                northWestFree = 1;
                             }
                             if (initAry2[yMinus1, xPlus1] == 1)
                             {
-                                southEastFree = 1;
+                                northEastFree = 1;
                             }
                             if (initAry2[yPlus1, xMinus1] == 1)
                             {
-                                northWestFree = 1;
+                                southWestFree = 1;
                             }
                             if (initAry2[yPlus1, xPlus1] == 1)
                             {
-                                northEastFree = 1;
+                                southEastFree = 1;
                             }
-                            int freeStraightCount = westFree + eastFree + northFree + southFree;
+                            int freeStraightCount = westFree + eastFree + southFree + northFree;
                             // skipFlag is reset to 0 before every use, so this block runs only if
                             // something else sets it.
                             if (skipFlag == 1)
@@ -528,7 +528,7 @@ namespace Stringer
                                 performanceMetrics.whereToNextCount = performanceMetrics.whereToNextCount + 1;
                                 WhereToNext.whereToNext(initAry2, cv.sumAryCopy, cv);
                             }
-                            int freeNeighbourCount = westFree + eastFree + northFree + southFree + southWestFree + southEastFree + northWestFree + northEastFree; // counts the free neighbours, including diagonals
+                            int freeNeighbourCount = westFree + eastFree + southFree + northFree + northWestFree + northEastFree + southWestFree + southEastFree; // counts the free neighbours, including diagonals
 
                             // sticky string  
 
@@ -553,12 +553,12 @@ namespace Stringer
 
                             westFree = 0;
                             eastFree = 0;
-                            southFree = 0;
                             northFree = 0;
-                            southWestFree = 0;
-                            southEastFree = 0;
+                            southFree = 0;
                             northWestFree = 0;
                             northEastFree = 0;
+                            southWestFree = 0;
+                            southEastFree = 0;
 
                             // If there is a free panel to the W or E, check the panels to the left and right
 
