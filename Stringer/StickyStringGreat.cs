@@ -34,6 +34,9 @@ namespace Stringer
             int[,] coordAry = new int[8, 3];
             int coordIndex = 0;
 
+            // l/r/a/b: the left/right/above/below neighbour; the digit: how many of its outer squares
+            // are not free, 1 when there is none (a3: above with 3); al2/ar2/bl2/br2: the
+            // above-left/above-right/below-left/below-right diagonal with 2.
             int ar2count = 0;
             int al2count = 0;
             int a2count = 0;

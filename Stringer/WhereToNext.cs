@@ -29,6 +29,8 @@ namespace Stringer
             int southcheck = 0;
             int[,] coordAry = new int[4, 3];
             int coordIndex = 0;
+            // l/r/a/b: the left/right/above/below neighbour; the digit: how many of its outer squares
+            // are not free, 1 when there is none (acount and bcount also take 3, see below).
             int r2count = 0;
             int a2count = 0;
             int b2count = 0;
