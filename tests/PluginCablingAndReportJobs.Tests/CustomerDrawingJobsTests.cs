@@ -26,7 +26,7 @@ namespace ObteVio.Tests
             }
             AcadStandIn.Session.PushInput(new[] { "", "ALL" });
             new BranchCmd(false).CreatePanelGroups();
-            var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "cabling-dwg-" + Guid.NewGuid().ToString("N"))).FullName;
+            var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "customer-dwg-" + Guid.NewGuid().ToString("N"))).FullName;
             try
             {
                 var file = Path.Combine(dir, "north_site-plan.dwg");

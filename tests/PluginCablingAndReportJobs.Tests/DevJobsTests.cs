@@ -33,7 +33,7 @@ namespace ObteVio.Tests
                 "LEAFSOLVERDEBUG LEAFCOMBINERDEBUG LEAFCOMBINERDIAG LEAFCOMBINERDUMP LEAFDIAG PanelGroupsSolveDebug LEAFDUMPSTATE " +
                 "LEAFENTITYINSPECT LEAFCMDPROBE LEAFPICKMS LEAFRIBBONDUMP LEAFSMOKEZONEHEIGHT LEAFSMOKEHOMERUNOPTIONS " +
                 "LEAFSMOKESTRINGSIZERPOPUP LEAFSMOKEDEVTOOLS LEAFSMOKEDEEPSEARCHSTATUS LEAFGRADINGPADHARNESS LEAFSETBACKHARNESS").Split(' ').Concat(probes).ToList();
-            var home = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "cabling-host-" + Guid.NewGuid().ToString("N"))).FullName;
+            var home = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "dev-host-" + Guid.NewGuid().ToString("N"))).FullName;
             try
             {
                 string output = Repo.RunHost(string.Join("\n", commands) + "\nZALLETOR\nclick No\n", home, "ObteVio.Loader2024.dll");

@@ -14,7 +14,7 @@ using Xunit;
 namespace ObteVio.Tests
 {
     /// <summary>Design-rule checks, cable export and schedules, summary and layout metrics, BOM and
-    /// piling, design profiles, drawing performance below the gate.</summary>
+    /// piling, design profiles and drawing performance below the gate.</summary>
     public class ReportJobsTests
     {
         /// <summary>Two strings on inverter 1 (10 and 12 panels) with their start/end homeruns, as Homeruns leaves them.</summary>
