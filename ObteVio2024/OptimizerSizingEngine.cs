@@ -8,7 +8,7 @@ namespace ObteVio
     /// <summary>
     /// Module-to-optimizer string sizing engine.
     /// Single source of truth for modules-per-string calculations.
-    /// Never write Math.Floor(maxStringPower / powerPerString) inline elsewhere.
+    /// Never write Math.Floor(maxStringPower / powerPerOptimizer) inline elsewhere.
     /// </summary>
     public class OptimizerSizingResult
     {
@@ -93,12 +93,8 @@ namespace ObteVio
                 return result;
             }
 
-            // This is per optimizer input, not per string; it is compared with MaxInputPower
-            // below.
-            double powerPerOptimizerInput = modulePmax * optimizer.ModulesPerOptimizer;
-            
             // 1. Compatibility Check (Soft)
-            bool isCompatible = moduleIsc <= optimizer.MaxInputIsc && powerPerOptimizerInput <= optimizer.MaxInputPower;
+            bool isCompatible = moduleIsc <= optimizer.MaxInputIsc && powerPerOptimizer <= optimizer.MaxInputPower;
             if (!isCompatible)
             {
                 result.MinStringLength = 0;
@@ -107,7 +103,7 @@ namespace ObteVio
                 result.ModulesPerString = 0;
                 result.Notes = $"Module incompatible with {optimizer.Model}: " +
                                $"Isc {moduleIsc:F1}A (max {optimizer.MaxInputIsc:F1}A), " +
-                               $"Power {powerPerOptimizerInput:F0}W (max {optimizer.MaxInputPower:F0}W). " +
+                               $"Power {powerPerOptimizer:F0}W (max {optimizer.MaxInputPower:F0}W). " +
                                $"Note: downstream conductor sizing must additionally apply NEC 690.8(A) 1.25x continuous current factor (Isc×1.25 = {moduleIsc * 1.25:F2}A) - see CurrentSafetyFactorRule.";
                 return result;
             }
