@@ -1851,7 +1851,7 @@ namespace ObteVio
                             {
                                 mWriter.WriteMessage("\nAddAllInverters: roof edge check skipped: " + roofEx.Message);
                             }
-                            double keepOutClearance = 1.0;
+                            double keepOutClearance = InverterPointRefiner.KeepOutClearanceL;
                             string clearanceNote = "";
                             try
                             {
@@ -1867,7 +1867,7 @@ namespace ObteVio
                             }
                             catch (Exception)
                             {
-                                keepOutClearance = 1.0;
+                                keepOutClearance = InverterPointRefiner.KeepOutClearanceL;
                             }
                             mWriter.WriteMessage($"\nAddAllInverters: keep-out clearance {keepOutClearance:0.##} module lengths{clearanceNote}");
                             try
