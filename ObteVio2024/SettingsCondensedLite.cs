@@ -306,8 +306,7 @@ namespace ObteVio
                 bool goodC = true;
                 if (combinerBoxCheckBox.Checked)
                 {
-                    int combinerStrings;
-                    goodC = int.TryParse(cbStringsTextBox.Text, out combinerStrings);
+                    goodC = int.TryParse(cbStringsTextBox.Text, out _);
                 }
                 bool goodP = int.TryParse(numMpptTextBox.Text, out int numM);
                 // Both fields are parsed before the && so numM and perM are always assigned. A
