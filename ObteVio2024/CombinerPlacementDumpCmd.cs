@@ -833,6 +833,7 @@ namespace ObteVio
                     entityType = ent.GetType().Name,
                     layer = ent.Layer,
                     closed = closed,
+                    // The dump's decimated key carries hasSourceZ.
                     decimated = hasSourceZ,
                     vertexCount = vertices.Count,
                     bounds = BoundsFromPoints(vertices),
@@ -1231,6 +1232,7 @@ namespace ObteVio
                             entityType = ent.GetType().Name,
                             layer = ent.Layer,
                             closed = closed,
+                            // The dump's decimated key carries hasSourceZ.
                             decimated = hasSourceZ,
                             vertices = vertices.Select(p => (object)Point(p.X, p.Y, p.Z)).ToList()
                         });

@@ -236,7 +236,7 @@ namespace ObteVio
             if (centerPts == null || centerPts.Count < 2)
                 throw new ArgumentException("Need at least 2 centre points.", "centerPts");
             int n = centerPts.Count;
-            var offsetDir = new (double tx, double ty)[n];
+            var offsetDir = new (double x, double y)[n];
             for (int i = 0; i < n; i++)
             {
                 double tx = 0.0, ty = 0.0;
@@ -282,8 +282,8 @@ namespace ObteVio
             }
             var offsetPts = new List<(double x, double y)>(n);
             for (int i = 0; i < n; i++)
-                offsetPts.Add((centerPts[i].x + offsetDir[i].tx * offsetDu,
-                               centerPts[i].y + offsetDir[i].ty * offsetDu));
+                offsetPts.Add((centerPts[i].x + offsetDir[i].x * offsetDu,
+                               centerPts[i].y + offsetDir[i].y * offsetDu));
             return offsetPts;
         }
 

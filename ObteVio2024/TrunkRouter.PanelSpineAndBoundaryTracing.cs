@@ -199,7 +199,7 @@ namespace ObteVio
                     spinePath.Add(lastTapOff);
                     LogBranch("    DIAGONAL: Entry -> last tap-off (clear)\n");
 
-                    // A second tap-off is added only when it is more than 1.0 unit from the first,
+                    // A second tap-off is added only when it is more than 1.0 unit from the one just added,
                     // which keeps a single-row group to a two-point spine.
                     if (filteredTapOffs.Count > 1 && farTapOff.GetDistanceTo(lastTapOff) > 1.0)
                     {
@@ -208,7 +208,7 @@ namespace ObteVio
                 }
                 else if (!LineCrossesAnyPanelWithBuffer(entryPoint, farTapOff, panelGroupIndex))
                 {
-                    // Diagonal to first tap-off is clear
+                    // Diagonal to the far tap-off is clear
                     spinePath.Add(farTapOff);
                     LogBranch("    DIAGONAL: Entry -> first tap-off (clear)\n");
 

@@ -1400,6 +1400,8 @@ namespace ObteVio.Pvcase
                         if (ent == null || !CivilLayers.IsFenceLayer(ent.Layer))
                             return;
 
+                        // Only flat runs are clipped here; FenceSurface.ReadSurfaceSegments takes a run
+                        // drawn with elevation at its own Z.
                         if (!CivilDrawingTraversal.TryReadLinearVertices3d(
                                 ent,
                                 tr,
