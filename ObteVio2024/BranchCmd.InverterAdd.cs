@@ -828,32 +828,32 @@ namespace ObteVio
                         // The fallback grid starts square and grows alternately by a column and a
                         // row until it has at least one cell per device. Example: 7 devices gives
                         // 2×2, then 3×2 (6 cells), then 3×3 (9 cells).
-                        int gridRows = (int)Math.Floor(Math.Sqrt(desiredInverterCount));
-                        if (gridRows < 1) gridRows = 1;
-                        int gridCols = gridRows;
-                        int gridCount = gridRows;
+                        int gridSide = (int)Math.Floor(Math.Sqrt(desiredInverterCount));
+                        if (gridSide < 1) gridSide = 1;
+                        int gridCols = gridSide;
+                        int gridRows = gridSide;
                         bool addCol = true;
-                        while (gridCols * gridCount < desiredInverterCount)
+                        while (gridCols * gridRows < desiredInverterCount)
                         {
-                            if (addCol) gridCols++; else gridCount++;
+                            if (addCol) gridCols++; else gridRows++;
                             addCol = !addCol;
                         }
                         // Cell width and height divide the strings' bounding box evenly.
                         var colSpacing = leftMostStart.GetDistanceTo(rightMostStart) / gridCols;
-                        var rowSpacing = leftMostStart.GetDistanceTo(leftMostEnd) / gridCount;
+                        var rowSpacing = leftMostStart.GetDistanceTo(leftMostEnd) / gridRows;
 
                         int gridNum = 0;
                         // Cells are numbered column by column from the lower-left corner and keyed
                         // by that number, matching the device index used in the placement loop.
                         for (int col = 0; col < gridCols; col++)
-                            for (int row = 0; row < gridCount; row++)
+                            for (int row = 0; row < gridRows; row++)
                             {
                                 var topLeft = leftMostStart.AddXY(colSpacing * col, rowSpacing * row);
                                 var bottomLeftCell = leftMostStart.AddXY(colSpacing * col, rowSpacing * (row + 1));
                                 var bottomRight = leftMostStart.AddXY(colSpacing * (col + 1), rowSpacing * (row + 1));
                                 var topRight = leftMostStart.AddXY(colSpacing * (col + 1), rowSpacing * row);
                                 var gridCell = new GridCell(gridNum++, col, row, topLeft, bottomLeftCell, bottomRight, topRight,
-                                    row == 0, row == (gridCount - 1), col == 0, col == (gridCols - 1));
+                                    row == 0, row == (gridRows - 1), col == 0, col == (gridCols - 1));
                                 gridCells.Add(gridCell.mCellNum, gridCell);
                             }
 
