@@ -668,19 +668,19 @@ namespace ObteVio
             using (Pen penB = new Pen(CardBorder))
                 g.DrawRectangle(penB, barX, barY, barW, barH);
 
-            // Draw max (continuous) line
-            int maxLineX = barX + (int)(realContinuousPower * pxPerWatt);
-            using (Pen maxPen = new Pen(WarningAmber, 2))
+            // Draw the continuous line
+            int continuousLineX = barX + (int)(realContinuousPower * pxPerWatt);
+            using (Pen continuousPen = new Pen(WarningAmber, 2))
             {
-                maxPen.DashStyle = DashStyle.Dash;
-                g.DrawLine(maxPen, maxLineX, barY - 2, maxLineX, barY + barH + 2);
+                continuousPen.DashStyle = DashStyle.Dash;
+                g.DrawLine(continuousPen, continuousLineX, barY - 2, continuousLineX, barY + barH + 2);
             }
 
-            // Draw cont (connected) line — at REAL value position
-            int contLineX = barX + (int)(realConnectedPower * pxPerWatt);
-            using (Pen contPen = new Pen(CautionRed, 2))
+            // Draw the connected line at its real value position
+            int connectedLineX = barX + (int)(realConnectedPower * pxPerWatt);
+            using (Pen connectedPen = new Pen(CautionRed, 2))
             {
-                g.DrawLine(contPen, contLineX, barY - 2, contLineX, barY + barH + 2);
+                g.DrawLine(connectedPen, connectedLineX, barY - 2, connectedLineX, barY + barH + 2);
             }
 
             // Power label — dynamic: show available power + both reference values
@@ -701,7 +701,7 @@ namespace ObteVio
                         SizeF contSize = g.MeasureString(contText, lblFont);
                         SizeF connSize = g.MeasureString(connText, lblFont);
 
-                        float contMarkerX = maxLineX + 4;
+                        float contMarkerX = continuousLineX + 4;
                         float connRightX = barX + barW - connSize.Width;
                         // If the two labels would overlap, drop the connected label to a second line
                         if (contMarkerX + contSize.Width > connRightX - 4)
