@@ -373,10 +373,10 @@ namespace ObteVio
                 var invXys = res.Inverters.ToDictionary(i => i.Number, i => i.Location);
                 var paths = LightweightCablingEngine.BuildFeederPaths(
                     res.L1ToL2Assignments, cbXys, invXys, lanesFallback, opt.DirectFeeders);
-                int furrow = DrawFeederPaths(doc, paths);
+                int feeders = DrawFeederPaths(doc, paths);
                 msg = $"committed: {placedCbs} combiners, {placedInvs} inverters" +
                       (opt.FreeInverters ? " (free, road-snapped)" : " (adopted, not moved)") +
-                      $", {homeruns} homeruns, {furrow} {(opt.DirectFeeders ? "direct" : "comb")} feeders";
+                      $", {homeruns} homeruns, {feeders} {(opt.DirectFeeders ? "direct" : "comb")} feeders";
                 if (erasedCombiners + erasedHomeruns + erasedFeeders > 0)
                     msg += $" - replaced {erasedCombiners} combiners / {erasedHomeruns + erasedFeeders} cables.";
                 else msg += ".";
