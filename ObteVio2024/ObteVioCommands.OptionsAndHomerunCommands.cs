@@ -173,7 +173,7 @@ namespace ObteVio
                 var drawingProps = new DrawingProperties();
                 // A positive gap stored in the drawing takes precedence over the global setting;
                 // zero or a negative value falls back to Settings.Default.BranchMaxOffset.
-                double sticky = drawingProps.Default.BranchMaxOffset;
+                double drawingMaxOffset = drawingProps.Default.BranchMaxOffset;
                 string recordedInstallation = drawingProps.Default.InstallationDesign;
                 BranchOptionsValues draft = new BranchOptionsValues
                 {
@@ -183,7 +183,7 @@ namespace ObteVio
                     Inverter = Settings.Default.InverterSelection,
                     Module = Settings.Default.ModuleSelection,
                     Pmp = Settings.Default.Pmp,
-                    MaxPanelGap = sticky > 0.0 ? sticky : Settings.Default.BranchMaxOffset,
+                    MaxPanelGap = drawingMaxOffset > 0.0 ? drawingMaxOffset : Settings.Default.BranchMaxOffset,
                     Installation = string.IsNullOrEmpty(recordedInstallation) ? "Ground" : recordedInstallation,
                     NecEdition = drawingProps.Default.NecEdition
                 };
