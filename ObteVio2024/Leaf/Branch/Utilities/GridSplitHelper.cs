@@ -35,14 +35,14 @@ namespace Leaf.Branch.Utilities
             var pieces = new List<string>();
             foreach (string json in jsonList ?? new List<string>())
             {
-                var mine = new List<int>();
+                var pieceIndices = new List<int>();
                 if (!string.IsNullOrEmpty(json))
                     foreach (string piece in Split(json, maxDepth, maxJogs))
                     {
-                        mine.Add(pieces.Count);
+                        pieceIndices.Add(pieces.Count);
                         pieces.Add(piece);
                     }
-                mapping.PieceIndices.Add(mine);
+                mapping.PieceIndices.Add(pieceIndices);
             }
             return pieces;
         }
