@@ -495,7 +495,7 @@ namespace ObteVio
             TrunkRouter router = new TrunkRouter(0.2617993877991494);
             router.DispersedMode = true;
             router.DirectPathMode = true;
-            int cnt_rf = 0;    // feeder paths created
+            int routedFeederCount = 0;    // feeder paths created
 
             /* Map: cbNumber → actual L2 number (for display). */
             Dictionary<int, int> l2NumberMap = new Dictionary<int, int>();
@@ -647,12 +647,12 @@ namespace ObteVio
                             pl.XData = circuitData.BuildResultBuffer();
 
                         mDoc.Editor.WriteMessage($"\n  Feeder: {trunk.EndpointData.Circuit} ({lengthInFeet:F1} ft, {trunk.Points.Count} vertices)");
-                        cnt_rf++;
+                        routedFeederCount++;
                     }
                     tr.Commit();
                 }
             }
-            mDoc.Editor.WriteMessage($"\n{cnt_rf} feeder cable(s) routed.");
+            mDoc.Editor.WriteMessage($"\n{routedFeederCount} feeder cable(s) routed.");
         }
 
         private CableXData BuildAcFeederCableXData(
