@@ -26,7 +26,7 @@ namespace ObteVio
         public string Dwgname { get; set; }
         public List<int> Sequences { get; set; }
         public List<PanelRowJson> Rows { get; set; }
-        public List<int> Modify { get; set; } // original JOSN object has no member Modify.
+        public List<int> Modify { get; set; } // original JSON object has no member Modify.
         public List<int> GridBreakRows { get; set; } // grid breaks for multi-subgrid inverters
         public List<int> GridBreakCols { get; set; } // grid breaks for multi-subgrid inverters
         public List<SubGridInfo> SubGrids { get; set; } // sub-grid metadata for multi-subgrid inverters
