@@ -34,7 +34,7 @@ namespace ObteVio.LightweightCabling
     /// </summary>
     public static class StringFormation
     {
-        private const double DefaultModulesPerString = 26.0;
+        private const int DefaultModulesPerString = 26;
         private const double DefaultRowTolFt = 6.0;
         private const double DefaultGapBreakFt = 40.0;
 
@@ -45,7 +45,7 @@ namespace ObteVio.LightweightCabling
             opt = opt ?? new StringFormationOptions();
             // Zero or negative values are replaced by the defaults, and a note is added so the
             // caller can see the substitution.
-            int modulesPerString = opt.ModulesPerString > 0 ? opt.ModulesPerString : 26;
+            int modulesPerString = opt.ModulesPerString > 0 ? opt.ModulesPerString : DefaultModulesPerString;
             double rowTolFt = opt.RowTolFt > 0.0 ? opt.RowTolFt : DefaultRowTolFt;
             double gapBreakFt = opt.GapBreakFt > 0.0 ? opt.GapBreakFt : DefaultGapBreakFt;
             if (modulesPerString != opt.ModulesPerString) result.Notes.Add("invalid ModulesPerString; used 26");
