@@ -84,7 +84,7 @@ namespace ObteVio.LightweightCabling
             int cap = capOverride > 0 ? capOverride : (nC + nI - 1) / nI;
 
             var load  = invs.ToDictionary(i => i.Num, i => 0);
-            var loadw = invs.ToDictionary(i => i.Num, i => 0);
+            var weightLoad = invs.ToDictionary(i => i.Num, i => 0);
 
             // OrderBy is stable, so combiners at equal distance keep their input order, which
             // makes the pass deterministic.
@@ -102,7 +102,7 @@ namespace ObteVio.LightweightCabling
                     // The strict < below keeps the earliest inverter in list order when distances
                     // tie.
                     if (load[inv.Num] >= cap) continue;
-                    if (weightCap > 0 && loadw[inv.Num] + cb.Weight > weightCap) continue;
+                    if (weightCap > 0 && weightLoad[inv.Num] + cb.Weight > weightCap) continue;
                     double d = cb.Pos.DistanceTo(inv.Pos);
                     if (d < bestDist) { bestDist = d; pick = inv; }
                 }
@@ -110,12 +110,12 @@ namespace ObteVio.LightweightCabling
                 {
                     // The fallback ignores both caps, so a loaded inverter can end up above cap.
                     // Stable ordering picks the earliest inverter on equal load.
-                    pick = weightCap > 0 ? invs.OrderBy(i => loadw[i.Num]).First() : invs.OrderBy(i => load[i.Num]).First();
+                    pick = weightCap > 0 ? invs.OrderBy(i => weightLoad[i.Num]).First() : invs.OrderBy(i => load[i.Num]).First();
                 }
                 assign[cb.Num] = pick.Num;
                 load[pick.Num]++;
                 // Weight load is tracked even without a weight cap.
-                loadw[pick.Num] += cb.Weight;
+                weightLoad[pick.Num] += cb.Weight;
             }
 
             SwapOptimize(cbs, invs, assign, weightCap, tailBias);
