@@ -104,7 +104,7 @@ namespace ObteVio
                             bucket.Add((panel, group.Handle));
                         }
                     }
-                    double bridgeLimit = (limit + 1.0) * pitch;
+                    double bridgeLimit = (limit + TradeGapAllowancePitches) * pitch;
                     foreach (var hole in zoneGroups)
                     {
                         if (hole.CurrentPanels.Count == 0 ||
@@ -834,14 +834,14 @@ namespace ObteVio
             {
                 string sender = path[i], receiver = path[i + 1];
                 bool bridge = bridges.Contains((sender, receiver));
-                double allowance = (bridge ? limit + 1 : limit) * pitch;
+                double allowance = (bridge ? limit + TradeGapAllowancePitches : limit) * pitch;
                 var landing = new AutoFillSimulator.LandingGrid(state[receiver], allowance);
                 bool reached = false;
                 foreach (var panel in state[sender])
                     if (landing.NearestSquared(panel) <= allowance * allowance) { reached = true; break; }
                 if (!reached) return false;
                 var selected = AutoFillSimulator.SelectAdjacentTradePanels(state[sender], state[receiver], count,
-                    pitch, limit + 1.0, out double gap);
+                    pitch, limit + TradeGapAllowancePitches, out double gap);
                 if (selected.Count != count) return false;
                 double distance = Math.Sqrt(SqDist(state[sender].Average(p => p.X), state[sender].Average(p => p.Y), state[receiver].Average(p => p.X), state[receiver].Average(p => p.Y)));
                 foreach (var panel in selected) state[sender].Remove(panel);
