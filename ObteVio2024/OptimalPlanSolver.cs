@@ -105,23 +105,23 @@ namespace ObteVio
                         }
                     }
                     double bridgeLimit = (limit + TradeGapAllowancePitches) * pitch;
-                    foreach (var hole in zoneGroups)
+                    foreach (var isolated in zoneGroups)
                     {
-                        if (hole.CurrentPanels.Count == 0 ||
-                            zoneGroups.Any(other => other != hole && Gaps.ContainsKey((hole.Handle, other.Handle)))) continue;
+                        if (isolated.CurrentPanels.Count == 0 ||
+                            zoneGroups.Any(other => other != isolated && Gaps.ContainsKey((isolated.Handle, other.Handle)))) continue;
                         string best = null; double bestSq = double.PositiveInfinity;
                         foreach (var row in zoneGroups)
                         {
-                            if (row == hole || row.CurrentPanels.Count == 0) continue;
+                            if (row == isolated || row.CurrentPanels.Count == 0) continue;
                             var landing = new AutoFillSimulator.LandingGrid(row.CurrentPanels, bridgeLimit);
-                            double minSq = hole.CurrentPanels.Min(panel => landing.NearestSquared(panel));
+                            double minSq = isolated.CurrentPanels.Min(panel => landing.NearestSquared(panel));
                             if (minSq < bestSq) { bestSq = minSq; best = row.Handle; }
                         }
                         if (best == null || bestSq > bridgeLimit * bridgeLimit) continue;
                         double gap = Math.Sqrt(bestSq);
-                        Gaps[(hole.Handle, best)] = Gaps[(best, hole.Handle)] = gap;
-                        Bridges.Add((hole.Handle, best));
-                        Bridges.Add((best, hole.Handle));
+                        Gaps[(isolated.Handle, best)] = Gaps[(best, isolated.Handle)] = gap;
+                        Bridges.Add((isolated.Handle, best));
+                        Bridges.Add((best, isolated.Handle));
                     }
 
                     foreach (var group in zoneGroups)
