@@ -285,14 +285,14 @@ namespace ObteVio
                     ? (columnSpans[0].YMin + columnSpans[columnSpans.Count - 1].YMax) * 0.5
                     : 0.0;
                 double worldX = Rotate((xi, rowMidY), cosBack, sinBack).X;
-                double ns = terrain?.GetEWSlopeRad(worldX) ?? 0.0;
+                double ewSlopeRad = terrain?.GetEWSlopeRad(worldX) ?? 0.0;
                 // A NaN or infinite slope from the terrain query is treated as flat, so xi can
                 // never become non-finite and stall or break the loop.
-                if (!IsFinite(ns)) ns = 0.0;
+                if (!IsFinite(ewSlopeRad)) ewSlopeRad = 0.0;
                 // The step is floored at a tenth of the nominal pitch, so the loop always advances
                 // even when cos(slope) is near zero or negative. Example: pitch 6 m at a 20° slope
                 // gives 6 * 0.94 = 5.64 m.
-                double effectivePitchM = Math.Max(pitchM * Math.Cos(ns) / metersPerUnit, pitchUnits * 0.1);
+                double effectivePitchM = Math.Max(pitchM * Math.Cos(ewSlopeRad) / metersPerUnit, pitchUnits * 0.1);
                 xi += effectivePitchM;
             }
 
