@@ -111,7 +111,7 @@ namespace ObteVio
 
                     // This is the rail overhang converted to coordinate units. It is added once at
                     // each outer end of the row.
-                    double totalRaI = module.RailOverhangM / metersPerUnit;
+                    double railOverhangI = module.RailOverhangM / metersPerUnit;
 
                     // --- Multi-gap secondary corridors ---
                     bool gapsApplied = false;
@@ -149,8 +149,8 @@ namespace ObteVio
 
                             // Rail overhang is added only to the outer ends of the first and third
                             // columns. The ends that face a corridor stay at the column edge.
-                            double ovhStart1 = colMin1 - totalRaI;
-                            double ovhEnd3 = colMax3 + totalRaI;
+                            double ovhStart1 = colMin1 - railOverhangI;
+                            double ovhEnd3 = colMax3 + railOverhangI;
 
                             // Back-rotation by -azimuth returns each endpoint to world
                             // coordinates. Every piece shares the same xi, so all pieces of one
@@ -219,8 +219,8 @@ namespace ObteVio
                             double colMinY2 = rowYMid + corrGapI * 0.5;
                             double colMaxY = rowYMid + corrGapI * 0.5 + colLenI2;
 
-                            double ovhStart = colMinY - totalRaI;
-                            double ovhEnd = colMaxY + totalRaI;
+                            double ovhStart = colMinY - railOverhangI;
+                            double ovhEnd = colMaxY + railOverhangI;
 
                             var ps1 = Rotate((xi, ovhStart), cosBack, sinBack);
                             var pe1 = Rotate((xi, colMaxY1), cosBack, sinBack);
@@ -261,8 +261,8 @@ namespace ObteVio
                         double rowYmin = rowYMid - fullRowLengthI * 0.5;
                         double rowYmax = rowYMid + fullRowLengthI * 0.5;
 
-                        double ovhStart = rowYmin - totalRaI;
-                        double ovhEnd = rowYmax + totalRaI;
+                        double ovhStart = rowYmin - railOverhangI;
+                        double ovhEnd = rowYmax + railOverhangI;
 
                         var ps = Rotate((xi, ovhStart), cosBack, sinBack);
                         var pe = Rotate((xi, ovhEnd), cosBack, sinBack);
