@@ -94,7 +94,7 @@ namespace ObteVio
             if (modulesForType <= 0 || stringLength <= 0 || inverterCount <= 0)
                 return plans;
 
-            // StringCombo computes the endtype1 (full length) and endtype2 (short length) split
+            // StringCombo computes the full-length and short-length split
             var stringCombo = StringComboFunc(stringLength, modulesForType);
             int fullLength = stringCombo[0][0];
             int shortLength = stringCombo[0][1];
@@ -180,27 +180,27 @@ namespace ObteVio
         /// </summary>
         public static List<List<int>> StringComboFunc(int stringNumTarget, int totalPanels)
         {
-            int endtype1 = stringNumTarget;      // Full length
-            int endtype2 = stringNumTarget - 1;  // Short length
-            int endtype3 = stringNumTarget - 2;  // Even shorter
+            int fullLength = stringNumTarget;
+            int shortLength = stringNumTarget - 1;
+            int shorterLength = stringNumTarget - 2;
 
             // The string count is fixed at ceil(panels / target), and only the split between the
             // two lengths varies. Example: 100 panels at target 34 gives 3 strings; 2×34 + 1×33 =
             // 101 misses, so short+shorter gives 1×33 + 2×32 = 97, also a miss, and the result
             // stays all zeros.
-            int a = (int)Math.Ceiling((double)totalPanels / stringNumTarget);
+            int stringCount = (int)Math.Ceiling((double)totalPanels / stringNumTarget);
             var stringCombo = new List<List<int>> { new List<int> { 0, 0 }, new List<int> { 0, 0 } };
             bool found = false;
 
             // Try full + short
-            for (int index = 0; index <= a; index++)
+            for (int index = 0; index <= stringCount; index++)
             {
-                int x1 = index * endtype1;
-                int x2 = (a - index) * endtype2;
+                int x1 = index * fullLength;
+                int x2 = (stringCount - index) * shortLength;
                 if (x1 + x2 == totalPanels)
                 {
-                    stringCombo[0][0] = endtype1; stringCombo[0][1] = endtype2;
-                    stringCombo[1][0] = index; stringCombo[1][1] = a - index;
+                    stringCombo[0][0] = fullLength; stringCombo[0][1] = shortLength;
+                    stringCombo[1][0] = index; stringCombo[1][1] = stringCount - index;
                     found = true;
                     break;
                 }
@@ -211,14 +211,14 @@ namespace ObteVio
             {
                 // Reached only when no full+short split matches; the combo then reports target-1
                 // as the "full" length and target-2 as the "short" one.
-                for (int index = 0; index <= a; index++)
+                for (int index = 0; index <= stringCount; index++)
                 {
-                    int x1 = index * endtype2;
-                    int x2 = (a - index) * endtype3;
+                    int x1 = index * shortLength;
+                    int x2 = (stringCount - index) * shorterLength;
                     if (x1 + x2 == totalPanels)
                     {
-                        stringCombo[0][0] = endtype2; stringCombo[0][1] = endtype3;
-                        stringCombo[1][0] = index; stringCombo[1][1] = a - index;
+                        stringCombo[0][0] = shortLength; stringCombo[0][1] = shorterLength;
+                        stringCombo[1][0] = index; stringCombo[1][1] = stringCount - index;
                         break;
                     }
                 }
