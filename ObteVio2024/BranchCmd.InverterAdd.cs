@@ -2638,11 +2638,11 @@ namespace ObteVio
 
                 if (mSettings.UseL2Collectors && addAll && !placeAsL2 && placedInverters != null && placedInverters.Count > 0)
                 {
-                    string tgtDesignYYY = mDrawingProperties.Default.InstallationDesign;
-                    string labelPlxYyy = tgtDesignYYY == AppConstants.Ground || tgtDesignYYY != AppConstants.Roof
+                    string installationDesign = mDrawingProperties.Default.InstallationDesign;
+                    string placedKindPlural = installationDesign == AppConstants.Ground || installationDesign != AppConstants.Roof
                         ? "combiner boxes"
                         : "string inverters";
-                    mWriter.WriteMessage($"\n{placedInverters.Count} {labelPlxYyy} placed. Use the palette to place the central inverter.");
+                    mWriter.WriteMessage($"\n{placedInverters.Count} {placedKindPlural} placed. Use the palette to place the central inverter.");
                 }
 
                 // This is skipped when an earlier path already tracked the outcome.
