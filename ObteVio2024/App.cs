@@ -852,7 +852,7 @@ namespace ObteVio
             var unicodeencoding = new UnicodeEncoding();
             // Backslashes become forward slashes because a backslash inside a LISP string literal
             // starts an escape sequence.
-            string oldMenuPath = menuPath.Replace(@"\", "/");
+            string lispMenuPath = menuPath.Replace(@"\", "/");
             // WSCURRENT is read before CUILOAD is queued, so the refresh restores the workspace
             // that was active when the menu load began.
             string currentWorkspace = (string)Application.GetSystemVariable("WSCURRENT");
@@ -878,7 +878,7 @@ namespace ObteVio
 
             // Use AutoCAD command to load the CUIX
             // This ensures proper registration with the workspace manager
-            ads_queueexpr(unicodeencoding.GetBytes($"(command \"_CUILOAD\" \"{oldMenuPath}\")"));
+            ads_queueexpr(unicodeencoding.GetBytes($"(command \"_CUILOAD\" \"{lispMenuPath}\")"));
             ads_queueexpr(unicodeencoding.GetBytes("(command \"_FILEDIA\" \"1\")"));
 
             // Refresh current workspace to ensure ribbon tabs from the CUIX are rendered
