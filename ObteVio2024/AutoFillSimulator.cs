@@ -106,7 +106,7 @@ namespace ObteVio
         public SimPlan Simulate(List<SimGroup> groups)
         {
             SimPlan best = null;
-            var rmPass1 = new SimPlan { Phase = "initial", Groups = groups };
+            var rmPlan = new SimPlan { Phase = "initial", Groups = groups };
 
             // Ensure tables cover the max count across all groups
             int maxGroupSize = groups.Max(g => g.OriginalCount) + _n * 5;
@@ -128,11 +128,11 @@ namespace ObteVio
             foreach (var row in groups.GroupBy(g => g.Row).OrderBy(r => r.Key))
             {
                 var rowGroups = row.OrderBy(g => g.CentroidX).ToList();
-                PlanRowTrades(rowGroups, rmPass1);
+                PlanRowTrades(rowGroups, rmPlan);
             }
-            RunCorrections(rmPass1);
-            Validate(rmPass1);
-            rmPass1.TotalMoved = rmPass1.Trades.Sum(t => t.Count) + rmPass1.Corrections.Sum(c => c.PanelHandles.Count);
+            RunCorrections(rmPlan);
+            Validate(rmPlan);
+            rmPlan.TotalMoved = rmPlan.Trades.Sum(t => t.Count) + rmPlan.Corrections.Sum(c => c.PanelHandles.Count);
             ResetGroups(groups);
 
             // ---- Strategy 3: BalanceSweep (left-to-right pair balancing) ----
@@ -200,7 +200,7 @@ namespace ObteVio
             // ---- Only valid plans are candidates ----
             var candidates = new List<SimPlan>();
             if (saPlan.Valid) candidates.Add(saPlan);
-            if (rmPass1.Valid) candidates.Add(rmPass1);
+            if (rmPlan.Valid) candidates.Add(rmPlan);
             if (bsPlan.Valid) candidates.Add(bsPlan);
             if (goPlan.Valid) candidates.Add(goPlan);
 
@@ -232,7 +232,7 @@ namespace ObteVio
                             .ThenBy(p => p.Groups.Count(g => g.CurrentCount > 0 && !IsValid(g.CurrentCount)))
                             .ThenBy(p => p.Groups.Sum(g => Quality(g.CurrentCount)) * 10 + p.Trades.Count * 1000)
                             .First()
-                : rmPass1;
+                : rmPlan;
 
             // Copy best results into the output SimPlan
             if (best != null)
@@ -275,17 +275,17 @@ namespace ObteVio
                     }
                 }
                 // Update the plan to point to the best results
-                rmPass1.Phase = best.Phase;
-                rmPass1.Trades = best.Trades;
-                rmPass1.Corrections = best.Corrections;
-                rmPass1.Violations = best.Violations;
-                rmPass1.Notes = best.Notes;
-                rmPass1.Valid = best.Valid;
-                rmPass1.TotalMoved = best.TotalMoved;
+                rmPlan.Phase = best.Phase;
+                rmPlan.Trades = best.Trades;
+                rmPlan.Corrections = best.Corrections;
+                rmPlan.Violations = best.Violations;
+                rmPlan.Notes = best.Notes;
+                rmPlan.Valid = best.Valid;
+                rmPlan.TotalMoved = best.TotalMoved;
             }
 
-            OptimizeAcquirerSides(rmPass1);
-            return rmPass1;
+            OptimizeAcquirerSides(rmPlan);
+            return rmPlan;
         }
 
         private void ResetGroups(List<SimGroup> groups)
