@@ -144,9 +144,9 @@ namespace ObteVio
 				pass++;
 				// Groups that share jog and depth settings are prepared and sent as one batch, so
 				// each pass makes one API call per distinct pair.
-				List<IGrouping<(int, int), RetryState>> sortedGroups = (from p in activeGroups
+				List<IGrouping<(int, int), RetryState>> retryBatches = (from p in activeGroups
 					group p by (p.CurrentJogs, p.CurrentDepth)).ToList();
-				foreach (IGrouping<(int JogLevel, int DepthLevel), RetryState> group in sortedGroups)
+				foreach (IGrouping<(int JogLevel, int DepthLevel), RetryState> group in retryBatches)
 				{
 					int curJogs = group.Key.JogLevel;
 					int curDepth = group.Key.DepthLevel;
