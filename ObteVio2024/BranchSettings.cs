@@ -122,8 +122,7 @@ namespace ObteVio
         public BranchSettings(bool guidedMode, BranchOptionsPresets presets)
         {
             // Capture the active document before building the UI; the dialog needs a drawing.
-            Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
-            mDoc = doc;
+            mDoc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
             // The whole dialog reads layers and blocks from this drawing, so it fails fast when no
             // document is open.
             if (mDoc == null)
