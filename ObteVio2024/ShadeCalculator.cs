@@ -34,22 +34,22 @@ namespace ObteVio
 
             // Normalised below; the cross-axis check above already returned 0 for a zero-length
             // row, so this division is nonzero.
-            double receivingLen = receivingRow.AxisEnd.Item1 - receivingRow.AxisStart.Item1;
+            double receivingDx = receivingRow.AxisEnd.Item1 - receivingRow.AxisStart.Item1;
             double receivingDy = receivingRow.AxisEnd.Item2 - receivingRow.AxisStart.Item2;
-            double receivingMag = Math.Sqrt(receivingLen * receivingLen + receivingDy * receivingDy);
-            receivingLen /= receivingMag;
+            double receivingMag = Math.Sqrt(receivingDx * receivingDx + receivingDy * receivingDy);
+            receivingDx /= receivingMag;
             receivingDy /= receivingMag;
 
             double centerDx = (castingRow.AxisStart.Item1 + castingRow.AxisEnd.Item1
                 - receivingRow.AxisStart.Item1 - receivingRow.AxisEnd.Item1) * 0.5;
             double centerDy = (castingRow.AxisStart.Item2 + castingRow.AxisEnd.Item2
                 - receivingRow.AxisStart.Item2 - receivingRow.AxisEnd.Item2) * 0.5;
-            double centerOffset = centerDx * receivingLen + centerDy * receivingDy;
+            double centerOffset = centerDx * receivingDx + centerDy * receivingDy;
 
-            double castingLen = castingRow.AxisEnd.Item1 - castingRow.AxisStart.Item1;
+            double castingDx = castingRow.AxisEnd.Item1 - castingRow.AxisStart.Item1;
             double castingDy = castingRow.AxisEnd.Item2 - castingRow.AxisStart.Item2;
             double receivingHalf = receivingMag * 0.5;
-            double castingHalf = Math.Sqrt(castingLen * castingLen + castingDy * castingDy) * 0.5;
+            double castingHalf = Math.Sqrt(castingDx * castingDx + castingDy * castingDy) * 0.5;
             // 1D interval overlap along the receiving axis: e.g. half-lengths 5 and 5 with centres
             // offset 4 overlap 6 of a length-10 row, 0.6.
             double overlap = Math.Max(
@@ -77,26 +77,26 @@ namespace ObteVio
                 return 0.0;
             }
 
-            double recevingLen = recv.AxisEnd.Item1 - recv.AxisStart.Item1;
-            double recevingDy = recv.AxisEnd.Item2 - recv.AxisStart.Item2;
-            double castingLen = cast.AxisEnd.Item1 - cast.AxisStart.Item1;
+            double receivingDx = recv.AxisEnd.Item1 - recv.AxisStart.Item1;
+            double receivingDy = recv.AxisEnd.Item2 - recv.AxisStart.Item2;
+            double castingDx = cast.AxisEnd.Item1 - cast.AxisStart.Item1;
             double castingDy = cast.AxisEnd.Item2 - cast.AxisStart.Item2;
-            double recMag = Math.Sqrt(recevingLen * recevingLen + recevingDy * recevingDy);
-            double castMag = Math.Sqrt(castingLen * castingLen + castingDy * castingDy);
+            double recMag = Math.Sqrt(receivingDx * receivingDx + receivingDy * receivingDy);
+            double castMag = Math.Sqrt(castingDx * castingDx + castingDy * castingDy);
             if (recMag <= 0.0 || castMag <= 0.0)
                 return 0.0;
 
-            recevingLen /= recMag;
-            recevingDy /= recMag;
+            receivingDx /= recMag;
+            receivingDy /= recMag;
 
             // Sine of the angle between the two axes, from the 2D cross product of unit vectors.
-            double cross = Math.Abs(recevingLen * castingDy / castMag - recevingDy * castingLen / castMag);
+            double cross = Math.Abs(receivingDx * castingDy / castMag - receivingDy * castingDx / castMag);
             if (cross > Math.Sin(CollinearityAngleDeg * DegToRad))
                 return 0.0;
 
             // Normal of the receiving row: its axis rotated by -90 deg.
-            double normalX = recevingDy;
-            double normalY = -recevingLen;
+            double normalX = receivingDy;
+            double normalY = -receivingDx;
 
             // Offset between the row centres, projected on the receiving normal
             double centerDx = (cast.AxisStart.Item1 + cast.AxisEnd.Item1
