@@ -2559,9 +2559,9 @@ namespace ObteVio
                if (isValidCircuit)
                {
                   double totalFeetAdj = circuitLength / 12.0;
-                  // This type code is passed to the offset adjustment for every homerun row.
-                  int invDropType = 2; // AC homerun
-                  double adjCircuitLength = ZoneCircuitOffset.AdjustedCircuitFeet(totalFeetAdj, zone.Offset, invDropType);
+                  // The zone offset is added once for each end of the home run.
+                  int homerunCount = 2;
+                  double adjCircuitLength = ZoneCircuitOffset.AdjustedCircuitFeet(totalFeetAdj, zone.Offset, homerunCount);
                   itemFields[9] = adjCircuitLength.ToString("F2");
                }
                else
