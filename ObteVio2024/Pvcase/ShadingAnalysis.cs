@@ -163,8 +163,8 @@ public sealed class LeafShadingForm : Form
     private void LoadFields()
     {
         // Resolve site lat/lon; surface a UI warning if only the placeholder location is available.
-        double lat = 40.0;
-        double lon = -105.0;
+        double lat = ShadingSiteLocationDefaults.PlaceholderLat;
+        double lon = ShadingSiteLocationDefaults.PlaceholderLon;
         bool isPlaceholder = true;
         try
         {
@@ -199,8 +199,8 @@ public sealed class LeafShadingForm : Form
 
     private void Recalculate()
     {
-        double lat = ParseD(_txtLat.Text, 40.0);
-        double lon = ParseD(_txtLon.Text, -105.0);
+        double lat = ParseD(_txtLat.Text, ShadingSiteLocationDefaults.PlaceholderLat);
+        double lon = ParseD(_txtLon.Text, ShadingSiteLocationDefaults.PlaceholderLon);
         var d = _dpDate.Value.Date;
         var t = _dpTime.Value;
         // The picker values are built in local kind; rebuilding with DateTimeKind.Utc makes the
@@ -336,8 +336,8 @@ public sealed class LeafShadingForm : Form
 
     private void ApplySolarPreset(SolarPreset preset)
     {
-        double lat = ParseD(_txtLat.Text, 40.0);
-        double lon = ParseD(_txtLon.Text, -105.0);
+        double lat = ParseD(_txtLat.Text, ShadingSiteLocationDefaults.PlaceholderLat);
+        double lon = ParseD(_txtLon.Text, ShadingSiteLocationDefaults.PlaceholderLon);
         DateTime day = _dpDate.Value.Date;
         var (sunrise, noon, sunset) =
             ObteVio.SunPositionCalculator.GetSolarTimesUtc(lat, lon, day);
