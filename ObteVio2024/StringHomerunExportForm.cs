@@ -465,13 +465,13 @@ namespace ObteVio
          {
             Cable stringCable = null;
             double totalPerimeter = 0;
-            foreach (var reticle in circuit)
+            foreach (var cable in circuit)
             {
                // Lengths are summed in drawing inches across every cable in the circuit. Schedules
                // divide by 12 to get feet.
-               totalPerimeter += reticle.mLength;
-               if (reticle.mCableData != null && reticle.mCableData.mCableType == AppConstants.String)
-                  stringCable = reticle;
+               totalPerimeter += cable.mLength;
+               if (cable.mCableData != null && cable.mCableData.mCableType == AppConstants.String)
+                  stringCable = cable;
             }
             // Circuits with no string cable, or with no inverter assigned (number 0 or less),
             // produce no schedule record.
@@ -644,11 +644,11 @@ namespace ObteVio
          {
             Cable stringCable = null;
             double totalPerimeterDrawingIn = 0;
-            foreach (var reticle in circuit)
+            foreach (var cable in circuit)
             {
-               totalPerimeterDrawingIn += reticle.mLength;
-               if (reticle.mCableData != null && reticle.mCableData.mCableType == AppConstants.String)
-                  stringCable = reticle;
+               totalPerimeterDrawingIn += cable.mLength;
+               if (cable.mCableData != null && cable.mCableData.mCableType == AppConstants.String)
+                  stringCable = cable;
             }
             if (stringCable == null)
                continue;
