@@ -752,7 +752,7 @@ namespace ObteVio.Palette.Steps
             // This is the ceiling of the average strings per combiner, not the largest single box.
             // Example: 23 strings across 4 combiners gives (23+3)/4 = 6. With a target of 8, the
             // readout shows 6/8 (75%).
-            int investigateModal = combinerCount > 0
+            int stringsPerCombiner = combinerCount > 0
                 ? (totalAssigned + combinerCount - 1) / combinerCount : 0;
 
             // The whole SKU section stays hidden when there are no combiners or when the
@@ -764,17 +764,17 @@ namespace ObteVio.Palette.Steps
 
             if (visible)
             {
-                double investigateUtil = (investigateModal > 0 && skuTarget > 0)
-                    ? 100.0 * investigateModal / skuTarget : 0;
+                double utilizationPct = (stringsPerCombiner > 0 && skuTarget > 0)
+                    ? 100.0 * stringsPerCombiner / skuTarget : 0;
 
                 _skuReadoutLabel.Text = string.Format(
                     System.Globalization.CultureInfo.InvariantCulture,
                     "{0} combiner(s) × {1}-input  •  worst box {2}/{1} ({3:F0}%)",
                     combinerCount, skuTarget,
-                    investigateModal, investigateUtil);
+                    stringsPerCombiner, utilizationPct);
                 // Amber marks the case where the average load, rounded up, is above the configured
                 // input count.
-                _skuReadoutLabel.ForeColor = investigateModal > skuTarget ? WarnAmber : TextPrimary;
+                _skuReadoutLabel.ForeColor = stringsPerCombiner > skuTarget ? WarnAmber : TextPrimary;
             }
         }
 
