@@ -246,11 +246,11 @@ namespace ObteVio
             }
             // Length not covered by any gauge; the 0.05 ft threshold keeps rounding noise from
             // producing an Unsized row.
-            double uncertified = totalLengthFt
+            double unsizedLengthFt = totalLengthFt
                 - rows.Sum(r => r.Value);
-            if (uncertified > 0.05)
+            if (unsizedLengthFt > 0.05)
             {
-                rows.Add(new KeyValuePair<string, double>("Unsized", uncertified));
+                rows.Add(new KeyValuePair<string, double>("Unsized", unsizedLengthFt));
             }
             if (rows.Count <= maxRows)
             {
