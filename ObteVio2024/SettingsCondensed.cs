@@ -434,8 +434,7 @@ namespace ObteVio
                 bool validCombinerBox = true;
                 if (combinerBoxCheckBox.Checked)
                 {
-                    int cbPerString;
-                    validCombinerBox = int.TryParse(cbStringsTextBox.Text, out cbPerString);
+                    validCombinerBox = int.TryParse(cbStringsTextBox.Text, out _);
                 }
                 validChanges = validModule && validInverter && validCombinerBox;
                 if (validChanges)
@@ -470,12 +469,10 @@ namespace ObteVio
                 // An empty box is allowed and leaves validChanges unchanged. Only non-empty text
                 // has to parse as an integer. The raw text, not the parsed number, is what gets
                 // stored.
-                int maxVd = -1;
-                int safetyFactor = -1;
                 if (this.maxVdTextBox.Text != "")
-                    validChanges = int.TryParse(this.maxVdTextBox.Text, out maxVd);
+                    validChanges = int.TryParse(this.maxVdTextBox.Text, out _);
                 if (this.safetyFactorTextBox.Text != "")
-                    validChanges = validChanges && int.TryParse(this.safetyFactorTextBox.Text, out safetyFactor);
+                    validChanges = validChanges && int.TryParse(this.safetyFactorTextBox.Text, out _);
 
                 if (validChanges)
                 {
