@@ -18,7 +18,7 @@ namespace ObteVio
     /// <summary>
     /// Round-trip demo. Invokes
     /// <see cref="RowTruncationHelper.RestoreEmptyRows"/> on a set of canonical
-    /// input pairs and writes the outputs as JSON for the DLL4 cross-language
+    /// input pairs and writes the outputs as JSON for the cross-language
     /// validation leg. Mirrors <see cref="RowTruncateDemoCommand"/>'s
     /// emit_only-first configuration.
     /// </summary>

@@ -18,7 +18,7 @@ namespace ObteVio
     /// <summary>
     /// Round-trip demo. Invokes
     /// <see cref="RowTruncationHelper.TruncateEmptyRows"/> on a set of canonical
-    /// input strings and writes the outputs as JSON for the DLL4 cross-language
+    /// input strings and writes the outputs as JSON for the cross-language
     /// validation leg. Mirrors <see cref="DesignCornerDemoCommand"/>'s
     /// emit_only-first configuration.
     /// </summary>

@@ -17,7 +17,7 @@ namespace ObteVio
 {
     /// <summary>
     /// Demo. Invokes <see cref="DoubleExtensions.RtoD"/> on a set of
-    /// canonical radian inputs and writes the outputs as JSON for the DLL4
+    /// canonical radian inputs and writes the outputs as JSON for the
     /// cross-language validation leg. Mirrors
     /// <see cref="RowRestoreDemoCommand"/> emit_only configuration.
     /// </summary>
