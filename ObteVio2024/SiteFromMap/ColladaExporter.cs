@@ -98,21 +98,21 @@ namespace ObteVio.SiteFromMap {
             if (dsm != null) {
                 // Decimate the DSM into per-cell summaries: max DSM, min DTM and whether
                 // any sample rises at least minObstacleHeightM above the ground.
-                int dowStride = Math.Max(1, dsmStride);
+                int dStride = Math.Max(1, dsmStride);
                 // This is ceiling division, so a partial block at the far edge still forms a cell.
                 // Example: rows=10 with stride 4 gives 3 block rows covering samples 0-3, 4-7 and
                 // 8-9.
-                int dRows = (rows + dowStride - 1) / dowStride;
-                int dCols = (cols + dowStride - 1) / dowStride;
+                int dRows = (rows + dStride - 1) / dStride;
+                int dCols = (cols + dStride - 1) / dStride;
                 double[] decMax = new double[dRows * dCols];
                 double[] decMin = new double[dRows * dCols];
                 bool[] decHeight = new bool[dRows * dCols];
                 for (int dyIdx = 0; dyIdx < dRows; dyIdx++) {
                     // The range is clamped so the last partial block reads no samples past the
                     // grid.
-                    int y0 = dyIdx * dowStride, dy1 = Math.Min(rows, y0 + dowStride);
+                    int y0 = dyIdx * dStride, dy1 = Math.Min(rows, y0 + dStride);
                     for (int dxIdx = 0; dxIdx < dCols; dxIdx++) {
-                        int x0 = dxIdx * dowStride, dx1 = Math.Min(cols, x0 + dowStride);
+                        int x0 = dxIdx * dStride, dx1 = Math.Min(cols, x0 + dStride);
                         double mx = double.NegativeInfinity, mn = double.PositiveInfinity;
                         bool anyHeight = false;
                         for (int yy = y0; yy < dy1; yy++) for (int xx = x0; xx < dx1; xx++) {
@@ -136,12 +136,12 @@ namespace ObteVio.SiteFromMap {
                         // Block edges sit half a sample spacing outside the first and last samples
                         // in the block. With stride 4, a block spans -0.5*dy to 3.5*dy relative to
                         // its first sample, so neighbouring blocks share edges.
-                        double cy0 = yMin + (dyIdx * dowStride - 0.5) * dy;
-                        double cy1 = yMin + ((dyIdx + 1) * dowStride - 0.5) * dy;
+                        double cy0 = yMin + (dyIdx * dStride - 0.5) * dy;
+                        double cy1 = yMin + ((dyIdx + 1) * dStride - 0.5) * dy;
                         double cyMid = 0.5 * (cy0 + cy1);
                         for (int dxIdx = 0; dxIdx < dCols; dxIdx++) {
-                            double cx0 = xMin + (dxIdx * dowStride - 0.5) * dx;
-                            double cx1 = xMin + ((dxIdx + 1) * dowStride - 0.5) * dx;
+                            double cx0 = xMin + (dxIdx * dStride - 0.5) * dx;
+                            double cx1 = xMin + ((dxIdx + 1) * dStride - 0.5) * dx;
                             double cxMid = 0.5 * (cx0 + cx1);
                             foreach (ArraySpec arr in arrays) {
                                 var box = arr.WorldAabb();
@@ -187,10 +187,10 @@ namespace ObteVio.SiteFromMap {
                     }
                     // Box edges use the same half-sample offsets as the blocking test, so a box
                     // covers exactly its cells.
-                    double x0m = xMin + (dxIdx * dowStride - 0.5) * dx;
-                    double x1m = xMin + ((maxX + 1) * dowStride - 0.5) * dx;
-                    double y0m = yMin + (dyIdx * dowStride - 0.5) * dy;
-                    double y1m = yMin + ((maxY + 1) * dowStride - 0.5) * dy;
+                    double x0m = xMin + (dxIdx * dStride - 0.5) * dx;
+                    double x1m = xMin + ((maxX + 1) * dStride - 0.5) * dx;
+                    double y0m = yMin + (dyIdx * dStride - 0.5) * dy;
+                    double y1m = yMin + ((maxY + 1) * dStride - 0.5) * dy;
                     // The box runs from the lowest ground in its cells up to the highest DSM
                     // sample, with the same zShift applied as for the ground.
                     AppendBox(obsVerts, obsTris, x0m, x1m, y0m, y1m, mn2 - zShift, mx2 - zShift);
