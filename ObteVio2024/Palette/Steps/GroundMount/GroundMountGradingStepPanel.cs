@@ -282,12 +282,12 @@ public class GroundMountGradingStepPanel : UserControl, IStepPanel
             using (var tx = db.TransactionManager.StartTransaction())
             {
                 var summary = new GradingSummary();
-                if (tx.GetObject(db.NamedObjectsDictionaryId, OpenMode.ForRead) is DBDictionary ndod)
+                if (tx.GetObject(db.NamedObjectsDictionaryId, OpenMode.ForRead) is DBDictionary nod)
                 {
                     // Terrain counts as loaded only when the LEAFTOPO dictionary exists and holds
                     // a "grid" entry; LEAFTOPO alone is not enough.
-                    if (ndod.Contains("LEAFTOPO") &&
-                        tx.GetObject(ndod.GetAt("LEAFTOPO"), OpenMode.ForRead) is DBDictionary topoDict &&
+                    if (nod.Contains("LEAFTOPO") &&
+                        tx.GetObject(nod.GetAt("LEAFTOPO"), OpenMode.ForRead) is DBDictionary topoDict &&
                         topoDict.Contains("grid"))
                     {
                         summary.TerrainLoaded = true;
