@@ -11,7 +11,7 @@ namespace ObteVio
     public partial class TrunkRouter
     {
         // ====================================================================
-        // STEP 3 - FIND BRANCH POINT BY INTERPOLATION
+        // FIND BRANCH POINT BY INTERPOLATION
         // ====================================================================
         // This is the fallback branch point method that finds a routable point along the
         // direction to the center of gravity when no valid trunk point is available.

@@ -653,22 +653,22 @@ namespace ObteVio
 
             LogMaster($"Terminals: {terminals.Count} (1 hub + {entryPoints.Count} entries)\n");
 
-            // STEP 2.2.2: Generate Hanan grid candidates
+            // Generate Hanan grid candidates
             // Candidates are in LOCAL space, so blocked-region tests map them back to world.
             var localFrame = useRotatedCoordinates ? (center, angle) : ((Point2d, double)?)null;
             var hananCandidates = BuildHananGrid(terminals, localFrame);
             LogMaster($"Hanan grid candidates: {hananCandidates.Count}\n");
 
-            // STEP 2.2.3: Make a working copy - 1-Steiner will ADD points to this list
+            // Make a working copy - 1-Steiner will ADD points to this list
             var workingPoints = new List<Point2d>(terminals);
             int originalTerminalCount = terminals.Count;
 
-            // STEP 2.2.4: Apply 1-Steiner improvement
+            // Apply 1-Steiner improvement
             // Function adds Steiner points to workingPoints and returns the same list
             workingPoints = Improve1Steiner(workingPoints, hananCandidates, maxIterations: 3, localFrame);
             int steinerPointsAdded = workingPoints.Count - originalTerminalCount;
 
-            // STEP 2.2.5: Compute final MST on terminals + Steiner points
+            // Compute final MST on terminals + Steiner points
             var mstEdges = ComputeMSTPrim(workingPoints);
             double mstLength = ComputeMSTLength(workingPoints, mstEdges);
 
@@ -677,7 +677,7 @@ namespace ObteVio
                 LogMaster($" ({steinerPointsAdded} Steiner points added)");
             LogMaster($"\n");
 
-            // STEP 2.3.1: Generate orthogonal paths for each MST edge
+            // Generate orthogonal paths for each MST edge
             var edgePathCache = new Dictionary<long, List<Point2d>>();
 
             foreach (var edge in mstEdges)
@@ -709,7 +709,7 @@ namespace ObteVio
                 edgePathCache[edgeKey] = edgePath;
             }
 
-            // STEP 2.3.2: Extract paths for each inverter from MST
+            // Extract paths for each inverter from MST
             // MST and edge paths are both in LOCAL space.
             var trunkPathsByEntryPoint = ExtractPathsFromMST(
                 workingPoints,
@@ -718,7 +718,7 @@ namespace ObteVio
                 hubIndex: 0,
                 entryToIndex);
 
-            // STEP 2.4.1: Post-process - transform paths back to WORLD space.
+            // Post-process - transform paths back to WORLD space.
             var finalTrunkPaths = new Dictionary<int, List<Point2d>>();
             foreach (var kvp in trunkPathsByEntryPoint)
             {
