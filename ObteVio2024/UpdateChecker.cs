@@ -394,8 +394,8 @@ namespace ObteVio
             var result = new FeedFetchResult { Ok = response.IsSuccessStatusCode, StatusCode = (int)response.StatusCode };
             if (!result.Ok) return result;
             using var networkStream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
-            const int maximumBytes = 262144;
-            // One extra byte tells an over-limit body apart from one exactly at 262144 bytes.
+            const int maximumBytes = UpdateFeed.MaxFeedBytes;
+            // One extra byte tells an over-limit body apart from one exactly at the cap.
             var buffer = new byte[maximumBytes + 1];
             var total = 0;
             while (total < buffer.Length)
