@@ -444,13 +444,13 @@ namespace ObteVio.TestHost
         private static string ReadChunkedString(TypedValue[] values, ref int index)
         {
             if (values == null || index >= values.Length) return null;
-            if (values[index].TypeCode == 1000)
+            if (values[index].TypeCode == (short)DxfCode.ExtendedDataAsciiString)
             {
                 string result = values[index].Value as string;
                 index++;
                 return result;
             }
-            if (values[index].TypeCode != 90) return null;
+            if (values[index].TypeCode != (short)DxfCode.Int32) return null;
             int segmentCount = Convert.ToInt32(values[index].Value);
             index++;
             var sb = new StringBuilder();
@@ -460,7 +460,7 @@ namespace ObteVio.TestHost
             // returns an empty string, not null.
             for (int i = 0; i < segmentCount && index < values.Length; i++)
             {
-                if (values[index].TypeCode == 1000) sb.Append(values[index].Value as string);
+                if (values[index].TypeCode == (short)DxfCode.ExtendedDataAsciiString) sb.Append(values[index].Value as string);
                 index++;
             }
             return sb.ToString();

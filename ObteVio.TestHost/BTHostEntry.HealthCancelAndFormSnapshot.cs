@@ -98,14 +98,14 @@ namespace ObteVio.TestHost
             // An empty value computes zero chunks; forcing one keeps the layout uniform, so the
             // record still holds a count of 1 followed by a single empty code 1000 string.
             if (chunkCount <= 0) chunkCount = 1;
-            rb.Add(new TypedValue(90, chunkCount));
+            rb.Add(new TypedValue((int)DxfCode.Int32, chunkCount));
             for (int i = 0; i < chunkCount; i++)
             {
                 int start = i * maxChunk;
                 // Clamped at zero so a chunk past the end of the value becomes an empty string
                 // instead of a negative Substring length.
                 int len = Math.Min(maxChunk, Math.Max(0, value.Length - start));
-                rb.Add(new TypedValue(1000, len > 0 ? value.Substring(start, len) : ""));
+                rb.Add(new TypedValue((int)DxfCode.ExtendedDataAsciiString, len > 0 ? value.Substring(start, len) : ""));
             }
         }
 

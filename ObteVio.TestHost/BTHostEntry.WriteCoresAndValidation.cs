@@ -392,7 +392,7 @@ namespace ObteVio.TestHost
                     // The 1001 code starts each application's XData group; the flag stays set
                     // until the next 1001, so every value in the LeafEst group is skipped and
                     // other applications' groups are copied through unchanged.
-                    if (tv.TypeCode == 1001)
+                    if (tv.TypeCode == (short)DxfCode.ExtendedDataRegAppName)
                         inLeafestGroup = string.Equals(tv.Value?.ToString(), LeafEstRegAppName, StringComparison.Ordinal);
                     if (!inLeafestGroup)
                         rb.Add(tv);
@@ -406,19 +406,19 @@ namespace ObteVio.TestHost
 
         private static void AddLeafestXDataValues(ResultBuffer rb, JObject leafest)
         {
-            rb.Add(new TypedValue(1001, LeafEstRegAppName));
-            rb.Add(new TypedValue(1000, "profile_id"));
-            rb.Add(new TypedValue(1000, RequireLeafestString(leafest, "profile_id")));
-            rb.Add(new TypedValue(1000, "item_kind"));
-            rb.Add(new TypedValue(1000, RequireLeafestString(leafest, "item_kind")));
-            rb.Add(new TypedValue(1000, "item_key"));
-            rb.Add(new TypedValue(1000, RequireLeafestString(leafest, "item_key")));
-            rb.Add(new TypedValue(1000, "sync_rev"));
+            rb.Add(new TypedValue((int)DxfCode.ExtendedDataRegAppName, LeafEstRegAppName));
+            rb.Add(new TypedValue((int)DxfCode.ExtendedDataAsciiString, "profile_id"));
+            rb.Add(new TypedValue((int)DxfCode.ExtendedDataAsciiString, RequireLeafestString(leafest, "profile_id")));
+            rb.Add(new TypedValue((int)DxfCode.ExtendedDataAsciiString, "item_kind"));
+            rb.Add(new TypedValue((int)DxfCode.ExtendedDataAsciiString, RequireLeafestString(leafest, "item_kind")));
+            rb.Add(new TypedValue((int)DxfCode.ExtendedDataAsciiString, "item_key"));
+            rb.Add(new TypedValue((int)DxfCode.ExtendedDataAsciiString, RequireLeafestString(leafest, "item_key")));
+            rb.Add(new TypedValue((int)DxfCode.ExtendedDataAsciiString, "sync_rev"));
             // sync_rev is stored as text: a string is kept as it is, and other types use compact
             // JSON, so the number 7 is stored as "7".
-            rb.Add(new TypedValue(1000, LeafestFieldString(leafest, "sync_rev")));
-            rb.Add(new TypedValue(1000, "content_hash"));
-            rb.Add(new TypedValue(1000, RequireLeafestString(leafest, "content_hash")));
+            rb.Add(new TypedValue((int)DxfCode.ExtendedDataAsciiString, LeafestFieldString(leafest, "sync_rev")));
+            rb.Add(new TypedValue((int)DxfCode.ExtendedDataAsciiString, "content_hash"));
+            rb.Add(new TypedValue((int)DxfCode.ExtendedDataAsciiString, RequireLeafestString(leafest, "content_hash")));
         }
 
         private static string RequireLeafestString(JObject leafest, string name)
