@@ -190,14 +190,14 @@ namespace ObteVio
                     // The leading code-90 count is what tells Read this is the chunked layout
                     // rather than a single legacy code-1000 string, so it must stay the first
                     // value.
-                    buffer.Add(new TypedValue(90, chunkCount));
+                    buffer.Add(new TypedValue((int)DxfCode.Int32, chunkCount));
                     for (int i = 0; i < chunkCount; i++)
                     {
                         int off = i * kChunkLen;
                         // The last chunk is shorter unless the length is an exact multiple of
                         // kChunkLen, so the length is clamped to what remains after the offset.
                         int len = Math.Min(kChunkLen, serialized.Length - off);
-                        buffer.Add(new TypedValue(1000, serialized.Substring(off, len)));
+                        buffer.Add(new TypedValue((int)DxfCode.ExtendedDataAsciiString, serialized.Substring(off, len)));
                     }
                     xrec.Data = buffer;
                     extDict.SetAt("LEAF-PROPERTIES", xrec);
@@ -299,7 +299,7 @@ namespace ObteVio
                                                 sb2.Append((string)values[idx + 1].Value);
                                             serialized = sb2.ToString();
                                         }
-                                        else if (values[0].TypeCode == 1000)
+                                        else if (values[0].TypeCode == (short)DxfCode.ExtendedDataAsciiString)
                                         {
                                             serialized = (string)values[0].Value;
                                         }

@@ -32,7 +32,7 @@ namespace ObteVio
                 var record = (Xrecord)tr.GetObject(ext.GetAt("LEAF-PROPERTIES"), OpenMode.ForRead);
                 var json = new StringBuilder();
                 foreach (TypedValue value in record.Data?.AsArray() ?? new TypedValue[0])
-                    if (value.TypeCode == 1000) json.Append(value.Value as string);
+                    if (value.TypeCode == (short)DxfCode.ExtendedDataAsciiString) json.Append(value.Value as string);
                 if (json.Length == 0) return false;
                 string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ObteVio", "DrawingCache");
                 Directory.CreateDirectory(dir);
