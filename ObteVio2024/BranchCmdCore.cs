@@ -2393,10 +2393,10 @@ namespace ObteVio
         private static void WriteChunkedString(ResultBuffer rb, string s, int maxChunk)
         {
             var chunks = PanelGroupRecordWrite.SplitIntoChunks(s, maxChunk);
-            rb.Add(new TypedValue(90, chunks.Count));
+            rb.Add(new TypedValue((int)DxfCode.Int32, chunks.Count));
             foreach (var chunk in chunks)
             {
-                rb.Add(new TypedValue(1000, chunk));
+                rb.Add(new TypedValue((int)DxfCode.ExtendedDataAsciiString, chunk));
             }
         }
 
@@ -2419,14 +2419,14 @@ namespace ObteVio
         {
             if (startIndex >= rvArr.Length) return null;
 
-            if (rvArr[startIndex].TypeCode == 1000)
+            if (rvArr[startIndex].TypeCode == (short)DxfCode.ExtendedDataAsciiString)
             {
                 string single = rvArr[startIndex].Value as string;
                 startIndex++;
                 return single;
             }
 
-            if (rvArr[startIndex].TypeCode != 90) return null;
+            if (rvArr[startIndex].TypeCode != (short)DxfCode.Int32) return null;
 
             int count = Convert.ToInt32(rvArr[startIndex].Value);
             startIndex++;
@@ -2438,7 +2438,7 @@ namespace ObteVio
             {
                 if (startIndex >= rvArr.Length)
                     break;
-                if (rvArr[startIndex].TypeCode == 1000)
+                if (rvArr[startIndex].TypeCode == (short)DxfCode.ExtendedDataAsciiString)
                 {
                     sb.Append(rvArr[startIndex].Value as string);
                 }

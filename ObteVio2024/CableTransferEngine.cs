@@ -1846,14 +1846,14 @@ groupMatrix = JsonConvert.DeserializeObject<MatrixJson>(json);
 
             // A single 1000 value on its own is read as the whole payload. This reads records
             // written as one string as well as chunked ones.
-            if (values[index].TypeCode == 1000)
+            if (values[index].TypeCode == (short)DxfCode.ExtendedDataAsciiString)
             {
                 string first = values[index].Value as string;
                 index++;
                 return first;
             }
 
-            if (values[index].TypeCode != 90)
+            if (values[index].TypeCode != (short)DxfCode.Int32)
                 return null;
 
             int count = Convert.ToInt32(values[index].Value);
@@ -1863,7 +1863,7 @@ groupMatrix = JsonConvert.DeserializeObject<MatrixJson>(json);
             // Values that are not 1000 are skipped but still counted.
             for (int i = 0; i < count && index < values.Length; i++)
             {
-                if (values[index].TypeCode == 1000)
+                if (values[index].TypeCode == (short)DxfCode.ExtendedDataAsciiString)
                     sb.Append(values[index].Value as string);
                 index++;
             }

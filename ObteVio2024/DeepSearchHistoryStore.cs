@@ -151,13 +151,13 @@ namespace ObteVio
             // An empty string still writes one empty chunk, so the reader always finds a count
             // followed by data.
             if (totalChunks == 0) totalChunks = 1;
-            rb.Add(new TypedValue(90, totalChunks));
+            rb.Add(new TypedValue((int)DxfCode.Int32, totalChunks));
             for (int i = 0; i < totalChunks; i++)
             {
                 int offset = i * MaxChunk;
                 int len = Math.Min(MaxChunk, s.Length - offset);
                 string chunk = len > 0 ? s.Substring(offset, len) : "";
-                rb.Add(new TypedValue(1000, chunk));
+                rb.Add(new TypedValue((int)DxfCode.ExtendedDataAsciiString, chunk));
             }
         }
 
@@ -165,21 +165,21 @@ namespace ObteVio
         {
             if (rvArr == null || startIndex >= rvArr.Length) return null;
             // A bare 1000 code at the start is read as a whole, unchunked JSON string.
-            if (rvArr[startIndex].TypeCode == 1000)
+            if (rvArr[startIndex].TypeCode == (short)DxfCode.ExtendedDataAsciiString)
             {
                 // Legacy: single string value, no length prefix.
                 string s = rvArr[startIndex].Value as string;
                 startIndex++;
                 return s;
             }
-            if (rvArr[startIndex].TypeCode != 90) return null;
+            if (rvArr[startIndex].TypeCode != (short)DxfCode.Int32) return null;
             int chunkCount = Convert.ToInt32(rvArr[startIndex].Value);
             startIndex++;
             StringBuilder sb = new StringBuilder();
             // Reading stops at the declared count or the end of the buffer, whichever comes first.
             // Entries that are not of code 1000 are skipped but still counted.
             for (int i = 0; i < chunkCount && startIndex < rvArr.Length; i++, startIndex++)
-                if (rvArr[startIndex].TypeCode == 1000) sb.Append(rvArr[startIndex].Value as string);
+                if (rvArr[startIndex].TypeCode == (short)DxfCode.ExtendedDataAsciiString) sb.Append(rvArr[startIndex].Value as string);
             return sb.ToString();
         }
     }
