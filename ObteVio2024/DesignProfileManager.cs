@@ -573,7 +573,7 @@ namespace ObteVio
                     var rb = new ResultBuffer();
                     // The whole store goes into one string value, and LoadFromDrawing reads only
                     // values[0] with this code.
-                    rb.Add(new TypedValue(1000, json));
+                    rb.Add(new TypedValue((int)DxfCode.ExtendedDataAsciiString, json));
                     xrec.Data = rb;
 
                     // SetAt adds the object to the database. AddNewlyCreatedDBObject then ties it
@@ -638,7 +638,7 @@ namespace ObteVio
                     TypedValue data = values[0];
                     // Only a string value of code 1000 in the first slot is accepted, matching
                     // SaveToDrawing.
-                    if (data.TypeCode != 1000)
+                    if (data.TypeCode != (short)DxfCode.ExtendedDataAsciiString)
                         return store;
 
                     string json = (string)data.Value;

@@ -542,7 +542,7 @@ namespace ObteVio
 
             // When the first item has type code 90 it holds a chunk count, and the chunks follow
             // as strings; the loop stops early if fewer chunks are present than the count says.
-            if (arr[0].TypeCode == 90 && arr.Length >= 2)
+            if (arr[0].TypeCode == (short)DxfCode.Int32 && arr.Length >= 2)
             {
                 int total = Convert.ToInt32(arr[0].Value);
                 // The capacity is only a sizing hint, so a low or zero count still builds the
@@ -553,7 +553,7 @@ namespace ObteVio
                 return sb.ToString();
             }
             // A single type-code 1000 string holds the whole JSON; any other layout yields null.
-            if (arr[0].TypeCode == 1000)
+            if (arr[0].TypeCode == (short)DxfCode.ExtendedDataAsciiString)
                 return arr[0].Value as string;
             return null;
         }
