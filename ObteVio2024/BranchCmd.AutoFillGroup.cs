@@ -40,9 +40,9 @@ public partial class BranchCmd : AcadCommandBase
         // pattern, so any group other than the target can be a donor.
         TypedValue[] filterlist = new TypedValue[3]
         {
-            new TypedValue(0, "INSERT"),
-            new TypedValue(410, "Model"),
-            new TypedValue(2, "`*U*")
+            new TypedValue((int)DxfCode.Start, "INSERT"),
+            new TypedValue((int)DxfCode.LayoutName, "Model"),
+            new TypedValue((int)DxfCode.BlockName, "`*U*")
         };
         SelectionResult allResult = mPrompt.SelectAll(filterlist);
         if (allResult.Status == PromptResultStatus.OK)

@@ -481,9 +481,9 @@ namespace ObteVio
                 // references.
                 TypedValue[] typedValueArray = new TypedValue[3]
                 {
-          new TypedValue(0,  "INSERT"),
-          new TypedValue(410,  "Model"),
-          new TypedValue(2,  "`*U*")
+          new TypedValue((int)DxfCode.Start,  "INSERT"),
+          new TypedValue((int)DxfCode.LayoutName,  "Model"),
+          new TypedValue((int)DxfCode.BlockName,  "`*U*")
                 };
                 SelectionResult selectionResult = this.mPrompt.SelectAll(typedValueArray);
                 if (selectionResult.Status == PromptResultStatus.OK)

@@ -112,7 +112,7 @@ namespace ObteVio
                     var psoOpts = new PromptSelectionOptions();
                     psoOpts.MessageForAdding = "\nSelect cut-line LWPolylines: ";
                     var filter = new SelectionFilter(new[] {
-                        new TypedValue(0, "LWPOLYLINE")
+                        new TypedValue((int)DxfCode.Start, "LWPOLYLINE")
                     });
                     // The DXF type filter (code 0) limits the selection to LWPOLYLINE entities, so
                     // the Polyline cast below only skips degenerate ones.

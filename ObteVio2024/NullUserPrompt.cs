@@ -42,7 +42,7 @@ namespace ObteVio
                 {
                     // DXF group code 2 holds the block name; only the first such string is used
                     // and every other filter entry is ignored.
-                    if (tv.TypeCode == 2 && tv.Value is string s)
+                    if (tv.TypeCode == (short)DxfCode.BlockName && tv.Value is string s)
                     {
                         blockName = s;
                         break;
