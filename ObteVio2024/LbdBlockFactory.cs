@@ -122,9 +122,9 @@ namespace ObteVio
             // Order matters: the 1001 app name must come first so the following values are
             // attached to LEAF_LBD; 1005 holds a handle and 1071 a 32-bit integer.
             return new ResultBuffer(
-                new TypedValue(1001, XDataAppName),
-                new TypedValue(1005, parentFeederHandleHex),
-                new TypedValue(1071, 2)
+                new TypedValue((int)DxfCode.ExtendedDataRegAppName, XDataAppName),
+                new TypedValue((int)DxfCode.ExtendedDataHandle, parentFeederHandleHex),
+                new TypedValue((int)DxfCode.ExtendedDataInteger32, 2)
             );
         }
 

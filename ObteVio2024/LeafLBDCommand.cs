@@ -118,9 +118,9 @@ namespace ObteVio
                     // XData payload under namespace LEAFLBDDATA: upstream
                     // handle and the kind value 2 (= LBD).
                     using (ResultBuffer rb = new ResultBuffer(
-                        new TypedValue(1001, "LEAFLBDDATA"),
-                        new TypedValue(1005, upstreamHandle),
-                        new TypedValue(1071, 2)))
+                        new TypedValue((int)DxfCode.ExtendedDataRegAppName, "LEAFLBDDATA"),
+                        new TypedValue((int)DxfCode.ExtendedDataHandle, upstreamHandle),
+                        new TypedValue((int)DxfCode.ExtendedDataInteger32, 2)))
                     {
                         circle.XData = rb;
                         // The commit happens inside the using blocks, after the XData is attached,
@@ -262,8 +262,8 @@ namespace ObteVio
                     {
                         // Only the first 1005 value and the first 1071 value are used. "?" and -1
                         // stay in place when a field is missing, and -1 then shows as unknown(-1).
-                        if (tv.TypeCode == 1005 && handle == "?") handle = tv.Value as string ?? "?";
-                        else if (tv.TypeCode == 1071 && kind == -1) kind = Convert.ToInt32(tv.Value);
+                        if (tv.TypeCode == (short)DxfCode.ExtendedDataHandle && handle == "?") handle = tv.Value as string ?? "?";
+                        else if (tv.TypeCode == (short)DxfCode.ExtendedDataInteger32 && kind == -1) kind = Convert.ToInt32(tv.Value);
                     }
                     string kindName = kind switch
                     {
