@@ -252,9 +252,9 @@ namespace ObteVio
                     // Group codes: 1001 names the regapp, 1000 is a string label and 1071 is a
                     // 32-bit integer holding the midpoint path index.
                     ResultBuffer xdata = new ResultBuffer(
-                        new TypedValue(1001, "LEAF"),
-                        new TypedValue(1000, "tag_position"),
-                        new TypedValue(1071, midIdx));
+                        new TypedValue((int)DxfCode.ExtendedDataRegAppName, "LEAF"),
+                        new TypedValue((int)DxfCode.ExtendedDataAsciiString, "tag_position"),
+                        new TypedValue((int)DxfCode.ExtendedDataInteger32, midIdx));
                     stringPoly.XData = xdata;
 
                     acTrans.Commit();

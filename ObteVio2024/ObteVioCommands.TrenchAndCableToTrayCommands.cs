@@ -403,7 +403,7 @@ namespace ObteVio
                     if (xdata != null && !string.IsNullOrEmpty(nearestTrayHandle))
                     {
                         var existingValues = new List<TypedValue>(xdata.AsArray());
-                        existingValues.Add(new TypedValue(1005, nearestTrayHandle));
+                        existingValues.Add(new TypedValue((int)DxfCode.ExtendedDataHandle, nearestTrayHandle));
                         using (var rb = new ResultBuffer(existingValues.ToArray()))
                             pl.XData = rb;
                     }
