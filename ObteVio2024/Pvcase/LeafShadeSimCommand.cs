@@ -1664,7 +1664,7 @@ namespace ObteVio.Pvcase
                 {
                     // Only 1000 (string) XData values are read. The 1001 app-name entry and all
                     // other codes are skipped.
-                    if (tv.TypeCode != 1000) continue;
+                    if (tv.TypeCode != (short)DxfCode.ExtendedDataAsciiString) continue;
                     string value = tv.Value as string;
                     if (string.IsNullOrWhiteSpace(value)) continue;
                     stored.Add(value);
@@ -1824,12 +1824,12 @@ namespace ObteVio.Pvcase
                             Color = Color.FromColorIndex(ColorMethod.ByAci, AciForShadeSource(hit.Source))
                         };
                         face.XData = new ResultBuffer(
-                            new TypedValue(1001, ShadowCurtainXDataApp),
-                            new TypedValue(1000, "schema=1"),
-                            new TypedValue(1000, "panel=" + panelIndex.ToString(CultureInfo.InvariantCulture)),
-                            new TypedValue(1000, "source=" + CleanCurtainXDataValue(hit.Source)),
-                            new TypedValue(1000, "az=" + hit.AzimuthDeg.ToString("F3", CultureInfo.InvariantCulture)),
-                            new TypedValue(1000, "alt=" + hit.AltitudeDeg.ToString("F3", CultureInfo.InvariantCulture)));
+                            new TypedValue((int)DxfCode.ExtendedDataRegAppName, ShadowCurtainXDataApp),
+                            new TypedValue((int)DxfCode.ExtendedDataAsciiString, "schema=1"),
+                            new TypedValue((int)DxfCode.ExtendedDataAsciiString, "panel=" + panelIndex.ToString(CultureInfo.InvariantCulture)),
+                            new TypedValue((int)DxfCode.ExtendedDataAsciiString, "source=" + CleanCurtainXDataValue(hit.Source)),
+                            new TypedValue((int)DxfCode.ExtendedDataAsciiString, "az=" + hit.AzimuthDeg.ToString("F3", CultureInfo.InvariantCulture)),
+                            new TypedValue((int)DxfCode.ExtendedDataAsciiString, "alt=" + hit.AltitudeDeg.ToString("F3", CultureInfo.InvariantCulture)));
                         btr.AppendEntity(face);
                         tr.AddNewlyCreatedDBObject(face, true);
                         drawn++;
@@ -2605,17 +2605,17 @@ namespace ObteVio.Pvcase
 
                     var xBufferValues = new List<TypedValue>
                     {
-                        new TypedValue(1001, ShadeSimXDataApp),
-                        new TypedValue(1000, "schema=1"),
-                        new TypedValue(1000, "panel=" + panels[i].Index.ToString(CultureInfo.InvariantCulture)),
-                        new TypedValue(1000, "shade=" + shade.ToString("F6", CultureInfo.InvariantCulture)),
-                        new TypedValue(1000, "lossbin=" + binIdx.ToString(CultureInfo.InvariantCulture))
+                        new TypedValue((int)DxfCode.ExtendedDataRegAppName, ShadeSimXDataApp),
+                        new TypedValue((int)DxfCode.ExtendedDataAsciiString, "schema=1"),
+                        new TypedValue((int)DxfCode.ExtendedDataAsciiString, "panel=" + panels[i].Index.ToString(CultureInfo.InvariantCulture)),
+                        new TypedValue((int)DxfCode.ExtendedDataAsciiString, "shade=" + shade.ToString("F6", CultureInfo.InvariantCulture)),
+                        new TypedValue((int)DxfCode.ExtendedDataAsciiString, "lossbin=" + binIdx.ToString(CultureInfo.InvariantCulture))
                     };
                     if (rayInterceptions != null &&
                         rayInterceptions.TryGetValue(i, out ShadeHeatmapRaySummary raySummary))
                     {
                         foreach (string rayValue in ShadeHeatmapRayXData.Encode(raySummary))
-                            xBufferValues.Add(new TypedValue(1000, rayValue));
+                            xBufferValues.Add(new TypedValue((int)DxfCode.ExtendedDataAsciiString, rayValue));
                     }
                     pl.XData = new ResultBuffer(xBufferValues.ToArray());
 
