@@ -459,12 +459,12 @@ namespace ObteVio
                 if (capacity < 0)
                     capacity = 0;
                 JObject centroid = new JObject();
-                centroid["id"] = (JToken)inverter.mNumber;
+                centroid["id"] = inverter.mNumber;
                 JObject position = new JObject();
-                position["x"] = (JToken)inverter.mInsertPt.X;
-                position["y"] = (JToken)inverter.mInsertPt.Y;
+                position["x"] = inverter.mInsertPt.X;
+                position["y"] = inverter.mInsertPt.Y;
                 centroid["position"] = position;
-                centroid["capacity"] = (JToken)capacity;
+                centroid["capacity"] = capacity;
                 centroids.Add(centroid);
             }
             bodyObject["fixed_centroids"] = centroids;
@@ -496,7 +496,7 @@ namespace ObteVio
                             {
                                 PanelGroupData blockGroupData = base.ReadBlockGroupData(tr, objectId);
                                 // Only blocks that carry panel group JSON are kept.
-                                if ((blockGroupData != null ? blockGroupData.panelGroupJson : (object)null) != null)
+                                if ((blockGroupData != null ? blockGroupData.panelGroupJson : null) != null)
                                     panelGroupData.Add(blockGroupData);
                             }
                         }
