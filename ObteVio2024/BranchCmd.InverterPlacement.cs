@@ -558,26 +558,26 @@ namespace ObteVio
                     // Boxes are handled in list order, so earlier boxes get first pick of nearby
                     // inverters. A box for which every inverter is full keeps any earlier
                     // assignment and prints nothing.
-                    foreach (Inverter gInverter in App.gInverterList)
+                    foreach (Inverter combinerBox in App.gInverterList)
                     {
                         double nearestDistance = double.MaxValue;
                         Inverter inverter = null;
-                        foreach (Inverter gL2Collector in App.gL2CollectorList)
+                        foreach (Inverter l2Collector in App.gL2CollectorList)
                         {
                             // An L1CollectorsPerL2 of zero or less means no per-inverter limit.
                             if (maxPerInverter > 0)
                             {
                                 int heldCount;
                                 int current;
-                                int own = collectorAssignments.TryGetValue(gInverter.mNumber, out current) && current == gL2Collector.mNumber ? 1 : 0;
-                                if ((assignedCounts.TryGetValue(gL2Collector.mNumber, out heldCount) ? heldCount : 0) - own >= maxPerInverter)
+                                int own = collectorAssignments.TryGetValue(combinerBox.mNumber, out current) && current == l2Collector.mNumber ? 1 : 0;
+                                if ((assignedCounts.TryGetValue(l2Collector.mNumber, out heldCount) ? heldCount : 0) - own >= maxPerInverter)
                                     continue;
                             }
-                            double distanceTo = gInverter.mInsertPt.GetDistanceTo(gL2Collector.mInsertPt);
+                            double distanceTo = combinerBox.mInsertPt.GetDistanceTo(l2Collector.mInsertPt);
                             if (distanceTo < nearestDistance)
                             {
                                 nearestDistance = distanceTo;
-                                inverter = gL2Collector;
+                                inverter = l2Collector;
                             }
                         }
                         if (inverter != null)
@@ -585,13 +585,13 @@ namespace ObteVio
                             int previousL2Number;
                             // The count of the previous inverter is lowered before the new one is
                             // raised, so a reassigned box is never counted twice.
-                            if (collectorAssignments.TryGetValue(gInverter.mNumber, out previousL2Number) && assignedCounts.ContainsKey(previousL2Number) && assignedCounts[previousL2Number] > 0)
+                            if (collectorAssignments.TryGetValue(combinerBox.mNumber, out previousL2Number) && assignedCounts.ContainsKey(previousL2Number) && assignedCounts[previousL2Number] > 0)
                                 --assignedCounts[previousL2Number];
-                            collectorAssignments[gInverter.mNumber] = inverter.mNumber;
+                            collectorAssignments[combinerBox.mNumber] = inverter.mNumber;
                             if (!assignedCounts.ContainsKey(inverter.mNumber))
                                 assignedCounts[inverter.mNumber] = 0;
                             ++assignedCounts[inverter.mNumber];
-                            this.mWriter.WriteMessage($"\nCombiner box {gInverter.mNumber} → Inverter {inverter.mNumber} (dist: {nearestDistance:F0})");
+                            this.mWriter.WriteMessage($"\nCombiner box {combinerBox.mNumber} → Inverter {inverter.mNumber} (dist: {nearestDistance:F0})");
                         }
                     }
                 }
@@ -599,16 +599,16 @@ namespace ObteVio
                 {
                     // Picks are looked up by ObjectId; when ids repeat, the first entry is kept.
                     Dictionary<ObjectId, Inverter> l2CollectorsById = new Dictionary<ObjectId, Inverter>();
-                    foreach (Inverter gL2Collector in App.gL2CollectorList)
+                    foreach (Inverter l2Collector in App.gL2CollectorList)
                     {
-                        if (gL2Collector != null && !l2CollectorsById.ContainsKey(gL2Collector.mId))
-                            l2CollectorsById[gL2Collector.mId] = gL2Collector;
+                        if (l2Collector != null && !l2CollectorsById.ContainsKey(l2Collector.mId))
+                            l2CollectorsById[l2Collector.mId] = l2Collector;
                     }
                     Dictionary<ObjectId, Inverter> combinerBoxesById = new Dictionary<ObjectId, Inverter>();
-                    foreach (Inverter gInverter in App.gInverterList)
+                    foreach (Inverter combinerBox in App.gInverterList)
                     {
-                        if (gInverter != null && !combinerBoxesById.ContainsKey(gInverter.mId))
-                            combinerBoxesById[gInverter.mId] = gInverter;
+                        if (combinerBox != null && !combinerBoxesById.ContainsKey(combinerBox.mId))
+                            combinerBoxesById[combinerBox.mId] = combinerBox;
                     }
                     this.mWriter.WriteMessage("\nSelect an inverter (L2) block, then select combiner boxes to assign.");
                     while (true)
