@@ -747,7 +747,7 @@ namespace ObteVio.Pvcase
                 ed.WriteMessage($"\nLEAFSHADOWCURTAIN: drew {drawn:N0} shadow curtain face(s) on {ShadowCurtainLayer}; " +
                                 $"cleared {cleared:N0} old face(s), read {storedHitCount:N0} stored hit(s)" +
                                 (skippedHitCount > 0 ? $", skipped {skippedHitCount:N0} invalid hit(s)" : "") +
-                                (capped ? $", capped at {5000:N0} faces" : "") + ".\n");
+                                (capped ? $", capped at {ShadeShadowCurtainGeometry.DefaultMaxCurtainFaces:N0} faces" : "") + ".\n");
                 string summary =
                     $"Drew {drawn:N0} diagnostic 3DFACE curtain(s) on {ShadowCurtainLayer}. " +
                     $"Read {storedHitCount:N0} stored hit(s) across {heatmapCount:N0} heatmap marker(s).";
@@ -762,7 +762,7 @@ namespace ObteVio.Pvcase
                         summary,
                         countsDict);
                     if (capped)
-                        outcome.AddWarning($"Curtain faces were capped at {5000:N0} to protect AutoCAD responsiveness.");
+                        outcome.AddWarning($"Curtain faces were capped at {ShadeShadowCurtainGeometry.DefaultMaxCurtainFaces:N0} to protect AutoCAD responsiveness.");
                     if (skippedHitCount > 0)
                         outcome.AddWarning($"Skipped {skippedHitCount:N0} invalid stored ray hit(s).");
                 }
@@ -1794,9 +1794,9 @@ namespace ObteVio.Pvcase
                         // A hit is counted as read even when the cap then stops the loop, so
                         // storedHitCount can be one above the hits considered for drawing.
                         storedHitCount++;
-                        // The hard cap of 5000 faces keeps a single transaction and redraw
+                        // The hard cap on faces keeps a single transaction and redraw
                         // manageable.
-                        if (drawn >= 5000)
+                        if (drawn >= ShadeShadowCurtainGeometry.DefaultMaxCurtainFaces)
                         {
                             capped = true;
                             break;
@@ -1835,7 +1835,7 @@ namespace ObteVio.Pvcase
                         drawn++;
                     }
                     // This leaves the outer loop too once the cap is reached.
-                    if (drawn >= 5000) break;
+                    if (drawn >= ShadeShadowCurtainGeometry.DefaultMaxCurtainFaces) break;
                 }
                 progress?.Invoke(
                     $"Committing {drawn:N0} shadow curtain face(s) to drawing...",
@@ -2132,7 +2132,7 @@ namespace ObteVio.Pvcase
             // The list is re-sorted on every add and trimmed to the 24 nearest hits, which bounds
             // the XData size per marker.
             summary.Hits.Sort((a, b) => a.DistanceMeters.CompareTo(b.DistanceMeters));
-            while (summary.Hits.Count > 24)
+            while (summary.Hits.Count > ShadeHeatmapRayXData.MaxStoredHitsPerPanel)
                 summary.Hits.RemoveAt(summary.Hits.Count - 1);
         }
 
