@@ -5,7 +5,7 @@ using System.Linq;
 namespace ObteVio
 {
     /// <summary>
-    /// Stage 2 design contract for a single electrical zone.
+    /// Design contract for a single electrical zone.
     /// Answers: how many strings, what lengths, which inverters.
     /// </summary>
     public class ZoneDesignContract
