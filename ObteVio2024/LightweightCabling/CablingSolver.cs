@@ -83,7 +83,7 @@ namespace ObteVio.LightweightCabling
             // the summed string weight per inverter.
             int cap = capOverride > 0 ? capOverride : (nC + nI - 1) / nI;
 
-            var load  = invs.ToDictionary(i => i.Num, i => 0);
+            var load = invs.ToDictionary(i => i.Num, i => 0);
             var weightLoad = invs.ToDictionary(i => i.Num, i => 0);
 
             // OrderBy is stable, so combiners at equal distance keep their input order, which

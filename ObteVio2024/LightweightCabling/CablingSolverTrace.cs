@@ -74,7 +74,7 @@ namespace ObteVio.LightweightCabling
             int cap = capOverride > 0 ? capOverride : (nC + nI - 1) / nI;
             trace.CountCap = cap;
             var load = invs.ToDictionary(i => i.Num, i => 0);
-            var loadw = invs.ToDictionary(i => i.Num, i => 0);
+            var weightLoad = invs.ToDictionary(i => i.Num, i => 0);
             var sortedCbs = cbs.OrderBy(c => invs.Min(i => c.Pos.DistanceTo(i.Pos)));
             var cbOrder = tailBias
                 ? cbs.OrderByDescending(c => invs.Min(i => c.Pos.DistanceTo(i.Pos)))
@@ -97,7 +97,7 @@ namespace ObteVio.LightweightCabling
                 foreach (var inv in invs)
                 {
                     if (load[inv.Num] >= cap) continue;
-                    if (weightCap > 0 && loadw[inv.Num] + cb.Weight > weightCap) continue;
+                    if (weightCap > 0 && weightLoad[inv.Num] + cb.Weight > weightCap) continue;
                     double d = cb.Pos.DistanceTo(inv.Pos);
                     if (d < bestDist) { bestDist = d; pick = inv; }
                 }
@@ -105,7 +105,7 @@ namespace ObteVio.LightweightCabling
                 bool nearestRejected = false;
                 if (pick == null)
                 {
-                    pick = weightCap > 0 ? invs.OrderBy(i => loadw[i.Num]).First()
+                    pick = weightCap > 0 ? invs.OrderBy(i => weightLoad[i.Num]).First()
                                                 : invs.OrderBy(i => load[i.Num]).First();
                     bestDist = cb.Pos.DistanceTo(pick.Pos);
                     // A fallback that happens to land on the nearest inverter is not reported as a
@@ -121,7 +121,7 @@ namespace ObteVio.LightweightCabling
                     bool nnCountFull = load[nnInv.Num] >= cap;
                     // Only true with a positive weight cap, because a zero cap means no weight
                     // limit.
-                    bool nnStrFull = weightCap > 0 && loadw[nnInv.Num] + cb.Weight > weightCap;
+                    bool nnStrFull = weightCap > 0 && weightLoad[nnInv.Num] + cb.Weight > weightCap;
                     if (nnCountFull && nnStrFull)
                         reason = "nearest inverter " + nnInv.Num + " at count cap " + cap
                                   + " AND string cap " + weightCap;
@@ -129,15 +129,15 @@ namespace ObteVio.LightweightCabling
                         reason = "nearest inverter " + nnInv.Num + " at count cap " + cap + " (full)";
                     else if (nnStrFull)
                         reason = "nearest inverter " + nnInv.Num + " at string cap " + weightCap
-                                  + " (" + loadw[nnInv.Num] + "+" + cb.Weight + " > " + weightCap + ")";
+                                  + " (" + weightLoad[nnInv.Num] + "+" + cb.Weight + " > " + weightCap + ")";
                     else
                         reason = "nearest inverter " + nnInv.Num + " skipped";
                 }
-                load[pick.Num]++; loadw[pick.Num] += cb.Weight;
+                load[pick.Num]++; weightLoad[pick.Num] += cb.Weight;
                 // Loads only grow during the replay, so "ever reached" is fixed at the pick that
                 // first hits the cap.
                 if (load[pick.Num] >= cap) countCapEverReached.Add(pick.Num);
-                if (weightCap > 0 && loadw[pick.Num] >= weightCap) weightCapEverReached.Add(pick.Num);
+                if (weightCap > 0 && weightLoad[pick.Num] >= weightCap) weightCapEverReached.Add(pick.Num);
                 trace.PickReasons.Add(new FeederPickReason
                 {
                     CbNumber = cb.Num, CbPos = cb.Pos, Weight = cb.Weight,
@@ -153,7 +153,7 @@ namespace ObteVio.LightweightCabling
                 trace.InverterLoads.Add(new InverterLoadTrace
                 {
                     InvNumber = inv.Num, InvPos = inv.Pos,
-                    CombinerCount = load[inv.Num], StringWeight = loadw[inv.Num],
+                    CombinerCount = load[inv.Num], StringWeight = weightLoad[inv.Num],
                     CountCap = cap, WeightCap = weightCap,
                     CountCapReached = countCapEverReached.Contains(inv.Num),
                     WeightCapReached = weightCapEverReached.Contains(inv.Num)
