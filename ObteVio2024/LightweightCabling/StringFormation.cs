@@ -119,7 +119,7 @@ namespace ObteVio.LightweightCabling
             // left over, giving 4 strings, 104 used and 8 leftover.
             AddRow(twoRows, 0.0, 0.0, 56, 5.0);
             AddRow(twoRows, 1.0, 20.0, 56, 5.0);
-            var r1 = FormStrings(twoRows, new StringFormationOptions { ModulesPerString = 26, RowTolFt = DefaultRowTolFt, GapBreakFt = DefaultGapBreakFt });
+            var r1 = FormStrings(twoRows, new StringFormationOptions { ModulesPerString = DefaultModulesPerString, RowTolFt = DefaultRowTolFt, GapBreakFt = DefaultGapBreakFt });
             Require(r1.RowCount == 2, "expected two rows");
             Require(r1.Strings.Count == 4, "expected four strings");
             Require(r1.FramesUsed == 104, "expected 104 used frames");
@@ -131,7 +131,7 @@ namespace ObteVio.LightweightCabling
             // 22-frame chain, which cannot complete a string, so 4 + 22 = 26 frames are left over.
             AddRow(gapped, 0.0, 0.0, 30, 5.0);
             AddRow(gapped, 1000.0, 0.0, 22, 5.0);
-            var r2 = FormStrings(gapped, new StringFormationOptions { ModulesPerString = 26, RowTolFt = DefaultRowTolFt, GapBreakFt = DefaultGapBreakFt });
+            var r2 = FormStrings(gapped, new StringFormationOptions { ModulesPerString = DefaultModulesPerString, RowTolFt = DefaultRowTolFt, GapBreakFt = DefaultGapBreakFt });
             Require(r2.Strings.Count == 1, "expected a gap to prevent the second partial chain from completing a string");
             Require(r2.LeftoverFrames == 26, "expected gap-separated leftovers to be reported");
             Require(r2.FramesUsed + r2.LeftoverFrames == gapped.Count, "expected gap conservation");
