@@ -140,7 +140,7 @@ namespace ObteVio
         private int DrawUtilityScaleDirectHomeruns()
         {
             int totalPointsAdded = 0;
-            int unresolvedInverterCount = 0;
+            int unresolvedStringCount = 0;
             int endpointUnavailableCount = 0;
             List<UtilityCableRouteStore.CableRouteRecord> detectedRoutes =
                 new List<UtilityCableRouteStore.CableRouteRecord>();
@@ -168,7 +168,7 @@ namespace ObteVio
                         {
                             // Strings with no resolvable inverter are counted here and reported
                             // once at the end.
-                            unresolvedInverterCount++;
+                            unresolvedStringCount++;
                             continue;
                         }
                         Point2d invPt = GetCurrentInverterPosition(tr, inv);
@@ -329,9 +329,9 @@ namespace ObteVio
             {
                 mDoc.Editor.WriteMessage($"\nHomerunsAuto: assigned {mNearestInverterFallbackCount} string(s) to nearest L1 combiner because their circuit tag did not match a registered combiner number.");
             }
-            if (unresolvedInverterCount > 0)
+            if (unresolvedStringCount > 0)
             {
-                mDoc.Editor.WriteMessage($"\nHomerunsAuto: skipped {unresolvedInverterCount} string(s) with no resolvable L1 combiner.");
+                mDoc.Editor.WriteMessage($"\nHomerunsAuto: skipped {unresolvedStringCount} string(s) with no resolvable L1 combiner.");
             }
             if (endpointUnavailableCount > 0)
             {
