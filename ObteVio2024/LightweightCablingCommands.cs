@@ -656,7 +656,7 @@ namespace ObteVio
                     tr.AddNewlyCreatedDBObject(pl, true);
                     // A number with no match in the cache stores an empty handle, and the feeder
                     // is still drawn.
-                    string hCb = allInvs.Find(inv => inv.mNumber == fp.CbNumber)?.mHandle ?? "";
+                    string hCb = allInvs.Find(cb => cb.mNumber == fp.CbNumber)?.mHandle ?? "";
                     string hL2 = allL2s.Find(l => l.mNumber == fp.InvNumber)?.mHandle ?? "";
                     // The label has the form F{combiner}/{inverter}, so combiner 3 feeding
                     // inverter 12 gives "F3/12".
