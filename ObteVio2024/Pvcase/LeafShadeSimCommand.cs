@@ -2129,8 +2129,8 @@ namespace ObteVio.Pvcase
         {
             if (summary == null || hit == null) return;
             summary.Hits.Add(hit);
-            // The list is re-sorted on every add and trimmed to the 24 nearest hits, which bounds
-            // the XData size per marker.
+            // The list is re-sorted on every add and trimmed to the MaxStoredHitsPerPanel nearest
+            // hits, which bounds the XData size per marker.
             summary.Hits.Sort((a, b) => a.DistanceMeters.CompareTo(b.DistanceMeters));
             while (summary.Hits.Count > ShadeHeatmapRayXData.MaxStoredHitsPerPanel)
                 summary.Hits.RemoveAt(summary.Hits.Count - 1);
