@@ -255,14 +255,14 @@ namespace ObteVio
                                 foreach (string handStr in pgData.panelGroupJson.PanelHandlesList)
                                 {
                                     // Entries containing ':' are not looked up as drawing handles.
-                                    // The same goes for handles that no longer resolve or are
-                                    // neither a block reference nor a polyline. All of these are
+                                    // The same goes for handles that no longer resolve, are
+                                    // erased, or are neither a block reference nor a polyline. All of these are
                                     // left out of groupPanels, and so they are also dropped when
                                     // PanelHandlesList is rebuilt from it.
                                     if (!handStr.Contains(":"))
                                     {
                                         ObjectId objectId = AcadCommandBaseCore.GetObjectIdFromHandle(mDb, handStr);
-                                        if (objectId != ObjectId.Null)
+                                        if (objectId != ObjectId.Null && !objectId.IsErased)
                                         {
                                             BlockReference blockRef = t.GetObject(objectId, OpenMode.ForRead) as BlockReference;
                                             Polyline polyline = t.GetObject(objectId, OpenMode.ForRead) as Polyline;
@@ -436,7 +436,7 @@ namespace ObteVio
                                                 if (handStr.Contains(":"))
                                                     continue;
                                                 ObjectId objectId = AcadCommandBaseCore.GetObjectIdFromHandle(mDb, handStr);
-                                                if (objectId == ObjectId.Null)
+                                                if (objectId == ObjectId.Null || objectId.IsErased)
                                                     continue;
                                                 BlockReference blockRef = t.GetObject(objectId, OpenMode.ForRead) as BlockReference;
                                                 Polyline polyline = t.GetObject(objectId, OpenMode.ForRead) as Polyline;
@@ -498,7 +498,7 @@ namespace ObteVio
                                         if (!handStr.Contains(":"))
                                         {
                                             ObjectId objectId = AcadCommandBaseCore.GetObjectIdFromHandle(mDb, handStr);
-                                            if (objectId == ObjectId.Null)
+                                            if (objectId == ObjectId.Null || objectId.IsErased)
                                                 continue;
                                             BlockReference blockRef = t.GetObject(objectId, OpenMode.ForRead) as BlockReference;
                                             Polyline polyline = t.GetObject(objectId, OpenMode.ForRead) as Polyline;

@@ -258,7 +258,7 @@ namespace ObteVio
                                 if (panelHandle.Contains(":")) continue; // Skip Panel Racks
 
                                 ObjectId panelId = AcadCommandBaseCore.GetObjectIdFromHandle(mDb, panelHandle);
-                                if (panelId != ObjectId.Null)
+                                if (panelId != ObjectId.Null && !panelId.IsErased)
                                 {
                                     var panelBR = transaction.GetObject(panelId, OpenMode.ForRead) as BlockReference;
                                     var panelProfile = transaction.GetObject(panelId, OpenMode.ForRead) as Polyline;
@@ -425,7 +425,7 @@ namespace ObteVio
                                             if (handle.Contains(":"))
                                                 continue;
                                             ObjectId oid = AcadCommandBaseCore.GetObjectIdFromHandle(mDb, handle);
-                                            if (oid == ObjectId.Null)
+                                            if (oid == ObjectId.Null || oid.IsErased)
                                                 continue;
                                             var br = transaction.GetObject(oid, OpenMode.ForRead) as BlockReference;
                                             var pline = transaction.GetObject(oid, OpenMode.ForRead) as Polyline;
@@ -496,7 +496,7 @@ namespace ObteVio
                                     if (!handle.Contains(":"))
                                     {
                                         ObjectId oid = AcadCommandBaseCore.GetObjectIdFromHandle(mDb, handle);
-                                        if (oid == ObjectId.Null)
+                                        if (oid == ObjectId.Null || oid.IsErased)
                                             continue;
                                         var panelbr = transaction.GetObject(oid, OpenMode.ForRead) as BlockReference;
                                         var pline = transaction.GetObject(oid, OpenMode.ForRead) as Polyline;
