@@ -440,7 +440,8 @@ namespace ObteVio {
                         // Only keep handles that are NOT in our removal list
                         if (!handlesToRemove.Contains(handle.ToUpper())) {
                             // Composite handles are rebuilt from their root block. Handles that
-                            // no longer resolve do not carry over into the new handle list.
+                            // no longer resolve or are erased do not carry over into the new
+                            // handle list.
                             if (handle.Contains(":")) {
                                 if (TryLocateCompositePanel(tr, handle, pgdata.panelGroupJson.InstallationDesign, rootPanelCache, out Panel compositePanel)) {
                                     remainingPanels.Add(compositePanel);
@@ -449,7 +450,7 @@ namespace ObteVio {
                             }
                             // Get the panel from database
                             ObjectId panelObjectId = AcadCommandBaseCore.GetObjectIdFromHandle(mDb, handle);
-                            if (panelObjectId != ObjectId.Null) {
+                            if (panelObjectId != ObjectId.Null && !panelObjectId.IsErased) {
                                 // Try to open as BlockReference first
                                 BlockReference panelBlockRef = tr.GetObject(panelObjectId, OpenMode.ForRead) as BlockReference;
                                 // The same id is opened both ways and only the cast that succeeds

@@ -476,7 +476,7 @@ namespace ObteVio
                                 else
                                 {
                                     ObjectId objId = AcadCommandBaseCore.GetObjectIdFromHandle(mDb, handle);
-                                    if (objId == ObjectId.Null) continue;
+                                    if (objId == ObjectId.Null || objId.IsErased) continue;
                                     var brPanel = tr.GetObject(objId, OpenMode.ForRead) as BlockReference;
                                     // The same id is opened twice, once as a block and once as a
                                     // polyline. Only the matching cast is non-null, and a block
