@@ -196,9 +196,13 @@ namespace ObteVio
         /// </summary>
         private static int MakeSubGroupKey(int panelGroupIndex, int subGroupIndex)
         {
-            // Example: if SUBGROUP_MULTIPLIER were 1000, group 3 zone 2 gives key 3002. Decoding
-            // is only sound while the sub-group index stays below the multiplier.
-            return panelGroupIndex * SUBGROUP_MULTIPLIER + subGroupIndex;
+            // Example: if SUBGROUP_MULTIPLIER were 1000, group 3 zone 2 gives key 4002. The group
+            // is offset by one, so group 0's zones get 1001, 1002, ... and do not read as the plain
+            // keys of groups 1, 2, ...; group 0's first zone alone keeps the plain key 0, under
+            // which it enters at the boundary point nearest the inverter. Decoding is only sound
+            // while the sub-group index stays below the multiplier.
+            if (panelGroupIndex == 0 && subGroupIndex == 0) return 0;
+            return (panelGroupIndex + 1) * SUBGROUP_MULTIPLIER + subGroupIndex;
         }
 
         /// <summary>
@@ -206,11 +210,9 @@ namespace ObteVio
         /// </summary>
         private static int GetPanelGroupFromKey(int key)
         {
-            // Keys below the multiplier include group 0's keys (0*multiplier + z), so for group 0
-            // with zone z > 0 this returns z, not 0.
             if (key < SUBGROUP_MULTIPLIER)
                 return key; // Not a sub-group key (no sub-group offset)
-            return key / SUBGROUP_MULTIPLIER;
+            return key / SUBGROUP_MULTIPLIER - 1;
         }
 
         /// <summary>

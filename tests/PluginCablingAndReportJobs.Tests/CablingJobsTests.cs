@@ -151,6 +151,22 @@ namespace ObteVio.Tests
             Assert.All(res.HomerunPaths, h => Assert.Equal(res.StringATerminals[h.StringId], h.Points[0]));
         }
 
+        // Homeruns, hub mode: a panel group wider than the split span is routed as zones; every zone of the first
+        // group keeps that group's row angle, so its three rows of strings get rows 0, 1 and 2.
+        [Fact]
+        public void TrunkRouter_SplitFirstGroupKeepsItsRows()
+        {
+            Autodesk.AutoCAD.Geometry.Point2d P(double x, double y) => new Autodesk.AutoCAD.Geometry.Point2d(x, y);
+            var router = new TrunkRouter();
+            router.AddPanelGroupBoundary(new[] { P(-50, -50), P(2100, -50), P(2100, 250), P(-50, 250) }, 0, "NON TRACKING", 3);
+            for (int x = 0; x <= 2000; x += 2000)
+                for (int y = 0; y <= 200; y += 100)
+                    router.AddStringEndpoints(P(x, y), P(x + 40, y), P(1000, -500), 1, "S" + x + "_" + y, "", "1." + y);
+            var ends = router.ComputeRouting().Trunks.Select(t => t.EndpointData).Distinct().ToList();
+            Assert.Equal(12, ends.Count);
+            Assert.All(ends, e => Assert.Equal((int)e.Position.Y / 100, e.RowIndex));
+        }
+
         // AddLBD / LEAFPLACELBD / LEAFLBDDIAG: 1.5 m down the picked direction (east when none); the LBD block
         // is defined once and tagged with its parent feeder.
         [Fact]
