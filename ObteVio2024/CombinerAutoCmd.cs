@@ -170,13 +170,13 @@ namespace ObteVio
             }
             else if (perPanelInputs.Count > 0 && outlineInputs.Count > 0)
             {
-                // Hybrid: outline groups first, then the per-panel groups.
+                // Hybrid: outline groups first, then the per-panel groups that have no outline.
                 mWriter.WriteMessage(
                     "\nLEAFCOMBINERAUTO: panel X/Y are zero in matrixJson, merging outline geometry with per-panel string data.");
 
-                // Both lists are kept whole, outline groups first and per-panel groups after.
-                // Duplicate groups are not removed, so the engine receives both copies of each
-                // group.
+                // Outline groups come first. A per-panel group, whose panels all sit at 0,0, is
+                // added only when no outline group stands for the same panel group, so the engine
+                // receives each group once.
                 var merged = new List<PanelGroupInputXY>();
                 foreach (var g in outlineInputs)
                 {
@@ -184,7 +184,8 @@ namespace ObteVio
                 }
                 foreach (var g in perPanelInputs)
                 {
-                    merged.Add(g);
+                    if (!outlineInputs.Any(o => o.GroupId == g.GroupId))
+                        merged.Add(g);
                 }
                 panelGroupInputs = merged;
             }

@@ -156,13 +156,14 @@ namespace ObteVio
             }
             else if (perPanelInputsDiag.Count > 0 && outlineInputs.Count > 0)
             {
-                // Per-panel centers are all zero, so the outline groups supply geometry and the
-                // per-panel groups, still at 0,0, supply string and L2 data. Both sets go into the
-                // same list. Outline groups come first.
+                // Per-panel centers are all zero, so the outline groups supply geometry. A
+                // per-panel group, still at 0,0, goes into the list only when no outline group
+                // stands for the same panel group. Outline groups come first.
                 mWriter.WriteMessage("\nLEAFCOMBINERAUTO: panel X/Y are zero in matrixJson, merging outline geometry with per-panel string data.");
                 panelGroupInputs = new List<PanelGroupInputXY>(outlineInputs);
                 foreach (var pg in perPanelInputsDiag)
-                    panelGroupInputs.Add(pg);
+                    if (!outlineInputs.Any(o => o.GroupId == pg.GroupId))
+                        panelGroupInputs.Add(pg);
             }
             else if (outlineInputs.Count > 0)
             {
