@@ -466,6 +466,7 @@ namespace ObteVio
             PlanWithResidueMatching(groups, plan);
             double currentCost = EvaluatePlanCost(plan, groups);
             var bestTrades = plan.Trades.Select(t => new SimTrade { ReceiverHandle = t.ReceiverHandle, DonorHandle = t.DonorHandle, PanelHandles = new List<string>(t.PanelHandles), DonorSide = t.DonorSide }).ToList();
+            var bestPanels = groups.Select(g => g.CurrentPanels.ToList()).ToList();
 
             double temp = 1000.0;
             double coolRate = 0.995;
@@ -499,7 +500,21 @@ namespace ObteVio
 
                 if (deltaCost < 0 || rng.NextDouble() < Math.Exp(-deltaCost / Math.Max(temp, 0.01)))
                 {
-                    trade.DonorHandle = newDonor.Handle;
+                    // The trade's panels go back to the old donor and the new donor gives its own,
+                    // so the trade lists panels its donor holds and the groups follow the change.
+                    // A new donor that gives none leaves the trade as it was.
+                    var back = receiver.CurrentPanels.Where(p => trade.PanelHandles.Contains(p.Handle)).ToList();
+                    receiver.CurrentPanels.RemoveAll(back.Contains);
+                    oldDonor.CurrentPanels.AddRange(back);
+                    var retaken = TakePanels(receiver, newDonor, trade.Count);
+                    if (retaken == null)
+                    {
+                        oldDonor.CurrentPanels.RemoveAll(back.Contains);
+                        receiver.CurrentPanels.AddRange(back);
+                        continue;
+                    }
+                    oldDonor.RecalcCentroid();
+                    plan.Trades[tradeIdx] = retaken;
                     // The plan-wide cost is recalculated after each accepted change, and only a
                     // strictly lower total replaces the best snapshot. Deep copies keep later
                     // changes from altering the snapshot.
@@ -508,6 +523,7 @@ namespace ObteVio
                     {
                         currentCost = newTotal;
                         bestTrades = plan.Trades.Select(t => new SimTrade { ReceiverHandle = t.ReceiverHandle, DonorHandle = t.DonorHandle, PanelHandles = new List<string>(t.PanelHandles), DonorSide = t.DonorSide }).ToList();
+                        bestPanels = groups.Select(g => g.CurrentPanels.ToList()).ToList();
                     }
                 }
                 else
@@ -515,8 +531,10 @@ namespace ObteVio
                     trade.DonorHandle = oldDonor.Handle;
                 }
             }
-            // The plan ends with the best trades seen, which may not be the last ones tried.
+            // The plan ends with the best trades seen, which may not be the last ones tried, and
+            // the groups hold the panels those trades leave them.
             plan.Trades = bestTrades;
+            for (int g = 0; g < groups.Count; g++) { groups[g].CurrentPanels = bestPanels[g]; groups[g].RecalcCentroid(); }
         }
 
         private double EvaluatePlanCost(SimPlan plan, List<SimGroup> groups)
