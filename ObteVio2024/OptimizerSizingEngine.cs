@@ -109,22 +109,23 @@ namespace ObteVio
             }
 
             // 1b. Voltage-limit check. Cold-Voc guard:
-            // the module's STC Voc lifted to the design min temperature must not exceed the optimizer's
-            // Absolute Maximum Input Voltage per NEC 690.7(A)(3). beta_oc is negative
+            // the STC Voc of the modules on one optimizer (in series) lifted to the design min
+            // temperature must not exceed the optimizer's Absolute Maximum Input Voltage per
+            // NEC 690.7(A)(3). beta_oc is negative
             // (Voc rises as temp falls). Skipped when moduleVoc or MaxInputVoltage is 0.
             if (moduleVoc > 0 && optimizer.MaxInputVoltage > 0)
             {
                 double betaOc = moduleBVocPct / 100.0;
                 // Cold Voc rises as temperature falls because beta is negative; 49.5 V with beta
                 // -0.25 %/°C at -40 °C gives 49.5 × (1 + 0.1625) ≈ 57.5 V.
-                double vocCold = moduleVoc * (1 + betaOc * (designMinTempC - 25.0));
+                double vocCold = optimizer.ModulesPerOptimizer * moduleVoc * (1 + betaOc * (designMinTempC - 25.0));
                 if (vocCold > optimizer.MaxInputVoltage)
                 {
                     result.MinStringLength = 0;
                     result.MaxStringLength = 0;
                     result.RecommendedStringLength = 0;
                     result.ModulesPerString = 0;
-                    result.Notes = $"Module cold Voc at {designMinTempC:F0}°C = {vocCold:F1}V EXCEEDS {optimizer.Model} Absolute Maximum Input Voltage {optimizer.MaxInputVoltage:F0} Vdc per NEC 690.7(A)(3). Voc(STC) = {moduleVoc:F1}V with beta_oc = {moduleBVocPct:F3}%/°C. Select a module with lower Voc(STC) or a higher-rated optimizer. See F13b2.";
+                    result.Notes = $"Optimizer input cold Voc at {designMinTempC:F0}°C = {vocCold:F1}V EXCEEDS {optimizer.Model} Absolute Maximum Input Voltage {optimizer.MaxInputVoltage:F0} Vdc per NEC 690.7(A)(3). Voc(STC) = {moduleVoc:F1}V with beta_oc = {moduleBVocPct:F3}%/°C. Select a module with lower Voc(STC) or a higher-rated optimizer. See F13b2.";
                     return result;
                 }
             }

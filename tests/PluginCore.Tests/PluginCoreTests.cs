@@ -188,6 +188,17 @@ namespace ObteVio.Tests
             Assert.Equal(severity, new CurrentSafetyFactorRule().Evaluate(snap).Single().Severity);
         }
 
+        // Cold Voc per optimizer input: the two modules in series on one input (2 x 55.25 V at -10 C) exceed a 100 V input.
+        [Fact]
+        public void OptimizerColdVocRule_AddsTheModulesOnOneInput()
+        {
+            var snap = new DesignSnapshot { ModuleVoc = 50, ModuleBVocPct = -0.3, DesignMinTempC = -10,
+                Optimizer = new OptimizerData { Model = "H1", ModulesPerOptimizer = 2, MaxInputVoltage = 100 } };
+            var result = new OptimizerColdVocRule().Evaluate(snap).Single();
+            Assert.Equal(GuardrailSeverity.Critical, result.Severity);
+            Assert.StartsWith("110.5V", result.CurrentValue);
+        }
+
         // ---- Web platform bridge (ZALLETOR): signed envelopes ----
 
         [Fact]

@@ -6,7 +6,7 @@ using ObteVio.Guardrails.Core;
 namespace ObteVio.Guardrails.Rules.Electrical
 {
     /// <summary>
-    /// Validates per-module (optimizer input) cold Voc against the optimizer's
+    /// Validates the cold Voc of each optimizer input (its modules in series) against the optimizer's
     /// Absolute Maximum Input Voltage, per NEC 690.7(A)(3) -- worst-case Voc
     /// is Voc_at_STC * (1 + Bvoc_per_degC * (T_min - 25degC)) and must not exceed
     /// the optimizer's Absolute Maximum Input Voltage. Unlike ColdVocRule, which
@@ -66,11 +66,12 @@ namespace ObteVio.Guardrails.Rules.Electrical
 
             double bvocPctPerC     = snapshot.ModuleBVocPct / 100.0;
             double tempDeltaC      = snapshot.DesignMinTempC - 25.0;
-            // One module's cold Voc, because each optimizer input sees a single module, not the
-            // string.
-            double worstCaseColdVoc = snapshot.ModuleVoc * (1.0 + bvocPctPerC * tempDeltaC);
+            // The cold Voc of the modules on one optimizer input, in series (ModulesPerOptimizer,
+            // 0 meaning one), not of the string.
+            int modulesPerInput     = Math.Max(1, optimizer.ModulesPerOptimizer);
+            double worstCaseColdVoc = modulesPerInput * snapshot.ModuleVoc * (1.0 + bvocPctPerC * tempDeltaC);
             var citation           = ObteVio.Engineering.NecCitation.MaxSystemVoltage_690_7A3(
-                snapshot.ModuleVoc, bvocPctPerC, snapshot.DesignMinTempC,
+                modulesPerInput * snapshot.ModuleVoc, bvocPctPerC, snapshot.DesignMinTempC,
                 optimizer.MaxInputVoltage, optSynth);
 
             // No datasheet limit -> Warning, no fabricated value.
@@ -78,7 +79,7 @@ namespace ObteVio.Guardrails.Rules.Electrical
             {
                 var unverified = Result(GuardrailSeverity.Warning,
                     string.Format(
-                        "Optimizer {0} has no verified Absolute Maximum Input Voltage value - per-module cold Voc check cannot be performed. Module cold Voc at {1:F0}°C = {2:F1}V; compare against the optimizer datasheet manually. See NEC 690.7(A)(3).",
+                        "Optimizer {0} has no verified Absolute Maximum Input Voltage value - per-module cold Voc check cannot be performed. Optimizer input cold Voc at {1:F0}°C = {2:F1}V; compare against the optimizer datasheet manually. See NEC 690.7(A)(3).",
                         optimizerModel,
                         snapshot.DesignMinTempC,
                         worstCaseColdVoc),
@@ -91,7 +92,7 @@ namespace ObteVio.Guardrails.Rules.Electrical
                 return results;
             }
 
-            // Data present: worst-case per-module Voc vs the optimizer's
+            // Data present: worst-case optimizer input Voc vs the optimizer's
             // datasheet Absolute Maximum Input Voltage.
             double maxOptimizerVoltage = optimizer.MaxInputVoltage;
 
@@ -99,14 +100,14 @@ namespace ObteVio.Guardrails.Rules.Electrical
             {
                 var critical = Result(GuardrailSeverity.Critical,
                     string.Format(
-                        "Module cold Voc at {0:F0}°C = {1:F1}V EXCEEDS {2} Absolute Maximum Input Voltage {3:F0} Vdc. NEC 690.7(A)(3) worst-case Voc would damage the optimizer. Select a module with lower Voc at STC or a higher-rated optimizer.",
+                        "Optimizer input cold Voc at {0:F0}°C = {1:F1}V EXCEEDS {2} Absolute Maximum Input Voltage {3:F0} Vdc. NEC 690.7(A)(3) worst-case Voc would damage the optimizer. Select a module with lower Voc at STC or a higher-rated optimizer.",
                         snapshot.DesignMinTempC,
                         worstCaseColdVoc,
                         optimizerModel,
                         maxOptimizerVoltage),
                     actual: $"{worstCaseColdVoc:F1}V cold Voc (V_STC = {snapshot.ModuleVoc:F1}V)",
                     limit:  $"{maxOptimizerVoltage:F0}V max ({optimizerModel})",
-                    fix:    $"Select a module with V_oc(STC) ≤ {maxOptimizerVoltage / (1.0 + bvocPctPerC * tempDeltaC):F1}V at this design temperature, or use a higher-voltage optimizer.",
+                    fix:    $"Select a module with V_oc(STC) ≤ {maxOptimizerVoltage / (1.0 + bvocPctPerC * tempDeltaC) / modulesPerInput:F1}V at this design temperature, or use a higher-voltage optimizer.",
                     affectedInverterTypes: new System.Collections.Generic.List<string> { optimizerModel });
                 critical.StructuredCitation = citation;
                 results.Add(critical);
@@ -119,7 +120,7 @@ namespace ObteVio.Guardrails.Rules.Electrical
             {
                 var warning = Result(GuardrailSeverity.Warning,
                     string.Format(
-                        "Module cold Voc at {0:F0}°C = {1:F1}V is only {2:F1}% ({3:F1}V) below {4} max {5:F0}V. Tight margin - a colder snap would exceed the optimizer input limit.",
+                        "Optimizer input cold Voc at {0:F0}°C = {1:F1}V is only {2:F1}% ({3:F1}V) below {4} max {5:F0}V. Tight margin - a colder snap would exceed the optimizer input limit.",
                         snapshot.DesignMinTempC,
                         worstCaseColdVoc,
                         marginPct,
@@ -137,7 +138,7 @@ namespace ObteVio.Guardrails.Rules.Electrical
 
             var pass = Pass(
                 string.Format(
-                    "Module cold Voc at {0:F0}°C = {1:F1}V ≤ {2} max {3:F0}V ({4:F0}% margin).",
+                    "Optimizer input cold Voc at {0:F0}°C = {1:F1}V ≤ {2} max {3:F0}V ({4:F0}% margin).",
                     snapshot.DesignMinTempC,
                     worstCaseColdVoc,
                     optimizerModel,
