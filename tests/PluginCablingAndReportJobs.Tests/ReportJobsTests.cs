@@ -59,6 +59,19 @@ namespace ObteVio.Tests
             Assert.Equal(results.Count, json.Descendants().OfType<JProperty>().Count(p => p.Name == "ruleId" || p.Name == "RuleId"));
         }
 
+        // GUARDRAILS: the module Isc is the String Sizer answer's isc, saved beside Imp, not the module's Imp.
+        [Fact]
+        public void Guardrails_SnapshotTakesIscFromTheStringSizerAnswer()
+        {
+            new Drawing();
+            var s = Properties.Settings.Default;
+            var (imp, response) = (s.Imp, s.LastStringSizerResponse);
+            s.Imp = 13.0;
+            s.LastStringSizerResponse = "{\"isc\":14.0,\"imp\":13.0}";
+            try { Assert.Equal(14.0, DesignSnapshotCollector.Collect().ModuleIsc); }
+            finally { (s.Imp, s.LastStringSizerResponse) = (imp, response); }
+        }
+
         // CableExport + InsertSchedules: two string circuits (default "+string/inverter mppt" tags) with their
         // homeruns; every non-empty schedule is inserted as a table at the picked point, the strings by inverter and MPPT.
         [Fact]

@@ -31,7 +31,9 @@ namespace ObteVio.Guardrails.UI
                 snapshot.ModulePmax = settings.Pmp;
                 snapshot.ModuleVmp = settings.Vmp;
                 snapshot.ModuleName = settings.ModuleSelection;
-                snapshot.ModuleIsc = settings.Imp;
+                // The settings keep no Isc of their own: it is the isc of the String Sizer answer saved
+                // with the values above, and stays 0 when no answer can be read.
+                try { snapshot.ModuleIsc = Newtonsoft.Json.JsonConvert.DeserializeObject<FunctionResults>(settings.LastStringSizerResponse ?? "")?.isc ?? 0; } catch { }
                 snapshot.PanelsInSequence = settings.NumPanelsInSequence;
                 snapshot.NumMppt = settings.NumMppt;
                 snapshot.DcInputsPerMppt = settings.StringsPerMppt;

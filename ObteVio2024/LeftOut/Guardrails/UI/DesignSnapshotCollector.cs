@@ -19,7 +19,9 @@ namespace ObteVio.Guardrails.UI
                 snapshot.ModulePmax = s.Pmp;
                 snapshot.ModuleVmp = s.Vmp;
                 snapshot.ModuleName = s.ModuleSelection;
-                snapshot.ModuleIsc = s.Imp;
+                // The settings keep no Isc of their own: it is the isc of the String Sizer answer saved
+                // with the values above, and stays 0 when no answer can be read.
+                try { snapshot.ModuleIsc = Newtonsoft.Json.JsonConvert.DeserializeObject<FunctionResults>(s.LastStringSizerResponse ?? "")?.isc ?? 0; } catch { }
                 snapshot.PanelsInSequence = s.NumPanelsInSequence;
                 snapshot.NumMppt = s.NumMppt;
                 snapshot.DcInputsPerMppt = s.StringsPerMppt;
