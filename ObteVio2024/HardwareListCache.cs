@@ -71,13 +71,13 @@ namespace ObteVio
         /// </summary>
         private static void RebuildModules()
         {
-            // Rebuild the HashSet and the name list from a single query.
+            // Rebuild the name list, and the HashSet from the rows whose source is the CEC list.
             var cec = new HashSet<string>();
             List<string> names = DBUtils.GetAllModuleNames();
-            foreach (var n in names)
-                cec.Add(n);
+            foreach (var m in DBUtils.GetAllModules())
+                if (m.Source == "cec") cec.Add(m.FullModuleName);
 
-            // Both fields are assigned only after the query returns, so if it throws they stay
+            // Both fields are assigned only after the queries return, so if one throws they stay
             // null and the next getter call retries the load.
             _moduleNames = names;
             _cecModuleNames = cec;
