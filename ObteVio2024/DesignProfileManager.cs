@@ -41,6 +41,10 @@ namespace ObteVio
         public List<DesignProfile> Profiles { get; private set; } = new List<DesignProfile>();
         public string ActivePrefix { get; set; }
 
+        // Set when the drawing holds a profile store that LoadFromDrawing could not read, so that
+        // SaveToDrawing does not replace it with this empty manager.
+        private bool _storeUnreadable;
+
         /// <summary>
         /// Get or create the DesignProfileManager for a specific drawing database.
         /// Cached per database to avoid repeated reads.
@@ -532,6 +536,9 @@ namespace ObteVio
         /// </summary>
         public void SaveToDrawing(Database db)
         {
+            if (_storeUnreadable)
+                throw new InvalidOperationException("The design profiles stored in this drawing could not be read, so they are not overwritten.");
+
             var store = new DesignProfileStore
             {
                 Version = 1,
@@ -653,7 +660,9 @@ namespace ObteVio
                 }
                 catch
                 {
-                    // Return empty store on any failure
+                    // Return empty store on any failure, marked so that a save does not
+                    // overwrite the stored profiles it could not read
+                    store._storeUnreadable = true;
                 }
                 finally
                 {

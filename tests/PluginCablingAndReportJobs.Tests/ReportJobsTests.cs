@@ -248,6 +248,35 @@ namespace ObteVio.Tests
             finally { DesignProfileManager.InvalidateCache(d.Db); }
         }
 
+        // LeafProfile: profiles stored in the drawing that cannot be read are not overwritten by the next save.
+        [Fact]
+        public void Profiles_AnUnreadableStoreIsNotOverwritten()
+        {
+            var d = new Drawing();
+            DesignProfileManager.InvalidateCache(d.Db);
+            try
+            {
+                DesignProfileManager.For(d.Db).CreateProfile(d.Db, "Base", false);
+                Xrecord Stored(Transaction tr) => (Xrecord)tr.GetObject(((DBDictionary)tr.GetObject(((DBDictionary)tr.GetObject(d.Db.NamedObjectsDictionaryId,
+                    OpenMode.ForRead)).ExtensionDictionary, OpenMode.ForRead)).GetAt("LEAF-DESIGN-PROFILES"), OpenMode.ForWrite);
+                string damaged;
+                using (var tr = d.Db.TransactionManager.StartTransaction())
+                {
+                    var xrec = Stored(tr);
+                    damaged = ((string)xrec.Data.AsArray()[0].Value).Substring(1);
+                    xrec.Data = new ResultBuffer(new TypedValue((int)DxfCode.ExtendedDataAsciiString, damaged));
+                    tr.Commit();
+                }
+                DesignProfileManager.InvalidateCache(d.Db);
+                var mgr = DesignProfileManager.For(d.Db);
+                Assert.Empty(mgr.Profiles);
+                Assert.Throws<InvalidOperationException>(() => mgr.CreateProfile(d.Db, "Alt", false));
+                using (var tr = d.Db.TransactionManager.StartTransaction())
+                    Assert.Equal(damaged, (string)Stored(tr).Data.AsArray()[0].Value);
+            }
+            finally { DesignProfileManager.InvalidateCache(d.Db); }
+        }
+
         // LEAFHEALTHCHECK, LEAFSTORAGEAUDIT, LEAFPERFPROFILE(CLEAR): the scan counts what the drawing holds; the
         // profile lists measured commands until cleared.
         [Fact]
