@@ -59,6 +59,19 @@ namespace ObteVio.Tests
             Assert.Equal(results.Count, json.Descendants().OfType<JProperty>().Count(p => p.Name == "ruleId" || p.Name == "RuleId"));
         }
 
+        // GUARDRAILS: the module Isc is the String Sizer answer's isc, saved beside Imp, not the module's Imp.
+        [Fact]
+        public void Guardrails_SnapshotTakesIscFromTheStringSizerAnswer()
+        {
+            new Drawing();
+            var s = Properties.Settings.Default;
+            var (imp, response) = (s.Imp, s.LastStringSizerResponse);
+            s.Imp = 13.0;
+            s.LastStringSizerResponse = "{\"isc\":14.0,\"imp\":13.0}";
+            try { Assert.Equal(14.0, DesignSnapshotCollector.Collect().ModuleIsc); }
+            finally { (s.Imp, s.LastStringSizerResponse) = (imp, response); }
+        }
+
         // CableExport + InsertSchedules: two string circuits (default "+string/inverter mppt" tags) with their
         // homeruns; every non-empty schedule is inserted as a table at the picked point, the strings by inverter and MPPT.
         [Fact]
@@ -231,6 +244,35 @@ namespace ObteVio.Tests
                     Assert.True(((LayerTableRecord)tr.GetObject(((LayerTable)tr.GetObject(d.Db.LayerTableId, OpenMode.ForRead))["A_String"], OpenMode.ForRead)).IsFrozen);
                 mgr.DeleteProfile(d.Db, "A");
                 Assert.True(paper.IsErased);
+            }
+            finally { DesignProfileManager.InvalidateCache(d.Db); }
+        }
+
+        // LeafProfile: profiles stored in the drawing that cannot be read are not overwritten by the next save.
+        [Fact]
+        public void Profiles_AnUnreadableStoreIsNotOverwritten()
+        {
+            var d = new Drawing();
+            DesignProfileManager.InvalidateCache(d.Db);
+            try
+            {
+                DesignProfileManager.For(d.Db).CreateProfile(d.Db, "Base", false);
+                Xrecord Stored(Transaction tr) => (Xrecord)tr.GetObject(((DBDictionary)tr.GetObject(((DBDictionary)tr.GetObject(d.Db.NamedObjectsDictionaryId,
+                    OpenMode.ForRead)).ExtensionDictionary, OpenMode.ForRead)).GetAt("LEAF-DESIGN-PROFILES"), OpenMode.ForWrite);
+                string damaged;
+                using (var tr = d.Db.TransactionManager.StartTransaction())
+                {
+                    var xrec = Stored(tr);
+                    damaged = ((string)xrec.Data.AsArray()[0].Value).Substring(1);
+                    xrec.Data = new ResultBuffer(new TypedValue((int)DxfCode.ExtendedDataAsciiString, damaged));
+                    tr.Commit();
+                }
+                DesignProfileManager.InvalidateCache(d.Db);
+                var mgr = DesignProfileManager.For(d.Db);
+                Assert.Empty(mgr.Profiles);
+                Assert.Throws<InvalidOperationException>(() => mgr.CreateProfile(d.Db, "Alt", false));
+                using (var tr = d.Db.TransactionManager.StartTransaction())
+                    Assert.Equal(damaged, (string)Stored(tr).Data.AsArray()[0].Value);
             }
             finally { DesignProfileManager.InvalidateCache(d.Db); }
         }
