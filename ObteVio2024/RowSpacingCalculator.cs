@@ -56,7 +56,7 @@ namespace ObteVio
         /// </param>
         /// <param name="noShadeStartHour">Start of no-shade window in solar hours (default 9.0).</param>
         /// <param name="noShadeEndHour">End of no-shade window in solar hours (default 15.0).</param>
-        /// <returns>Row spacing result, or null if the sun is below the horizon at both window boundaries.</returns>
+        /// <returns>Row spacing result, or null if the sun is below the horizon at either window boundary.</returns>
         public static RowSpacingResult ComputeMinimumPitch(
             double latitudeDeg,
             double frameTiltDeg,
@@ -119,10 +119,11 @@ namespace ObteVio
                 double sinElev = Math.Sin(latRad) * Math.Sin(decRad)
                                + Math.Cos(latRad) * Math.Cos(decRad) * Math.Cos(hourAngleRad);
 
-                // A boundary with the sun at or below the horizon is skipped, not treated as an
-                // infinitely long shadow.
+                // A boundary with the sun at or below the horizon means the sun rises or sets
+                // inside the window (or is down all through it), where the shadow has no bound,
+                // so no pitch keeps the window free of shade.
                 if (sinElev <= 0.0)
-                    continue; // sun below horizon at this hour
+                    return null; // sun below horizon at this hour
 
                 double elevationRad = Math.Asin(sinElev);
 
@@ -143,8 +144,8 @@ namespace ObteVio
                 }
             }
 
-            // This stays 0 only when both boundaries were skipped, because horizFootprint > 0
-            // makes any evaluated shadow positive.
+            // Both boundaries were evaluated here and horizFootprint > 0 makes each shadow
+            // positive, so this does not stay 0.
             if (maxShadowLength <= 0.0)
                 return null; // degenerate input
 

@@ -144,8 +144,8 @@ namespace ObteVio
                     noShadeStartHour: noShadeStart,
                     noShadeEndHour  : noShadeEnd);
 
-                // Null means the sun is below the horizon at both window ends; this is reported as
-                // a failed run, not as an error.
+                // Null means the sun is below the horizon at a window end; this is reported as a
+                // failed run, not as an error.
                 if (result == null)
                 {
                     ed.WriteMessage(

@@ -49,7 +49,7 @@ namespace ObteVio
         /// <param name="designDayOfYear">Day of year for design evaluation (default 355 = Dec 21 winter solstice). For southern hemisphere, use 172 (Jun 21).</param>
         /// <param name="noShadeStartHour">Start hour of zero-shade window (solar hour, 0–24). Default 9.0 for 9:00 AM.</param>
         /// <param name="noShadeEndHour">End hour of zero-shade window (solar hour, 0–24). Default 15.0 for 3:00 PM.</param>
-        /// <returns>Minimum pitch calculation result, or null if the sun is below the horizon at both window boundaries.</returns>
+        /// <returns>Minimum pitch calculation result, or null if the sun is below the horizon at either window boundary.</returns>
         public static RowSpacingResult ComputeMinimumPitch(
             double latitudeDeg,
             double frameTiltDeg,
@@ -103,10 +103,10 @@ namespace ObteVio
                 double sinElev = Math.Sin(latRad) * Math.Sin(decRad)
                                + Math.Cos(latRad) * Math.Cos(decRad) * Math.Cos(hourAngleRad);
 
-                // With the sun at or below the horizon, the tan in the shadow formula would be
-                // zero or negative, so that hour is skipped.
+                // With the sun at or below the horizon, it rises or sets inside the window (or is
+                // down all through it), where the shadow has no bound, so no pitch will do.
                 if (sinElev <= 0.0)
-                    continue; // sun below horizon — no shadow risk at this time
+                    return null; // sun below horizon at this hour
 
                 double elevationAngleRad = Math.Asin(sinElev);
 
@@ -128,9 +128,9 @@ namespace ObteVio
             }
 
             // At tilt 0, the rise is 0 but the footprint is still above 0, so the result is not
-            // null. Null comes only when the sun is down at both hours.
+            // null. Null comes only from a boundary with the sun down, above.
             if (maxShadow <= 0.0)
-                return null; // sun is below the horizon at both window boundaries
+                return null; // no boundary evaluated
 
             double minPitch = maxShadow;
             // GCR is always in (0, 1], and it equals 1 when the tilt is 0.
