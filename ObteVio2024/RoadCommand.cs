@@ -130,6 +130,7 @@ namespace ObteVio
                 // ── 4. Read centerline geometry ───────────────────────────────
                 List<(double x, double y)> centerPts;
                 double totalLength;
+                bool closed;
                 using (Transaction tr = db.TransactionManager.StartTransaction())
                 {
                     var pl = tr.GetObject(centerlineId, OpenMode.ForRead) as Polyline;
@@ -144,6 +145,9 @@ namespace ObteVio
                     // Length includes bulge arcs, but the offsets and midpoint treat the vertices
                     // as straight segments. The two lengths agree only for polylines with no arcs.
                     totalLength = pl.Length;
+                    // A closed centerline (a loop road) gives closed edges along its closing
+                    // segment too; a closed two-vertex one is a single segment, offset as open.
+                    closed = pl.Closed && pl.NumberOfVertices > 2;
                     tr.Commit();
                 }
 
@@ -168,13 +172,13 @@ namespace ObteVio
                     EnsureLayer(tr, db, RoadEdgeLayer,    colorIndex: 4);
 
                     // Carriageway edges on both sides of the centerline
-                    DrawOffsetPolyline(btr, tr, centerPts, halfWidth,  RoadEdgeLayer);
-                    DrawOffsetPolyline(btr, tr, centerPts, -halfWidth, RoadEdgeLayer);
+                    DrawOffsetPolyline(btr, tr, centerPts, halfWidth,  RoadEdgeLayer, closed);
+                    DrawOffsetPolyline(btr, tr, centerPts, -halfWidth, RoadEdgeLayer, closed);
 
                     // Shoulder edges
                     double shoulderOffset = halfWidth + shoulderWidthUnits;
-                    DrawOffsetPolyline(btr, tr, centerPts, shoulderOffset,  RoadEdgeLayer);
-                    DrawOffsetPolyline(btr, tr, centerPts, -shoulderOffset, RoadEdgeLayer);
+                    DrawOffsetPolyline(btr, tr, centerPts, shoulderOffset,  RoadEdgeLayer, closed);
+                    DrawOffsetPolyline(btr, tr, centerPts, -shoulderOffset, RoadEdgeLayer, closed);
 
                     EnsureLayer(tr, db, RoadXsecLayer,    colorIndex: 7);
 
@@ -227,9 +231,10 @@ namespace ObteVio
         }
 
         /// <summary>Pure offset-polyline computation: each vertex is moved along the
-        /// averaged unit normal of its adjacent segments. No AutoCAD session required.</summary>
+        /// averaged unit normal of its adjacent segments; when <paramref name="closed"/>, the
+        /// last and first vertices are adjacent too. No AutoCAD session required.</summary>
         public static List<(double x, double y)> ComputeOffsetPolyline(
-            IReadOnlyList<(double x, double y)> centerPts, double offsetDu)
+            IReadOnlyList<(double x, double y)> centerPts, double offsetDu, bool closed = false)
         {
             // Normals come from each vertex's neighbouring segments. Points that coincide within
             // 1e-9 contribute nothing to the normal.
@@ -241,10 +246,10 @@ namespace ObteVio
             {
                 double tx = 0.0, ty = 0.0;
                 int count = 0;
-                if (i < n - 1)
+                if (i < n - 1 || closed)
                 {
-                    double dx = centerPts[i + 1].x - centerPts[i].x;
-                    double dy = centerPts[i + 1].y - centerPts[i].y;
+                    double dx = centerPts[(i + 1) % n].x - centerPts[i].x;
+                    double dy = centerPts[(i + 1) % n].y - centerPts[i].y;
                     double len = Math.Sqrt(dx * dx + dy * dy);
                     if (len > 1e-9)
                     {
@@ -255,10 +260,10 @@ namespace ObteVio
                         count++;
                     }
                 }
-                if (i > 0)
+                if (i > 0 || closed)
                 {
-                    double dx = centerPts[i].x - centerPts[i - 1].x;
-                    double dy = centerPts[i].y - centerPts[i - 1].y;
+                    double dx = centerPts[i].x - centerPts[(i + n - 1) % n].x;
+                    double dy = centerPts[i].y - centerPts[(i + n - 1) % n].y;
                     double len = Math.Sqrt(dx * dx + dy * dy);
                     if (len > 1e-9)
                     {
@@ -315,13 +320,14 @@ namespace ObteVio
         private static void DrawOffsetPolyline(
             BlockTableRecord btr, Transaction tr,
             IReadOnlyList<(double x, double y)> centerPts,
-            double offsetDu, string layer)
+            double offsetDu, string layer, bool closed)
         {
-            var pts = ComputeOffsetPolyline(centerPts, offsetDu);
+            var pts = ComputeOffsetPolyline(centerPts, offsetDu, closed);
 
             var pl = new Polyline();
             for (int i = 0; i < pts.Count; i++)
                 pl.AddVertexAt(i, new Point2d(pts[i].x, pts[i].y), 0, 0, 0);
+            pl.Closed = closed;
 
             pl.Layer = layer;
             btr.AppendEntity(pl);

@@ -59,6 +59,7 @@ namespace ObteVio.Pvcase
                 if (centerId == ObjectId.Null) { TrackDrawRoad("Cancelled", 0); return; }
 
                 List<(double x, double y)> centerPts;
+                bool closed;
                 using (Transaction tr = db.TransactionManager.StartTransaction())
                 {
                     Polyline cp = (Polyline)tr.GetObject(centerId, OpenMode.ForRead);
@@ -68,6 +69,9 @@ namespace ObteVio.Pvcase
                         Point2d p = cp.GetPoint2dAt(i);
                         centerPts.Add((p.X, p.Y));
                     }
+                    // A closed centerline (a loop road) gives closed edges along its closing
+                    // segment too; a closed two-vertex one is a single segment, drawn as open.
+                    closed = cp.Closed && cp.NumberOfVertices > 2;
                     tr.Commit();
                 }
 
@@ -95,17 +99,17 @@ namespace ObteVio.Pvcase
                     EnsureLayer(tr, db, OffsetLayer, 8);  // dark grey
 
                     // Road edges (left / right of centerline)
-                    DrawFilleted(btr, tr, RoadCommand.ComputeOffsetPolyline(centerPts,  hw), filletRadius, EdgeLayer);
-                    DrawFilleted(btr, tr, RoadCommand.ComputeOffsetPolyline(centerPts, -hw), filletRadius, EdgeLayer);
+                    DrawFilleted(btr, tr, RoadCommand.ComputeOffsetPolyline(centerPts,  hw, closed), filletRadius, EdgeLayer, closed);
+                    DrawFilleted(btr, tr, RoadCommand.ComputeOffsetPolyline(centerPts, -hw, closed), filletRadius, EdgeLayer, closed);
 
                     // Offset edge lines
-                    DrawFilleted(btr, tr, RoadCommand.ComputeOffsetPolyline(centerPts,  hw + offsetDist), filletRadius, OffsetLayer);
-                    DrawFilleted(btr, tr, RoadCommand.ComputeOffsetPolyline(centerPts, -(hw + offsetDist)), filletRadius, OffsetLayer);
+                    DrawFilleted(btr, tr, RoadCommand.ComputeOffsetPolyline(centerPts,  hw + offsetDist, closed), filletRadius, OffsetLayer, closed);
+                    DrawFilleted(btr, tr, RoadCommand.ComputeOffsetPolyline(centerPts, -(hw + offsetDist), closed), filletRadius, OffsetLayer, closed);
 
                     tr.Commit();
                 }
 
-                double totalLen = PolylineLength(centerPts);
+                double totalLen = PolylineLength(centerPts, closed);
                 ed.WriteMessage(
                     $"\nLEAFDRAWROAD: road width={roadWidth:F2} radius={filletRadius:F2} " +
                     $"offset={offsetDist:F2} centerline-length={totalLen:F2}\n");
@@ -192,7 +196,8 @@ namespace ObteVio.Pvcase
 
         /// <summary>
         /// Takes a sharp-cornered polyline and returns a new polyline where each interior
-        /// vertex has been replaced by a tangent fillet arc (bulge segment).
+        /// vertex (each vertex, when closed) has been replaced by a tangent fillet arc (bulge
+        /// segment).
         /// The result is drawn as a single LWPOLYLINE – no extra invisible points.
         /// </summary>
         private static void DrawFilleted(
@@ -200,21 +205,24 @@ namespace ObteVio.Pvcase
             Transaction tr,
             IReadOnlyList<(double x, double y)> sharpPts,
             double radius,
-            string layer)
+            string layer,
+            bool closed)
         {
             // Build list of output points with explicit bulge per segment.
             var pts = new List<(double x, double y, double bulge)>(sharpPts.Count + 8);
+            int n = sharpPts.Count;
 
-            // First point always present
-            pts.Add((sharpPts[0].x, sharpPts[0].y, 0));
+            // First point always present when open; when closed it is filleted below
+            if (!closed) pts.Add((sharpPts[0].x, sharpPts[0].y, 0));
 
-            // Only interior vertices get a fillet; the first and last points are copied unchanged,
-            // so lists of two points pass straight through.
-            for (int i = 1; i < sharpPts.Count - 1; i++)
+            // When open, only interior vertices get a fillet; the first and last points are copied
+            // unchanged, so lists of two points pass straight through. When closed, every vertex
+            // gets one, its neighbours wrapping round the closing segment.
+            for (int i = closed ? 0 : 1; i < (closed ? n : n - 1); i++)
             {
-                var prev = sharpPts[i - 1];
+                var prev = sharpPts[(i + n - 1) % n];
                 var cur  = sharpPts[i];
-                var next = sharpPts[i + 1];
+                var next = sharpPts[(i + 1) % n];
 
                 double dx1 = cur.x  - prev.x, dy1 = cur.y  - prev.y;
                 double dx2 = next.x - cur.x,  dy2 = next.y - cur.y;
@@ -280,9 +288,9 @@ namespace ObteVio.Pvcase
                 pts.Add((bx, by, 0));
             }
 
-            // Last point
+            // Last point when open; when closed the closing segment runs back to the first point
             var last = sharpPts[sharpPts.Count - 1];
-            pts.Add((last.x, last.y, 0));
+            if (!closed) pts.Add((last.x, last.y, 0));
 
             // Write LWPOLYLINE with bulges
             Polyline pl = new Polyline();
@@ -290,6 +298,7 @@ namespace ObteVio.Pvcase
             // own vertex, from A to B.
             for (int i = 0; i < pts.Count; i++)
                 pl.AddVertexAt(i, new Point2d(pts[i].x, pts[i].y), pts[i].bulge, 0, 0);
+            pl.Closed = closed;
 
             pl.Layer = layer;
             btr.AppendEntity(pl);
@@ -298,15 +307,15 @@ namespace ObteVio.Pvcase
 
         // ── Small helpers ────────────────────────────────────────────────────
 
-        private static double PolylineLength(IReadOnlyList<(double x, double y)> pts)
+        private static double PolylineLength(IReadOnlyList<(double x, double y)> pts, bool closed)
         {
             double len = 0;
-            // Sums the straight segments of the sharp centerline, so the reported length ignores
-            // fillet arcs and is only for the summary message.
-            for (int i = 0; i < pts.Count - 1; i++)
+            // Sums the straight segments of the sharp centerline (with the closing one when
+            // closed), so the reported length ignores fillet arcs and is only for the summary message.
+            for (int i = 0; i < pts.Count - (closed ? 0 : 1); i++)
             {
-                double dx = pts[i + 1].x - pts[i].x;
-                double dy = pts[i + 1].y - pts[i].y;
+                double dx = pts[(i + 1) % pts.Count].x - pts[i].x;
+                double dy = pts[(i + 1) % pts.Count].y - pts[i].y;
                 len += Math.Sqrt(dx * dx + dy * dy);
             }
             return len;
