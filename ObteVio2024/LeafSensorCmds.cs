@@ -373,11 +373,32 @@ namespace ObteVio
             {
                 try
                 {
-                    // The search box is a 2x2 square in drawing units around the point. For x=10,
-                    // y=5 it runs from (9,4) to (11,6), and Z is ignored as 0.
-                    var p1 = new Point3d(x - 1.0, y - 1.0, 0);
-                    var p2 = new Point3d(x + 1.0, y + 1.0, 0);
-                    PromptSelectionResult sel = ed.SelectCrossingWindow(p1, p2);
+                    // The search box is a 2x2 square in world units around the point. For x=10,
+                    // y=5 it runs from (9,4) to (11,6), and Z is ignored as 0. A crossing selection
+                    // reads its corners in the current UCS and finds only what the view shows, so
+                    // the box's corners are taken into the UCS and the view is zoomed onto the box
+                    // for the selection, then put back.
+                    Matrix3d toUcs = ed.CurrentUserCoordinateSystem.Inverse();
+                    var box = new Point3dCollection(new[]
+                    {
+                        new Point3d(x - 1.0, y - 1.0, 0).TransformBy(toUcs), new Point3d(x + 1.0, y - 1.0, 0).TransformBy(toUcs),
+                        new Point3d(x + 1.0, y + 1.0, 0).TransformBy(toUcs), new Point3d(x - 1.0, y + 1.0, 0).TransformBy(toUcs),
+                    });
+                    PromptSelectionResult sel;
+                    using (ViewTableRecord userView = ed.GetCurrentView())
+                    using (ViewTableRecord pickView = ed.GetCurrentView())
+                    {
+                        // The view's centre is in display coordinates (DCS), not world ones.
+                        Matrix3d toDcs = (Matrix3d.Rotation(-pickView.ViewTwist, pickView.ViewDirection, pickView.Target)
+                            * Matrix3d.Displacement(pickView.Target - Point3d.Origin)
+                            * Matrix3d.PlaneToWorld(pickView.ViewDirection)).Inverse();
+                        Point3d centre = new Point3d(x, y, 0).TransformBy(toDcs);
+                        pickView.CenterPoint = new Point2d(centre.X, centre.Y);
+                        pickView.Width = pickView.Height = 4.0;
+                        ed.SetCurrentView(pickView);
+                        try { sel = ed.SelectCrossingPolygon(box); }
+                        finally { ed.SetCurrentView(userView); }
+                    }
                     // Finding nothing also gives a non-OK status. Here hits is an empty array and
                     // hit_count is absent, whereas the OK branch includes it.
                     if (sel.Status != PromptStatus.OK)

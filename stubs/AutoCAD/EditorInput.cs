@@ -277,7 +277,12 @@ namespace Autodesk.AutoCAD.EditorInput
         public void UpdateScreen() { }
         public void UpdateTiledViewportsFromDatabase() { }
         public void UpdateTiledViewportsInDatabase() { }
-        public ViewTableRecord GetCurrentView() => AcadStandIn.Session.CurrentView(document);
+        /// <summary>A new record each call, as AutoCAD gives: a change to it takes effect through SetCurrentView.</summary>
+        public ViewTableRecord GetCurrentView()
+        {
+            var v = AcadStandIn.Session.CurrentView(document);
+            return new ViewTableRecord { CenterPoint = v.CenterPoint, Height = v.Height, Width = v.Width, Target = v.Target, ViewDirection = v.ViewDirection, ViewTwist = v.ViewTwist };
+        }
         public void SetCurrentView(ViewTableRecord value) => AcadStandIn.Session.SetView(document, value);
         public void TurnForcedPickOn() { }
         public void TurnForcedPickOff() { }
@@ -487,14 +492,16 @@ namespace Autodesk.AutoCAD.EditorInput
         public PromptSelectionResult SelectCrossingPolygon(Point3dCollection polygon, SelectionFilter filter) => Polygon(polygon, true, filter);
         public PromptSelectionResult SelectFence(Point3dCollection fence) => SelectFence(fence, null);
         public PromptSelectionResult SelectFence(Point3dCollection fence, SelectionFilter filter) => Polygon(fence, true, filter);
+        // The corners of a window, polygon or fence are in the current UCS, as AutoCAD reads them.
         private PromptSelectionResult Region(Point3d a, Point3d b, bool crossing, SelectionFilter filter)
         {
-            var ids = AcadStandIn.Picking.InBox(document, a, b, crossing, filter);
+            var corners = new[] { a, new Point3d(b.X, a.Y, a.Z), b, new Point3d(a.X, b.Y, b.Z) };
+            var ids = AcadStandIn.Picking.InPolygon(document, corners.Select(p => p.TransformBy(CurrentUserCoordinateSystem)).ToArray(), crossing, filter);
             return ids.Length == 0 ? new PromptSelectionResult(PromptStatus.Error, null) : new PromptSelectionResult(PromptStatus.OK, new IdSelectionSet(ids));
         }
         private PromptSelectionResult Polygon(Point3dCollection poly, bool crossing, SelectionFilter filter)
         {
-            var ids = AcadStandIn.Picking.InPolygon(document, poly.ToArray(), crossing, filter);
+            var ids = AcadStandIn.Picking.InPolygon(document, poly.ToArray().Select(p => p.TransformBy(CurrentUserCoordinateSystem)).ToArray(), crossing, filter);
             return ids.Length == 0 ? new PromptSelectionResult(PromptStatus.Error, null) : new PromptSelectionResult(PromptStatus.OK, new IdSelectionSet(ids));
         }
 

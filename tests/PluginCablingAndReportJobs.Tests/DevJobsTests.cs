@@ -158,5 +158,21 @@ namespace ObteVio.Tests
             Assert.Equal(Math.PI, (-Math.PI).AngleRationalise(), 12);
             Assert.Equal(90.0, (Math.PI / 2 - 1e-6).RtoD());                                // within 0.001 degrees snaps
         }
+
+        // LEAFPICKMS: the 2 x 2 box goes round the given world point in a UCS moved 100 along X, and the user's view is
+        // back once the pick is done.
+        [Fact]
+        public void PickModelspace_BoxIsInWorldCoordinatesUnderAnotherUcs()
+        {
+            var d = new Drawing();
+            var line = d.Add(new Autodesk.AutoCAD.DatabaseServices.Line(new Point3d(0, 0, 0), new Point3d(10, 0, 0)))[0];
+            d.Doc.Editor.CurrentUserCoordinateSystem = Matrix3d.Displacement(new Vector3d(100, 0, 0));
+            var view = d.Doc.Editor.GetCurrentView();
+            AcadStandIn.Session.PushInput(new[] { "5", "0" });
+            new LeafSensorCmds().LeafPickModelspace();
+            Assert.Contains("\"hits\":[\"" + line.Handle + "\"]", d.Log.ToString());
+            var after = d.Doc.Editor.GetCurrentView();
+            Assert.Equal((view.CenterPoint, view.Width, view.Height), (after.CenterPoint, after.Width, after.Height));
+        }
     }
 }
