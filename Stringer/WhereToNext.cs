@@ -3,19 +3,12 @@ namespace Stringer
     internal class WhereToNext
     {
         /// <summary>
-        /// Clears the last-move state in cv, then moves one step only when exactly three of the
-        /// four orthogonal neighbours are 1. wheretonextskip becomes 1 on every move.
+        /// Moves one step only when exactly three of the four orthogonal neighbours are 1.
+        /// wheretonextskip becomes 1 on every move. The last move kept in cv (the caller clears it
+        /// for each start) carries over to the next call.
         /// </summary>
         public static void whereToNext(int[,] copyAry, int sumAryCopy, CommonValues cv)
         {
-            // These resets happen on every call. That means the lastD comparisons further down
-            // always see 0 and never a direction from an earlier call.
-            cv.lastDxpos = 0;
-            cv.lastDypos = 0;
-            // This gets a fresh 21 by 14 array. After a move it is replaced by a reference to
-            // copyAry itself.
-            cv.lastDcopyAry = new int[21, 14];
-            cv.lastD = 0;
             cv.updownoverride = 0;
 
             int dxPos = cv.xpos - 1;
@@ -278,8 +271,8 @@ namespace Stringer
                 if (l2count == 1)
                 {
                     // && binds tighter than ||, so this reads (lastD == 1 && xpos differs) || ypos
-                    // differs. It is true whenever ypos differs from lastDypos, which was reset to
-                    // 0.
+                    // differs. It is true whenever ypos differs from lastDypos, the row the last
+                    // move ended on.
                     if (cv.lastD == 1 && cv.xpos != cv.lastDxpos || cv.ypos != cv.lastDypos)
                     {
                         cv.xpos = cv.xpos - 1;
@@ -328,6 +321,7 @@ namespace Stringer
                         cv.lastDxpos = cv.xpos;
                         cv.lastDcopyAry = copyAry;
                         cv.lastDsumAryCopy = sumAryCopy;
+                        return;
                     }
                 }
 

@@ -72,5 +72,19 @@ namespace ObteVio.Tests
             Assert.Equal("No Solution Found", ex.Message);
             Assert.IsType<Stringer.PerformanceMetrics>(ex.Data["metrics"]);
         }
+
+        // A junction move is kept for the next call: from the cell a west move reached, the next junction
+        // does not go west again but takes its east branch, and only that one step.
+        [Fact]
+        public void WhereToNext_does_not_repeat_the_last_junction_move_from_the_cell_it_reached()
+        {
+            var step = typeof(Stringer.CommonValues).Assembly.GetType("Stringer.WhereToNext").GetMethod("whereToNext");
+            int[,] Grid(params (int y, int x, int v)[] cells) { var g = new int[7, 7]; foreach (var c in cells) g[c.y, c.x] = c.v; return g; }
+            var cv = new Stringer.CommonValues { xpos = 3, ypos = 3 };
+            step.Invoke(null, new object[] { Grid((3, 1, 1), (3, 2, 1), (3, 3, 2), (2, 3, 1), (4, 3, 1)), 0, cv });
+            Assert.Equal((2, 3), (cv.xpos, cv.ypos));
+            step.Invoke(null, new object[] { Grid((3, 0, 1), (3, 1, 1), (3, 2, 2), (3, 3, 1), (3, 4, 1), (2, 2, 1), (1, 2, 1)), 0, cv });
+            Assert.Equal((3, 3), (cv.xpos, cv.ypos));
+        }
     }
 }
