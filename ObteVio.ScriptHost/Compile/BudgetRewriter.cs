@@ -11,7 +11,7 @@ namespace ObteVio.ScriptHost.Compile;
 /// breaks, continues, returns or gotos.
 /// Method, accessor, operator, local function and lambda bodies start with Enter(); loop, catch and switch-section
 /// bodies, every label and the top-level statements start with Tick(). Expression-bodied members and lambdas
-/// are converted to block bodies.
+/// are converted to block bodies, except a lambda that becomes an expression tree, which is left as written.
 /// </summary>
 internal sealed class BudgetRewriter : CSharpSyntaxRewriter
 {
@@ -275,6 +275,9 @@ internal sealed class BudgetRewriter : CSharpSyntaxRewriter
     private CSharpSyntaxNode LambdaBody(AnonymousFunctionExpressionSyntax original, CSharpSyntaxNode body)
     {
         if (body is BlockSyntax block) return GuardBody(block, entry: true);
+        // A lambda that becomes an expression tree is data, not a body that runs: it can hold no
+        // statement, so it keeps its original body, lambdas inside it included.
+        if (model.GetTypeInfo(original).ConvertedType?.ContainingNamespace?.ToDisplayString() == "System.Linq.Expressions") return original.Body;
         // This lookup also uses the original lambda because the rewritten body is not part of the
         // tree the model was built on.
         var target = model.GetSymbolInfo(original).Symbol as IMethodSymbol;
