@@ -42,22 +42,25 @@ namespace ObteVio
                 ShadeTable table = new ShadeTable
                 {
                     AnnualShadeLoss = ANNUAL_SHADE_LOSS_PCT,
+                    AnnualEnergyWeightedShadeLoss = ANNUAL_SHADE_LOSS_PCT,
                     Rows = new List<RowShadeProfile>(Fixtures.Length)
                 };
 
                 // Every fixture gets a full 8760-hour array of one constant value, so the
-                // time-weighted mean equals that fraction × 100.
+                // time-weighted mean, and the energy-weighted one, equal that fraction × 100.
                 foreach ((string name, double fraction) in Fixtures)
                 {
                     table.Rows.Add(new RowShadeProfile
                     {
                         RowId = name,
-                        HourlyFractions = BuildUniformFractions(fraction)
+                        HourlyFractions = BuildUniformFractions(fraction),
+                        AnnualEnergyWeightedShadeLoss = fraction * 100.0,
+                        AnnualTimeWeightedShadeLoss = fraction * 100.0
                     });
                 }
 
-                // Only AnnualShadeLoss is set on the table; the energy- and time-weighted fields
-                // BuildCsv prints stay at their default 0.
+                // Only AnnualShadeLoss and its energy-weighted twin are set on the table; the
+                // time-weighted site field BuildCsv prints stays at its default 0.
                 string csv = ShadeCommand.BuildCsv(table, LAT_DEG, LON_DEG);
 
                 // Write to %TEMP% with the same encoding as the production LEAFSHADE path.

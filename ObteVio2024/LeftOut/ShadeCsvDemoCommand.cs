@@ -23,15 +23,16 @@ namespace ObteVio
             Editor ed = Application.DocumentManager.MdiActiveDocument.Editor;
             try
             {
-                // Only AnnualShadeLoss is set on the table, so the CSV's two site-level loss lines
-                // print 0.00.
+                // AnnualShadeLoss and its energy-weighted twin are set on the table; the CSV's
+                // time-weighted site line, which no fixture gives, prints 0.00.
                 var table = new ShadeTable
                 {
                     AnnualShadeLoss = ANNUAL_SHADE_LOSS_PCT,
+                    AnnualEnergyWeightedShadeLoss = ANNUAL_SHADE_LOSS_PCT,
                     Rows = new System.Collections.Generic.List<RowShadeProfile>(Fixtures.Length),
                 };
-                // BuildCsv prints the stored per-row annual values, not HourlyFractions. Because
-                // those values are never set here, every row prints 0.00, including FullRow.
+                // BuildCsv prints the stored per-row annual values, not HourlyFractions. With one
+                // constant fraction every hour, both annual values are that fraction × 100.
                 foreach (var fx in Fixtures)
                 {
                     string rowId   = fx.RowId;
@@ -40,6 +41,8 @@ namespace ObteVio
                     {
                         RowId           = rowId,
                         HourlyFractions = BuildUniformFractions(fraction),
+                        AnnualEnergyWeightedShadeLoss = fraction * 100.0,
+                        AnnualTimeWeightedShadeLoss = fraction * 100.0,
                     });
                 }
 

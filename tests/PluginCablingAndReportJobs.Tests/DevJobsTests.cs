@@ -158,5 +158,16 @@ namespace ObteVio.Tests
             Assert.Equal(Math.PI, (-Math.PI).AngleRationalise(), 12);
             Assert.Equal(90.0, (Math.PI / 2 - 1e-6).RtoD());                                // within 0.001 degrees snaps
         }
+
+        [Fact]
+        public void Probes_Shading_CsvDemoRowLosses()   // LEAFSHADECSVDEMO
+        {
+            var d = new Drawing();
+            new ShadeCsvDemoCommand().LeafShadeCsvDemoCommand();
+            var csv = File.ReadAllLines(Path.Combine(Path.GetTempPath(), "leafshade_csvdemo.csv"));
+            Assert.Equal("Clear-sky energy-weighted annual shading loss (%),42.31", csv[3]);
+            Assert.Equal(new[] { "Row 0,10.00,10.00", "\"Row A, B\",25.75,25.75", "\"Say \"\"hi\"\"\",0.05,0.05", "\"R,\"\"X\"\"\",99.75,99.75",
+                "ZeroRow,0.00,0.00", "FullRow,100.00,100.00" }, csv.Skip(7));
+        }
     }
 }
