@@ -7,7 +7,8 @@ namespace ObteVio.ScriptHost.Run
 {
     /// <summary>
     /// The execution budget of the running tool. BudgetRewriter puts Enter() at the start of every
-    /// method, accessor, operator, local function and lambda body of tool code, and Tick() into every
+    /// method, accessor, operator, local function and lambda body of tool code (not into a lambda that
+    /// becomes an expression tree), and Tick() into every
     /// loop, catch and switch-section body, label and top-level statement list. Each call checks the
     /// deadline, cancellation and the gate; once the budget is spent every later call throws again, so
     /// tool code that catches the exception stops at its next check (catch bodies start with Tick()).
