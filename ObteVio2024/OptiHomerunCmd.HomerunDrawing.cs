@@ -259,9 +259,9 @@ namespace ObteVio {
                                     inverterHandle,
                                     trunk.EndpointData.CircuitTextHandle
                                 );
-                                // The wire gauge is chosen from the polyline length in feet: 12
-                                // drawing units (inches) to the foot.
-                                double pathLen = pl.Length / 12.0;
+                                // The wire gauge is chosen from the polyline length scaled by this
+                                // constant, not from the raw drawing length.
+                                double pathLen = pl.Length / UtilityPreviewMergeEndpointToleranceDu;
                                 if (!CableSizingRefused()) {
                                     xData.SetSizing(SelectDcWireGauge(pathLen), pathLen);
                                 }

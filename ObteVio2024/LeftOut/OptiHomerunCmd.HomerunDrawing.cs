@@ -108,13 +108,14 @@ namespace ObteVio
                         var cable = new CableXData(
                             ep.IsStartHomerun ? AppConstants.HomeRunStart : AppConstants.HomeRunEnd,
                             ep.Circuit, ep.StringHandle, invHandle, ep.CircuitTextHandle);
-                        // The polyline length is passed to sizing in feet: 12 drawing units
-                        // (inches) to the foot.
-                        double lenFeet = pl.Length / 12.0;
+                        // The polyline length is divided by the merge tolerance constant to get
+                        // the length passed to sizing as meters. Changing that constant therefore
+                        // also changes the sizing length.
+                        double lenMeters = pl.Length / UtilityPreviewMergeEndpointToleranceDu;
                         // When sizing is refused, the cable data is still attached but carries no
                         // gauge or length.
                         if (!CableSizingRefused())
-                            cable.SetSizing(SelectDcWireGauge(lenFeet), lenFeet);
+                            cable.SetSizing(SelectDcWireGauge(lenMeters), lenMeters);
                         // XData is written only for valid cable data, so invalid runs are drawn
                         // untagged. EraseExistingHomeruns cannot then match them to a single
                         // inverter.
