@@ -466,7 +466,7 @@ namespace ObteVio
             PlanWithResidueMatching(groups, plan);
             double currentCost = EvaluatePlanCost(plan, groups);
             var bestTrades = plan.Trades.Select(t => new SimTrade { ReceiverHandle = t.ReceiverHandle, DonorHandle = t.DonorHandle, PanelHandles = new List<string>(t.PanelHandles), DonorSide = t.DonorSide }).ToList();
-            var bestPanels = groups.Select(g => g.CurrentPanels.ToList()).ToList();
+            var bestPanels = groups.Select(g => (Panels: g.CurrentPanels.ToList(), DonorSide: g.DonorSide)).ToList();
 
             double temp = 1000.0;
             double coolRate = 0.995;
@@ -523,7 +523,7 @@ namespace ObteVio
                     {
                         currentCost = newTotal;
                         bestTrades = plan.Trades.Select(t => new SimTrade { ReceiverHandle = t.ReceiverHandle, DonorHandle = t.DonorHandle, PanelHandles = new List<string>(t.PanelHandles), DonorSide = t.DonorSide }).ToList();
-                        bestPanels = groups.Select(g => g.CurrentPanels.ToList()).ToList();
+                        bestPanels = groups.Select(g => (Panels: g.CurrentPanels.ToList(), DonorSide: g.DonorSide)).ToList();
                     }
                 }
                 else
@@ -532,9 +532,9 @@ namespace ObteVio
                 }
             }
             // The plan ends with the best trades seen, which may not be the last ones tried, and
-            // the groups hold the panels those trades leave them.
+            // the groups hold the panels and donor sides those trades leave them.
             plan.Trades = bestTrades;
-            for (int g = 0; g < groups.Count; g++) { groups[g].CurrentPanels = bestPanels[g]; groups[g].RecalcCentroid(); }
+            for (int g = 0; g < groups.Count; g++) { groups[g].CurrentPanels = bestPanels[g].Panels; groups[g].DonorSide = bestPanels[g].DonorSide; groups[g].RecalcCentroid(); }
         }
 
         private double EvaluatePlanCost(SimPlan plan, List<SimGroup> groups)
