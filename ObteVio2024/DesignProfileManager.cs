@@ -42,8 +42,10 @@ namespace ObteVio
         public string ActivePrefix { get; set; }
 
         // Set when the drawing holds a profile store that LoadFromDrawing could not read, so that
-        // SaveToDrawing does not replace it with this empty manager.
+        // SaveToDrawing does not replace it with this empty manager, and CreateProfile, which
+        // changes layers before it saves, stops first.
         private bool _storeUnreadable;
+        private const string StoreUnreadableMessage = "The design profiles stored in this drawing could not be read, so they are not overwritten.";
 
         /// <summary>
         /// Get or create the DesignProfileManager for a specific drawing database.
@@ -158,6 +160,9 @@ namespace ObteVio
         /// </summary>
         public DesignProfile CreateProfile(Database db, string name, bool adoptExisting)
         {
+            if (_storeUnreadable)
+                throw new InvalidOperationException(StoreUnreadableMessage);
+
             // The prefix must be chosen before the profile is added, or NextPrefix would see its
             // own entry.
             string prefix = NextPrefix();
@@ -537,7 +542,7 @@ namespace ObteVio
         public void SaveToDrawing(Database db)
         {
             if (_storeUnreadable)
-                throw new InvalidOperationException("The design profiles stored in this drawing could not be read, so they are not overwritten.");
+                throw new InvalidOperationException(StoreUnreadableMessage);
 
             var store = new DesignProfileStore
             {

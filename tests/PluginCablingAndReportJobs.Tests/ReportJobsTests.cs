@@ -248,7 +248,7 @@ namespace ObteVio.Tests
             finally { DesignProfileManager.InvalidateCache(d.Db); }
         }
 
-        // LeafProfile: profiles stored in the drawing that cannot be read are not overwritten by the next save.
+        // LeafProfile: profiles stored in the drawing that cannot be read are not overwritten, and New changes no layer.
         [Fact]
         public void Profiles_AnUnreadableStoreIsNotOverwritten()
         {
@@ -270,9 +270,16 @@ namespace ObteVio.Tests
                 DesignProfileManager.InvalidateCache(d.Db);
                 var mgr = DesignProfileManager.For(d.Db);
                 Assert.Empty(mgr.Profiles);
-                Assert.Throws<InvalidOperationException>(() => mgr.CreateProfile(d.Db, "Alt", false));
+                d.Add(new Line(new Point3d(0, 0, 0), new Point3d(1, 0, 0)) { Layer = "String" });
+                AcadStandIn.Session.PushInput(new[] { "New", "Alt", "Yes", "eXit" });
+                new ProfileCommand().Execute();
+                Assert.Contains("could not be read, so they are not overwritten", d.Log.ToString());
+                Assert.Equal((0, null), (mgr.Profiles.Count, mgr.ActivePrefix));
                 using (var tr = d.Db.TransactionManager.StartTransaction())
+                {
                     Assert.Equal(damaged, (string)Stored(tr).Data.AsArray()[0].Value);
+                    Assert.True(((LayerTable)tr.GetObject(d.Db.LayerTableId, OpenMode.ForRead)).Has("String"));
+                }
             }
             finally { DesignProfileManager.InvalidateCache(d.Db); }
         }
