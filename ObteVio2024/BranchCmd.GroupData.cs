@@ -200,7 +200,7 @@ namespace ObteVio {
             if (!rootPanelCache.TryGetValue(rootHandle, out Dictionary<string, Rectangle> extracted)) {
                 extracted = null;
                 ObjectId rootId = AcadCommandBaseCore.GetObjectIdFromHandle(mDb, rootHandle);
-                if (rootId != ObjectId.Null && tr.GetObject(rootId, OpenMode.ForRead) is BlockReference rootBlock) {
+                if (rootId != ObjectId.Null && !rootId.IsErased && tr.GetObject(rootId, OpenMode.ForRead) is BlockReference rootBlock) {
                     // Keys are matched ignoring case, and when two rectangles share a handle the
                     // first one extracted is kept.
                     extracted = new Dictionary<string, Rectangle>(StringComparer.OrdinalIgnoreCase);

@@ -50,8 +50,8 @@ namespace ObteVio
         public static ObjectId GetObjectIdFromHandle(Database db, string handle)
         {
             var id = ObjectId.Null;
-            // Any exception from the database lookup, such as an unknown or erased handle, is
-            // swallowed and gives ObjectId.Null.
+            // Any exception from the database lookup, such as an unknown handle, is swallowed and
+            // gives ObjectId.Null. An erased object's id is returned with IsErased set.
             try
             {
                 if (IsCompositeHandle(handle))

@@ -221,7 +221,7 @@ namespace ObteVio
             {
                 innerPanels = null;
                 ObjectId rootId = AcadCommandBaseCore.GetObjectIdFromHandle(mDb, root);
-                if (rootId != ObjectId.Null)
+                if (rootId != ObjectId.Null && !rootId.IsErased)
                 {
                     var rootBr = tr.GetObject(rootId, OpenMode.ForRead) as BlockReference;
                     if (rootBr != null)
