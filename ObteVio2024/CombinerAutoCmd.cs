@@ -172,7 +172,7 @@ namespace ObteVio
             {
                 // Hybrid: outline groups first, then the per-panel groups that have no outline.
                 mWriter.WriteMessage(
-                    "\nLEAFCOMBINERAUTO: panel X/Y are zero in matrixJson, merging outline geometry with per-panel string data.");
+                    "\nLEAFCOMBINERAUTO: panel X/Y are zero in matrixJson, using outline geometry for the groups that have it.");
 
                 // Outline groups come first. A per-panel group, whose panels all sit at 0,0, is
                 // added only when no outline group stands for the same panel group, so the engine

@@ -159,7 +159,7 @@ namespace ObteVio
                 // Per-panel centers are all zero, so the outline groups supply geometry. A
                 // per-panel group, still at 0,0, goes into the list only when no outline group
                 // stands for the same panel group. Outline groups come first.
-                mWriter.WriteMessage("\nLEAFCOMBINERAUTO: panel X/Y are zero in matrixJson, merging outline geometry with per-panel string data.");
+                mWriter.WriteMessage("\nLEAFCOMBINERAUTO: panel X/Y are zero in matrixJson, using outline geometry for the groups that have it.");
                 panelGroupInputs = new List<PanelGroupInputXY>(outlineInputs);
                 foreach (var pg in perPanelInputsDiag)
                     if (!outlineInputs.Any(o => o.GroupId == pg.GroupId))
