@@ -236,6 +236,15 @@ namespace ObteVio
                             // target block.
                             if (deletedPanelsByPGD.Count == 0 && newPanels.Count > 0)
                             {
+                                // The rebuilt handle list can't hold a ':' entry, so the target is
+                                // refused here as the deferred branch refuses it.
+                                if (pgData.panelGroupJson.PanelHandlesList.Any(h => h.Contains(":")))
+                                {
+                                    mWriter.WriteMessage("\nUnable to add panels to panel rack block.");
+                                    t.Commit();
+                                    return null;
+                                }
+
                                 // Directly add panels without processing track and cable for each panel
                                 mWriter.WriteMessage($"\nDirectly adding {newPanels.Count} unassociated panels to group");
 
@@ -254,11 +263,10 @@ namespace ObteVio
                                 // Read existing panels from the target Panel Group
                                 foreach (string handStr in pgData.panelGroupJson.PanelHandlesList)
                                 {
-                                    // Entries containing ':' are not looked up as drawing handles.
-                                    // The same goes for handles that no longer resolve, are
-                                    // erased, or are neither a block reference nor a polyline. All of these are
-                                    // left out of groupPanels, and so they are also dropped when
-                                    // PanelHandlesList is rebuilt from it.
+                                    // Entries containing ':' were refused above. Handles that no
+                                    // longer resolve, are erased, or are neither a block reference
+                                    // nor a polyline are left out of groupPanels, and so they are
+                                    // also dropped when PanelHandlesList is rebuilt from it.
                                     if (!handStr.Contains(":"))
                                     {
                                         ObjectId objectId = AcadCommandBaseCore.GetObjectIdFromHandle(mDb, handStr);

@@ -237,6 +237,15 @@ namespace ObteVio
                         // If we have only unassociated panels, add them directly
                         if (additionaldict.Count == 0 && unassociatedPanels.Count > 0)
                         {
+                            // The rebuilt handle list can't hold a panel rack, so the target is
+                            // refused here as the deferred path refuses it.
+                            if (rackdata.panelGroupJson.PanelHandlesList.Any(h => h.Contains(":")))
+                            {
+                                mWriter.WriteMessage("\nUnable to add panels to panel rack block.");
+                                transaction.Commit();
+                                return null;
+                            }
+
                             mWriter.WriteMessage($"\nDirectly adding {unassociatedPanels.Count} unassociated panels to group");
 
                             // Get the block reference directly
@@ -254,7 +263,7 @@ namespace ObteVio
                             {
                                 // Handles containing ':' are panel racks, not panel entities, so
                                 // they cannot be resolved to a single BlockReference or Polyline.
-                                // They are dropped from the rebuilt handle list.
+                                // A target holding one was refused above.
                                 if (panelHandle.Contains(":")) continue; // Skip Panel Racks
 
                                 ObjectId panelId = AcadCommandBaseCore.GetObjectIdFromHandle(mDb, panelHandle);
